@@ -113,7 +113,7 @@ public sealed class SwitchPackage : IDisposable
         {
             throw new InvalidDataException("XCI: no root HFS0 at the card header's address (damaged dump?)");
         }
-        var root = PartitionFs.Read(_file, rootAt, contents: true);
+        var root = PartitionFs.Read(_file, rootAt, rootTable: true);
         var secure = root.FirstOrDefault(p => p.Name == "secure");
         if (secure.Name == null)
         {
