@@ -1,0 +1,316 @@
+using MphRecomp.Online;
+using MphRecomp.Online.Voice;
+using Xunit;
+
+namespace MphRecomp.Tests;
+
+public class OnlineTests
+{
+    private static readonly byte[] Seed = Enumerable.Range(1, 16).Select(i => (byte)(i * 17)).ToArray();
+
+    // --- identity: restore codes and friend codes ---
+
+    [Fact]
+    public void RestoreCodeGivesBackTheSeed()
+    {
+        string code = BackupCodes.Encode(Seed);
+        Assert.Equal(34, code.Length);
+        Assert.Equal(6, code.Count(c => c == '-'));
+        Assert.True(BackupCodes.TryDecode(code, out byte[] seed));
+        Assert.Equal(Seed, seed);
+        // read back however a person types it: lower case, spaces, O for 0 and I/L for 1
+        string typed = code.Replace("-", " ").ToLowerInvariant().Replace('0', 'o').Replace('1', 'l');
+        Assert.True(BackupCodes.TryDecode(typed, out seed));
+        Assert.Equal(Seed, seed);
+        // a seed with leading zero bytes keeps its length
+        byte[] small = new byte[16];
+        small[15] = 5;
+        Assert.True(BackupCodes.TryDecode(BackupCodes.Encode(small), out seed));
+        Assert.Equal(small, seed);
+    }
+
+    [Fact]
+    public void MistypedRestoreCodeIsRefused()
+    {
+        string code = BackupCodes.Encode(Seed);
+        char swapped = code[5] == '7' ? '8' : '7';
+        Assert.False(BackupCodes.TryDecode(code[..5] + swapped + code[6..], out byte[] seed));
+        Assert.Empty(seed);
+        Assert.False(BackupCodes.TryDecode(code[..^1], out _));                  // one character short
+        Assert.False(BackupCodes.TryDecode("U" + code[1..], out _));             // not in the alphabet
+        Assert.False(BackupCodes.TryDecode("Z" + code[1..], out _));             // spells more than 128 bits
+        Assert.False(BackupCodes.TryDecode(null, out _));
+        Assert.Throws<ArgumentException>(() => BackupCodes.Encode(new byte[15]));
+    }
+
+    [Fact]
+    public void FriendCodeIsTwelveDigitsWithALuhnCheck()
+    {
+        string code = FriendCodes.FromKey(Seed);
+        Assert.Equal(12, code.Length);
+        Assert.True(FriendCodes.IsValid(code));
+        Assert.Equal(code, FriendCodes.FromKey(Seed));
+        string shown = FriendCodes.Format(code);
+        Assert.Equal($"{code[..4]}-{code[4..8]}-{code[8..]}", shown);
+        Assert.Equal(code, FriendCodes.Parse(shown.Replace("-", " - ")));
+        Assert.Equal("000000000018", FriendCodes.Parse("0000-0000-0018"));
+    }
+
+    [Fact]
+    public void FriendCodeWithWrongCheckDigitOrStrayLetterIsRefused()
+    {
+        Assert.Null(FriendCodes.Parse("0000-0000-0017"));
+        Assert.Null(FriendCodes.Parse("0000-0000-001A8"));
+        Assert.Null(FriendCodes.Parse("0000-0000-018"));
+        Assert.Null(FriendCodes.Parse(null));
+        Assert.Equal("123", FriendCodes.Format("123"));
+    }
+
+    [Fact]
+    public void DeviceTagIsAHashOfTheTrimmedIdAndNoneForZeros()
+    {
+        string tag = DeviceTag.Hash("ABCDEF12\n");
+        Assert.Equal(64, tag.Length);
+        Assert.Equal(tag, DeviceTag.Hash("  abcdef12"));
+        Assert.NotEqual(tag, DeviceTag.Hash("abcdef13"));
+        Assert.Null(DeviceTag.Hash("0000-0000"));
+        Assert.Null(DeviceTag.Hash(" "));
+        DeviceTag.SetRawId("abcdef12");
+        Assert.Equal(tag, DeviceTag.Current);
+    }
+
+    // --- hub rules and content keys ---
+
+    [Fact]
+    public void RankPointsMoveByLevelsAgainstEachOpponent()
+    {
+        Assert.Equal(0, HubRules.Level(39));
+        Assert.Equal(1, HubRules.Level(40));
+        Assert.Equal(4, HubRules.Level(851));
+        // level 0 beating a level 3 player wins 10; losing to a level 0 player costs 1
+        Assert.Equal(10 + 10 - 1, HubRules.After(10, 2, 0, false, [(400, 3, 1), (0, 1, 2)]));
+        // a tie on place neither adds nor takes, and a teammate is left out in team games
+        Assert.Equal(10, HubRules.After(10, 1, 0, true, [(400, 1, 1), (400, 3, 0)]));
+        // never past the cap, never below 0
+        Assert.Equal(HubRules.MaxPoints, HubRules.After(849, 1, 0, false, [(800, 2, 1)]));
+        Assert.Equal(0, HubRules.After(3, 2, 0, false, [(0, 1, 1), (0, 1, 2), (0, 1, 3), (0, 1, 4)]));
+    }
+
+    [Fact]
+    public void OverallScoreHoldsEachPartToItsCap()
+    {
+        Assert.Equal(10_000 + 400 + 2_500 + 0 + 5, HubRules.Overall(3_000, 100, 25_000, 10, 500));
+        Assert.Equal(HubRules.MaxOverall, HubRules.Overall(long.MaxValue / 8, long.MaxValue / 8, long.MaxValue, long.MaxValue, long.MaxValue));
+        Assert.Equal(0, HubRules.Overall(-5, -5, -5, -5, -5));
+    }
+
+    [Fact]
+    public void ContentKeysAreLowercaseUnderscoredAndMapped()
+    {
+        Assert.Equal("dark_samus", ContentKeys.Key("  Dark Samus "));
+        Assert.Equal("a_b", ContentKeys.Key("-a - b-"));
+        Assert.Equal("", ContentKeys.Key("é"));
+        Assert.Equal(40, ContentKeys.Key(new string('x', 60)).Length);
+        Assert.True(ContentKeys.Valid("dark_samus"));
+        Assert.False(ContentKeys.Valid("Dark_Samus"));
+        Assert.Equal("dark_samus", ContentKeys.HunterKey("DarkSamus", "samus"));
+        Assert.Equal("trace", ContentKeys.HunterKey("", "Trace"));
+        Assert.Equal("stinglarva", ContentKeys.AltFormKey("kanden"));
+        Assert.Equal(ContentKeys.AltForm, ContentKeys.AltFormKey("guardian"));
+        Assert.Null(ContentKeys.WeaponKey(9));
+        Assert.Equal("beam_20", ContentKeys.WeaponKey(20));
+        Assert.Equal("mode_9", ContentKeys.ModeKey(9));
+        Assert.Equal("MISSILES", ContentKeys.Display(ContentKeys.Weapon, "missile"));
+        Assert.Equal("ALINOS GATEWAY", ContentKeys.Display(ContentKeys.Arena, "alinos_gateway"));
+        Assert.Equal(10, ContentKeys.Order(ContentKeys.Weapon, "pirate_blaster"));
+        Assert.Equal(1000, ContentKeys.Order(ContentKeys.Hunter, "nobody"));
+    }
+
+    [Fact]
+    public void ChatPresetIndexesOutOfRangeShowNothing()
+    {
+        Assert.Equal("GG", ChatPresets.Text(0));
+        Assert.Equal("", ChatPresets.Text(ChatPresets.All.Length));
+        Assert.Equal("", ChatPresets.Text(-1));
+        Assert.All(ChatPresets.Wheel, i => Assert.True(ChatPresets.Valid(i)));
+    }
+
+    // --- voice ---
+
+    [Fact]
+    public void MusicDucksAfterTheOnsetAndComesBackAfterTheHold()
+    {
+        var duck = new DuckEnvelope();
+        long t = 1000;
+        duck.Step(t, true, true);
+        for (int i = 0; i < 15; i++) duck.Step(t += 20, true, true);   // 300 ms: still under the onset
+        Assert.Equal(1f, duck.Gain);
+        for (int i = 0; i < 30; i++) duck.Step(t += 20, true, true);
+        Assert.Equal(DuckEnvelope.DuckGain, duck.Gain, 3);
+        for (int i = 0; i < 40; i++) duck.Step(t += 20, false, true);   // 800 ms: inside the hold
+        Assert.Equal(DuckEnvelope.DuckGain, duck.Gain, 3);
+        for (int i = 0; i < 100; i++) duck.Step(t += 20, false, true);
+        Assert.Equal(1f, duck.Gain);
+        // switched off, the music comes back up even while someone speaks; a stall moves it 60 ms' worth only
+        var self = DuckEnvelope.Self();
+        self.Step(t, true, true);
+        self.Step(t += 20, true, true);
+        Assert.True(self.Gain < 1f);
+        float before = self.Gain;
+        self.Step(t += 10_000, true, false);
+        Assert.Equal(Math.Min(1f, before + (1 - DuckEnvelope.SelfDuckGain) * 60 / DuckEnvelope.SelfReleaseMs), self.Gain, 4);
+    }
+
+    [Fact]
+    public void SpeakerGlyphIsWhiteWithCoverageInAlpha()
+    {
+        byte[] px = VoiceGlyph.Render(32);
+        Assert.Equal(32 * 32 * 4, px.Length);
+        int At(int x, int y) => (y * 32 + x) * 4;
+        Assert.Equal(255, px[At(5, 16) + 3]);     // the box
+        Assert.Equal(0, px[At(1, 1) + 3]);        // outside
+        Assert.All(Enumerable.Range(0, 32 * 32), i => Assert.Equal(255, px[i * 4]));
+        Assert.True(VoiceGlyph.Inside(0.44f + 0.26f, 0.5f));   // on the first arc
+        Assert.False(VoiceGlyph.Inside(0.44f + 0.35f, 0.5f));  // between the arcs
+    }
+
+    private static byte[] F(int n) => [(byte)n, 1];
+
+    [Fact]
+    public void JitterBufferWaitsForTargetThenPlaysInOrder()
+    {
+        var j = new VoiceJitter();
+        j.Put(11, F(11), true, false, 100);
+        j.Put(10, F(10), true, false, 120);
+        Assert.Equal(VoiceJitter.Kind.Silent, j.Take(out _));   // 2 held, target 3
+        j.Put(12, F(12), true, false, 140);
+        // the reordered arrival was 40 ms off its spacing: the measured jitter raises the target to 4
+        Assert.Equal(4, j.Target);
+        Assert.Equal(VoiceJitter.Kind.Silent, j.Take(out _));
+        j.Put(13, F(13), true, false, 160);
+        for (int n = 10; n <= 13; n++)
+        {
+            Assert.Equal(VoiceJitter.Kind.Frame, j.Take(out byte[] data));
+            Assert.Equal(n, data[0]);
+        }
+        j.Put(11, F(11), true, false, 160);   // behind playback
+        Assert.Equal(1, j.Late);
+    }
+
+    [Fact]
+    public void JitterBufferRecoversAMissingFrameFromTheNextOrConcealsIt()
+    {
+        var j = new VoiceJitter();
+        foreach (int n in new[] { 0, 2, 5 }) j.Put((ushort)n, F(n), true, false, 20 * n);
+        j.MarkEnd(5);
+        Assert.Equal(VoiceJitter.Kind.Frame, j.Take(out _));          // 0
+        Assert.Equal(VoiceJitter.Kind.Fec, j.Take(out byte[] fec));   // 1 is missing, 2 carries it
+        Assert.Equal(2, fec[0]);
+        Assert.Equal(VoiceJitter.Kind.Frame, j.Take(out byte[] two));
+        Assert.Equal(2, two[0]);
+        Assert.Equal(VoiceJitter.Kind.Conceal, j.Take(out byte[] none));   // 3: nothing to recover from
+        Assert.Null(none);
+        Assert.Equal(VoiceJitter.Kind.Fec, j.Take(out _));             // 4 from 5
+        Assert.Equal(VoiceJitter.Kind.Frame, j.Take(out _));           // 5
+        Assert.Equal(VoiceJitter.Kind.Silent, j.Take(out _));          // past the end
+        Assert.False(j.Playing);
+    }
+
+    [Fact]
+    public void AudioPacketCarriesItsFramesAndTheEnd()
+    {
+        byte[] packet = new byte[64];
+        VoiceWire.WriteAudioHeader(packet, 65535, 2, true);
+        int at = VoiceWire.AudioHeader;
+        foreach (byte[] frame in new[] { new byte[] { 1, 2, 3 }, new byte[] { 4, 5 } })
+        {
+            packet[at++] = (byte)frame.Length;
+            frame.CopyTo(packet, at);
+            at += frame.Length;
+        }
+        var got = new List<(ushort Seq, byte[] Data, bool Last, bool End)>();
+        Assert.True(VoiceWire.ReadAudio(packet.AsSpan(0, at), (s, f, l, e) => got.Add((s, f.ToArray(), l, e))));
+        Assert.Equal(2, got.Count);
+        Assert.Equal((ushort)65535, got[0].Seq);
+        Assert.Equal((ushort)0, got[1].Seq);      // the sequence wraps
+        Assert.Equal([4, 5], got[1].Data);
+        Assert.True(got[1].Last && got[1].End && !got[0].Last);
+        Assert.Equal(1, VoiceWire.Diff(0, 65535));
+        Assert.False(VoiceWire.ReadAudio(packet.AsSpan(0, at - 1), (_, _, _, _) => { }));   // truncated frame
+    }
+
+    [Fact]
+    public void EmptyTerminalReportsTheLastSequenceAndMalformedPacketsAreRefused()
+    {
+        byte[] packet = new byte[8];
+        ushort last = 1;
+        VoiceWire.WriteAudioHeader(packet, 0, 0, true);
+        Assert.True(VoiceWire.ReadAudio(packet.AsSpan(0, 5), (_, _, _, _) => { }, s => last = s));
+        Assert.Equal((ushort)65535, last);
+        VoiceWire.WriteAudioHeader(packet, 0, 0, false);
+        Assert.False(VoiceWire.ReadAudio(packet.AsSpan(0, 5), (_, _, _, _) => { }));   // empty without the end flag
+        VoiceWire.WriteAudioHeader(packet, 0, 9, false);
+        Assert.False(VoiceWire.ReadAudio(packet, (_, _, _, _) => { }));                // more than 8 frames
+        byte[] big = new byte[300];
+        VoiceWire.WriteAudioHeader(big, 0, 1, false);
+        big[5] = 201;
+        Assert.False(VoiceWire.ReadAudio(big, (_, _, _, _) => { }));                    // a frame over 200 bytes
+        Assert.False(VoiceWire.ReadAudio(packet.AsSpan(0, 4), (_, _, _, _) => { }));
+    }
+
+    [Fact]
+    public void HelloCarriesTheRoomCodeAtMost32Characters()
+    {
+        byte[] packet = new byte[64];
+        int n = VoiceWire.WriteHello(packet, "ROOM42");
+        Assert.Equal("ROOM42", VoiceWire.ReadHello(packet.AsSpan(0, n)));
+        Assert.Null(VoiceWire.ReadHello(packet.AsSpan(0, n - 1)));
+        n = VoiceWire.WriteHello(packet, new string('X', 40));
+        Assert.Equal(35, n);
+        Assert.Equal(32, VoiceWire.ReadHello(packet.AsSpan(0, n))!.Length);
+    }
+
+    [Fact]
+    public void VoiceFrameSurvivesOpusAndBrokenFramesAreConcealed()
+    {
+        var enc = new VoiceEncoder();
+        var dec = new VoiceDecoder();
+        short[] pcm = new short[320], outPcm = new short[320];
+        byte[] packet = new byte[400];
+        long energy = 0;
+        for (int f = 0; f < 5; f++)
+        {
+            for (int i = 0; i < 320; i++) pcm[i] = (short)(8000 * Math.Sin(2 * Math.PI * 440 * (f * 320 + i) / 16000.0));
+            int n = enc.Encode(pcm, packet);
+            Assert.InRange(n, 2, 400);
+            Assert.Equal(320, dec.Decode(packet.AsSpan(0, n), outPcm));
+            energy = outPcm.Sum(s => (long)Math.Abs((int)s));
+        }
+        Assert.True(energy / 320 > 1000);
+        Assert.Equal(320, dec.Decode(new byte[1], outPcm));
+    }
+
+    [Fact]
+    public void VoiceSettingsLoadUpgradeAndSaveEachChange()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(dir, VoiceSettings.FileName),
+            """{ "Version": 1, "Strangers": false, "Mode": "Off", "OnMode": "Off", "Volume": 5 }""");
+        VoiceSettings s = VoiceSettings.Use(dir);
+        Assert.Same(s, VoiceSettings.Use(null));
+        Assert.True(s.Strangers);                          // version 1 predates strangers on by default
+        Assert.Equal(VoiceMode.PushToTalk, s.OnMode);      // never Off
+        Assert.Equal(2f, s.Volume);
+        s.SetPushToTalk(false);
+        Assert.Equal(VoiceMode.Off, s.Mode);               // off stays off, the choice is kept for later
+        s.SetOn(true);
+        Assert.Equal(VoiceMode.OpenMic, s.Mode);
+        s.SetPlayer("123456789012", false);
+        VoiceSettings back = VoiceSettings.Load(dir);
+        Assert.Equal(VoiceMode.OpenMic, back.Mode);
+        Assert.Equal(false, back.Player("123456789012"));
+        Assert.Null(back.Player("000000000018"));
+        File.WriteAllText(Path.Combine(dir, VoiceSettings.FileName), "{ broken");
+        Assert.Equal(VoiceMode.PushToTalk, VoiceSettings.Load(dir).Mode);
+    }
+}
