@@ -1,0 +1,269 @@
+using System.Buffers.Binary;
+using MphRecomp.FirstHunt.Movies;
+using MphRecomp.PrimeMusic;
+using Xunit;
+
+namespace MphRecomp.Tests;
+
+public class MusicTests
+{
+    private static short[] ReadAll(IMusicStream m, int frames, out int got, IMusicReader? reader = null)
+    {
+        var pcm = new short[frames * m.Channels];
+        got = (reader ?? m.OpenReader()).Read(pcm, frames);
+        return pcm;
+    }
+
+    private static short[] Channel(short[] pcm, int channels, int c, int frames) =>
+        Enumerable.Range(0, frames).Select(i => pcm[i * channels + c]).ToArray();
+
+    // --- RSF: G.721 ADPCM, left half then right half ---
+
+    private static readonly byte[] Left = [0x17, 0x7F, 0x3A, 0xC4, 0x56, 0xE9, 0x08, 0x71];
+    private static readonly byte[] Right = [0xF0, 0x0F, 0x88, 0x11, 0x99, 0x2A, 0xB3, 0x4C];
+    // the CCITT G.721 reference decoder's output for those codes, low nibble first
+    private static readonly short[] LeftPcm = [88, 8, 0, 88, -96, 48, 52, -40, 96, 96, -156, -24, -308, -8, 112, 1032];
+    private static readonly short[] RightPcm = [0, 0, 0, 0, -88, -200, 36, 24, -152, -196, -192, 100, 144, -204, -164, 236];
+
+    [Fact]
+    public void RsfFileDecodesToTheReferenceSamples()
+    {
+        var rsf = new RsfMusic([.. Left, .. Right], loops: false);
+        Assert.Equal(2, rsf.Channels);
+        Assert.Equal(16, rsf.SampleCount);
+        IMusicReader reader = rsf.OpenReader();
+        short[] pcm = ReadAll(rsf, 20, out int got, reader);
+        Assert.Equal(16, got);
+        Assert.True(reader.Finished);
+        Assert.Equal(LeftPcm, Channel(pcm, 2, 0, 16));
+        Assert.Equal(RightPcm, Channel(pcm, 2, 1, 16));
+    }
+
+    [Fact]
+    public void LoopingRsfStartsOverWithFreshDecoders()
+    {
+        var rsf = new RsfMusic([.. Left, .. Right], loops: true);
+        short[] pcm = ReadAll(rsf, 20, out int got);
+        Assert.Equal(20, got);
+        Assert.Equal(LeftPcm[..4], Channel(pcm, 2, 0, 20)[16..]);
+        Assert.Throws<InvalidDataException>(() => new RsfMusic(new byte[3], false));
+    }
+
+    // --- DSP / FSB3: GameCube ADPCM ---
+
+    // two frames: +1 per sample at shift 11, then -2 per sample at shift 12 (coefficient pair 0 is 1.0, 0)
+    private static readonly byte[] Frames = [0x00, .. Enumerable.Repeat((byte)0x11, 7), 0x01, .. Enumerable.Repeat((byte)0xFF, 7)];
+    private static readonly short[] FramesPcm = [.. Enumerable.Range(1, 14).Select(i => (short)i), .. Enumerable.Range(1, 14).Select(i => (short)(14 - 2 * i))];
+
+    private static byte[] Dsp(int rate = 32000, bool loops = false, int loopStartNibble = 0, int loopEndNibble = 0, byte[]? frames = null)
+    {
+        frames ??= Frames;
+        var f = new byte[0x60 + frames.Length];
+        BinaryPrimitives.WriteUInt32BigEndian(f.AsSpan(0x00), (uint)(frames.Length / 8 * 14));
+        BinaryPrimitives.WriteUInt32BigEndian(f.AsSpan(0x04), (uint)(frames.Length * 2));
+        BinaryPrimitives.WriteUInt32BigEndian(f.AsSpan(0x08), (uint)rate);
+        BinaryPrimitives.WriteUInt16BigEndian(f.AsSpan(0x0C), (ushort)(loops ? 1 : 0));
+        BinaryPrimitives.WriteUInt32BigEndian(f.AsSpan(0x10), (uint)loopStartNibble);
+        BinaryPrimitives.WriteUInt32BigEndian(f.AsSpan(0x14), (uint)loopEndNibble);
+        BinaryPrimitives.WriteInt16BigEndian(f.AsSpan(0x1C), 2048);
+        frames.CopyTo(f, 0x60);
+        return f;
+    }
+
+    [Fact]
+    public void DspFileDecodesToTheExpectedSamples()
+    {
+        DspMusic dsp = DspMusic.FromDsp(Dsp());
+        Assert.Equal(1, dsp.Channels);
+        Assert.Equal(32000, dsp.SampleRate);
+        Assert.False(dsp.Loops);
+        short[] pcm = ReadAll(dsp, 30, out int got);
+        Assert.Equal(28, got);
+        Assert.Equal(FramesPcm, pcm[..28]);
+    }
+
+    [Fact]
+    public void DspLoopJumpsBackWithTheLatchedHistory()
+    {
+        // loop from sample 14 (nibble 18) through sample 27 (nibble 31)
+        DspMusic dsp = DspMusic.FromDsp(Dsp(loops: true, loopStartNibble: 18, loopEndNibble: 31));
+        Assert.True(dsp.Loops);
+        Assert.Equal((14, 28), (dsp.LoopStart, dsp.LoopEnd));
+        short[] pcm = ReadAll(dsp, 42, out int got);
+        Assert.Equal(42, got);
+        Assert.Equal(FramesPcm[14..], pcm[28..]);
+    }
+
+    [Fact]
+    public void StereoDspNeedsMatchingRatesAndAStandardHeader()
+    {
+        DspMusic dsp = DspMusic.FromDsp(Dsp(), Dsp(frames: [0x00, .. Enumerable.Repeat((byte)0x22, 7)]));
+        Assert.Equal(2, dsp.Channels);
+        Assert.Equal(14, dsp.SampleCount);   // the shorter channel
+        short[] pcm = ReadAll(dsp, 14, out _);
+        Assert.Equal(Enumerable.Range(1, 14).Select(i => (short)(2 * i)), Channel(pcm, 2, 1, 14));
+        Assert.Throws<InvalidDataException>(() => DspMusic.FromDsp(Dsp(), Dsp(rate: 48000)));
+        Assert.Throws<InvalidDataException>(() => DspMusic.FromDsp(Dsp(rate: 100)));
+        Assert.Throws<InvalidDataException>(() => DspMusic.FromDsp(new byte[0x40]));
+    }
+
+    private static byte[] Fsb3(uint mode = 0x02000000, byte[][]? channels = null)
+    {
+        channels ??= [Frames, [0x00, .. Enumerable.Repeat((byte)0x22, 7), 0x00, .. new byte[7]]];
+        int n = channels.Length, headers = 0x50 + 0x2E * n, data = channels[0].Length * n;
+        var f = new byte[24 + headers + data];
+        "FSB3"u8.CopyTo(f);
+        BinaryPrimitives.WriteUInt32LittleEndian(f.AsSpan(0x04), 1);
+        BinaryPrimitives.WriteUInt32LittleEndian(f.AsSpan(0x08), (uint)headers);
+        BinaryPrimitives.WriteUInt32LittleEndian(f.AsSpan(0x0C), (uint)data);
+        BinaryPrimitives.WriteUInt16LittleEndian(f.AsSpan(0x18), (ushort)headers);
+        BinaryPrimitives.WriteUInt32LittleEndian(f.AsSpan(0x38), (uint)(channels[0].Length / 8 * 14));
+        BinaryPrimitives.WriteUInt32LittleEndian(f.AsSpan(0x3C), (uint)data);
+        BinaryPrimitives.WriteUInt32LittleEndian(f.AsSpan(0x48), mode);
+        BinaryPrimitives.WriteUInt32LittleEndian(f.AsSpan(0x4C), 22050);
+        BinaryPrimitives.WriteUInt16LittleEndian(f.AsSpan(0x56), (ushort)n);
+        for (int c = 0; c < n; c++)
+        {
+            BinaryPrimitives.WriteInt16BigEndian(f.AsSpan(0x68 + c * 0x2E), 2048);
+            // two-byte units, channel after channel
+            for (int i = 0; i < channels[c].Length; i++)
+                f[24 + headers + i / 2 * 2 * n + c * 2 + (i & 1)] = channels[c][i];
+        }
+        return f;
+    }
+
+    [Fact]
+    public void Fsb3SampleDeinterleavesAndDecodes()
+    {
+        DspMusic fsb = DspMusic.FromFsb3(Fsb3());
+        Assert.Equal((2, 22050, 28, false), (fsb.Channels, fsb.SampleRate, fsb.SampleCount, fsb.Loops));
+        short[] pcm = ReadAll(fsb, 28, out int got);
+        Assert.Equal(28, got);
+        Assert.Equal(FramesPcm, Channel(pcm, 2, 0, 28));
+        Assert.Equal(Enumerable.Range(1, 14).Select(i => (short)Math.Min(28, 2 * i)).Concat(Enumerable.Repeat((short)28, 14)),
+            Channel(pcm, 2, 1, 28));
+    }
+
+    [Fact]
+    public void Fsb3ThatIsNotGameCubeAdpcmIsRefused()
+    {
+        Assert.Throws<InvalidDataException>(() => DspMusic.FromFsb3(Fsb3(mode: 0x10)));
+        byte[] bad = Fsb3();
+        bad[3] = (byte)'4';
+        Assert.Throws<InvalidDataException>(() => DspMusic.FromFsb3(bad));
+        Assert.Throws<InvalidDataException>(() => DspMusic.FromFsb3(Fsb3(channels: [Frames, Frames, Frames])));
+    }
+
+    // --- First Hunt movies ---
+
+    private static byte[] Fvds(params (byte[] Video, byte[] Audio)[] frames)
+    {
+        var f = new List<byte>(new byte[36]);
+        for (int i = 0; i < 4; i++) f[i] = (byte)"FVDS"[i];
+        void I32(int at, int v) { byte[] b = new byte[4]; BinaryPrimitives.WriteInt32LittleEndian(b, v); for (int i = 0; i < 4; i++) f[at + i] = b[i]; }
+        I32(8, 256); I32(12, 192); I32(16, 0xF0000); I32(20, 32768);
+        foreach ((byte[] video, byte[] audio) in frames)
+        {
+            int at = f.Count;
+            f.AddRange(new byte[20]);
+            I32(at, 4 + video.Length + 4 + audio.Length);
+            I32(at + 16, video.Length);
+            f.AddRange(video);
+            f.AddRange(BitConverter.GetBytes(audio.Length));
+            f.AddRange(audio);
+        }
+        return [.. f];
+    }
+
+    /// <summary>A picture packet: motion bytes, colour halfwords and flag bits (high bit first).</summary>
+    private static byte[] Packet(byte[] motion, ushort[] halves, string bits)
+    {
+        var words = new List<byte>();
+        bits = bits.PadRight((bits.Length + 31) / 32 * 32, '0');
+        for (int i = 0; i < bits.Length; i += 32)
+            words.AddRange(BitConverter.GetBytes(Convert.ToUInt32(bits.Substring(i, 32), 2)));
+        var p = new List<byte>();
+        p.AddRange(BitConverter.GetBytes(motion.Length));
+        p.AddRange(BitConverter.GetBytes(halves.Length * 2));
+        p.AddRange(motion);
+        foreach (ushort h in halves) p.AddRange(BitConverter.GetBytes(h));
+        p.AddRange(words);
+        return [.. p];
+    }
+
+    // every 8x8 block drawn from a palette whose first colour is c, all sixteen indices 0
+    private static byte[] FilledPicture(ushort c) =>
+        Packet([], [.. Enumerable.Repeat<ushort[]>([c, 0, 0, 0], 32 * 24 * 4).SelectMany(x => x)],
+            "0" + string.Concat(Enumerable.Repeat("11010", 32 * 24)));
+
+    [Fact]
+    public void MovieFileListsEachFramesPictureAndSound()
+    {
+        byte[] pic = FilledPicture(0x1234);
+        byte[] file = Fvds((pic, [1, 2, 3]), ([9, 9, 9, 9, 9, 9, 9, 9], []));
+        FvdsFile movie = FvdsFile.Read(file)!;
+        Assert.Equal(15.0, movie.FramesPerSecond);
+        Assert.Equal(32768, movie.AudioRate);
+        Assert.Equal(2, movie.Frames.Count);
+        FvdsFile.Frame f = movie.Frames[0];
+        Assert.Equal(pic, file.AsSpan(f.VideoOffset, f.VideoLength).ToArray());
+        Assert.Equal([1, 2, 3], file.AsSpan(f.AudioOffset, f.AudioLength).ToArray());
+        Assert.Equal(0, movie.Frames[1].AudioLength);
+    }
+
+    [Fact]
+    public void MalformedMovieIsRefused()
+    {
+        byte[] good = Fvds(([1, 2, 3, 4, 5, 6, 7, 8], [1]));
+        Assert.NotNull(FvdsFile.Read(good));
+        byte[] magic = (byte[])good.Clone();
+        magic[0] = (byte)'X';
+        Assert.Null(FvdsFile.Read(magic));
+        byte[] size = (byte[])good.Clone();
+        size[12] = 0;   // height 0
+        Assert.Null(FvdsFile.Read(size));
+        byte[] sound = (byte[])good.Clone();
+        sound[36] += 1;  // the chunk no longer ends where its sound does
+        Assert.Null(FvdsFile.Read([.. sound, 0]));
+        Assert.Null(FvdsFile.Read(good[..35]));
+    }
+
+    [Fact]
+    public void MoviePictureDecodesAndNextFrameCopiesIt()
+    {
+        var video = new FvdsVideo();
+        byte[] pic = FilledPicture(0x1234);
+        Assert.True(video.Decode(pic, 0, pic.Length));
+        Assert.All(video.Frame.ToArray(), p => Assert.Equal(0x1234, p));
+        // the next frame copies every block in place from the picture before
+        byte[] copy = Packet([], [], "0" + string.Concat(Enumerable.Repeat("00", 32 * 24)));
+        Assert.True(video.Decode(copy, 0, copy.Length));
+        Assert.All(video.Frame.ToArray(), p => Assert.Equal(0x1234, p));
+        // run short of flag bits: refused, the picture shown stays
+        byte[] shortPacket = Packet([], [], "0000");
+        Assert.False(video.Decode(shortPacket, 0, shortPacket.Length));
+        Assert.False(video.Decode(pic, 0, 7));
+        Assert.Equal(0x1234, video.Frame[0]);
+        video.Reset();
+        Assert.Equal(0, video.Frame[0]);
+    }
+
+    [Fact]
+    public void QuantisedBlockPicksEachPixelFromThePalette()
+    {
+        // the first block: palette a, b, and the two colours a third apart; pixel k takes bits 2k, 2k+1
+        ushort a = 0x7C00, b = 0x001F;   // blue and red, five bits each
+        uint table = 1u << 10 | 2u << 12 | 3u << 14;   // pixels (1,1), (2,1), (3,1)
+        var halves = new List<ushort> { a, b, (ushort)table, (ushort)(table >> 16) };
+        for (int i = 0; i < 3; i++) halves.AddRange([0, 0, 0, 0]);
+        halves.AddRange(Enumerable.Repeat<ushort[]>([0, 0, 0, 0], (32 * 24 - 1) * 4).SelectMany(x => x));
+        byte[] pic = Packet([], [.. halves], "0" + string.Concat(Enumerable.Repeat("11010", 32 * 24)));
+        var video = new FvdsVideo();
+        Assert.True(video.Decode(pic, 0, pic.Length));
+        ReadOnlySpan<ushort> frame = video.Frame;
+        Assert.Equal(a, frame[0]);
+        Assert.Equal(b, frame[256 + 1]);
+        Assert.Equal(21 << 10 | 10, frame[256 + 2]);   // two thirds a: (2*31+0+1)/3 = 21 blue, (0+31+1)/3 = 10 red
+        Assert.Equal(10 << 10 | 21, frame[256 + 3]);
+    }
+}
