@@ -1,0 +1,736 @@
+using System.Buffers.Binary;
+using System.Numerics;
+using System.Text;
+using System.Text.Json;
+using MphRecomp.Assets;
+using MphRecomp.Import;
+using MphRecomp.Import.Beyond;
+using MphRecomp.Import.Brawl;
+using MphRecomp.Import.Hd;
+using MphRecomp.Import.Retro;
+using MphRecomp.Import.Retro3;
+using MphRecomp.Import.Switch;
+using Xunit;
+
+namespace MphRecomp.Tests;
+
+/// <summary>A growing byte image with big- or little-endian writes, patches and a pool of length-prefixed names.</summary>
+internal sealed class Bin(bool bigEndian = true)
+{
+    public readonly List<byte> B = [];
+    private readonly List<(int At, int Base, string Name)> _names = [];
+    public int Pos => B.Count;
+
+    private void Put(Span<byte> v) { if (bigEndian != !BitConverter.IsLittleEndian) v.Reverse(); B.AddRange(v.ToArray()); }
+    public Bin U8(int v) { B.Add((byte)v); return this; }
+    public Bin U16(int v) { Put(BitConverter.GetBytes((ushort)v)); return this; }
+    public Bin U32(uint v) { Put(BitConverter.GetBytes(v)); return this; }
+    public Bin I32(int v) { Put(BitConverter.GetBytes(v)); return this; }
+    public Bin U64(ulong v) { Put(BitConverter.GetBytes(v)); return this; }
+    public Bin F32(float v) { Put(BitConverter.GetBytes(v)); return this; }
+    public Bin Tag(string s) { B.AddRange(Encoding.Latin1.GetBytes(s)); return this; }
+    public Bin Zero(int n) { B.AddRange(new byte[n]); return this; }
+    public Bin Align(int n) { while (B.Count % n != 0) B.Add(0); return this; }
+    public void SetI32(int at, int v)
+    {
+        byte[] b = BitConverter.GetBytes(v);
+        if (bigEndian == BitConverter.IsLittleEndian) Array.Reverse(b);
+        for (int i = 0; i < 4; i++) B[at + i] = b[i];
+    }
+    /// <summary>An i32 that will hold the offset from baseAt to the name, once the pool is written.</summary>
+    public Bin NameRef(int baseAt, string name) { _names.Add((Pos, baseAt, name)); return I32(0); }
+
+    /// <summary>A resource folder: the group header, a root entry and one entry per name; returns where each data offset goes.</summary>
+    public (int At, int[] Data) Group(params string[] names)
+    {
+        int at = Pos;
+        U32((uint)(8 + 16 * (names.Length + 1))).U32((uint)names.Length).Zero(16);
+        var data = new int[names.Length];
+        for (int i = 0; i < names.Length; i++)
+        {
+            U16(i + 1).U16(0).U16(0).U16(0).NameRef(at, names[i]);
+            data[i] = Pos;
+            I32(0);
+        }
+        return (at, data);
+    }
+
+    public byte[] Done()
+    {
+        var pool = new Dictionary<string, int>();
+        foreach (var (_, _, name) in _names)
+        {
+            if (pool.ContainsKey(name)) continue;
+            Align(4).U32((uint)name.Length);
+            pool[name] = Pos;
+            Tag(name).U8(0);
+        }
+        Align(4);
+        foreach (var (at, baseAt, name) in _names) SetI32(at, pool[name] - baseAt);
+        return [.. B];
+    }
+}
+
+public class ImportTests
+{
+    // --- DS ROM ---
+
+    private static byte[] NdsImage()
+    {
+        var b = new Bin(bigEndian: false).Zero(0x200);
+        void At(int at, int v) => b.SetI32(at, v);
+        for (int i = 0; i < 8; i++) b.B[i] = (byte)"TESTGAME"[i];
+        for (int i = 0; i < 4; i++) b.B[0x0C + i] = (byte)"AMHE"[i];
+        b.B[0x1E] = 1;
+        // ARM9
+        At(0x20, b.Pos); At(0x28, 0x02004000); At(0x2C, 8);
+        b.U32(0xE1A00000).U32(0xDEADBEEF);
+        // file table: root 0xF000 (files from id 1, a.bin and dir/), 0xF001 (files from id 2, b.bin)
+        int fnt = b.Pos;
+        At(0x40, fnt);
+        b.I32(16).U16(1).U16(2).I32(0).U16(2).U16(0xF000);
+        b.SetI32(fnt, b.Pos - fnt);
+        b.U8(5).Tag("a.bin").U8(0x83).Tag("dir").U16(0xF001).U8(0);
+        b.SetI32(fnt + 8, b.Pos - fnt);
+        b.U8(5).Tag("b.bin").U8(0);
+        b.Align(4);
+        // data: overlay (id 0), a.bin (id 1), b.bin (id 2)
+        int[] starts = new int[3];
+        string[] contents = ["overlay!", "AAAA", "BBBBBB"];
+        for (int i = 0; i < 3; i++) { starts[i] = b.Pos; b.Tag(contents[i]); }
+        int end = b.Pos;
+        int fat = b.Pos;
+        At(0x48, fat); At(0x4C, 24);
+        for (int i = 0; i < 3; i++) b.I32(starts[i]).I32(i < 2 ? starts[i + 1] : end);
+        // overlay table: one entry, RAM address at +4, file id at +24
+        At(0x50, b.Pos); At(0x54, 32);
+        b.I32(0).I32(0x020C0000).Zero(16).I32(0).I32(0);
+        return [.. b.B];
+    }
+
+    [Fact]
+    public void DsRomGivesItsTitleFilesArm9AndOverlays()
+    {
+        var rom = new NdsRom(NdsImage());
+        Assert.Equal("TESTGAME", rom.Title);
+        Assert.Equal("AMHE", rom.GameCode);
+        Assert.Equal(1, rom.Version);
+        Assert.Equal(["a.bin", "dir/b.bin"], rom.Files.Order());
+        Assert.Equal("AAAA"u8.ToArray(), rom.Get("a.bin"));
+        Assert.Equal("BBBBBB"u8.ToArray(), rom.Get("\\DIR\\B.BIN"));
+        Assert.Null(rom.Get("c.bin"));
+        Assert.Equal(8, rom.Arm9().Length);
+        Assert.Equal(0x02004000u, rom.Arm9RamAddress);
+        var overlay = rom.Arm9Overlay(0)!.Value;
+        Assert.Equal("overlay!"u8.ToArray(), overlay.Data);
+        Assert.Equal(0x020C0000u, overlay.Address);
+        Assert.Null(rom.Arm9Overlay(1));
+    }
+
+    [Fact]
+    public void BrokenDsRomIsRefused()
+    {
+        Assert.Throws<InvalidDataException>(() => new NdsRom(new byte[0x1FF]));
+        Assert.Throws<InvalidDataException>(() => new NdsRom(new byte[0x200]));   // no file tables
+        byte[] image = NdsImage();
+        BinaryPrimitives.WriteInt32LittleEndian(image.AsSpan(0x2C), image.Length);
+        Assert.Throws<InvalidDataException>(() => NdsRom.Read(new MemoryStream(image)).Arm9());
+        image = NdsImage();
+        BinaryPrimitives.WriteInt32LittleEndian(image.AsSpan(BinaryPrimitives.ReadInt32LittleEndian(image.AsSpan(0x50)) + 24), 7);
+        Assert.Throws<InvalidDataException>(() => new NdsRom(image).Arm9Overlay(0));
+    }
+
+    // --- small helpers ---
+
+    [Fact]
+    public void PngKeepsRgbaIncludingTransparentPixels()
+    {
+        string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "t.png");
+        byte[] rgba = [255, 0, 0, 255, 0, 255, 0, 128, 10, 20, 30, 0, 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12];
+        PngOut.Write(path, rgba, 3, 2);
+        Assert.Equal(rgba, PngOut.Read(path, out int w, out int h));
+        Assert.Equal((3, 2), (w, h));
+    }
+
+    [Fact]
+    public void ByteRangesMergeWhenTheyOverlapOrTouch()
+    {
+        var set = new RangeSet();
+        set.Add(100, 100);
+        set.Add(150, 100);   // runs on from the last
+        set.Add(0, 10);
+        set.Add(10, 10);     // touches
+        set.Add(500, 0);     // nothing
+        set.AddAll([(240, 300), (400, 410)]);
+        var merged = set.Merged();
+        Assert.Equal([(0L, 20L), (100L, 300L), (400L, 410L)], merged);
+        Assert.Equal(20 + 200 + 10, RangeSet.Total(merged));
+    }
+
+    private static byte[] Bktr(out byte[] header, params long[] offsets)
+    {
+        var table = new byte[0x4000 * 2];
+        BinaryPrimitives.WriteUInt32LittleEndian(table.AsSpan(4), 1);
+        BinaryPrimitives.WriteUInt64LittleEndian(table.AsSpan(8), 0x8000);
+        BinaryPrimitives.WriteUInt32LittleEndian(table.AsSpan(0x4000 + 4), (uint)offsets.Length);
+        for (int i = 0; i < offsets.Length; i++)
+            BinaryPrimitives.WriteUInt64LittleEndian(table.AsSpan(0x4000 + 16 + 20 * i), (ulong)offsets[i]);
+        header = new byte[16];
+        BinaryPrimitives.WriteUInt32LittleEndian(header, BucketTree.Magic);
+        BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(8), (uint)offsets.Length);
+        return table;
+    }
+
+    [Fact]
+    public void BucketTreeFindsTheEntryCoveringAnOffset()
+    {
+        byte[] table = Bktr(out byte[] header, 0, 0x1000, 0x5000);
+        var tree = new BucketTree(table, header, 20);
+        Assert.Equal(3, tree.Count);
+        Assert.Equal(1, tree.Find(0x2000));
+        Assert.Equal(2, tree.Find(0x5000));
+        Assert.Equal(0x5000, tree.End(1));
+        Assert.Equal(0x8000, tree.End(2));
+        Assert.Throws<InvalidDataException>(() => tree.Find(0x8000));
+    }
+
+    [Fact]
+    public void BadBucketTreeIsRefused()
+    {
+        byte[] table = Bktr(out byte[] header, 0, 0x5000, 0x1000);
+        Assert.Throws<InvalidDataException>(() => new BucketTree(table, header, 20));   // out of order
+        table = Bktr(out header, 0, 0x1000);
+        header[8] = 3;
+        Assert.Throws<InvalidDataException>(() => new BucketTree(table, header, 20));   // count disagrees
+        header = new byte[16];
+        Assert.Throws<InvalidDataException>(() => new BucketTree(table, header, 20));   // no magic
+    }
+
+    // --- Beyond ---
+
+    [Fact]
+    public void BlockLinearSurfaceDeswizzles()
+    {
+        // 128-byte rows, 20 rows: blocks of 2 GOBs (16 rows), two blocks down
+        Assert.Equal(2, TegraBlockLinear.BlockHeightGroups(20));
+        int size = (int)TegraBlockLinear.LevelSize(32, 20, 4);
+        Assert.Equal(2 * 2 * 512 * 2, size);
+        var surface = new byte[size];
+        surface[3094] = 0xAB;   // byte 70 of row 17: second block, second GOB across, row 1 of its GOB
+        surface[344] = 0xCD;    // byte 40 of row 3
+        byte[] linear = TegraBlockLinear.Linearize(surface, 0, 32, 20, 4, "test");
+        Assert.Equal(128 * 20, linear.Length);
+        Assert.Equal(0xAB, linear[17 * 128 + 70]);
+        Assert.Equal(0xCD, linear[3 * 128 + 40]);
+        Assert.Equal(0xAB + 0xCD, linear.Sum(x => x));
+        Assert.Throws<InvalidDataException>(() => TegraBlockLinear.Linearize(surface.AsSpan(0, 3072), 0, 32, 20, 4, "test"));
+    }
+
+    [Fact]
+    public void BoneMatricesComposeAndInvert()
+    {
+        double s = Math.Sqrt(0.5);
+        double[] quarter = [s, 0, 0, s];   // 90 degrees about z
+        double[] half = ChprMath.QMul(quarter, quarter);
+        Assert.Equal([0, 0, 0, 1], half.Select(x => Math.Round(x, 9)));
+        double[] m = ChprMath.Trs(quarter, [1, 2, 3], [2, 2, 2]);
+        // x goes to y, scaled by 2, then moved
+        Assert.Equal([0, 2, 0], new[] { m[0], m[4], m[8] }.Select(x => Math.Round(x, 9)));
+        Assert.Equal([1.0, 2, 3, 1], new[] { m[3], m[7], m[11], m[15] });
+        double[] id = ChprMath.MatMul(m, ChprMath.Invert(m));
+        for (int i = 0; i < 16; i++) Assert.Equal(i % 5 == 0 ? 1 : 0, id[i], 9);
+        Assert.Throws<InvalidOperationException>(() => ChprMath.Invert(new double[16]));
+    }
+
+    // --- Brawl ---
+
+    [Fact]
+    public void ArchiveListsItsFilesAndFollowsRedirects()
+    {
+        var b = new Bin().Tag("ARC").U8(0).U16(1).U16(3).Zero(8).Tag("pack").Zero(44);
+        void Entry(int kind, int size, int redirect, byte fill)
+        {
+            b.U16(kind).U16(0).U32((uint)size).U8(0).U8(0).U16(redirect).Zero(20);
+            for (int i = 0; i < size; i++) b.U8(fill);
+            b.Align(32);
+        }
+        Entry(BrawlArchive.KindModels, 5, 0xFFFF, 7);
+        Entry(BrawlArchive.KindTextures, 0, 0, 0);
+        Entry(BrawlArchive.KindMisc, 40, 0xFFFF, 9);
+        var arc = BrawlArchive.Read([.. b.B]);
+        Assert.Equal("pack", arc.Name);
+        Assert.Equal(3, arc.Entries.Count);
+        Assert.Equal(0xC0, arc.Entries[2].Offset);
+        Assert.Equal(40, arc.Entries[2].Length);
+        Assert.Equal(new byte[] { 7, 7, 7, 7, 7 }, arc.DataOf(arc.Entries[1]).ToArray());
+    }
+
+    [Fact]
+    public void ArchiveWithBadMagicOrRunawayEntryOrRedirectLoopIsRefused()
+    {
+        byte[] Arc(int size, int redirect) => [.. new Bin().Tag("ARC").U8(0).U16(1).U16(1).Zero(56)
+            .U16(1).U16(0).U32((uint)size).U8(0).U8(0).U16(redirect).Zero(20).Zero(8).B];
+        Assert.Throws<InvalidDataException>(() => BrawlArchive.Read(Arc(9, 0xFFFF)));
+        byte[] magic = Arc(8, 0xFFFF);
+        magic[3] = (byte)'X';
+        Assert.Throws<InvalidDataException>(() => BrawlArchive.Read(magic));
+        var loop = BrawlArchive.Read(Arc(8, 0));
+        Assert.Throws<InvalidDataException>(() => loop.DataOf(loop.Entries[0]));
+        var past = BrawlArchive.Read(Arc(8, 1));
+        Assert.Throws<InvalidDataException>(() => past.DataOf(past.Entries[0]));
+    }
+
+    /// <summary>A resource file with one folder of blocks; each block is written at its place by the callback.</summary>
+    private static byte[] Bres(string folder, string[] names, Action<Bin, int>[] blocks)
+    {
+        var b = new Bin().Tag("bres").U16(0xFEFF).U16(0).U32(0).U16(0x10).U16(1);
+        b.Tag("root").U32(0);
+        var (root, rootData) = b.Group(folder);
+        b.SetI32(rootData[0], b.Pos - root);
+        var (g, data) = b.Group(names);
+        for (int i = 0; i < names.Length; i++)
+        {
+            b.Align(16);
+            b.SetI32(data[i], b.Pos - g);
+            blocks[i](b, b.Pos);
+        }
+        byte[] file = b.Done();
+        BinaryPrimitives.WriteUInt32BigEndian(file.AsSpan(8), (uint)file.Length);
+        return file;
+    }
+
+    [Fact]
+    public void ResourceFileListsItsFolders()
+    {
+        byte[] file = Bres("Textures(NW4R)", ["a", "b"], [(b, _) => b.Tag("TEX0"), (b, _) => b.Tag("TEX1")]);
+        var res = BrawlResFile.Read([.. file, 1, 2, 3]);   // bytes past the declared size are not read
+        Assert.Equal(file.Length, res.Data.Length);
+        var items = res.Folder(BrawlResFile.Textures);
+        Assert.Equal(["a", "b"], items.Select(i => i.Name));
+        Assert.Equal("TEX1", Encoding.ASCII.GetString(file, items[1].Position, 4));
+        Assert.Empty(res.Folder(BrawlResFile.Models));
+        byte[] little = (byte[])file.Clone();
+        little[4] = 0xFF; little[5] = 0xFE;
+        Assert.Throws<InvalidDataException>(() => BrawlResFile.Read(little));
+        Assert.Throws<InvalidDataException>(() => BrawlResFile.Read(file[..^4]));
+    }
+
+    private static void Mdl0(Bin b, int p, int version = 9, int drawObject = 1)
+    {
+        b.Tag("MDL0").U32(0).U32((uint)version).U32(0);
+        int sections = b.Pos;
+        b.Zero(44).NameRef(p, "body").Zero(0x80 - 0x40);
+        void Section(int i, int at) => b.SetI32(sections + 4 * i, at - p);
+        int[] Folder(int section, params string[] names) { var (g, d) = b.Group(names); Section(section, g); return [g, .. d]; }
+        void Place(int[] folder, int i) { b.Align(4); b.SetI32(folder[1 + i], b.Pos - folder[0]); }
+
+        // two bones, the second a child of the first
+        int[] bones = Folder(1, "root", "arm");
+        int rootAt = 0;
+        for (int i = 0; i < 2; i++)
+        {
+            Place(bones, i);
+            int at = b.Pos;
+            if (i == 0) rootAt = at;
+            b.Zero(8).NameRef(at, i == 0 ? "root" : "arm").U32((uint)(10 + i)).U32((uint)i).Zero(4).U32(0).Zero(4);
+            b.F32(1).F32(1).F32(1).F32(0).F32(0).F32(90 * i).F32(0).F32(i).F32(0);
+            b.Zero(0x5C - 0x44).I32(i == 0 ? 0 : rootAt - at).Zero(0xD0 - 0x60);
+        }
+        // one position array: three int16 vertices with 8 fraction bits, stride 6
+        int[] positions = Folder(2, "pos");
+        Place(positions, 0);
+        int arr = b.Pos;
+        b.Zero(8).U32(0x20).NameRef(arr, "pos").U32(0).U32(1).U32(3).U8(8).U8(6).U16(3);
+        foreach (short v in new short[] { 256, 0, 0, 0, 512, 0, 0, 0, -256 }) b.U16(v);
+        int[] materials = Folder(6, "metal");
+        b.SetI32(materials[1], 0);
+        // one object: one-byte position indices; a strip of 4, a triangle, then the end
+        int[] objects = Folder(8, "shape");
+        Place(objects, 0);
+        int obj = b.Pos;
+        byte[] draw = [0x98, 0, 4, 0, 1, 2, 0, 0x90, 0, 3, 2, 1, 0, 0];
+        b.Zero(8).I32(5).U32(2 << 9).U32(0).Zero(0x24 - 0x14).U32((uint)draw.Length).Zero(4).U32(0x60 - 0x24)
+            .Zero(8).NameRef(obj, "shape").U32(1).Zero(8).U16(0).U16(0xFFFF).Zero(4).U16(0xFFFF).Zero(0x60 - 0x52);
+        foreach (byte x in draw) b.U8(x);
+        // one draw step: material 0, object 1, bone 11
+        int[] steps = Folder(0, "DrawOpa");
+        Place(steps, 0);
+        b.U8(4).U16(0).U16(drawObject).U16(11).U8(2).U8(1);
+        b.Align(4);
+        b.SetI32(p + 4, b.Pos - p);
+    }
+
+    [Fact]
+    public void ModelGivesBonesVerticesTrianglesAndDrawSteps()
+    {
+        byte[] file = Bres(BrawlResFile.Models, ["body"], [(b, p) => Mdl0(b, p)]);
+        BrawlMesh mesh = BrawlMesh.ReadAll(BrawlResFile.Read(file)).Single();
+        Assert.Equal("body", mesh.Name);
+        Assert.Equal(-1, mesh.BoneByName("root").Parent);
+        Assert.Equal(10, mesh.BoneByName("arm").Parent);
+        Assert.Equal(new Vector3(0, 1, 0), mesh.BoneByNumber(11).Translation);
+        Assert.Equal([new Vector3(1, 0, 0), new Vector3(0, 2, 0), new Vector3(0, 0, -1)], mesh.PositionArrayByNumber(0).Values);
+        BrawlMeshObject shape = mesh.ObjectByNumber(1);
+        Assert.Equal([(0, 1, 2), (2, 1, 0), (2, 1, 0)], shape.Triangles.Select(t => (t.Item1.Position, t.Item2.Position, t.Item3.Position)));
+        Assert.Equal(-1, shape.Triangles[0].Item1.Normal);
+        BrawlDrawStep step = mesh.DrawSteps.Single();
+        Assert.Equal(("metal", "shape", 11, 2, false), (step.MaterialName, step.ObjectName, step.Bone, step.Priority, step.SeeThrough));
+    }
+
+    [Fact]
+    public void ModelOfAnotherVersionOrWithADanglingDrawStepIsRefused()
+    {
+        var e = Assert.Throws<InvalidDataException>(() =>
+            BrawlMesh.ReadAll(BrawlResFile.Read(Bres(BrawlResFile.Models, ["body"], [(b, p) => Mdl0(b, p, version: 8)]))));
+        Assert.Contains("mesh body: version 8", e.Message);
+        Assert.Throws<InvalidDataException>(() =>
+            BrawlMesh.ReadAll(BrawlResFile.Read(Bres(BrawlResFile.Models, ["body"], [(b, p) => Mdl0(b, p, drawObject: 7)]))));
+    }
+
+    private static void Chr0(Bin b, int p, int version = 4, float secondKeyFrame = 10)
+    {
+        b.Tag("CHR0").U32(0).U32((uint)version).U32(0).U32(0x28).NameRef(p, "wave").U32(0).U16(20).U16(0).U32(1).Zero(4);
+        var (g, d) = b.Group("root");
+        b.SetI32(p + 0x10, g - p);
+        b.SetI32(d[0], b.Pos - g);
+        int t = b.Pos;
+        // rotation stored as kind 3 with x and z fixed; translation stored, isotropic, fixed
+        uint flags = 1u << 23 | 3u << 27 | 1u << 16 | 1u << 18 | 1u << 24 | 1u << 6 | 1u << 19;
+        b.U32(0).U32(flags).F32(90).I32(24).F32(0).F32(2);
+        b.U16(2).Zero(6).F32(0).F32(0).F32(0).F32(secondKeyFrame).F32(10).F32(0);
+        b.SetI32(p + 4, b.Pos - p);
+    }
+
+    [Fact]
+    public void BoneAnimationEvaluatesFixedAndCurvedComponents()
+    {
+        var anim = BrawlMeshAnimation.ReadAll(BrawlResFile.Read(Bres(BrawlResFile.MeshAnimations, ["wave"], [(b, p) => Chr0(b, p)]))).Single();
+        Assert.Equal(("wave", 20, true), (anim.Name, anim.FrameCount, anim.Loops));
+        BrawlBonePose pose = anim.Evaluate("root", 5)!.Value;
+        Assert.Equal(Vector3.One, pose.Scale);
+        Assert.Equal(new Vector3(90, 5, 0), pose.Rotation);
+        Assert.Equal(new Vector3(2, 2, 2), pose.Translation);
+        Assert.Equal(10, anim.Evaluate("root", 50)!.Value.Rotation.Y);   // held past the last key
+        Assert.Null(anim.Evaluate("leg", 5));
+    }
+
+    [Fact]
+    public void BoneAnimationOfAnotherVersionOrWithUnorderedKeysIsRefused()
+    {
+        Assert.Throws<InvalidDataException>(() => BrawlMeshAnimation.ReadAll(
+            BrawlResFile.Read(Bres(BrawlResFile.MeshAnimations, ["wave"], [(b, p) => Chr0(b, p, version: 5)]))));
+        Assert.Throws<InvalidDataException>(() => BrawlMeshAnimation.ReadAll(
+            BrawlResFile.Read(Bres(BrawlResFile.MeshAnimations, ["wave"], [(b, p) => Chr0(b, p, secondKeyFrame: -1)]))));
+    }
+
+    [Fact]
+    public void EffectListFindsEntriesByName()
+    {
+        var b = new Bin().Tag("EFLS").U16(3).U16(2).Zero(8);
+        int names = 0x10 + 3 * 16;
+        b.U16(0).U16(1).U32((uint)names).U32(0).U8(1).Zero(3);
+        b.U16(0xFFFF).U16(0).U32((uint)names + 4).U32(0).U8(0).Zero(3);
+        b.U16(1).U16(0).U32(0).U32(0).U8(0).Zero(3);
+        b.Tag("fx1").U8(0).Tag("fx2").U8(0);
+        var list = BrawlEffectList.Read([.. b.B]);
+        Assert.Equal(3, list.EntryCount);
+        Assert.Equal(-1, list.Find("fx2").ModelFile);
+        Assert.Equal(1, list.Find("fx1").ModelFileRepeat);
+        Assert.Null(list.Entries[2].Name);
+        Assert.Null(list.Find("fx3"));
+        Assert.Throws<InvalidDataException>(() => BrawlEffectList.Read([.. b.B.Take(b.Pos - 1)]));   // no terminating zero
+        Assert.Throws<InvalidDataException>(() => BrawlEffectList.Read([.. b.B.Take(0x20)]));       // table past the end
+    }
+
+    private static byte[] Reff(byte trackMagic = BrawlEffects.TrackMagic, int extra = 0)
+    {
+        var effect = new Bin();
+        effect.U32(0).U32(BrawlEffects.EmitterMinSize);
+        int emitter = effect.Pos;
+        effect.Zero(BrawlEffects.EmitterMinSize);
+        effect.B[emitter + 9] = 60;   // emitter life
+        var particle = new Bin().Zero(BrawlEffects.ParticleFixedSize);
+        foreach (string tex in new[] { "spark", "", "glow" }) particle.U16(tex.Length).Tag(tex);
+        effect.U32((uint)particle.Pos).B.AddRange(particle.B);
+        // one particle track of two keys, three byte components; no emitter tracks
+        effect.U16(1).U16(1).U32(0).U32(0x20 + 36).U16(0).U16(0);
+        effect.U8(trackMagic).U8(3).U8(0).U8(7).U8(0).U8(0).U16(0).U16(30).U16(0).U32(36).Zero(16);
+        effect.U16(2).U16(0);
+        foreach (int frame in new[] { 0, 30 }) effect.U16(frame).U16(0).Zero(8).U8(frame).U8(1).U8(2).U8(0);
+        effect.Zero(extra);
+
+        var b = new Bin().Tag("REFF").U16(0xFEFF).U16(0).U32(0).U16(0x10).U16(0);
+        b.Tag("REFF").Zero(4).U32(0).Zero(8).U16(4).U16(0).Tag("set1");
+        b.Align(4);
+        int directory = b.Pos;
+        b.SetI32(0x18, directory - 0x18);
+        b.Zero(4).U16(1).U16(0);
+        b.U16(4).Tag("fire").U32(0).U32((uint)effect.Pos);
+        b.SetI32(b.Pos - 8, b.Pos - directory);
+        b.B.AddRange(effect.B);
+        b.SetI32(8, b.Pos);
+        return [.. b.B];
+    }
+
+    [Fact]
+    public void EffectFileGivesEmittersParticlesAndTracks()
+    {
+        BrawlEffectFile file = BrawlEffects.Read(Reff());
+        Assert.Equal("set1", file.SetName);
+        BrawlEffect fire = file.Effects.Single();
+        Assert.Equal("fire", fire.Name);
+        Assert.Equal(60, fire.Emitter.EmitterLife);
+        Assert.Equal(BrawlEffects.EmitterMinSize, fire.Emitter.Raw.Length);
+        Assert.Equal(["spark", "", "glow"], fire.Particle.TextureNames);
+        BrawlEffectTrack track = fire.ParticleTracks.Single();
+        Assert.Equal(3, track.ComponentCount);
+        Assert.Equal(16, track.KeySize);
+        Assert.Equal([0, 30], track.Keys.Select(k => k.Frame));
+        Assert.Equal([30, 1, 2], track.Keys[1].Bytes);
+        Assert.Empty(fire.EmitterTracks);
+    }
+
+    [Fact]
+    public void EffectWithBadTrackOrLeftoverBytesIsRefused()
+    {
+        Assert.Contains("expected 0xAC", Assert.Throws<InvalidDataException>(() => BrawlEffects.Read(Reff(trackMagic: 0xAB))).Message);
+        Assert.Contains("animation tables end", Assert.Throws<InvalidDataException>(() => BrawlEffects.Read(Reff(extra: 4))).Message);
+        byte[] bad = Reff();
+        bad[0] = (byte)'X';
+        Assert.Throws<InvalidDataException>(() => BrawlEffects.Read(bad));
+    }
+
+    // --- Retro ---
+
+    private static Bin Cnst(Bin b, float f) => b.Tag("CNST").F32(f);
+
+    [Fact]
+    public void ParticleGeneratorReadsItsElementsAndDependencies()
+    {
+        var b = new Bin().U32(Part.Magic);
+        b.Tag("PSLT").Tag("CNST").I32(60);
+        b.Tag("TEXR").Tag("CNST").Tag("CNST").U32(0x1234);
+        Cnst(Cnst(Cnst(Cnst(b.Tag("COLR").Tag("CNST"), 1), 0.5f), 0.25f), 1);
+        Cnst(Cnst(Cnst(Cnst(Cnst(b.Tag("EMTR").Tag("SPHE").Tag("CNST"), 0), 1), 2), 3), 4);
+        b.Tag("ZBUF").Tag("CNST").U8(1);
+        b.Tag("ICTS").Tag("CNST").U32(0x5678);
+        b.Tag("SSWH").Tag("NONE");
+        b.Tag("KSSM").Tag("CNST").U32(0).U32(0).I32(9).U32(0).I32(1).I32(3).I32(1).U32(0x9ABC).Zero(12);
+        b.Tag("_END");
+        Part part = Part.Load([.. b.B]);
+        Assert.Equal(60, part["PSLT"].I);
+        Assert.Equal(0.25f, part["COLR"].Kid(2).F);
+        Assert.Equal("SPHE", part["EMTR"].Kind);
+        Assert.Equal(2f, part["EMTR"].Kid(0).Kid(2).F);
+        Assert.Equal(3f, part["EMTR"].Kid(1).F);
+        Assert.True(part.Flag("ZBUF"));
+        Assert.False(part.Flag("SORT"));
+        Assert.Null(part["SSWH"]);
+        Assert.Equal(9, part.SpawnEndFrame);
+        Assert.Equal([new Part.Spawn(3, 0x9ABC)], part.Spawns);
+        Assert.Equal([("TXTR", 0x1234u), ("PART", 0x5678u), ("PART", 0x9ABCu)], part.Dependencies().OrderBy(d => d.Id));
+    }
+
+    [Fact]
+    public void UnknownParticleTagIsRefusedByTheFirstGameAndGuessedByTheLater()
+    {
+        byte[] file = [.. new Bin().U32(Part.Magic).Tag("XXXX").Tag("CNST").I32(5).Tag("_END").B];
+        Assert.Throws<InvalidDataException>(() => Part.Load(file));
+        Part later = Part.Load(file, echoes: true);
+        Assert.Equal(Part.Cat.Int, later["XXXX"].Cat);
+        Assert.Throws<InvalidDataException>(() => Part.Load([.. new Bin().U32(Wpsc.Magic).Tag("_END").B]));
+        // the 64-bit build folds its chunk ids
+        Part mp3 = Part.Load([.. new Bin().U32(Part.Magic).Tag("ICTS").Tag("CNST").U64(0x00000001_00000002).Tag("_END").B], mp3: true);
+        Assert.Equal(3u, mp3["ICTS"].Id);
+        Assert.Equal(uint.MaxValue, Part.Fold(ulong.MaxValue));
+    }
+
+    [Fact]
+    public void ElectricEffectReadsItsPropertiesAndDependencies()
+    {
+        var b = new Bin().U32(Elsc.Magic);
+        b.Tag("LIFE").Tag("CNST").I32(30);
+        b.Tag("TEXR").Tag("CNST").Tag("CNST").U32(7);
+        b.Tag("GPSM").Tag("CNST").U32(8);
+        b.Tag("ZERY").Tag("CNST").U8(1);
+        b.Tag("_END");
+        Elsc e = Elsc.Load([.. b.B]);
+        Assert.Equal(30, e["LIFE"]!.I);
+        Assert.Equal(7u, e.Texture);
+        Assert.True(e.Flag("ZERY"));
+        Assert.Equal([("TXTR", 7u), ("PART", 8u)], e.Dependencies().OrderBy(d => d.Id));
+        Assert.Throws<InvalidDataException>(() => Elsc.Load([.. new Bin().U32(Elsc.Magic).Tag("QQQQ").Tag("CNST").I32(1).Tag("_END").B]));
+    }
+
+    [Fact]
+    public void WeaponShotReadsAssetsAndEchoesBeamParts()
+    {
+        var b = new Bin().U32(Wpsc.Magic);
+        b.Tag("APSM").Tag("CNST").U32(0x11);
+        b.Tag("COLR").Tag("CNST").U32(uint.MaxValue);
+        Cnst(Cnst(Cnst(b.Tag("IVEC").Tag("CNST"), 1), 2), 3);
+        b.Tag("B2TX").Tag("CNST").Tag("CNST").U32(0x22);
+        b.Tag("_END");
+        byte[] file = [.. b.B];
+        Assert.Throws<InvalidDataException>(() => Wpsc.Load(file));   // a beam part outside Echoes
+        Wpsc w = Wpsc.Load(file, echoes: true);
+        Assert.Equal(0x11u, w.AssetId("APSM"));
+        Assert.Equal(0u, w.AssetId("COLR"));   // all ones
+        Assert.Equal(0u, w.AssetId("ASW1"));   // missing
+        Assert.Equal(0x22u, w["B2TX"]!.Id);
+        Assert.Equal(2f, w["IVEC"]!.Kid(1).F);
+    }
+
+    [Fact]
+    public void CollisionResponseTableMapsClassesToIds()
+    {
+        byte[] table = [.. new Bin().Tag("CRSM").Tag("DEFS").Tag("CNST").U32(5).Tag("PLYR").Tag("NONE").Tag("DDCL").Tag("CNST").U32(6).Tag("_END").Tag("DSFX").B];
+        Crsc c = Crsc.Load(table);
+        Assert.Equal((5u, 6u, uint.MaxValue), (c.DefaultEffect, c.DefaultDecal, c.DefaultSound));
+        Assert.False(c.Ids.ContainsKey("PLYR"));
+        Crsc mp3 = Crsc.Load([.. new Bin().Tag("CRSM").Tag("DSFX").Tag("CNST").U64(0x10_00000001).Tag("_END").B], mp3: true);
+        Assert.Equal(0x11u, mp3.DefaultSound);
+        Assert.Throws<InvalidDataException>(() => Crsc.Load([.. new Bin().Tag("CRSC").B]));
+    }
+
+    [Fact]
+    public void SkinGroupsRepeatByTheirShares()
+    {
+        var b = new Bin().U32(2);
+        b.U32(2).U32(4).F32(0.75f).U32(9).F32(0.25f).U32(2);
+        b.U32(1).U32(3).F32(1).U32(1);
+        var groups = Cskr.Load([.. b.B]);
+        Assert.Equal(3, groups.Count);
+        Assert.Same(groups[0], groups[1]);
+        Assert.Equal([(4u, 0.75f), (9u, 0.25f)], groups[0]);
+        Assert.Equal([(3u, 1f)], groups[2]);
+        Assert.Throws<InvalidDataException>(() => Cskr.Load([.. new Bin().U32(100).U32(0).B]));
+        Assert.Throws<InvalidDataException>(() => Cskr.Load([.. new Bin().U32(1).U32(50).U32(0).B]));
+    }
+
+    private static byte[] PatternedProps()
+    {
+        var p = new Bin().Tag("Pirate").U8(0).Zero(3);
+        int c = p.Pos;
+        p.U32(36).F32(150).F32(1.5f).Zero(4).F32(40).Zero(56 - 20);
+        p.U32(4).U32(2).F32(10).F32(1.25f).Zero(8);   // the contact damage
+        p.U32(2).F32(300).F32(0.5f).U32(9);
+        foreach (uint v in new uint[] { 1, 1, 2, 3, 0, 1, 4, 1, 7 }) p.U32(v);
+        Assert.Equal(c + 132, p.Pos);
+        return [.. p.B];
+    }
+
+    private static byte[] Area(int objectSizeExtra = 0)
+    {
+        byte[] props = PatternedProps();
+        var layer = new Bin().U8(0).U32(2);
+        layer.U8(0x24).U32((uint)(8 + 12 + 4 + props.Length + objectSizeExtra)).U32(0x00100001).U32(1).U32(0x00100002).U32(3).U32(4).U32(40);
+        layer.B.AddRange(props);
+        layer.U8(0x02).U32((uint)(8 + 4 + 5)).U32(0x00100002).U32(0).U32(1).Tag("Door").U8(0);
+        var b = new Bin().U32(0xDEAFBABE).U32(Scly1.Prime1Version).Zero(52).U32(2).Zero(4).I32(1).Zero(24);
+        b.U32(32).U32(0).Align(32).Zero(32);
+        Assert.Equal(160, b.Pos);
+        b.Tag("SCLY").U32(0).U32(1).U32((uint)layer.Pos);
+        b.B.AddRange(layer.B);
+        return [.. b.B];
+    }
+
+    [Fact]
+    public void AreaScriptObjectsAreReadWithTheirConnections()
+    {
+        byte[] area = Area();
+        Assert.True(Scly1.IsPrime1Area(area));
+        Assert.Equal(160, Scly1.ScriptSectionOffset(area));
+        var objects = Scly1.ReadScripts(area);
+        Assert.Equal(2, objects.Count);
+        Assert.Equal(((byte)0x24, 0x00100001u, "Pirate", 40), (objects[0].Type, objects[0].Id, objects[0].Name, objects[0].PropCount));
+        Assert.Equal([(0x00100002u, 3u, 4u)], objects[0].Connections);
+        Assert.Equal("Door", objects[1].Name);
+        Scly1.Patterned stats = Scly1.FindPatterned(objects[0])!;
+        Assert.Equal((36, 150f, 1.5f, 40f, 300f, 0.5f), (stats.PropCount, stats.Mass, stats.Speed, stats.DetectionRange, stats.Health, stats.KnockbackResist));
+        Assert.Equal((2u, 10f, 1.25f), (stats.ContactWeapon, stats.ContactDamage, stats.ContactRadius));
+        Assert.Equal(Scly1.Vuln.Deflect, stats.Vulns[2]);
+        Assert.Equal(Scly1.Vuln.DirectImmune, stats.Vulns[8]);
+        Assert.Null(Scly1.FindPatterned(objects[1]));
+    }
+
+    [Fact]
+    public void AreaScriptObjectRunningPastItsLayerIsRefused()
+    {
+        Assert.Throws<InvalidDataException>(() => Scly1.ReadScripts(Area(objectSizeExtra: 100)));
+        byte[] other = Area();
+        other[7] = 16;   // another game's version
+        Assert.Throws<InvalidDataException>(() => Scly1.ReadScripts(other));
+    }
+
+    [Fact]
+    public void CorruptionSoundListsItsWeightedEntries()
+    {
+        var b = new Bin().Tag("CAUD").Zero(4).Tag("shot").U8(0).U32(2).Tag("a").U8(0).Tag("bb").U8(0).Zero(16);
+        b.U32(1).U32(2);
+        b.U32(44).U64(0xAABB).Zero(20).F32(0.8f).Zero(4).I32(-3).I32(2);
+        b.U32(32).U64(0xCCDD).Zero(20).F32(0.5f);
+        Caud3 sound = Caud3.Load([.. b.B]);
+        Assert.Equal("shot", sound.Name);
+        Assert.True(sound.Loops);
+        Assert.Equal([(0xAABBUL, 0.8f, -3, 2), (0xCCDDUL, 0.5f, 0, 0)], sound.Entries);
+        b.B[b.Pos - 33] = 28;   // the second entry too short for its volume
+        Assert.Throws<InvalidDataException>(() => Caud3.Load([.. b.B]));
+        Assert.Throws<InvalidDataException>(() => Caud3.Load([.. "CAUX"u8.ToArray(), .. new byte[40]]));
+    }
+
+    // --- HD recolouring ---
+
+    private static HdRecolor Recolor(string textures) =>
+        HdRecolor.Parse(JsonDocument.Parse($$"""{ "textures": [ {{textures}} ] }""").RootElement);
+
+    [Fact]
+    public void RecolourTintsOnlyTheListedTextures()
+    {
+        HdRecolor r = Recolor("""{ "tex": "1A2B", "role": "tint", "boost": 1.5 }, { "tex": "FF", "role": "shell", "curve": [[0, 0, 0, 255], [255, 255, 0, 0]] }""");
+        byte[] px = [128, 128, 128, 77, 0, 0, 0, 255];
+        r.Apply(0x1A2B, px);
+        Assert.Equal([192, 192, 192, 77, 0, 0, 0, 255], px);
+        byte[] grey = [100, 100, 100, 9];
+        r.Apply(0xFF, grey);   // a neutral pixel takes the curve's colour at its brightness
+        Assert.Equal([100, 0, 155, 9], grey);
+        byte[] other = [1, 2, 3, 4];
+        r.Apply(0x99, other);
+        Assert.Equal([1, 2, 3, 4], other);
+    }
+
+    [Fact]
+    public void RecolourWithUnknownRoleOrShortCurveOrBadRampIsRefused()
+    {
+        Assert.Throws<InvalidDataException>(() => Recolor("""{ "tex": "1", "role": "paint" }"""));
+        Assert.Throws<InvalidDataException>(() => Recolor("""{ "tex": "1", "role": "shell", "curve": [[0, 1, 2, 3]] }"""));
+        Assert.Throws<InvalidDataException>(() => HdRecolor.Parse(JsonDocument.Parse("""{ "ramp": [[1, 2, 3]], "textures": [] }""").RootElement));
+    }
+
+    // --- materials ---
+
+    [Fact]
+    public void MaterialBaseColourFallsBackFromRegisterToMaterialToGrey()
+    {
+        var m = new Mdl0Material();
+        Assert.Equal(new Vector3(0.5f), m.BaseColor);
+        m.MaterialColor = new Vector3(0.2f, 0.3f, 0.4f);
+        m.Register[0] = new Vector3(0.01f);   // near black counts as unset
+        Assert.Equal(m.MaterialColor.Value, m.BaseColor);
+        m.Register[0] = new Vector3(1, 0, 0);
+        Assert.Equal(new Vector3(1, 0, 0), m.BaseColor);
+    }
+
+    [Fact]
+    public void TextureLayerScrollsAndStepsThroughItsStrip()
+    {
+        var layer = new GxLayer { Strip = [4, 2, 4, 0.25f, 0] };
+        Assert.True(layer.Moves);
+        Assert.Equal(new Vector2(0.5f, 0), layer.UvShift(1.3));
+        layer = new GxLayer { ScrollPerSec = new Vector2(0.3f, 0), Strip = [1, 2, 4, 0.25f, 0] };
+        Vector2 shift = layer.UvShift(10);
+        Assert.Equal(0f, shift.X, 4);              // 3 whole turns wrap to 0
+        Assert.Equal(0f, shift.Y, 4);
+        Assert.False(new GxLayer().Moves);
+    }
+}
