@@ -1,0 +1,404 @@
+using System.Buffers.Binary;
+using System.Text.Json.Nodes;
+using MphRecomp.Anim;
+using MphRecomp.Campaign;
+using MphRecomp.Config;
+using MphRecomp.Input;
+using MphRecomp.Profile;
+using MphRead.Entities;
+using OpenTK.Mathematics;
+using Xunit;
+
+// StickShape, ZoomAim and StreamerPrivacy are statics that StartTests also sets: the test classes run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MphRecomp.Tests;
+
+public class CampaignTests
+{
+    // --- DS licence ---
+
+    [Fact]
+    public void CartLicenseReadsNameMarksAndCounters()
+    {
+        var b = new byte[484];
+        "ABCDEFGHIJKLMNOPQRSTUVWX"u8.CopyTo(b);   // 24 characters, no terminator
+        uint marks = 5u << 3 | 9u << 7 | 3u << 12 | 20u << 15 | 4u << 24 | 1u << 28;
+        BinaryPrimitives.WriteUInt32LittleEndian(b.AsSpan(24), marks);
+        BinaryPrimitives.WriteUInt32LittleEndian(b.AsSpan(28), 500);
+        BinaryPrimitives.WriteUInt32LittleEndian(b.AsSpan(32), uint.MaxValue);
+        BinaryPrimitives.WriteUInt32LittleEndian(b.AsSpan(116 + 6 * 4), 12);
+        BinaryPrimitives.WriteUInt32LittleEndian(b.AsSpan(324 + 28 * 4), 34);
+        BinaryPrimitives.WriteUInt32LittleEndian(b.AsSpan(480), 56);
+        CartLicense l = CartLicense.Read(b);
+        Assert.Equal("ABCDEFGHIJKLMNOPQRSTUVWX", l.Name);
+        Assert.Equal((5, 9, 3, 20, 4, true, false), (l.FavoriteHunter, l.FavoriteWeapon, l.FavoriteMode, l.LuckyArena, l.RankLevel, l.Beaten, l.Completed));
+        Assert.Equal(500, l.RankPoints);
+        Assert.Equal(int.MaxValue - 1, l.WifiWins);
+        Assert.Equal(12, l.HunterMatches[6]);
+        Assert.Equal(34, l.ArenaMatches[28]);
+        Assert.Equal(56, l.WirelessKillStreak);
+        b[4] = 0;
+        Assert.Equal("ABCD", CartLicense.Read(b).Name);
+        Assert.ThrowsAny<ArgumentException>(() => CartLicense.Read(new byte[483]));
+    }
+
+    // --- sticks, stylus, zoom, toggles ---
+
+    [Fact]
+    public void StickSettingsSetDeadZonesAndAimCurve()
+    {
+        try
+        {
+            StickShape.Load(new RecompSettings { LeftStickDeadZone = 8, RightStickDeadZone = 7, AimCurve = StickShape.Precise });
+            Assert.Equal(0.08f, StickShape.LeftDeadZone);
+            Assert.Equal(0.15f, StickShape.RightDeadZone);   // 7 is not on the list
+            Assert.Equal(0f, StickShape.Left(-0.05f));
+            Assert.Equal(0.09f, StickShape.Left(0.09f));
+            float x = 0.5f, y = 0;
+            StickShape.ShapeAim(ref x, ref y);
+            Assert.Equal(0.218f, x, 3);
+            x = 0.6f; y = 0.8f;
+            StickShape.ShapeAim(ref x, ref y);   // full tilt keeps its length
+            Assert.Equal((0.6f, 0.8f), (x, y));
+            Assert.Equal(StickShape.Linear, StickShape.AimCurveName("bogus"));
+        }
+        finally
+        {
+            StickShape.Load(new RecompSettings());
+        }
+    }
+
+    [Fact]
+    public void ClassicStickStepsToOctantsPushLevelsAndDirections()
+    {
+        Assert.Equal(0.575f, StickCurve.Push(0.535f), 4);
+        Assert.Equal(0f, StickCurve.Push(0.1f));
+        Assert.Equal(9, StickCurve.Level(0.575f));
+        Assert.Equal(0, StickCurve.Level(1f));     // full push is sent as 0
+        Assert.Equal(1, StickCurve.Level(0.01f));
+        var input = new CampaignInput { Move = new System.Numerics.Vector2(0, -0.8f) };
+        StickCurve.Apply(ref input);
+        Assert.Equal(new System.Numerics.Vector2(0, -1), input.Move);
+        Assert.Equal(14, input.MovePush);
+        Assert.Equal(91, input.MoveDir);
+        Assert.True(StickCurve.Axes(input.MoveDir, out float right, out float forward));
+        Assert.Equal((0f, -1f), (right, forward));
+        input = new CampaignInput { Move = new System.Numerics.Vector2(0.1f, 0), MoveDir = 5, MovePush = 3 };
+        StickCurve.Apply(ref input);
+        Assert.Equal(((byte)0, (byte)0), (input.MovePush, input.MoveDir));
+        var player = new PlayerEntity();
+        StickCurve.ToPlayer(player, 8, 1);
+        Assert.Equal((0.5f, true, 1f, 0f), (player.HostMovePush, player.HostMoveAnalog, player.HostMoveRight, player.HostMoveForward));
+        StickCurve.ToPlayer(player, 0, 0);
+        Assert.Equal((1f, false), (player.HostMovePush, player.HostMoveAnalog));
+    }
+
+    [Fact]
+    public void StylusAimPassesThroughOrSumsTheLastEightFramesLikeTheDs()
+    {
+        var aim = new StylusAim();
+        System.Numerics.Vector2 d = aim.Step(true, new(1, 1), 1, invertY: true);
+        Assert.Equal(16 * StylusAim.YawFactor, d.X, 5);
+        Assert.Equal(-16 * StylusAim.PitchFactor, d.Y, 5);
+        aim.Vanilla = true;
+        aim.Step(false, default, 1, false);
+        for (int frame = 1; frame <= 10; frame++)
+            Assert.Equal(System.Numerics.Vector2.Zero, aim.Step(true, new(1, 0), 1, false));
+        d = aim.Step(true, new(1, 0), 1, false);
+        Assert.Equal(8 * StylusAim.YawFactor / 2 * 4, d.X, 5);
+        Assert.Equal(System.Numerics.Vector2.Zero, aim.Step(false, new(1, 0), 1, false));
+        Assert.Equal(System.Numerics.Vector2.Zero, aim.Step(true, new(1, 0), 1, false));   // a new press starts over
+        Assert.Equal((0.6f, 2f, 2f), (StylusAim.Sensitivity(1), StylusAim.Sensitivity(15), StylusAim.Sensitivity(99)), new ToleranceComparer());
+        Assert.Equal(1f, StylusAim.PitchScaleFor(0));
+        Assert.Equal("DS", StylusAim.PitchText(0));
+    }
+
+    private sealed class ToleranceComparer : IEqualityComparer<(float, float, float)>
+    {
+        public bool Equals((float, float, float) a, (float, float, float) b) =>
+            MathF.Abs(a.Item1 - b.Item1) < 1e-5f && MathF.Abs(a.Item2 - b.Item2) < 1e-5f && MathF.Abs(a.Item3 - b.Item3) < 1e-5f;
+        public int GetHashCode((float, float, float) o) => 0;
+    }
+
+    [Fact]
+    public void UnpairedZoomUsesItsOwnSensitivities()
+    {
+        try
+        {
+            ZoomAim.Load(new RecompSettings
+            {
+                ZoomSensPaired = false, ZoomSensitivity = 15, GyroZoomPaired = false, GyroSensitivity = 100, GyroZoomSensitivity = 50,
+                TouchZoomPaired = false, TouchZoomSens = 3, ZoomMouseSens = 50, ZoomStep = true, ZoomReadyIcon = true,
+            });
+            Assert.Equal(1.4375f, ZoomAim.PadScale(1f, zoomed: true));
+            Assert.Equal(0.7f, ZoomAim.PadScale(0.7f, zoomed: false));
+            Assert.Equal(0.5f, ZoomAim.GyroScale(true));
+            Assert.Equal(MouseScale.Max * MouseScale.DegreesPerCount, ZoomAim.MouseScaleNow(1f, true), 5);
+            Assert.Equal(StylusAim.SpeedSensitivity(3), ZoomAim.StylusSens(1, 8, zoomed: true));
+            Assert.Equal(1.5f, ZoomAim.TouchStickScale(1f, 2f, zoomed: true), 5);
+            Assert.True(ZoomAim.Step);
+            Assert.True(PlayerEntity.HostZoomReadyIcon);
+            Assert.Equal(3f, ZoomAim.TouchUnpairStart(new RecompSettings { ZoomSensPaired = false, ZoomSensitivity = 15, TouchSens = 2 }));
+        }
+        finally
+        {
+            ZoomAim.Load(new RecompSettings());
+        }
+        Assert.Equal(0.7f, ZoomAim.PadScale(0.7f, zoomed: true));   // paired again
+        Assert.False(PlayerEntity.HostZoomReadyIcon);
+    }
+
+    [Fact]
+    public void HoldOrToggleButton()
+    {
+        var h = new HoldToggle();
+        Assert.True(h.Next(true, toggle: false));
+        Assert.False(h.Next(false, toggle: false));
+        Assert.Equal([true, true, true, false, false], new[] { true, true, false, true, false }.Select(down => h.Next(down, toggle: true)));
+        h.Next(true, true);
+        h.Clear();
+        Assert.False(h.Next(true, true));   // still held from before the clear: no flip
+        h.Next(false, true);
+        Assert.True(h.Next(true, true));
+    }
+
+    [Fact]
+    public void PacedMotionIsReleasedUpToTheCutInProportion()
+    {
+        var sum = new PacedSum();
+        sum.Add(new(1, 0), 10_000_000);
+        sum.Add(new(1, 0), 20_000_000);
+        Assert.Equal(new System.Numerics.Vector2(1.5f, 0), sum.TakePaced(20_000_000, 5_000_000));   // cut at 15 ms
+        Assert.Equal(new System.Numerics.Vector2(0.5f, 0), sum.Pending);
+        Assert.Equal(new System.Numerics.Vector2(0.5f, 0), sum.TakePaced(25_000_000, 5_000_000));
+        // nothing for longer than the idle limit: everything goes out at once
+        sum.Add(new(3, 0), 30_000_000);
+        Assert.Equal(new System.Numerics.Vector2(3, 0), sum.TakePaced(100_000_000, 100_000_000));
+        // unstamped motion and a clock a second away are not paced
+        sum.Add(new(2, 0), 0);
+        Assert.Equal(new System.Numerics.Vector2(2, 0), sum.TakePaced(0, 0));
+        sum.Add(new(4, 0), 2_000_000_000);
+        Assert.Equal(new System.Numerics.Vector2(4, 0), sum.TakePaced(100_000_000, 90_000_000));
+    }
+
+    [Fact]
+    public void SensorClockFollowsTheEarliestArrivalAndRestartsOnAJump()
+    {
+        var clock = new SensorClock();
+        const long ms = 1_000_000;
+        Assert.Equal(1010 * ms, clock.ToLocal(1000 * ms, 1010 * ms));
+        Assert.Equal(1025 * ms, clock.ToLocal(1020 * ms, 1025 * ms));   // an earlier arrival proves a smaller lag
+        Assert.Equal(1035 * ms, clock.ToLocal(1030 * ms, 1060 * ms));   // a late one does not raise it
+        Assert.Equal(2400 * ms, clock.ToLocal(2000 * ms, 2400 * ms));   // 400 ms above: a fresh start
+    }
+
+    // --- config ---
+
+    [Fact]
+    public void TouchSensitivityLadderSnapsAndSteps()
+    {
+        Assert.Equal(55, TouchScale.Steps.Length);
+        Assert.True(TouchScale.Steps.Zip(TouchScale.Steps.Skip(1)).All(p => p.First < p.Second));
+        Assert.Equal(2.1f, TouchScale.Step(2f, 1));
+        Assert.Equal(18f, TouchScale.Step(18f, 1));
+        Assert.Equal(TouchScale.Min, TouchScale.Step(0.001f, -1));
+        Assert.Equal("3", TouchScale.Text(3.25f));   // a tie goes to the lower step
+        Assert.Equal((2f, 0.6f, 7f), (TouchScale.FromLevel(8), TouchScale.FromLevel(1), TouchScale.FromLevel(15)));
+        Assert.Equal(TouchScale.Default, TouchScale.Clamp(float.NaN));
+        Assert.Equal(2f, TouchScale.Of(new RecompSettings()));        // no stored value: from the game's level 8
+        Assert.Equal(18f, TouchScale.Of(new RecompSettings { TouchSens = 25 }));
+    }
+
+    [Fact]
+    public void StreamerModeMasksAddressesOwnCodesAndOwnName()
+    {
+        try
+        {
+            StreamerPrivacy.Apply(new RecompSettings { ShowAddress = false, ShowName = false, ShowFriendCode = false });
+            Assert.True(MphRead.GameState.HideLocalName);
+            Assert.Equal("join hidden now", StreamerPrivacy.Scrub("join 192.168.1.20:47770 now"));
+            Assert.Equal("v1.2.3.4.5 and 300.1.1.1", StreamerPrivacy.Scrub("v1.2.3.4.5 and 300.1.1.1"));
+            StreamerPrivacy.SetOnline("Samus", 7, "123456789012");
+            StreamerPrivacy.SetOwnCode("");
+            Assert.Equal(StreamerPrivacy.CodeMask, StreamerPrivacy.Code("1234-5678-9012"));
+            Assert.Equal("000000000018", StreamerPrivacy.Code("000000000018"));
+            Assert.Equal(StreamerPrivacy.NameMask, StreamerPrivacy.Display(" samus ", 7));
+            Assert.Equal("Samus#8", StreamerPrivacy.Display("Samus", 8));
+            Assert.Equal(("HUNTER", "Kanden"), (StreamerPrivacy.Name("Samus", true), StreamerPrivacy.Name("Kanden", false)));
+        }
+        finally
+        {
+            StreamerPrivacy.Apply(new RecompSettings());
+        }
+        Assert.Equal("at 10.0.0.1", StreamerPrivacy.Scrub("at 10.0.0.1"));
+        Assert.Equal("1234-5678-9012", StreamerPrivacy.Code("1234-5678-9012"));
+    }
+
+    // --- profile sync ---
+
+    [Fact]
+    public void EverySettingIsEitherDeviceLocalOrSynced()
+    {
+        Assert.Empty(ProfileSettingsKeys.Unsorted());
+    }
+
+    [Fact]
+    public void ProfileCarriesOnlyTheSyncedSettings()
+    {
+        string json = ProfileSettingsKeys.Pick(new RecompSettings { RenderScale = 50, AimCurve = StickShape.Smooth });
+        JsonObject picked = JsonNode.Parse(json)!.AsObject();
+        Assert.Equal(StickShape.Smooth, (string?)picked["AimCurve"]);
+        Assert.False(picked.ContainsKey("RenderScale"));
+        Assert.All(picked, kv => Assert.Contains(kv.Key, ProfileSettingsKeys.Synced));
+    }
+
+    [Fact]
+    public void MergeKeepsWhatThisMachineChangedSinceTheLastSync()
+    {
+        string merged = ProfileSettingsKeys.Merge(
+            here: """{ "AimCurve": "smooth", "ThirdPerson": false }""",
+            then: """{ "AimCurve": "linear", "ThirdPerson": false }""",
+            cloud: """{ "AimCurve": "precise", "ThirdPerson": true, "HudSway": true }""");
+        JsonObject m = JsonNode.Parse(merged)!.AsObject();
+        Assert.False(m.ContainsKey("AimCurve"));
+        Assert.True((bool)m["ThirdPerson"]!);
+        Assert.True((bool)m["HudSway"]!);
+        Assert.Equal("""{"A":1}""", ProfileSettingsKeys.Merge("{}", null, """{"A":1}"""));
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => ProfileSettingsKeys.Merge("{}", null, "[1]"));
+    }
+
+    [Fact]
+    public void ApplyingAProfileChangesOnlySyncedKeysAndSaysWhich()
+    {
+        var s = new RecompSettings();
+        var changed = ProfileSettingsKeys.Apply(s, """{ "aimcurve": "smooth", "RenderScale": 50, "Unknown": 1, "ThirdPerson": false }""");
+        Assert.Equal(["AimCurve"], changed);
+        Assert.Equal((StickShape.Smooth, 100), (s.AimCurve, s.RenderScale));
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => ProfileSettingsKeys.Apply(s, """{ "HorizontalFov": "wide", "HudSway": true }"""));
+        Assert.Equal((110, false), (s.HorizontalFov, s.HudSway));
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => ProfileSettingsKeys.Apply(s, "[]"));
+    }
+
+    // --- animation ---
+
+    private static void Near(Vector3 expected, Vector3 actual)
+    {
+        Assert.Equal(expected.X, actual.X, 4);
+        Assert.Equal(expected.Y, actual.Y, 4);
+        Assert.Equal(expected.Z, actual.Z, 4);
+    }
+
+    [Fact]
+    public void DualQuaternionMovesPointsLikeItsMatrix()
+    {
+        Matrix4 m = Matrix4.CreateRotationZ(MathF.PI / 2) * Matrix4.CreateTranslation(1, 2, 3);
+        DualQuat dq = DualQuat.FromMatrix(m);
+        Vector3 p = new(1, 0.5f, -2);
+        Near(Vector3.TransformPosition(p, m), dq.TransformPoint(p));
+        Near(Vector3.TransformPosition(p, m) - Vector3.TransformPosition(Vector3.Zero, m), dq.TransformNormal(p));
+    }
+
+    [Fact]
+    public void DualQuaternionBlendIsSignAlignedAndEmptyWeightsGiveIdentity()
+    {
+        DualQuat a = DualQuat.FromMatrix(Matrix4.Identity);
+        DualQuat b = DualQuat.FromMatrix(Matrix4.CreateTranslation(2, 0, 0));
+        // the same transform with both parts negated
+        DualQuat negB = new(b.Real * -1f, b.Dual * -1f);
+        Near(new Vector3(1, 0, 0), DualQuat.Blend([a, b], [0.5f, 0.5f]).TransformPoint(Vector3.Zero));
+        Near(new Vector3(1, 0, 0), DualQuat.Blend([a, negB], [0.5f, 0.5f]).TransformPoint(Vector3.Zero));
+        DualQuat none = DualQuat.Blend([b], [0f]);
+        Assert.Equal(Quaternion.Identity, none.Real);
+        Near(new Vector3(4, 5, 6), none.TransformPoint(new Vector3(4, 5, 6)));
+    }
+
+    private static TrophyFlourish Dance() => new()
+    {
+        Bones = ["root", "tail"],
+        Idle = "stand",
+        Clips =
+        {
+            new TrophyFlourish.Clip
+            {
+                Name = "wiggle", Fps = 10, Frames = 2,
+                D = [Matrix4.Identity, Matrix4.Identity, Matrix4.CreateTranslation(2, 0, 0), Matrix4.CreateRotationZ(1)],
+            },
+        },
+    };
+
+    [Fact]
+    public void FlourishFileRoundTripsAndOlderFilesLoadWithoutAnIdlePose()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        string path = TrophyFlourish.PathFor(Path.Combine(dir, "kanden.dae"));
+        Assert.Equal(Path.Combine(dir, "kanden.flourish.bin"), path);
+        Dance().Write(path);
+        TrophyFlourish back = TrophyFlourish.Load(path)!;
+        Assert.Equal(["root", "tail"], back.Bones);
+        Assert.Equal("stand", back.Idle);
+        Assert.Equal(0.1f, back.Clips[0].Duration);
+        Assert.Equal(Dance().Clips[0].D, back.Clips[0].D);
+        Assert.Equal([1, -1, 0], back.MapTo(["tail", "head", "root"]));
+
+        string old = Path.Combine(dir, "old.flourish.bin");
+        using (var w = new BinaryWriter(File.Create(old)))
+        {
+            w.Write("MPHFLR1"u8.ToArray());
+            w.Write(1); w.Write("root"); w.Write(0);
+        }
+        Assert.Equal(("", 1), (TrophyFlourish.Load(old)!.Idle, TrophyFlourish.Load(old)!.Bones.Length));
+        File.WriteAllBytes(old, "MPHFLR9xxxxxxxx"u8.ToArray());
+        Assert.Throws<InvalidDataException>(() => TrophyFlourish.Load(old));
+        Assert.Null(TrophyFlourish.Load(Path.Combine(dir, "none.flourish.bin")));
+    }
+
+    [Fact]
+    public void FlourishPlaysBlendedFramesOverThePose()
+    {
+        var rig = new TrophyRig { BindWorld = [Matrix4.Identity, Matrix4.Identity], TrophyToRig = Matrix4.Identity };
+        TrophyFlourish dance = Dance();
+        Matrix4[] pose = [Matrix4.Identity, Matrix4.CreateTranslation(0, 7, 0)];
+        dance.Blend(0, 0.05f, 1f, rig, [0, -1], pose);   // halfway between the two frames
+        Near(new Vector3(1, 0, 0), pose[0].ExtractTranslation());
+        Assert.Equal(Matrix4.CreateTranslation(0, 7, 0), pose[1]);   // the scan has no track for it
+        pose[0] = Matrix4.Identity;
+        dance.Blend(0, 5f, 0.5f, rig, [0, -1], pose);    // held on the last frame, half weight
+        Near(new Vector3(1, 0, 0), pose[0].ExtractTranslation());
+        pose[0] = Matrix4.CreateTranslation(5, 0, 0);
+        dance.Blend(0, 5f, 1f, rig, [0, 1], pose, anchor: 0);   // the anchor stays where it is
+        Near(new Vector3(5, 0, 0), pose[0].ExtractTranslation());
+        Near(new Vector3(3, 0, 0), pose[1].ExtractTranslation());
+        Matrix4 before = pose[0];
+        dance.Blend(0, 0f, 0f, rig, [0, 1], pose);
+        Assert.Equal(before, pose[0]);
+    }
+
+    [Fact]
+    public void RigHidesTrianglesByVertexCutOrReplacedWeight()
+    {
+        Assert.Equal((2, 5, 9), TrophyRig.TriKey(9, 5, 2));
+        var rig = new TrophyRig
+        {
+            Bones = [3, 0, 0, 0, 3, 0, 0, 0, 1, 0, 0, 0, 3, 1, 0, 0],
+            Weights = [1, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0, 0.25f, 0.75f, 0, 0],
+            Attachments = [new TrophyRig.Attachment { Node = 3, HidesOwnMesh = true }],
+            Hidden = [false, false, false, false, true],
+        };
+        Assert.True(rig.HidesTriangle(0, 1, 2));    // two fully replaced vertices
+        Assert.False(rig.HidesTriangle(0, 2, 3));   // 1 + 0 + 0.25 stays under 1.5
+        Assert.True(rig.HidesTriangle(2, 3, 4));    // a hidden vertex
+        rig.CutTris.Add(TrophyRig.TriKey(3, 2, 1));
+        Assert.True(rig.HidesTriangle(1, 3, 2));
+        rig.Vertices = [new(1, 2, 3), new(4, 5, 6)];
+        rig.BuildIndex();
+        Assert.Equal(1, rig.IndexOf(new System.Numerics.Vector3(4, 5, 6)));
+        Assert.Equal(-1, rig.IndexOf(new System.Numerics.Vector3(0, 0, 0)));
+    }
+
+    [Fact]
+    public void TouchPushScalesTheMoveStrength()
+    {
+        Assert.Equal((0.5f, 1f, 1f), (CampaignInput.PushScale(8), CampaignInput.PushScale(0), CampaignInput.PushScale(16)));
+    }
+}
