@@ -1,0 +1,173 @@
+using System.Buffers.Binary;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using MphRecomp.Multiplayer;
+using MphRecomp.Multiplayer.Net;
+using OpenTK.Mathematics;
+using Xunit;
+
+namespace MphRecomp.Tests;
+
+public class MultiplayerTests
+{
+    // --- guest transport record ---
+
+    [Fact]
+    public void GuestStatsReportGapsLossAndStalenessEvery30Seconds()
+    {
+        var stats = new GuestNetStats();
+        stats.Reset(1000, missingBase: 5);
+        stats.OnSnapshot(1000, 1, true, 1024);
+        stats.OnSnapshot(1030, 2, true, 1024);
+        stats.OnSnapshot(1200, 5, true, 1024);   // 170 ms late, three ticks lost
+        stats.OnSnapshot(1210, 4, false, 1024);  // stale
+        Assert.Null(stats.Tick(20_000, 6, 40));
+        string window = stats.Tick(31_000, 8, 40);
+        Assert.StartsWith("net: 30s window (30s): snaps 4 ", window);
+        Assert.Contains("4.0 KB", window);
+        Assert.Contains("avg gap 100 ms, max 170 ms; gaps >50 ms 1, >100 ms 1, >250 ms 0", window);
+        Assert.Contains("tick step avg 2.0 max 3", window);
+        Assert.Contains("stale 1, missing base 3; rtt 40 ms", window);
+        stats.OnSnapshot(31_100, 6, true, 10);
+        string total = stats.Finish(32_000, 9, -1);
+        Assert.StartsWith("net: match total (31s): snaps 5 ", total);
+        Assert.Contains("missing base 4; rtt n/a", total);
+        stats.OnSnapshot(33_000, 7, true, 10);   // finished: ignored
+        Assert.Null(stats.Finish(34_000, 9, -1));
+        var empty = new GuestNetStats();
+        empty.Reset(0, 0);
+        Assert.Null(empty.Finish(5000, 0, 10));
+    }
+
+    [Fact]
+    public void NetItemIsSeventeenLittleEndianBytes()
+    {
+        var item = new NetItem { Id = 0x1234, Type = 5 | NetItem.FhFlag, Spawner = -2, Position = new Vector3(1.5f, -2, 3) };
+        var d = new byte[NetItem.Size];
+        item.Write(d);
+        Assert.Equal(0x34, d[0]);
+        Assert.Equal(1.5f, BinaryPrimitives.ReadSingleLittleEndian(d.AsSpan(5)));
+        NetItem back = NetItem.Read(d);
+        Assert.Equal((item.Id, item.Type, item.Spawner, item.Position), (back.Id, back.Type, back.Spawner, back.Position));
+        Assert.ThrowsAny<ArgumentException>(() => NetItem.Read(new byte[NetItem.Size - 1]));
+    }
+
+    // --- TURN message codec ---
+
+    [Fact]
+    public void TurnChecksumIsTheStandardCrc32()
+    {
+        Assert.Equal(0xCBF43926u, TurnClient.Crc32("123456789"u8));
+    }
+
+    [Fact]
+    public void TurnRequestCarriesAttributesIntegrityAndFingerprint()
+    {
+        byte[] txid = [.. Enumerable.Range(1, 12).Select(i => (byte)i)];
+        byte[] key = MD5.HashData(Encoding.UTF8.GetBytes("user:realm:pass"));
+        byte[] msg = TurnClient.Build(TurnClient.MethodAllocate, txid, [(TurnClient.AttrRequestedTransport, [17, 0, 0, 0])], ("user", "realm", "n0nce", key));
+        Assert.Equal(TurnClient.Cookie, BinaryPrimitives.ReadUInt32BigEndian(msg.AsSpan(4)));
+        Assert.Equal(msg.Length - 20, BinaryPrimitives.ReadUInt16BigEndian(msg.AsSpan(2)));
+        var attrs = TurnClient.ParseAttributes(msg);
+        Assert.Equal("user", Encoding.UTF8.GetString(attrs[TurnClient.AttrUsername]));
+        Assert.Equal("n0nce", Encoding.UTF8.GetString(attrs[TurnClient.AttrNonce]));
+        Assert.Equal([17, 0, 0, 0], attrs[TurnClient.AttrRequestedTransport]);
+        // the fingerprint covers everything before it, with the final length
+        int fp = msg.Length - 8;
+        Assert.Equal(TurnClient.Crc32(msg.AsSpan(0, fp)) ^ TurnClient.FingerprintXor, BinaryPrimitives.ReadUInt32BigEndian(msg.AsSpan(fp + 4)));
+        // the integrity covers everything before it, with the length counted up to its own end
+        int mi = fp - 24;
+        byte[] signed = msg[..mi];
+        BinaryPrimitives.WriteUInt16BigEndian(signed.AsSpan(2), (ushort)(mi + 24 - 20));
+        Assert.Equal(HMACSHA1.HashData(key, signed), attrs[TurnClient.AttrIntegrity]);
+        // without credentials: header, two 4-byte attributes and the fingerprint
+        Assert.Equal(44, TurnClient.Build(TurnClient.MethodAllocate, txid, [(TurnClient.AttrLifetime, new byte[4]), (TurnClient.AttrRequestedTransport, new byte[4])], null).Length);
+    }
+
+    [Fact]
+    public void TurnAttributesStopAtATruncatedOneAndKeepTheFirstOfARepeat()
+    {
+        byte[] msg = new byte[20 + 8 + 8 + 8];
+        BinaryPrimitives.WriteUInt16BigEndian(msg.AsSpan(2), 24 + 100);   // claims more than the datagram holds
+        void Attr(int at, ushort type, int len, byte fill)
+        {
+            BinaryPrimitives.WriteUInt16BigEndian(msg.AsSpan(at), type);
+            BinaryPrimitives.WriteUInt16BigEndian(msg.AsSpan(at + 2), (ushort)len);
+            msg.AsSpan(at + 4, Math.Min(len, msg.Length - at - 4)).Fill(fill);
+        }
+        Attr(20, 1, 4, 0xAA);
+        Attr(28, 1, 4, 0xBB);
+        Attr(36, 2, 40, 0xCC);
+        var attrs = TurnClient.ParseAttributes(msg);
+        Assert.Equal([0xAA, 0xAA, 0xAA, 0xAA], attrs[1]);
+        Assert.False(attrs.ContainsKey(2));
+    }
+
+    [Fact]
+    public void XorAddressesFollowTheStunRule()
+    {
+        byte[] x = TurnClient.XorAddress(new IPEndPoint(IPAddress.Parse("192.0.2.1"), 32853));
+        Assert.Equal(Convert.FromHexString("0001A147E112A643"), x);
+        Assert.Equal(0x2C84, BinaryPrimitives.ReadUInt16BigEndian(TurnClient.XorAddress(new IPEndPoint(IPAddress.Loopback, 3478)).AsSpan(2)));
+        Assert.Equal(new IPEndPoint(IPAddress.Parse("192.0.2.1"), 32853), TurnClient.ReadXorAddress(x));
+        x[1] = 0x02;   // IPv6 family
+        Assert.Null(TurnClient.ReadXorAddress(x));
+        Assert.Null(TurnClient.ReadXorAddress(new byte[4]));
+    }
+
+    [Fact]
+    public void TurnUrlsAreReadForUdpOnly()
+    {
+        Assert.Equal(("relay.example", 3479), TurnClient.ParseUrl("turn:relay.example:3479?transport=udp"));
+        Assert.Equal(("::1", 3478), TurnClient.ParseUrl("turn:[::1]"));
+        Assert.Equal(("::1", 5349), TurnClient.ParseUrl("TURN:[::1]:5349"));
+        Assert.Null(TurnClient.ParseUrl("turns:relay.example"));
+        Assert.Null(TurnClient.ParseUrl("turn:relay.example?transport=tcp"));
+        Assert.Null(TurnClient.ParseUrl("turn:relay.example:port"));
+        // the standard port is preferred
+        Assert.Equal(new IPEndPoint(IPAddress.Parse("10.0.0.2"), 3478),
+            TurnClient.Resolve(["stun:10.0.0.9", "turn:10.0.0.1:5000", "turn:10.0.0.2"]));
+        Assert.Null(TurnClient.Resolve(["stun:10.0.0.9"]));
+    }
+
+    // --- suit recolouring ---
+
+    private static readonly SuitPieces.Spec Spec = new([("arm_", "arm_glow"), ("arm", "other")], ["helmet"], ["chest"], ["visor"]);
+
+    [Fact]
+    public void SuitPiecesAreFoundByFileNamePrefix()
+    {
+        Assert.Equal("arm_glow", SuitPieces.GlowOf(Spec, @"C:\suits\Arm_left.png"));
+        Assert.Equal("other", SuitPieces.GlowOf(Spec, "suits/armour.png"));
+        Assert.Null(SuitPieces.GlowOf(Spec, "helmet.png"));
+        Assert.True(SuitPieces.Covers(Spec, "a/b/Visor2.png"));
+        Assert.True(SuitPieces.Covers(Spec, "chest.png"));
+        Assert.False(SuitPieces.Covers(Spec, "boots.png"));
+    }
+
+    [Fact]
+    public void SuitTextureIsRepaintedByClassKeepingAlpha()
+    {
+        var split = new SuitPieces.Split
+        {
+            W = 2, H = 2,
+            Src = [unchecked((int)0x80FFFFFF), 0x11223344, unchecked((int)0xFF808080), unchecked((int)0x40000000)],
+            K = [1, 0, 3, 1],
+            Z = [0, 0, 0, 1],
+            P = [0x00808080, 0, 0, 0],
+            A = new float[4],
+            B = new float[4],
+        };
+        SuitPieces.Vector3f[] col = [new(1, 0, 0), new(0, 1, 0), new(1, 0, 0)];
+        float[] refs = [128 / 255f, 1, 0];
+        int[] o = SuitPieces.Compose(split, col, refs, 1);
+        Assert.Equal(unchecked((int)0x800000FF), o[0]);   // at the reference brightness: the zone colour itself
+        Assert.Equal(0x11223344, o[1]);                   // not a suit pixel: as it was
+        Assert.Equal(255, o[2] & 0xFF);                   // glow from a red light, lifted toward white
+        Assert.Equal((o[2] >> 8) & 0xFF, (o[2] >> 16) & 0xFF);
+        Assert.InRange((o[2] >> 8) & 0xFF, 20, 30);
+        Assert.Equal(0x40005900, o[3]);                   // black gets 35% of the zone colour
+        Assert.Equal(split.Src[0], SuitPieces.Compose(split, col, refs, 0)[0]);
+    }
+}
