@@ -242,6 +242,15 @@ public class ImportTests
         Assert.Throws<InvalidOperationException>(() => ChprMath.Invert(new double[16]));
     }
 
+    [Fact]
+    public void DrawCallBecomesAMeshOfFourInfluencesWithItsFirstLevel()
+    {
+        var call = new BeyondModelMesh { Number = 3, Levels = [2, 0], MaterialSlot = 5, Positions = [0, 0, 0, 1, 0, 0, 0, 1, 0], Indices = [0, 1, 2] };
+        BeyondMesh mesh = call.ToBeyondMesh();
+        Assert.Equal((3, 2, 5, 4, 3, 1), (mesh.Number, mesh.Lod, mesh.MaterialId, mesh.InfluencesPerVertex, mesh.VertexCount, mesh.TriangleCount));
+        Assert.Equal(-1, new BeyondModelMesh().ToBeyondMesh().Lod);
+    }
+
     // --- Brawl ---
 
     [Fact]
@@ -543,6 +552,47 @@ public class ImportTests
         Part mp3 = Part.Load([.. new Bin().U32(Part.Magic).Tag("ICTS").Tag("CNST").U64(0x00000001_00000002).Tag("_END").B], mp3: true);
         Assert.Equal(3u, mp3["ICTS"].Id);
         Assert.Equal(uint.MaxValue, Part.Fold(ulong.MaxValue));
+    }
+
+    [Fact]
+    public void DecalReadsBothQuadsAndTurnsOneIntoAGenerator()
+    {
+        var b = new Bin().U32(Part.Dpsc.Magic);
+        b.Tag("1TEX").Tag("CNST").Tag("CNST").U32(0x44);
+        Cnst(b.Tag("1SZE"), 0.5f);
+        b.Tag("1LFT").Tag("CNST").I32(20);
+        b.Tag("1ADD").Tag("CNST").U8(1);
+        b.Tag("DMDL").Tag("CNST").U32(0x55);
+        b.Tag("2TEX").Tag("NONE");
+        b.Tag("_END");
+        var decal = Part.Dpsc.Load([.. b.B]);
+        Assert.Equal([("TXTR", 0x44u), ("CMDL", 0x55u)], decal.Dependencies());
+        Part quad = decal.Quad(1);
+        Assert.True(quad.Flag("PMAB"));
+        Assert.Equal(0x44u, quad["TEXR"].Id);
+        Assert.Equal(20, quad["LTME"].I);
+        Part.Elem size = quad["PMSC"].Kid(0);
+        Assert.Equal(("MULT", 0.5f, 2f), (size.Kind, size.Kid(0).F, size.Kid(1).F));
+        Assert.Null(decal.Quad(2));   // no texture
+        Assert.Throws<InvalidDataException>(() => Part.Dpsc.Load([.. new Bin().U32(Part.Dpsc.Magic).Tag("1XXX").Tag("CNST").I32(1).Tag("_END").B]));
+    }
+
+    [Fact]
+    public void SwooshReadsItsTextureAndLaterTagsOnlyInThe64BitBuild()
+    {
+        var b = new Bin().U32(Part.Swoosh.Magic);
+        b.Tag("TEXR").Tag("CNST").Tag("CNST").U32(9);
+        b.Tag("CROS").Tag("CNST").U8(1);
+        Cnst(b.Tag("YROT"), 45);
+        b.Tag("_END");
+        Assert.Throws<InvalidDataException>(() => Part.Swoosh.Load([.. b.B]));
+        b.B.RemoveRange(b.Pos - 16, 12);
+        byte[] mp3 = [.. new Bin().U32(Part.Swoosh.Magic).Tag("TEXR").Tag("CNST").Tag("CNST").U64(9).Tag("CROS").Tag("CNST").U8(1).Tag("YROT").Tag("CNST").F32(45).Tag("_END").B];
+        Part.Swoosh swoosh = Part.Swoosh.Load(mp3, mp3: true);
+        Assert.Equal(9u, swoosh.Texture);
+        Assert.True(swoosh.Flag("CROS"));
+        Assert.Equal(45f, swoosh["YROT"].F);
+        Assert.Equal(9u, Part.Swoosh.Load([.. b.B]).Texture);
     }
 
     [Fact]

@@ -1,0 +1,70 @@
+using MphRecomp.Frontend;
+using Xunit;
+
+namespace MphRecomp.Tests;
+
+public class FrontendTests
+{
+    [Fact]
+    public void ControlCaptionPrefersTheKeyboardWordingWhenAsked()
+    {
+        Assert.Equal("move the mouse forward to look up.", ControlHints.For("lookinvert.off", keys: true));
+        Assert.Equal("push the right stick up to look up.", ControlHints.For("lookinvert.off"));
+        Assert.Equal(ControlHints.All["sensitivity"], ControlHints.For("sensitivity", keys: true));   // no keyboard wording
+        Assert.Equal("", ControlHints.For("Lookinvert.off"));
+    }
+
+    [Fact]
+    public void SettingHintTriesTheValueThenTheLabelWithBuildVariantsFirst()
+    {
+        var table = new Dictionary<string, string>
+        {
+            ["scale.100%"] = "full", ["scale"] = "bare", ["scale.public"] = "pub", ["scale.desktop"] = "desk", ["log.desktop"] = "folder",
+        };
+        Assert.Equal("full", SettingHints.For(table, "scale", "100%", publicBuild: true, desktop: true));
+        Assert.Equal("bare", SettingHints.For(table, "scale", "50%", false, false));
+        Assert.Equal("pub", SettingHints.For(table, "scale", "50%", true, true));
+        Assert.Equal("desk", SettingHints.For(table, "scale", "50%", false, true));
+        Assert.Equal("folder", SettingHints.For(table, "log", "On", true, true));
+        Assert.Null(SettingHints.For(table, "log", "on", false, false));
+        Assert.Null(SettingHints.For(table, "Scale", "50%", false, false));
+        Assert.Equal(SettingHints.All["online.voicechat.on"], SettingHints.Online("voice chat", "on", "own"));
+        Assert.Equal("own", SettingHints.Online("Voice Chat", "on", "own"));
+    }
+
+    [Fact]
+    public void DiscordWordmarkIsWhiteWithCoverageInAlpha()
+    {
+        var (w, h, px) = DiscordLogo.Draw(DiscordLogo.TexelsHigh);
+        Assert.Equal((267, 42), (w, h));
+        Assert.Equal(w * h * 4, px.Length);
+        Assert.All(Enumerable.Range(0, w * h), i => Assert.Equal(255, px[i * 4 + 1]));
+        Assert.Contains(Enumerable.Range(0, w * h), i => px[i * 4 + 3] == 255);
+        Assert.All(Enumerable.Range(0, h), y => Assert.Equal(0, px[y * w * 4 + 3]));   // the margin column
+    }
+
+    [Fact]
+    public void SaveDataButtonIsAnOrangeRingWithArrowsOnBlack()
+    {
+        var (w, h, px) = SaveDataPicture.Draw();
+        Assert.Equal((32, 32), (w, h));
+        byte[] At(int x, int y) => px.AsSpan((y * 32 + x) * 4, 4).ToArray();
+        Assert.Equal([0xE6, 0x63, 0x08, 255], At(11, 15));   // the up arrow's shaft
+        Assert.Equal([0, 0, 0, 255], At(16, 16));            // the black disc
+        Assert.Equal([0xE6, 0x63, 0x08, 0], At(0, 0));       // outside: orange, transparent
+    }
+
+    [Fact]
+    public void ImportCardPictureDrawsItsLayersAndGreysWhenOff()
+    {
+        var (w, _, px) = ImportCardPictures.Draw(ImportCardPictures.Alert, 64, 2);
+        byte[] At(byte[] p, int x, int y) => p.AsSpan((y * w + x) * 4, 4).ToArray();
+        Assert.Equal([255, 255, 255, 255], At(px, 32, 20));   // the exclamation mark
+        Assert.Equal([220, 24, 24, 255], At(px, 10, 32));     // the red plate
+        Assert.Equal([0, 0, 0, 0], At(px, 0, 0));
+        var (_, _, off) = ImportCardPictures.Draw(ImportCardPictures.Alert, 64, 2, off: true);
+        Assert.Equal([35, 35, 35, 255], At(off, 10, 32));
+        Assert.Null(ImportCardPictures.SuitFromMedal(40, 40, new byte[40 * 40 * 4]));
+        Assert.Null(ImportCardPictures.SuitFromMedal(100, 100, new byte[100 * 100 * 4]));   // nothing opaque to trace
+    }
+}
