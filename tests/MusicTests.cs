@@ -19,33 +19,58 @@ public class MusicTests
 
     // --- RSF: G.721 ADPCM, left half then right half ---
 
-    private static readonly byte[] Left = [0x17, 0x7F, 0x3A, 0xC4, 0x56, 0xE9, 0x08, 0x71];
-    private static readonly byte[] Right = [0xF0, 0x0F, 0x88, 0x11, 0x99, 0x2A, 0xB3, 0x4C];
+    // 96 codes a channel, small and large steps of both signs (the right channel is the left one byte on)
+    private static readonly byte[] Left = Convert.FromHexString("32911B11D14235A9DEC2549F3CA22501064333F3E9A50C0CA31B021B11235DE33C3A09E09A3119AD92AA5B8C3A8B216C");
+    private static readonly byte[] Right = Convert.FromHexString("911B11D14235A9DEC2549F3CA22501064333F3E9A50C0CA31B021B11235DE33C3A09E09A3119AD92AA5B8C3A8B216C32");
     // the CCITT G.721 reference decoder's output for those codes, low nibble first
-    private static readonly short[] LeftPcm = [88, 8, 0, 88, -96, 48, 52, -40, 96, 96, -156, -24, -308, -8, 112, 1032];
-    private static readonly short[] RightPcm = [0, 0, 0, 0, -88, -200, 36, 24, -152, -196, -192, 100, 144, -204, -164, 236];
+    private static readonly short[] LeftPcm =
+    [
+        16, 24, 8, -60, -48, 8, 8, 8, 8, -20, 12, 40, 60, 48, -104, -132, -40, -56, 52, -80, 100, 180, 16, -240,
+        -192, 140, 136, -264, 316, 168, 88, 12, 432, 88, 264, 412, 348, 376, 380, 148, -444, -196, 532, -528,
+        -572, -204, -456, -112, 236, -584, -684, -88, 188, 40, -476, -80, 92, 116, 264, 220, -100, 432, 448, 64,
+        -204, 228, -360, 232, -676, -184, -60, -164, -672, -1120, -184, 416, -1124, -212, -536, -1228, 176,
+        -1628, -2152, -2388, -2488, 1352, -1424, -4776, -10708, 2660, -6464, -17476, -688, 5740, -9580, 16516
+    ];
+    private static readonly short[] RightPcm =
+    [
+        8, -60, -40, 8, 8, 8, 8, -16, 16, 40, 56, 40, -104, -124, -32, -48, 48, -76, 100, 172, 8, -240, -180,
+        144, 128, -260, 308, 160, 68, -4, 420, 56, 236, 372, 304, 328, 324, 100, -464, -192, 524, -548, -544,
+        -152, -416, -72, 256, -568, -636, -36, 212, 44, -460, -40, 104, 116, 256, 208, -112, 428, 416, 28, -220,
+        228, -372, 244, -680, -144, -32, -148, -652, -1080, -112, 460, -1124, -144, -496, -1176, 252, -1600,
+        -2052, -2240, -2296, 1552, -1380, -4652, -10360, 3248, -6296, -17072, 368, 6276, -9564, 16968, 9224,
+        9464
+    ];
 
     [Fact]
     public void RsfFileDecodesToTheReferenceSamples()
     {
         var rsf = new RsfMusic([.. Left, .. Right], loops: false);
         Assert.Equal(2, rsf.Channels);
-        Assert.Equal(16, rsf.SampleCount);
+        Assert.Equal(96, rsf.SampleCount);
         IMusicReader reader = rsf.OpenReader();
-        short[] pcm = ReadAll(rsf, 20, out int got, reader);
-        Assert.Equal(16, got);
+        short[] pcm = ReadAll(rsf, 100, out int got, reader);
+        Assert.Equal(96, got);
         Assert.True(reader.Finished);
-        Assert.Equal(LeftPcm, Channel(pcm, 2, 0, 16));
-        Assert.Equal(RightPcm, Channel(pcm, 2, 1, 16));
+        Assert.Equal(LeftPcm, Channel(pcm, 2, 0, 96));
+        Assert.Equal(RightPcm, Channel(pcm, 2, 1, 96));
+    }
+
+    [Fact]
+    public void G721OvershootIsHeldAtTheEdgeInsteadOfWrapping()
+    {
+        var g = new G721();
+        short[] loud = [.. Enumerable.Range(0, 16).Select(_ => g.Decode(7))];
+        Assert.Equal(short.MaxValue, loud.Max());
+        Assert.All(loud.SkipWhile(s => s < short.MaxValue), s => Assert.Equal(short.MaxValue, s));
     }
 
     [Fact]
     public void LoopingRsfStartsOverWithFreshDecoders()
     {
         var rsf = new RsfMusic([.. Left, .. Right], loops: true);
-        short[] pcm = ReadAll(rsf, 20, out int got);
-        Assert.Equal(20, got);
-        Assert.Equal(LeftPcm[..4], Channel(pcm, 2, 0, 20)[16..]);
+        short[] pcm = ReadAll(rsf, 100, out int got);
+        Assert.Equal(100, got);
+        Assert.Equal(LeftPcm[..4], Channel(pcm, 2, 0, 100)[96..]);
         Assert.Throws<InvalidDataException>(() => new RsfMusic(new byte[3], false));
     }
 
