@@ -678,7 +678,7 @@ public class ImportTests
         layer.U8(0x24).U32((uint)(8 + 12 + 4 + props.Length + objectSizeExtra)).U32(0x00100001).U32(1).U32(0x00100002).U32(3).U32(4).U32(40);
         layer.B.AddRange(props);
         layer.U8(0x02).U32((uint)(8 + 4 + 5)).U32(0x00100002).U32(0).U32(1).Tag("Door").U8(0);
-        var b = new Bin().U32(0xDEAFBABE).U32(Scly1.Prime1Version).Zero(52).U32(2).Zero(4).I32(1).Zero(24);
+        var b = new Bin().U32(0xDEADBEEF).U32(Scly1.Prime1Version).Zero(52).U32(2).Zero(4).I32(1).Zero(24);
         b.U32(32).U32(0).Align(32).Zero(32);
         Assert.Equal(160, b.Pos);
         b.Tag("SCLY").U32(0).U32(1).U32((uint)layer.Pos);

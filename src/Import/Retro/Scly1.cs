@@ -7,7 +7,7 @@ public static class Scly1 {
     public const uint Prime1Version = 15;   // AREA version
 
     public static bool IsPrime1Area(byte[] raw) =>
-        raw.Length > 96 && Be.U32(raw, 0) == 0xDEAFBABE && Be.U32(raw, 4) == Prime1Version;
+        raw.Length > 96 && Be.U32(raw, 0) == 0xDEADBEEF && Be.U32(raw, 4) == Prime1Version;
 
     public sealed class Obj {
         public byte Type;
