@@ -2,11 +2,6 @@
 // calls.
 namespace MphRead.Entities;
 
-public enum HostDialogButton
-{
-    Yes, No, Ok,
-}
-
 public class PlayerEntity
 {
     public static bool HostZoomReadyIcon;
