@@ -1,3 +1,5 @@
+using System.Text.Json;
+using MphRead;
 using MphRecomp.Mods;
 using Xunit;
 
@@ -91,5 +93,23 @@ public class ModsTests
         Assert.Contains("function mod.on(event, fn) end", api);
         // the event alias ends before the filter alias begins
         Assert.True(api.IndexOf("\n\n---@alias ModFilter", StringComparison.Ordinal) > api.IndexOf("'\"octolith_capture\"'", StringComparison.Ordinal));
+    }
+
+    private static ModManifest Manifest(string json) => JsonSerializer.Deserialize<ModManifest>(json)!;
+
+    [Fact]
+    public void GameplayModAddsAModeOnAGameModeBase()
+    {
+        var m = Manifest("""{ "Id": "ctf", "Kind": "Gameplay", "Modes": [ { "Id": "hunt", "Base": "prime hunter" } ] }""");
+        Assert.Null(m.Validate());
+        Assert.Equal(GameMode.PrimeHunter, m.Modes[0].BaseMode);
+    }
+
+    [Fact]
+    public void ModeOnAnUnknownBaseIsRefused()
+    {
+        var m = Manifest("""{ "Id": "ctf", "Kind": "gameplay", "Modes": [ { "Id": "hunt", "Base": "Adventure" } ] }""");
+        Assert.Null(m.Modes[0].BaseMode);
+        Assert.StartsWith("mode 'hunt': unknown Base 'Adventure'", m.Validate());
     }
 }
