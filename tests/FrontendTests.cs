@@ -1,4 +1,6 @@
+using MphRead;
 using MphRecomp.Frontend;
+using MphRecomp.Multiplayer;
 using Xunit;
 
 namespace MphRecomp.Tests;
@@ -66,5 +68,32 @@ public class FrontendTests
         Assert.Equal([35, 35, 35, 255], At(off, 10, 32));
         Assert.Null(ImportCardPictures.SuitFromMedal(40, 40, new byte[40 * 40 * 4]));
         Assert.Null(ImportCardPictures.SuitFromMedal(100, 100, new byte[100 * 100 * 4]));   // nothing opaque to trace
+    }
+
+    [Fact]
+    public void MatchSetupLineRoundTripsAndBecomesLaunchArguments()
+    {
+        var s = new MatchSettings { Mode = GameMode.BountyTeams, Arena = "Combat Hall; 2", LocalSeat = 1, TimeLimitSeconds = 90.5f, FriendlyFire = false };
+        s.Players.Add(new MatchPlayer { Hunter = Hunter.Kanden, Team = 1, Bot = true, BotLevel = 3 });
+        s.Players.Add(new MatchPlayer { Hunter = Hunter.Spire, Nickname = "Sam", ColourPick = 3 });
+        string line = MatchSetupText.Write(s) + ";" + MatchSetupText.TryPart;
+        MatchSettings back = MatchSetupText.Read(line);
+        Assert.Equal(line, MatchSetupText.Write(back) + ";" + MatchSetupText.TryPart);
+        Assert.Equal((GameMode.BountyTeams, "Combat Hall; 2", 90.5f, false, (int?)null), (back.Mode, back.Arena, back.TimeLimitSeconds, back.FriendlyFire, back.PointGoal));
+        Assert.Equal((Hunter.Spire, "Sam", (string?)null, 3), (back.Players[1].Hunter, back.Players[1].Nickname, back.Players[1].Skin, back.Players[1].ColourPick));
+        var args = MatchSetupText.LaunchArgs(line);
+        Assert.Equal(("Spire", "1", line), (args["hunter"], args["try"], args[MatchSetupText.ArgName]));
+        args = MatchSetupText.LaunchArgs(MatchSetupText.Write(s, "host"));
+        Assert.Equal(("host", "1", false), (args["net"], args["menu"], args.ContainsKey(MatchSetupText.ArgName)));
+    }
+
+    [Theory]
+    [InlineData("mode=Battle;arena")]
+    [InlineData("mode=Battle;p=Samus,0,0")]
+    [InlineData("mode=Nope")]
+    [InlineData("mode=Battle;p=Samus,0,0,0,0,0,;local=3")]
+    public void MalformedSetupLineIsRefused(string line)
+    {
+        Assert.ThrowsAny<Exception>(() => MatchSetupText.LaunchArgs(line));
     }
 }

@@ -4,6 +4,8 @@ namespace MphRead.Entities;
 
 public class PlayerEntity
 {
+    public const int MaxPlayers = 8;
+
     public static bool HostZoomReadyIcon;
 
     public float HostMovePush = 1f;
