@@ -1,5 +1,8 @@
+using System.Net;
+using System.Security.Cryptography;
 using MphRecomp.Online;
 using MphRecomp.Online.Voice;
+using Stubs;
 using Xunit;
 
 namespace MphRecomp.Tests;
@@ -312,5 +315,169 @@ public class OnlineTests
         Assert.Null(back.Player("000000000018"));
         File.WriteAllText(Path.Combine(dir, VoiceSettings.FileName), "{ broken");
         Assert.Equal(VoiceMode.PushToTalk, VoiceSettings.Load(dir).Mode);
+    }
+
+    // --- online identity, hub client, cloud seal, replay mail ---
+
+    private static readonly IPEndPoint Relay = new(IPAddress.Loopback, 40000);
+
+    private static string Code(int n) => BackupCodes.Encode([(byte)n, .. Seed[1..]]);
+
+    /// <summary>The identity a data folder holding this restore code gives.</summary>
+    private static OnlineIdentity Restore(string code)
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(dir, OnlineIdentity.FileName), code + "\n");
+        return OnlineIdentity.Load(dir);
+    }
+
+    private static Task<OnlineClient> Connect(HubStandin hub, int n) =>
+        OnlineClient.ConnectAsync(hub.Uri, Restore(Code(n)), "P" + n, "test", device: "d");
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (int i = 0; i < 100 && !done(); i++) await Task.Delay(50);
+        Assert.True(done());
+    }
+
+    [Fact]
+    public void RestoreCodeRebuildsTheSameKeyAndFriendCode()
+    {
+        OnlineIdentity a = Restore(Code(1));
+        OnlineIdentity b = Restore(Code(1).Replace("-", " ").ToLowerInvariant());
+        Assert.Equal(a.PublicKey, b.PublicKey);
+        Assert.Equal(FriendCodes.FromKey(a.PublicKey), b.FriendCode);
+        Assert.NotEqual(a.FriendCode, Restore(Code(2)).FriendCode);
+        Assert.Equal(a.DeriveKey("x"), b.DeriveKey("x"));
+        Assert.NotEqual(a.DeriveKey("x"), a.DeriveKey("y"));
+        // the hand-written signer makes standard P-256 signatures under the rebuilt key
+        using var ec = ECDsa.Create(new ECParameters
+            { Curve = ECCurve.NamedCurves.nistP256, Q = new ECPoint { X = a.PublicKey[1..33], Y = a.PublicKey[33..] } });
+        Assert.True(ec.VerifyData("hello"u8.ToArray(), b.Sign("hello"u8), HashAlgorithmName.SHA256));
+        Assert.False(ec.VerifyData("hellO"u8.ToArray(), b.Sign("hello"u8), HashAlgorithmName.SHA256));
+    }
+
+    [Fact]
+    public void NoIdentityWithoutAReadableRestoreCode()
+    {
+        Assert.Null(OnlineIdentity.Load(null));
+        Assert.Null(OnlineIdentity.Load(Directory.CreateTempSubdirectory().FullName));
+        string code = Code(1);
+        Assert.Null(Restore(code[..5] + (code[5] == '7' ? '8' : '7') + code[6..]));
+    }
+
+    [Fact]
+    public async Task SigningInToTheHubSetsMe()
+    {
+        await using var hub = HubStandin.Start(0, Relay);
+        OnlineIdentity id = Restore(Code(1));
+        await using OnlineClient client = await OnlineClient.ConnectAsync(hub.Uri, id, "Samus\t", "test", device: "d");
+        Assert.Equal((id.FriendCode, "Samus"), (client.Me.Code, client.Me.Name));
+        Assert.True(client.Connected);
+        Assert.True(CloudSaveRules.Supported(client));
+    }
+
+    [Fact]
+    public async Task HubRefusalAndOldServerSurfaceAsOnlineException()
+    {
+        await using var hub = HubStandin.Start(0, Relay);
+        hub.Refuse = "banned";
+        var e = await Assert.ThrowsAsync<OnlineException>(() => Connect(hub, 1));
+        Assert.Equal(("refused", "banned"), (e.Code, e.Message));
+        hub.Refuse = null;
+        hub.Version = "0.10.0";
+        e = await Assert.ThrowsAsync<OnlineException>(() => OnlineClient.ConnectAsync(hub.Uri, Restore(Code(1)), "P", "test", cloudOnly: true));
+        Assert.Equal("old_server", e.Code);
+    }
+
+    [Fact]
+    public async Task RequestsAreAnsweredByIdAndRefusalsThrow()
+    {
+        await using var hub = HubStandin.Start(0, Relay);
+        await using OnlineClient host = await Connect(hub, 1), guest = await Connect(hub, 2);
+        GameMsg hosted = await host.RequestAsync<GameMsg>(new HostGameReq { Info = new GameInfo { MaxPlayers = 2, Version = "v" } });
+        Assert.Equal((0, 40000), (hosted.Relay.Slot, hosted.Relay.Port));
+        // two requests in flight at once: each waiter gets its own answer
+        Task<GamesMsg> list = guest.RequestAsync<GamesMsg>(new ListGamesReq());
+        Task<TurnCredsMsg> turn = guest.RequestAsync<TurnCredsMsg>(new TurnCredsReq());
+        Assert.Equal(hosted.Game.Id, Assert.Single((await list).Games).Id);
+        Assert.True((await turn).UseRelay);
+        GameMsg joined = await guest.RequestAsync<GameMsg>(new JoinGameReq { GameId = hosted.Game.Id, Version = "v" });
+        Assert.Equal(1, joined.Relay.Slot);
+        await Until(() => host.Events.Any(m => m is MemberEvent { Joined: true, Slot: 1 }));
+        var e = await Assert.ThrowsAsync<OnlineException>(() => guest.RequestAsync<GameMsg>(new JoinGameReq { GameId = "none", Version = "v" }));
+        Assert.Equal("no_game", e.Code);
+        e = await Assert.ThrowsAsync<OnlineException>(() => guest.RequestAsync<GameMsg>(new TurnUsageReq { Bytes = 1 }));
+        Assert.Equal("bad_reply", e.Code);
+    }
+
+    [Fact]
+    public async Task ChatGoesToTheLogNotTheEventQueue()
+    {
+        await using var hub = HubStandin.Start(0, Relay);
+        await using OnlineClient host = await Connect(hub, 1), guest = await Connect(hub, 2);
+        GameMsg hosted = await host.RequestAsync<GameMsg>(new HostGameReq { Info = new GameInfo { MaxPlayers = 2, Version = "v" } });
+        await guest.RequestAsync<GameMsg>(new JoinGameReq { GameId = hosted.Game.Id, Version = "v" });
+        var heard = new TaskCompletionSource<ChatLog.Line>();
+        guest.Chat.Added += line => heard.TrySetResult(line);
+        await host.RequestAsync<OkMsg>(new ChatReq { Preset = 0 });
+        ChatLog.Line got = await heard.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.Equal((host.Me.Code, "GG"), (got.Code, got.Shown));
+        Assert.Empty(guest.Events.OfType<ChatEvent>());
+    }
+
+    [Fact]
+    public async Task LosingTheHubEndsTheConnectionAndRequestsSayDisconnected()
+    {
+        var hub = HubStandin.Start(0, Relay);
+        await using OnlineClient client = await Connect(hub, 1);
+        await hub.DisposeAsync();
+        await Until(() => !client.Connected);
+        Assert.NotNull(client.CloseReason);
+        var e = await Assert.ThrowsAsync<OnlineException>(() => client.RequestAsync<OkMsg>(new LeaveGameReq()));
+        Assert.Equal("disconnected", e.Code);
+    }
+
+    [Fact]
+    public void SealedCloudSaveOpensOnlyForItsOwnFriendCode()
+    {
+        OnlineIdentity me = Restore(Code(1));
+        byte[] plain = "profile"u8.ToArray();
+        byte[] blob = CloudSeal.Seal(me, plain);
+        Assert.Equal(plain.Length + CloudSaveRules.MinBlob, blob.Length);
+        Assert.True(CloudSaveRules.LooksSealed(blob));
+        Assert.Equal(plain, CloudSeal.Open(me, blob));
+        Assert.Null(CloudSeal.Open(Restore(Code(2)), blob));
+        Assert.Null(CloudSeal.Open(me, blob[..(CloudSaveRules.MinBlob - 1)]));
+        blob[^1] ^= 1;
+        Assert.Null(CloudSeal.Open(me, blob));
+    }
+
+    [Fact]
+    public async Task ReplayMailPutThenGetRoundTrips()
+    {
+        await using var hub = HubStandin.Start(0, Relay);
+        await using OnlineClient a = await Connect(hub, 1), b = await Connect(hub, 2);
+        byte[] file = [.. ReplayMailRules.Magic, 1, 2, 3];
+        ReplaySendMsg sent = await ReplayMail.SendAsync(a, hub.Uri, file, [b.Me.Code], "t", "Battle", "arena", 60, 0);
+        ReplayOffer offer = Assert.Single((await ReplayMail.WaitingAsync(b)).Offers);
+        Assert.Equal((sent.ReplayId, a.Me.Code), (offer.Id, offer.From.Code));
+        Assert.Equal(file, await ReplayMail.DownloadAsync(b, hub.Uri, offer.Id));
+        await ReplayMail.DropAsync(b, offer.Id);
+        Assert.Empty((await ReplayMail.WaitingAsync(b)).Offers);
+    }
+
+    [Fact]
+    public async Task ReplayMailRefusesAnOversizeFileAndANeverUploadedOne()
+    {
+        await using var hub = HubStandin.Start(0, Relay);
+        await using OnlineClient a = await Connect(hub, 1), b = await Connect(hub, 2);
+        var e = await Assert.ThrowsAsync<OnlineException>(() =>
+            ReplayMail.SendAsync(a, hub.Uri, new byte[ReplayMailRules.MaxBytes + 1], [b.Me.Code], "t", "", "", 0, 0));
+        Assert.Equal("too_big", e.Code);
+        // asked for but never uploaded: the fetch gets no ticket and the server has no file to send
+        ReplaySendMsg sent = await a.RequestAsync<ReplaySendMsg>(new ReplaySendReq { To = [b.Me.Code], Bytes = 4 });
+        e = await Assert.ThrowsAsync<OnlineException>(() => ReplayMail.DownloadAsync(b, hub.Uri, sent.ReplayId));
+        Assert.Equal("download_failed", e.Code);
     }
 }
