@@ -85,7 +85,7 @@ public enum Terrain
 
 public enum MatchState
 {
-    WaitingToStart, InProgress,
+    WaitingToStart, InProgress, GameOver,
 }
 
 public enum TransitionState

@@ -1,0 +1,63 @@
+// Plain stand-in for the game engine this program runs on (not here, not rebuilt): only the members this program
+// calls. The scene keeps its entity list and runs one frame as each entity's Process, the game state's step and the
+// frame hooks; it draws nothing and plays no sound.
+using MphRead.Entities;
+
+namespace MphRead;
+
+public class Scene
+{
+    public static Action<Scene>? HostCosmeticFrame;
+
+    private readonly List<EntityBase> _entities = new();
+    private int _nextId;
+
+    public int RoomId { get; private set; } = -1;
+    public long FrameCount { get; private set; }
+    public float FrameTime { get; } = 1 / 60f;
+    public float ElapsedTime { get; private set; }
+    public IReadOnlyList<EntityBase> Entities => _entities;
+
+    /// <summary>Loads a room: its entities are the players, then what the extra-entities hook adds.</summary>
+    public void LoadRoom(RoomMetadata room, IEnumerable<EntityBase> entities)
+    {
+        RoomId = room.Id;
+        IReadOnlyList<EntityBase> all = entities.ToList();
+        if (SceneSetup.HostExtraEntities != null)
+            all = SceneSetup.HostExtraEntities(this, room.Id, all);
+        foreach (EntityBase entity in all)
+            AddEntity(entity);
+    }
+
+    public void AddEntity(EntityBase entity)
+    {
+        if (entity.Id < 0)
+            entity.Id = _nextId++;
+        _entities.Add(entity);
+        entity.Initialize(this);
+    }
+
+    public void RemoveEntity(EntityBase entity) => _entities.Remove(entity);
+
+    public bool TryGetEntity(int id, out EntityBase? entity)
+    {
+        entity = _entities.Find(e => e.Id == id);
+        return entity != null;
+    }
+
+    public IEnumerable<PlayerEntity> GetPlayerEntities() => _entities.OfType<PlayerEntity>();
+
+    /// <summary>One frame: every entity, then the game state, then the frame hooks.</summary>
+    public void ProcessFrame()
+    {
+        foreach (EntityBase entity in _entities.ToList())
+        {
+            if (!entity.Process())
+                RemoveEntity(entity);
+        }
+        GameState.UpdateState(doStep: true, this);
+        HostCosmeticFrame?.Invoke(this);
+        FrameCount++;
+        ElapsedTime += FrameTime;
+    }
+}
