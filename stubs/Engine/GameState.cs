@@ -6,7 +6,7 @@ using MphRead.Entities;
 
 namespace MphRead;
 
-public static class GameState
+public static partial class GameState
 {
     private const int Seats = PlayerEntity.MaxPlayers;
 

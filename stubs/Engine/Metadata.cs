@@ -3,7 +3,7 @@
 // program's menus list (named ARENA<id>), and the rooms the program adds.
 namespace MphRead;
 
-public class RoomMetadata
+public partial class RoomMetadata
 {
     public RoomMetadata(int id, string name, string inGameName, bool multiplayer)
         => (Id, Name, InGameName, Multiplayer) = (id, name, inGameName, multiplayer);
@@ -16,7 +16,7 @@ public class RoomMetadata
     public int BattleTimeLimit { get; init; } = 18000;
 }
 
-public static class Metadata
+public static partial class Metadata
 {
     private static readonly int[] ArenaIds = [29, .. Enumerable.Range(93, 27)];
 

@@ -5,7 +5,7 @@ using MphRead.Entities;
 
 namespace MphRead;
 
-public class Scene
+public partial class Scene
 {
     public static Action<Scene>? HostCosmeticFrame;
 

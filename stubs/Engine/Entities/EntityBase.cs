@@ -4,7 +4,7 @@ using OpenTK.Mathematics;
 
 namespace MphRead.Entities;
 
-public abstract class EntityBase
+public abstract partial class EntityBase
 {
     protected Scene _scene = null!;
 

@@ -2,7 +2,7 @@
 // calls. Players are made per seat when a match starts; their movement and shots are not simulated.
 namespace MphRead.Entities;
 
-public class PlayerEntity : EntityBase
+public partial class PlayerEntity : EntityBase
 {
     public const int MaxPlayers = 8;
 
