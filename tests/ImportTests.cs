@@ -7,6 +7,7 @@ using MphRecomp.Assets;
 using MphRecomp.Import;
 using MphRecomp.Import.Beyond;
 using MphRecomp.Import.Brawl;
+using MphRecomp.Import.Disc;
 using MphRecomp.Import.Hd;
 using MphRecomp.Import.Retro;
 using MphRecomp.Import.Retro3;
@@ -971,5 +972,290 @@ public class SwitchImportTests
         "PFS0"u8.CopyTo(head);
         U32(head, 4, (uint)files.Count); U32(head, 8, (uint)names.Length);
         return [.. head, .. table.ToArray(), .. names.ToArray(), .. data.ToArray()];
+    }
+}
+
+public class DiscImportTests
+{
+    // Disc images: a GameCube disc or a Wii partition's data built with its FST, a Wii disc encrypted under the
+    // test's own random common key, and the same discs in the WBFS and WIA containers.
+    static readonly byte[] Song = RandomNumberGenerator.GetBytes(0x9000);
+    static readonly byte[] Banner = Encoding.ASCII.GetBytes("BNR1 banner");
+    static readonly (string, byte[])[] Files = [("opening.bnr", Banner), ("Audio/song.dsp", Song)];
+
+    static void U32(byte[] b, long o, long v) => BinaryPrimitives.WriteUInt32BigEndian(b.AsSpan((int)o), (uint)v);
+
+    // The header (id, title, magic, the FST's place in words of 1 << shift), the FST at 0x440, the files from 0x2000.
+    internal static byte[] Volume(string id, int magicAt, uint magic, int shift, params (string Path, byte[] Data)[] files)
+    {
+        long at = 0x2000;
+        var placed = new List<(string Path, long At, byte[] Data)>();
+        foreach (var (path, data) in files) { placed.Add((path, at, data)); at += (data.Length + 31) & ~31; }
+        var rows = new List<(bool Dir, string Name, long A, long B)> { (true, "", 0, 0) };
+        foreach (var g in placed.GroupBy(f => f.Path.Contains('/') ? f.Path[..f.Path.IndexOf('/')] : ""))
+        {
+            int dir = rows.Count;
+            if (g.Key != "") rows.Add((true, g.Key, 0, 0));
+            rows.AddRange(g.Select(f => (false, f.Path[(f.Path.IndexOf('/') + 1)..], f.At >> shift, (long)f.Data.Length)));
+            if (g.Key != "") rows[dir] = (true, g.Key, 0, rows.Count);
+        }
+        rows[0] = (true, "", 0, rows.Count);
+        var fst = new Bin();
+        var names = new List<byte>();
+        foreach (var (isDir, name, a, b) in rows)
+        {
+            fst.U8(isDir ? 1 : 0).U8(names.Count >> 16).U16(names.Count & 0xFFFF).U32((uint)a).U32((uint)b);
+            names.AddRange(Encoding.ASCII.GetBytes(name + "\0"));
+        }
+        fst.B.AddRange(names);
+        fst.Align(4);
+        var image = new byte[at];
+        Encoding.ASCII.GetBytes(id).CopyTo(image, 0);
+        Encoding.ASCII.GetBytes("TEST GAME").CopyTo(image, 0x20);
+        U32(image, magicAt, magic);
+        U32(image, 0x424, 0x440 >> shift);
+        U32(image, 0x428, fst.B.Count >> shift);
+        fst.B.CopyTo(image, 0x440);
+        foreach (var (_, fileAt, data) in placed) data.CopyTo(image, fileAt);
+        return image;
+    }
+
+    static byte[] GameCube() => Volume("GTSE01", 0x1C, 0xC2339F3D, 0, Files);
+
+    static byte[] Aes(byte[] key, byte[] iv, byte[] data)
+    {
+        using var aes = System.Security.Cryptography.Aes.Create();
+        aes.Key = key;
+        return aes.EncryptCbc(data, iv, PaddingMode.None);
+    }
+
+    // A Wii disc: its partition table at 0x40000, the game partition at 0x50000 (ticket, header) with its data from
+    // 0x70000 in 0x8000-byte clusters: 0x400 bytes of (random) hashes whose bytes 0x3D0.. are the IV of the 0x7C00
+    // bytes of data after them.
+    static byte[] Wii(byte[] common)
+    {
+        byte[] plain = Volume("RTSE01", 0x18, 0x5D1C9EA3, 2, Files);
+        Array.Resize(ref plain, (plain.Length + 0x7BFF) / 0x7C00 * 0x7C00);
+        int clusters = plain.Length / 0x7C00;
+        var disc = new byte[0x70000 + clusters * 0x8000];
+        "RTSE01"u8.CopyTo(disc);
+        U32(disc, 0x18, 0x5D1C9EA3);
+        U32(disc, 0x40000, 1); U32(disc, 0x40004, 0x40020 >> 2);
+        U32(disc, 0x40020, 0x50000 >> 2); U32(disc, 0x40024, 0);
+        byte[] titleKey = RandomNumberGenerator.GetBytes(16), titleId = RandomNumberGenerator.GetBytes(8);
+        titleId.CopyTo(disc, 0x50000 + 0x1DC);
+        Aes(common, [.. titleId, .. new byte[8]], titleKey).CopyTo(disc, 0x50000 + 0x1BF);
+        U32(disc, 0x50000 + 0x2B8, 0x20000 >> 2); U32(disc, 0x50000 + 0x2BC, clusters * 0x8000 >> 2);
+        for (int c = 0; c < clusters; c++)
+        {
+            byte[] hashes = RandomNumberGenerator.GetBytes(0x400);
+            hashes.CopyTo(disc, 0x70000 + c * 0x8000);
+            Aes(titleKey, hashes[0x3D0..0x3E0], plain[(c * 0x7C00)..((c + 1) * 0x7C00)]).CopyTo(disc, 0x70000 + c * 0x8000 + 0x400);
+        }
+        return disc;
+    }
+
+    // The user's key file, as text, read back as ImportGames stores and loads it.
+    static WiiCommonKeys KeyFile(byte[] common)
+    {
+        string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "common-key.txt");
+        File.WriteAllText(path, Convert.ToHexStringLower(common) + "\n");
+        return WiiCommonKeys.FromBytes(WiiCommonKeys.ParseKeyFile(File.ReadAllBytes(path)));
+    }
+
+    static void ReadsTheFiles(IFileSource disc, string id)
+    {
+        Assert.Equal(id, disc.GameId);
+        Assert.Equal("TEST GAME", disc.Title);
+        Assert.Equal(["opening.bnr", "Audio/song.dsp"], disc.Paths);
+        Assert.Equal(Banner, disc.ReadFile("opening.bnr"));
+        Assert.Equal(Song.Length, disc.Length("audio/SONG.dsp"));
+        using var s = disc.OpenRead("Audio/song.dsp");
+        s.Position = 0x7000;
+        var part = new byte[0x1000];
+        s.ReadExactly(part);
+        Assert.Equal(Song[0x7000..0x8000], part);
+        Assert.Throws<FileNotFoundException>(() => disc.ReadFile("Audio/none.dsp"));
+    }
+
+    [Fact]
+    public void GameCubeDiscGivesTheFilesOfItsFileTable()
+    {
+        using var disc = DiscImage.Open(new MemoryStream(GameCube()), null, false);
+        ReadsTheFiles(disc, "GTSE01");
+    }
+
+    [Fact]
+    public void WiiPartitionIsDecryptedWithTheUsersCommonKey()
+    {
+        byte[] common = RandomNumberGenerator.GetBytes(16);
+        using var disc = DiscImage.Open(new MemoryStream(Wii(common)), KeyFile(common), false);
+        ReadsTheFiles(disc, "RTSE01");
+    }
+
+    [Fact]
+    public void WiiDiscWithoutItsKeyAsksForIt()
+    {
+        byte[] common = RandomNumberGenerator.GetBytes(16);
+        Assert.Throws<WiiKeyRequiredException>(() => DiscImage.Open(new MemoryStream(Wii(common)), null, false));
+        Assert.Throws<WiiKeyRequiredException>(() => DiscImage.Open(new MemoryStream(Wii(common)), KeyFile(RandomNumberGenerator.GetBytes(16)), false));
+    }
+
+    [Fact]
+    public void ImageOfNoDiscIsRefused() =>
+        Assert.Throws<InvalidDataException>(() => DiscImage.Open(new MemoryStream(new byte[0x1000]), null, false));
+
+    [Fact]
+    public void WbfsDiscIsReadThroughItsSectorTable()
+    {
+        // 0x8000-byte WBFS sectors: the disc info (a header copy, then the table) from 0x200, the disc's sectors
+        // stored backwards from sector 20.
+        byte[] plain = GameCube();
+        int sectors = (plain.Length + 0x7FFF) / 0x8000;
+        var wbfs = new byte[(20 + sectors) * 0x8000];
+        "WBFS"u8.CopyTo(wbfs);
+        wbfs[8] = 9; wbfs[9] = 15; wbfs[12] = 1;
+        for (int i = 0; i < sectors; i++)
+        {
+            int at = 20 + sectors - 1 - i;
+            BinaryPrimitives.WriteUInt16BigEndian(wbfs.AsSpan(0x300 + i * 2), (ushort)at);
+            plain.AsSpan(i * 0x8000, Math.Min(0x8000, plain.Length - i * 0x8000)).CopyTo(wbfs.AsSpan(at * 0x8000));
+        }
+        using var disc = DiscImage.Open(new MemoryStream(wbfs), null, false);
+        ReadsTheFiles(disc, "GTSE01");
+    }
+
+    // A WIA (or RVZ) file of a GameCube disc: one raw data entry from 0x80, in groups of 0x8000 stored as they are.
+    static byte[] Wia(string magic, int compression)
+    {
+        byte[] plain = GameCube();
+        int groups = (plain.Length + 0x7FFF) / 0x8000;
+        var h = new Bin();
+        h.Tag(magic).U32(0x01000000).U32(0x01000000).U32(0xDC).Zero(20).U64((ulong)plain.Length).U64(0).Zero(20);
+        h.U32(1).U32((uint)compression).I32(0).U32(0x8000);
+        h.B.AddRange(plain[..0x80]);
+        h.U32(0).U32(48).U64(0).Zero(20);
+        h.U32(1).U64(0x48 + 0xDC).U32(24);
+        h.U32((uint)groups).U64(0x48 + 0xDC + 24).U32((uint)groups * 8).U8(0).Zero(7);
+        h.U64(0x80).U64((ulong)plain.Length - 0x80).U32(0).U32((uint)groups);
+        int data = h.Pos + groups * 8;
+        for (int g = 0; g < groups; g++) h.U32((uint)(data + g * 0x8000) / 4).U32((uint)Math.Min(0x8000, plain.Length - g * 0x8000));
+        h.B.AddRange(plain);
+        return h.B.ToArray();
+    }
+
+    [Fact]
+    public void UncompressedWiaGivesTheDiscsFiles()
+    {
+        using var disc = DiscImage.Open(new MemoryStream(Wia("WIA\x01", 0)), null, false);
+        ReadsTheFiles(disc, "GTSE01");
+    }
+
+    [Fact]
+    public void RvzCompressedWithACodecTheBclLacksIsRefused()
+    {
+        var e = Assert.Throws<NotSupportedException>(() => DiscImage.Open(new MemoryStream(Wia("RVZ\x01", 5)), null, false));
+        Assert.Contains("Zstandard", e.Message);
+    }
+}
+
+public class ImportServiceTests
+{
+    // An import kind of the test's own: it copies the files its recipe names into the item's folder.
+    sealed class CopyKind : IImportKind
+    {
+        public string Kind => "copy";
+
+        public IEnumerable<(string Name, string Sha1)> Sources(ImportRecipe recipe) =>
+            recipe.Root.GetProperty("files").EnumerateArray().Select(f => (f.GetProperty("name").GetString(), f.GetProperty("sha1").GetString()));
+
+        public void Run(ImportContext ctx, ImportRecipe recipe, string outDir, Action<float, string> progress, CancellationToken ct)
+        {
+            foreach (var (name, _) in Sources(recipe)) File.WriteAllBytes(Path.Combine(outDir, Path.GetFileName(name)), ctx.File(name));
+        }
+    }
+
+    static readonly byte[] Song = RandomNumberGenerator.GetBytes(0x9000);
+
+    static string Sha1(byte[] b) => Convert.ToHexStringLower(SHA1.HashData(b));
+
+    static ImportRecipe Recipe(string name, string sha1, string extra = "") => new(JsonDocument.Parse(
+        $$"""{"kind": "copy", "name": "{{name}}", "game": "mp1", "files": [{"name": "Audio/song.dsp", "sha1": "{{sha1}}"}]{{extra}}}""").RootElement);
+
+    static ImportService Service(string root, params ImportRecipe[] recipes) => new(root, new RecipeStore(recipes), [new CopyKind()]);
+
+    static Stream Disc() => new MemoryStream(DiscImportTests.Volume("GTSE01", 0x1C, 0xC2339F3D, 0, ("Audio/song.dsp", Song)));
+
+    static ImportItemInfo Item(ImportService service, string id) => service.Games.Single(g => g.Id == "mp1").Items.Single(i => i.Id == id);
+
+    [Fact]
+    public void ImportWritesTheItemUnderTheRootAndRecordsIt()
+    {
+        string root = Directory.CreateTempSubdirectory().FullName;
+        var report = Service(root, Recipe("Song", Sha1(Song))).Import("mp1", Disc(), null, CancellationToken.None, null);
+        Assert.Equal("GTSE01", report.DiscId);
+        Assert.Equal(ItemImportStatus.Complete, Assert.Single(report.Items).Status);
+        Assert.Null(report.KeepError);
+        Assert.Equal(Song, File.ReadAllBytes(Path.Combine(root, "copy", "Song", "song.dsp")));
+        Assert.True(ImportedContent.Usable(root, "copy", "Song"));
+        Assert.Equal(ItemImportStatus.Complete, Item(Service(root, Recipe("Song", Sha1(Song))), "copy/Song").Status);
+    }
+
+    [Fact]
+    public void OtherFilesOrAnotherGamesDiscAreAHashMismatch()
+    {
+        string root = Directory.CreateTempSubdirectory().FullName;
+        var report = Service(root, Recipe("Other", Sha1([1, 2, 3])), Recipe("Trilogy", "", """, "discId": "R3ME01" """))
+            .Import("mp1", Disc(), null, CancellationToken.None, null);
+        Assert.All(report.Items, i => Assert.Equal(ItemImportStatus.HashMismatch, i.Status));
+        Assert.Contains("isn't made from GTSE01", report.Items[1].Message);
+        Assert.False(Directory.Exists(Path.Combine(root, "copy", "Other")));
+        Assert.False(ImportedContent.Usable(root, "copy", "Other"));
+    }
+
+    [Fact]
+    public void ChangedRecipeMakesItsItemStaleAndAnAddedOneNew()
+    {
+        string root = Directory.CreateTempSubdirectory().FullName;
+        Service(root, Recipe("Song", Sha1(Song))).Import("mp1", Disc(), null, CancellationToken.None, null);
+        var later = Service(root, Recipe("Song", Sha1(Song), """, "gain": 2"""), Recipe("Added", Sha1(Song)));
+        Assert.Equal(ItemImportStatus.Stale, Item(later, "copy/Song").Status);
+        Assert.True(Item(later, "copy/Added").New);
+    }
+
+    [Fact]
+    public void KeptCopiesImportWithoutTheDiscUntilDeleted()
+    {
+        string root = Directory.CreateTempSubdirectory().FullName;
+        var service = Service(root, Recipe("Song", Sha1(Song)));
+        service.KeepSources = true;
+        Assert.Equal("", service.Import("mp1", Disc(), null, CancellationToken.None, null).KeepError);
+        Assert.Equal(Song.Length, service.KeptBytes("mp1"));
+        Assert.Empty(service.KeptLacks("mp1"));
+        Assert.Equal(ItemImportStatus.Complete, service.Import("mp1", "", null, CancellationToken.None, null).Items[0].Status);
+        service.DeleteKept("mp1");
+        var item = service.Import("mp1", "", null, CancellationToken.None, null).Items[0];
+        Assert.Equal(ItemImportStatus.Failed, item.Status);
+        Assert.StartsWith("needs the disc again", item.Message);
+    }
+
+    [Fact]
+    public void RemovedItemLosesItsFilesAndGoesBackToImport()
+    {
+        string root = Directory.CreateTempSubdirectory().FullName;
+        var service = Service(root, Recipe("Song", Sha1(Song)));
+        service.Import("mp1", Disc(), null, CancellationToken.None, null);
+        service.Remove("mp1", ["copy/Song"], "cleared");
+        Assert.False(Directory.Exists(Path.Combine(root, "copy", "Song")));
+        Assert.Equal(ItemImportStatus.Missing, Item(service, "copy/Song").Status);
+        Assert.False(ImportedContent.Usable(root, "copy", "Song"));
+    }
+
+    [Fact]
+    public void PyJsonWritesAsPythonsJsonDumps()
+    {
+        var o = new PyJson.Obj { { "a", 1 }, { "b", new List<object> { 1.0, 0.1f, 1e-05, 1e16, 12345.678, "\u00e9\n" } }, { "c", new PyJson.Obj() }, { "d", true }, { "e", null } };
+        Assert.Equal("{\r\n \"a\": 1,\r\n \"b\": [\r\n  1.0,\r\n  0.10000000149011612,\r\n  1e-05,\r\n  1e+16,\r\n  12345.678,\r\n  \"\\u00e9\\n\"\r\n ],\r\n" +
+            " \"c\": {},\r\n \"d\": true,\r\n \"e\": null\r\n}", PyJson.Dump(o, 1, "\r\n"));
     }
 }

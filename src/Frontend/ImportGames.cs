@@ -1067,6 +1067,32 @@ public sealed partial class ImportGames(string root)
         });
     }
     static bool Takes(ImportItemInfo item) => NeedsUpdate(item);
+    /// <summary>
+    /// The series' next import: the first game left with items to update, from its copies once when they hold
+    /// some of them, then from its disc (picked again when gone). Out of games, the series ends.
+    /// </summary>
+    void NextUpdate()
+    {
+        while (_updates.Count > 0)
+        {
+            var id = _updates[0];
+            var items = Game(id)?.Items.Where(Takes).ToList() ?? [];
+            if (items.Count == 0) { _updates.RemoveAt(0); continue; }
+            var fromCopies = items.Where(i => !NeedsDisc(i)).Select(i => i.Id).ToArray();
+            if (fromCopies.Length > 0 && KeptFor(id) && _keptTried.Add(id)) Run([id], null, fromCopies, id);
+            else
+            {
+                var src = Source(id);
+                if (src == null || DiscGone(src)) { PickDisc(id, NextUpdate); return; }
+                _updates.RemoveAt(0);
+                Run([id], src, items.Select(i => i.Id).ToArray(), id);
+            }
+            // Run may refuse before it starts, and has said why: the series ends there.
+            if (_task == null) EndUpdates("");
+            return;
+        }
+        EndUpdates(null);
+    }
     void EndUpdates(string last)
     {
         if (!_updating) return;

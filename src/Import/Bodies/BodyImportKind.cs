@@ -6,7 +6,7 @@ public sealed class BodyImportKind : IImportKind
 {
     public string Kind => "bodies";
 
-    public IEnumerable<(string Name, string? Sha)> Sources(ImportRecipe recipe)
+    public IEnumerable<(string Name, string? Sha1)> Sources(ImportRecipe recipe)
     {
         var h = HdRecipe.From(recipe);
         // The mp4 edition lists no sources, so its archives get no up-front presence or hash

@@ -98,12 +98,12 @@ public sealed class BrawlFxLibrary
                 string name = stem[..dot];
                 string encoding = stem[(dot + 1)..];
                 textures[name] = new BrawlFxTexture(name, 0, 0, null, png,
-                    AlphaFromRgb: encoding is "I4" or "I8");
+                    IntensityAlpha: encoding is "I4" or "I8");
             }
         return new BrawlFxLibrary(effects, list, models, textures);
 
         void Put(Brawl.BrawlTexture t)
             => textures[t.Name] = new BrawlFxTexture(
-                t.Name, t.Width, t.Height, t.Rgba, null, AlphaFromRgb: t.Format is 0 or 1);
+                t.Name, t.Width, t.Height, t.Rgba, null, IntensityAlpha: t.Format is 0 or 1);
     }
 }

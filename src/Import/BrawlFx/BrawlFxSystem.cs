@@ -509,7 +509,7 @@ namespace MphRecomp.Import.BrawlFx
                 pt.LastWorld = centre;
 
                 // Destination factor 1 (One) is drawn additive.
-                var draw = DrawFor(draws, tex, additive: part.DstFactor == 1);
+                var draw = DrawFor(draws, tex, additive: em.DstFactor == 1);
 
                 var t_ = new Vector4(primary, alpha);
                 var s_ = secondary;

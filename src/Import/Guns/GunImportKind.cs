@@ -58,7 +58,7 @@ public sealed class GunImportKind : IImportKind
 {
     public string Kind => "guns";
 
-    public IEnumerable<(string pak, string sha1)> Sources(ImportRecipe recipe)
+    public IEnumerable<(string Name, string Sha1)> Sources(ImportRecipe recipe)
     {
         // MP4 guns list no pak hashes here, because their paks are checked by name in Run instead.
         if (Gun4Recipe.Applies(recipe))

@@ -1,0 +1,12 @@
+namespace MphRecomp.Frontend;
+
+// What the platform picker is asked for: a game's disc or game file, a folder of its files, the user's keys, or a
+// DS save file.
+public enum ImportPickKind
+{
+    Disc,
+    Folder,
+    WiiKey,
+    SwitchKeys,
+    DsSave,
+}
