@@ -87,7 +87,7 @@ public class CampaignTests
         input = new CampaignInput { Move = new System.Numerics.Vector2(0.1f, 0), MoveDir = 5, MovePush = 3 };
         StickCurve.Apply(ref input);
         Assert.Equal(((byte)0, (byte)0), (input.MovePush, input.MoveDir));
-        var player = new PlayerEntity();
+        var player = PlayerEntity.Players[0];
         StickCurve.ToPlayer(player, 8, 1);
         Assert.Equal((0.5f, true, 1f, 0f), (player.HostMovePush, player.HostMoveAnalog, player.HostMoveRight, player.HostMoveForward));
         StickCurve.ToPlayer(player, 0, 0);
