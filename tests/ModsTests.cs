@@ -1,6 +1,11 @@
+using System.Text;
 using System.Text.Json;
 using MphRead;
+using MphRecomp.Campaign;
+using MphRecomp.Config;
 using MphRecomp.Mods;
+using MphRecomp.Multiplayer;
+using MphRecomp.Save;
 using Xunit;
 
 namespace MphRecomp.Tests;
@@ -111,5 +116,168 @@ public class ModsTests
         var m = Manifest("""{ "Id": "ctf", "Kind": "gameplay", "Modes": [ { "Id": "hunt", "Base": "Adventure" } ] }""");
         Assert.Null(m.Modes[0].BaseMode);
         Assert.StartsWith("mode 'hunt': unknown Base 'Adventure'", m.Validate());
+    }
+
+    // --- mods folder, loading and the match ---
+
+    /// <summary>Writes mods/&lt;folder&gt;/mod.json and main.lua, plus any other files of the mod.</summary>
+    private static void WriteMod(string mods, string folder, string manifest, string lua, params (string Path, string Text)[] files)
+    {
+        string dir = Path.Combine(mods, folder);
+        foreach ((string path, string text) in files.Append(("mod.json", manifest)).Append(("main.lua", lua)))
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(dir, path))!);
+            File.WriteAllText(Path.Combine(dir, path), text);
+        }
+    }
+
+    /// <summary>The mods folder read with the settings' order and turned-off mods, as LiveMods.Discover does.</summary>
+    private static ModManager Discover(string mods, RecompSettings settings)
+    {
+        var manager = new ModManager();
+        manager.Discover(mods);
+        manager.SetOrder(settings.ModOrder);
+        foreach (string id in settings.DisabledMods) manager.SetEnabled(id, false);
+        return manager;
+    }
+
+    [Fact]
+    public void ModsFolderIsDiscoveredOrderedAndLoaded()
+    {
+        string mods = Directory.CreateTempSubdirectory().FullName;
+        WriteMod(mods, "alpha", """{ "Id": "alpha" }""", "mod.log('a ' .. require('lib.names').first)", ("lib/names.lua", "return { first = 'x' }"));
+        WriteMod(mods, "beta", """{ "Id": "beta" }""", "mod.log('b')");
+        WriteMod(mods, "gamma", """{ "Id": "gamma" }""", "mod.log('c')");
+        Directory.CreateDirectory(Path.Combine(mods, "not-a-mod"));
+        List<ModEntry> resolved = Discover(mods, new RecompSettings { ModOrder = ["beta"], DisabledMods = ["gamma"] }).Resolve();
+        var log = new List<string>();
+        var host = new ModHost((id, text) => log.Add(id + ": " + text));
+        foreach (ModEntry entry in resolved) host.LoadFromSource(entry.Manifest, entry.ReadSource(), readFile: entry.ReadFile);
+        Assert.Equal(["beta", "alpha"], host.Mods.Select(m => m.Manifest.Id));
+        Assert.All(host.Mods, m => Assert.True(m.Enabled));
+        Assert.Equal(["beta: b", "alpha: a x"], log);
+    }
+
+    [Fact]
+    public void ModWithABadManifestIsReportedAndSkipped()
+    {
+        string mods = Directory.CreateTempSubdirectory().FullName;
+        WriteMod(mods, "good", """{ "Id": "good" }""", "");
+        WriteMod(mods, "broken", "{ not json", "");
+        WriteMod(mods, "odd", """{ "Id": "odd", "Kind": "sound" }""", "");
+        WriteMod(mods, "twin", """{ "Id": "good" }""", "");
+        ModManager manager = Discover(mods, new RecompSettings());
+        Assert.Equal(["good"], manager.Resolve().Select(e => e.Manifest.Id));
+        Assert.Equal(3, manager.Available.Count);   // the twin's id is taken
+        Assert.Collection(manager.Problems,
+            p => Assert.Equal(("good", "another folder has the same Id (twin left out)"), p),
+            p => Assert.StartsWith("broken: bad mod.json: ", p.Id + ": " + p.Text),
+            p => Assert.Equal(("odd", "unknown Kind 'sound' (cosmetic or gameplay)"), p));
+    }
+
+    [Fact]
+    public void ModsWithoutTheirRequirementsOrInConflictDoNotLoad()
+    {
+        string mods = Directory.CreateTempSubdirectory().FullName;
+        WriteMod(mods, "base", """{ "Id": "base", "Version": "1.4" }""", "");
+        WriteMod(mods, "needy", """{ "Id": "needy", "Requires": ["base>=2.0"] }""", "");
+        WriteMod(mods, "chained", """{ "Id": "chained", "Requires": ["needy"] }""", "");   // drops once needy has
+        WriteMod(mods, "rival", """{ "Id": "rival", "Conflicts": ["base<2"] }""", "");
+        WriteMod(mods, "lonely", """{ "Id": "lonely", "Requires": ["gone"] }""", "");
+        ModManager manager = Discover(mods, new RecompSettings());
+        Assert.Equal(["base"], manager.Resolve().Select(e => e.Manifest.Id));
+        Assert.Equal([("lonely", "needs the mod gone"), ("needy", "needs base >=2.0 (installed 1.4)"),
+            ("rival", "conflicts with base 1.4"), ("chained", "needs the mod needy")], manager.Problems);
+    }
+
+    [Fact]
+    public void RunawayLuaLoopIsStoppedByTheInstructionLimit()
+    {
+        var host = new ModHost();
+        ModInstance spin = host.LoadFromSource(new ModManifest { Id = "spin" }, "mod.on('tick', function() while true do end end)");
+        ModInstance calm = host.LoadFromSource(new ModManifest { Id = "calm" }, "n = 0 mod.on('tick', function() n = n + 1 end)");
+        host.Fire("tick");
+        Assert.False(spin.Enabled);
+        Assert.Equal($"hook 'tick' ran too long (over {host.HookInstructionLimit} steps)", spin.Error);
+        Assert.True(calm.Enabled);
+        Assert.Equal(1, calm.Script.Globals.Get("n").Number);
+        ModInstance hang = host.LoadFromSource(new ModManifest { Id = "hang" }, "while true do end");
+        Assert.Equal($"script ran too long while loading (over {host.LoadInstructionLimit} steps)", hang.Error);
+    }
+
+    [Fact]
+    public void GameplayCallFromACosmeticModTurnsItOff()
+    {
+        var host = new ModHost { Game = LiveGame.Instance };
+        ModInstance sly = host.LoadFromSource(new ModManifest { Id = "sly" }, "mod.on('tick', function() score.set(0, 99) end)");
+        host.Fire("tick");
+        Assert.False(sly.Enabled);
+        Assert.Equal("score.set needs \"Kind\": \"gameplay\" in mod.json", sly.Error);
+        ModInstance bad = host.LoadFromSource(new ModManifest { Id = "bad" }, "mod.on('tick', function(");
+        Assert.False(bad.Enabled);
+        Assert.StartsWith("bad:", bad.Error);   // the chunk is named by the mod's id
+    }
+
+    [Fact]
+    public void ModHookChangesTheScoreInAMatch()
+    {
+        var host = new ModHost { Game = LiveGame.Instance };
+        host.LoadFromSource(new ModManifest { Id = "tally", Kind = "gameplay" },
+            "mode.setup(function() match.set_point_goal(30) end) mode.tick(function() score.add(1, 2) mode.vanilla() end)");
+        GameState.HostModeTick = scene => LiveGame.ModeTick(scene, host);
+        try
+        {
+            MatchSettings settings = MatchSettings.Quick(GameMode.Battle, "ARENA93", Hunter.Samus);
+            settings.Players.Add(new MatchPlayer { Hunter = Hunter.Noxus, Bot = true });
+            using CampaignHost match = CampaignHost.StartMatch(settings, false, 256, 192);
+            host.Fire(ModHost.ModeSetupEvent);
+            while (!match.Ended) match.Step(new CampaignInput());
+            Assert.Equal((15, 0, 30), (match.Frame, GameState.Points[0], GameState.Points[1]));
+        }
+        finally
+        {
+            GameState.HostModeTick = null;
+        }
+    }
+
+    [Fact]
+    public void ModDataIsSavedAndReadBackByTheNextRun()
+    {
+        string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "mod_data.json");
+        var first = new ModHost();
+        ModInstance m = first.LoadFromSource(new ModManifest { Id = "keep" }, "mod.save('best', { 3, 'x' })");
+        Assert.True(m.Dirty);
+        var save = new SaveData();
+        first.SaveDataTo(save);
+        SaveManager.Save(save, path);
+        var next = new ModHost();
+        next.LoadFromSource(new ModManifest { Id = "keep" }, "best = mod.load('best') missing = mod.load('none', 7)", SaveManager.Load(path));
+        MoonSharp.Interpreter.Table best = next.Get("keep")!.Script.Globals.Get("best").Table;
+        Assert.Equal((3.0, "x", 7.0), (best.Get(1).Number, best.Get(2).String, next.Get("keep")!.Script.Globals.Get("missing").Number));
+    }
+
+    [Fact]
+    public void CosmeticFileReplacementIsReadThroughTheEngine()
+    {
+        string game = Directory.CreateTempSubdirectory().FullName, mods = Directory.CreateTempSubdirectory().FullName;
+        Directory.CreateDirectory(Path.Combine(game, "models"));
+        File.WriteAllText(Path.Combine(game, "models", "Samus.bin"), "game model");
+        WriteMod(mods, "look", """{ "Id": "look" }""", "", ("files/stringTables/Hud.bin", "mod text"), ("files/models/Samus.bin", "mod model"));
+        var notes = new List<string>();
+        Paths.FileSystem = game;
+        try
+        {
+            ModContent.MountCosmetic(Discover(mods, new RecompSettings()).Resolve(), (id, text) => notes.Add(id + ": " + text));
+            Assert.Equal("mod text", Encoding.UTF8.GetString(Read.ReadFile("stringTables/Hud.bin")));
+            Assert.Equal("game model", Encoding.UTF8.GetString(Read.ReadFile("models/Samus.bin")));   // only text and HUD pictures
+            Assert.StartsWith("look: 1 file(s) under files/ skipped (e.g. models/samus.bin)", Assert.Single(notes));
+            Assert.Equal("look", ModContent.SourceMod("StringTables\\HUD.bin"));
+        }
+        finally
+        {
+            ModContent.Clear();
+            Paths.FileSystem = "";
+        }
+        Assert.Null(Read.HostReadFile);
     }
 }

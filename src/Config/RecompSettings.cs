@@ -171,6 +171,17 @@ public sealed class RecompSettings
     public bool SpeedrunTimer { get; set; }
     public bool SpeedrunSplits { get; set; }
 
+    /// <summary>A mod setting's stored value, or null when the player never set it (the mod's default).</summary>
+    public string? GetModSetting(string modId, string settingId)
+        => ModSettings.TryGetValue(modId, out Dictionary<string, string>? values) && values.TryGetValue(settingId, out string? value) ? value : null;
+
+    public void SetModSetting(string modId, string settingId, string value)
+    {
+        if (!ModSettings.TryGetValue(modId, out Dictionary<string, string>? values))
+            ModSettings[modId] = values = new();
+        values[settingId] = value;
+    }
+
     /// <summary>
     /// Reads recomp_settings.json at path, the file itself. A missing, unreadable or malformed file
     /// gives the defaults; keys it lacks keep their defaults.

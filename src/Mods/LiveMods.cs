@@ -175,7 +175,7 @@ public static class LiveMods
                 // Recorded mod ids must be unique: ToDictionary throws on a repeat.
                 Dictionary<string, IReadOnlyDictionary<string, string>> recordedSettings = recorded.Mods.ToDictionary(
                     m => m.Id,
-                    m => m.Settings, // keep the mode key: a recorded match with this mod reproduces its mode and its rules
+                    m => (IReadOnlyDictionary<string, string>)m.Settings, // keep the mode key: a recorded match with this mod reproduces its mode and its rules
                     StringComparer.Ordinal);
                 ReplayMod? modeEntry = recorded.Mods.FirstOrDefault(m => m.Settings.ContainsKey(ModeSettingKey));
                 if (modeEntry is not null)
@@ -629,7 +629,7 @@ public static class LiveMods
                     if (entry.FirstHunt)
                     {
                         FhEnemySpawnEntityData placed = EnemyPlacement.PlacedFhData(entry.Fh!, nextId++, pos,
-                            EnemyPlacement.FacingVector(add.Value), health: 1, speed: 1, drain: 1);
+                            EnemyPlacement.FacingVector(add.Value), total: 1, limit: 1, count: 1);
                         list.Add(new PlacedFhEnemySpawner(placed, scene));
                     }
                     else
@@ -703,7 +703,7 @@ public static class LiveMods
                 var pos = new Vector3(op.X, op.Y, op.Z);
                 var spawner = entry.FirstHunt
                     ? new PlacedFhEnemySpawner(EnemyPlacement.PlacedFhData(entry.Fh!, id, pos,
-                        EnemyPlacement.FacingVector(op.Facing), health: 1, speed: 1, drain: 1), scene)
+                        EnemyPlacement.FacingVector(op.Facing), total: 1, limit: 1, count: 1), scene)
                     : (EntityBase)new PlacedEnemySpawner(EnemyPlacement.PlacedData(entry.Mph!,
                         new PlacedEnemy { Id = op.Type, Pos = new[] { op.X, op.Y, op.Z }, Facing = op.Facing, Trigger = "entry" },
                         id, entry.Hunter), scene);

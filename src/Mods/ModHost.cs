@@ -538,7 +538,7 @@ public sealed class ModHost
             // The cap counts everything this mod still has queued since the last TakeMessageOps,
             // and it is separate from the entity-op cap.
             int mine = 0;
-            foreach ((ModInstance o, _) in _messageOps) if (ReferenceEquals(o, inst)) mine++;
+            foreach ((ModInstance o, MessageOp _) in _messageOps) if (ReferenceEquals(o, inst)) mine++;
             if (mine >= MaxMessagesPerFrame)
                 throw new ScriptRuntimeException($"msg.send: a mod can send at most {MaxMessagesPerFrame} messages a frame");
             _messageOps.Add((inst, new MessageOp(inst.Manifest.Id, m, from, to, p1, p2, delay)));

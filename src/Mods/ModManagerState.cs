@@ -1,9 +1,4 @@
-using MphRecomp.Assets.Modding;
-using MphRecomp.Common;
-using MphRecomp.Orconv.Runtime;
-using MphRecomp.Ui;
 using MphRead.Formats;
-using MphRecomp.Backends;
 using MphRecomp.Mods;
 using OpenTK.Mathematics;
 using System.Collections.Generic;

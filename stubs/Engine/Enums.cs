@@ -42,7 +42,7 @@ public enum ItemType
 public enum EntityType
 {
     PlayerSpawn, Effect, Door, ItemSpawn, OctolithFlag, FlagBase, Teleporter, NodeDefense, EnemyInstance, Player,
-    PlayerGround, BabySpider,
+    PlayerGround, BabySpider, EnemySpawn, FhEnemySpawn,
 }
 
 // One byte of EnemySpawnEntityData (EnemyPlacement copies it as a byte). LiveEntities.Removable counts 19-29,
