@@ -5,7 +5,7 @@ using OpenTK.Mathematics;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MphRecomp.Import.Retro.Mrea;
+using static MphRecomp.Import.Retro.Mrea;
 using MphRecomp.Multiplayer;
 
 namespace MphRecomp.Arenas

@@ -9,7 +9,7 @@ using MphRecomp.Config;
 using MphRecomp.Import;
 using MphRecomp.Import.Effects;
 using MphRecomp.Import.Retro;
-using MphRecomp.Import.Retro.Mrea;
+using static MphRecomp.Import.Retro.Mrea;
 using OpenTK.Mathematics;
 
 namespace MphRecomp.Arenas;

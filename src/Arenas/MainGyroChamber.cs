@@ -1,7 +1,7 @@
 using System.Buffers.Binary;
 using MphRecomp.Import;
 using MphRecomp.Import.Retro;
-using MphRecomp.Import.Retro.Mrea;
+using static MphRecomp.Import.Retro.Mrea;
 using OpenTK.Mathematics;
 
 namespace MphRecomp.Arenas;

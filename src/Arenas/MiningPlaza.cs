@@ -6,7 +6,7 @@ using OpenTK.Mathematics;
 
 using MphRecomp.Import;
 using MphRecomp.Import.Retro;
-using MphRecomp.Import.Retro.Mrea;
+using static MphRecomp.Import.Retro.Mrea;
 
 namespace MphRecomp.Arenas;
 
@@ -662,7 +662,7 @@ internal static class MiningPlaza
                 ? clip.AnimId : Ancs.Prims(clip).FirstOrDefault()?.AnimId ?? uint.MaxValue;
             if (!pak.Contains(take))
                 return Array.Empty<int>();
-            Anim anim = Anim.Load(pak.Get(take), true);
+            Import.Retro.Anim anim = Import.Retro.Anim.Load(pak.Get(take), true);
             // Example: a 1.25 s clip at 30 fps rounds 37.5 to 38 frames. A clip under 1/60 s still
             // gets one frame.
             int frames = Math.Max(1, (int)Math.Round(anim.Duration * (double)CrateFps));

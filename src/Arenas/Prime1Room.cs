@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using MphRecomp.Import;
 using MphRecomp.Import.Retro;
-using MphRecomp.Import.Retro.Scly1;
+using static MphRecomp.Import.Retro.Scly1;
 using OpenTK.Mathematics;
 
 namespace MphRecomp.Arenas;

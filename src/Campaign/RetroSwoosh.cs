@@ -1,6 +1,6 @@
 using MphRead;
 using MphRecomp.Import.Retro;
-using MphRecomp.Import.Retro.Part;
+using static MphRecomp.Import.Retro.Part;
 using OpenTK.Mathematics;
 using System.Runtime.CompilerServices;
 

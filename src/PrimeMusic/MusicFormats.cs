@@ -14,7 +14,7 @@ public static class MusicFormats
     {
         // A format must be added to All, Open and Looks together. The import rejects anything not
         // in All, and Open throws on anything it doesn't know.
-        var stream = format switch
+        IMusicStream stream = format switch
         {
             "dsp" => DspMusic.FromDsp(files),
             "rsf" => new RsfMusic(One(files), rsfLoops),

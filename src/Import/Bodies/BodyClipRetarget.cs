@@ -56,7 +56,7 @@ public static class BodyClipRetarget
 
     /// <summary>Retargets clip `a` (authored for skeleton `src`) onto
     /// skeleton `dst`; `pelvis` must exist on both.</summary>
-    public static Anim Retarget(Cinf src, Cinf dst, Anim a, string pelvis)
+    public static Retro.Anim Retarget(Cinf src, Cinf dst, Retro.Anim a, string pelvis)
     {
         Dictionary<string, uint> byName = new(StringComparer.Ordinal);
         foreach (Cinf.Bone b in src.Bones.Values)
@@ -118,7 +118,7 @@ public static class BodyClipRetarget
             .Select(b => b.Id).ToList();
         List<uint> driven = dst.Bones.Values.Where(b => b.Parent == b.Id || !dst.Bones.ContainsKey(b.Parent))
             .Select(b => b.Id).ToList();
-        Anim o = new()
+        Retro.Anim o = new()
         {
             Duration = a.Duration,
             Tick = a.Tick,
@@ -197,10 +197,10 @@ public static class BodyClipRetarget
 
     /// <summary>One-pose bind clip: identity rotations, bind offsets,
     /// two keys.</summary>
-    public static Anim Bind(Cinf sk)
+    public static Retro.Anim Bind(Cinf sk)
     {
         // Two keys one frame apart give the single pose a nonzero span.
-        Anim o = new() { Duration = 1.0 / 30.0, Tick = 1.0 / 30.0, Keys = 2 };
+        Retro.Anim o = new() { Duration = 1.0 / 30.0, Tick = 1.0 / 30.0, Keys = 2 };
         foreach (Cinf.Bone b in sk.Bones.Values)
         {
             o.Rot[b.Id] = [Q.Identity, Q.Identity];

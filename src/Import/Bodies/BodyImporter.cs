@@ -210,11 +210,11 @@ public static class BodyImporter
     /// How far the tops and the root bone move, summed, from the first key to the
     /// last, in bone units per second.
     /// </summary>
-    private static double RootSpeed(List<uint> tops, uint? pelvis, Anim a)
+    private static double RootSpeed(List<uint> tops, uint? pelvis, Retro.Anim a)
     {
         // Fewer than two keys, or no duration, counts as no drift and avoids dividing by zero.
         if (a.Keys < 2 || a.Duration <= 0) return 0;
-        static (double X, double Z) Sum(double t, Anim a, List<uint> tops, uint? pelvis)
+        static (double X, double Z) Sum(double t, Retro.Anim a, List<uint> tops, uint? pelvis)
         {
             a.Sample(t, out _, out var trans);
             double x = 0, z = 0;
@@ -239,7 +239,7 @@ public static class BodyImporter
     /// in place.
     /// </summary>
     private static Action<Dictionary<uint, double[]>, Dictionary<uint, double[]>>? RootPin(
-        Cinf skel, List<uint> tops, uint? pelvis, Anim a)
+        Cinf skel, List<uint> tops, uint? pelvis, Retro.Anim a)
     {
         double[]? pelvisBind = null;
         // At least one entry, so the closure can always index sway even when the clip has no keys.

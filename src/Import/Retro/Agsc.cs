@@ -146,6 +146,85 @@ namespace MphRecomp.Import.Retro
             return pcm;
         }
 
+        /// <summary>
+        /// Plays a sound's macro into PCM: its sample at the sound's key, its waits, volume and
+        /// fades; a looping sample's loop comes back apart in Loop. Null when the group has no
+        /// such sound or no macro for it.
+        /// </summary>
+        public Rendered? Render(ushort sfx)
+        {
+            if (!Sounds.TryGetValue(sfx, out var sound) || !Macros.TryGetValue(sound.Macro, out var m)) return null;
+            var r = new Rendered();
+            var v = new Voice { outp = new List<float>(), env = 1, envTo = 1, vol = sound.Velocity / 127f };
+            int key = sound.Key;
+            // Each command is two big-endian words; read as the little-endian bytes of those
+            // words, byte 0 is the opcode and the parameters follow.
+            for (int pc = 0; pc + 8 <= m.Length; pc += 8)
+            {
+                ulong w = Be.U32(m, pc) | (ulong)Be.U32(m, pc + 4) << 32;
+                int B(int i) => (int)(w >> 8 * i) & 0xFF;
+                int H(int i) => B(i) | B(i + 1) << 8;
+                int op = B(0);
+                if (op is 0 or 1)                                   // end, stop
+                {
+                    r.Steps.Add(op == 0 ? "end" : "stop");
+                    if (op == 1) v.playing = false;
+                    break;
+                }
+                switch (op)
+                {
+                    case 4 or 7:                                    // wait (ticks or ms), to the sample's end or for a time
+                        int ms = H(6);
+                        int n = B(3) != 0 || ms == 0xFFFF ? Need(ref v) : Ticks(ms, ref v);
+                        r.Steps.Add($"wait {(n == int.MaxValue ? "forever" : n.ToString(System.Globalization.CultureInfo.InvariantCulture))}");
+                        // A looping sample waited on to its end plays forever: its loop is kept apart.
+                        if (n == int.MaxValue) pc = m.Length;
+                        else Produce(n, ref v);
+                        break;
+                    case 0x0D:                                      // scale volume
+                        v.vol = Math.Clamp(sound.Velocity / 127f * (sbyte)B(1) / 127f + (sbyte)B(2) / 127f, 0, 1);
+                        r.Steps.Add($"volume {v.vol:0.###}");
+                        break;
+                    case 0x0F or 0x14:                              // envelope, fade in: to the scaled level over a time
+                        Env(op == 0x14 ? 0 : v.env, Math.Clamp((sbyte)B(1) / 127f + (sbyte)B(2) / 127f, 0, 1), Ticks(H(6), ref v), ref v);
+                        r.Steps.Add($"{(op == 0x14 ? "fade in" : "envelope")} to {v.envTo:0.###} over {v.envLen}");
+                        break;
+                    case 0x10:                                      // start sample
+                        if (!Samples.TryGetValue((ushort)H(1), out var smp)) { r.Skipped.Add(op); break; }
+                        if (r.Rate == 0) { r.Rate = v.rate = smp.Rate; v.max = (int)(MaxSeconds * v.rate); }
+                        v.s = smp;
+                        v.pcm = Pcm(smp);
+                        v.step = smp.Rate / (double)v.rate * Math.Pow(2, (key - smp.RootKey) / 12.0);
+                        v.pos = Math.Min((uint)(w >> 32), (uint)Math.Max(v.pcm.Length - 1, 0));
+                        v.playing = v.pcm.Length > 0;
+                        r.Steps.Add($"start sample {smp.Id} at key {key}");
+                        break;
+                    case 0x11:                                      // stop sample
+                        v.playing = false;
+                        r.Steps.Add("stop sample");
+                        break;
+                    case 0x18 or 0x19:                              // add note, set note
+                        key = op == 0x18 ? key + (sbyte)B(1) : (sbyte)B(1);
+                        r.Steps.Add($"key {key}");
+                        break;
+                    default:
+                        r.Skipped.Add(op);
+                        break;
+                }
+            }
+            // A one-shot still sounding when the macro ends plays out.
+            if (Need(ref v) is var rest and < int.MaxValue) Produce(rest, ref v);
+            r.Pcm = v.outp.Select(static x => (short)Math.Clamp(x, short.MinValue, short.MaxValue)).ToArray();
+            if (v.playing && v.s is { LoopLength: > 0 } ls)
+            {
+                var loop = new List<short>();
+                for (double p = ls.LoopStart; p < Math.Min(v.pcm!.Length, ls.LoopStart + ls.LoopLength); p += v.step)
+                    loop.Add((short)Math.Clamp(v.pcm[(int)p] * v.vol * v.envTo, short.MinValue, short.MaxValue));
+                r.Loop = loop.ToArray();
+            }
+            return r;
+        }
+
         [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
         private struct Voice
         {
