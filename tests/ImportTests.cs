@@ -973,3 +973,452 @@ public class SwitchImportTests
         return [.. head, .. table.ToArray(), .. names.ToArray(), .. data.ToArray()];
     }
 }
+
+internal static class BinBytes
+{
+    public static Bin Add(this Bin b, byte[] data) { b.B.AddRange(data); return b; }
+}
+
+/// <summary>The Retro and Retro3 readers on small files written here.</summary>
+public class RetroReaderTests
+{
+    private static readonly byte[] Ramp = [0x00, .. Enumerable.Repeat((byte)0x11, 7)];   // with a first coefficient of 1.0: +1 a sample
+
+    private static Bin Coefs(Bin b) => b.U16(2048).Zero(30);
+
+    // --- archives ---
+
+    private static byte[] Archive(params (string Type, uint Id, bool Packed, byte[] Data)[] res)
+    {
+        var b = new Bin().U16(3).U16(5).U32(0).U32(0).U32((uint)res.Length);
+        int at = b.Pos + 20 * res.Length;
+        foreach (var r in res) { b.U32(r.Packed ? 1u : 0).Tag(r.Type).U32(r.Id).U32((uint)r.Data.Length).U32((uint)at); at += r.Data.Length; }
+        foreach (var r in res) b.B.AddRange(r.Data);
+        return [.. b.B];
+    }
+
+    [Fact]
+    public void ArchiveGivesStoredZlibAndSegmentedResources()
+    {
+        byte[] plain = "abcabcabcxyz"u8.ToArray();
+        var z = new MemoryStream();
+        using (var zs = new System.IO.Compression.ZLibStream(z, System.IO.Compression.CompressionLevel.Optimal, true)) zs.Write(plain);
+        // an LZO segment (three literals, a 6-byte match 3 back, the end marker), then 3 stored bytes
+        byte[] lzo = [0x00, 0x09, 0x14, .. "abc"u8, 0xA8, 0x00, 0x11, 0x00, 0x00, 0xFF, 0xFD, .. "xyz"u8];
+        var pak = new Pak(Archive(("TXTR", 0x100, false, plain), ("CMDL", 0x101, true, [0, 0, 0, 12, .. z.ToArray()]),
+            ("ANCS", 0x102, true, [0, 0, 0, 12, .. lzo])));
+        Assert.Equal([0x100u, 0x101u, 0x102u], pak.Order);
+        Assert.All(pak.Order, id => Assert.Equal(plain, pak.Get(id)));
+        Assert.Equal(("TXTR", "ANCS"), (pak.TypeOf(0x100), pak.TypeOf(0x102)));
+        Assert.False(pak.Contains(0x103));
+        Assert.Null(pak.TypeOf(0x103));
+    }
+
+    [Fact]
+    public void ArchiveOfAnotherVersionOrWithAResourcePastItsEndIsRefused()
+    {
+        byte[] good = Archive(("TXTR", 1, false, [1, 2, 3]));
+        byte[] other = [.. good];
+        other[3] = 4;
+        Assert.Throws<InvalidDataException>(() => new Pak(other));
+        Assert.Throws<InvalidDataException>(() => new Pak(good[..^1]));
+    }
+
+    [Fact]
+    public void CorruptionArchiveReadsItsTableAndCompressedBlocks()
+    {
+        byte[] cmpd = [.. new Bin().Tag("CMPD").U32(2).U32(0x4000005).U32(5).U32(5).U32(3).Tag("world").U16(0xFFFD).Tag("!!!").B];
+        var rshd = new Bin().U32(2).U32(0).Tag("TXTR").U64(0xA1).U32(5).U32(0).U32(1).Tag("CMDL").U64(0xA2).U32((uint)cmpd.Length).U32(5);
+        var b = new Bin().U32(2).U32(0x40).Zero(56).U32(3).Tag("STRG").U32(4).Tag("RSHD").U32((uint)rshd.Pos).Tag("DATA").U32((uint)(5 + cmpd.Length)).Align(0x80);
+        b.U32(0).B.AddRange(rshd.B);
+        b.Tag("hello").B.AddRange(cmpd);
+        var pak = new Pak3([.. b.B], "test.pak");
+        var set = new Pak3Set([pak]);
+        Assert.Equal([0xA1UL, 0xA2UL], pak.Order);
+        Assert.Equal(0x80 + 4 + rshd.Pos, pak.DataOffset);
+        Assert.Equal("world!!!"u8.ToArray(), set.Get(0xA2));
+        Assert.Equal("hello"u8.ToArray(), set.Get(0xA1));
+        Assert.Equal("TXTR", set.TypeOf(0xA1));
+        Assert.Null(set.TypeOf(0xA3));
+        b.B[3] = 3;
+        Assert.Throws<InvalidDataException>(() => new Pak3([.. b.B], "other.pak"));
+        Assert.Throws<InvalidDataException>(() => new Pak3([.. b.B[..0x40]], "short.pak"));
+    }
+
+    // --- textures ---
+
+    [Fact]
+    public void TextureDecodesItsTilesColourTablesAndColourFormats()
+    {
+        // CMPR 8x8: four 4x4 blocks, each all its first colour
+        var t = new Bin().U32(10).U16(8).U16(8).U32(1);
+        foreach (int c in new[] { 0xF800, 0x07E0, 0x001F, 0xFFFF }) t.U16(c).U16(0).U32(0);
+        byte[] rgba = Txtr.Decode([.. t.B], out uint f, out int w, out int h)!;
+        Assert.Equal((10u, 8, 8), (f, w, h));
+        Assert.Equal([255, 0, 0, 255], rgba[..4]);
+        Assert.Equal([0, 255, 0, 255], rgba[16..20]);
+        Assert.Equal([0, 0, 255, 255], rgba[128..132]);
+        Assert.Equal([255, 255, 255, 255], rgba[^4..]);
+        // C4 through an RGB5A3 table: every texel entry 1, opaque red
+        var c4 = new Bin().U32(4).U16(8).U16(8).U32(1).U32(2).U16(16).U16(1).U16(0).U16(0xFC00).Zero(28);
+        c4.B.AddRange(Enumerable.Repeat((byte)0x11, 32));
+        Assert.Equal([255, 0, 0, 255], Txtr.Decode([.. c4.B], out _, out _, out _)![^4..]);
+        // RGB565 as the Brawl decoder hands it over
+        byte[] px = new byte[32];
+        px[0] = 0xF8; px[31] = 0x1F;
+        byte[] brawl = BrawlPixels.Decode(px, BrawlPixels.RGB565, 4, 4);
+        Assert.Equal([255, 0, 0, 255], brawl[..4]);
+        Assert.Equal([0, 0, 255, 255], brawl[^4..]);
+        Assert.Null(Txtr.Decode([.. new Bin().U32(9).U16(4).U16(4).U32(1).Zero(64).B], out _, out _, out _));
+        Assert.Throws<InvalidDataException>(() => Txtr.Decode([.. new Bin().U32(7).U16(8).U16(8).U32(1).Zero(16).B], out _, out _, out _));
+    }
+
+    // --- models and skeletons ---
+
+    /// <summary>A four-position quad as one strip, its normal, its texcoords, one material set.</summary>
+    private static byte[] Model(int version, byte[] materialSet)
+    {
+        var sections = new List<byte[]> { new Bin().Add(materialSet).Align(32).B.ToArray() };
+        Bin Sec() => new();
+        var pos = Sec();
+        foreach (var (x, y) in new[] { (0, 0), (1, 0), (0, 1), (1, 1) }) pos.F32(x).F32(y).F32(0);
+        var uv = Sec();
+        for (int i = 0; i < 4; i++) uv.F32(i).F32(-i);
+        var surface = Sec().Zero(12).U32(0).U16(0x8000).U16(0).Zero(12).Zero(12).Zero(version >= 4 ? 4 : 0).Align(32);
+        surface.U8(0x98).U16(4);
+        for (int i = 0; i < 4; i++) surface.U16(i).U16(0).U16(i);
+        surface.U8(0);
+        foreach (var s in new[] { pos, Sec().F32(0).F32(0).F32(1), Sec(), uv, Sec().U32(1).U32(32), surface }) sections.Add([.. s.Align(32).B]);
+        var b = new Bin().U32(0xDEADBABE).U32((uint)version).U32(0).Zero(24).U32((uint)sections.Count).U32(1);
+        foreach (var s in sections) b.U32((uint)s.Length);
+        b.Align(32);
+        foreach (var s in sections) b.B.AddRange(s);
+        return [.. b.B];
+    }
+
+    private static byte[] RetroMaterialSet()
+    {
+        var m = new Bin().U32(8).U32(1).U32(0).U32(0x30F).U32(0).U32(1).U8(1).U8(2).U8(3).U8(4).U16(0).U16(1).U32(1).U32(1).U32(1);
+        m.U32(15 | 8 << 5 | 10 << 10 | 15 << 15).U32(7 | 4 << 5 | 5 << 10 | 7 << 15).U32(0x100 | 2 << 9).U32(0x100).U8(0).U8(0x1C).U8(0x0C).U8(4);
+        m.U16(0).U8(0).U8(0).U32(1).U32(4 << 4 | 30 << 9).U32(24).U32(1).U32(2).F32(0).F32(0).F32(0.5f).F32(0.25f);
+        return [.. new Bin().U32(1).U32(0xAABBCCDD).U32(1).U32((uint)m.Pos).B, .. m.B];
+    }
+
+    [Fact]
+    public void ModelGivesPositionsStripTrianglesMaterialsAndSkin()
+    {
+        var files = new Dictionary<uint, byte[]>
+        {
+            [1] = Model(2, RetroMaterialSet()),
+            [2] = [.. new Bin().U32(1).U32(1).U32(5).F32(1).U32(4).B],
+        };
+        Cmdl m = Cmdl.Load(id => files[id], 1, 2);
+        Assert.Equal((4, 2, 1), (m.PositionCount, m.TriangleCount, m.MaterialSets));
+        Assert.Equal([1f, 1f, 0f], m.Positions[9..]);
+        // the strip's second triangle is turned: 2, 1, 3
+        Assert.Equal([0, 1, 2, 2, 1, 3], m.Triangles.Select(c => c.P));
+        Assert.Equal([3f, -3f], m.Uv0[(m.Triangles[5].T0 * 2)..][..2]);
+        Assert.Equal(-1, m.Triangles[0].T1);
+        Cmdl.Material mat = m.Materials[0];
+        Assert.Equal([0xAABBCCDDu], mat.TexIds);
+        Assert.Equal([1, 2, 3, 4], mat.Konst[0]);
+        Assert.Equal([15, 8, 10, 15], mat.Stages[0].ColorIn);
+        Assert.Equal((1, 2, 4, 0x0C), (mat.Stages[0].ColorOp.Clamp, mat.Stages[0].ColorOp.Out, mat.Stages[0].Ras, mat.Stages[0].KColor));
+        Assert.Equal((4, 30, 0.25f), (mat.TexGens[0].Src, mat.TexGens[0].Mtx, mat.UvAnims[0]!.Params[3]));
+        Assert.Equal((1, 0), (mat.BlendSrc, mat.BlendDst));
+        Assert.Equal([(5u, 1f)], m.Skin![3]);
+    }
+
+    [Fact]
+    public void ModelWithBadMagicOrOfAnotherVersionOrWithoutTheMaterialSetIsRefused()
+    {
+        byte[] good = Model(2, RetroMaterialSet());
+        Assert.Throws<InvalidDataException>(() => Cmdl.Load(_ => good, 1, null, 1));
+        Assert.Throws<InvalidDataException>(() => Cmdl.Load(_ => Model(5, RetroMaterialSet()), 1));
+        good[0] = 0;
+        Assert.Throws<InvalidDataException>(() => Cmdl.Load(_ => good, 1));
+    }
+
+    private static byte[] Skeleton(bool echoes)
+    {
+        var b = new Bin().U32(2);
+        foreach (var (id, parent, z, link) in new[] { (3u, 3u, 1f, 4u), (4u, 3u, 2f, 3u) })
+        {
+            b.U32(id).U32(parent).F32(0).F32(0).F32(z);
+            if (echoes) b.Zero(12).F32(1).Zero(12).F32(1);
+            b.U32(1).U32(link);
+        }
+        b.U32(2).U32(3).U32(4).U32(2).Tag("root").U8(0).U32(3).Tag("head").U8(0).U32(4);
+        return [.. b.B];
+    }
+
+    [Fact]
+    public void SkeletonGivesBonesWithParentsPositionsAndNamesInBothLayouts()
+    {
+        foreach (bool echoes in new[] { false, true })
+        {
+            Cinf c = Cinf.Load(Skeleton(echoes));
+            Assert.Equal([3u, 4u], c.SortedIds());
+            Assert.Equal((3u, "head", 2.0), (c.Bones[4].Parent, c.Bones[4].Name, c.Bones[4].Z));
+        }
+        Assert.Throws<InvalidDataException>(() => Cinf.Load(Skeleton(false)[..40]));
+    }
+
+    [Fact]
+    public void CorruptionModelTurnsItsPassesIntoAGxProgramAndReadsItsSkin()
+    {
+        var mat = new Bin().U32(0).Zero(8).U32(0x30F).Zero(12).Tag("PASS").U32(24).Tag("CLR ").U32(0).U64(0x1111).U32(0).U32(0);
+        mat.Tag("INT ").Tag("OPAC").U32(128).Tag("END ");
+        byte[] set = [.. new Bin().U32(1).U32((uint)mat.Pos).B, .. mat.B];
+        Cmdl3 m = Cmdl3.Load(Model(5, set));
+        Assert.Equal((4, 2), (m.PositionCount, m.TriangleCount));
+        GxMaterial3 gx = Material3Gx.ToGx(m.Materials[0]);
+        Assert.Equal([0x1111UL], gx.TexIds);
+        Assert.Equal([15, 8, 10, 15], gx.Stages[0].ColorIn);
+        Assert.Equal((4, 30), (gx.TexGens[0].Src, gx.TexGens[0].Mtx));
+        Assert.Equal((4, 5), (gx.BlendSrc, gx.BlendDst));
+        var skin = Skin3.Load([.. new Bin().Tag("SKIN").U32(1).U32(1).U32(1).U32(2).F32(1).U32(4).B], m.PositionCount, m.SkinOrder, m.TrianglePositions());
+        Assert.All(skin, e => Assert.Equal([(2u, 1f)], e));
+        Assert.Throws<InvalidDataException>(() => Skin3.Load([.. new Bin().Tag("SKIN").U32(1).U32(1).U32(1).U32(2).F32(1).U32(2).B], 4, m.SkinOrder, m.TrianglePositions()));
+        Assert.Throws<InvalidDataException>(() => Cmdl3.Load(Model(2, RetroMaterialSet())));
+    }
+
+    // --- animation ---
+
+    /// <summary>One channel (bone 7), three keys of which the middle one is left out: a turn
+    /// about z from 60 to 120 degrees and a move along x from 1 to 2.</summary>
+    private static byte[] Animation(uint version, bool echoes)
+    {
+        var b = new Bin().U32(version).U32(0);
+        if (echoes) b.U16(0); else b.U32(0x1234).U32(0);
+        b.F32(2 / 30f).F32(1 / 30f).U32(0).U32(0).U32(90).F32(0.5f);
+        if (echoes) b.F32(1);
+        b.U32(1).U32(0).U32(3).U32(0b101).U32(0);
+        if (!echoes) b.U32(1);
+        if (echoes) b.U8(7); else b.U32(7);
+        b.U16(3).U16(0).U8(0).U16(0).U8(0).U16(30).U8(8);   // rotation: z 30 (sin 30 degrees), 8-bit deltas
+        b.U16(3).U16(2).U8(4).U16(0).U8(4).U16(0).U8(4);    // translation: x 2 (times 0.5), 4-bit deltas
+        if (echoes) b.U16(0);
+        // the last key: w sign 0, z + 30, x + 2
+        return [.. b.U32(30 << 1 | 2 << 9).Zero(16).B];
+    }
+
+    [Fact]
+    public void CompressedAnimationDecodesItsKeysAndFillsTheMissingOne()
+    {
+        foreach (var a in new[] { Import.Retro.Anim.Load(Animation(2, false)), Import.Retro.Anim.Load(Animation(2, true), echoesEndian: true), Anim3.Load(Animation(3, true)) })
+        {
+            Assert.Equal((3, 1 / 30.0), (a.Keys, a.Tick), new Tolerance());
+            Assert.Equal([0, 0, 0.5, Math.Sqrt(0.75)], a.Rot[7][0], new Tolerance());
+            Assert.Equal([0, 0, Math.Sqrt(0.5), Math.Sqrt(0.5)], a.Rot[7][1], new Tolerance());
+            Assert.Equal([1.5, 0, 0], a.Trans[7][1], new Tolerance());
+            a.Sample(1.5 / 30, out var rot, out var trans);
+            Assert.Equal(1.75, trans[7][0], 1e-6);
+            Assert.Equal(Math.Sin(52.5 * Math.PI / 180), rot[7][2], 1e-2);
+        }
+        Assert.Throws<InvalidDataException>(() => Import.Retro.Anim.Load(Animation(5, false)));
+        Assert.Throws<InvalidDataException>(() => Import.Retro.Anim.Load(Animation(2, false)[..40]));
+        Assert.Throws<InvalidDataException>(() => Anim3.Load(Animation(2, true)));
+    }
+
+    private sealed class Tolerance : IEqualityComparer<double>, IEqualityComparer<(int, double)>
+    {
+        public bool Equals(double x, double y) => Math.Abs(x - y) < 1e-5;
+        public int GetHashCode(double d) => 0;
+        public bool Equals((int, double) x, (int, double) y) => x.Item1 == y.Item1 && Equals(x.Item2, y.Item2);
+        public int GetHashCode((int, double) d) => 0;
+    }
+
+    /// <summary>One character, then (past bytes left unread) the animation set.</summary>
+    private static byte[] CharacterSet(int version)
+    {
+        var b = new Bin().U16(1).U16(1).U32(1);
+        b.U32(0).U16(version).Tag("Pirate").U8(0).U32(0xC1).U32(0xC2).U32(0xC3).U32(0).Tag("PAS4").Zero(40);
+        b.U16(4).U32(2);
+        b.Tag("idle").U8(0).U32(0).U32(0xA1).U32(0).Tag("idle").U8(0).F32(1).U32(0);
+        b.Tag("walk").U8(0).U32(4).U32(2);
+        foreach (uint id in new uint[] { 0xA2, 0xA3 }) b.U32(0).U32(id).U32(id - 0xA1).Tag("step").U8(0).F32(1).U32(0);
+        b.U32(0).U32(3).U32(0).F32(0).F32(0).U32(0);
+        return [.. b.U32(1).U32(0xA1).U32(0xE1).B];
+    }
+
+    [Fact]
+    public void CharacterSetFindsItsCharactersClipsAndEventResources()
+    {
+        byte[] ancs = CharacterSet(6);
+        Assert.Equal((0xC1u, 0xC2u, 0xC3u), Ancs.FindCharacter(ancs, "Pirate"));
+        Ancs.AnimSet set = Ancs.Parse(ancs).Set!;
+        Assert.Equal(["idle", "walk"], set.Anims.Select(a => a.Item1));
+        Assert.Equal([0xA2u, 0xA3u], Ancs.Prims(set.Anims[1].Item2).Select(p => p.AnimId));
+        Assert.Equal(("Sequence", 2u), (set.Anims[1].Item2.Kind, Ancs.Prims(set.Anims[1].Item2)[1].PrimId));
+        Assert.Equal([(0xA1u, 0xE1u)], set.Resources);
+        Assert.Equal(-1, set.EventsAt);
+        // an Echoes character's set is followed by its event sets
+        byte[] echoes = CharacterSet(10);
+        Assert.Equal(echoes.Length - 12, Ancs.Parse(echoes).Set!.EventsAt);
+        Assert.Throws<InvalidDataException>(() => Ancs.FindCharacter(ancs, "Trooper"));
+    }
+
+    [Fact]
+    public void CorruptionCharacterNamesItsResourcesAndAnimationsByTheirIds()
+    {
+        var types = new Dictionary<ulong, string> { [0x1111222233334444] = "CMDL", [0x1111222233335555] = "CINF", [0x1111222233336666] = "ANIM" };
+        var b = new Bin().U8(0).Tag("Chozo").U8(0).U64(0x1111222233334444).U32(0).U64(0x1111222233335555).U32(1);
+        b.Tag("run").U8(0).U32(0).U64(0x1111222233336666).U32(0).Tag("run").U8(0).F32(1).U32(0);
+        var (name, ids) = Char3.CharIds([.. b.B], id => types.GetValueOrDefault(id));
+        Assert.Equal("Chozo", name);
+        Assert.Equal([("CMDL", 0x1111222233334444UL), ("CINF", 0x1111222233335555UL), ("ANIM", 0x1111222233336666UL)], ids);
+        var anims = Char3.Animations([.. b.B], id => types.GetValueOrDefault(id) == "ANIM");
+        Assert.Equal("run", Assert.Single(anims).Item1);
+        Assert.Equal(0x1111222233336666UL, Char3.Prims(anims[0].Item2)[0].AnimId);
+        Assert.Throws<InvalidDataException>(() => Char3.CharIds([0, 1, 2], _ => null));
+    }
+
+    // --- areas and state machines ---
+
+    private static byte[] Area(int objectSizeExtra = 0)
+    {
+        Bin Prop(uint id, byte[] data) => new Bin().U32(id).U16(data.Length).Add(data);
+        var xfrm = new Bin();
+        foreach (float v in new[] { 1f, 2, 3, 0, 0, 90, 1, 1, 1 }) xfrm.F32(v);
+        byte[] editor = [.. new Bin().U16(3).Add([.. Prop(0x494E414D, "crate\0"u8.ToArray()).B]).Add([.. Prop(0x5846524D, [.. xfrm.B]).B])
+            .Add([.. Prop(0x41435456, [0]).B]).B];
+        byte[] root = [.. new Bin().U16(2).Add([.. Prop(0x255A4580, editor).B]).Add([.. Prop(0x12345678, [0xAA, 0xBB, 0xCC, 0xDD]).B]).B];
+        var obj = new Bin().U32(0x00100005).U16(1).Tag("ZERO").Tag("ACTV").U32(0x00100006).Add([.. Prop(0xFFFFFFFF, root).B]);
+        byte[] scly = [.. new Bin().Tag("SCLY").U8(1).U32(1).Tag("ACTR").U16(obj.Pos + objectSizeExtra).Add([.. obj.B]).B];
+        byte[] scgn = [.. new Bin().Tag("SCGN").U8(1).U32(0).B];
+        byte[] packed = [.. new Bin().U16(-(scly.Length + scgn.Length)).Add(scly).Add(scgn).B];
+        var b = new Bin().U32(0xDEADBEEF).U32(Mrea.Version).Zero(48).U32(0).U32(1).U32(2).U32(0).U32(0).U32(1).Zero(32).U32(1).Align(32);
+        b.U32((uint)scly.Length).U32((uint)scgn.Length).Align(32);
+        b.U32(0).U32((uint)(scly.Length + scgn.Length)).U32((uint)packed.Length).U32(2).Align(32);
+        return [.. b.Zero((32 - packed.Length % 32) % 32).Add(packed).B];
+    }
+
+    [Fact]
+    public void EchoesAreaGivesItsScriptObjectsPropertyTreesAndEditorFields()
+    {
+        Mrea area = Mrea.Read(Area());
+        Mrea.ScriptObject o = Assert.Single(area.ReadScripts(includeGenerated: true));
+        Assert.Equal(("ACTR", 0x00100005u, "crate", false, 0), (o.Type, o.Id, o.Name, o.Active, o.Layer));
+        Assert.Equal([1f, 2, 3, 0, 0, 90, 1, 1, 1], o.Transform);
+        Assert.Equal([("ZERO", "ACTV", 0x00100006u)], o.Connections);
+        Mrea.Property leaf = o.Root.Find(0x12345678)!;
+        Assert.Equal(0xAABBCCDDu, leaf.U32);
+        Assert.Null(leaf.Children);
+        Assert.Equal(3, o.Root.Find(0x255A4580)!.Children!.Count);
+    }
+
+    [Fact]
+    public void AreaOfAnotherGameOrWithAnObjectPastItsLayerIsRefused()
+    {
+        byte[] prime = Area();
+        prime[7] = 0x0F;
+        Assert.Throws<InvalidDataException>(() => Mrea.Read(prime));
+        Assert.Throws<InvalidDataException>(() => Mrea.Read(Area(objectSizeExtra: 50)).ReadScripts());
+    }
+
+    [Fact]
+    public void StateMachineRunsFromStartThroughATimedTransition()
+    {
+        var b = new Bin().Tag("FSM2").U32(1).U32(2).U32(1).U32(0);
+        b.Tag("Start").U8(0).U32(1).U32(1).U32(0).Tag("Pursue").U8(0).U32(0);
+        b.Tag("Delay").U8(0).F32(1).U8(0).U32(1).U32(0).U32(1);
+        Fsm fsm = Fsm.Load([.. b.B]);
+        var run = new Campaign.Retro.Fsm2Runner(fsm);
+        run.Condition = (name, arg) => name == "Delay" && run.TimeInState >= arg;
+        run.Start();
+        run.Tick(0.5f);
+        Assert.Equal("Start", run.StateName);
+        run.Tick(0.6f);
+        Assert.Equal("Pursue", run.StateName);
+        Assert.Throws<InvalidDataException>(() => Fsm.Load([.. new Bin().Tag("AFSM").Zero(16).B]));
+    }
+
+    // --- sound ---
+
+    [Fact]
+    public void DspFrameDecodesToKnownSamples()
+    {
+        short[] coefs = [2048, 0, .. new short[14]];
+        var st = new DspAdpcm.ChannelState();
+        var output = new short[14];
+        DspAdpcm.DecodeFrame(Ramp, coefs, ref st, output);
+        Assert.Equal(Enumerable.Range(1, 14).Select(i => (short)i), output);
+        // shift 4, every delta -1: 16 down each sample
+        DspAdpcm.DecodeFrame([0x04, .. Enumerable.Repeat((byte)0xFF, 7)], coefs, ref st, output);
+        Assert.Equal((short)-2, output[0]);
+        Assert.Equal(((short)-210, 14 - 16 * 14), (st.Held, st.Hist1));
+    }
+
+    private static byte[] Rs03(int samples)
+    {
+        var b = new Bin().U32(0x52530003).U32(1).U32((uint)samples).U32(32000).U32(16).U16(1).U16(0).U32(18).U32(31);
+        return [.. Coefs(b).Zero(0x20).Add(Ramp).Add(Ramp).B];
+    }
+
+    [Fact]
+    public void Rs03StreamPlaysThroughItsLoop()
+    {
+        byte[] file = Rs03(28);
+        Assert.True(PrimeMusic.MusicFormats.Looks("rs03", file));
+        var music = PrimeMusic.MusicFormats.Open("rs03", [file]);
+        Assert.Equal((1, 32000, 28, true, 14, 28), (music.Channels, music.SampleRate, music.SampleCount, music.Loops, music.LoopStart, music.LoopEnd));
+        var reader = music.OpenReader();
+        var pcm = new short[30];
+        Assert.Equal(30, reader.Read(pcm, 30));
+        Assert.Equal([.. Enumerable.Range(1, 28), 15, 16], pcm.Select(s => (int)s));
+        Assert.False(reader.Finished);
+        Assert.Throws<InvalidDataException>(() => new RetroStream(Rs03(100)));
+        Assert.False(RetroStream.IsRetroStream(Rs03(28)[..0x40]));
+    }
+
+    /// <summary>A sound group: sound 5 plays macro 7, which starts sample 3 (looping over its second half
+    /// or not) at its root key and waits for its end.</summary>
+    private static byte[] SoundGroup(bool loops = false)
+    {
+        byte[] macro = [.. new Bin().U32(4).U32(32).U16(7).U16(0).U32(3 << 8 | 0x10).U32(0).U32(1 << 24 | 7).U32(0).U32(0).U32(0).U32(0xFFFFFFFF).B];
+        byte[] sounds = [.. new Bin().U32(0).U16(0).U16(1).Zero(20).U32(32).U16(1).U16(0).U16(5).U16(7).U8(0).U8(1).U8(127).U8(64).U8(60).U8(0).B];
+        byte[] table = [.. Coefs(new Bin().U16(3).U16(0).U32(0).Zero(4).U8(60).U8(0).U16(16000).U32(28).U32(loops ? 14u : 0).U32(loops ? 14u : 0).U32(64).U16(0xFFFF).Zero(38)).B];
+        byte[][] blobs = [macro, sounds, table, [.. Ramp, .. Ramp]];
+        var b = new Bin().U32(1).Tag("grp").U8(0).U16(0);
+        foreach (byte[] blob in blobs) b.U32((uint)blob.Length);
+        foreach (byte[] blob in blobs) b.Add(blob);
+        return [.. b.B];
+    }
+
+    [Fact]
+    public void SoundLookupAndGroupRenderASoundToAWave()
+    {
+        short[] lookup = MusyX.Lookup([.. new Bin().U32(3).U16(0xFFFF).U16(5).U16(2).B]);
+        Assert.Equal((5, -1, -1), (MusyX.Translate(lookup, 1), MusyX.Translate(lookup, 0), MusyX.Translate(lookup, 9)));
+        Agsc group = Agsc.Parse(SoundGroup());
+        Agsc.Rendered r = group.Render((ushort)MusyX.Translate(lookup, 1))!;
+        Assert.Equal(16000, r.Rate);
+        Assert.Equal(Enumerable.Range(1, 28).Select(i => (short)i), r.Pcm);
+        Assert.Equal(["start sample 3 at key 60", "wait 28", "end"], r.Steps);
+        Assert.Empty(r.Loop);
+        Assert.Null(group.Render(6));
+        // a looping sample waited on plays forever: its loop comes apart
+        Agsc.Rendered loop = Agsc.Parse(SoundGroup(loops: true)).Render(5)!;
+        Assert.Equal((0, "wait forever"), (loop.Pcm.Length, loop.Steps[1]));
+        Assert.Equal(Enumerable.Range(15, 14).Select(i => (short)i), loop.Loop);
+        string wav = Path.Combine(Directory.CreateTempSubdirectory().FullName, "a.wav");
+        MusyX.WriteWav(wav, r.Pcm, r.Rate);
+        byte[] w = File.ReadAllBytes(wav);
+        Assert.Equal((44 + 56, "RIFF", 16000, (short)28), (w.Length, Encoding.ASCII.GetString(w, 0, 4), BitConverter.ToInt32(w, 24), BitConverter.ToInt16(w, 98)));
+        Assert.Throws<InvalidDataException>(() => MusyX.Lookup([.. new Bin().U32(3).U16(1).B]));
+    }
+
+    [Fact]
+    public void CorruptionClipDecodesItsDspData()
+    {
+        var b = new Bin().Tag("CSMP").U32(1).Tag("INFO").U32(4).U32(0).Tag("DATA").U32(0x68);
+        b.U32(14).U32(16).U32(22050).U16(1).U16(0).Zero(12);
+        Coefs(b).U16(3).Zero(0x22).Add(Ramp);
+        var (pcm, rate, loops, mult) = Caud3.Decode([.. b.B]);
+        Assert.Equal((22050, true, 3), (rate, loops, mult));
+        Assert.Equal(Enumerable.Range(1, 14).Select(i => (short)i), pcm);
+        Assert.Throws<InvalidDataException>(() => Caud3.Decode([.. "CAUD"u8, .. b.B[4..]]));
+        Assert.Throws<InvalidDataException>(() => Caud3.Decode([.. b.B[..40]]));
+    }
+}

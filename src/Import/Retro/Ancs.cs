@@ -92,7 +92,7 @@ public sealed class Ancs
         if (s.Anims.Count == 0) throw new Bad();
         for (int n = Count(b, ref o); n > 0; n--) { o += 12; Trans(b, ref o); }
         Trans(b, ref o);
-        if (version >= 2) o += 12 * Count(b, ref o) + 8;
+        if (version >= 2) { int additive = Count(b, ref o); o += 12 * additive + 8; }
         if (version >= 3) for (int n = Count(b, ref o); n > 0; n--) { o += 4; Trans(b, ref o); }
         if (echoes) s.EventsAt = o;
         else for (int n = Count(b, ref o); n > 0; n--, o += 8) s.Resources.Add((Be.U32(b, o), Be.U32(b, o + 4)));

@@ -89,12 +89,12 @@ public sealed class Anim
             }
             ch[c] = (bone, parts);
         }
-        long bit = (long)o * 8;
+        long bit = 0;
         int Bits(int n)
         {
             int v = 0;
             for (int i = 0; i < n; i++, bit++)
-                v |= (int)(Be.U32(b, (int)(bit / 32 * 4)) >> (int)(bit % 32) & 1) << i;
+                v |= (int)(Be.U32(b, o + (int)(bit / 32 * 4)) >> (int)(bit % 32) & 1) << i;
             return n > 0 && n < 32 ? v << 32 - n >> 32 - n : v;   // sign-extended
         }
         double[] Rotation(int[] v, bool negative)

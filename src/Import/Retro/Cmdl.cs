@@ -154,6 +154,9 @@ public sealed class Cmdl
         }
         m.Triangles = [.. corners];
         m.TriangleMaterial = [.. tmat];
+        // The position section is padded to 32 bytes: positions past the last one a triangle
+        // uses are that padding.
+        m.Positions = m.Positions[..(3 * (corners.Count == 0 ? 0 : corners.Max(static c => c.P) + 1))];
         return m;
     }
 

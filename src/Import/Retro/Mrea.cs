@@ -21,14 +21,14 @@ public sealed class Mrea
     public const uint Version = 0x19;
     private const uint EditorProperties = 0x255A4580, NameId = 0x494E414D, TransformId = 0x5846524D, ActiveId = 0x41435456;
 
-    public byte[][] Sections = [];
-    public int LayerCount, ScriptSection, GeneratedSection;
+    private byte[][] _sections = [];
+    private int _layers, _scripts, _generated;
 
     public static Mrea Read(byte[] raw)
     {
         if (raw.Length < 0x80 || Be.U32(raw, 0) != 0xDEADBEEF || Be.U32(raw, 4) != Version)
             throw new InvalidDataException($"not an Echoes area (MREA {(raw.Length >= 8 ? Be.U32(raw, 4) : 0):x})");
-        var a = new Mrea { LayerCount = Be.I32(raw, 0x3C), ScriptSection = Be.I32(raw, 0x48), GeneratedSection = Be.I32(raw, 0x4C) };
+        var a = new Mrea { _layers = Be.I32(raw, 0x3C), _scripts = Be.I32(raw, 0x48), _generated = Be.I32(raw, 0x4C) };
         int sections = Be.I32(raw, 0x40), blocks = Be.I32(raw, 0x70);
         int o = 0x80, headers = Align32(o + 4 * sections);
         o = Align32(headers + 16 * blocks);
@@ -49,12 +49,12 @@ public sealed class Mrea
             }
         }
         byte[] flat = [.. data];
-        a.Sections = new byte[sections][];
+        a._sections = new byte[sections][];
         for (int i = 0, at = 0; i < sections; i++)
         {
             int size = Be.I32(raw, 0x80 + 4 * i);
             if (at + size > flat.Length) throw new InvalidDataException($"MREA: section {i} runs past the data ({at + size} > {flat.Length})");
-            a.Sections[i] = Be.Slice(flat, at, size);
+            a._sections[i] = Be.Slice(flat, at, size);
             at += size;
         }
         return a;
@@ -66,8 +66,8 @@ public sealed class Mrea
     public List<ScriptObject> ReadScripts(bool includeGenerated = false)
     {
         var list = new List<ScriptObject>();
-        for (int l = 0; l < LayerCount; l++) ReadLayer(Sections[ScriptSection + l], list, l);
-        if (includeGenerated) ReadLayer(Sections[GeneratedSection], list, -1);
+        for (int l = 0; l < _layers; l++) ReadLayer(_sections[_scripts + l], list, l);
+        if (includeGenerated) ReadLayer(_sections[_generated], list, -1);
         return list;
     }
 

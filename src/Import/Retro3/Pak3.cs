@@ -14,7 +14,7 @@ public sealed class Pak3 : IDisposable
 {
     private readonly Stream _s;
     private readonly bool _leaveOpen;
-    public readonly string Name;
+    private readonly string _name;
     /// <summary>The resource ids in the table's order.</summary>
     public readonly List<ulong> Order = new();
     public readonly Dictionary<ulong, Entry> Resources = new();
@@ -27,7 +27,7 @@ public sealed class Pak3 : IDisposable
 
     public Pak3(Stream s, string name, bool leaveOpen = true)
     {
-        (_s, Name, _leaveOpen) = (s, name, leaveOpen);
+        (_s, _name, _leaveOpen) = (s, name, leaveOpen);
         byte[] head = Read(0, 0x80);
         if (Be.U32(head, 0) != 2 || Be.U32(head, 4) != 0x40)
             throw new InvalidDataException($"{name}: not a Corruption resource archive");
@@ -53,7 +53,7 @@ public sealed class Pak3 : IDisposable
 
     private byte[] Read(long at, long length)
     {
-        if (at + length > _s.Length) throw new InvalidDataException($"{Name}: {length} bytes at {at} run past the archive");
+        if (at + length > _s.Length) throw new InvalidDataException($"{_name}: {length} bytes at {at} run past the archive");
         var b = new byte[length];
         _s.Position = at;
         _s.ReadExactly(b);
@@ -63,10 +63,10 @@ public sealed class Pak3 : IDisposable
     /// <summary>The resource's bytes, decompressed.</summary>
     public byte[] Get(ulong id)
     {
-        if (!Resources.TryGetValue(id, out var e)) throw new KeyNotFoundException($"{id:x16} is not in {Name}");
+        if (!Resources.TryGetValue(id, out var e)) throw new KeyNotFoundException($"{id:x16} is not in {_name}");
         byte[] b = Read(DataOffset + e.Offset, e.Size);
         if (!e.Compressed) return b;
-        if (Encoding.ASCII.GetString(b, 0, 4) != "CMPD") throw new InvalidDataException($"{Name}: {id:x16} is not CMPD-compressed");
+        if (Encoding.ASCII.GetString(b, 0, 4) != "CMPD") throw new InvalidDataException($"{_name}: {id:x16} is not CMPD-compressed");
         int blocks = Be.I32(b, 4), o = 8 + 8 * blocks;
         var output = new List<byte>();
         for (int i = 0; i < blocks; i++)
