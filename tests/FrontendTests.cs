@@ -96,4 +96,60 @@ public class FrontendTests
     {
         Assert.ThrowsAny<Exception>(() => MatchSetupText.LaunchArgs(line));
     }
+
+    // --- hunter license ---
+
+    private static string LicenseFile(string dir) => Path.Combine(dir, HunterLicense.FileName);
+
+    [Fact]
+    public void SignedLicenseLoadsAndAnEditedOneIsSetAsideForTheSignedCopy()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        new HunterLicense { Name = "SAMUS", LocalMatches = 5 }.Save(dir);
+        Assert.Equal(("SAMUS", 5), (HunterLicense.Load(dir).Name, HunterLicense.Load(dir).LocalMatches));
+        string edited = File.ReadAllText(LicenseFile(dir)).Replace("\"LocalMatches\": 5", "\"LocalMatches\": 500");
+        File.WriteAllText(LicenseFile(dir), edited);
+        Assert.Equal(HunterLicense.FileCheck.Edited, HunterLicense.Check(edited));
+
+        HunterLicense loaded = HunterLicense.Load(dir);
+
+        Assert.Equal(5, loaded.LocalMatches);   // from the signed .bak
+        Assert.Equal(edited, File.ReadAllText(Directory.GetFiles(dir, HunterLicense.FileName + ".edited-*").Single()));
+        Assert.Equal(HunterLicense.FileCheck.Signed, HunterLicense.Check(File.ReadAllText(LicenseFile(dir))));
+    }
+
+    [Fact]
+    public void EditedLicenseWithoutAGoodCopyKeepsOnlyTheProfile()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        new HunterLicense { Name = "SAMUS", LocalMatches = 5, Hunters = 127 }.Save(dir);
+        File.Delete(LicenseFile(dir) + ".bak");
+        File.WriteAllText(LicenseFile(dir), File.ReadAllText(LicenseFile(dir)).Replace("\"LocalMatches\": 5", "\"LocalMatches\": 500"));
+
+        HunterLicense loaded = HunterLicense.Load(dir);
+
+        Assert.Equal(("SAMUS", 127, 0), (loaded.Name, loaded.Hunters, loaded.LocalMatches));
+        Assert.Equal(HunterLicense.FileCheck.Unreadable, HunterLicense.Check("{ not json"));
+        Assert.Equal(HunterLicense.FileCheck.Unsigned, HunterLicense.Check("{}"));
+    }
+
+    [Fact]
+    public void AfterMatchCountsAWinAsAnExtraCharacterIntoTheLicense()
+    {
+        var license = new HunterLicense();
+        var record = new HunterLicense.MatchRecord(false, GameMode.Battle, 104, 300, Hunter.Weavel, 0, false, 0,
+            [new HunterLicense.Opponent(Hunter.Trace, 1, false, 0, 2)], Characters.Trooper.Name, "MP1IceTrooper");
+        var kills = new HunterLicense.MatchKills();
+        kills.Kill(altForm: false, headshot: true, beam: 3);
+
+        string opened = license.AfterMatch(record, kills);
+
+        Assert.Equal("Trace", opened);
+        Assert.Equal((1, 1, 1, 1, 1), (license.LocalMatches, license.WirelessWins, license.ArenaWins[104], license.HunterMatches[6], license.HeadshotKills));
+        Assert.Equal(7, license.RankPoints);   // level 0 beating level 2
+        Assert.Equal((1, 1), (license.CharacterMatches["Trooper"], license.SkinMatches["Trooper/MP1IceTrooper"]));
+        Assert.Equal("MP1IceTrooper", license.SkinOf("Trooper"));
+        Assert.Equal((6, "Trooper"), license.HunterOfChoice());
+        Assert.Equal(0, license.OwnMatches(6, null));   // Weavel's own matches less the Trooper's
+    }
 }

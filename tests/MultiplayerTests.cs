@@ -170,4 +170,43 @@ public class MultiplayerTests
         Assert.Equal(0x40005900, o[3]);                   // black gets 35% of the zone colour
         Assert.Equal(split.Src[0], SuitPieces.Compose(split, col, refs, 0)[0]);
     }
+
+    // --- characters ---
+
+    [Fact]
+    public void TheSkinPicksTheCharacterAndOnlyExtraCharactersHaveAnId()
+    {
+        Assert.Same(Characters.Trooper, Characters.Of(MphRead.Hunter.Weavel, "mp1icetrooper"));
+        Assert.Same(Characters.Trooper, Characters.Of(MphRead.Hunter.Samus, "MP1IceTrooper"));   // whatever the hunter
+        Assert.Equal((MphRead.Hunter.Kanden, true), (Characters.Of(MphRead.Hunter.Kanden, "original")!.Base, Characters.Of(MphRead.Hunter.Kanden, "MP9Unknown")!.HasOriginal));
+        Assert.Null(Characters.Of(MphRead.Hunter.Guardian, null));
+        Assert.Equal("Trooper", Characters.IdFor(MphRead.Hunter.Weavel, "MP1IceTrooper"));
+        Assert.Null(Characters.IdFor(MphRead.Hunter.Samus, "MP1VariaSuit"));
+        Assert.True(Characters.IsOriginal(null) && Characters.IsOriginal("") && Characters.IsOriginal("original"));
+        Assert.False(Characters.IsOriginal("MP1VariaSuit"));
+        Assert.True(Characters.Samus.Claims("mp1variasuit"));
+        Assert.False(Characters.Samus.Claims("MP1IceTrooper") || Characters.Samus.Claims(null));
+        Assert.Equal("MP1IceTrooper", Characters.Normalize(MphRead.Hunter.Weavel, "mp1icetrooper"));
+        var settings = new MatchSettings { ExtraCharacters = false };
+        settings.Players.Add(new MatchPlayer { Hunter = MphRead.Hunter.Weavel, Character = "Trooper", Skin = "MP1IceTrooper" });
+        settings.Players.Add(new MatchPlayer { Hunter = MphRead.Hunter.Samus, Skin = "MP1VariaSuit" });
+        Characters.ApplyExtraRules(settings);
+        Assert.Equal(((string?)null, (string?)null, "MP1VariaSuit"), (settings.Players[0].Character, settings.Players[0].Skin, settings.Players[1].Skin));
+    }
+
+    [Fact]
+    public void SkinsAreWhatTheImporterWroteUnderTheHdRoot()
+    {
+        string hd = Directory.CreateTempSubdirectory().FullName;
+        foreach (string skin in new[] { "MP1VariaSuit", "MP1IceTrooper" })
+        {
+            Directory.CreateDirectory(Path.Combine(hd, skin));
+            File.WriteAllText(Path.Combine(hd, skin, skin + ".dae"), "<COLLADA/>");
+        }
+        Assert.Equal(["original", "MP1VariaSuit"], Characters.Skins(Characters.Samus, hd));
+        Assert.Equal(["MP1IceTrooper"], Characters.Skins(Characters.Trooper, hd));
+        Assert.Equal(["DarkSamusStandin"], Characters.Skins(Characters.DarkSamus, hd));   // built from the DS model, never imported
+        Assert.True(Characters.Imported(hd, "MP1IceTrooper"));
+        Assert.False(Characters.Imported(hd, "MP1WaveTrooper"));
+    }
 }

@@ -191,5 +191,28 @@ public sealed class RecompSettings
         }
     }
 
+    /// <summary>The log beside a changed file that says what was changed in that folder and why.</summary>
+    private const string ChangeLogFile = "changes.log";
+
+    /// <summary>
+    /// Records a change made to the file at path: one timestamped line in the change log of its folder, and on
+    /// standard error too when echo is set. A log that can't be written is let go.
+    /// </summary>
+    public static void ChangeLog(string path, string message, bool echo)
+    {
+        if (echo)
+        {
+            Console.Error.WriteLine(message);
+        }
+        try
+        {
+            File.AppendAllText(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path))!, ChangeLogFile),
+                $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {Path.GetFileName(path)}: {message}{Environment.NewLine}");
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+        }
+    }
+
     private static readonly JsonSerializerOptions Options = new() { WriteIndented = true, PropertyNameCaseInsensitive = true };
 }

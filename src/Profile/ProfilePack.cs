@@ -301,7 +301,7 @@ public static class ProfilePack
             var check = HunterLicense.Check(p.LicenseJson);
             HunterLicense? theirs = check switch
             {
-                HunterLicense.FileCheck.Signed or HunterLicense.FileCheck.Unsigned or HunterLicense.FileCheck.Tampered
+                HunterLicense.FileCheck.Signed or HunterLicense.FileCheck.Unsigned or HunterLicense.FileCheck.Edited
                     => JsonSerializer.Deserialize<HunterLicense>(p.LicenseJson, (JsonSerializerOptions?)null),
                 _ => null,
             };

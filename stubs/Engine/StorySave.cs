@@ -38,6 +38,14 @@ public class StorySave
 
     public int GetMaxScanCount() => MaxScanCount;
 
+    // one bit per story room, the first story room (27, as the 66 room states count back from the first arena, 93)
+    // in bit 0 of byte 0
+    public bool CheckVisitedRoom(int roomId)
+    {
+        int bit = roomId - 27;
+        return bit >= 0 && bit < VisitedRooms.Length * 8 && (VisitedRooms[bit / 8] & 1 << bit % 8) != 0;
+    }
+
     // one bit of FoundOctoliths per octolith
     public int CountFoundOctoliths() => BitOperations.PopCount((uint)FoundOctoliths);
 
