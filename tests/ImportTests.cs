@@ -1257,6 +1257,9 @@ public class ImportServiceTests
         var o = new PyJson.Obj { { "a", 1 }, { "b", new List<object> { 1.0, 0.1f, 1e-05, 1e16, 12345.678, "\u00e9\n" } }, { "c", new PyJson.Obj() }, { "d", true }, { "e", null } };
         Assert.Equal("{\r\n \"a\": 1,\r\n \"b\": [\r\n  1.0,\r\n  0.10000000149011612,\r\n  1e-05,\r\n  1e+16,\r\n  12345.678,\r\n  \"\\u00e9\\n\"\r\n ],\r\n" +
             " \"c\": {},\r\n \"d\": true,\r\n \"e\": null\r\n}", PyJson.Dump(o, 1, "\r\n"));
+    }
+}
+
 internal static class BinBytes
 {
     public static Bin Add(this Bin b, byte[] data) { b.B.AddRange(data); return b; }
