@@ -1,4 +1,6 @@
 using System.Buffers.Binary;
+using System.Text;
+using MphRecomp.FirstHunt;
 using MphRecomp.FirstHunt.Movies;
 using MphRecomp.PrimeMusic;
 using Xunit;
@@ -290,5 +292,134 @@ public class MusicTests
         Assert.Equal(b, frame[256 + 1]);
         Assert.Equal(21 << 10 | 10, frame[256 + 2]);   // two thirds a: (2*31+0+1)/3 = 21 blue, (0+31+1)/3 = 10 red
         Assert.Equal(10 << 10 | 21, frame[256 + 3]);
+    }
+
+    // --- First Hunt: the cart's ARM9 binary and files, imported as the game's own folder ---
+
+    // one record: coefficient 0 at table index 1 (0.5), then the first piece's pulse row entry 1 (a pulse at
+    // position 0) at gain 1 (1024), every other piece silent
+    private static readonly byte[] SoundRecord = [0x01, 0, 0, 0, 0x10, 0x04, .. new byte[34]];
+
+    private static byte[] Arm9()
+    {
+        var arm9 = new byte[0x85000];
+        void Word(int address, int value) => BinaryPrimitives.WriteInt32LittleEndian(arm9.AsSpan(address - FirstHuntRules.Arm9Address), value);
+        void Text(int address, string text) => Encoding.ASCII.GetBytes(text).CopyTo(arm9, address - FirstHuntRules.Arm9Address);
+        Word(0x02075284, 1000);                  // the Regulator table's stock first row
+        Word(0x020759C4, 100);                   // movie 0: volume, top and bottom file names
+        Word(0x020759C8, 0x02001000);
+        Word(0x020759CC, 0x02001040);
+        Text(0x02001000, "data/movies/op_up.vds");
+        Text(0x02001040, "data/movies/op_dn.vds");
+        Word(0x0206B720 + 4, 16384);             // coefficient tables 0 and 1, entry 1
+        Word(0x0206C268 + 4, 1);                 // pulse row 0, entry 1: position 0
+        Word(0x0207C7F0 + 72, 0x02002000);       // screen 0 "title": one item
+        Word(0x0207C7F0 + 76, 1);
+        Text(0x0207C7F0, "title");
+        Word(0x02002000, 10 | 20 << 16);
+        Word(0x02002004, 50 | 40 << 16);
+        Text(0x02002000 + 40, "title_start");
+        return arm9;
+    }
+
+    /// <summary>The import root with First Hunt's folder (its ARM9 binary and the given files), registered.</summary>
+    private static string FhCart(params (string Name, byte[] Data)[] files)
+    {
+        string root = Directory.CreateTempSubdirectory().FullName;
+        string dir = Path.Combine(root, "firsthunt");
+        Directory.CreateDirectory(Path.Combine(dir, "movies"));
+        File.WriteAllBytes(Path.Combine(dir, "arm9.bin"), Arm9());
+        foreach ((string name, byte[] data) in files)
+            File.WriteAllBytes(Path.Combine(dir, name), data);
+        Assert.True(FirstHuntGame.Register(root));
+        return dir;
+    }
+
+    [Fact]
+    public void MovieFromTheCartsTablePlaysPicturesAndSound()
+    {
+        Assert.False(FirstHuntGame.Register(Directory.CreateTempSubdirectory().FullName));
+        FhCart(("movies/op_up.vds", Fvds((FilledPicture(0x1234), SoundRecord))),
+            ("movies/op_dn.vds", Fvds((FilledPicture(0x7C00), []))));
+        FhMoviePlayer movie = FhMoviePlayer.Open(FhMovie.Opening);
+        Assert.NotNull(movie);
+        Assert.Equal((15.0, 32768, 100), (movie.FrameRate, movie.AudioSampleRate, movie.DsVolume));
+        Assert.Equal([165, 140, 33], movie.TopFrame[..3]);      // 0x1234: 20, 17, 4 of 31
+        Assert.Equal([0, 0, 255], movie.BottomFrame[..3]);
+        var pcm = new short[1024];
+        Assert.Equal(512, movie.ReadAudio(pcm));
+        // the top screen on the left: y = x - y[-1] / 2, then 7/8 of the last sample added back; the bottom is silent
+        Assert.Equal([1024, 0, 384, 0, 592, 0, 390, 0], pcm[..8]);
+        movie.Update(1.0);
+        Assert.True(movie.Finished);
+        Assert.Null(FhMoviePlayer.Open(FhMovie.Teaser));
+        Assert.Contains("no entry", FhMoviePlayer.OpenError);
+    }
+
+    [Fact]
+    public void MovieWithAMissingFileIsRefused()
+    {
+        FhCart(("movies/op_up.vds", Fvds((FilledPicture(0x1234), SoundRecord))));
+        Assert.Null(FhMoviePlayer.Open(FhMovie.Opening));
+        Assert.EndsWith("op_dn.vds", FhMoviePlayer.OpenError);
+    }
+
+    [Fact]
+    public void FirstHuntSaveRoundTripsAndFallsBackPastABadChecksum()
+    {
+        FhCart();
+        string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "firsthunt.sav");
+        FirstHuntSave save = FirstHuntSave.Load(path);
+        Assert.Equal(("Samus Aran", 1000u), (save.Name, save.Row(FirstHuntSave.Table.Regulator, 0).Score));
+        save.Name = "Sylux";
+        Assert.Equal(0, save.Insert(FirstHuntSave.Table.Survivor, 9000, 12, queryOnly: false));
+        save.Save();
+        FirstHuntSave back = FirstHuntSave.Load(path);
+        Assert.Equal(("Sylux", (9000u, 12u), 1), (back.Name, back.Row(FirstHuntSave.Table.Survivor, 0), (int)back.Generation));
+        back.Name = "Noxus";
+        back.Save();
+        Assert.Equal("Noxus", FirstHuntSave.Load(path).Name);
+        byte[] file = File.ReadAllBytes(path);
+        file[3] ^= 0xFF;   // the newer slot (0): its checksum no longer holds
+        File.WriteAllBytes(path, file);
+        Assert.Equal("Sylux", FirstHuntSave.Load(path).Name);
+        file[FirstHuntSave.SlotStride + 3] ^= 0xFF;
+        File.WriteAllBytes(path, file);
+        Assert.Equal("Samus Aran", FirstHuntSave.Load(path).Name);
+    }
+
+    [Fact]
+    public void MenuStatesChainAndScreensReadFromTheCart()
+    {
+        FhCart();
+        var file = new byte[48 + 36 + 48];
+        Encoding.ASCII.GetBytes("title_open").CopyTo(file, 0);
+        BinaryPrimitives.WriteInt32LittleEndian(file.AsSpan(36), 1);
+        BinaryPrimitives.WriteInt16LittleEndian(file.AsSpan(40), 30);
+        BinaryPrimitives.WriteInt32LittleEndian(file.AsSpan(44), 84);
+        Encoding.ASCII.GetBytes("hexStart").CopyTo(file, 48);
+        BinaryPrimitives.WriteInt16LittleEndian(file.AsSpan(48 + 30), 2);
+        BinaryPrimitives.WriteInt16LittleEndian(file.AsSpan(48 + 32), 9);
+        BinaryPrimitives.WriteInt16LittleEndian(file.AsSpan(48 + 34), 4);
+        Encoding.ASCII.GetBytes("title_close").CopyTo(file, 84);
+        var states = FhMenuData.ReadStates(file);
+        Assert.Equal(["title_close", "title_open"], states.Keys.Order());
+        FhMenuStateNode node = states["title_open"].Nodes.Single();
+        Assert.Equal(("hexStart", 2, 9, 4, 30), (node.Node, node.Start, node.End, node.Loop, states["title_open"].Length));
+        List<FhMenuScreen> screens = FhMenuData.ReadScreens();
+        Assert.Equal(13, screens.Count);
+        FhMenuItem start = screens[0].Items.Single();
+        Assert.Equal(("title", "title_start", true), (screens[0].Name, start.StateBase, start.IsButton));
+        Assert.True(start.Contains(30, -30));
+        Assert.False(start.Contains(30, 30));
+    }
+
+    [Fact]
+    public void TrainingResultTravelsAsOneLine()
+    {
+        var result = new FhTrainingResult(FhMode.Survivor, false, 4200, 3600, 17, 1, true);
+        Assert.Equal(result, FhTrainingResult.Parse(result.ToLine()));
+        Assert.Null(FhTrainingResult.Parse("1 0 4200 3600 17 1"));
+        Assert.Null(FhTrainingResult.Parse("1 0 4200  3600 17 1 1"));
     }
 }

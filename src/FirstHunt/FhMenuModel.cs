@@ -233,7 +233,7 @@ namespace MphRecomp.FirstHunt
                 int start = output.Count;
                 // A node with placed text emits glyphs instead of its meshes, tinted and faded by
                 // its first mesh's material.
-                if (texts != null && texts.TryGetValue(node.Name, out FhText? placed))
+                if (texts != null && texts.TryGetValue(node.Name, out FhText placed))
                 {
                     if (font != null && node.MeshCount > 0 && placed.Text.Length > 0)
                     {
@@ -333,7 +333,7 @@ namespace MphRecomp.FirstHunt
             // 64-wide image becomes 0.5.
             UiVertex V(int i) => new UiVertex(at[i].X, at[i].Y,
                 st[i].X / texture.Width, st[i].Y / texture.Height, c.X, c.Y, c.Z, alpha);
-            var tri = new WidgetTri { TextureId = texId, WrapS = material.XRepeat, WrapT = material.YRepeat, Z = z };
+            var tri = new WidgetTri { TextureId = texId, WrapS = (UiWrap)material.XRepeat, WrapT = (UiWrap)material.YRepeat, Z = z };
             // The quad is split along the corner 0 to corner 2 diagonal, so the corners must come
             // in perimeter order.
             tri.A = V(0); tri.B = V(1); tri.C = V(2); output.Add(tri);
@@ -522,7 +522,7 @@ namespace MphRecomp.FirstHunt
             // coordinates at 10..11, node index at 12.
             const int floatsPerVert = 13;
             int vertCount = verts.Length / floatsPerVert;
-            var tri = new WidgetTri { TextureId = texId, WrapS = material.XRepeat, WrapT = material.YRepeat };
+            var tri = new WidgetTri { TextureId = texId, WrapS = (UiWrap)material.XRepeat, WrapT = (UiWrap)material.YRepeat };
             float zSum = 0;
             for (var i = 0; i < vertCount; i++)
             {

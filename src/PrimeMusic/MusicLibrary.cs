@@ -1,5 +1,4 @@
 using MphRecomp.Import;
-using MphRecomp.Music;
 
 namespace MphRecomp.PrimeMusic;
 

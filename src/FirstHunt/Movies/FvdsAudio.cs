@@ -73,5 +73,52 @@ namespace MphRecomp.FirstHunt.Movies
             Array.Clear(_state);
             _deemphasis = 0;
         }
+
+        /// <summary>
+        /// One record, its bits read low bit first: an index into each coefficient table (6, 6, 5, 5, 4, 4, 3 and
+        /// 3 bits), then eight 32-sample pieces of the excitation, each a 6-bit index into its row of the pulse
+        /// table (a word whose set bits are the pulse positions), a 5-bit gain (steps of 1024) and 24 sign bits,
+        /// one a pulse in position order (set: negative; pulses past the 24th are positive). The excitation goes
+        /// through the lattice filter the coefficients make (Q15 reflection coefficients, state carried from the
+        /// record before), then the de-emphasis (7/8 of the last sample added back).
+        /// </summary>
+        public void Decode(ReadOnlySpan<byte> record, short[] out256)
+        {
+            int bit = 0;
+            int Bits(ReadOnlySpan<byte> r, int count)
+            {
+                int value = 0;
+                for (int i = 0; i < count; i++, bit++)
+                    value |= ((r[bit >> 3] >> (bit & 7)) & 1) << i;
+                return value;
+            }
+            for (int k = 0; k < _coefs.Length; k++)
+                _coefs[k] = _coefTables[k][Bits(record, System.Numerics.BitOperations.Log2((uint)CoefTables[k].Count))];
+            for (int piece = 0; piece < 8; piece++)
+            {
+                uint positions = (uint)_pulseTable[piece * 64 + Bits(record, 6)];
+                int gain = Bits(record, 5) * 1024;
+                int signs = Bits(record, 24);
+                for (int i = 0, pulse = 0; i < 32; i++)
+                {
+                    int sample = 0;
+                    if ((positions >> i & 1) != 0)
+                        sample = pulse < 24 && (signs >> pulse++ & 1) != 0 ? -gain : gain;
+                    _excitation[piece * 32 + i] = (short)sample;
+                }
+            }
+            for (int n = 0; n < SamplesPerRecord; n++)
+            {
+                int f = _excitation[n];
+                for (int k = _coefs.Length - 1; k >= 0; k--)
+                {
+                    f = Math.Clamp(f - (_coefs[k] * _state[k] >> 15), short.MinValue, short.MaxValue);
+                    _state[k + 1] = Math.Clamp(_state[k] + (_coefs[k] * f >> 15), short.MinValue, short.MaxValue);
+                }
+                _state[0] = f;
+                _deemphasis = Math.Clamp(f + (_deemphasis * 28672 >> 15), short.MinValue, short.MaxValue);
+                out256[n] = (short)_deemphasis;
+            }
+        }
     }
 }
