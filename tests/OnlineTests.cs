@@ -432,8 +432,8 @@ public class OnlineTests
         var hub = HubStandin.Start(0, Relay);
         await using OnlineClient client = await Connect(hub, 1);
         await hub.DisposeAsync();
-        await Until(() => !client.Connected);
-        Assert.NotNull(client.CloseReason);
+        await Until(() => client.CloseReason != null);
+        Assert.False(client.Connected);
         var e = await Assert.ThrowsAsync<OnlineException>(() => client.RequestAsync<OkMsg>(new LeaveGameReq()));
         Assert.Equal("disconnected", e.Code);
     }
