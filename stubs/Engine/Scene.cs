@@ -27,6 +27,13 @@ public partial class Scene
             all = SceneSetup.HostExtraEntities(this, room.Id, all);
         foreach (EntityBase entity in all)
             AddEntity(entity);
+        Music.RoomHost?.PlayRoom(room.Id, -1);
+        if (GameEvents.Any)
+        {
+            GameEvents.Raise("room_enter", room.Name, room.Id);
+            if (GameState.Multiplayer)
+                GameEvents.Raise("game_start", GameState.Mode.ToString(), room.Name, room.Id, PlayerEntity.PlayerCount);
+        }
     }
 
     public void AddEntity(EntityBase entity)
@@ -55,7 +62,12 @@ public partial class Scene
             if (!entity.Process())
                 RemoveEntity(entity);
         }
+        MatchState before = GameState.MatchState;
         GameState.UpdateState(doStep: true, this);
+        if (GameEvents.Tick)
+            GameEvents.Raise("tick", (double)FrameTime, FrameCount);
+        if (GameEvents.Any && before != MatchState.GameOver && GameState.MatchState == MatchState.GameOver)
+            GameEvents.Raise("match_end", GameState.Mode.ToString());
         HostCosmeticFrame?.Invoke(this);
         FrameCount++;
         ElapsedTime += FrameTime;
