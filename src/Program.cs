@@ -1,15 +1,23 @@
+using MphRecomp.Campaign;
 using MphRecomp.Config;
+using MphRecomp.Frontend;
 using MphRecomp.Input;
+using MphRecomp.Multiplayer;
 using Stubs;
 
 namespace MphRecomp;
 
 /// <summary>
 /// The start: reads the launch arguments, takes the data folder from the working directory, loads and applies the
-/// settings, and runs the window until its input ends.
+/// settings, and runs the window: a match when the arguments carry one, else until the window's input ends.
 /// </summary>
 internal static class Program
 {
+    public const string SettingsFile = "recomp_settings.json";
+
+    /// <summary>The view a match is set up for: the DS's two screens.</summary>
+    private const int ViewWidth = 256, ViewHeight = 384;
+
     private static int Main(string[] args)
     {
         Dictionary<string, string> launch = LaunchArgs(args);
@@ -17,13 +25,13 @@ internal static class Program
         RecompSettings settings = RecompSettings.Load(Path.Combine(dataDir, SettingsFile));
         Apply(settings);
         var window = new HeadlessWindow(Console.In, Console.Out);
+        if (launch.TryGetValue(MatchSetupText.ArgName, out string? setup))
+            return RunMatch(setup, dataDir, window, Console.Out);
         while (window.Next(out WindowInput input))
         {
         }
         return 0;
     }
-
-    public const string SettingsFile = "recomp_settings.json";
 
     /// <summary>The `--key=value` arguments that MatchSetupText.LaunchArgs writes, by key.</summary>
     internal static Dictionary<string, string> LaunchArgs(string[] args)
@@ -46,4 +54,69 @@ internal static class Program
         ZoomAim.Load(settings);
         StreamerPrivacy.Apply(settings);
     }
+
+    /// <summary>
+    /// Plays the match a setup line describes, a frame at a time with the window's keys, to its end; then takes
+    /// its results, counts them into the profile's hunter licence and prints them. A line that can't be played
+    /// is refused.
+    /// </summary>
+    internal static int RunMatch(string setup, string dataDir, HeadlessWindow window, TextWriter output)
+    {
+        MatchSettings settings;
+        CampaignHost host;
+        try
+        {
+            settings = MatchSetupText.Read(setup);
+            host = CampaignHost.StartMatch(settings, collectDrawItems: false, ViewWidth, ViewHeight);
+        }
+        catch (Exception e) when (e is FormatException or ArgumentException or InvalidOperationException)
+        {
+            output.WriteLine(e.Message);
+            return 1;
+        }
+        using (host)
+        {
+            while (!host.Ended)
+            {
+                CampaignInput input = window.Poll(out WindowInput key) ? InputOf(key) : default;
+                host.Step(in input);
+            }
+            MatchResults.Last = MatchResults.Capture(settings.LocalSeat, settings.Arena, settings);
+        }
+        if (File.Exists(Path.Combine(dataDir, HunterLicense.FileName)) && MatchResults.Last.Local is { } me)
+        {
+            MatchResults r = MatchResults.Last;
+            HunterLicense license = HunterLicense.Load(dataDir);
+            license.AfterMatch(new HunterLicense.MatchRecord(false, r.Mode, MatchArenas.Find(settings.Arena)!.Id, r.Seconds,
+                me.Hunter, me.Place, r.Teams, me.Team, r.Rows.Where(p => p.Seat != r.LocalSeat)
+                    .Select(p => new HunterLicense.Opponent(p.Hunter, p.Place, p.Bot, p.Team, -1)).ToList(),
+                me.Character, settings.Players[settings.LocalSeat].Skin), null);
+            license.Save(dataDir);
+        }
+        output.WriteLine(Describe(MatchResults.Last));
+        return 0;
+    }
+
+    /// <summary>A key held for one frame: a button by its name, or a direction to move in.</summary>
+    private static CampaignInput InputOf(WindowInput key)
+    {
+        var input = new CampaignInput
+        {
+            Buttons = Enum.TryParse(key.Key, ignoreCase: true, out CampaignButtons button) ? button : CampaignButtons.None,
+            Move = key.Key switch
+            {
+                "Up" => new(0, 1),
+                "Down" => new(0, -1),
+                "Left" => new(-1, 0),
+                "Right" => new(1, 0),
+                _ => default,
+            },
+        };
+        StickCurve.Apply(ref input);
+        return input;
+    }
+
+    private static string Describe(MatchResults results) =>
+        $"match over: {results.Mode} in {results.Arena}, {results.Seconds} s\n" + string.Join("\n", results.Rows.Select(r =>
+            $"{r.Place + 1}. seat {r.Seat} {r.Hunter} {r.Nickname}: {r.Points} points, {r.Kills} kills, {r.Deaths} deaths"));
 }

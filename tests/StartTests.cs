@@ -1,4 +1,5 @@
 using MphRecomp.Config;
+using MphRecomp.Frontend;
 using MphRecomp.Input;
 using Xunit;
 
@@ -35,5 +36,39 @@ public class StartTests
         Assert.Equal("mode=battle;p=samus", launch["setup"]);
         Assert.Equal("1", launch["menu"]);
         Assert.Equal(2, launch.Count);
+    }
+
+    private static (int Code, string Printed) Run(string setup, string dataDir)
+    {
+        var printed = new StringWriter();
+        int code = Program.RunMatch(setup, dataDir, new Stubs.HeadlessWindow(new StringReader(""), printed), printed);
+        return (code, printed.ToString());
+    }
+
+    [Fact]
+    public void TimedMatchFromASetupLinePlaysToItsEndAndCountsIntoTheLicense()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        new HunterLicense().Save(dir);
+        (int code, string printed) = Run("mode=Battle;arena=ARENA95;local=1;tl=2;p=Kanden,0,0,1,0,3,;p=Samus,0,0,0,0,0,Sam", dir);
+        Assert.Equal(0, code);
+        MatchResults r = MatchResults.Last!;
+        Assert.Equal((MphRead.GameMode.Battle, "ARENA95", 2, 1), (r.Mode, r.Arena, r.Seconds, r.LocalSeat));
+        Assert.Equal([(0, MphRead.Hunter.Kanden, true), (1, MphRead.Hunter.Samus, false)], r.Rows.Select(p => (p.Seat, p.Hunter, p.Bot)).OrderBy(p => p.Seat));
+        Assert.Equal("Sam", r.Local!.Nickname);
+        Assert.Contains("match over: Battle in ARENA95", printed);
+        Assert.Equal(1, HunterLicense.Load(dir).LocalMatches);
+    }
+
+    [Theory]
+    [InlineData("mode=Battle;arena", "bad part")]
+    [InlineData("mode=Battle;arena=ARENA95;p=Samus,0", "bad seat")]
+    [InlineData("mode=Battle;arena=NOWHERE;p=Samus,0,0,0,0,0,", "no arena")]
+    [InlineData("mode=Battle;arena=ARENA95;local=2;p=Samus,0,0,0,0,0,", "local seat")]
+    public void UnplayableSetupLineIsRefused(string setup, string why)
+    {
+        (int code, string printed) = Run(setup, Directory.CreateTempSubdirectory().FullName);
+        Assert.Equal(1, code);
+        Assert.Contains(why, printed);
     }
 }

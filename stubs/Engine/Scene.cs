@@ -13,6 +13,7 @@ public partial class Scene
     private int _nextId;
 
     public int RoomId { get; private set; } = -1;
+    public RoomEntity? Room { get; private set; }
     public long FrameCount { get; private set; }
     public float FrameTime { get; } = 1 / 60f;
     public float ElapsedTime { get; private set; }
@@ -22,6 +23,7 @@ public partial class Scene
     public void LoadRoom(RoomMetadata room, IEnumerable<EntityBase> entities)
     {
         RoomId = room.Id;
+        Room = new RoomEntity(room);
         IReadOnlyList<EntityBase> all = entities.ToList();
         if (SceneSetup.HostExtraEntities != null)
             all = SceneSetup.HostExtraEntities(this, room.Id, all);

@@ -1,0 +1,10 @@
+// Plain stand-in for the game engine this program runs on (not here, not rebuilt): only the members this program
+// calls. The room a scene has loaded.
+namespace MphRead.Entities;
+
+public class RoomEntity : EntityBase
+{
+    public RoomEntity(RoomMetadata meta) : base(EntityType.Room) => Meta = meta;
+
+    public RoomMetadata Meta { get; }
+}
