@@ -9,7 +9,7 @@ namespace MphRecomp.Campaign;
 /// Hosts a match on the engine: builds the arena's scene with a player for each seat, then steps it a frame at a
 /// time with the local player's input, until the game state ends the match.
 /// </summary>
-public sealed class CampaignHost : IDisposable
+public sealed partial class CampaignHost : IDisposable
 {
     private CampaignHost(Scene scene, MatchSettings match)
     {
