@@ -30,5 +30,5 @@ public static partial class Metadata
     public static (RoomMetadata?, int) GetRoomByName(string name)
         => _rooms.TryGetValue(name, out RoomMetadata? room) ? (room, room.Id) : (null, -1);
 
-    public static RoomMetadata? GetRoomById(int id, bool all = false) => _rooms.Values.FirstOrDefault(r => r.Id == id);
+    public static RoomMetadata? GetRoomById(int id, bool autoAdd = false) => _rooms.Values.FirstOrDefault(r => r.Id == id);
 }
