@@ -575,7 +575,7 @@ public static class LiveMods
         {
             return entities;
         }
-        string roomName = Metadata.GetRoomById(roomId, query: true)?.Name ?? roomId.ToString();
+        string roomName = Metadata.GetRoomById(roomId, autoAdd: true)?.Name ?? roomId.ToString();
         List<RoomAdd> adds = host.RoomLoad(roomId, roomName);
         if (adds.Count == 0)
         {
