@@ -2,6 +2,7 @@ using System.Buffers.Binary;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using MphRead;
 using MphRecomp.Multiplayer;
 using MphRecomp.Multiplayer.Net;
 using OpenTK.Mathematics;
@@ -208,5 +209,64 @@ public class MultiplayerTests
         Assert.Equal(["DarkSamusStandin"], Characters.Skins(Characters.DarkSamus, hd));   // built from the DS model, never imported
         Assert.True(Characters.Imported(hd, "MP1IceTrooper"));
         Assert.False(Characters.Imported(hd, "MP1WaveTrooper"));
+    }
+
+    // --- stand-in models ---
+
+    [Fact]
+    public void DarkSamusStandinIsRecutFromTheSourceItsRecipePins()
+    {
+        // the source: one mesh, one white triangle
+        static RenderInstruction Vtx(float x, float y, float z) => new(InstructionCode.VTX_16,
+            (uint)(ushort)(short)(x * 4096) | (uint)(ushort)(short)(y * 4096) << 16, (uint)(ushort)(short)(z * 4096));
+        var node = new RawNode { Name = "root", ParentIndex = -1, ChildIndex = -1, NextIndex = -1, Enabled = 1, MeshCount = 1,
+            Scale = new Vector3Fx(4096, 4096, 4096) };
+        var source = new Model(DarkSamusStandin.SourceModel, false, new Header { Scale = 4096 }, [node], [new RawMesh()],
+            [new RawMaterial { Name = "body", Alpha = 31, TextureId = -1, PaletteId = -1 }], [new DisplayList()],
+            [[new(InstructionCode.MTX_RESTORE, 0u), new(InstructionCode.BEGIN_VTXS, 0u), new(InstructionCode.COLOR, 0x7FFFu),
+                Vtx(0, 0, 0), Vtx(1, 0, 0), Vtx(0, 1, 0), new(InstructionCode.END_VTXS)]],
+            new AnimationResults(), [], [], [0], [], [], [], []);
+        DirectoryInfo dir = Directory.CreateTempSubdirectory();
+        using (var image = new SixLabors.ImageSharp.Image<SixLabors.ImageSharp.PixelFormats.Rgba32>(4, 2, new(200, 100, 50, 255)))
+            SixLabors.ImageSharp.ImageExtensions.SaveAsPng(image, Path.Combine(dir.FullName, "skin.png"));
+        void Recipe(string hash) => File.WriteAllText(Path.Combine(dir.FullName, "recipe.json"), $$"""
+            {"source": "{{DarkSamusStandin.SourceModel}}", "sourceHash": "{{hash}}", "meshes": [
+              {"material": "ds_body", "base": "body", "image": "skin.png", "corners": [[0, 0], [0, 1], [0, 2, 0, 0, 0.5]]}]}
+            """);
+        Func<string, Model?>? previous = Read.HostBuildModel;
+        Read.HostBuildModel = name => name == DarkSamusStandin.SourceModel ? source : previous?.Invoke(name);
+        try
+        {
+            Recipe(DarkSamusStandin.SourceHash(source));
+            Model built = DarkSamusStandin.Build(dir.FullName, DarkSamusStandin.ModelNames[0])!;
+            Assert.Equal("DarkSamusStandin_lod0", built.Name);
+            Assert.Equal("ds_body", Assert.Single(built.Materials).Name);
+            Texture skin = built.Recolors[0].Textures[built.Materials[0].TextureId];
+            Assert.Equal((4, 2), ((int)skin.Width, (int)skin.Height));
+            float[] v = MphRecomp.Render.DsDisplayList.Decode(built, Assert.Single(built.Meshes), false, false);
+            Assert.Equal([0f, 0, 0, 1, 0, 0, 0, 1, 0.5f], new[] { 0, 1, 2, 13, 14, 15, 26, 27, 28 }.Select(i => v[i]));
+            Assert.Equal(1f, v[6]);
+            // any other source is refused, with a note saying why
+            Recipe("00");
+            string? note = null;
+            Assert.Null(DarkSamusStandin.Build(dir.FullName, DarkSamusStandin.ModelNames[0], m => note = m));
+            Assert.Contains("isn't one the recipe was made from", note);
+        }
+        finally
+        {
+            Read.HostBuildModel = previous;
+            Read.RemoveModel(DarkSamusStandin.SourceModel, false);
+            dir.Delete(true);
+        }
+    }
+
+    [Fact]
+    public void BeyondSyluxTintsBoostOrangeAndLeaveTheFirstCopyAlone()
+    {
+        (float r, float g, float b) green = LookAlikes.TeamColor(LookAlikes.Variant.GreenTeam);
+        Assert.Equal((green.r, green.g, green.b, 7.9f), BeyondSyluxColours.Tint(LookAlikes.Variant.GreenTeam));
+        Assert.Equal(1.8f, BeyondSyluxColours.Tint(LookAlikes.Variant.OrangeTeam)!.Value.R, 4);
+        Assert.Equal((0.62f, 0.66f, 0.16f, 9.9f), BeyondSyluxColours.Tint(LookAlikes.Variant.Second));
+        Assert.Null(BeyondSyluxColours.Tint(LookAlikes.Variant.First));
     }
 }

@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Text;
+using MphRead;
 using MphRecomp.FirstHunt;
 using MphRecomp.FirstHunt.Movies;
 using MphRecomp.PrimeMusic;
@@ -421,5 +422,40 @@ public class MusicTests
         Assert.Equal(result, FhTrainingResult.Parse(result.ToLine()));
         Assert.Null(FhTrainingResult.Parse("1 0 4200 3600 17 1"));
         Assert.Null(FhTrainingResult.Parse("1 0 4200  3600 17 1 1"));
+    }
+
+    // --- First Hunt menu models ---
+
+    [Fact]
+    public void FhMenuModelEmitsItsNodesTrianglesInUiPixels()
+    {
+        static RenderInstruction Vtx(float x, float y) => new(InstructionCode.VTX_16, (uint)(ushort)(short)(x * 4096) | (uint)(ushort)(short)(y * 4096) << 16, 0u);
+        var node = new RawNode { Name = "panel", ParentIndex = -1, ChildIndex = -1, NextIndex = -1, Enabled = 1, MeshCount = 1,
+            Scale = new Vector3Fx(4096, 4096, 4096) };
+        var red = new RawMaterial { Name = "panel_mat", Alpha = 31, TextureId = -1, PaletteId = -1, Diffuse = new ColorRgb { Red = 31 } };
+        List<RenderInstruction> list = [new(InstructionCode.BEGIN_VTXS, 0u), new(InstructionCode.COLOR, 31u << 5), Vtx(1, 2), Vtx(3, 2), Vtx(1, 4)];
+        Func<string, Model?>? previous = Read.HostBuildModel;
+        Read.HostBuildModel = name => name == "fhmenu:panel"
+            ? new Model(name, true, new Header { Scale = 4096 * 2 }, [node], [new RawMesh()], [red], [new DisplayList()], [list],
+                new AnimationResults(), [], [], [], [], [], [], [])
+            : previous?.Invoke(name);
+        try
+        {
+            var model = new FhMenuModel("panel", animated: false);
+            var output = new List<MphRecomp.Frontend.WidgetTri>();
+            model.Evaluate(new MphRecomp.Frontend.UiTextureCache(), output, alpha: 0.5f, offset: new OpenTK.Mathematics.Vector2(10, 20));
+            MphRecomp.Frontend.WidgetTri tri = Assert.Single(output);
+            // scaled by the model's scale, shifted by the offset, in the vertex's own colour, faded by alpha
+            Assert.Equal((12f, 24f, 16f, 28f), (tri.A.X, tri.A.Y, tri.B.X, tri.C.Y));
+            Assert.Equal((0f, 1f, 0f, 0.5f), (tri.A.R, tri.A.G, tri.A.B, tri.A.A));
+            Assert.Equal(-1, tri.TextureId);
+            output.Clear();
+            model.Evaluate(new MphRecomp.Frontend.UiTextureCache(), output, hidden: new HashSet<string> { "panel" });
+            Assert.Empty(output);
+        }
+        finally
+        {
+            Read.HostBuildModel = previous;
+        }
     }
 }

@@ -189,7 +189,7 @@ namespace MphRecomp.FirstHunt
                 Matrix4 animation = node.Transform;
                 // Nodes absent from the node animation keep their static Transform and are not
                 // composed with their parent.
-                if (nodeGroup != null && nodeGroup.Animations.TryGetValue(node.Name, out NodeAnimation? anim))
+                if (nodeGroup != null && nodeGroup.Animations.TryGetValue(node.Name, out NodeAnimation anim))
                 {
                     animation = AnimateNode(nodeGroup, anim, Clamp(frames[i], nodeGroup.FrameCount));
                     // The parent's Animation comes from this same pass only when the parent

@@ -8,5 +8,5 @@ public static partial class Metadata
     public static readonly IReadOnlyDictionary<Hunter, IReadOnlyList<string>> HunterModels = Enum.GetValues<Hunter>()
         .ToDictionary(h => h, h => (IReadOnlyList<string>)[$"{h}_lod0", $"{h}_lod1", $"{h}Alt_lod0", $"{h}Gun"]);
 
-    public static ModelMetadata? GetModelByName(string name) => null;
+    public static ModelMetadata? GetModelByName(string name, MetaDir dir = MetaDir.Models) => null;
 }

@@ -34,11 +34,13 @@ public readonly record struct TextureData(uint Data, byte Alpha);
 /// <summary>One 15-bit palette colour: red in the low five bits, then green, then blue; bit 15 is alpha.</summary>
 public readonly record struct PaletteData(ushort Data);
 
-/// <summary>What the engine's model table says of a model: the names of its recolours.</summary>
+/// <summary>What the engine's model table says of a model: the names of its recolours and its file.</summary>
 public class ModelMetadata
 {
-    public ModelMetadata(string name, IReadOnlyList<string> recolors) => (Name, Recolors) = (name, recolors);
+    public ModelMetadata(string name, IReadOnlyList<string> recolors, string modelPath = "")
+        => (Name, Recolors, ModelPath) = (name, recolors, modelPath);
 
     public string Name { get; }
     public IReadOnlyList<string> Recolors { get; }
+    public string ModelPath { get; }
 }

@@ -8,9 +8,12 @@ public static partial class Read
     /// in, the recolours to append (or null) out.</summary>
     public static Func<string, IReadOnlyList<Recolor>, IEnumerable<Recolor>?>? HostExtraRecolors;
 
-    /// <summary>Drops a loaded model so that its next load builds it again. The stand-in keeps no loaded models, so
-    /// there is nothing to drop.</summary>
+    /// <summary>Drops a loaded model so that its next load builds it again.</summary>
     public static void RemoveModel(string name, bool resetProgs)
     {
+        lock (_modelCache)
+        {
+            _modelCache.Remove(name);
+        }
     }
 }
