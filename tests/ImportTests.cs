@@ -1708,3 +1708,296 @@ public class RetroReaderTests
         Assert.Throws<InvalidDataException>(() => Caud3.Decode([.. b.B[..40]]));
     }
 }
+
+/// <summary>The Beyond readers on small files written here: forms, archives, textures, models and character files.</summary>
+public class BeyondReaderTests
+{
+    // --- writers for the forms the readers take ---
+
+    internal static byte[] Form(string type, params (string Tag, byte[] Data)[] chunks)
+    {
+        var body = new Bin(false);
+        foreach (var (tag, data) in chunks) body.Tag(tag).U64((ulong)data.Length).Zero(12).Add(data);
+        return [.. new Bin(false).Tag("RFRM").U64((ulong)body.Pos).U64(0).Tag(type).U32(0).U32(0).Add([.. body.B]).B];
+    }
+
+    internal static byte[] Pack(params (string Type, Guid Id, byte[] Asset, byte[]? Side)[] assets)
+    {
+        int sides = assets.Count(a => a.Side != null);
+        long at = 32 + (24 + 4 + 36 * assets.Length) + (24 + 4 + 32 * sides) + 24;
+        Bin dir = new Bin(false).U32((uint)assets.Length), meta = new Bin(false).U32((uint)sides), data = new(false);
+        foreach (var (type, id, asset, side) in assets)
+        {
+            dir.Tag(type).Add(id.ToByteArray()).U64((ulong)at).U64((ulong)asset.Length);
+            data.Add(asset);
+            at += asset.Length;
+            if (side == null) continue;
+            meta.Add(id.ToByteArray()).U64((ulong)at).U64((ulong)side.Length);
+            data.Add(side);
+            at += side.Length;
+        }
+        return Form("PACK", ("ADIR", [.. dir.B]), ("META", [.. meta.B]), ("DATA", [.. data.B]));
+    }
+
+    private static Bin Str(Bin b, string s) => b.U32((uint)Encoding.UTF8.GetByteCount(s)).Add(Encoding.UTF8.GetBytes(s));
+
+    /// <summary>A character file: nodes (id, parent, name, rest translation), one render context's bone ids, and clips.</summary>
+    internal static byte[] Character((uint Id, int Parent, string Name, float[] T)[] nodes, ushort[] bones, params (string Name, int Frames, byte[] Data)[] clips)
+    {
+        var node = new Bin(false).U32((uint)nodes.Length);
+        foreach (var n in nodes) Str(node.U32(n.Id).I32(n.Parent).F32(1).F32(0).F32(0).F32(0).F32(n.T[0]).F32(n.T[1]).F32(n.T[2]), n.Name);
+        var ctx = new Bin(false).U32(1).U32((uint)bones.Length);
+        foreach (ushort b in bones) ctx.U16(b);
+        var anim = new Bin(false).U32((uint)clips.Length);
+        foreach (var c in clips) Str(anim, c.Name).U32(0).F32(1).U32((uint)c.Frames).U32((uint)c.Data.Length).Add(c.Data);
+        return Form("CHPR", ("NODE", [.. node.B]), ("RCTX", [.. ctx.B]), ("ANIM", [.. anim.B]));
+    }
+
+    /// <summary>A TXTR of one 4x4 block whose surface is stored raw after the form.</summary>
+    private static (byte[] Asset, byte[] Side) Texture(int format, byte[] block)
+    {
+        byte[] form = Form("TXTR", ("HEAD", [.. new Bin(false).U32(1).U32((uint)format).U32(4).U32(4).U32(1).U32(0).U32(1).B]));
+        var side = new Bin(false).Zero(20).U32(512).U32(1).U8(0).U32((uint)form.Length).U32((uint)block.Length)
+            .U32(0).U32((uint)block.Length).U32(0).U32((uint)block.Length).Zero(32);
+        return ([.. form, .. block], [.. side.B]);
+    }
+
+    private static readonly byte[] Bc1 = [0x00, 0xF8, 0x1F, 0x00, 0x24, 0, 0, 0];   // red, blue; texel 1 blue, texel 2 two thirds red
+
+    private static byte[] Texel(byte[] rgba, int i) => rgba[(4 * i)..(4 * i + 4)];
+
+    // --- archives and forms ---
+
+    [Fact]
+    public void ArchiveGivesAnAssetAndItsSideDataToTheTextureReader()
+    {
+        var id = Guid.NewGuid();
+        var (asset, side) = Texture(20, Bc1);
+        using var pak = new BeyondArchive(new MemoryStream(Pack(("TXTR", id, asset, side))), "test.pak");
+        Assert.True(pak.Contains(id) && pak.GetEntry(id).HasSideData);
+        Assert.Equal(side, pak.ReadSideData(id));
+        byte[] rgba = BeyondTexture.Read(pak, id).DecodeRgba();
+        Assert.Equal(64, rgba.Length);
+        Assert.Equal([255, 0, 0, 255], Texel(rgba, 0));
+        Assert.Equal([0, 0, 255, 255], Texel(rgba, 1));
+        Assert.Equal([170, 0, 85, 255], Texel(rgba, 2));
+        Assert.Throws<KeyNotFoundException>(() => pak.ReadAsset(Guid.NewGuid()));
+    }
+
+    [Fact]
+    public void ArchiveRefusesAnotherFormAShortFileAndAMissingDirectory()
+    {
+        Assert.Throws<InvalidDataException>(() => new BeyondArchive(new MemoryStream(Form("PAKX", ("ADIR", [0, 0, 0, 0]))), "x"));
+        Assert.Throws<InvalidDataException>(() => new BeyondArchive(new MemoryStream(new byte[10]), "x"));
+        Assert.Throws<InvalidDataException>(() => new BeyondArchive(new MemoryStream(Form("PACK")), "x"));
+    }
+
+    [Fact]
+    public void FormRefusesAChunkRunningPastItsEnd()
+    {
+        byte[] form = Form("TXTR", ("HEAD", new byte[28]));
+        form[32 + 4] = 200;   // the chunk's size
+        Assert.Throws<InvalidDataException>(() => BeyondForm.Chunks(form, "t"));
+        Assert.Throws<InvalidDataException>(() => BeyondForm.Find(BeyondForm.Chunks(Form("TXTR"), "t"), "HEAD", "t"));
+    }
+
+    // --- block decoders ---
+
+    private static void SetBits(byte[] block, int at, int count, int value)
+    {
+        for (int k = 0; k < count; k++)
+            if ((value >> k & 1) != 0) block[(at + k) / 8] |= (byte)(1 << (at + k) % 8);
+    }
+
+    [Fact]
+    public void Bc7BlockDecodesToItsEndpoints()
+    {
+        var block = new byte[16];
+        SetBits(block, 0, 7, 0x40);         // mode 6
+        SetBits(block, 7, 7, 127);          // red 0
+        SetBits(block, 7 + 6 * 7, 7, 127);  // alpha 0
+        SetBits(block, 63, 1, 1);           // endpoint 0's p-bit
+        SetBits(block, 65 + 3, 4, 15);      // texel 1 takes endpoint 1
+        byte[] rgba = Bc7BlockDecoder.DecodeImage(block, 4, 4);
+        Assert.Equal([255, 1, 1, 255], Texel(rgba, 0));      // the p-bit is every channel's low bit
+        Assert.Equal([0, 0, 0, 0], Texel(rgba, 1));
+        Assert.Equal([255, 1, 1, 255], Texel(rgba, 15));
+        Assert.Throws<InvalidDataException>(() => Bc7BlockDecoder.DecodeImage(new byte[8], 4, 4));
+    }
+
+    [Fact]
+    public void AstcBlockDecodesItsWeightGridAndAReservedBlockIsMagenta()
+    {
+        var block = new byte[16];
+        SetBits(block, 0, 11, 0x42);        // a 4x4 grid of 2-bit weights, one plane
+        SetBits(block, 13, 4, 8);           // one partition, RGB direct
+        for (int i = 0; i < 3; i++) SetBits(block, 17 + 16 * i + 8, 8, 255);   // every second endpoint white
+        for (int n = 1; n < 16; n++) { SetBits(block, 127 - 2 * n - 1, 1, 1); SetBits(block, 127 - 2 * n, 1, 1); }   // weights 3, stored from the top down
+        byte[] rgba = AstcBlockDecoder.DecodeImage(block, 4, 4, 4, 4);
+        Assert.Equal([0, 0, 0, 255], Texel(rgba, 0));
+        Assert.Equal([255, 255, 255, 255], Texel(rgba, 1));
+        Assert.Equal([255, 0, 255, 255], Texel(AstcBlockDecoder.DecodeImage(new byte[16], 4, 4, 4, 4), 5));
+        Assert.Throws<InvalidDataException>(() => AstcBlockDecoder.DecodeImage(new byte[8], 4, 4, 4, 4));
+    }
+
+    // --- character files ---
+
+    private static byte[] Track(params (uint Node, int Slot, (int Frame, float[] V)[] Keys)[] channels)
+    {
+        var b = new Bin(false).U32((uint)channels.Length);
+        foreach (var (node, slot, keys) in channels)
+        {
+            b.U32(node).U8(slot).U8(keys[0].V.Length).U32((uint)keys.Length);
+            foreach (var (frame, v) in keys) { b.U16(frame); foreach (float f in v) b.F32(f); }
+        }
+        b.U32(1).U32(1).U8(0).U8(4).F32(2).F32(0).F32(0).F32(0);   // a constant rotation on node 1
+        Str(b.U32(1), "gun_vis").U8(1);
+        return [.. b.B];
+    }
+
+    private static readonly (uint, int, string, float[])[] Nodes = [(7, -1, "root", [0, 1, 0]), (9, 0, "arm", [2, 0, 0])];
+
+    [Fact]
+    public void CharacterDecodesAClipOntoItsRestPose()
+    {
+        byte[] chpr = Character(Nodes, [9, 7, 3],
+            ("walk", 3, Track((0, 1, [(0, [0, 0, 0]), (2, [0, 1, 0])]))),
+            ("bad", 3, Track((0, 1, [(2, [0, 0, 0]), (1, [0, 1, 0])]))));
+        var ch = ChprCharacter.Load(chpr);
+        Assert.Equal([1.0, 0, 0, 2, 0, 1, 0, 1, 0, 0, 1, 0, 0, 0, 0, 1], ch.Skeleton.RestWorld[1]);
+        var r = ch.Decode(ch.FindAnim("walk"));
+        Assert.True(r.Ok);
+        ChprAnimation a = r.Animation!;
+        Assert.Equal(["arm", "root"], a.Joints);
+        Assert.Equal(["root", ""], a.Parents);
+        Assert.Equal([0f, 1.5f, 0f], a.Trans[9..12]);        // frame 1, root: rest plus half the key
+        Assert.Equal([0f, 0f, 0f, 1f], a.RotXyzw[0..4]);     // the constant, normalised
+        Assert.Equal((30.0, 2 / 30.0), (a.FpsAssumed, a.DurationAssumed));
+        Assert.Equal([true], a.VisValues);
+        var bad = ch.Decode(ch.FindAnim("bad"));
+        Assert.False(bad.Ok);
+        Assert.Equal("damaged", bad.Status);
+        Assert.Equal(-1, ch.FindAnim("run"));
+        var skin = BeyondSkinTable.FromChpr(chpr);
+        Assert.Equal(["arm", "root", "?"], skin.Names);
+        Assert.Equal([2], skin.Unmatched);
+    }
+
+    [Fact]
+    public void CharacterRefusesAnotherFormAShortFileAndAParentOffTheList()
+    {
+        Assert.Throws<InvalidDataException>(() => Chpr.Parse(Form("CHAR")));
+        Assert.Throws<InvalidDataException>(() => Chpr.Parse(new byte[12]));
+        Assert.Throws<InvalidDataException>(() => Chpr.Parse(Character([(7, 5, "root", [0, 0, 0])], [7])));
+    }
+
+    // --- models ---
+
+    /// <summary>An SMDL of one draw call (six u16 indices, a layout of float3 positions and byte skin slots and weights) with its buffers stored raw.</summary>
+    internal static (byte[] Asset, byte[] Side) Model(float[][] positions, (int[] Slots, int[] Weights)[] skin, ushort[] indices, int? count = null)
+    {
+        var mtrl = new Bin(false).Tag("MSHP").U32(1).U32(0).U32(0).Add(Guid.NewGuid().ToByteArray()).Add(Guid.NewGuid().ToByteArray()).Zero(6);
+        var mesh = new Bin(false).U32(1).U16(0).U8(0).U8(0).U32(0).U32((uint)(count ?? indices.Length)).Zero(4).Zero(2).U32(1).U16(0).U8(1).U32(0).U32(1).Zero(32);
+        var vbuf = new Bin(false).U32(1).U32(3).U32(0).U32(0).U32(12).U32(37).U32(0)
+            .U32(1).U32(0).U32(8).U32(22).U32(10).U32(1).U32(4).U32(8).U32(21).U32(11).Zero(5);
+        var ibuf = new Bin(false).U32(1).U32(1);
+        byte[] form = Form("SMDL", ("MTRL", [.. mtrl.B]), ("MESH", [.. mesh.B]), ("VBUF", [.. vbuf.B]), ("IBUF", [.. ibuf.B]));
+        var pos = new Bin(false).U32(0);
+        foreach (var p in positions) pos.F32(p[0]).F32(p[1]).F32(p[2]);
+        var sk = new Bin(false).U32(0);
+        foreach (var (s, w) in skin) { foreach (int x in s) sk.U8(x); foreach (int x in w) sk.U8(x); }
+        var ix = new Bin(false).U32(0);
+        foreach (ushort i in indices) ix.U16(i);
+        byte[][] buffers = [[.. pos.B], [.. sk.B], [.. ix.B]];
+        var side = new Bin(false).Zero(8).U32(1).U32((uint)buffers.Sum(b => b.Length)).U32((uint)form.Length).U32(2);
+        int at = 0;
+        for (int i = 0; i < 3; i++)
+        {
+            if (i == 2) side.U32(1);
+            side.U32(0).U32((uint)at).U32((uint)buffers[i].Length).U32((uint)buffers[i].Length - 4).Zero(4);
+            at += buffers[i].Length;
+        }
+        return ([.. form, .. buffers.SelectMany(b => b)], [.. side.B]);
+    }
+
+    [Fact]
+    public void ModelSourceBuildsSkinnedMeshesWithEqualVerticesMerged()
+    {
+        Guid model = Guid.NewGuid(), character = Guid.NewGuid();
+        var (asset, side) = Model([[0, 0, 0], [1, 0, 0], [1, 1, 0], [0, 1, 0], [0, 0, 0]],
+            [([1, 0, 0, 0], [255, 0, 0, 0]), ([0, 1, 0, 0], [128, 127, 0, 0]), ([0, 0, 0, 0], [255, 0, 0, 0]), ([1, 0, 0, 0], [255, 0, 0, 0]), ([1, 0, 0, 0], [255, 0, 0, 0])],
+            [0, 1, 2, 4, 2, 3]);
+        using var pak = new BeyondArchive(new MemoryStream(Pack(("SMDL", model, asset, side), ("CHPR", character, Character(Nodes, [9, 7]), null))), "test.pak");
+        var source = new BeyondPakModelSource([pak], model, character);
+        BeyondModelMesh m = Assert.Single(source.ModelMeshes);
+        Assert.Equal("Mesh0_LOD0_MatID0", m.Name);
+        Assert.Equal(4, m.VertexCount);
+        Assert.Equal([0, 1, 2, 0, 2, 3], m.Indices);
+        Assert.Equal([0, 1, 0, 0], m.Joints[4..8]);
+        Assert.Equal([0.5f, 0.5f, 0f, 0f], m.Weights[4..8]);
+        Assert.Equal(["arm", "root"], m.JointNames);
+        Assert.Equal(0, Assert.Single(source.Meshes).Lod);
+    }
+
+    [Fact]
+    public void ModelRefusesADrawCallOffItsIndexBuffer()
+    {
+        var (asset, side) = Model([[0, 0, 0]], [([0, 0, 0, 0], [255, 0, 0, 0])], [0, 0, 0], count: 6);
+        Assert.Throws<InvalidDataException>(() => BeyondModelFile.Parse(asset, side, "t"));
+        Assert.Throws<InvalidDataException>(() => BeyondModelFile.Parse(asset, [], "t"));
+    }
+}
+
+/// <summary>SourceFamily's closure over Beyond archives, and the import kinds the Beyond readers bring in.</summary>
+public class BeyondImportTests
+{
+    internal sealed class DictSource(Dictionary<string, byte[]> files) : IFileSource
+    {
+        public string GameId => "TEST01";
+        public string Title => "test";
+        public IEnumerable<string> Paths => files.Keys;
+        public bool Contains(string path) => files.ContainsKey(path);
+        public long Length(string path) => files[path].Length;
+        public byte[] ReadFile(string path) => files[path];
+        public Stream OpenRead(string path) => new MemoryStream(files[path], false);
+        public void Dispose() { }
+    }
+
+    [Fact]
+    public void SourceFamilyTakesTheAssetsAReadAssetNames()
+    {
+        Guid a = Guid.NewGuid(), b = Guid.NewGuid(), c = Guid.NewGuid();
+        byte[] pak = BeyondReaderTests.Pack(("SMDL", a, [1, 2, .. b.ToByteArray(), 3], null), ("TXTR", b, new byte[40], [9, 9, 9]), ("TXTR", c, new byte[50], null));
+        var source = new DictSource(new() { ["Packs/a.pak"] = pak });
+        using var archive = new BeyondArchive(new MemoryStream(pak), "a.pak");
+        var read = new RangeSet();
+        read.Add(archive.Entries[a].Offset + 1, 2);
+        bool was = SourceFamily.CloseBeyondArchives;
+        try
+        {
+            SourceFamily.CloseBeyondArchives = true;
+            var st = SourceFamily.Expand(source, new() { ["Packs/a.pak"] = read }, [], CancellationToken.None);
+            Assert.Equal((2, 1), (st.Resources, st.Linked));
+            Assert.Equal(archive.DataOffset + 19 + 40 + 3, st.FamilyBytes);
+            Assert.Equal(pak.Length, st.WholeBytes);
+        }
+        finally { SourceFamily.CloseBeyondArchives = was; }
+    }
+
+    [Fact]
+    public void MusicKindCopiesItsStreamsAndRefusesAnotherFile()
+    {
+        byte[] stream = [.. new Bin().U32(0x5253_0003).U32(1).U32(0).U32(32000).Zero(0x60 - 16).B];
+        string root = Directory.CreateTempSubdirectory().FullName;
+        ImportRecipe Recipe(string name, byte[] file) => new(JsonDocument.Parse(
+            $$"""{"kind": "music", "name": "{{name}}", "game": "mp1", "format": "rs03", "files": [{"name": "Audio/{{name}}.rsf", "sha1": "{{Convert.ToHexStringLower(SHA1.HashData(file))}}"}]}""").RootElement);
+        var service = new ImportService(root, new RecipeStore([Recipe("song", stream), Recipe("junk", new byte[0x70])]), [new MphRecomp.Import.Echoes.MusicImportKind()]);
+        var disc = new MemoryStream(DiscImportTests.Volume("GTSE01", 0x1C, 0xC2339F3D, 0, ("Audio/song.rsf", stream), ("Audio/junk.rsf", new byte[0x70])));
+        var report = service.Import("mp1", disc, null, CancellationToken.None, null);
+        Assert.Equal(ItemImportStatus.Complete, report.Items.Single(i => i.Id == "music/song").Status);
+        Assert.Equal(stream, File.ReadAllBytes(Path.Combine(root, "music", "song", "song.rsf")));
+        var junk = report.Items.Single(i => i.Id == "music/junk");
+        Assert.Equal(ItemImportStatus.Failed, junk.Status);
+        Assert.Contains("not an RS03 stream", junk.Message);
+    }
+}

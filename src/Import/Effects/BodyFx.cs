@@ -136,7 +136,7 @@ public static class BodyFx
                 continue;
             }
             byte[] data = res(id);
-            Part part = Part.Load(data, prime: false, probe: false);
+            Part part = Part.Load(data, mp3: false, echoes: false);
             parts[id] = part;
             File.WriteAllBytes(Path.Combine(dir, $"{id:x8}.part"), data);
             foreach ((string ty, uint dep) in part.Dependencies())

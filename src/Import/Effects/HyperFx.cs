@@ -108,10 +108,10 @@ public static class HyperFx
             IEnumerable<(string Type, uint Id)> deps = ty switch
             {
                 "PART" => Part.Load(bytes).Dependencies(),
-                "SWHC" => Part.Swoosh.Load(bytes).Texture is not (0 or uint.MaxValue) t
+                "SWHC" => Part.Swoosh.Load(bytes).Texture is var t and not (0 or uint.MaxValue)
                     ? new[] { ("TXTR", t) } : Array.Empty<(string, uint)>(),
                 "ELSC" => Elsc.Load(bytes).Dependencies(),
-                "WPSC" => WpscDeps(Wpsc.Load(bytes, dependencies: false)),
+                "WPSC" => WpscDeps(Wpsc.Load(bytes)),
                 "CRSC" => Crsc.Load(bytes) is var cr ? new[] { ("PART", cr.DefaultEffect), ("DPSC", cr.DefaultDecal) } : null!,
                 "DPSC" => Part.Dpsc.Load(bytes).Dependencies().Where(d => d.Type == "TXTR"),
                 "USRC" => Array.Empty<(string, uint)>(),
