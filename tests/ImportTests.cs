@@ -1362,7 +1362,7 @@ public class RetroReaderTests
     // --- models and skeletons ---
 
     /// <summary>A four-position quad as one strip, its normal, its texcoords, one material set.</summary>
-    private static byte[] Model(int version, byte[] materialSet)
+    internal static byte[] Model(int version, byte[] materialSet)
     {
         var sections = new List<byte[]> { new Bin().Add(materialSet).Align(32).B.ToArray() };
         Bin Sec() => new();
@@ -1382,7 +1382,7 @@ public class RetroReaderTests
         return [.. b.B];
     }
 
-    private static byte[] RetroMaterialSet()
+    internal static byte[] RetroMaterialSet()
     {
         var m = new Bin().U32(8).U32(1).U32(0).U32(0x30F).U32(0).U32(1).U8(1).U8(2).U8(3).U8(4).U16(0).U16(1).U32(1).U32(1).U32(1);
         m.U32(15 | 8 << 5 | 10 << 10 | 15 << 15).U32(7 | 4 << 5 | 5 << 10 | 7 << 15).U32(0x100 | 2 << 9).U32(0x100).U8(0).U8(0x1C).U8(0x0C).U8(4);
@@ -1425,7 +1425,7 @@ public class RetroReaderTests
         Assert.Throws<InvalidDataException>(() => Cmdl.Load(_ => good, 1));
     }
 
-    private static byte[] Skeleton(bool echoes)
+    internal static byte[] Skeleton(bool echoes)
     {
         var b = new Bin().U32(2);
         foreach (var (id, parent, z, link) in new[] { (3u, 3u, 1f, 4u), (4u, 3u, 2f, 3u) })
@@ -1473,7 +1473,7 @@ public class RetroReaderTests
 
     /// <summary>One channel (bone 7), three keys of which the middle one is left out: a turn
     /// about z from 60 to 120 degrees and a move along x from 1 to 2.</summary>
-    private static byte[] Animation(uint version, bool echoes)
+    internal static byte[] Animation(uint version, bool echoes)
     {
         var b = new Bin().U32(version).U32(0);
         if (echoes) b.U16(0); else b.U32(0x1234).U32(0);
@@ -1516,7 +1516,7 @@ public class RetroReaderTests
     }
 
     /// <summary>One character, then (past bytes left unread) the animation set.</summary>
-    private static byte[] CharacterSet(int version)
+    internal static byte[] CharacterSet(int version)
     {
         var b = new Bin().U16(1).U16(1).U32(1);
         b.U32(0).U16(version).Tag("Pirate").U8(0).U32(0xC1).U32(0xC2).U32(0xC3).U32(0).Tag("PAS4").Zero(40);
@@ -1999,5 +1999,133 @@ public class BeyondImportTests
         var junk = report.Items.Single(i => i.Id == "music/junk");
         Assert.Equal(ItemImportStatus.Failed, junk.Status);
         Assert.Contains("not an RS03 stream", junk.Message);
+    }
+}
+
+/// <summary>The gun writer's files, from a Prime gun and a Prime 4 gun built here.</summary>
+public class GunImportTests
+{
+    /// <summary>The .bin's bone names and parents, draws' palettes and vertex counts, and clips' names, frames and data.</summary>
+    private static (List<(int Parent, string Name)> Bones, List<(int[] Palette, int Vertices)> Draws, List<(string Name, int Frames, float[] Data)> Clips) ReadBin(string path)
+    {
+        using var r = new BinaryReader(File.OpenRead(path));
+        Assert.Equal("MPHGUN2\0", Encoding.ASCII.GetString(r.ReadBytes(8)));
+        string Name() => Encoding.Latin1.GetString(r.ReadBytes(r.ReadByte()));
+        var bones = new List<(int, string)>();
+        for (uint i = 0, n = r.ReadUInt32(); i < n; i++) { int p = r.ReadInt32(); r.ReadBytes(64); bones.Add((p, Name())); }
+        var draws = new List<(int[], int)>();
+        for (uint i = 0, n = r.ReadUInt32(); i < n; i++)
+        {
+            int[] pal = Enumerable.Range(0, (int)r.ReadUInt32()).Select(_ => r.ReadInt32()).ToArray();
+            int v = (int)r.ReadUInt32();
+            r.ReadBytes(v * 19 * 4);
+            draws.Add((pal, v));
+        }
+        var clips = new List<(string, int, float[])>();
+        for (uint i = 0, n = r.ReadUInt32(); i < n; i++)
+        {
+            string name = Name();
+            r.ReadSingle(); r.ReadSingle();
+            int frames = (int)r.ReadUInt32();
+            clips.Add((name, frames, Enumerable.Range(0, frames * bones.Count * 10).Select(_ => r.ReadSingle()).ToArray()));
+        }
+        return (bones, draws, clips);
+    }
+
+    private static Dictionary<uint, byte[]> PrimeGun(uint skinBone) => new()
+    {
+        [0xB0] = RetroReaderTests.CharacterSet(6),
+        [0xC1] = RetroReaderTests.Model(2, RetroReaderTests.RetroMaterialSet()),
+        [0xC2] = [.. new Bin().U32(1).U32(1).U32(skinBone).F32(1).U32(4).B],
+        [0xC3] = RetroReaderTests.Skeleton(false),
+        [0xA1] = RetroReaderTests.Animation(2, false),
+        [0xAABBCCDD] = [.. new Bin().U32(7).U16(4).U16(4).U32(1).Add([.. Enumerable.Repeat<byte>(0xF8, 32)]).B],
+    };
+
+    [Fact]
+    public void PrimeGunIsWrittenWithItsSkeletonDrawsClipsAndTextures()
+    {
+        var files = PrimeGun(4);
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        var result = MphRecomp.Import.Guns.GunImporter.Export(id => files[id], new MphRecomp.Import.Guns.GunRecipe { Game = "mp1", Ancs = 0xB0, Char = "Pirate" }, dir);
+        Assert.Equal((2, 1, 1, 1), (result.Bones, result.Materials, result.Animations, result.Textures));
+        var (bones, draws, clips) = ReadBin(Path.Combine(dir, "gun.bin"));
+        Assert.Equal([(-1, "root"), (0, "head")], bones);
+        Assert.Equal([1], draws[0].Palette);
+        Assert.Equal(6, draws[0].Vertices);
+        var (name, frames, data) = Assert.Single(clips);
+        Assert.Equal(("idle", 3), (name, frames));
+        Assert.Equal([0f, 0f, 0f, 1f, 0f, 0f, 1f, 1f, 1f, 1f], data[10..20]);   // the head keeps its bind offset from the root
+        Assert.Contains("\"aabbccdd\"", File.ReadAllText(Path.Combine(dir, "gun.gx.json")));
+        PngOut.Read(Path.Combine(dir, "aabbccdd.png"), out int width, out _);
+        Assert.Equal(4, width);
+    }
+
+    [Fact]
+    public void PrimeGunWhoseSkinNamesABoneOffTheSkeletonIsRefused()
+    {
+        var files = PrimeGun(5);
+        Assert.Throws<InvalidDataException>(() => MphRecomp.Import.Guns.GunImporter.Export(id => files[id],
+            new MphRecomp.Import.Guns.GunRecipe { Game = "mp1", Ancs = 0xB0, Char = "Pirate" }, Directory.CreateTempSubdirectory().FullName));
+    }
+
+    /// <summary>A Corruption archive of uncompressed resources.</summary>
+    private static Pak3Set Pak3Of(params (string Type, ulong Id, byte[] Data)[] res)
+    {
+        var rshd = new Bin().U32((uint)res.Length);
+        int at = 0;
+        foreach (var (type, id, data) in res) { rshd.U32(0).Tag(type).U64(id).U32((uint)data.Length).U32((uint)at); at += data.Length; }
+        var b = new Bin().U32(2).U32(0x40).Zero(56).U32(3).Tag("STRG").U32(4).Tag("RSHD").U32((uint)rshd.Pos).Tag("DATA").U32((uint)at).Align(0x80);
+        b.U32(0).Add([.. rshd.B]);
+        foreach (var r in res) b.Add(r.Data);
+        return new Pak3Set([new Pak3([.. b.B], "test.pak")]);
+    }
+
+    [Fact]
+    public void CorruptionGunIsWrittenFromItsCharacter()
+    {
+        const ulong Char = 0x1000000000000010, Model = Char + 1, Skin = Char + 2, Skel = Char + 3, Clip = Char + 4;
+        var character = new Bin().U8(0).Tag("Chozo").U8(0).U64(Model).U32(0).U64(Skin).U32(0).U64(Skel).U32(1);
+        character.Tag("fire").U8(0).U32(0).U64(Clip).U32(0).Tag("fire").U8(0).F32(1).U32(0);
+        var mat = new Bin().U32(0).Zero(8).U32(0x30F).Zero(12).Tag("PASS").U32(24).Tag("CLR ").U32(0).U64(0x1111).U32(0).U32(0).Tag("END ");
+        var res = Pak3Of(("CHAR", Char, [.. character.B]), ("CMDL", Model, RetroReaderTests.Model(5, [.. new Bin().U32(1).U32((uint)mat.Pos).B, .. mat.B])),
+            ("CSKR", Skin, [.. new Bin().Tag("SKIN").U32(1).U32(1).U32(1).U32(4).F32(1).U32(4).B]), ("CINF", Skel, RetroReaderTests.Skeleton(false)),
+            ("ANIM", Clip, RetroReaderTests.Animation(3, true)), ("TXTR", 0x1111, [.. new Bin().U32(7).U16(4).U16(4).U32(1).Zero(32).B]));
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        var result = MphRecomp.Import.Guns.Gun3Importer.Export(res, new MphRecomp.Import.Guns.Gun3Recipe { Char = Char }, dir);
+        Assert.Equal((2, 1, 1, 1), (result.Bones, result.Materials, result.Animations, result.Textures));
+        var (bones, draws, clips) = ReadBin(Path.Combine(dir, "gun.bin"));
+        Assert.Equal([1], draws[0].Palette);
+        Assert.Equal(("fire", 3), (clips[0].Name, clips[0].Frames));
+        Assert.True(File.Exists(Path.Combine(dir, "00001111.png")));
+        Assert.Throws<InvalidDataException>(() => MphRecomp.Import.Guns.Gun3Importer.Export(res, new MphRecomp.Import.Guns.Gun3Recipe { Char = Clip }, dir));
+    }
+
+    [Fact]
+    public void Prime4GunTakesItsLookAndItsCharactersClips()
+    {
+        Guid model = Guid.NewGuid(), character = Guid.NewGuid();
+        var (asset, side) = BeyondReaderTests.Model([[0, 0, 0], [1, 0, 0], [1, 1, 0]],
+            [([0, 0, 0, 0], [255, 0, 0, 0]), ([1, 0, 0, 0], [255, 0, 0, 0]), ([0, 0, 0, 0], [255, 0, 0, 0])], [0, 1, 2]);
+        var track = new Bin(false).U32(1).U32(0).U8(1).U8(3).U32(2).U16(0).F32(0).F32(0).F32(0).U16(2).F32(0).F32(1).F32(0).U32(0).U32(0);
+        byte[] chpr = BeyondReaderTests.Character([(7, -1, "root", [0, 1, 0]), (9, 0, "arm", [2, 0, 0])], [9, 7], ("walk", 3, [.. track.B]));
+        using var pak = new BeyondArchive(new MemoryStream(BeyondReaderTests.Pack(("SMDL", model, asset, side), ("CHPR", character, chpr, null))), "test.pak");
+        string look = Directory.CreateTempSubdirectory().FullName, dir = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(look, "Sylux.gx.json"), """{"materials": [{"name": "Sylux_mat0", "layers": [{"name": "tex0"}]}]}""");
+        PngOut.Write(Path.Combine(look, "tex0.png"), new byte[16], 2, 2);
+        var r = new MphRecomp.Import.Guns.Gun4Recipe { Name = "Sylux", Character = "Sylux" };
+        var result = MphRecomp.Import.Guns.Gun4Builder.Build(new BeyondPakModelSource([pak], model, character),
+            MphRecomp.Import.Guns.Gun4Look.Load(look, "Sylux"), ChprCharacter.Load(chpr), r, dir);
+        Assert.Equal((2, 1, 1, 1), (result.Bones, result.Materials, result.Animations, result.Textures));
+        var (bones, draws, clips) = ReadBin(Path.Combine(dir, "gun.bin"));
+        Assert.Equal([(-1, "root"), (0, "arm")], bones);
+        Assert.Equal([0, 1], draws[0].Palette);
+        Assert.Equal(3, draws[0].Vertices);
+        Assert.Equal([0f, 1.5f, 0f], Assert.Single(clips).Data[24..27]);   // frame 1, the root: rest plus half the key
+        Assert.True(File.Exists(Path.Combine(dir, "tex0.png")));
+        Assert.Contains("Sylux_mat0", File.ReadAllText(Path.Combine(dir, "gun.gx.json")));
+        r.Clips = ["run"];
+        Assert.Throws<InvalidDataException>(() => MphRecomp.Import.Guns.Gun4Builder.Build(new BeyondPakModelSource([pak], model, character),
+            MphRecomp.Import.Guns.Gun4Look.Load(look, "Sylux"), ChprCharacter.Load(chpr), r, dir));
     }
 }

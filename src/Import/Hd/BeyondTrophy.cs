@@ -188,7 +188,7 @@ public static class BeyondTrophy
             Raw(smdl, "model");
             Raw(chpr, "character file");
             BeyondPakModelSource model = new(
-                paks, smdl, chpr, BeyondModelFile.Selection.TopLevel, progress: null);
+                paks, smdl, chpr, BeyondModelFile.Selection.TopLevel);
             var s = new Source { SkinNames = model.Skin.Names };
             foreach (BeyondModelMesh m in model.ModelMeshes)
                 s.Meshes.Add(new Mesh
