@@ -40,7 +40,7 @@ namespace MphRecomp.Tests.SnapWorld
 
 namespace MphRecomp.Tests
 {
-    public class ReplayTests
+    public partial class ReplayTests
     {
         private static void SetUpWorld()
         {
@@ -150,6 +150,20 @@ namespace MphRecomp.Tests
             Assert.Equal(0x01020304u, BinaryPrimitives.ReadUInt32LittleEndian(blob.AsSpan(2)));
             Assert.Equal(77u, BinaryPrimitives.ReadUInt32LittleEndian(blob.AsSpan(6)));
             Assert.Equal([9, 8, 7], blob[ReplayLive.HeadBytes..]);
+        }
+
+        [Fact]
+        public void KillsAndDeathsBecomeMarksAtTheStepTheyCameIn()
+        {
+            var tracker = new ReplayMarkTracker();
+            var marks = new List<ReplayMark>();
+            MphRead.GameState.StartMatch(MphRead.GameMode.Battle, false, false, 0, 60, 0, ["a", "b"]);
+            tracker.Observe(1, marks);
+            MphRead.GameState.Kills[1] += 2;
+            MphRead.GameState.Deaths[0]++;
+            tracker.Observe(7, marks);
+            tracker.Observe(8, marks);
+            Assert.Equal([new ReplayMark(7, 0, true), new ReplayMark(7, 1, false), new ReplayMark(7, 1, false)], marks);
         }
     }
 }

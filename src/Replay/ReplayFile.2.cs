@@ -17,6 +17,8 @@ namespace MphRecomp.Replay
     {
         public const int FormatVersion = 98;
         public const int CurrentSimVersion = 22;
+        /// <summary>A keyframe every this many steps.</summary>
+        public const int KeyframeInterval = ReplayPrep.Every;
         /// <summary>
         /// Eight bytes, the last one zero.
         /// </summary>

@@ -1,6 +1,5 @@
 using MphRead;
 using MphRecomp.Multiplayer;
-using MphRecomp.Util;
 
 namespace MphRecomp.Replay;
 
@@ -28,7 +27,7 @@ public sealed record ReplayInfo(string Path, bool Pinned, DateTime? Recorded, st
     public string Arena => Header == null ? ""
         : MatchArenas.Find(Header.Settings.Arena)?.InGameName ?? Header.Settings.Arena;
 
-    public IReadOnlyList<MatchPlayer> Players => Header?.Settings.Players ?? Array.Empty<MatchPlayer>();
+    public IReadOnlyList<MatchPlayer> Players => (IReadOnlyList<MatchPlayer>?)Header?.Settings.Players ?? Array.Empty<MatchPlayer>();
 
     /// <summary>The seat of the hunter whose eyes it watched from.</summary>
     public int LocalSeat => Header?.ViewerSeat ?? 0;

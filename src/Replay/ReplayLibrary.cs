@@ -84,6 +84,9 @@ public static class ReplayLibrary
         return path;
     }
 
+    // one of your own replays that came back another way (through the hub): kept with yours, as Save keeps them
+    public static string SaveFork(string dataDir, byte[] bytes) => Save(dataDir, ReplayFile.Read(new MemoryStream(bytes)), DateTime.Now);
+
     /// <summary>
     /// Compares folders only, ordinally, so a path differing only in case counts as not shared.
     /// </summary>

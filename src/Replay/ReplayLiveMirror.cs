@@ -52,7 +52,7 @@ public sealed class ReplayLiveMirror : IDisposable
             if (_stream == null)
             {
                 // Only part File with seq 0 can open a stream.
-                if (blob[1] != (byte)ReplayLive.Parts.File || seq != 0)
+                if (blob[1] != ReplayLive.PartHead || seq != 0)
                 {
                     // At most 64 early blobs are kept; any beyond that are dropped.
                     if (_early.Count < MaxWaiting)
@@ -107,7 +107,7 @@ public sealed class ReplayLiveMirror : IDisposable
     {
         byte part = blob[1];
         ReadOnlySpan<byte> payload = blob.AsSpan(Overhead);
-        if (part == (byte)ReplayLive.Parts.File)
+        if (part == ReplayLive.PartHead)
         {
             if (_file != null)
                 throw new InvalidDataException("a second head");
@@ -131,7 +131,7 @@ public sealed class ReplayLiveMirror : IDisposable
         }
         if (_file == null || _feed == null)
             throw new InvalidDataException("records before the head");
-        if (part == (byte)ReplayLive.Parts.Records)
+        if (part == ReplayLive.PartRecords)
         {
             using DeflateStream d = new(new MemoryStream(blob, Overhead, payload.Length,
                 writable: false), CompressionMode.Decompress);
@@ -150,7 +150,7 @@ public sealed class ReplayLiveMirror : IDisposable
             ReadRecords(new BinaryReader(raw), raw.Length, _file);
             return _feed.Step();
         }
-        if (part == (byte)ReplayLive.Parts.End)
+        if (part == ReplayLive.PartEnd)
         {
             // the tail: the host's step count, which the copy here has to match
             int n = BitConverter.ToInt32(payload);

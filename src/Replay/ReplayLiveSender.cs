@@ -89,7 +89,7 @@ public sealed class ReplayLiveSender
                         _headSteps = steps;
                         _headEvents = events;
                     }
-                    Queue(index, seat, (byte)ReplayLive.Parts.File, _head);
+                    Queue(index, seat, ReplayLive.PartHead, _head);
                     // The seat goes on from where the head was built, not from now. A head built
                     // earlier is followed by records from that point.
                     seat.Steps = _headSteps;
@@ -101,7 +101,7 @@ public sealed class ReplayLiveSender
                     // same bytes whichever watcher asks, so a later one at a point gets the first one's.
                     // Only at the end does a watcher get every share still missing at once.
                     byte[] z = Records(seat.Steps, seat.Events, out int ss, out int se);
-                    Queue(index, seat, (byte)ReplayLive.Parts.Records, z);
+                    Queue(index, seat, ReplayLive.PartRecords, z);
                     seat.Steps = ss;
                     seat.Events = se;
                     // Outside the end, a watcher gets at most one share per send, so catching up
@@ -112,7 +112,7 @@ public sealed class ReplayLiveSender
                 // the tail: the count of steps the file has, so the watcher can tell whether its own
                 // copy ended up whole
                 if (end)
-                    Queue(index, seat, (byte)ReplayLive.Parts.End, BitConverter.GetBytes(steps));
+                    Queue(index, seat, ReplayLive.PartEnd, BitConverter.GetBytes(steps));
             }
             catch (Exception ex) when (ex is InvalidOperationException or IOException)
             {

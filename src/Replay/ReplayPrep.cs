@@ -303,7 +303,7 @@ public static class ReplayPrep
     {
         resumed = false;
         var player = new ReplayPlayer(file);
-        var host = player.Start(writeAudio: false, 256, 192);
+        var host = player.Start(collectDrawItems: false, 256, 192);
         try
         {
             string refused = player.CheckAfterStart();

@@ -198,7 +198,7 @@ public static class SharedReplays
         foreach (var offer in offers)
         {
             byte[] data = await ReplayMail.DownloadAsync(client, server, offer.Id);
-            var info = ReplayLibrary.Describe(ReplayLibrary.SaveFork(dataDir, data), decodeInput: false);
+            var info = ReplayLibrary.Describe(ReplayLibrary.SaveFork(dataDir, data), pinned: false);
             client.AddMark(info.Arena, info.Save.ToArray());
             await ReplayMail.DropAsync(client, offer.Id);
         }
