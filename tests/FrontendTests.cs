@@ -152,4 +152,198 @@ public class FrontendTests
         Assert.Equal((6, "Trooper"), license.HunterOfChoice());
         Assert.Equal(0, license.OwnMatches(6, null));   // Weavel's own matches less the Trooper's
     }
+
+    // --- menus ---
+
+    /// <summary>An item to write: its place, first state, looks, links and actions.</summary>
+    private sealed record MenuSpec(float X, float Y, MenuState State, MenuItemState[] Looks, MenuLink[]? Links = null, MenuAction[]? Actions = null);
+
+    private static MenuItemState TextLook(int stringId) => new() { Code = MenuStateCode.Idle, Text = new() { StringId = stringId, StartColor = 0x1F1F1F1F, EndColor = 0x1F1F1F1F } };
+
+    private static MenuItemState WidgetLook(int code, int widget) => new() { Code = code, WidgetIndex = widget };
+
+    private static MenuLink Way(MenuCondition key, int target) => new(0, MenuState.Focused, target) { Condition = key };
+
+    /// <summary>Menu data as MenuFile reads it: strings, widgets (with their boxes) and pages of items.</summary>
+    private static byte[] MenuData(string[] strings, MenuWidget[] widgets, params MenuSpec[][] pages)
+    {
+        var ms = new MemoryStream();
+        var w = new BinaryWriter(ms);
+        w.Write("MENU"u8);
+        foreach (int n in new[] { pages.Length, widgets.Length, strings.Length, 0 })
+            w.Write((ushort)n);
+        w.Write(new byte[12]);
+        uint At() => (uint)ms.Position;
+        uint List(int count, Action<int> each)
+        {
+            if (count == 0)
+                return 0;
+            uint at = At();
+            w.Write((ushort)count);
+            w.Write((ushort)0);
+            for (int i = 0; i < count; i++)
+                each(i);
+            return at;
+        }
+        void Text(string text)
+        {
+            w.Write((ushort)text.Length);
+            w.Write(System.Text.Encoding.UTF8.GetBytes(text));
+        }
+        uint stringTable = At();
+        Array.ForEach(strings, Text);
+        uint[] paths = widgets.Select(x => { uint at = At(); Text(x.ModelPath); return at; }).ToArray();
+        uint widgetTable = At();
+        for (int i = 0; i < widgets.Length; i++)
+        {
+            w.Write(paths[i]);
+            w.Write(0u);
+            w.Write((ushort)widgets[i].Frames);
+            w.Write((ushort)0);
+            foreach (float f in new[] { widgets[i].X0, widgets[i].Y0, widgets[i].X1, widgets[i].Y1 })
+                w.Write(f);
+        }
+        uint Actions(IReadOnlyList<MenuAction> actions)
+        {
+            uint[] calls = actions.Select(a => List(a.Calls.Count, i => { w.Write((ushort)a.Calls[i].Delay); w.Write((ushort)a.Calls[i].Call); })).ToArray();
+            return List(actions.Count, i =>
+            {
+                MenuAction a = actions[i];
+                w.Write((ushort)a.Kind); w.Write(a.Field2); w.Write(a.Flags); w.Write(a.Field4);
+                w.Write(a.RectX); w.Write(a.RectY); w.Write(a.RectW); w.Write(a.RectH); w.Write((ushort)0);
+                w.Write(calls[i]); w.Write(a.Item); w.Write(a.TargetPage); w.Write(a.Field17);
+            });
+        }
+        var pageAt = new List<uint>();
+        foreach (MenuSpec[] page in pages)
+        {
+            var blocks = page.Select(it =>
+            {
+                uint[] texts = it.Looks.Select(l =>
+                {
+                    if (l.Text is not { } t)
+                        return 0u;
+                    uint at = At();
+                    w.Write((ushort)t.StringId); w.Write((ushort)0); w.Write(t.StartColor); w.Write(t.EndColor);
+                    w.Write((ushort)t.WrapWidth); w.Write((ushort)t.Duration); w.Write(new byte[] { (byte)t.Size, 0, 0, (byte)t.Align, 0, 0, 0, 0 });
+                    return at;
+                }).ToArray();
+                uint looks = List(it.Looks.Length, i =>
+                {
+                    w.Write((byte)it.Looks[i].Code); w.Write((byte)0); w.Write((ushort)0); w.Write((short)it.Looks[i].WidgetIndex); w.Write((ushort)0); w.Write(texts[i]);
+                });
+                MenuLink[] links = it.Links ?? [];
+                uint linkList = List(links.Length, i =>
+                {
+                    w.Write((ushort)links[i].Event); w.Write((byte)links[i].Condition); w.Write((byte)links[i].State); w.Write((short)links[i].Target); w.Write((ushort)0);
+                });
+                return (looks, linkList, Actions(it.Actions ?? []));
+            }).ToArray();
+            uint items = List(page.Length, i =>
+            {
+                MenuSpec it = page[i];
+                w.Write((ushort)i); w.Write((ushort)0); w.Write(blocks[i].looks); w.Write(blocks[i].linkList); w.Write(blocks[i].Item3);
+                w.Write((short)(10 + i)); w.Write((short)-1); w.Write(0f); w.Write(0u); w.Write(0u); w.Write(it.X); w.Write(it.Y);
+                w.Write((short)0); w.Write((short)0); w.Write(0u); w.Write(100u); w.Write((byte)it.State); w.Write((byte)1);
+                w.Write((ushort)0); w.Write((byte)0); w.Write((byte)0); w.Write((ushort)0);
+            });
+            pageAt.Add(At());
+            w.Write(0u); w.Write(items); w.Write(0u); w.Write(0u); w.Write(0u);
+            w.Write((ushort)0); w.Write((ushort)0); w.Write(0u); w.Write(new byte[4]);
+        }
+        uint pageTable = At();
+        pageAt.ForEach(w.Write);
+        ms.Position = 12;
+        w.Write(pageTable); w.Write(widgetTable); w.Write(stringTable);
+        return ms.ToArray();
+    }
+
+    /// <summary>The door page 25 (LOCAL PLAY over REPLAYS, with a frame widget that takes touches) and page 26.</summary>
+    private static MenuFile DoorMenu()
+    {
+        var none = new MenuSpec(0, 0, MenuState.Hidden, []);
+        var door = new[]
+        {
+            new MenuSpec(40, 250, MenuState.Focused, [TextLook(0)], [Way(MenuCondition.Down, 1)],
+                [new MenuAction { Kind = MenuAction.KeyKind, Field4 = (ushort)MenuKeys.A, TargetPage = 26 }]),
+            new MenuSpec(40, 280, MenuState.Idle, [TextLook(1)], [Way(MenuCondition.Up, 0)],
+                [new MenuAction { Kind = MenuAction.KeyKind, Field4 = (ushort)MenuKeys.A, Calls = [(0, 93)] }]),
+            new MenuSpec(100, 300, MenuState.Idle, [WidgetLook(MenuStateCode.Idle, 0)], null,
+                [new MenuAction { Kind = MenuAction.TouchKind, RectX = 0, RectY = 0, RectW = 50, RectH = 20, TargetPage = 26 }]),
+        };
+        var create = new[] { new MenuSpec(40, 250, MenuState.Idle, [TextLook(2)]) };
+        MenuSpec[][] pages = Enumerable.Repeat(new[] { none }, 25).Append(door).Append(create).ToArray();
+        return MenuFile.Read(MenuData(["LOCAL PLAY", "REPLAYS", "CREATE"], [new MenuWidget(@"menus\frame_Model.bin", null, 1, 0, 0, 50, 20)], pages));
+    }
+
+    [Fact]
+    public void MenuDataRunsFromTheDoorByKeysAndTouches()
+    {
+        var menus = new RecompMenus(DoorMenu(), Directory.CreateTempSubdirectory().FullName);
+        Assert.Equal("page 25 | focus: LOCAL PLAY", menus.Screen);
+
+        menus.Input("Down");
+        Assert.Equal("page 25 | focus: REPLAYS", menus.Screen);
+        menus.Input("Up");
+        menus.Input("A");
+        Assert.Equal("page 26 | focus: none", menus.Screen);
+
+        menus.Menu.Enter(25);
+        menus.Frame();
+        // The frame widget's box, placed at its item: its triangles come after the two texts' glyphs.
+        WidgetTri frame = menus.Triangles.Last();
+        Assert.Equal((2, 100f, 300f), (frame.Item, frame.A.X, frame.A.Y));
+        Assert.Equal(("LOCAL PLAY".Length - 1 + "REPLAYS".Length) * 2 + 2, menus.Triangles.Count);
+        menus.Input("touch", 120, 310);
+        Assert.Equal("page 26 | focus: none", menus.Screen);
+    }
+
+    [Fact]
+    public void PopupShowsItsTextAndTakesTheAnswer()
+    {
+        var menus = new RecompMenus(DoorMenu(), Directory.CreateTempSubdirectory().FullName);
+        bool? answer = null;
+        menus.Popup.Ask("end the session?", yes => answer = yes);
+        menus.Frame();
+        Assert.Equal("page 25 | focus: LOCAL PLAY | popup: end the session? [YES NO]", menus.Screen);
+
+        menus.Input("Down");   // the pop-up takes every key
+        menus.Input("touch", 150, 340);
+
+        Assert.Equal(false, answer);
+        Assert.Equal("page 25 | focus: LOCAL PLAY", menus.Screen);
+    }
+
+    [Fact]
+    public void StateChangePlaysItsLookAndPassesThroughLinks()
+    {
+        int fade = MenuStateCode.Transition(MenuState.Idle, MenuState.Hidden);
+        var box = new MenuSpec(0, 200, MenuState.Idle, [WidgetLook(MenuStateCode.Idle, 0), WidgetLook(fade, 1)], [new MenuLink(fade, MenuState.Hidden, 1)]);
+        var row = new MenuSpec(10, 210, MenuState.Idle, [TextLook(0)]);
+        var file = MenuFile.Read(MenuData(["row"], [new MenuWidget(@"m\box_Model.bin", null, 1, 0, 0, 9, 9), new MenuWidget(@"m\fade_Model.bin", null, 3, 0, 0, 9, 9)], [box, row]));
+        var menu = new MenuEngine(file, new MenuStrings(file.Strings), new UiTextureCache());
+        menu.Enter(0);
+
+        menu.SetState(0, MenuState.Hidden);
+
+        Assert.Equal((fade, MenuState.Hidden), (menu.ItemCode(0), menu.ItemState(1)));
+        var tris = new List<WidgetTri>();
+        menu.Draw(tris);
+        Assert.All(tris, t => Assert.Equal(0, t.Item));   // the fade still plays; the row is gone
+        for (int i = 0; i < 3; i++)
+            menu.Tick();
+        Assert.Equal(MenuStateCode.Hidden, menu.ItemCode(0));
+    }
+
+    [Fact]
+    public void MenuDataWithBadMagicOrCutShortIsRefused()
+    {
+        byte[] good = MenuData(["a"], [], [new MenuSpec(0, 0, MenuState.Idle, [TextLook(0)])]);
+        byte[] bad = (byte[])good.Clone();
+        bad[0] = (byte)'X';
+
+        Assert.Contains("magic", Assert.Throws<InvalidDataException>(() => MenuFile.Read(bad)).Message);
+        Assert.Contains("short", Assert.Throws<InvalidDataException>(() => MenuFile.Read(good[..^6])).Message);
+        Assert.Contains("short", Assert.Throws<InvalidDataException>(() => MenuFile.Read(good[..10])).Message);
+    }
 }
