@@ -1,4 +1,5 @@
 using MphRead;
+using MphRecomp.Config;
 using MphRecomp.Frontend;
 using MphRecomp.Multiplayer;
 using Xunit;
@@ -243,7 +244,7 @@ public class FrontendTests
             {
                 MenuSpec it = page[i];
                 w.Write((ushort)i); w.Write((ushort)0); w.Write(blocks[i].looks); w.Write(blocks[i].linkList); w.Write(blocks[i].Item3);
-                w.Write((short)(10 + i)); w.Write((short)-1); w.Write(0f); w.Write(0u); w.Write(0u); w.Write(it.X); w.Write(it.Y);
+                w.Write((ushort)(10 + i)); w.Write((ushort)0); w.Write(0f); w.Write(0u); w.Write(0u); w.Write(it.X); w.Write(it.Y);
                 w.Write((short)0); w.Write((short)0); w.Write(0u); w.Write(100u); w.Write((byte)it.State); w.Write((byte)1);
                 w.Write((ushort)0); w.Write((byte)0); w.Write((byte)0); w.Write((ushort)0);
             });
@@ -279,7 +280,7 @@ public class FrontendTests
     [Fact]
     public void MenuDataRunsFromTheDoorByKeysAndTouches()
     {
-        var menus = new RecompMenus(DoorMenu(), Directory.CreateTempSubdirectory().FullName);
+        var menus = new RecompMenus(DoorMenu(), Directory.CreateTempSubdirectory().FullName, new RecompSettings());
         Assert.Equal("page 25 | focus: LOCAL PLAY", menus.Screen);
 
         menus.Input("Down");
@@ -301,7 +302,7 @@ public class FrontendTests
     [Fact]
     public void PopupShowsItsTextAndTakesTheAnswer()
     {
-        var menus = new RecompMenus(DoorMenu(), Directory.CreateTempSubdirectory().FullName);
+        var menus = new RecompMenus(DoorMenu(), Directory.CreateTempSubdirectory().FullName, new RecompSettings());
         bool? answer = null;
         menus.Popup.Ask("end the session?", yes => answer = yes);
         menus.Frame();

@@ -401,7 +401,7 @@ public sealed class MenuEngine
 
     private void Sound(int id, string why)
     {
-        if (id >= 0)
+        if (id > 0)
             Host?.OnSound(this, id, why);
     }
 

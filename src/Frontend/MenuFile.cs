@@ -14,8 +14,8 @@ namespace MphRecomp.Frontend;
 /// <list type="bullet">
 /// <item>page (0x20): u32 Field0, offsets of its items, actions and timers, u32 0, u16 Field14, u16 Field16,
 /// u32 Field18, u8 Flags, u8 Field1D, u8 Field1E, u8 0;</item>
-/// <item>item (0x3C): u16 Index, u16 Delay, offsets of its states, links and actions, s16 press and focus sounds
-/// (-1: none), f32 Depth, u32 Field18, u32 Field1C, f32 X, f32 Y, s16 StretchX, s16 StretchDown, u32 Field2C,
+/// <item>item (0x3C): u16 Index, u16 Delay, offsets of its states, links and actions, u16 press and focus sounds
+/// (0: none), f32 Depth, u32 Field18, u32 Field1C, f32 X, f32 Y, s16 StretchX, s16 StretchDown, u32 Field2C,
 /// u32 Field30, u8 Field34, u8 Field35, u16 Flags, u8 0, u8 Field39, u16 Field3A;</item>
 /// <item>state (0x0C): u8 Code, u8 Kind, u16 Field2, s16 WidgetIndex, u16 WidgetFlags, u32 offset of its text
 /// (0: none), a text (0x18) being u16 StringId, u16 StringField, u32 StartColor, u32 EndColor, u16 WrapWidth,
@@ -105,7 +105,7 @@ public sealed class MenuFile
     {
         int index = r.ReadUInt16(), delay = r.ReadUInt16();
         uint states = r.ReadUInt32(), links = r.ReadUInt32(), actions = r.ReadUInt32();
-        sounds.Set(page, index, r.ReadInt16(), r.ReadInt16());
+        sounds.Set(page, index, r.ReadUInt16(), r.ReadUInt16());
         var item = new MenuItem
         {
             Index = index, Delay = delay, Depth = r.ReadSingle(), Field18 = r.ReadUInt32(), Field1C = r.ReadUInt32(),
@@ -232,6 +232,6 @@ public sealed class MenuSounds
 
     internal void Set(int page, int item, int press, int focus) => _sounds[(page, item)] = (press, focus);
 
-    /// <summary>The item's press and focus sounds, -1 for none.</summary>
-    public (int Press, int Focus) Item(int page, int item) => _sounds.TryGetValue((page, item), out var s) ? s : (-1, -1);
+    /// <summary>The item's press and focus sounds, 0 for none.</summary>
+    public (int Press, int Focus) Item(int page, int item) => _sounds.TryGetValue((page, item), out var s) ? s : (0, 0);
 }

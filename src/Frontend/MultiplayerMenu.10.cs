@@ -340,5 +340,4 @@ public sealed partial class MultiplayerMenu
     ResultsCopies _results8 = new();
     Seats8Bound _seats8 = new();
     SideViewBound _sideBound = new();
-    readonly List<PadKey> _padKeys = new();
 }

@@ -250,18 +250,18 @@ public sealed partial class MultiplayerMenu
     /// Each byte cast keeps only the low eight bits of its shift. For 0xdf6500, green is 0x65 and
     /// blue is 0x00.
     /// </summary>
-    internal static (byte R, byte G, byte B) cwt(uint c) => ((byte)(c >> PopArrow), (byte)(c >> 8), (byte)c);
+    internal static (byte R, byte G, byte B) ToRgb(uint c) => ((byte)(c >> PopArrow), (byte)(c >> 8), (byte)c);
     /// <summary>
     /// Returns the index with the largest value in by, skipping not and any index whose share is
-    /// zero or less. On a tie the lower index wins. Returns -1 when no index qualifies. a.share
+    /// zero or less. On a tie the lower index wins. Returns -1 when no index qualifies. share
     /// must be at least as long as by.
     /// </summary>
-    private static int cwv(float[] by, int not, ref akm a)
+    private static int Peak(float[] by, int not, List<(float Hue, float Sat, float Val, int Bin)> pts, float[] share)
     {
         int best = -1;
         for (int i = 0; i < by.Length; i++)
         {
-            if (i == not || a.share[i] <= 0f)
+            if (i == not || share[i] <= 0f)
                 continue;
             // For indices under 36, the candidates sit on a ring of 36, so distance wraps around.
             // With not at 1, index 34 is 3 steps away and is skipped, while index 5 is 4 steps
@@ -273,12 +273,12 @@ public sealed partial class MultiplayerMenu
         }
         return best;
     }
-    private static (byte R, byte G, byte B) cww(int k, ref akm a)
+    private static (byte R, byte G, byte B) BinColour(int k, List<(float Hue, float Sat, float Val, int Bin)> pts, float[] share)
     {
         var p = new akn();
         p.k = k;
         p.centre = p.k * IntoGameFade + 5;
-        p.mine = a.pts.Where(p.iwu).ToList();
+        p.mine = pts.Where(p.iwu).ToList();
         // With no points, all three channels get the same value.
         if (p.mine.Count == 0)
             return (LicensePage, LicensePage, LicensePage);
@@ -308,12 +308,12 @@ public sealed partial class MultiplayerMenu
     /// Actions aimed at CardNameCall are kept as they are. All others are sent to CreateJoinPage.
     /// </summary>
     internal static MenuAction cxm(MenuAction a) =>
-        a.TargetPage == CardNameCall ? a : CopyAction(a, null, targetPage: CreateJoinPage);
+        a.TargetPage == CardNameCall ? a : CopyAction(a, null, target: CreateJoinPage);
     /// <summary>
     /// Only actions aimed at WifiPage are redirected, to page 25.
     /// </summary>
     internal static MenuAction cxo(MenuAction a) =>
-        a.TargetPage == WifiPage ? CopyAction(a, null, targetPage: 25) : a;
+        a.TargetPage == WifiPage ? CopyAction(a, null, target: 25) : a;
     /// <summary>
     /// Remaps 113 to next and 114 to MusicPrevCall, keeps all other ids, and stamps every copy with
     /// item n.

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
-using OpenTK.Windowing.GraphicsLibraryFramework;
 using MphRead;
 using static MphRecomp.Frontend.FileSelect;
 
@@ -282,6 +281,7 @@ namespace MphRecomp.Frontend
             TimeGoal,
             TeamPlay,
             AutoReset,
+            Advanced,
         }
         private enum Stat
         {

@@ -1,13 +1,9 @@
 using System.Globalization;
 using MphRead;
-using MphRead.Text;
 using MphRecomp.Config;
-using MphRecomp.Conversion;
 using MphRecomp.Frontend;
 using MphRecomp.Multiplayer;
-using MphRecomp.Multiplayer.Skins;
 using MphRecomp.Save;
-using MphRecomp.Utilities;
 using OpenTK.Mathematics;
 
 namespace MphRecomp.Frontend;

@@ -6,7 +6,6 @@ using System.Net.Sockets;
 using MphRead;
 using MoonSharp.Interpreter;
 using OpenTK.Mathematics;
-using OpenTK.Windowing.GraphicsLibraryFramework;
 using MphRecomp.Multiplayer;
 using MphRecomp.Multiplayer.Net;
 

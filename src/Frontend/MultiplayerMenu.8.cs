@@ -4,19 +4,10 @@ using System.Linq;
 using MphRecomp.Config;
 using MphRecomp.Mods;
 using MphRecomp.Multiplayer;
-using MphRecomp.Multiplayer.Match;
 using MphRecomp.Multiplayer.Net;
-using MphRecomp.Multiplayer.Netcode;
-using MphRecomp.Multiplayer.Roster;
-using MphRecomp.Multiplayer.Sim;
-using MphRecomp.Multiplayer.Sim.Control;
-using MphRecomp.Multiplayer.Sim.Login;
-using MphRecomp.Multiplayer.Sim.State;
 using MphRecomp.PrimeMusic;
 using MphRecomp.Profile;
 using MphRead;
-using MphRead.Game.Objects.Player;
-using MphRead.Menu;
 
 namespace MphRecomp.Frontend;
 

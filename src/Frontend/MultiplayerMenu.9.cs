@@ -2,14 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using MphRead;
-using MphRead.Coop;
 using MphRead.Formats;
-using MphRead.Path;
 using MphRecomp.Config;
-using MphRecomp.Frontend.Widgets;
 using MphRecomp.Mods;
 using MphRecomp.Multiplayer;
-using MphRecomp.Progression;
 using MphRecomp.Save;
 using MphRecomp.Sim;
 

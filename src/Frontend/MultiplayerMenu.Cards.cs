@@ -1,8 +1,6 @@
 using MphRecomp.Campaign;
-using MphRecomp.Graphics;
 using MphRecomp.Import;
 using MphRecomp.Multiplayer;
-using MphRecomp.Widgets;
 using static MphRead.TypeExtensions;
 
 namespace MphRecomp.Frontend;
@@ -359,7 +357,7 @@ public sealed partial class MultiplayerMenu
 			Popup.Inform(refused ?? "that file can't be read.");
 			return;
 		}
-		Popup popup = Popup;
+		MenuPopup popup = Popup;
 		CartUnlocks unlocks = save.Unlocks;
 		// The name is taken over only if something is left after cleaning.
 		string name = HunterLicense.Clean(unlocks.License!.Name);

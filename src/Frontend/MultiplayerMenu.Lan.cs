@@ -1,15 +1,7 @@
 using System.Net;
 using MoonSharp.Interpreter;
 using MphRead;
-using MphRead.Menus;
-using MphRead.Models;
-using MphRead.Text;
-using MphRead.Mutable;
-using MphRecomp.Bot;
 using MphRecomp.Config;
-using MphRecomp.Custom;
-using MphRecomp.Custom.TriggerActions;
-using MphRecomp.Engine;
 using MphRecomp.Mods;
 using MphRecomp.Multiplayer;
 using MphRecomp.Multiplayer.Net;
@@ -174,6 +166,7 @@ public sealed partial class MultiplayerMenu
     {
         if (menu.PendingPage != -1) return;
         if (entering || _seats == null) BindLobby(menu.Page);
+        Action<int, bool> Call = new amr { entering = entering, menu = menu }.jaw;
         bool joined = _joinState == 2;
         for (int k = 0; k < _seats.Length; k++)
         {
@@ -507,6 +500,6 @@ public sealed partial class MultiplayerMenu
         // typed, or the network prefix.
         _typed = StreamerPrivacy.HideAddress ? "" : _lastAddress.Length > 0 ? _lastAddress : NetworkPrefix();
         foreach (int s in _signals) ShowAtEntry(menu, s, false, false);
-        RefreshAddress(menu, settled: true);
+        RefreshAddress(menu, entering: true);
     }
 }

@@ -36,10 +36,10 @@ public sealed partial class MultiplayerMenu
             return;
         // Rank the keys and their labels into rows and columns, so each key finds
         // the label drawn on it.
-        var keyRow = Ranks(pad.Select(i => (float)address.Items[i].Y), makeCenters: true);
-        var keyCol = Ranks(pad.Select(i => (float)address.Items[i].X), makeCenters: false);
-        var digitRow = Ranks(label.Select(i => (float)address.Items[i].Y), makeCenters: true);
-        var digitCol = Ranks(label.Select(i => (float)address.Items[i].X), makeCenters: false);
+        var keyRow = Ranks(pad.Select(i => (float)address.Items[i].Y), descending: true);
+        var keyCol = Ranks(pad.Select(i => (float)address.Items[i].X), descending: false);
+        var digitRow = Ranks(label.Select(i => (float)address.Items[i].Y), descending: true);
+        var digitCol = Ranks(label.Select(i => (float)address.Items[i].X), descending: false);
         var byDigit = new Dictionary<char, PadKey>();
         for (int k = 0; k < pad.Length; k++)
         {
@@ -85,7 +85,7 @@ public sealed partial class MultiplayerMenu
             var layer = new List<WidgetTri>();
             // Each key is evaluated into its own list, so the stretch and shift below touch only
             // that key.
-            menu.Widgets.Evaluate(drawn.WidgetIndex, submit: 0, combine: true, alpha, layer);
+            menu.Widgets.Evaluate(drawn.WidgetIndex, frame: 0, enabled: true, alpha, layer);
             if (k.Key.StretchX != 0f || k.Key.StretchDown != 0f)
                 MenuEngine.Stretch(layer, 0, k.Key.StretchX, k.Key.StretchDown);
             // Placed at the key's own page position.

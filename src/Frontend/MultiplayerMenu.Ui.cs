@@ -7,7 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using MphRead;
-using MphRead.Input;
 using MphRecomp.Config;
 using MphRecomp.Input;
 using MphRecomp.Multiplayer;

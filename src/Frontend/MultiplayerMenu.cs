@@ -4,11 +4,8 @@ using System.IO;
 using System.Linq;
 using MphRead;
 using MphRecomp.Config;
-using MphRecomp.Frontend.Dom;
-using MphRecomp.Memory;
 using MphRecomp.Multiplayer;
 using MphRecomp.Multiplayer.Net;
-using MphRecomp.Multiplayer.Render;
 using OpenTK.Mathematics;
 
 namespace MphRecomp.Frontend;
@@ -245,13 +242,11 @@ public sealed partial class MultiplayerMenu {
     private const float TpValueX1 = 206f;
     private const float TpRowH = 12f;
     private const float TpHintWidth = 164f;
-    private TryPicker _try;
     private const int TryZeroSlot = 9;
     private ValueEdit _valEdit;
     private const float VeBoxX0 = 192.5f;
     private const float VeBoxX1 = 227.5f;
     private const float VeBoxHalf = 8.5f;
-    private (float, float, float, float) _padBounds;
 
     private bool TrooperImported(string skin) {
         long now = Environment.TickCount64;

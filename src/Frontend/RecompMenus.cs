@@ -1,3 +1,5 @@
+using MphRecomp.Config;
+
 namespace MphRecomp.Frontend;
 
 /// <summary>
@@ -16,8 +18,9 @@ public sealed partial class RecompMenus : IMenuHost
     private readonly List<WidgetTri> _tris = new();
 
     /// <summary>Opens the frontend on the menu data, with the data folder (settings, profile, saves, mods) at dataDir.</summary>
-    public RecompMenus(MenuFile file, string dataDir)
+    public RecompMenus(MenuFile file, string dataDir, RecompSettings settings)
     {
+        Settings = settings;
         Textures = new UiTextureCache();
         Strings = new MenuStrings(file.Strings);
         Menu = new MenuEngine(file, Strings, Textures) { Host = this };
@@ -26,6 +29,7 @@ public sealed partial class RecompMenus : IMenuHost
         Menu.Enter(StartPage);
     }
 
+    public RecompSettings Settings { get; }
     public MenuEngine Menu { get; }
     public MenuPopup Popup { get; }
     public MenuStrings Strings { get; }
