@@ -27,8 +27,38 @@ internal static class Program
         var window = new HeadlessWindow(Console.In, Console.Out);
         if (launch.TryGetValue(MatchSetupText.ArgName, out string? setup))
             return RunMatch(setup, dataDir, window, Console.Out);
+        return RunFrontend(dataDir, settings, window, Console.Out);
+    }
+
+    /// <summary>
+    /// The frontend: the game's menu data (from the game files in the data folder) run until the window closes, each
+    /// input followed by what the screen shows; a match the menus ask for is played, then the menus go on.
+    /// </summary>
+    internal static int RunFrontend(string dataDir, RecompSettings settings, HeadlessWindow window, TextWriter output)
+    {
+        MphRead.Paths.FileSystem = dataDir;
+        RecompMenus menus;
+        try
+        {
+            menus = new RecompMenus(MenuFile.Load(), dataDir, settings) { Log = Console.Error.WriteLine };
+        }
+        catch (Exception e) when (e is IOException or InvalidDataException)
+        {
+            output.WriteLine($"no menus: {e.Message}");
+            return 1;
+        }
+        FrontendRequest? asked = null;
+        menus.Request = request => asked = request;
+        window.Show(menus.Screen);
         while (window.Next(out WindowInput input))
         {
+            menus.Input(input.Key, input.X, input.Y);
+            if (asked is { Kind: FrontendRequestKind.StartMatch, Arg: { } line })
+            {
+                asked = null;
+                RunMatch(line, dataDir, window, output);
+            }
+            window.Show(menus.Screen);
         }
         return 0;
     }

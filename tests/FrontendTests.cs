@@ -259,8 +259,10 @@ public class FrontendTests
         return ms.ToArray();
     }
 
+    private static MenuFile DoorMenu() => MenuFile.Read(DoorMenuData());
+
     /// <summary>The door page 25 (LOCAL PLAY over REPLAYS, with a frame widget that takes touches) and page 26.</summary>
-    private static MenuFile DoorMenu()
+    internal static byte[] DoorMenuData()
     {
         var none = new MenuSpec(0, 0, MenuState.Hidden, []);
         var door = new[]
@@ -274,7 +276,7 @@ public class FrontendTests
         };
         var create = new[] { new MenuSpec(40, 250, MenuState.Idle, [TextLook(2)]) };
         MenuSpec[][] pages = Enumerable.Repeat(new[] { none }, 25).Append(door).Append(create).ToArray();
-        return MenuFile.Read(MenuData(["LOCAL PLAY", "REPLAYS", "CREATE"], [new MenuWidget(@"menus\frame_Model.bin", null, 1, 0, 0, 50, 20)], pages));
+        return MenuData(["LOCAL PLAY", "REPLAYS", "CREATE"], [new MenuWidget(@"menus\frame_Model.bin", null, 1, 0, 0, 50, 20)], pages);
     }
 
     [Fact]

@@ -71,4 +71,26 @@ public class StartTests
         Assert.Equal(1, code);
         Assert.Contains(why, printed);
     }
+
+    [Fact]
+    public void FrontendRunsTheMenuDataFromTheDataFolderUntilTheInputEnds()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        Directory.CreateDirectory(Path.Combine(dir, "menus"));
+        File.WriteAllBytes(Path.Combine(dir, MenuFile.DataFile), FrontendTests.DoorMenuData());
+        var printed = new StringWriter();
+        int code = Program.RunFrontend(dir, new RecompSettings(), new Stubs.HeadlessWindow(new StringReader("Down\nUp\nA\n"), printed), printed);
+        Assert.Equal(0, code);
+        Assert.Equal(["page 25 | focus: LOCAL PLAY", "page 25 | focus: REPLAYS", "page 25 | focus: LOCAL PLAY", "page 26 | focus: none"],
+            printed.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => l.TrimEnd('\r')));
+    }
+
+    [Fact]
+    public void FrontendWithoutMenuDataIsRefused()
+    {
+        var printed = new StringWriter();
+        int code = Program.RunFrontend(Directory.CreateTempSubdirectory().FullName, new RecompSettings(), new Stubs.HeadlessWindow(new StringReader(""), printed), printed);
+        Assert.Equal(1, code);
+        Assert.StartsWith("no menus:", printed.ToString());
+    }
 }
