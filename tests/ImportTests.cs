@@ -1274,7 +1274,7 @@ public class RetroReaderTests
 
     // --- archives ---
 
-    private static byte[] Archive(params (string Type, uint Id, bool Packed, byte[] Data)[] res)
+    internal static byte[] Archive(params (string Type, uint Id, bool Packed, byte[] Data)[] res)
     {
         var b = new Bin().U16(3).U16(5).U32(0).U32(0).U32((uint)res.Length);
         int at = b.Pos + 20 * res.Length;
@@ -1562,14 +1562,15 @@ public class RetroReaderTests
 
     // --- areas and state machines ---
 
-    private static byte[] Area(int objectSizeExtra = 0)
+    /// <summary>An Echoes area of one ACTR object, its root holding the editor fields, a leaf and the more property given.</summary>
+    internal static byte[] Area(int objectSizeExtra = 0, byte[]? more = null)
     {
         Bin Prop(uint id, byte[] data) => new Bin().U32(id).U16(data.Length).Add(data);
         var xfrm = new Bin();
         foreach (float v in new[] { 1f, 2, 3, 0, 0, 90, 1, 1, 1 }) xfrm.F32(v);
         byte[] editor = [.. new Bin().U16(3).Add([.. Prop(0x494E414D, "crate\0"u8.ToArray()).B]).Add([.. Prop(0x5846524D, [.. xfrm.B]).B])
             .Add([.. Prop(0x41435456, [0]).B]).B];
-        byte[] root = [.. new Bin().U16(2).Add([.. Prop(0x255A4580, editor).B]).Add([.. Prop(0x12345678, [0xAA, 0xBB, 0xCC, 0xDD]).B]).B];
+        byte[] root = [.. new Bin().U16(more == null ? 2 : 3).Add([.. Prop(0x255A4580, editor).B]).Add([.. Prop(0x12345678, [0xAA, 0xBB, 0xCC, 0xDD]).B]).Add(more ?? []).B];
         var obj = new Bin().U32(0x00100005).U16(1).Tag("ZERO").Tag("ACTV").U32(0x00100006).Add([.. Prop(0xFFFFFFFF, root).B]);
         byte[] scly = [.. new Bin().Tag("SCLY").U8(1).U32(1).Tag("ACTR").U16(obj.Pos + objectSizeExtra).Add([.. obj.B]).B];
         byte[] scgn = [.. new Bin().Tag("SCGN").U8(1).U32(0).B];
@@ -2127,5 +2128,185 @@ public class GunImportTests
         r.Clips = ["run"];
         Assert.Throws<InvalidDataException>(() => MphRecomp.Import.Guns.Gun4Builder.Build(new BeyondPakModelSource([pak], model, character),
             MphRecomp.Import.Guns.Gun4Look.Load(look, "Sylux"), ChprCharacter.Load(chpr), r, dir));
+    }
+}
+
+/// <summary>The hd recipe's veins, and the bodies, guns and enemies kinds run through the import service on Retro files built here.</summary>
+public class RetroKindImportTests
+{
+    /// <summary>A white 4x4 RGB565 texture.</summary>
+    private static readonly byte[] White = [.. new Bin().U32(7).U16(4).U16(4).U32(1).Add([.. Enumerable.Repeat<byte>(0xFF, 32)]).B];
+
+    /// <summary>A Prime model of these positions (normal +z), one triangle list a surface, surface i on material i, which samples texture i.</summary>
+    private static byte[] Model(float[][] positions, uint[] textures, params int[][] surfaces)
+    {
+        var set = new Bin().U32((uint)textures.Length);
+        foreach (uint t in textures) set.U32(t);
+        set.U32((uint)textures.Length);
+        var mats = Enumerable.Range(0, textures.Length).Select(i => new Bin().U32(0).U32(1).U32((uint)i).U32(0x30F).U32(0).U16(0).U16(1).U32(0).U32(1)
+            .U32(15 | 8 << 5 | 10 << 10 | 15 << 15).U32(7 | 4 << 5 | 5 << 10 | 7 << 15).U32(0x100).U32(0x100).U32(0).U32(0).U32(0).U32(0).U32(0).B).ToList();
+        int end = 0;
+        foreach (var m in mats) set.U32((uint)(end += m.Count));
+        foreach (var m in mats) set.B.AddRange(m);
+        Bin pos = new(), uv = new();
+        foreach (var p in positions) { pos.F32(p[0]).F32(p[1]).F32(p[2]); uv.F32(p[0]).F32(p[1]); }
+        var sections = new List<Bin> { set, pos, new Bin().F32(0).F32(0).F32(1), new(), uv, new Bin().U32((uint)surfaces.Length) };
+        for (int s = 0; s < surfaces.Length; s++)
+        {
+            var b = new Bin().Zero(12).U32((uint)s).Zero(28).Align(32).U8(0x90).U16(surfaces[s].Length);
+            foreach (int p in surfaces[s]) b.U16(p).U16(0).U16(p);
+            sections.Add(b.U8(0));
+        }
+        var cmdl = new Bin().U32(0xDEADBABE).U32(2).U32(0).Zero(24).U32((uint)sections.Count).U32(1);
+        foreach (var s in sections) cmdl.U32((uint)s.Align(32).Pos);
+        cmdl.Align(32);
+        foreach (var s in sections) cmdl.B.AddRange(s.B);
+        return [.. cmdl.B];
+    }
+
+    /// <summary>Every position on one bone.</summary>
+    private static byte[] Skin(uint bone, int positions) => [.. new Bin().U32(1).U32(1).U32(bone).F32(1).U32((uint)positions).B];
+
+    /// <summary>A plain clip of one key: the head (bone 4) turned a quarter about x at its bind offset.</summary>
+    private static byte[] Turn() => [.. new Bin().U32(0).F32(0).U32(0).F32(1 / 30f).U32(0).U32(1).U32(0).U32(5).Add([0xFF, 0xFF, 0xFF, 0xFF, 0])
+        .U32(1).U8(0).U32(1).U8(0).U32(1).F32(MathF.Sqrt(0.5f)).F32(MathF.Sqrt(0.5f)).F32(0).F32(0).U32(1).F32(0).F32(0).F32(1).B];
+
+    /// <summary>A standing character: the ANCS's "Pirate" (model c1, skin c2, skeleton c3, clip "idle" a1).</summary>
+    private static Dictionary<uint, byte[]> Character(bool echoes, float height = 2) => new()
+    {
+        [0xB0] = echoes ? [.. RetroReaderTests.CharacterSet(10)[..^12], 0, 0, 0, 0] : RetroReaderTests.CharacterSet(6),   // Echoes: no event sets
+        [0xC1] = Model([[0, 0, 0], [1, 0, 0], [0, 0, height]], [0xE1], [0, 1, 2]),
+        [0xC2] = Skin(4, 3),
+        [0xC3] = RetroReaderTests.Skeleton(echoes),
+        [0xA1] = RetroReaderTests.Animation(2, echoes),
+        [0xE1] = White,
+    };
+
+    private static ImportRecipe Recipe(string json) => new(JsonDocument.Parse(json).RootElement);
+
+    private static string Sha1(byte[] b) => Convert.ToHexStringLower(SHA1.HashData(b));
+
+    private static byte[] Pak(Dictionary<uint, byte[]> files) => RetroReaderTests.Archive([.. files.Select(f => ("RSRC", f.Key, false, f.Value))]);
+
+    /// <summary>The recipes of game run by the kind on a disc of these files.</summary>
+    private static ImportReport Import(string root, string game, IImportKind kind, (string, byte[])[] files, params string[] recipes) =>
+        new ImportService(root, new RecipeStore(recipes.Select(Recipe)), [kind])
+            .Import(game, new MemoryStream(DiscImportTests.Volume("GTSE01", 0x1C, 0xC2339F3D, 0, files)), null, CancellationToken.None, null);
+
+    private static byte[] Rgba(string png) => PngOut.Read(png, out _, out _)[..4];
+
+    /// <summary>A static ball (model d1) with the Pirate's model as its veins: material 0 the shell, 1 red and the vent, 2 blue and the middle.</summary>
+    private static HdRecipe Ball(string veins = """ "pose": "idle", "shell": 0, "red": 1, "blue": [2], "vent": 1, "middle": [2] """,
+        string model = """ "cmdl": "d1", "static": true """) =>
+        HdRecipe.From(Recipe($$"""
+            {"kind": "hd", "name": "Ball", "game": "mp1", {{model}}, "scale": 1,
+             "paks": [{"name": "Ball.pak", "sha1": "{{new string('0', 40)}}"}], "veins": {"ancs": "b0", "char": "Pirate", {{veins}} } }
+            """));
+
+    private static readonly Dictionary<uint, byte[]> BallFiles = new()
+    {
+        [0xD1] = Model([[0, 0, 0], [1, 0, 0], [0, 0, 2]], [0xE1], [0, 1, 2]),
+        [0xB0] = RetroReaderTests.CharacterSet(6),
+        [0xC1] = Model([[0, 0, 2], [1, 0, 2], [0, 1, 2], [1, 1, 2]], [0xE2, 0xE3, 0xE4], [0, 1, 2], [1, 2, 3], [3, 2, 1]),
+        [0xC2] = Skin(4, 4),
+        [0xC3] = RetroReaderTests.Skeleton(false),
+        [0xA1] = Turn(),
+        [0xE1] = White, [0xE2] = White, [0xE3] = White, [0xE4] = White,
+    };
+
+    [Fact]
+    public void VeinsRebuildTheBallWithThePosedVeinsInTheirColours()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        var result = RetroTrophy.Convert(id => BallFiles[id], Ball(), dir);
+        // the vein at (1, 1, 2), one up the head's y, turns up over the head (0, 0, 2): (1, 0, 3), in trophy axes (-1, 3, 0)
+        Assert.Equal([-1.0, 3, 0], result.Parts[1].P[9..12]);
+        string dae = File.ReadAllText(Path.Combine(dir, "DolBall.dae"));
+        Assert.Contains("DolBall_mat0", dae);
+        Assert.Contains("DolBall_vein_mat1", dae);
+        Assert.Contains("DolBall_vein_mat2", dae);
+        Assert.DoesNotContain("DolBall_vein_mat0", dae);   // the shell is the ball's own
+        Assert.Equal([255, 255, 255, 255], Rgba(Path.Combine(dir, "000000e1.png")));
+        Assert.Equal([255, 0, 0, 255], Rgba(Path.Combine(dir, "000000e3.png")));
+        Assert.Equal([0, 0, 255, 255], Rgba(Path.Combine(dir, "000000e4.png")));
+        Assert.Contains("\"static\": true", File.ReadAllText(Path.Combine(dir, "DolBall.convert.json")));
+    }
+
+    [Fact]
+    public void VeinsOnAMovingModelOrWithoutTheirClipOrMaterialAreRefused()
+    {
+        Assert.Contains("static ball", Assert.Throws<InvalidDataException>(() => Ball(model: """ "ancs": "b0", "char": "Pirate" """)).Message);
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        Assert.Throws<InvalidDataException>(() => RetroTrophy.Convert(id => BallFiles[id], Ball(""" "pose": "run", "shell": 0, "red": 1, "blue": [2], "vent": 1, "middle": [2] """), dir));
+        Assert.Throws<InvalidDataException>(() => RetroTrophy.Convert(id => BallFiles[id], Ball(""" "pose": "idle", "shell": 0, "red": 1, "blue": [3], "vent": 1, "middle": [2] """), dir));
+    }
+
+    [Fact]
+    public void GunKindImportsAPrimeGunFromTheDisc()
+    {
+        byte[] pak = Pak(Character(false));
+        string root = Directory.CreateTempSubdirectory().FullName;
+        var report = Import(root, "mp1", new MphRecomp.Import.Guns.GunImportKind(), [("Guns.pak", pak)],
+            $$"""{"kind": "guns", "name": "Cannon", "game": "mp1", "pak": "Guns.pak", "sha1": "{{Sha1(pak)}}", "ancs": "b0", "char": "Pirate"}""");
+        Assert.Equal(ItemImportStatus.Complete, Assert.Single(report.Items).Status);
+        Assert.True(File.Exists(Path.Combine(root, "guns", "Cannon", "gun.bin")));
+        Assert.True(File.Exists(Path.Combine(root, "guns", "Cannon", "000000e1.png")));
+    }
+
+    [Fact]
+    public void BodyKindExportsTheCharacterAndRefusesAFlatOne()
+    {
+        byte[] body = Pak(Character(false)), flat = Pak(Character(false, height: 0));
+        string root = Directory.CreateTempSubdirectory().FullName;
+        string Body(string name, byte[] pak) =>
+            $$"""{"kind": "bodies", "name": "{{name}}", "game": "mp1", "ancs": "b0", "char": "Pirate", "paks": [{"name": "{{name}}.pak", "sha1": "{{Sha1(pak)}}"}]}""";
+        var report = Import(root, "mp1", new MphRecomp.Import.Bodies.BodyImportKind(), [("Pirate.pak", body), ("Flat.pak", flat)],
+            Body("Pirate", body), Body("Flat", flat));
+        Assert.Equal(ItemImportStatus.Complete, report.Items[0].Status);
+        string dir = Path.Combine(root, "bodies", "Pirate");
+        Assert.True(File.Exists(Path.Combine(dir, "body.bin")));
+        Assert.StartsWith("height 2.0000\nfeet 0.0000\n", File.ReadAllText(Path.Combine(dir, "body.cfg")));
+        Assert.Equal(ItemImportStatus.Failed, report.Items[1].Status);
+        Assert.Contains("no height", report.Items[1].Message);
+    }
+
+    [Fact]
+    public void EnemyKindWritesItsNumbersStateMachineAndBody()
+    {
+        var fsm = new Bin().Tag("FSM2").U32(1).U32(2).U32(1).U32(0);
+        fsm.Tag("Start").U8(0).U32(1).U32(1).U32(0).Tag("Pursue").U8(0).U32(0).Tag("Delay").U8(0).F32(1).U8(0).U32(1).U32(0).U32(1);
+        var files = Character(true);
+        files[0xF5] = [.. fsm.B];
+        // the Patterned struct naming the state machine
+        files[0xA0] = RetroReaderTests.Area(more: [.. new Bin().U32(0xB3774750).U16(12).U16(1).U32(0xC1C7E255).U16(4).U32(0xF5).B]);
+        byte[] pak = Pak(files);
+        string root = Directory.CreateTempSubdirectory().FullName;
+        string Enemy(string name, string instance) => $$"""
+            {"kind": "enemies", "name": "{{name}}", "game": "mp2", "ancs": "b0", "char": "Pirate", "area": "a0", "instance": "{{instance}}", "type": "ACTR",
+             "paks": [{"name": "Enemy.pak", "sha1": "{{Sha1(pak)}}"}]}
+            """;
+        var report = Import(root, "mp2", new MphRecomp.Import.Enemies.EnemyImportKind(), [("Enemy.pak", pak)], Enemy("Crate", "00100005"), Enemy("Ghost", "00100009"));
+        Assert.Equal(ItemImportStatus.Complete, report.Items[0].Status);
+        string dir = Path.Combine(root, "enemies", "Crate");
+        string cfg = File.ReadAllText(Path.Combine(dir, "enemy.cfg"));
+        Assert.Contains("fsm 000000f5\n", cfg);
+        Assert.Contains("p 12345678 aabbccdd\n", cfg);
+        Assert.Equal(files[0xF5], File.ReadAllBytes(Path.Combine(dir, "state.fsm2")));
+        Assert.True(File.Exists(Path.Combine(dir, "body", "body.bin")));
+        Assert.True(File.Exists(Path.Combine(dir, "body", "fx", "fx.cfg")));
+        Assert.Equal(ItemImportStatus.Failed, report.Items[1].Status);
+        Assert.Contains("no ACTR 00100009", report.Items[1].Message);
+    }
+
+    [Fact]
+    public void Prime4GunsAndBodiesRefuseAnArchiveTheFilesLack()
+    {
+        string root = Directory.CreateTempSubdirectory().FullName, id = Guid.NewGuid().ToString();
+        var service = new ImportService(root, new RecipeStore([
+            Recipe($$"""{"kind": "guns", "name": "Sylux", "game": "mp4", "paks": ["Packs/a.pak"], "model": "{{id}}", "chpr": "{{id}}", "character": "Sylux"}"""),
+            Recipe($$"""{"kind": "bodies", "name": "Sylux", "game": "mp4", "smdl": "{{id}}", "chpr": "{{id}}", "assetsSha1": "{{new string('0', 40)}}", "char": "Sylux", "paks": [{"name": "Packs/a.pak"}]}""")]),
+            [new MphRecomp.Import.Guns.GunImportKind(), new MphRecomp.Import.Bodies.BodyImportKind()]);
+        var report = service.Import("mp4", new BeyondImportTests.DictSource([]), null, CancellationToken.None, null);
+        Assert.All(report.Items, i => Assert.Equal((ItemImportStatus.Failed, "Packs/a.pak is not in these files"), (i.Status, i.Message)));
     }
 }
