@@ -17,7 +17,7 @@ public static class BeyondSyluxColours
     {
         // Only orange is brightened, by 1.8, so a channel of 0.5 becomes 0.9. Channels may exceed
         // 1.
-        if (v is LookAlikes.Variant.OrangeTeam or LookAlikes.Variant.BlueTeam)
+        if (v is LookAlikes.Variant.OrangeTeam or LookAlikes.Variant.GreenTeam)
         {
             var (r, g, b) = LookAlikes.TeamColor(v, false);
             float boost = v == LookAlikes.Variant.OrangeTeam ? 1.8f : 1.0f;

@@ -42,7 +42,7 @@ public enum ItemType
 public enum EntityType
 {
     PlayerSpawn, Effect, Door, ItemSpawn, OctolithFlag, FlagBase, Teleporter, NodeDefense, EnemyInstance, Player,
-    PlayerGround, BabySpider, EnemySpawn, FhEnemySpawn, Room,
+    PlayerGround, BabySpider, EnemySpawn, FhEnemySpawn, Room, ItemInstance, BeamProjectile,
 }
 
 // One byte of EnemySpawnEntityData (EnemyPlacement copies it as a byte). LiveEntities.Removable counts 19-29,

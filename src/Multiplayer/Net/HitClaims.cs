@@ -6,7 +6,6 @@ using System.Net.Sockets;
 using MphRead;
 using MphRead.Entities;
 using MphRead.Formats;
-using MphRead.Hud;
 using MphRecomp.Campaign;
 using OpenTK.Mathematics;
 

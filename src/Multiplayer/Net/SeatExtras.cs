@@ -1,5 +1,6 @@
 using System;
 using System.Buffers.Binary;
+using MphRead;
 using MphRead.Entities;
 
 namespace MphRecomp.Multiplayer.Net

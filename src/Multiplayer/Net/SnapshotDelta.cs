@@ -174,6 +174,61 @@ public static class SnapshotDelta
         public int MissingBase { get; private set; }
         public void Reset() { _history.Clear(); _order.Clear(); }
 
+        // One packet as Write made it: the tick rebuilt over its base (which must still be in the history, else it
+        // counts as missing and gives null), kept as a base for the packets after it, and decoded.
+        public Snapshot? Read(ReadOnlySpan<byte> src)
+        {
+            uint tick = BinaryPrimitives.ReadUInt32LittleEndian(src);
+            uint baseTick = BinaryPrimitives.ReadUInt32LittleEndian(src[4..]);
+            ushort ack = BinaryPrimitives.ReadUInt16LittleEndian(src[8..]);
+            int held = src[10];
+            var header = src.Slice(PacketHeader, 6);
+            int seats = header[5];
+            Encoded? baseSnap = null;
+            if (baseTick != 0 && (!_history.TryGetValue(baseTick, out baseSnap) || baseSnap.SeatCount != seats))
+            {
+                MissingBase++;
+                return null;
+            }
+            var bytes = new List<byte>(10 + seats * 62);
+            bytes.AddRange(src[..4].ToArray());
+            bytes.AddRange(header.ToArray());
+            int off = PacketHeader + 6;
+            for (int i = 0; i < seats; i++)
+            {
+                ushort mask = BinaryPrimitives.ReadUInt16LittleEndian(src[off..]);
+                off += 2;
+                byte[] seat = baseSnap?.Seat(i).ToArray() ?? new byte[62];
+                for (int g = 0; g < SeatGroups.Length; g++)
+                {
+                    if ((mask & (1 << g)) == 0) continue;
+                    var (at, len) = SeatGroups[g];
+                    src.Slice(off, len).CopyTo(seat.AsSpan(at));
+                    off += len;
+                }
+                bytes.AddRange(seat);
+            }
+            off += ReadBlock(src[off..], baseSnap == null ? default : baseSnap.Items, bytes);
+            off += ReadBlock(src[off..], baseSnap == null ? default : baseSnap.Objective, bytes);
+            var extras = new List<byte>();
+            off += ReadBlock(src[off..], baseSnap?.Extras, extras);
+            var handoff = new List<byte>();
+            off += ReadBlock(src[off..], baseSnap?.Handoff, handoff);
+            var enc = Encoded.From(bytes.ToArray());
+            enc.Extras = extras.ToArray();
+            enc.Handoff = handoff.ToArray();
+            if (!_history.ContainsKey(tick)) _order.Enqueue(tick);
+            _history[tick] = enc;
+            while (_order.Count > History) _history.Remove(_order.Dequeue());
+            Snapshot snap = Snapshot.Read(enc.Bytes);
+            snap.InputAck = ack == 0xFFFF ? -1 : ack;
+            snap.InputHeld = held;
+            snap.InputPace = off < src.Length ? src[off] : -1;
+            snap.Extras = enc.Extras.Length > 0 ? SeatExtras.FromBytes(enc.Extras) : null;
+            snap.Handoff = enc.Handoff.Length > 0 ? HostHandoff.FromBytes(enc.Handoff) : null;
+            return snap;
+        }
+
         private static int ReadBlock(ReadOnlySpan<byte> src, ReadOnlySpan<byte> baseBlock, List<byte> into)
         {
             byte mode = src[0];
