@@ -1,11 +1,15 @@
 using System.Buffers.Binary;
+using System.Diagnostics;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using MphRead;
+using MphRead.Entities;
+using MphRecomp.Campaign;
 using MphRecomp.Multiplayer;
 using MphRecomp.Multiplayer.Net;
 using OpenTK.Mathematics;
+using Stubs;
 using Xunit;
 
 namespace MphRecomp.Tests;
@@ -269,4 +273,94 @@ public class MultiplayerTests
         Assert.Equal((0.62f, 0.66f, 0.16f, 9.9f), BeyondSyluxColours.Tint(LookAlikes.Variant.Second));
         Assert.Null(BeyondSyluxColours.Tint(LookAlikes.Variant.First));
     }
+
+    // --- transports and the relay ---
+
+    // waits for a condition, failing the test after a while
+    private static void Until(Func<bool> done, int ms = 5000)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!done())
+        {
+            Assert.True(clock.ElapsedMilliseconds < ms, "timed out");
+            Thread.Sleep(5);
+        }
+    }
+
+    // two machines of one game on the relay stand-in, slots 0 and 1, each heard by the relay
+    private static (RelayStandin Relay, RelayTransport A, RelayTransport B) Relayed()
+    {
+        var relay = RelayStandin.Start();
+        relay.Admit(11, "game", 0);
+        relay.Admit(22, "game", 1);
+        var a = new RelayTransport(relay.EndPoint, 11, 0);
+        var b = new RelayTransport(relay.EndPoint, 22, 1);
+        Until(() => a.PingMs >= 0 && b.PingMs >= 0);
+        return (relay, a, b);
+    }
+
+    [Fact]
+    public void DatagramsGoThroughTheRelayFromSlotToSlot()
+    {
+        (RelayStandin relay, RelayTransport a, RelayTransport b) = Relayed();
+        using var _ = relay;
+        using var host = new HybridTransport(a);
+        using var guest = new HybridTransport(b);
+        var heard = new System.Collections.Concurrent.ConcurrentQueue<(int From, byte[] Data)>();
+        host.Received += (from, data) => heard.Enqueue((from, data.ToArray()));
+        guest.Received += (from, data) => heard.Enqueue((from, data.ToArray()));
+        guest.Send(0, new byte[a.MaxPayload + 1]);                       // too long: not sent
+        guest.Send(0, [HybridTransport.Control, 1, 0, 0, 0, 0, 0, 0]);  // a transport offer: not the game's
+        guest.Send(0, "to the host"u8);
+        host.SendAll("to everyone"u8);
+        Until(() => heard.Count >= 2);
+        Assert.Equal([(1, "to the host"), (0, "to everyone")], heard.Select(h => (h.From, System.Text.Encoding.ASCII.GetString(h.Data))).OrderBy(h => h.From == 0));
+    }
+
+    // --- wire records ---
+
+    [Fact]
+    public void InputRecordsAreEighteenBytesAndOldOnesAreUpgraded()
+    {
+        var input = new NetInput
+        {
+            Seq = 65000, Buttons = CampaignButtons.Shoot | CampaignButtons.ZoomOut, MoveX = -127, MoveY = 64,
+            SelectWeapon = BeamType.Magmaul, Yaw = 181.5f, Pitch = -12.25f, Touching = true, TouchDx = -5, TouchDy = 9,
+            MovePush = 15, MoveDir = 120, ReportBasis = 77,
+        };
+        byte[] record = new byte[NetInput.RecordSize];
+        input.WriteRecord(record);
+        NetInput back = NetInput.ReadRecord(record);
+        Assert.Equal(input with { ReportBasis = 0 }, back);
+        byte[] upgraded = NetInput.UpgradeOldRecord(record[..NetInput.OldRecordSize]);
+        Assert.Equal(18, upgraded.Length);
+        Assert.Equal(back with { Touching = false, TouchDx = 0, TouchDy = 0, MoveDir = 0 }, NetInput.ReadRecord(upgraded));
+    }
+
+    [Fact]
+    public void SettingsTravelWholeAndAGuestSeesItsOwnSeat()
+    {
+        var s = new MatchSettings
+        {
+            Mode = GameMode.Capture, Arena = "ARENA95", LocalSeat = 0, PointGoal = 7, TimeLimitSeconds = 420.5f,
+            Crates = false, HyperBall = true, BotVanillaParity = true, ModMode = "tag",
+        };
+        s.Players.Add(new MatchPlayer { Hunter = Hunter.Noxus, Team = 1, Nickname = "host", RankLevel = 3, ColourPick = 2 });
+        s.Players.Add(new MatchPlayer { Hunter = Hunter.Kanden, Team = 0, Remote = true, Nickname = "guest", Skin = "MP1IceTrooper", Character = "Trooper" });
+        s.Players.Add(new MatchPlayer { Hunter = Hunter.Sylux, Bot = true, BotLevel = 2, Team = -1 });
+        using var ms = new MemoryStream();
+        LanSession.WriteSettings(new BinaryWriter(ms), s);
+        ms.Position = 0;
+        MatchSettings back = LanSession.ReadSettings(new BinaryReader(ms));
+        Assert.Equal(ms.Length, ms.Position);
+        foreach (System.Reflection.PropertyInfo p in typeof(MatchSettings).GetProperties().Where(p => p.PropertyType != typeof(List<MatchPlayer>)))
+            Assert.Equal(p.GetValue(s), p.GetValue(back));
+        foreach (System.Reflection.PropertyInfo p in typeof(MatchPlayer).GetProperties())
+            Assert.Equal(s.Players.Select(x => p.GetValue(x)), back.Players.Select(x => p.GetValue(x)));
+        MatchSettings guest = MatchClient.ForSeat(s, 1);
+        Assert.Equal((1, true), (guest.LocalSeat, guest.IsClient));
+        Assert.Equal([true, false, false], guest.Players.Select(p => p.Remote));
+        Assert.True(s.Players[1].Remote);   // the host's copy is left as it was
+    }
+
 }

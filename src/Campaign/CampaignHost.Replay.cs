@@ -47,7 +47,7 @@ public sealed partial class CampaignHost
         WriteVector(record.AsSpan(5), hit.Point);
         record[17] = (byte)((hit.Head ? 1 : 0) | (hit.Rescued ? 2 : 0) | (hit.Upgraded ? 4 : 0));
         ClaimedHitTap?.Invoke(hit.Shooter, record);
-        PlayerEntity.Players[hit.Victim].TakeClaimedHit(PlayerEntity.Players[hit.Shooter], hit.Shot, hit.Point, hit.Head);
+        PlayerEntity.Players[hit.Shooter].NetClaimHit(hit.Shot, PlayerEntity.Players[hit.Victim], hit.Point, hit.Head);
     }
 
     public static ClaimedHit ReadClaimRecord(int seat, byte[] record)
@@ -68,6 +68,7 @@ public sealed partial class CampaignHost
         player.Position = at;
         if (speed is { } s)
             player.Speed = s;
+        player.NetClientPushes = hasSpeed;
     }
 
     public void TakeClientPosition(int seat, byte[] record)
@@ -80,14 +81,16 @@ public sealed partial class CampaignHost
     /// <summary>Gives a pickup to the seat that claimed it; false when it has already gone.</summary>
     public bool ClaimPickup(int seat, ItemInstanceEntity item)
     {
-        if (!Scene.Entities.Contains(item))
+        ushort tag = _items.IdOf(item);
+        if (tag == 0 || item.DespawnTimer == 0 || _items.TakenBy(tag) >= 0)
             return false;
         // 13 bytes: the item's type, then where it lies
         var record = new byte[13];
         record[0] = (byte)item.ItemType;
         WriteVector(record.AsSpan(1), item.Position);
         PickupClaimTap?.Invoke(seat, record);
-        Scene.RemoveEntity(item);
+        _items.Took(tag, seat);
+        PlayerEntity.HostClaimedPickups.Add((seat, item));
         return true;
     }
 

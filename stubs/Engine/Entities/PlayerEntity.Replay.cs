@@ -11,13 +11,9 @@ public partial class PlayerEntity
     private object? _mapRoom3D;
 
     public PlayerFlags1 Flags1 { get; set; }
-    public PlayerFlags2 Flags2 { get; set; }
     public CameraInfo CameraInfo { get; } = new();
-    public Vector3 Speed { get; set; }
     /// <summary>A remote seat's compass aim direction, 0 for none.</summary>
     public ushort HostTrueAim { get; set; }
-    /// <summary>Whether the seat's shots come from its own machine's shot events.</summary>
-    public bool NetShotEventsDriven { get; private set; }
 
     /// <summary>A player enters the room where it spawns (the stand-in has no spawn points: at the origin), with
     /// nothing carried over from an earlier match.</summary>
@@ -28,19 +24,6 @@ public partial class PlayerEntity
         Speed = default;
         HostTrueAim = 0;
         NetShotEventsDriven = false;
-    }
-
-    /// <summary>The player as a network snapshot carries it; flag 1 is set while the player is active.</summary>
-    public PlayerNetState NetCapture() => new()
-    {
-        Flags = (byte)(LoadFlags.TestFlag(LoadFlags.Active) ? 1 : 0),
-        Position = Position,
-        Speed = Speed,
-    };
-
-    /// <summary>A hit another seat's machine saw this player take from the shooter's shot.</summary>
-    public void TakeClaimedHit(PlayerEntity shooter, int shot, Vector3 point, bool head)
-    {
     }
 
     /// <summary>A remote seat's shot events (31 bytes each), as its own machine fired them.</summary>

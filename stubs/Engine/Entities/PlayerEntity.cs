@@ -8,7 +8,8 @@ public partial class PlayerEntity : EntityBase
 
     public static bool HostZoomReadyIcon;
 
-    public static readonly PlayerEntity[] Players = Enumerable.Range(0, MaxPlayers).Select(i => new PlayerEntity(i)).ToArray();
+    private static readonly PlayerEntity[] _players = Enumerable.Range(0, MaxPlayers).Select(i => new PlayerEntity(i)).ToArray();
+    public static IReadOnlyList<PlayerEntity> Players => _players;
     public static int PlayerCount { get; private set; }
     public static PlayerEntity? Main { get; private set; }
 
@@ -44,6 +45,6 @@ public partial class PlayerEntity : EntityBase
         }
         PlayerCount = seats.Count;
         Main = main >= 0 && main < seats.Count ? Players[main] : null;
-        return Players[..seats.Count];
+        return _players[..seats.Count];
     }
 }
