@@ -24,9 +24,17 @@ public sealed class MenuStrings
         return _rom.Length + _added.Count - 1;
     }
 
-    /// <summary>Changes a string the program added.</summary>
-    public void Set(int id, string text) => _added[id - _rom.Length] = text;
+    /// <summary>Changes a string the program added; one of the game's own is left to <see cref="Fill"/>.</summary>
+    public void Set(int id, string text)
+    {
+        if (id >= _rom.Length)
+            _added[id - _rom.Length] = text;
+    }
 
-    /// <summary>Fills one of the game's own strings with other text.</summary>
-    public void Fill(int id, string text) => _rom[id] = text;
+    /// <summary>Fills one of the game's own strings with other text; one the program added is left to <see cref="Set"/>.</summary>
+    public void Fill(int id, string text)
+    {
+        if (id < _rom.Length)
+            _rom[id] = text;
+    }
 }

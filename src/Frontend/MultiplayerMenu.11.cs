@@ -184,6 +184,11 @@ public sealed partial class MultiplayerMenu
     /// The first nine entries shorten WeaponNames in the same order, followed by two extra entries.
     /// </summary>
     private static readonly string[] WeaponWords = { "pwr.", "vlt.", "msl.", "btl.", "imp.", "jud.", "mag.", "shk.", "omg.", "alt.", "-" };
+    /// <summary>
+    /// The focused colours of a results row's three name bars (5-bit channels, alpha in the top byte): the solo bar,
+    /// the first team's and the second team's.
+    /// </summary>
+    private static readonly uint[] ResultBars = { 0x1F1F1F1F, 0x1F1F0606, 0x1F06101F };
     private static readonly string[] PlaceWords = { "1st place", "2nd place", "3rd place", "last place" };
     /// <summary>
     /// There is no tied entry for last place.

@@ -485,6 +485,48 @@ public sealed partial class MultiplayerMenu
     }
 
     /// <summary>
+    /// Puts LOCAL PLAY first: the single-card and multi-card doors (each the item making its call, 90 or 91, its
+    /// picture and its label) trade places, and so that focus starts on LOCAL PLAY and moves through the doors in
+    /// their new order, the two door items trade start states and key links, the page's key links to either turned
+    /// to the other. The page stays as the game has it when a piece isn't there.
+    /// </summary>
+    private void MoveDoors(MenuFile file, MenuStrings strings, MenuPage type)
+    {
+        int[] single = { -1, -1, -1 }, multi = { -1, -1, -1 };
+        for (int i = 0; i < type.Items.Count; i++)
+        {
+            MenuItem it = type.Items[i];
+            string text = it.IsText ? strings[it.States[0].Text.StringId] : "";
+            if (Calls(it).Contains(90)) single[0] = i;
+            else if (Calls(it).Contains(91)) multi[0] = i;
+            else if (HasWidget(file, it, "singlecart")) single[1] = i;
+            else if (HasWidget(file, it, "multicart")) multi[1] = i;
+            else if (text.StartsWith("single-card play", StringComparison.OrdinalIgnoreCase)) single[2] = i;
+            else if (text.StartsWith("multi-card play", StringComparison.OrdinalIgnoreCase)) multi[2] = i;
+        }
+        if (single.Concat(multi).Any(i => i < 0))
+        {
+            Log?.Invoke("multiplayer: the doors aren't as expected; they stay in the game's order");
+            return;
+        }
+        MenuItem first = type.Items[single[0]], second = type.Items[multi[0]];
+        foreach (int i in single)
+            Move(type, i, second.X - first.X, second.Y - first.Y);
+        foreach (int i in multi)
+            Move(type, i, first.X - second.X, first.Y - second.Y);
+        int Other(int target) => target == single[0] ? multi[0] : target == multi[0] ? single[0] : target;
+        MenuLink Turned(MenuLink l) => l.Condition == MenuCondition.None ? l : l with { Target = Other(l.Target) };
+        MenuItem[] moved = type.Items.ToArray();
+        for (int i = 0; i < moved.Length; i++)
+        {
+            MenuItem it = moved[i], keys = moved[Other(i)];
+            IEnumerable<MenuLink> links = i == Other(i) ? it.Links.Select(Turned)
+                : it.Links.Where(l => l.Condition == MenuCondition.None).Concat(keys.Links.Where(l => l.Condition != MenuCondition.None).Select(Turned));
+            type.ReplaceItem(i, n => it with { Field34 = keys.Field34, Links = links.ToList() });
+        }
+    }
+
+    /// <summary>
     /// Turns the rival radar button into REPLAYS. The extras page's highlight button is the
     /// template; the radar button keeps its calls and links. If any required piece is missing, the
     /// page is left unchanged.

@@ -166,6 +166,85 @@ public sealed partial class MultiplayerMenu
         return StreamerPrivacy.Name(p.Nickname, mine).ToLowerInvariant();
     }
 
+    /// <summary>
+    /// The results page's pieces: per row its three name bars (told apart by their focused colour: solo, first team,
+    /// second team) and its values in the three columns; the column headers; the mode (given a string of its own),
+    /// player and place texts; the medals, lightning, team divide, letterbox bars and scroll arrows; and rows 5 to 8,
+    /// copies of rows 1 to 4 with strings of their own. False when a row, header or text isn't there.
+    /// </summary>
+    private bool BindResults(MenuFile file, MenuStrings strings)
+    {
+        if (file.Pages.Count <= ResultsPage)
+        {
+            return false;
+        }
+        // Where the page's texts stand: the rows (names and values share a row), the value columns, the headers
+        // over them, and the mode, player and place texts on the top screen.
+        var q = new aly
+        {
+            p = file.Pages[ResultsPage], file = file, columnX = [148f, 187f, 226f],
+            rowY = [117f, 89f, 61f, 33f], valueY = [117f, 89f, 61f, 33f],
+            medals = ["goldmedal", "silvermedal", "bronzemedal"],
+        };
+        const float HeaderY = 141f, ModeY = 357f, PlayerY = 333f, PlaceY = 309f;
+        for (int row = 0; row < ResultsRowsShown; row++)
+        {
+            var r = new alz { row = row, izu = q };
+            _resultName[row] = ResultBars.Select(r.izv).ToArray();
+            _resultValue[row] = q.columnX.Select(r.izw).ToArray();
+            _resultNameString[row] = StringOf(q.p, _resultName[row][0]);
+        }
+        for (int k = 0; k < 3; k++)
+        {
+            _resultHeader[k] = StringOf(q.p, TextAt(q.p, q.columnX[k], HeaderY));
+        }
+        int mode = q.izl(ModeY, ResultsModeX);
+        _resultsPlayer = StringOf(q.p, q.izl(PlayerY, ResultsPlaceX));
+        _resultsPlace = StringOf(q.p, q.izl(PlaceY, ResultsPlaceX));
+        for (int m = 0; m < 3; m++)
+        {
+            _medal[m] = FindItem(q.p, new amf { m = m, jaf = q }.jag);
+        }
+        _crossbar = FindItem(q.p, q.izm);
+        _topbar = FindItem(q.p, q.izn);
+        _lightning = FindItem(q.p, q.izo);
+        _teamDivide = FindItem(q.p, q.izp);
+        _arrowsMore = [FindItem(q.p, q.izq), FindItem(q.p, q.izt)];
+        _arrowsBack = [FindItem(q.p, q.izr), FindItem(q.p, q.izs)];
+        if (_resultName.Concat(_resultValue).Any(items => items.Any(i => i < 0)) || _resultHeader.Any(i => i < 0)
+            || mode < 0 || _resultsPlayer < 0 || _resultsPlace < 0)
+        {
+            Log?.Invoke("multiplayer: no results page (page 47 isn't the expected layout)");
+            return false;
+        }
+        // The mode's text shows a string of its own, which Results sets.
+        MenuItem modeItem = q.p.Items[mode];
+        _resultsMode = strings.Add("");
+        q.p.ReplaceItem(mode, n => SoundsLike(RecompMenus.Clone(modeItem, n, stringId: _resultsMode), modeItem.Index));
+        if (s_results8.TryGetValue(file, out ResultsCopies copies))
+        {
+            _results8 = copies;
+            return true;
+        }
+        int more = ResultsRowsMax - ResultsRowsShown;
+        var c = new apr { p = q.p, strings = strings, jim = this };
+        _results8 = new ResultsCopies
+        {
+            NameString = Enumerable.Range(0, more).Select(c.jip).ToArray(),
+            ValueString = Enumerable.Range(0, more).Select(_ => Enumerable.Range(0, 3).Select(c.jip).ToArray()).ToArray(),
+            Name = new int[more][],
+            Value = new int[more][],
+        };
+        for (int r = 0; r < more; r++)
+        {
+            var row = new aps { r = r, jiq = c };
+            _results8.Name[r] = _resultName[r].Select(new apt { name = _results8.NameString[r], jis = row }.jit).ToArray();
+            _results8.Value[r] = _resultValue[r].Select(row.jir).ToArray();
+        }
+        s_results8.AddOrUpdate(file, _results8);
+        return true;
+    }
+
     private void Results(MenuEngine menu, bool entering = false)
     {
         MatchResults? r = MatchResults.Last;

@@ -74,44 +74,45 @@ public sealed partial class MultiplayerMenu
         {
             _text[s] = Text(strings, t => t == s);
         }
-        MenuPage rom = file.Pages[LicensePage];
-        int[] tabItems = Enumerable.Range(1, 5).Select(i => Item(rom, "datatitle" + i)).ToArray();
-        int[] rankItems = Enumerable.Range(1, 3).Select(i => Item(rom, "rankhunterSP" + i)).ToArray();
-        int[] pointItems = { Item(rom, "gc num 1"), Item(rom, "gc num 2"), Item(rom, "gcnum3") };
-        IEnumerable<int> nameAll = Items(rom, it => it == "HNTR NAME");
+        var k = new ant { strings = strings, rom = file.Pages[LicensePage], file = file, jdo = this };
+        MenuPage rom = k.rom;
+        int[] tabItems = Enumerable.Range(1, 5).Select(k.jdv).ToArray();
+        int[] rankItems = Enumerable.Range(1, 3).Select(k.jdw).ToArray();
+        int[] pointItems = { k.jdt("gc num 1"), k.jdt("gc num 2"), k.jdt("gcnum3") };
+        int[] nameAll = k.jdu(it => it == "HNTR NAME");
         // The name items differ only by text colour, so colour is what tells them apart.
-        _nameBlack = nameAll.FirstOrDefault(i => Color(rom.Items[i]) == (200, 200, 200), -1);
-        _nameGold = nameAll.FirstOrDefault(i => Color(rom.Items[i]) == (215, 207, 23), -1);
-        int nameRank5 = nameAll.FirstOrDefault(i => Color(rom.Items[i]) == (189, 188, 33), -1);
-        _rankTitle = RankTitles.Select(s => Item(rom, s)).ToArray();
-        _rankStar = RankStars.Select(s => Item(rom, s)).ToArray();
-        _medals = [Item(rom, "bronzemedal"), Item(rom, "silvermedal"), Item(rom, "goldmedal")];
-        _portraits = Portraits.Select(s => Item(rom, s)).ToArray();
-        _headerGold = Item(rom, "cardheadergold");
-        _frame = Item(rom, "frame200");
-        _frameGold = FindItem(rom, it => it.Index != _frame && it.Y == 0f && it.X == 3f && it.Scale == 100f && it.Screen == 1);
-        _swirl = Item(rom, "alimbicswirl");
-        _octolith = Item(rom, "octolith");
-        int nameValue = Item(rom, "99");
-        int nextValue = Item(rom, "89");
-        int pointsLabel = Item(rom, "ranking points:");
-        int nextLabel = Item(rom, "next rank:");
-        int[] background = [Item(rom, "cardbgUS"), Item(rom, "cardbgJAP"), Item(rom, "cardbgEURO")];
-        int nameKeyboard = Item(rom, "YourNamE");
-        int youAre = Item(rom, "you are:");
-        int youPanel = Item(rom, "yourpanel");
-        int dim = Item(rom, "blackdrop");
-        int[] cardNames = Items(rom, it => Calls(it).Contains(CardNameCall)).ToArray();
-        int rank = Item(rom, "textarea");
-        int keyboardMask = FindItem(rom, it => it.Actions.Any(a => a.Calls.Any(c => c.Item2 == CardEditCall)));
-        int editHighlight = FindItem(rom, it => it.States.Any(st => st.Index == 2) && it.Actions.Any(a => a.Kind == 20 && a.Link >= 0));
-        _edit = [Item(rom, "edit"), Item(rom, "edit name"), editHighlight];
+        _nameBlack = nameAll.FirstOrDefault(k.jdy, -1);
+        _nameGold = nameAll.FirstOrDefault(k.jdz, -1);
+        int nameRank5 = nameAll.FirstOrDefault(k.jea, -1);
+        _rankTitle = RankTitles.Select(k.jdt).ToArray();
+        _rankStar = RankStars.Select(k.jdr).ToArray();
+        _medals = [k.jdr("bronzemedal"), k.jdr("silvermedal"), k.jdr("goldmedal")];
+        _portraits = Portraits.Select(k.jdr).ToArray();
+        _headerGold = k.jdr("cardheadergold");
+        _frame = k.jdr("frame200");
+        _frameGold = FindItem(rom, k.jeb);
+        _swirl = k.jdr("alimbicswirl");
+        _octolith = k.jdr("octolith");
+        int nameValue = k.jdt("99");
+        int nextValue = k.jdt("89");
+        int pointsLabel = k.jdt("ranking points:");
+        int nextLabel = k.jdt("next rank:");
+        int[] background = [k.jdr("cardbgUS"), k.jdr("cardbgJAP"), k.jdr("cardbgEURO")];
+        int nameKeyboard = k.jdt("YourNamE");
+        int youAre = k.jdt("you are:");
+        int youPanel = k.jdr("yourpanel");
+        int dim = k.jdr("blackdrop");
+        int[] cardNames = k.jds(it => Calls(it).Contains(CardNameCall));
+        int rank = k.jdr("textarea");
+        k.keyboardMask = FindItem(rom, it => it.Actions.Any(a => a.Calls.Any(c => c.Item2 == CardEditCall)));
+        k.editHighlight = FindItem(rom, k.jec);
+        _edit = [k.jdr("edit"), k.jdt("edit name"), k.editHighlight];
         // A missing lookup returns a negative index; if any piece is absent, the page keeps its
         // stock behaviour.
         if (
             tabItems.Concat(rankItems).Concat(pointItems).Concat(_rankTitle).Concat(_rankStar).Concat(_medals).Concat(_portraits).Concat(background).Concat(_edit)
                 .Concat(new[] { _nameBlack, _nameGold, nameRank5, _headerGold, _frame, _frameGold, _swirl, _octolith,
-                nameValue, nextValue, pointsLabel, nextLabel, nameKeyboard, youAre, keyboardMask, youPanel, dim, rank }).Any(i => i < 0)
+                nameValue, nextValue, pointsLabel, nextLabel, nameKeyboard, youAre, k.keyboardMask, youPanel, dim, rank }).Any(i => i < 0)
             || !rom.Actions.Any(a => a.Calls.Any(c => c.Item2 == 3))
             || !PageCalls(rom, new[] { CardNameCall }))
         {
@@ -120,70 +121,69 @@ public sealed partial class MultiplayerMenu
         }
         _cardTabs = tabItems;
         _cardShow = [background[0], pointsLabel, nextLabel, nameValue, nextValue, rank];
-        HashSet<int> conditional = new(_rankTitle.Concat(_rankStar).Concat(_medals).Concat(_portraits).Concat(_edit)
+        k.conditional = new(_rankTitle.Concat(_rankStar).Concat(_medals).Concat(_portraits).Concat(_edit)
             .Concat(new[] { _headerGold, _frame, _frameGold, _swirl, _octolith, _nameBlack, _nameGold }));
-        string[] rosterWidgets = ["bigpanel", "rivalbar_long", "friendbar_long", "uparrow", "downarrow", "unlocked", "locked", "pending", "delete", "adbot", "cardmessage"];
-        _cardHide = Items(rom, it => it.States.Any(st => st.WidgetIndex >= 0 && rosterWidgets.Contains(file.WidgetName(st.WidgetIndex))))
+        k.rosterWidgets = ["bigpanel", "rivalbar_long", "friendbar_long", "uparrow", "downarrow", "unlocked", "locked", "pending", "delete", "adbot", "cardmessage"];
+        _cardHide = k.jds(k.jee)
             .Append(background[1]).Append(background[2]).Append(nameRank5)
             .Concat(new[] { nameKeyboard, youAre, youPanel, dim })
             .Concat(cardNames)
             .Distinct().ToArray();
-        Dictionary<int, int> ours = new();
+        k.ours = new();
         // Every name item shares one string id, so a single Put updates all of them.
         int name = strings.Add(string.Empty);
         foreach (int i in nameAll)
         {
-            ours[i] = name;
+            k.ours[i] = name;
         }
-        ours[nameValue] = strings.Add(string.Empty);
-        ours[nextValue] = strings.Add(string.Empty);
-        for (int k = 0; k < 3; k++)
+        k.ours[nameValue] = strings.Add(string.Empty);
+        k.ours[nextValue] = strings.Add(string.Empty);
+        for (int j = 0; j < 3; j++)
         {
-            ours[rankItems[k]] = strings.Add(string.Empty);
-            ours[pointItems[k]] = strings.Add(string.Empty);
+            k.ours[rankItems[j]] = strings.Add(string.Empty);
+            k.ours[pointItems[j]] = strings.Add(string.Empty);
         }
-        // The page is rebuilt empty apart from the conditional items, and then every stock item is
-        // cloned back in with rewritten actions.
-        MenuPage page = file.ReplacePage(LicensePage, index => rom.Empty(index, conditional));
+        k.rankBox = rank;
+        // The page is rebuilt empty, and then every stock item is cloned back in with rewritten
+        // actions.
+        MenuPage page = file.ReplacePage(LicensePage, k.jef);
         HashSet<int> shifted = [pointsLabel, nextLabel, nameValue, nextValue];
         foreach (MenuItem it in rom.Items)
         {
-            float dx = shifted.Contains(it.Index) ? -48f : 0f;
-            float dy = it.Index == rank ? -11f : 0f;
-            // Every stock action is redirected to CardEditCall.
-            List<MenuAction> actions = it.Actions.Select(EditNow).ToList();
+            var stock = new aob { it = it, jex = k };
+            // The edit highlight's press goes to the name editor; the other actions keep their calls.
+            List<MenuAction> actions = it.Actions.Select(stock.jey).ToList();
             int tab = Array.IndexOf(tabItems, it.Index);
             if (tab >= 0)
             {
                 actions.Add(TabTap(it, tab));
             }
-            page.AddItem(i => page.Clone(it, name: null, i, dx, dy, actions));
+            page.AddItem(new aoc { dx = shifted.Contains(it.Index) ? -48f : 0f, dy = it.Index == rank ? -11f : 0f, actions = actions, jez = stock }.jfa);
         }
-        MenuItem editIcon = rom.Items[_edit[0]];
-        MenuItem editLabel = rom.Items[_edit[1]];
-        MenuItem editLight = rom.Items[_edit[2]];
-        int importIcon = page.Items.Count;
+        k.editIcon = rom.Items[_edit[0]];
+        k.editLabel = rom.Items[_edit[1]];
+        k.editLight = rom.Items[_edit[2]];
+        k.importIcon = page.Items.Count;
         // AddItem appends, so the current Count is the index the new item receives.
-        page.AddItem(i => new MenuItem(editIcon, (editIcon.X - 40f, editIcon.Y + 6f), i));
-        int importLabel = page.Items.Count;
-        int importString = strings.Add(ImportLabel);
+        page.AddItem(k.jeg);
+        k.importLabel = page.Items.Count;
+        k.importString = strings.Add(ImportLabel);
         // With left alignment, the label is shifted by 3 per character of length difference from
         // "edit name"; a 6-character label moves 9 right.
-        float labelDx = editLabel.States.FirstOrDefault(st => st.Text != null)?.Text?.Align is 0 ? -(ImportLabel.Length - "edit name".Length) * 3f : 0f;
-        page.AddItem(i => new MenuItem(EditText(editLabel, false), (editLabel.X + labelDx, editLabel.Y + 25f), i, 1f, actions: [TextBind(importString)]));
-        MenuLink[] importLinks = editLight.Links.Select(l => new MenuLink(l)).ToArray();
-        MenuAction press = editLight.Actions.First(a => a.Index == 0);
+        k.labelDx = k.editLabel.States.FirstOrDefault(st => st.Text != null)?.Text?.Align is 0 ? -(ImportLabel.Length - "edit name".Length) * 3f : 0f;
+        page.AddItem(k.jeh);
+        k.importLinks = k.editLight.Links.Select(k.jei).ToArray();
+        k.press = k.editLight.Actions.First(k.jej);
         int importHighlight = page.Items.Count;
-        page.AddItem(i => new MenuItem(Stamp(rom, editLight), (0f, 0f), i, actions:
-            [new MenuAction { Kind = press.Kind, Field2 = press.Field2, Flags = press.Flags, Field4 = press.Field4, Calls = [(0, 202)], Item = (ushort)importIcon }]));
-        _import = [importIcon, importLabel, importHighlight];
+        page.AddItem(k.jek);
+        _import = [k.importIcon, k.importLabel, importHighlight];
         _sCardName = name;
-        _sPoints = ours[nameValue];
-        _sNext = ours[nextValue];
-        for (int k = 0; k < 3; k++)
+        _sPoints = k.ours[nameValue];
+        _sNext = k.ours[nextValue];
+        for (int j = 0; j < 3; j++)
         {
-            _sTitle[k] = ours[rankItems[k]];
-            _sNum[k] = ours[pointItems[k]];
+            _sTitle[j] = k.ours[rankItems[j]];
+            _sNum[j] = k.ours[pointItems[j]];
         }
         _card = true;
     }

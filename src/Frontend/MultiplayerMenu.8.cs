@@ -175,6 +175,13 @@ public sealed partial class MultiplayerMenu
         return rom >= 0 ? rom : TextAt(page, 57f, AdvancedY[r]);
     }
 
+    /// <summary>
+    /// The string of the ADVANCED box's value item that shows the game's placeholder text ("rad", "dam", "gun",
+    /// "ff"), or -1.
+    /// </summary>
+    private int AdvancedString(MenuPage page, string text) =>
+        StringOf(page, FindItem(page, it => it.IsText && _strings[it.States[0].Text.StringId] == text));
+
     private void BindAdvancedLines(MenuPage page) {
         int[] ints = AdvancedRomY.Select(y => TextAt(page, 57f, y)).ToArray();
         // Every Rom row must be found, else the page is left as is.
@@ -615,6 +622,19 @@ public sealed partial class MultiplayerMenu
                 links ?? Array.Empty<MenuLink>(), actions ?? Array.Empty<MenuAction>(), stretch, 0f, 0, null, false),
                 modes.Items[sound].Index));
         }
+    }
+
+    /// <summary>
+    /// Touch actions for a copy of the item moved by dx: one per zone, across the screen's x from From to To, over
+    /// the item's own touch band (its first action's when it takes no touch), each making its call.
+    /// </summary>
+    private static IReadOnlyList<MenuAction> TapZones(MenuItem it, float dx, (float From, float To, int Call)[] zones) {
+        MenuAction touch = it.Actions.FirstOrDefault(a => (a.Kind & MenuAction.TouchKind) != 0) ?? it.Actions[0];
+        float x = it.X + dx;
+        return zones.Select(z => new MenuAction {
+            Kind = MenuAction.TouchKind, RectX = (short)MathF.Round(z.From - x), RectY = touch.RectY,
+            RectW = (short)MathF.Round(z.To - x), RectH = touch.RectH, Calls = [(0, z.Call)],
+        }).ToArray();
     }
 
     /// <summary>

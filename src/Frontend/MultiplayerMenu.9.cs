@@ -370,6 +370,66 @@ public sealed partial class MultiplayerMenu
         }
     }
 
+    /// <summary>
+    /// Seats 5 to 8 on the two lobby pages: copies of seat 2's or seat 4's items (Seat8Source), hidden at first,
+    /// their calls their own seat's (Seat8Call) and their names their own strings; and on each setup page that lists
+    /// the players, a second column of the four name rows for seats 5 to 8.
+    /// </summary>
+    private void BindSeats8(MenuFile file, MenuStrings strings)
+    {
+        if (s_seats8.TryGetValue(file, out Seats8Bound bound))
+        {
+            _seats8 = bound;
+            return;
+        }
+        _seats8 = new Seats8Bound { Strings = Enumerable.Range(0, 4).Select(_ => strings.Add("")).ToArray() };
+        s_seats8.AddOrUpdate(file, _seats8);
+        for (int index = CreateJoinPage; index < file.Pages.Count && index <= JoinLobbyPage; index++)
+        {
+            var a = new apy { page = file.Pages[index] };
+            if (index is LobbyPage or JoinLobbyPage)
+            {
+                var seats = new SeatItems[4];
+                for (int s = 4; s < 8; s++)
+                {
+                    var copy = new apz { s = s };
+                    SeatItems from = FindSeat(a.page, Seat8Source(s));
+                    SeatItems to = seats[s - 4] = new SeatItems();
+                    foreach ((Hunter hunter, int item) in from.Portrait)
+                    {
+                        to.Portrait[hunter] = copy.jjc(item, -1, ref a);
+                    }
+                    to.Name = copy.jjc(from.Name, _seats8.Strings[s - 4], ref a);
+                    to.Left = copy.jjc(from.Left, -1, ref a);
+                    to.Right = copy.jjc(from.Right, -1, ref a);
+                    to.ArrowFrame = copy.jjc(from.ArrowFrame, -1, ref a);
+                    to.TeamA = copy.jjc(from.TeamA, -1, ref a);
+                    to.TeamB = copy.jjc(from.TeamB, -1, ref a);
+                    to.Check = copy.jjc(from.Check, -1, ref a);
+                    to.Remove = copy.jjc(from.Remove, -1, ref a);
+                    to.Spot = copy.jjc(from.Spot, -1, ref a);
+                    to.Grid = copy.jjc(from.Grid, -1, ref a);
+                    for (int i = 0; i < 3; i++)
+                    {
+                        to.Stars[i] = copy.jjc(from.Stars[i], -1, ref a);
+                    }
+                }
+                _seats8.Seats[index] = seats;
+            }
+            // The players' names, as the create page lists them (its rows at x 194).
+            int[] names = new[] { 226f, 216f, 206f, 196f }.Select(y => TextAt(a.page, 194f, y)).ToArray();
+            if (names.All(i => i >= 0))
+            {
+                int[] more = new int[4];
+                for (int r = 0; r < 4; r++)
+                {
+                    more[r] = new apz { s = 4 + r }.jjc(names[r], _seats8.Strings[r], ref a);
+                }
+                _seats8.Panel[index] = (names, more);
+            }
+        }
+    }
+
     private void LayoutSeats8(MenuEngine menu, Action<int, bool> show)
     {
         if (_seats is null || _seats.Length < 8)
@@ -495,6 +555,64 @@ public sealed partial class MultiplayerMenu
     private static bool SideViewOffered => ModModesOffline && !RecompSettings.PublicBuild;
 
     private static bool SideViewPicked() => s_sideView && SideViewOffered;
+
+    /// <summary>
+    /// Adds the side view row (dev builds) to the mode page beside the mod mode row: a copy of the BATTLE label, and
+    /// of the ARENA row's box (which picks it and, focused, shows its own description item), right arrow and value,
+    /// made as the mod mode row makes them.
+    /// </summary>
+    private void BindSideView(MenuFile file, MenuStrings strings)
+    {
+        if (s_sideBound.TryGetValue(file, out SideViewBound bound))
+        {
+            _sideBound = bound;
+            if (bound.DescItem >= 0 && !_modeDescriptions.Contains(bound.DescItem))
+            {
+                _modeDescriptions = _modeDescriptions.Append(bound.DescItem).ToArray();
+            }
+            return;
+        }
+        _sideBound = new SideViewBound();
+        // The bound is stored before the checks, so a file without the rows isn't tried again.
+        s_sideBound.AddOrUpdate(file, _sideBound);
+        if (file.Pages.Count <= 28 || _modeDescriptions.Length == 0)
+        {
+            return;
+        }
+        MenuPage arena = file.Pages[28];
+        var q = new aqf { file = file, jjl = this, added = new List<int>(), modes = file.Pages[ModePage] };
+        int box = FindItem(arena, q.jjm);
+        int right = FindItem(arena, q.jjn);
+        int value = TextAt(arena, ArenaNameX, ArenaNameY);
+        int battle = TextAt(q.modes, BattleLabelX, BattleLabelY);
+        int sound = FindItem(q.modes, it => Calls(it).Contains(Modes[0].Call));
+        if (new[] { box, right, value, battle, sound }.Any(i => i < 0))
+        {
+            Log?.Invoke("multiplayer: the ARENA row or BATTLE not found, no side view row");
+            return;
+        }
+        q.sound = q.modes.Items[sound].Index;
+        _sideBound.Label = strings.Add("");
+        _sideBound.Name = strings.Add("");
+        _sideBound.Desc = strings.Add("");
+        q.desc0 = q.modes.Items[_modeDescriptions[0]];
+        _sideBound.DescItem = AddTo(q.modes, q.jjo);
+        _modeDescriptions = _modeDescriptions.Append(_sideBound.DescItem).ToArray();
+        float dx = ModDx + SideRowDx, dy = ModDy + SideRowDy;
+        MenuItem boxItem = arena.Items[box];
+        MenuAction touch = boxItem.Actions.First(a => (a.Kind & MenuAction.TouchKind) != 0);
+        // The box's touch band, narrowed as the box is, picks it.
+        float x0 = boxItem.X + dx + touch.RectX, x1 = boxItem.X + dx + touch.RectW + SideStretch;
+        q.jjp(q.modes.Items[battle], SideRowDx, ModLabelDy + SideRowDy, _sideBound.Label, wrap: SideLabelWrap);
+        _sideBound.Box = q.modes.Items.Count;
+        q.jjp(boxItem, dx, dy, -1, SideStretch, [
+            new MenuLink(MenuStateCode.Transition(MenuState.Any, MenuState.Focused), MenuState.Idle, _sideBound.DescItem),
+            new MenuLink(MenuStateCode.Transition(MenuState.Focused, MenuState.Any), MenuState.Hidden, _sideBound.DescItem),
+            ], [RecompMenus.Call(MenuKeys.A, SideViewPickCall), .. TapZones(boxItem, dx, [(x0, x1, SideViewPickCall)])]);
+        q.jjp(arena.Items[right], dx + SideStretch, dy);
+        q.jjp(arena.Items[value], dx, dy, _sideBound.Name);
+        _sideBound.Items = q.added.ToArray();
+    }
 
     private void ShowSideView(MenuEngine menu, int page)
     {

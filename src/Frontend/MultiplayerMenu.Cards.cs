@@ -233,6 +233,28 @@ public sealed partial class MultiplayerMenu
 		}
 	}
 
+	// each hunter's items on the two hunter pages: her icon (by her name) and her highlight (by her focus call),
+	// shown while she is open, and her closed piece (her name and "off"), shown while she is locked
+	private void BindHunterLocks(MenuFile file)
+	{
+		_hunterLocks.Clear();
+		var h = new aoh { file = file };
+		foreach (int index in new[] { HunterPage, JoinHunterPage })
+		{
+			if (file.Pages.Count <= index)
+				continue;
+			MenuPage page = file.Pages[index];
+			var locks = new (MphRead.Hunter, int, int, int)[HunterOrder.Length];
+			for (int k = 0; k < HunterOrder.Length; k++)
+			{
+				var slot = new aoi { k = k, jfk = h };
+				var piece = new aoj { name = HunterOrder[k].ToString().ToLowerInvariant(), jfm = slot };
+				locks[k] = (HunterOrder[k], FindItem(page, piece.jfn), FindItem(page, slot.jfl), FindItem(page, piece.jfo));
+			}
+			_hunterLocks[index] = locks;
+		}
+	}
+
 	// each hunter's items on a page: the two shown while she is open, the one shown while she is locked
 	private void ShowHunterLocks(MenuEngine menu, int page)
 	{

@@ -348,26 +348,21 @@ public sealed partial class MultiplayerMenu
         _keypad = false;
         _addressRow = -1;
         if (!JoinByAddress || file.Pages.Count <= AddressPage || _rowBar[3] < 0 || _rowText[3] < 0) return;
-        MenuPage rom = file.Pages[AddressPage];
-        int[] keyBoxes = Enumerable.Range(0, rom.Items.Count).Where(i =>
-        {
-            string n = Assets.GetTransparentName(rom.Items[i].Model.Name);
-            // The state defaults to 16 when absent, so a box without it is never counted as a key.
-            int alpha = rom.Items[i].States.FirstOrDefault(t => t.Index == 0x1C)?.Value ?? 16;
-            return alpha > 16 && n.StartsWith("tpn_box_", StringComparison.Ordinal);
-        }).ToArray();
-        int[] digitGlyphs = Labels(t => t.Length == 1 && t[0] is >= '0' and <= '9');
-        int delete = FindItem(rom, it => it.Links.Any(t => t.TargetPage == 49 && t.Index < 0));
-        int ok = FindItem(rom, it => it.Links.Any(t => t.TargetPage == 49 && t.Index >= 0));
-        int okText = FindItem(rom, it => it.Actions.Any(a => a.Calls.Count == 2 && a.Calls.Any(c => c.Item2 == 687)));
-        int intro = Label(t => t.StartsWith("enter the code of someone", StringComparison.Ordinal));
-        int enterCode = Label(t => t == "ENTER NEW CODE");
-        int yourCode = Label(t => t == "YOUR CODE");
-        int newCode = Label(t => t == "NEW CODE");
-        int yourName = Label(t => t == "yourname");
-        int echoText = Label(t => t == "xxxxxxxxxx");
-        int[] yours = Labels(t => t is "1234" or "2345" or "3456");
-        int[] typed = Labels(t => t == "XXXX");
+        var q = new amt { strings = strings, rom = file.Pages[AddressPage], file = file };
+        MenuPage rom = q.rom;
+        int[] keyBoxes = Enumerable.Range(0, rom.Items.Count).Where(q.jbc).ToArray();
+        int[] digitGlyphs = q.jaz(t => t.Length == 1 && t[0] is >= '0' and <= '9');
+        int delete = FindItem(rom, q.jbd);
+        int ok = FindItem(rom, q.jbe);
+        int okText = FindItem(rom, q.jbf);
+        int intro = q.jbb(t => t.StartsWith("enter the code of someone", StringComparison.Ordinal));
+        int enterCode = q.jbb(t => t == "ENTER NEW CODE");
+        int yourCode = q.jbb(t => t == "YOUR CODE");
+        int newCode = q.jbb(t => t == "NEW CODE");
+        int yourName = q.jbb(t => t == "yourname");
+        int echoText = q.jbb(t => t == "xxxxxxxxxx");
+        int[] yours = q.jaz(t => t is "1234" or "2345" or "3456");
+        int[] typed = q.jaz(t => t == "XXXX");
         if (keyBoxes.Length != 10 || digitGlyphs.Length != 10 || yours.Length != 3 || typed.Length != 3
             || new[] { delete, ok, okText, intro, enterCode, yourCode, newCode, yourName, echoText }.Any(i => i < 0))
         {
@@ -376,19 +371,18 @@ public sealed partial class MultiplayerMenu
         }
         // Keys and digit glyphs are paired by their row and column rank, not by exact position.
         // Rows count from the top, so Y is ranked descending.
-        int[] keyRow = Ranks(keyBoxes.Select(i => rom.Items[i].Y), descending: true);
-        int[] keyCol = Ranks(keyBoxes.Select(i => rom.Items[i].X), descending: false);
-        int[] digitRow = Ranks(digitGlyphs.Select(i => rom.Items[i].Y), descending: true);
-        int[] digitCol = Ranks(digitGlyphs.Select(i => rom.Items[i].X), descending: false);
+        q.keyRow = Ranks(keyBoxes.Select(q.jbg), descending: true);
+        q.keyCol = Ranks(keyBoxes.Select(q.jbh), descending: false);
+        q.digitRow = Ranks(digitGlyphs.Select(q.jbi), descending: true);
+        q.digitCol = Ranks(digitGlyphs.Select(q.jbj), descending: false);
         Dictionary<char, int> boxes = [];
         _keyDigits.Clear();
         for (int k = 0; k < keyBoxes.Length; k++)
         {
-            int p = Enumerable.Range(0, digitGlyphs.Length).FirstOrDefault(d =>
-                digitRow[d] == keyRow[k] && digitCol[d] == keyCol[k], -1);
+            int p = Enumerable.Range(0, digitGlyphs.Length).FirstOrDefault(new amv { k = k, jbq = q }.jbr, -1);
             // An unmatched key stops the pairing. The count check below then turns the keypad off.
             if (p < 0) break;
-            char digit = TextOf(rom.Items[digitGlyphs[p]])[0];
+            char digit = q.jay(rom.Items[digitGlyphs[p]])[0];
             boxes[digit] = keyBoxes[k];
             _keyDigits[Calls(rom.Items[keyBoxes[k]]).First()] = digit;
         }
@@ -402,7 +396,7 @@ public sealed partial class MultiplayerMenu
         _okCall = Calls(rom.Items[ok]).First();
         _okItem = okText;
         _okHighlight = ok;
-        _signals = Enumerable.Range(0, rom.Items.Count).Where(i => Calls(rom.Items[i]).Contains(DotCall)).ToArray();
+        _signals = Enumerable.Range(0, rom.Items.Count).Where(q.jbk).ToArray();
 
         // The page is rewritten only if no item carries DotCall yet, so binding again doesn't
         // rewrite it twice.
@@ -419,27 +413,18 @@ public sealed partial class MultiplayerMenu
             };
             // The code labels are blanked so the typed address can be drawn in their place.
             foreach (int i in yours.Concat(typed)) ours[i] = strings.Add("");
-            MenuPage next = file.ReplacePage(AddressPage, i => CopyItem(rom.Items[i], ours[i]));
+            MenuPage next = file.ReplacePage(AddressPage, q.jbl);
+            var dot = new amx { ours = ours, jbu = q };
             foreach (MenuItem it in rom.Items)
-            {
-                bool yoursLabel = it.Index == yourName;
-                next.AddItem(j =>
-                {
-                    MenuItem n = CopyItem(it, j);
-                    n.Flags = it.Index == intro || it.Index == enterCode || it.Index == yourCode || it.Index == newCode ? (uint)(n.Flags | MenuFlags.Hidden) : it.Index == okText ? it.Flags : n.Flags;
-                    // Links back to page 36 now return to the address page.
-                    if (it.TargetPage == 36) n.Actions = n.Actions.Select(a => a.TargetPage == 36 ? CopyAction(a, target: AddressPage) : a).ToArray();
-                    if (yoursLabel) n.Actions = n.Actions.Select(a => CopyAction(a, a.Calls.Select(c => (c.Item1, c.Item2 == 669 ? 19151 : c.Item2)).ToArray())).ToArray();
-                    return n;
-                });
-            }
-            MenuItem two = rom.Items[boxes['2']];
-            MenuItem twoText = rom.Items[digitGlyphs[Array.FindIndex(digitGlyphs, g => _keyDigits[Calls(rom.Items[g]).First()] == '2')]];
-            MenuItem zeroText = rom.Items[digitGlyphs[Array.FindIndex(digitGlyphs, g => _keyDigits[Calls(rom.Items[g]).First()] == '0')]];
-            float dy = rom.Items[boxes['0']].Y - two.Y;
-            MenuAction press = two.Actions.First(a => a.Calls.Count > 0);
-            next.AddItem(j => SoundsLike(two, j));
-            next.AddItem(j => SoundsLike(zeroText, j));
+                next.AddItem(new amy { it = it, jbx = dot }.jby);
+            // The '.' key is the '2' key moved down to the '0' row, and its label the '2' label moved likewise.
+            dot.two = rom.Items[boxes['2']];
+            dot.twoText = rom.Items[digitGlyphs.First(q.jbm)];
+            dot.zeroText = rom.Items[digitGlyphs.First(q.jbn)];
+            dot.dy = rom.Items[boxes['0']].Y - dot.two.Y;
+            dot.press = dot.two.Actions.First(a => a.Calls.Count > 0);
+            next.AddItem(dot.jbv);
+            next.AddItem(dot.jbw);
             rom = next;
         }
         // The strings are read from the page as it now stands, which may be the rewritten one.

@@ -167,6 +167,9 @@ public sealed partial class MultiplayerMenu {
     private const float ArenasLift = 16f;
     private const float RomBoxTitleX = 128f;
     private const float RomBoxTitleY = 150f;
+    /// <summary>Where the game's ADVANCED box item stands: under its title, around its rows.</summary>
+    private const float RomAdvancedBoxX = 128f;
+    private const float RomAdvancedBoxY = 116f;
     private static string s_extraRulesDir;
     private const float BoxPadX = 6f;
     private const float BoxPadBottom = 5f;
@@ -186,6 +189,10 @@ public sealed partial class MultiplayerMenu {
     private const float ArenaLabelY = 141f;
     private const float ArenaNameX = 167f;
     private const float ArenaNameY = 136f;
+    /// <summary>Where the game's ARENA row box stands (around the arena's name) and the x of the row's label.</summary>
+    private const float RomArenaBoxX = 167f;
+    private const float RomArenaBoxY = 136f;
+    private const float RomArenaLabelX = 44f;
     private MenuFont _musicFont;
     private const float RomDescX = 56f;
     private const float RomDescY = 347f;
@@ -434,6 +441,59 @@ public sealed partial class MultiplayerMenu {
         }
         s_pickerBound.AddOrUpdate(file, _picker);
         s_lobbyBound.AddOrUpdate(file, _lobbyLayers);
+    }
+
+    /// <summary>
+    /// Lays a hunter page out for nine slots: each hunter's icon, closed piece and highlight move onto the nine-slot
+    /// row, and slots 7 and 8 (TROOPER, DARK SAMUS) get copies of the last hunter's pieces (big portrait, icon, closed
+    /// piece, highlight, and the name and alt-form texts its highlight shows on focus, top first), with their own
+    /// calls, name and their body's alt form. Null when a hunter's pieces aren't on the page.
+    /// </summary>
+    private PickerItems BindPickerPage(MenuFile file, MenuStrings strings, MenuPage page) {
+        var g = new ang { file = file, page = page, strings = strings };
+        var items = new PickerItems();
+        int[][] texts = new int[HunterOrder.Length][];
+        for (int slot = 0; slot < HunterOrder.Length; slot++) {
+            var h = new anh { name = HunterOrder[slot].ToString().ToLowerInvariant(), slot = slot, jcj = g };
+            items.Icon[slot] = FindItem(page, h.jck);
+            items.Off[slot] = FindItem(page, h.jcl);
+            items.Highlight[slot] = FindItem(page, h.jcm);
+            items.Portrait[slot] = FindItem(page, h.jcn);
+            if (items.Icon[slot] < 0 || items.Off[slot] < 0 || items.Highlight[slot] < 0 || items.Portrait[slot] < 0) {
+                return null;
+            }
+            texts[slot] = page.Items[items.Highlight[slot]].Links.Where(g.jch).Select(l => l.Target).OrderByDescending(g.jci).ToArray();
+            if (texts[slot].Length < 2) {
+                return null;
+            }
+            var move = new ani { dx = SlotX(slot) - (VanillaFirstX + slot * VanillaStep) };
+            foreach (int item in new[] { items.Icon[slot], items.Off[slot], items.Highlight[slot] }) {
+                page.ReplaceItem(item, new anj { it = page.Items[item], jco = move }.jcp);
+            }
+        }
+        int last = HunterOrder.Length - 1;
+        g.srcBig = page.Items[items.Portrait[last]];
+        g.srcIcon = page.Items[items.Icon[last]];
+        g.srcOff = page.Items[items.Off[last]];
+        g.srcHi = page.Items[items.Highlight[last]];
+        g.srcName = page.Items[texts[last][0]];
+        g.srcAlt = page.Items[texts[last][1]];
+        foreach (int slot in new[] { TrooperSlot, DarkSamusSlot }) {
+            Character character = SlotCharacter(slot);
+            int body = Array.IndexOf(HunterOrder, character.Base);
+            var words = new ank { nameText = character.Name, altText = strings[StringOf(page, texts[body][1])], jcq = g };
+            var copy = new anl { s = slot, dx = SlotX(slot) - g.srcIcon.X, map = new Dictionary<int, int>(), jct = words };
+            // The copied highlight's focus links show the copies, not the last hunter's own pieces.
+            copy.map[texts[last][0]] = AddTo(page, words.jcr);
+            copy.map[texts[last][1]] = AddTo(page, words.jcs);
+            copy.map[items.Portrait[last]] = items.Portrait[slot] = AddTo(page, copy.jcu);
+            items.Icon[slot] = AddTo(page, copy.jcv);
+            items.Off[slot] = AddTo(page, copy.jcw);
+            copy.links = g.srcHi.Links.Select(copy.jcx).ToList();
+            items.Highlight[slot] = AddTo(page, copy.jcy);
+        }
+        items.Layer = AddTo(page, n => new MenuItem { Index = n });
+        return items;
     }
 
     /// <summary>
