@@ -51,12 +51,12 @@ public sealed class BodyClips
 
     private readonly Dictionary<PlayerAnimation, (string Clip, bool Loop)> _torso = new();
 
-    public void Set(PlayerAnimation a, string clip, bool loop)
+    public void Set(PlayerAnimation a, string clip, bool loop = false)
     {
         _legs[a] = (clip, loop);
     }
 
-    public void SetTorso(PlayerAnimation a, string clip, bool loop)
+    public void SetTorso(PlayerAnimation a, string clip, bool loop = false)
     {
         _torso[a] = (clip, loop);
     }

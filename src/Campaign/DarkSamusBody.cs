@@ -62,7 +62,7 @@ public static class DarkSamusBody
             PlayerAnimation.Fall, PlayerAnimation.Land
         })
         {
-            m.Set(c, "B_ready_dark_samus", own: true);
+            m.Set(c, "B_ready_dark_samus", loop: true);
         }
         var uncurl = body.Clip(Uncurl) != null;
         if (uncurl)
@@ -71,16 +71,16 @@ public static class DarkSamusBody
             m.Fit.Add(PlayerAnimation.Unmorph);
             m.FadeOut[Uncurl] = UncurlFade;
         }
-        m.Set(PlayerAnimation.WalkForward, "B_glideForward_dark_samus", own: true);
-        m.Set(PlayerAnimation.WalkBackward, "B_glideBackwards_dark_samus", own: true);
-        m.Set(PlayerAnimation.WalkLeft, "B_glideLeft_dark_samus", own: true);
-        m.Set(PlayerAnimation.WalkRight, "B_glideRight_dark_samus", own: true);
+        m.Set(PlayerAnimation.WalkForward, "B_glideForward_dark_samus", loop: true);
+        m.Set(PlayerAnimation.WalkBackward, "B_glideBackwards_dark_samus", loop: true);
+        m.Set(PlayerAnimation.WalkLeft, "B_glideLeft_dark_samus", loop: true);
+        m.Set(PlayerAnimation.WalkRight, "B_glideRight_dark_samus", loop: true);
         m.Lean = ("B_glideForward_dark_samus", "B_glideBackwards_dark_samus",
                   "B_glideLeft_dark_samus",    "B_glideRight_dark_samus");
-        m.Set(PlayerAnimation.RunForward, "B_glideForward_dark_samus", own: true);
-        m.Set(PlayerAnimation.RunBackward, "B_glideBackwards_dark_samus", own: true);
-        m.Set(PlayerAnimation.RunLeft, "B_glideLeft_dark_samus", own: true);
-        m.Set(PlayerAnimation.RunRight, "B_glideRight_dark_samus", own: true);
+        m.Set(PlayerAnimation.RunForward, "B_glideForward_dark_samus", loop: true);
+        m.Set(PlayerAnimation.RunBackward, "B_glideBackwards_dark_samus", loop: true);
+        m.Set(PlayerAnimation.RunLeft, "B_glideLeft_dark_samus", loop: true);
+        m.Set(PlayerAnimation.RunRight, "B_glideRight_dark_samus", loop: true);
         m.TorsoRoot = "Spine_1";
         m.SetTorso(PlayerAnimation.Missile, "A_MissileBarrage_dark_samus");
         m.SetTorso(PlayerAnimation.Charge, "A_BoostBall_ChargeReady_dark_samus", true);
@@ -122,12 +122,12 @@ public static class DarkSamusBody
             PlayerAnimation.Land
         })
         {
-            m.Set(c, floatK, own: true);
+            m.Set(c, floatK, loop: true);
         }
-        m.Set(PlayerAnimation.WalkForward, "b_float_forward_c_dark_samus", own: true);
-        m.Set(PlayerAnimation.WalkBackward, "b_float_back_c_dark_samus", own: true);
-        m.Set(PlayerAnimation.WalkLeft, "b_float_left_c_dark_samus", own: true);
-        m.Set(PlayerAnimation.WalkRight, "b_float_right_c_dark_samus", own: true);
+        m.Set(PlayerAnimation.WalkForward, "b_float_forward_c_dark_samus", loop: true);
+        m.Set(PlayerAnimation.WalkBackward, "b_float_back_c_dark_samus", loop: true);
+        m.Set(PlayerAnimation.WalkLeft, "b_float_left_c_dark_samus", loop: true);
+        m.Set(PlayerAnimation.WalkRight, "b_float_right_c_dark_samus", loop: true);
         m.Lean = ("b_float_forward_c_dark_samus", "b_float_back_c_dark_samus",
                   "b_float_left_c_dark_samus", "b_float_right_c_dark_samus");
         m.TorsoRoot = "Spine_1";

@@ -419,7 +419,7 @@ public static class DarkSamusFloat
         // The world rotation is local times parent, so the new world rotation is the old one
         // followed by r about world axes. The bone's translation is untouched.
         Matrix4 applied = Matrix4.CreateFromQuaternion(rot[bone]) * parent * r * parent.Inverted();
-        rot[bone] = applied.ExtractRotation(normalize: true).Normalized();
+        rot[bone] = applied.ExtractRotation(rowNormalise: true).Normalized();
         // Every later turn in the frame reads world positions, so they are rebuilt after each
         // change.
         Build(g, rot, trans, world);
@@ -502,7 +502,7 @@ public static class DarkSamusFloat
         // In the row-vector order used here, local times parent world gives world. So the target's
         // world rotation times the inverse of the parent's gives the ankle's local rotation.
         rot[end] = (target.ClearTranslation().ClearScale() * ankle.Inverted())
-            .ExtractRotation(normalize: true).Normalized();
+            .ExtractRotation(rowNormalise: true).Normalized();
         Build(g, rot, trans, world);
     }
 

@@ -141,7 +141,7 @@ public static class DroneBody
 				_laserFrame = laser;
 				// 134 held frames of the 2.2333333 s file.
 				float rate = z.Duration > 0f ? z.Duration / (LaserFrames / 60f) : 1f;
-				_a.Step(new BodyClips.Choice($"laser{_laser}", LaserClip, false, rate, false, hold: true), dt);
+				_a.Step(new BodyClips.Choice($"laser{_laser}", LaserClip, false, rate, false), dt);
 				return;
 			}
 
@@ -181,8 +181,7 @@ public static class DroneBody
 					frames > 0 && _body.Clip(name) is { } c && c.Duration > 0f
 						? c.Duration / (frames / 60f)
 						: 1f,
-					false,
-					hold: true), dt);
+					false), dt);
 				return;
 			}
 

@@ -189,8 +189,8 @@ public static class EnemyCatalogue
             bool norm = cfg == null || MphRecomp.Campaign.Retro.EchoesSplinter.VulnerabilityOf(cfg, "ac8bb2a7") > 0;
             Array.Fill(damages, norm);
             damages[(int)MphRead.BeamType.Missile] = cfg == null || MphRecomp.Campaign.Retro.EchoesSplinter.VulnerabilityOf(cfg, "00efe8cb") > 0;
-            bool contact = cfg == null || MphRecomp.Campaign.Retro.EchoesSplinter.VulnerabilityOf(cfg, "68ae13a0") > 0;
-            return new Vulnerability(damages, contact, false);
+            bool touch = cfg == null || MphRecomp.Campaign.Retro.EchoesSplinter.VulnerabilityOf(cfg, "68ae13a0") > 0;
+            return new Vulnerability(damages, touch, false);
         }
         // First hunt enemies and hunters are treated as hurt by every beam, bomb and contact.
         if (entry.FirstHunt || (entry.Hunter is not null || entry.Type == EnemyType.Hunter)) {

@@ -43,6 +43,7 @@ public enum EntityType
 {
     PlayerSpawn, Effect, Door, ItemSpawn, OctolithFlag, FlagBase, Teleporter, NodeDefense, EnemyInstance, Player,
     PlayerGround, BabySpider, EnemySpawn, FhEnemySpawn, Room, ItemInstance,
+    JumpPad = 30, MorphCamera, Bomb, BeamProjectile,
 }
 
 // One byte of EnemySpawnEntityData (EnemyPlacement copies it as a byte). LiveEntities.Removable counts 19-29,

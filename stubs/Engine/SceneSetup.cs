@@ -4,7 +4,7 @@ using MphRead.Entities;
 
 namespace MphRead;
 
-public static class SceneSetup
+public static partial class SceneSetup
 {
     /// <summary>Called as a room loads, with its entities; returns the entities the room gets.</summary>
     public static Func<Scene, int, IReadOnlyList<EntityBase>, IReadOnlyList<EntityBase>>? HostExtraEntities;

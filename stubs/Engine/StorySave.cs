@@ -61,6 +61,7 @@ public class StorySave
 public class StoryStats
 {
     public uint HunterKills;
+    public uint EnemyKills;
     public uint EnemyHunterDeaths;
     public uint Deaths;
     public float Gorea1Time;

@@ -5,7 +5,7 @@ using MphRead;
 using MphRead.Entities;
 using MphRead.Formats;
 using MphRead.Formats.Culling;
-using MphRead.GameState;
+using static MphRead.GameState;
 using MphRecomp.Arenas;
 using OpenTK.Mathematics;
 using static MphRead.Formats.CollisionDetection;
@@ -463,7 +463,7 @@ public sealed class EchoesGrenchler : EnemyInstanceEntity
         int dead = Brain.Find("Dead");
         if (dead >= 0) Brain.Force(dead); else Play(Death, false);
         // The kill counter saturates instead of wrapping around.
-        if (StorySave.Stats.EnemyKills != uint.MaxValue) StorySave.Stats.EnemyKills++;
+        if (GameState.StorySave.Stats.EnemyKills != uint.MaxValue) GameState.StorySave.Stats.EnemyKills++;
         if (GameEvents.Any)
             GameEvents.Raise("enemy_killed", "mp2:Grenchler", Id, ((source as BeamProjectileEntity)?.Owner as PlayerEntity)?.SlotIndex ?? -1);
     }

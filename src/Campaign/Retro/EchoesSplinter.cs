@@ -6,7 +6,6 @@ using MphRead.Entities;
 using MphRead.Formats;
 using MphRead.Formats.Culling;
 using MphRecomp.Arenas;
-using MphRecomp.Retail;
 using OpenTK.Mathematics;
 using Vec3 = OpenTK.Mathematics.Vector3;
 

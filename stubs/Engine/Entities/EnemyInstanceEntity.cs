@@ -4,10 +4,16 @@ namespace MphRead.Entities;
 
 public readonly record struct EnemyInstanceEntityData(EnemyType Type, EntityBase? Spawner);
 
-/// <summary>A node of the room's model an entity is placed under.</summary>
+/// <summary>A node of the room's model an entity is placed under: its room part, and the part's first child.</summary>
 public readonly struct NodeRef
 {
-    public static readonly NodeRef None;
+    public static readonly NodeRef None = new(-1, -1, 0);
+
+    public NodeRef(int partIndex, int nodeIndex, int modelIndex) => (PartIndex, NodeIndex, ModelIndex) = (partIndex, nodeIndex, modelIndex);
+
+    public readonly int PartIndex;
+    public readonly int NodeIndex;
+    public readonly int ModelIndex;
 }
 
 public partial class EnemyInstanceEntity : EntityBase
@@ -21,6 +27,8 @@ public partial class EnemyInstanceEntity : EntityBase
 
     public EnemyType EnemyType { get; }
     public EntityBase? Owner { get; }
-    public ushort Health;
-    public ushort HealthMax;
+    protected ushort _health;
+    protected ushort _healthMax;
+    public int Health => _health;
+    public int HealthMax => _healthMax;
 }

@@ -9,7 +9,7 @@ public partial class PlayerEntity : EntityBase
     public static bool HostZoomReadyIcon;
 
     public static readonly PlayerEntity[] Players = Enumerable.Range(0, MaxPlayers).Select(i => new PlayerEntity(i)).ToArray();
-    public static int PlayerCount { get; private set; }
+    public static int PlayerCount { get; set; }
     public static PlayerEntity? Main { get; private set; }
 
     private PlayerEntity(int slot) : base(EntityType.Player) => SlotIndex = slot;

@@ -55,7 +55,7 @@ public class AnimationInfo
 {
     public int[] Index { get; } = new int[1];
     public int[] FrameCount { get; } = new int[1];
-    public float[] Frame { get; } = new float[1];
+    public int[] Frame { get; } = new int[1];
     public NodeAnimationInfo Node { get; } = new();
 }
 
