@@ -688,6 +688,140 @@ public class CampaignTests
         Assert.Equal(-1, rig.IndexOf(new System.Numerics.Vector3(0, 0, 0)));
     }
 
+    // --- campaign saves, the campaign's start, the weapon wheel ---
+
+    [Fact]
+    public void CampaignSaveRoundTripsThroughItsSlot()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        var saves = new CampaignSaves(dir);
+        var file = new CampaignSaveFile
+        {
+            Hunter = MphRead.Hunter.Kanden, Planet = Planet.Arcterra, PlaySeconds = 3600, Cleared = true,
+            SavedAtUtc = new DateTime(2025, 3, 4, 5, 6, 7, DateTimeKind.Utc),
+            Story = new MphRead.StorySave { Health = 77, ScanCount = 35 },
+        };
+        saves.Save(2, file);
+        CampaignSaveFile back = saves.Load(2)!;
+        Assert.Equal((MphRead.Hunter.Kanden, Planet.Arcterra, 3600L, 77), (back.Hunter, back.Planet, back.PlaySeconds, back.Story!.Health));
+        Assert.Equal(new CampaignSlotSummary(true, file.Story.GetCompletionPercentage(), 3600, file.SavedAtUtc), saves.Summarize(2));
+        Assert.True(saves.HuntersUnlocked());
+        Assert.Null(saves.Load(3));
+        File.WriteAllText(Path.Combine(dir, "campaign1.json"), "{ broken");
+        Assert.False(saves.Summarize(1).Readable);
+    }
+
+    [Fact]
+    public void CampaignStartsInItsSavedRoomElseWhereItsPlanetLands()
+    {
+        using (CampaignHost host = CampaignHost.StartScene(new CampaignSaveFile { Hunter = MphRead.Hunter.Spire, Planet = Planet.Arcterra },
+            collectDrawItems: false, 256, 384))
+        {
+            Assert.Equal(77, host.Scene.RoomId);
+            Assert.Equal((MphRead.GameMode.Adventure, MphRead.Hunter.Spire), (MphRead.GameState.Mode, PlayerEntity.Main!.Hunter));
+            for (int i = 0; i < 10; i++)
+                host.Step(new CampaignInput());
+            Assert.False(host.Ended);
+        }
+        var saved = new CampaignSaveFile { Story = new MphRead.StorySave { CheckpointRoomId = 50 } };
+        using (CampaignHost host = CampaignHost.StartScene(saved, false, 256, 384))
+            Assert.Equal(50, host.Scene.RoomId);
+        saved.Story.CheckpointRoomId = 500;
+        Assert.Throws<InvalidOperationException>(() => CampaignHost.StartScene(saved, false, 256, 384));
+    }
+
+    [Fact]
+    public void WeaponRingPicksOwnedWeaponsByTheStickAndTheOmegaCannonAtItsCentre()
+    {
+        var player = PlayerEntity.Create([(MphRead.Hunter.Samus, 0, false)], 0)[0];
+        var ring = new WeaponRingInput();
+        Assert.Equal(new System.Numerics.Vector2(0, 1), ring.Step(true, new(0, 0.9f), player));     // up: the power beam
+        var right = ring.Step(true, new(0.9f, 0.1f), player);                                       // right: missiles
+        Assert.Equal(2, CampaignHost.WheelWeapon(CampaignHost.WheelSector(right)));
+        Assert.Equal(right, ring.Step(true, new(0.6f, -0.6f), player));   // the battlehammer isn't held: the pick stays
+        player.AvailableWeapons[(int)MphRead.BeamType.Battlehammer] = true;
+        Assert.Equal(CampaignHost.WheelDirection(3), ring.Step(true, new(0.6f, -0.6f), player));
+        ring.Step(true, default, player, tap: -1);                        // a tap in the middle clears the pick
+        player.HostRingOmegaShown = true;
+        ring.Step(false, default, player);
+        Assert.Equal(MphRead.BeamType.OmegaCannon, ring.CentrePick);
+        Assert.Equal(7, CampaignHost.WheelSector(new(-1, 1)));
+    }
+
+    // --- bodies ---
+
+    private static void WriteBody(string dir, int keyStride, params (string Name, float[] ArmTurns)[] clips)
+    {
+        using var w = new BinaryWriter(File.Create(Path.Combine(dir, "body.bin")));
+        w.Write(Encoding.ASCII.GetBytes(keyStride == 10 ? "MPHGUN2\0" : "MPHGUN1\0"));
+        w.Write(2);
+        foreach ((int parent, string name, float y) in new[] { (-1, "root", 0f), (0, "arm", 1f) })
+        {
+            w.Write(parent);
+            foreach (float f in new float[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, -y, 0, 1 })   // the inverse bind
+                w.Write(f);
+            w.Write((byte)name.Length);
+            w.Write(Encoding.Latin1.GetBytes(name));
+        }
+        w.Write(0);   // no draws
+        w.Write(clips.Length);
+        foreach ((string name, float[] turns) in clips)
+        {
+            w.Write((byte)name.Length);
+            w.Write(Encoding.Latin1.GetBytes(name));
+            w.Write(turns.Length - 1f);   // a second a key
+            w.Write(1f);
+            w.Write(turns.Length);
+            foreach (float turn in turns)
+            {
+                foreach ((Quaternion q, float y) in new[] { (Quaternion.Identity, 0f), (Quaternion.FromAxisAngle(Vector3.UnitZ, turn), 1f) })
+                {
+                    foreach (float f in new[] { q.X, q.Y, q.Z, q.W, 0, y, 0, 1, 1, 1 }.Take(keyStride))
+                        w.Write(f);
+                }
+            }
+        }
+    }
+
+    [Fact]
+    public void ImportedBodyLoadsGetsItsClipsAndIsPosedByThePlayersState()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        WriteBody(dir, 10, ("b_stand_idle_c_malecivilian", [0, MathF.PI / 2]), ("b_run_c_femalecivilian", [1, 1]), ("bind", [0]));
+        File.WriteAllText(Path.Combine(dir, "body.cfg"), "height 2\nfeet 0.1\ngame mp3\nspeed b_run_c_femalecivilian 3\n");
+        NativeBody body = NativeBody.Load(dir);
+        Assert.Equal((2, 0.85f, 3f), (body.Data.BoneCount, body.Scale, body.Speeds["b_run_c_femalecivilian"]));
+        BodyClips map = BodyClips.For(body)!;
+        Assert.Equal("b_stand_idle_c_malecivilian", map.Idle);
+        var player = PlayerEntity.Create([(MphRead.Hunter.Samus, 0, false)], 0)[0];
+        player.HostBipedModel1.AnimInfo.Index[0] = (int)PlayerAnimation.Idle;
+        var animator = new NativeBodyAnimator(body, map);
+        animator.Step(player, Vector3.Zero, 0.5f);
+        Assert.True(animator.Pose(player));
+        Assert.Equal("b_stand_idle_c_malecivilian", animator.Playing);
+        Near(new Vector3(-MathF.Sqrt(0.5f), 1 + MathF.Sqrt(0.5f), 0), Vector3.TransformPosition(Vector3.UnitY, body.World[1]));   // half way up the turn
+        player.HostBipedModel1.AnimInfo.Index[0] = (int)PlayerAnimation.StartRun;
+        animator.Step(player, Vector3.Zero, 0.5f);
+        Assert.Equal("b_run_c_femalecivilian", animator.Playing);
+    }
+
+    [Fact]
+    public void BodyFileThatIsNotOneIsRefused()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        WriteBody(dir, 7, ("stand", [0, 1]));
+        Assert.Throws<InvalidDataException>(() => NativeBody.Load(dir));   // no body.cfg: no height
+        File.WriteAllText(Path.Combine(dir, "body.cfg"), "height 1.7\n");
+        Assert.Equal(7, NativeBody.Load(dir).Data.KeyStride);
+        string bin = NativeBody.BinPath(dir);
+        byte[] whole = File.ReadAllBytes(bin);
+        File.WriteAllBytes(bin, whole[..^8]);
+        Assert.Throws<EndOfStreamException>(() => NativeBody.Load(dir));
+        whole[6] = (byte)'9';
+        File.WriteAllBytes(bin, whole);
+        Assert.Throws<InvalidDataException>(() => NativeBody.Load(dir));
+    }
+
     [Fact]
     public void TouchPushScalesTheMoveStrength()
     {

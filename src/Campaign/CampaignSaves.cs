@@ -22,6 +22,15 @@ public sealed class CampaignSaves(string dir)
         return File.Exists(path) ? FromJson(File.ReadAllText(path)) : null;
     }
 
+    /// <summary>Writes the slot's save, whole or not at all: to a side file first, then over the old one.</summary>
+    public void Save(int slot, CampaignSaveFile file)
+    {
+        string path = Path.Combine(dir, $"campaign{slot}.json");
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(file, Options));
+        File.Move(path + ".tmp", path, overwrite: true);
+    }
+
     /// <summary>What the slot shows: unreadable when it is missing or won't parse.</summary>
     public CampaignSlotSummary Summarize(int slot) => TryLoad(slot) is { } f
         ? new CampaignSlotSummary(true, f.Story?.GetCompletionPercentage() ?? 0, f.PlaySeconds, f.SavedAtUtc)

@@ -91,9 +91,10 @@ public partial class PlayerEntity
     public GunAnimation GunAnimation { get; set; }
     public int GunAnimFrame { get; set; }
 
-    /// <summary>The legs' and the upper body's models, with what each plays.</summary>
-    public ModelInstance HostBipedModel1 => _biped1 ??= new ModelInstance(Read.GetModelInstance(Metadata.HunterModels[Hunter][0]).Model);
-    public ModelInstance BipedModel2 => _biped2 ??= new ModelInstance(Read.GetModelInstance(Metadata.HunterModels[Hunter][0]).Model);
+    /// <summary>The legs' and the upper body's models (the player's own copies of its hunter's), with what each
+    /// plays.</summary>
+    public ModelInstance HostBipedModel1 => _biped1 ??= Read.GetModelInstance(Metadata.HunterModels[Hunter][0], copy: true);
+    public ModelInstance BipedModel2 => _biped2 ??= Read.GetModelInstance(Metadata.HunterModels[Hunter][0], copy: true);
 
     public bool WallClinging { get; set; }
     public Vector3 WallClingNormal { get; set; }
