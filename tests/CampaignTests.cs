@@ -822,6 +822,98 @@ public class CampaignTests
         Assert.Throws<InvalidDataException>(() => NativeBody.Load(dir));
     }
 
+    // --- the collapse ---
+
+    // a skeleton of named nodes, each under the one before it, at its offset from its parent
+    private static MphRead.Model Skeleton(string name, (string Node, Vector3 At)[] nodes, List<MphRead.NodeAnimationGroup> groups)
+    {
+        static MphRead.Vector3Fx Fx(Vector3 v) => new((int)(v.X * 4096), (int)(v.Y * 4096), (int)(v.Z * 4096));
+        var raw = nodes.Select((n, i) => new MphRead.RawNode
+        {
+            Name = n.Node, ParentIndex = (short)(i - 1), ChildIndex = (short)(i + 1 < nodes.Length ? i + 1 : -1), NextIndex = -1,
+            Enabled = 1, Scale = new MphRead.Vector3Fx(4096, 4096, 4096), Position = Fx(n.At),
+        }).ToList();
+        var results = new MphRead.AnimationResults();
+        results.NodeAnimationGroups.AddRange(groups);
+        return new MphRead.Model(name, false, new MphRead.Header { Scale = 4096 }, raw, [], [], [], [], results, [], [], [], [], [], [], []);
+    }
+
+    // a node group: per node its translation on each frame, no turn, no scale
+    private static MphRead.NodeAnimationGroup Moves(int frames, params (string Node, Vector3[] At)[] nodes)
+    {
+        var scales = new List<float> { 1 };
+        var rotations = new List<float> { 0 };
+        var translations = new List<float>();
+        var anims = new Dictionary<string, MphRead.NodeAnimation>();
+        foreach ((string node, Vector3[] at) in nodes)
+        {
+            var a = new MphRead.NodeAnimation { ScaleLutLengthX = 1, ScaleLutLengthY = 1, ScaleLutLengthZ = 1,
+                RotateLutLengthX = 1, RotateLutLengthY = 1, RotateLutLengthZ = 1,
+                TranslateBlendX = 1, TranslateBlendY = 1, TranslateBlendZ = 1,
+                TranslateLutLengthX = (ushort)at.Length, TranslateLutLengthY = (ushort)at.Length, TranslateLutLengthZ = (ushort)at.Length };
+            a.TranslateLutIndexX = (ushort)translations.Count; translations.AddRange(at.Select(v => v.X));
+            a.TranslateLutIndexY = (ushort)translations.Count; translations.AddRange(at.Select(v => v.Y));
+            a.TranslateLutIndexZ = (ushort)translations.Count; translations.AddRange(at.Select(v => v.Z));
+            anims[node] = a;
+        }
+        return new MphRead.NodeAnimationGroup(new MphRead.RawNodeAnimationGroup { FrameCount = frames }, scales, rotations, translations, anims);
+    }
+
+    [Fact]
+    public void CollapseIsBakedOntoAHunterFromTheFirstHuntBodyAndStaysAboveTheFloor()
+    {
+        (string, Vector3)[] hunterNodes = [("Skeleton_Root", Vector3.Zero), ("Pelvis", new(0, 1, 0)), ("L_hip", new(0.1f, 0, 0)), ("L_knee", new(0, -0.5f, 0))];
+        var idle = Moves(1, hunterNodes.Select(n => (n.Item1, new[] { n.Item2 })).ToArray());
+        var hunter = Skeleton("hunter", hunterNodes, Enumerable.Range(0, 26).Select(i => i == 8 ? idle : Moves(1)).ToList());
+        (string, Vector3)[] fhNodes = [("Root", Vector3.Zero), ("Pelvis", new(0, 1, 0)), ("Geo_L_Thigh", new(0.1f, 0, 0)), ("Geo_L_Calf", new(0, -0.5f, 0))];
+        var fhIdle = Moves(1, fhNodes.Select(n => (n.Item1, new[] { n.Item2 })).ToArray());
+        var collapse = Moves(3, ("Pelvis", [new(0, 1, 0), new(0, 0.7f, 0), new(0, -0.5f, 0)]));   // the body drops, then through the floor
+        var fh = Skeleton("fh", fhNodes, Enumerable.Range(0, 27).Select(i => i == 8 ? fhIdle : i == 26 ? collapse : Moves(1)).ToList());
+
+        Assert.True(DeathCollapse.Add(hunter, fh));
+        Assert.True(DeathCollapse.Add(hunter, fh));   // baked once
+        Assert.Equal((27, 27, 27, 27), (hunter.AnimationGroups.Node.Count, hunter.AnimationGroups.Material.Count,
+            hunter.AnimationGroups.Texcoord.Count, hunter.AnimationGroups.Texture.Count));
+        Assert.Equal(3, hunter.AnimationGroups.Node[26].FrameCount);
+        var skeleton = new DsSkeleton(hunter);
+        var pose = new SkeletonPose(skeleton.Count);
+        var world = new Matrix4[skeleton.Count];
+        float[] pelvis = new float[3], knee = new float[3];
+        for (int f = 0; f < 3; f++)
+        {
+            DsSkeleton.Sample(hunter, 26, f, pose);
+            skeleton.Fk(pose, world);
+            (pelvis[f], knee[f]) = (world[1].Row3.Y, world[3].Row3.Y);
+        }
+        Assert.Equal([1f, 0.7f, 0.5f], pelvis.Select(y => MathF.Round(y, 3)));   // lifted so the knee stays on the floor
+        Assert.Equal([0.5f, 0.2f, 0f], knee.Select(y => MathF.Round(y, 3)));
+        Assert.False(DeathCollapse.Add(Skeleton("short", hunterNodes, [Moves(1)]), fh));
+    }
+
+    [Fact]
+    public void GoreaSkipHitsTheOpenPartsOnceTheFightHasHeldForASecond()
+    {
+        var scene = new MphRead.Scene();
+        var arm = new Enemy26Entity(scene) { Flags = EnemyFlags.VulnInstant };
+        var deadArm = new Enemy26Entity(scene) { Flags = EnemyFlags.VulnInstant, ArmFlags = MphRead.Entities.Enemies.GoreaArmFlags.Dead };
+        var frozenArm = new Enemy26Entity(scene) { Flags = EnemyFlags.VulnInstant | EnemyFlags.Frozen };
+        var sphere = new Enemy29Entity(scene) { Flags = EnemyFlags.VulnInstant };
+        foreach (EnemyInstanceEntity part in new EnemyInstanceEntity[] { new Enemy28Entity(scene) { PhasesLeft = 3 }, arm, deadArm, frozenArm, sphere })
+        {
+            part.SetHealth(5000);
+            scene.AddEntity(part);
+        }
+        var skip = new GoreaSkip();
+        for (int i = 0; i < 59; i++)
+            skip.Step(scene);
+        Assert.Equal((0, false), (arm.Damage, skip.Fighting));
+        skip.Step(scene);
+        Assert.Equal((20, 20, 0, 0, true), (arm.Damage, sphere.Damage, deadArm.Damage, frozenArm.Damage, skip.Fighting));
+        for (int i = 0; i < 99; i++)
+            skip.Step(scene);
+        Assert.Equal((2000, 1000), (arm.Damage, sphere.Damage));   // the first seal holds at its phase's share
+    }
+
     [Fact]
     public void TouchPushScalesTheMoveStrength()
     {
