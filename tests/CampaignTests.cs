@@ -915,6 +915,32 @@ public class CampaignTests
     }
 
     [Fact]
+    public void TrophyRigIsFittedOnceCachedAndFittedAgainWhenItsCacheIsBad()
+    {
+        var skeleton = Skeleton("hunter", [("Skeleton_Root", Vector3.Zero), ("Pelvis", new(0, 1, 0)), ("Head_1", new(0, 1, 0))], [Moves(1)]);
+        List<Vector3> read = [new(0, 10, 0), new(0, 15, 0), new(3, 25, 0), new(0, 30, 0), new(0, 10, 0)];
+        string dae = Path.Combine(Directory.CreateTempSubdirectory().FullName, "trophy.dae");
+        TrophyRigIO.Variant rigid = TrophyRigIO.Variants.First(v => v.Key == "rigid");
+        TrophyRig rig = TrophyRigIO.LoadOrFitVariant(dae, skeleton, read, rigid, false)!;
+        Assert.Equal(4, rig.Vertices.Length);                          // the cloud's own points, once each
+        Assert.Equal([0, 0, 1], new[] { 0, 1, 2 }.Select(v => rig.Bones[v * 4]));   // the feet and shins on the root, the chest on the pelvis
+        Assert.Equal(1f, rig.Weights[2 * 4]);
+        Near(new Vector3(-0.15f, 2, 0), Vector3.TransformPosition(new Vector3(0, 30, 0), rig.TrophyToRig));   // the trophy's height is the idle's, on its floor's middle
+        TrophyRig cached = TrophyRigIO.Load(TrophyRigIO.PathFor(dae, rigid));
+        Assert.Equal(rig.Bones, cached.Bones);
+        Assert.Equal(rig.Weights, cached.Weights);
+        Assert.Equal(rig.TrophyToRig, cached.TrophyToRig);
+        Assert.Equal(2, cached.IndexOf(new System.Numerics.Vector3(3, 25, 0)));
+        TrophyRig retro = TrophyRigIO.LoadOrFitVariant(dae, skeleton, read, TrophyRigIO.Variants.First(v => v.Key == "retro"), false)!;
+        Assert.Equal(1f, retro.Weights[8] + retro.Weights[9], 4);        // two bones share each vertex
+        File.WriteAllText(TrophyRigIO.PathFor(dae, rigid), "not a rig");
+        var log = new List<string>();
+        Assert.NotNull(TrophyRigIO.LoadOrFitVariant(dae, skeleton, read, rigid, false, log.Add));
+        Assert.Contains("fitting it again", log[0]);
+        Assert.Null(TrophyRigIO.LoadOrFitVariant(dae, skeleton, [], rigid, true));
+    }
+
+    [Fact]
     public void TouchPushScalesTheMoveStrength()
     {
         Assert.Equal((0.5f, 1f, 1f), (CampaignInput.PushScale(8), CampaignInput.PushScale(0), CampaignInput.PushScale(16)));
