@@ -14,7 +14,11 @@ public abstract partial class EntityBase
     public EntityType Type { get; }
     public Vector3 Position { get; set; }
 
-    public virtual void Initialize(Scene scene) => _scene = scene;
+    public virtual void Initialize(Scene scene)
+    {
+        _scene = scene;
+        Initialized = true;
+    }
 
     /// <summary>One frame of this entity; false removes it from the scene.</summary>
     public virtual bool Process() => true;

@@ -67,7 +67,7 @@ public partial class NodeDefenseEntity() : EntityBase(EntityType.NodeDefense)
     }
 }
 
-public partial class BeamProjectileEntity(Scene scene) : EntityBase(EntityType.BeamProjectile)
+public partial class BeamProjectileEntity
 {
     /// <summary>Whether a beam from origin to point struck the victim's head; the stand-in has no bodies to tell.</summary>
     public static bool HostClaimHeadshot(BeamType beam, Vector3 origin, Vector3 point, Vector3 victimPosition,

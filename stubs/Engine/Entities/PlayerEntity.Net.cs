@@ -41,18 +41,13 @@ public partial class PlayerEntity
         NetHitLog.Clear();
     }
 
-    public int Health { get; set; }
-    public Vector3 Speed { get; set; }
     public Vector3 Facing { get; set; } = Vector3.UnitZ;
     public Vector3 Up { get; set; } = Vector3.UnitY;
     public float Yaw { get; set; }
     public float Pitch { get; set; }
     public bool IsAltForm { get; set; }
-    public bool IsMorphing { get; set; }
     public bool IsUnmorphing { get; set; }
     public PlayerFlags2 Flags2 { get; set; }
-    public PlayerValues Values { get; set; }
-    public CollisionVolume Volume => new(Position, 0);
 
     /// <summary>The seat is played on another machine: its input comes over the network.</summary>
     public bool HostRemote { get; set; }
@@ -68,7 +63,6 @@ public partial class PlayerEntity
     /// <summary>Counts the player's lives (respawns, teleports): a report from an older one is stale.</summary>
     public int NetAimEpoch { get; set; }
     public bool NetFrozen { get; set; }
-    public bool ParalyzerStunned { get; set; }
     /// <summary>Counts the host's own moves of this body, and the last one's kind.</summary>
     public int NetHostMoves { get; set; }
     public NetHostMove NetHostMoveKind { get; set; }
@@ -169,9 +163,4 @@ public partial class PlayerEntity
 
     /// <summary>A pickup this machine's player touched.</summary>
     public readonly record struct NetPickupTouch(ItemInstanceEntity Item, Vector3 Position);
-}
-
-public readonly struct PlayerValues
-{
-    public Fixed MaxPickupHeight { get; init; }
 }

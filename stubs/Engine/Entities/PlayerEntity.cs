@@ -10,7 +10,7 @@ public partial class PlayerEntity : EntityBase
 
     private static readonly PlayerEntity[] _players = Enumerable.Range(0, MaxPlayers).Select(i => new PlayerEntity(i)).ToArray();
     public static IReadOnlyList<PlayerEntity> Players => _players;
-    public static int PlayerCount { get; private set; }
+    public static int PlayerCount { get; set; }
     public static PlayerEntity? Main { get; private set; }
 
     private PlayerEntity(int slot) : base(EntityType.Player) => SlotIndex = slot;
