@@ -292,7 +292,7 @@ public class ImportTests
     }
 
     /// <summary>A resource file with one folder of blocks; each block is written at its place by the callback.</summary>
-    private static byte[] Bres(string folder, string[] names, Action<Bin, int>[] blocks)
+    internal static byte[] Bres(string folder, string[] names, Action<Bin, int>[] blocks)
     {
         var b = new Bin().Tag("bres").U16(0xFEFF).U16(0).U32(0).U16(0x10).U16(1);
         b.Tag("root").U32(0);
@@ -326,7 +326,7 @@ public class ImportTests
         Assert.Throws<InvalidDataException>(() => BrawlResFile.Read(file[..^4]));
     }
 
-    private static void Mdl0(Bin b, int p, int version = 9, int drawObject = 1)
+    internal static void Mdl0(Bin b, int p, int version = 9, int drawObject = 1, bool material = false)
     {
         b.Tag("MDL0").U32(0).U32((uint)version).U32(0);
         int sections = b.Pos;
@@ -354,7 +354,22 @@ public class ImportTests
         b.Zero(8).U32(0x20).NameRef(arr, "pos").U32(0).U32(1).U32(3).U8(8).U8(6).U16(3);
         foreach (short v in new short[] { 256, 0, 0, 0, 512, 0, 0, 0, -256 }) b.U16(v);
         int[] materials = Folder(6, "metal");
-        b.SetI32(materials[1], 0);
+        if (!material) b.SetI32(materials[1], 0);
+        else
+        {
+            // the material: one light channel (green), one stage, its layer "spark" on map 0, its display list at 0x440,
+            // its shader at 0x4E0
+            Place(materials, 0);
+            void Bp(int reg, int v) => b.U8(0x61).U32((uint)(reg << 24 | v));
+            b.Zero(0x15).U8(1).U8(1).Zero(0x28 - 0x17).I32(0x4E0).I32(1).I32(0x400).Zero(4).I32(0x440);
+            b.Zero(0x3EC - 0x3C).U32(0).U8(0).U8(255).U8(0).U8(255).Zero(0x400 - 0x3F4);
+            b.NameRef(b.Pos, "spark").Zero(0x3C);
+            // additive blend; C0 (255, 64, 0, 128), then a konst colour at the same register
+            Bp(0x41, 1 | 1 << 5 | 4 << 8); Bp(0xE2, 128 << 12 | 255); Bp(0xE3, 64 << 12); Bp(0xE2, 0x800000 | 7);
+            b.Zero(0xA0 - 20);
+            // stage 0: map 0; colour C0 · (1 - texture) + raster · texture; alpha A0 · texture alpha
+            b.U32(0x30).Zero(0x1C); Bp(0x28, 0x40); Bp(0xC0, 2 << 12 | 10 << 8 | 8 << 4 | 15); Bp(0xC1, 7 << 13 | 1 << 10 | 4 << 7 | 7 << 4); b.U8(0);
+        }
         // one object: one-byte position indices; a strip of 4, a triangle, then the end
         int[] objects = Folder(8, "shape");
         Place(objects, 0);
@@ -453,7 +468,7 @@ public class ImportTests
         Assert.Throws<InvalidDataException>(() => BrawlEffectList.Read([.. b.B.Take(0x20)]));       // table past the end
     }
 
-    private static byte[] Reff(byte trackMagic = BrawlEffects.TrackMagic, int extra = 0)
+    internal static byte[] Reff(byte trackMagic = BrawlEffects.TrackMagic, int extra = 0, bool emits = false)
     {
         var effect = new Bin();
         effect.U32(0).U32(BrawlEffects.EmitterMinSize);
@@ -461,6 +476,13 @@ public class ImportTests
         effect.Zero(BrawlEffects.EmitterMinSize);
         effect.B[emitter + 9] = 60;   // emitter life
         var particle = new Bin().Zero(BrawlEffects.ParticleFixedSize);
+        if (emits)
+        {
+            // one particle a frame, living 10 frames, from an emitter of unit scale; particles of unit size and scale
+            effect.B[emitter + 11] = 10;
+            foreach (int at in new[] { 0x10, 0x60, 0x64, 0x68 }) effect.SetI32(emitter + at, BitConverter.SingleToInt32Bits(1));
+            foreach (int at in new[] { 0x10, 0x14, 0x18, 0x1C }) particle.SetI32(at, BitConverter.SingleToInt32Bits(1));
+        }
         foreach (string tex in new[] { "spark", "", "glow" }) particle.U16(tex.Length).Tag(tex);
         effect.U32((uint)particle.Pos).B.AddRange(particle.B);
         // one particle track of two keys, three byte components; no emitter tracks
@@ -2308,5 +2330,206 @@ public class RetroKindImportTests
             [new MphRecomp.Import.Guns.GunImportKind(), new MphRecomp.Import.Bodies.BodyImportKind()]);
         var report = service.Import("mp4", new BeyondImportTests.DictSource([]), null, CancellationToken.None, null);
         Assert.All(report.Items, i => Assert.Equal((ItemImportStatus.Failed, "Packs/a.pak is not in these files"), (i.Status, i.Message)));
+    }
+}
+
+/// <summary>The brawl kind run through the import service on effect, texture and sound archives built here, and what reads its output.</summary>
+public class BrawlFxImportTests
+{
+    /// <summary>An archive of these files.</summary>
+    private static byte[] Pac(params byte[][] files)
+    {
+        var b = new Bin().Tag("ARC").U8(0).U16(1).U16(files.Length).Zero(8).Tag("pack").Zero(44);
+        foreach (byte[] f in files) b.U16(BrawlArchive.KindMisc).U16(0).U32((uint)f.Length).U8(0).U8(0).U16(0xFFFF).Zero(20).Add(f).Align(32);
+        return [.. b.B];
+    }
+
+    /// <summary>A particle texture file of one white 8x4 I8 texture.</summary>
+    private static byte[] Reft(string name)
+    {
+        var b = new Bin().Tag("REFT").U16(0xFEFF).U16(0).U32(0).U16(0x10).U16(1);
+        b.Tag("REFT").U32(0).U32(0x20).Zero(8).U16(4).U16(0).Tag("fx01").Zero(0x0C);
+        int dir = b.Pos;
+        b.U32(0).U16(1).U16(0).U16(name.Length).Tag(name);
+        int entry = b.Pos;
+        b.U32(0).U32(32).Align(16);
+        b.SetI32(entry, b.Pos - dir);
+        b.Zero(4).U16(8).U16(4).Zero(4).U8(BrawlPixels.I8).Zero(19).Add([.. Enumerable.Repeat<byte>(0xFF, 32)]);
+        b.SetI32(8, b.Pos);
+        return [.. b.B];
+    }
+
+    /// <summary>A sound archive of one sample sound: 14 silent samples, mono, 32000 Hz, volume 100.</summary>
+    private static byte[] Rsar(string name)
+    {
+        static Bin Link(Bin b, int at, int baseAt = 8) => b.U8(1).Zero(3).U32((uint)(at - baseAt));
+        var rwsd = new Bin().Tag("RWSD").U16(0xFEFF).U16(0).U32(188).U16(32).U16(2).U32(32).U32(60).U32(96).U32(92);
+        Link(rwsd.Tag("DATA").U32(60).U32(1), 52, 40);              // 40: the sound table
+        Link(rwsd.Zero(16), 76, 40);                                 // 52: the sound, its notes at 76
+        Link(rwsd.U32(1), 88, 40).U32(0).Zero(4);                    // 76: the notes; 88: sample 0
+        rwsd.Tag("WAVE").U32(92).U32(1).U32(16);                     // 96: the samples, sample 0 at 112
+        rwsd.U8(2).U8(0).U8(1).U8(0).U16(32000).U16(0).U32(2).U32(0x10).U32(24).U32(0);   // DSP-ADPCM, one channel, to sample 14
+        rwsd.U32(28).U32(0).U32(36).Zero(40);                        // 136: the channel, its data and decoder settings
+        const int file = 0x1A0, audio = 0x260;
+        var info = new Bin().Tag("INFO").U32(248);
+        Link(info, 48).Zero(16); Link(info, 100); Link(info, 160);   // the sound, file and group lists
+        Link(info.U32(1), 60);                                       // 48: the sounds
+        Link(info.U32(0).U32(0).Zero(12).U8(100).U8(0).U8(3).U8(0), 92).U32(0).Zero(4);   // 60: name 0, file 0, a sample; 92: its detail
+        Link(info.U32(1), 112);                                      // 100: the files
+        Link(info.Zero(20), 140);                                    // 112: file 0, its placements at 140
+        Link(info.U32(1), 152).U32(0).U32(0);                        // 140: group 0, item 0
+        Link(info.U32(1), 172);                                      // 160: the groups
+        Link(info.Zero(16).U32(file).Zero(4).U32(audio).Zero(4), 212);   // 172: group 0
+        Link(info.U32(1), 224).U32(0).U32(0).U32(188).U32(0).Zero(8);    // 212: its items; 224: file 0
+        var r = new Bin().Tag("RSAR").U16(0xFEFF).U16(0).U32(audio + 8).U16(0x40).U16(3).U32(0x40).U32(0x40).U32(0x80).U32(248).U32(0x180).U32(0xE8).Zero(24);
+        r.Tag("SYMB").U32(0x40).U32(4).U32(1).U32(12).Tag(name).U8(0).Align(0x40).Add([.. info.B]).Align(0x20);
+        r.Tag("FILE").U32(0xE8).Align(0x20).Add([.. rwsd.B]).Align(0x20).Zero(8);
+        return [.. r.B];
+    }
+
+    private static readonly byte[] Model = ImportTests.Bres(BrawlResFile.Models, ["body"], [(b, p) => ImportTests.Mdl0(b, p, material: true)]);
+
+    private static readonly Dictionary<string, byte[]> Files = new()
+    {
+        ["fx/ef_samus.pac"] = Pac(ImportTests.Reff(emits: true), Model),
+        ["fx/ef_common.pac"] = Pac(Reft("spark")),
+        ["sound/smashbros_sound.brsar"] = Rsar("jump"),
+    };
+
+    private static string Effects(string name, string effects, string textures) => $$"""
+        {"kind": "brawl", "name": "{{name}}", "game": "ssbb", "files": [{"name": "fx/ef_samus.pac", "sha1": ""}, {"name": "fx/ef_common.pac", "sha1": ""}],
+         "archive": "fx/ef_samus.pac", "effects": [{{effects}}], "commonArchive": "fx/ef_common.pac", "commonTextures": [{{textures}}]}
+        """;
+
+    private static string Sounds(string name, string sounds) => $$"""
+        {"kind": "brawl", "name": "{{name}}", "game": "ssbb", "files": [{"name": "sound/smashbros_sound.brsar", "sha1": ""}],
+         "soundArchive": "sound/smashbros_sound.brsar", "sounds": [{{sounds}}]}
+        """;
+
+    private static ImportReport Import(string root, params string[] recipes) =>
+        new ImportService(root, new RecipeStore(recipes.Select(r => new ImportRecipe(JsonDocument.Parse(r).RootElement))), [new MphRecomp.Import.BrawlFx.BrawlFxImportKind()])
+            .Import("ssbb", new BeyondImportTests.DictSource(Files), null, CancellationToken.None, null);
+
+    /// <summary>The effects item imported under a new root: its folder.</summary>
+    private static string Imported()
+    {
+        string root = Directory.CreateTempSubdirectory().FullName;
+        Assert.Equal(ItemImportStatus.Complete, Assert.Single(Import(root, Effects("Samus", "\"fire\"", "\"spark\"")).Items).Status);
+        return Path.Combine(root, "brawl", "Samus");
+    }
+
+    [Fact]
+    public void EffectsImportCopyTheArchiveItsModelsAndTheCommonTextures()
+    {
+        string dir = Imported();
+        Assert.Equal(Files["fx/ef_samus.pac"], File.ReadAllBytes(Path.Combine(dir, "ef_samus.pac")));
+        Assert.Equal(Model, File.ReadAllBytes(Path.Combine(dir, "models", "0.brres")));
+        Assert.Equal([255, 255, 255, 255], PngOut.Read(Path.Combine(dir, "common", "spark.I8.png"), out int w, out int h)[..4]);
+        Assert.Equal((8, 4), (w, h));
+    }
+
+    [Fact]
+    public void SoundsImportDecodeEachNamedSoundToAWaveWithItsLine()
+    {
+        string root = Directory.CreateTempSubdirectory().FullName;
+        Assert.Equal(ItemImportStatus.Complete, Import(root, Sounds("SamusSounds", "\"jump\"")).Items.Single().Status);
+        string dir = Path.Combine(root, "brawl", "SamusSounds");
+        Assert.Equal(["jump 32000 100 -1"], File.ReadAllLines(Path.Combine(dir, "sounds.txt")));
+        Assert.Equal(44 + 2 * 14, new FileInfo(Path.Combine(dir, "sounds", "jump.wav")).Length);
+    }
+
+    [Fact]
+    public void AnEffectTextureOrSoundTheArchivesLackFailsItsItemAndWritesNothing()
+    {
+        string root = Directory.CreateTempSubdirectory().FullName;
+        var report = Import(root, Effects("Smoke", "\"fire\", \"smoke\", \"ash\"", ""), Effects("Glow", "", "\"glow\""), Sounds("Land", "\"jump\", \"land\""));
+        Assert.All(report.Items, i => Assert.Equal(ItemImportStatus.Failed, i.Status));
+        Assert.Equal(["fx/ef_samus.pac lacks effects smoke, ash", "fx/ef_common.pac lacks texture glow", "sound/smashbros_sound.brsar lacks sound land"],
+            report.Items.Select(i => i.Message));
+        Assert.False(Directory.Exists(Path.Combine(root, "brawl")) && Directory.EnumerateFileSystemEntries(Path.Combine(root, "brawl")).Any());
+    }
+
+    [Fact]
+    public void ImportedEffectModelDrawsWithItsMaterialsTextureBlendAndColours()
+    {
+        var lib = MphRecomp.Import.BrawlFx.BrawlFxLibrary.Load(Imported());
+        Assert.True(lib.Textures["spark"].IntensityAlpha);
+        var draws = new List<MphRecomp.Import.BrawlFx.BrawlFxDraw>();
+        MphRecomp.Import.BrawlFx.BrawlFxMeshes.Collect(lib.Models.Single(), 0, Matrix4x4.Identity, new Vector3(0, 0, 5), draws);
+        var draw = Assert.Single(draws);
+        Assert.Equal(("spark", true, 9), (draw.Texture, draw.Additive, draw.Verts.Count));
+        Assert.Equal(new Vector4(0, 1, 0, 128 / 255f), draw.Verts[0].Primary);   // raster (the light channel's green), alpha from A0
+        Assert.Equal(new Vector3(1, 64 / 255f, 0), draw.Verts[0].Secondary);      // C0, not the konst colour written after it
+    }
+
+    [Fact]
+    public void ImportedEffectEmitsAQuadAParticleUntilStoppedAndSpent()
+    {
+        var fx = new MphRecomp.Import.BrawlFx.BrawlFxSystem(MphRecomp.Import.BrawlFx.BrawlFxLibrary.Load(Imported()), "fire", Matrix4x4.Identity, 1);
+        for (int i = 0; i < 3; i++) fx.Step();
+        var draws = new List<MphRecomp.Import.BrawlFx.BrawlFxDraw>();
+        fx.Collect(draws, new Vector3(0, 0, 5), Vector3.UnitX, Vector3.UnitY);
+        Assert.Equal(("spark", 18), (Assert.Single(draws).Texture, draws[0].Verts.Count));
+        fx.Stop();
+        for (int i = 0; i < 8; i++) fx.Step();
+        Assert.False(fx.Done);   // the last particle, one frame old at the stop, lives ten
+        fx.Step();
+        Assert.True(fx.Done);
+    }
+}
+
+/// <summary>The Brawl body writer on a small skeleton built here: hips and two feet, the left one walking.</summary>
+public class BrawlBodyExportTests
+{
+    private static MphRecomp.Import.BrawlBody.BrawlBodyCorner Corner(float y, params (int, float)[] skin) =>
+        new() { Position = new(0, y, 0), Skin = skin };
+
+    private static MphRecomp.Import.BrawlBody.BrawlBodySource Walker(params (int, float)[] skin)
+    {
+        var one = OpenTK.Mathematics.Vector3.One;
+        var src = new MphRecomp.Import.BrawlBody.BrawlBodySource
+        {
+            Names = ["HipN", "LFootJ", "RFootJ"], Parent = [-1, 0, 0], Scale = [one, one, one], Rotation = new OpenTK.Mathematics.Vector3[3],
+            Translation = [new(0, 1, 0), new(0, -1, 0), new(0, 0, 0)],
+        };
+        var part = new MphRecomp.Import.BrawlBody.BrawlBodyPart { Material = "skin" };
+        part.Corners.AddRange([Corner(0, (1, 1)), Corner(2, (0, 3), (1, 1)), Corner(0, skin)]);
+        src.Parts.Add(part);
+        // the left foot, lower, steps 0.1 a frame; its last key differs from its first, so the loop gains a wrap frame
+        var walk = new MphRecomp.Import.BrawlBody.BrawlBodyClip
+        {
+            Name = "walk", Frames = 3, Loop = true, Has = [false, true, true],
+            S = new OpenTK.Mathematics.Vector3[3, 3], R = new OpenTK.Mathematics.Vector3[3, 3], T = new OpenTK.Mathematics.Vector3[3, 3],
+        };
+        for (int f = 0; f < 3; f++)
+        {
+            walk.S[f, 1] = walk.S[f, 2] = one;
+            walk.T[f, 1] = new(0.1f * f, -1, 0);
+        }
+        src.Clips.Add(walk);
+        return src;
+    }
+
+    [Fact]
+    public void BodyExportWritesTheBonesTrianglesWrappedClipAndSettings()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        var result = MphRecomp.Import.BrawlBody.BrawlBodyWriter.Write(Walker((2, 1)), dir);
+        Assert.Equal((1, 3), (result.Materials, result.Vertices));
+        Assert.Equal(["height 2", "feet 0", "root HipN", "game ssbb", "speed walk 6", "material 0 skin"], File.ReadAllLines(Path.Combine(dir, "body.cfg")));
+        byte[] bin = File.ReadAllBytes(Path.Combine(dir, "body.bin"));
+        Assert.Equal("MPHGUN2\0"u8.ToArray(), bin[..8]);
+        // bones, one group of three bones and three corners, then the clip's header and its four frames of three bones
+        int bones = 4 + 3 * (4 + 64 + 1) + "HipN".Length + "LFootJ".Length + "RFootJ".Length;
+        int groups = 4 + 4 + 3 * 4 + 4 + 3 * 19 * 4;
+        Assert.Equal(8 + bones + groups + 4 + 1 + 4 + 12 + 4 * 3 * 40, bin.Length);
+    }
+
+    [Fact]
+    public void BodyExportRefusesATriangleOfMoreThan32Bones()
+    {
+        var skin = Enumerable.Range(0, 33).Select(b => (b, 1f)).ToArray();
+        Assert.Contains("uses 33 bones", Assert.Throws<InvalidDataException>(() =>
+            MphRecomp.Import.BrawlBody.BrawlBodyWriter.Write(Walker(skin), Directory.CreateTempSubdirectory().FullName)).Message);
     }
 }
