@@ -1,7 +1,10 @@
 using MphRead;
+using MphRead.Entities;
 using MphRecomp.Config;
 using MphRecomp.Frontend;
+using MphRecomp.Frontend.Redraw;
 using MphRecomp.Multiplayer;
+using OpenTK.Mathematics;
 using Xunit;
 
 namespace MphRecomp.Tests;
@@ -348,5 +351,279 @@ public class FrontendTests
         Assert.Contains("magic", Assert.Throws<InvalidDataException>(() => MenuFile.Read(bad)).Message);
         Assert.Contains("short", Assert.Throws<InvalidDataException>(() => MenuFile.Read(good[..^6])).Message);
         Assert.Contains("short", Assert.Throws<InvalidDataException>(() => MenuFile.Read(good[..10])).Message);
+    }
+
+    // --- maps ---
+
+    // A vertex in 4.12 fixed point, so each coordinate below 8.
+    private static RenderInstruction Vtx(Vector3 v) => new(InstructionCode.VTX_16,
+        (uint)(ushort)(short)(v.X * 4096) | (uint)(ushort)(short)(v.Y * 4096) << 16, (uint)(ushort)(short)(v.Z * 4096));
+
+    // A model whose root holds the named parts, each one mesh of white triangles, three corners each, at a scale (the
+    // corners are given at full size).
+    private static Model PartsModel(string name, int scale, params (string Node, Vector3[] Corners)[] parts)
+    {
+        var one = new Vector3Fx(4096, 4096, 4096);
+        RawNode Node(int i) => i == 0
+            ? new() { Name = "root", ParentIndex = -1, ChildIndex = (short)(parts.Length > 0 ? 1 : -1), NextIndex = -1, Enabled = 1, Scale = one }
+            : new() { Name = parts[i - 1].Node, ParentIndex = 0, ChildIndex = -1, NextIndex = (short)(i < parts.Length ? i + 1 : -1),
+                Enabled = 1, MeshCount = 1, MeshId = (ushort)((i - 1) * 2), Scale = one };
+        IReadOnlyList<RenderInstruction> List(Vector3[] corners)
+            => [new(InstructionCode.BEGIN_VTXS, 0u), new(InstructionCode.COLOR, 0x7FFFu), .. corners.Select(c => Vtx(c / scale)), new(InstructionCode.END_VTXS)];
+        return new Model(name, false, new Header { Scale = 4096 * scale }, [.. Enumerable.Range(0, parts.Length + 1).Select(Node)],
+            [.. parts.Select((_, i) => new RawMesh { DlistId = (ushort)i })],
+            [new RawMaterial { Name = "m", Alpha = 31, TextureId = -1, PaletteId = -1, Culling = CullingMode.Neither }],
+            [.. parts.Select(_ => new DisplayList())], [.. parts.Select(p => List(p.Corners))], new AnimationResults(), [], [], [0], [], [], [], []);
+    }
+
+    // A square floor of two triangles, side 2 × half, at height y around the centre.
+    private static Vector3[] Floor(Vector3 centre, float half) =>
+    [
+        centre + new Vector3(-half, 0, -half), centre + new Vector3(half, 0, -half), centre + new Vector3(half, 0, half),
+        centre + new Vector3(-half, 0, -half), centre + new Vector3(half, 0, half), centre + new Vector3(-half, 0, half),
+    ];
+
+    private static readonly Vector3[] Marker = [new(0, 0, 1), new(0.5f, 0, -0.5f), new(-0.5f, 0, -0.5f)];
+
+    // The game files a map reads, in a temporary folder made the file system: the level's map (the landing room, a
+    // corridor room and the connector between them, built by the models hook), the door and player marker models,
+    // the map's sprites and HUD strings, and the landing room's entity file. Dispose restores the hook and the folder.
+    private sealed class MapFiles : IDisposable
+    {
+        private readonly Func<string, Model?>? _previous = Read.HostBuildModel;
+        public readonly string Root = Directory.CreateTempSubdirectory().FullName;
+
+        public MapFiles(byte[]? entities = null)
+        {
+            Model map = PartsModel("UNIT1_AREA_MAP", 4, ("UNIT1_LAND", Floor(Vector3.Zero, 10)), ("Con01", Floor(new(12, 0, 0), 2)),
+                ("ROOM28", Floor(new(24, 0, 0), 10)));
+            Read.HostBuildModel = name => name switch
+            {
+                "UNIT1_AREA_MAP" => map,
+                "Door_NAV_Model" or "PlayerPos_NAV_Model" => PartsModel(name, 1, ("m", Marker)),
+                _ => _previous?.Invoke(name),
+            };
+            Paths.FileSystem = Root;
+            File.WriteAllBytes(Path.Combine(Root, "UNIT1_AREA_MAP.bin"), []);
+            // every sprite 8 × 8, nine images of colour 1
+            byte[] sprite = [8, 0, 8, 0, 2, 0, 0, 0, 0, 0, 200, 100, 50, 255, .. Enumerable.Repeat((byte)1, 9 * 64)];
+            string[] names = ["spSamus/map_legendDoors", "spSamus/map_legendOthers", "spSamus/map_portal", "spSamus/map_crystalbig",
+                "spSamus/map_crystalred", .. Enumerable.Range(1, 8).Select(i => $"spSamus/map_art_{i}"),
+                .. new[] { "samus", "kanden", "trace", "sylux", "noxus", "spyre", "weavel" }.Select(h => $"common/enemy_{h}"),
+                .. new[] { "alinos", "archives", "outpost", "murk", "prison" }.Select(p => $"shipSpace/zoom_{p}")];
+            foreach (string name in names)
+                Write($"_archives/{name}.bin", sprite);
+            Write("strings/HudMessagesSP.json", "[]"u8.ToArray());
+            Write("entities/UNIT1_LAND.bin", entities ?? Door(5, new(10, 0, 0)));
+        }
+
+        public void Write(string path, byte[] bytes)
+        {
+            string full = Path.Combine(Root, path);
+            Directory.CreateDirectory(Path.GetDirectoryName(full)!);
+            File.WriteAllBytes(full, bytes);
+        }
+
+        public void Dispose()
+        {
+            Read.HostBuildModel = _previous;
+            Paths.FileSystem = "";
+        }
+    }
+
+    // An entity file of one locked door record at a place, facing +Z.
+    private static byte[] Door(short id, Vector3 at)
+    {
+        var stream = new MemoryStream();
+        var w = new BinaryWriter(stream);
+        w.Write((ushort)48);
+        w.Write((ushort)EntityType.Door);
+        w.Write(id);
+        foreach (Vector3 v in new[] { at, Vector3.UnitY, Vector3.UnitZ })
+        {
+            w.Write((int)(v.X * 4096));
+            w.Write((int)(v.Y * 4096));
+            w.Write((int)(v.Z * 4096));
+        }
+        w.Write(1u);
+        w.Write(1);
+        return stream.ToArray();
+    }
+
+    // The star map opened on a room and run past its opening, with what it logged.
+    private static PrimeMap OpenMap(MapFiles files, string room, List<string> log)
+    {
+        var map = new PrimeMap(files.Root, new UiTextureCache()) { Log = log.Add };
+        map.Open(new PauseMap.Info { Room = room, Title = "Landing Site" });
+        for (int i = 0; i < 40; i++)
+            map.Tick(default);
+        map.Build(1280, 720);
+        return map;
+    }
+
+    [Fact]
+    public void PauseMapOpensOnThePlayersRoomWithItsDoorAndDrawsIt()
+    {
+        using var files = new MapFiles();
+        var log = new List<string>();
+
+        PrimeMap map = OpenMap(files, "UNIT1_LAND", log);
+
+        Assert.Equal("primemap: UNIT1_LAND -> pair 0, 1 parts shown, 1 doors", log[0]);
+        Assert.True(map.IsOpen);
+        Assert.Contains(map.DrawList.Items, t => t.TextureId != map.BlurTexture);   // the room's faces and the markers
+        Assert.NotEmpty(map.Overlay.Items);                                          // the title and the panes
+    }
+
+    [Fact]
+    public void PauseMapReportOnTheSelectedRoomIsSavedAsJson()
+    {
+        using var files = new MapFiles();
+        PrimeMap map = OpenMap(files, "UNIT1_LAND", []);
+        map.ReportPath = Path.Combine(files.Root, "reports", "map_reports.json");
+
+        map.Tick(new PrimeMap.Input { Report = true });
+        map.Tick(new PrimeMap.Input { World = true });   // the first row: the split is right
+
+        using var json = System.Text.Json.JsonDocument.Parse(File.ReadAllText(map.ReportPath));
+        System.Text.Json.JsonElement report = Assert.Single(json.RootElement.EnumerateArray().ToList());
+        Assert.Equal(("right", "UNIT1_LAND", "LANDING SITE"),
+            (report.GetProperty("Verdict").GetString(), report.GetProperty("Room").GetString(), report.GetProperty("Shown").GetString()));
+    }
+
+    [Fact]
+    public void PauseMapOfARoomNoMapHoldsOpensOnItsPlanetAndAnUnreadableEntityFileLeavesNoDoors()
+    {
+        using (var files = new MapFiles())
+        {
+            var log = new List<string>();
+            PrimeMap map = OpenMap(files, "ROOM50", log);
+            Assert.Equal("primemap: ROOM50 -> pair -1, 0 parts shown, 0 doors", log[0]);
+            Assert.True(map.IsOpen);
+        }
+        using (var files = new MapFiles(entities: [40, 0, 2, 0]))   // a record longer than the file
+        {
+            var log = new List<string>();
+            OpenMap(files, "UNIT1_LAND", log);
+            Assert.StartsWith("primemap: entities of UNIT1_LAND:", log[0]);
+            Assert.Equal("primemap: UNIT1_LAND -> pair 0, 1 parts shown, 0 doors", log[1]);
+        }
+    }
+
+    [Fact]
+    public void MinimapPaintsTheRoomItsLoadBroughtInAndRefusesARoomWithoutAMap()
+    {
+        using var files = new MapFiles();
+        HudMiniMap.Install(files.Root);
+        var pixels = new ColorRgba[64 * 64];
+        bool Paint(string room, out Vector2 player)
+        {
+            bool drawn = true;
+            player = default;
+            // the room's map loads on a worker: until it is in, the panel is blank and the paint asks again
+            for (int i = 0; i < 400 && drawn && !pixels.Any(p => p.Alpha > 0); i++, Thread.Sleep(5))
+                drawn = PlayerEntity.HostPrimeMap!(room, "", Vector3.Zero, -Vector3.UnitZ, 0, true, pixels, 64, out player, out _);
+            return drawn;
+        }
+
+        Assert.False(Paint("ROOM60", out _));
+        Assert.True(Paint("UNIT1_LAND", out Vector2 player));
+        Assert.Contains(pixels, p => p.Alpha > 0);
+        Assert.Equal(32, player.X, 1);   // the player stands at the room's centre, in the middle of the panel
+    }
+
+    [Fact]
+    public void AreaMapIndexFindsTheConnectorAndSeedsItOnceBothRoomsAreVisited()
+    {
+        using var files = new MapFiles();
+        AreaMapIndex index = AreaMapIndex.Build(files.Root);
+        uint[] bits = new uint[8];
+
+        Assert.Equal((0, 1), index.ConnectorAt("UNIT1_LAND", new Vector3(12, 0, 1)));
+        Assert.Null(index.ConnectorAt("UNIT1_LAND", new Vector3(0, 0, 0)));
+        index.Seed(bits, id => id == 27);
+        Assert.False(AreaMapIndex.Has(bits, 0, 1));
+        index.Seed(bits, id => id is 27 or 28);
+        Assert.True(AreaMapIndex.Has(bits, 0, 1));
+    }
+
+    // --- the logbook ---
+
+    [Fact]
+    public void LogbookListsACategorysScansByNameWithTheSavesFlags()
+    {
+        using var files = new MapFiles();
+        files.Write("strings/ScanLog.json", """
+            [{"Id": 0, "Category": "L", "Value1": "Vesper", "Value2": "a"}, {"Id": 1, "Category": "B", "Value1": "Zoomer", "Value2": "b"},
+             {"Id": 2, "Category": "L", "Value1": "alimbic", "Value2": "c"}, {"Id": 3, "Category": "X", "Value1": "Door", "Value2": "d"},
+             {"Id": 9, "Category": "L", "Value1": "Oubliette", "Value2": "e"}]
+            """u8.ToArray());
+        var save = new StorySave();
+        save.Logbook[1] = 1 << 1;   // scan 9
+
+        List<LogEntry> lore = ShipLogbook.Entries(save, LogCategory.Lore);
+
+        Assert.Equal(["alimbic", "Oubliette", "Vesper"], lore.Select(e => e.Name));
+        Assert.Equal([false, true, false], lore.Select(e => e.Scanned));
+        Assert.Equal(33, ShipLogbook.Percent(save, LogCategory.Lore, LogCategory.Lore));
+        Assert.Equal(["Door"], ShipLogbook.Entries(save, LogCategory.Object, allScans: true).Select(e => e.Name));
+    }
+
+    // --- pictures ---
+
+    [Fact]
+    public void StandinPortraitIsQueuedThenDrawnAndWrittenByTheHostRenderer()
+    {
+        Func<string, Model?>? previous = Read.HostBuildModel;
+        Read.HostBuildModel = name => name == "Weavel_lod0"
+            ? PartsModel(name, 1, ("body", [new(-0.5f, 0, 0), new(0.5f, 0, 0), new(0, 1.8f, 0)]))
+            : previous?.Invoke(name);
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        CharacterPictures.Invalidate();
+        CharacterPictures.HostRenders = true;
+        try
+        {
+            Assert.Null(CharacterPictures.For(dir, dir, "MP1PowerTrooper"));
+            Assert.True(CharacterPictures.Pending("MP1PowerTrooper"));
+
+            Assert.Equal(1, StandinPictures.RenderQueued());
+
+            (string full, string head) = CharacterPictures.For(dir, dir, "MP1PowerTrooper")!.Value;
+            byte[] rgba = MphRecomp.Import.PngOut.Read(full, out int w, out int h);
+            Assert.Equal((CharacterPictures.FullW, CharacterPictures.FullH), (w, h));
+            Assert.Contains(Enumerable.Range(0, w * h), i => rgba[i * 4 + 3] > 0);
+            Assert.True(File.Exists(head));
+        }
+        finally
+        {
+            CharacterPictures.HostRenders = false;
+            Read.HostBuildModel = previous;
+        }
+    }
+
+    // --- the vectoriser's pieces ---
+
+    [Fact]
+    public void RedrawThinsABarToItsSkeletonAndKeepsItsOutlineAsAShape()
+    {
+        // a bar three pixels high and seven long in a 9 × 5 mask
+        const int w = 9, h = 5;
+        var labels = new int[w * h];
+        var pixels = new List<int>();
+        for (int y = 1; y <= 3; y++)
+            for (int x = 1; x <= 7; x++)
+            {
+                labels[y * w + x] = 1;
+                pixels.Add(y * w + x);
+            }
+        var bar = new Component(labels, 1, w, h, pixels);
+
+        Assert.Equal((1, 1, 7, 3), (bar.X0, bar.Y0, bar.X1, bar.Y1));
+        Assert.True(bar.At(2, 4) && !bar.At(0, 4) && !bar.At(2, -1));
+        Assert.Equal(4, Thinning.Count(bar));   // a line along the middle row, its ends worn back
+        var drawing = new Drawing();
+        Shape shape = Shape.Polygon([new(bar.X0, bar.Y0), new(bar.X1 + 1, bar.Y0), new(bar.X1 + 1, bar.Y1 + 1)], drawing.ColourIndex(0xE66308));
+        Assert.Equal([1, 1, 8, 1, 8, 4], shape.Pts);
+        Assert.Equal((1, 1, 2), (shape.Colour, drawing.ColourIndex(0xE66308), drawing.ColourIndex(0)));
     }
 }

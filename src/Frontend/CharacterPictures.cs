@@ -171,7 +171,7 @@ public static class CharacterPictures
                 && MphRead.Metadata.HunterModels.TryGetValue(seat.Hunter, out var models) && models.Count > 0)
             { ds = models[0]; suitVersion = "standin1"; }
             else if (!orig && StandinPictures.Of(skin!) is var ownStandin && ownStandin.HasValue
-                && !MphRecomp.Multiplayer.Characters.Imported(hdRoot!, skin!)) { ds = ownStandin.Value.Model; brief = ownStandin.Value.Hunter; float_ = ownStandin.Value.Float; look = ownStandin.Value.Look == LookAlikes.Look.None ? LookAlikes.Look.Palette : ownStandin.Value.Look; suitVersion = "standin1"; }
+                && !MphRecomp.Multiplayer.Characters.Imported(hdRoot!, skin!)) { ds = ownStandin.Value.Item1; brief = ownStandin.Value.Item2; float_ = ownStandin.Value.Item4; look = ownStandin.Value.Item3 == LookAlikes.Look.None ? LookAlikes.Look.Palette : ownStandin.Value.Item3; suitVersion = "standin1"; }
             else { s_known[key] = ("", ""); return null; }
         }
         // ColourLook in the name keeps colour copies' files apart from For's files, even for the

@@ -1,5 +1,4 @@
 using OpenTK.Mathematics;
-using OpenTK.Windowing.GraphicsLibraryFramework;
 using MphRecomp.Campaign;
 using MphRead.Text;
 using MphRead;
@@ -1958,6 +1957,7 @@ namespace MphRecomp.Frontend
             {
                 LoadPair(_ownPair);
                 _selected = _playerRoom;
+                BuildDoors();
                 _focus = _selected?.Centre ?? Vector3.Zero;
                 _toDist = CamDist;
                 _areaAlpha = 0.0f;

@@ -510,7 +510,7 @@ public static partial class StandinPictures
                 Vector3 litC = lit0 * f0 + lit1 * f1 + lit2 * f2;
                 var r = litC.X;
                 var g = litC.Y;
-                var b = litC.Z;
+                var bl = litC.Z;
                 var ta = alpha;
                 if (tex != null)
                 {
@@ -529,13 +529,13 @@ public static partial class StandinPictures
                     {
                         r = tr * ya + r * (1 - ya);
                         g = tg * ya + g * (1 - ya);
-                        b = tb * ya + b * (1 - ya);
+                        bl = tb * ya + bl * (1 - ya);
                     }
                     else
                     {
                         r *= tr;
                         g *= tg;
-                        b *= tb;
+                        bl *= tb;
                         ta *= ya;
                     }
                 }
@@ -551,7 +551,7 @@ public static partial class StandinPictures
                     depth[i] = zs;
                     color[i * 4] = r;
                     color[i * 4 + 1] = g;
-                    color[i * 4 + 2] = b;
+                    color[i * 4 + 2] = bl;
                     color[i * 4 + 3] = 1.0f;
                 }
                 else
@@ -571,7 +571,7 @@ public static partial class StandinPictures
                     }
                     color[i * 4] = (r * ta + color[i * 4] * da * (1 - ta)) / oa;
                     color[i * 4 + 1] = (g * ta + color[i * 4 + 1] * da * (1 - ta)) / oa;
-                    color[i * 4 + 2] = (b * ta + color[i * 4 + 2] * da * (1 - ta)) / oa;
+                    color[i * 4 + 2] = (bl * ta + color[i * 4 + 2] * da * (1 - ta)) / oa;
                     color[i * 4 + 3] = oa;
                 }
             }

@@ -16,7 +16,7 @@ public static class LookAlikes
         IceTrooper,
         WaveTrooper,
         PlasmaTrooper,
-        DarkSamus
+        DarkSamus, Palette
     }
     public enum Variant
     {

@@ -116,13 +116,25 @@ public struct DoorEntityData
     public int Locked;
 }
 
-/// <summary>An entity as read from an entity file, and its record.</summary>
+/// <summary>A teleporter, the artifact it asks for and whether it is hidden.</summary>
+[StructLayout(LayoutKind.Sequential)]
+public struct TeleporterEntityData
+{
+    public EntityDataHeader Header;
+    public int ArtifactId;
+    public int Invisible;
+}
+
+/// <summary>An entity as read from an entity file, its place, and its record.</summary>
 public class Entity
 {
     public Entity(EntityType type, short id) => (Type, EntityId) = (type, id);
 
     public EntityType Type { get; }
     public short EntityId { get; }
+    public Vector3 Position { get; internal set; }
+    public Vector3 UpVector { get; internal set; }
+    public Vector3 FacingVector { get; internal set; }
 }
 
 public class Entity<T> : Entity where T : struct

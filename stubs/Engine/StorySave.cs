@@ -5,7 +5,7 @@ using System.Numerics;
 namespace MphRead;
 
 // A story file's state, as the engine holds it.
-public class StorySave
+public partial class StorySave
 {
     // The engine counts the game's scans from its scan list; the stand-in loads no game files, so the total is
     // a plain value the program sets.
@@ -64,6 +64,6 @@ public class StoryStats
     public uint EnemyKills;
     public uint EnemyHunterDeaths;
     public uint Deaths;
-    public float Gorea1Time;
-    public float Gorea2Time;
+    public uint Gorea1Time;
+    public uint Gorea2Time;
 }
