@@ -24,6 +24,9 @@ internal static class Program
         string dataDir = Environment.CurrentDirectory;
         RecompSettings settings = RecompSettings.Load(Path.Combine(dataDir, SettingsFile));
         Apply(settings);
+        MphRead.Paths.FileSystem = dataDir;
+        HudMiniMap.Install(dataDir);
+        CharacterPictures.HostRenders = true;
         var window = new HeadlessWindow(Console.In, Console.Out);
         if (launch.TryGetValue(MatchSetupText.ArgName, out string? setup))
             return RunMatch(setup, dataDir, window, Console.Out);
@@ -37,6 +40,7 @@ internal static class Program
     internal static int RunFrontend(string dataDir, RecompSettings settings, HeadlessWindow window, TextWriter output)
     {
         MphRead.Paths.FileSystem = dataDir;
+        MenuBackdropShots.LoadPicked(dataDir);
         RecompMenus menus;
         try
         {
@@ -53,6 +57,7 @@ internal static class Program
         while (window.Next(out WindowInput input))
         {
             menus.Input(input.Key, input.X, input.Y);
+            StandinPictures.RenderQueued();
             if (asked is { Kind: FrontendRequestKind.StartMatch, Arg: { } line })
             {
                 asked = null;
