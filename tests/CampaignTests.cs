@@ -688,6 +688,258 @@ public class CampaignTests
         Assert.Equal(-1, rig.IndexOf(new System.Numerics.Vector3(0, 0, 0)));
     }
 
+    // --- campaign saves, the campaign's start, the weapon wheel ---
+
+    [Fact]
+    public void CampaignSaveRoundTripsThroughItsSlot()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        var saves = new CampaignSaves(dir);
+        var file = new CampaignSaveFile
+        {
+            Hunter = MphRead.Hunter.Kanden, Planet = Planet.Arcterra, PlaySeconds = 3600, Cleared = true,
+            SavedAtUtc = new DateTime(2025, 3, 4, 5, 6, 7, DateTimeKind.Utc),
+            Story = new MphRead.StorySave { Health = 77, ScanCount = 35 },
+        };
+        saves.Save(2, file);
+        CampaignSaveFile back = saves.Load(2)!;
+        Assert.Equal((MphRead.Hunter.Kanden, Planet.Arcterra, 3600L, 77), (back.Hunter, back.Planet, back.PlaySeconds, back.Story!.Health));
+        Assert.Equal(new CampaignSlotSummary(true, file.Story.GetCompletionPercentage(), 3600, file.SavedAtUtc), saves.Summarize(2));
+        Assert.True(saves.HuntersUnlocked());
+        Assert.Null(saves.Load(3));
+        File.WriteAllText(Path.Combine(dir, "campaign1.json"), "{ broken");
+        Assert.False(saves.Summarize(1).Readable);
+    }
+
+    [Fact]
+    public void CampaignStartsInItsSavedRoomElseWhereItsPlanetLands()
+    {
+        using (CampaignHost host = CampaignHost.StartScene(new CampaignSaveFile { Hunter = MphRead.Hunter.Spire, Planet = Planet.Arcterra },
+            collectDrawItems: false, 256, 384))
+        {
+            Assert.Equal(77, host.Scene.RoomId);
+            Assert.Equal((MphRead.GameMode.Adventure, MphRead.Hunter.Spire), (MphRead.GameState.Mode, PlayerEntity.Main!.Hunter));
+            for (int i = 0; i < 10; i++)
+                host.Step(new CampaignInput());
+            Assert.False(host.Ended);
+        }
+        var saved = new CampaignSaveFile { Story = new MphRead.StorySave { CheckpointRoomId = 50 } };
+        using (CampaignHost host = CampaignHost.StartScene(saved, false, 256, 384))
+            Assert.Equal(50, host.Scene.RoomId);
+        saved.Story.CheckpointRoomId = 500;
+        Assert.Throws<InvalidOperationException>(() => CampaignHost.StartScene(saved, false, 256, 384));
+    }
+
+    [Fact]
+    public void WeaponRingPicksOwnedWeaponsByTheStickAndTheOmegaCannonAtItsCentre()
+    {
+        var player = PlayerEntity.Create([(MphRead.Hunter.Samus, 0, false)], 0)[0];
+        var ring = new WeaponRingInput();
+        Assert.Equal(new System.Numerics.Vector2(0, 1), ring.Step(true, new(0, 0.9f), player));     // up: the power beam
+        var right = ring.Step(true, new(0.9f, 0.1f), player);                                       // right: missiles
+        Assert.Equal(2, CampaignHost.WheelWeapon(CampaignHost.WheelSector(right)));
+        Assert.Equal(right, ring.Step(true, new(0.6f, -0.6f), player));   // the battlehammer isn't held: the pick stays
+        player.AvailableWeapons[(int)MphRead.BeamType.Battlehammer] = true;
+        Assert.Equal(CampaignHost.WheelDirection(3), ring.Step(true, new(0.6f, -0.6f), player));
+        ring.Step(true, default, player, tap: -1);                        // a tap in the middle clears the pick
+        player.HostRingOmegaShown = true;
+        ring.Step(false, default, player);
+        Assert.Equal(MphRead.BeamType.OmegaCannon, ring.CentrePick);
+        Assert.Equal(7, CampaignHost.WheelSector(new(-1, 1)));
+    }
+
+    // --- bodies ---
+
+    private static void WriteBody(string dir, int keyStride, params (string Name, float[] ArmTurns)[] clips)
+    {
+        using var w = new BinaryWriter(File.Create(Path.Combine(dir, "body.bin")));
+        w.Write(Encoding.ASCII.GetBytes(keyStride == 10 ? "MPHGUN2\0" : "MPHGUN1\0"));
+        w.Write(2);
+        foreach ((int parent, string name, float y) in new[] { (-1, "root", 0f), (0, "arm", 1f) })
+        {
+            w.Write(parent);
+            foreach (float f in new float[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, -y, 0, 1 })   // the inverse bind
+                w.Write(f);
+            w.Write((byte)name.Length);
+            w.Write(Encoding.Latin1.GetBytes(name));
+        }
+        w.Write(0);   // no draws
+        w.Write(clips.Length);
+        foreach ((string name, float[] turns) in clips)
+        {
+            w.Write((byte)name.Length);
+            w.Write(Encoding.Latin1.GetBytes(name));
+            w.Write(turns.Length - 1f);   // a second a key
+            w.Write(1f);
+            w.Write(turns.Length);
+            foreach (float turn in turns)
+            {
+                foreach ((Quaternion q, float y) in new[] { (Quaternion.Identity, 0f), (Quaternion.FromAxisAngle(Vector3.UnitZ, turn), 1f) })
+                {
+                    foreach (float f in new[] { q.X, q.Y, q.Z, q.W, 0, y, 0, 1, 1, 1 }.Take(keyStride))
+                        w.Write(f);
+                }
+            }
+        }
+    }
+
+    [Fact]
+    public void ImportedBodyLoadsGetsItsClipsAndIsPosedByThePlayersState()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        WriteBody(dir, 10, ("b_stand_idle_c_malecivilian", [0, MathF.PI / 2]), ("b_run_c_femalecivilian", [1, 1]), ("bind", [0]));
+        File.WriteAllText(Path.Combine(dir, "body.cfg"), "height 2\nfeet 0.1\ngame mp3\nspeed b_run_c_femalecivilian 3\n");
+        NativeBody body = NativeBody.Load(dir);
+        Assert.Equal((2, 0.85f, 3f), (body.Data.BoneCount, body.Scale, body.Speeds["b_run_c_femalecivilian"]));
+        BodyClips map = BodyClips.For(body)!;
+        Assert.Equal("b_stand_idle_c_malecivilian", map.Idle);
+        var player = PlayerEntity.Create([(MphRead.Hunter.Samus, 0, false)], 0)[0];
+        player.HostBipedModel1.AnimInfo.Index[0] = (int)PlayerAnimation.Idle;
+        var animator = new NativeBodyAnimator(body, map);
+        animator.Step(player, Vector3.Zero, 0.5f);
+        Assert.True(animator.Pose(player));
+        Assert.Equal("b_stand_idle_c_malecivilian", animator.Playing);
+        Near(new Vector3(-MathF.Sqrt(0.5f), 1 + MathF.Sqrt(0.5f), 0), Vector3.TransformPosition(Vector3.UnitY, body.World[1]));   // half way up the turn
+        player.HostBipedModel1.AnimInfo.Index[0] = (int)PlayerAnimation.StartRun;
+        animator.Step(player, Vector3.Zero, 0.5f);
+        Assert.Equal("b_run_c_femalecivilian", animator.Playing);
+    }
+
+    [Fact]
+    public void BodyFileThatIsNotOneIsRefused()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        WriteBody(dir, 7, ("stand", [0, 1]));
+        Assert.Throws<InvalidDataException>(() => NativeBody.Load(dir));   // no body.cfg: no height
+        File.WriteAllText(Path.Combine(dir, "body.cfg"), "height 1.7\n");
+        Assert.Equal(7, NativeBody.Load(dir).Data.KeyStride);
+        string bin = NativeBody.BinPath(dir);
+        byte[] whole = File.ReadAllBytes(bin);
+        File.WriteAllBytes(bin, whole[..^8]);
+        Assert.Throws<EndOfStreamException>(() => NativeBody.Load(dir));
+        whole[6] = (byte)'9';
+        File.WriteAllBytes(bin, whole);
+        Assert.Throws<InvalidDataException>(() => NativeBody.Load(dir));
+    }
+
+    // --- the collapse ---
+
+    // a skeleton of named nodes, each under the one before it, at its offset from its parent
+    private static MphRead.Model Skeleton(string name, (string Node, Vector3 At)[] nodes, List<MphRead.NodeAnimationGroup> groups)
+    {
+        static MphRead.Vector3Fx Fx(Vector3 v) => new((int)(v.X * 4096), (int)(v.Y * 4096), (int)(v.Z * 4096));
+        var raw = nodes.Select((n, i) => new MphRead.RawNode
+        {
+            Name = n.Node, ParentIndex = (short)(i - 1), ChildIndex = (short)(i + 1 < nodes.Length ? i + 1 : -1), NextIndex = -1,
+            Enabled = 1, Scale = new MphRead.Vector3Fx(4096, 4096, 4096), Position = Fx(n.At),
+        }).ToList();
+        var results = new MphRead.AnimationResults();
+        results.NodeAnimationGroups.AddRange(groups);
+        return new MphRead.Model(name, false, new MphRead.Header { Scale = 4096 }, raw, [], [], [], [], results, [], [], [], [], [], [], []);
+    }
+
+    // a node group: per node its translation on each frame, no turn, no scale
+    private static MphRead.NodeAnimationGroup Moves(int frames, params (string Node, Vector3[] At)[] nodes)
+    {
+        var scales = new List<float> { 1 };
+        var rotations = new List<float> { 0 };
+        var translations = new List<float>();
+        var anims = new Dictionary<string, MphRead.NodeAnimation>();
+        foreach ((string node, Vector3[] at) in nodes)
+        {
+            var a = new MphRead.NodeAnimation { ScaleLutLengthX = 1, ScaleLutLengthY = 1, ScaleLutLengthZ = 1,
+                RotateLutLengthX = 1, RotateLutLengthY = 1, RotateLutLengthZ = 1,
+                TranslateBlendX = 1, TranslateBlendY = 1, TranslateBlendZ = 1,
+                TranslateLutLengthX = (ushort)at.Length, TranslateLutLengthY = (ushort)at.Length, TranslateLutLengthZ = (ushort)at.Length };
+            a.TranslateLutIndexX = (ushort)translations.Count; translations.AddRange(at.Select(v => v.X));
+            a.TranslateLutIndexY = (ushort)translations.Count; translations.AddRange(at.Select(v => v.Y));
+            a.TranslateLutIndexZ = (ushort)translations.Count; translations.AddRange(at.Select(v => v.Z));
+            anims[node] = a;
+        }
+        return new MphRead.NodeAnimationGroup(new MphRead.RawNodeAnimationGroup { FrameCount = frames }, scales, rotations, translations, anims);
+    }
+
+    [Fact]
+    public void CollapseIsBakedOntoAHunterFromTheFirstHuntBodyAndStaysAboveTheFloor()
+    {
+        (string, Vector3)[] hunterNodes = [("Skeleton_Root", Vector3.Zero), ("Pelvis", new(0, 1, 0)), ("L_hip", new(0.1f, 0, 0)), ("L_knee", new(0, -0.5f, 0))];
+        var idle = Moves(1, hunterNodes.Select(n => (n.Item1, new[] { n.Item2 })).ToArray());
+        var hunter = Skeleton("hunter", hunterNodes, Enumerable.Range(0, 26).Select(i => i == 8 ? idle : Moves(1)).ToList());
+        (string, Vector3)[] fhNodes = [("Root", Vector3.Zero), ("Pelvis", new(0, 1, 0)), ("Geo_L_Thigh", new(0.1f, 0, 0)), ("Geo_L_Calf", new(0, -0.5f, 0))];
+        var fhIdle = Moves(1, fhNodes.Select(n => (n.Item1, new[] { n.Item2 })).ToArray());
+        var collapse = Moves(3, ("Pelvis", [new(0, 1, 0), new(0, 0.7f, 0), new(0, -0.5f, 0)]));   // the body drops, then through the floor
+        var fh = Skeleton("fh", fhNodes, Enumerable.Range(0, 27).Select(i => i == 8 ? fhIdle : i == 26 ? collapse : Moves(1)).ToList());
+
+        Assert.True(DeathCollapse.Add(hunter, fh));
+        Assert.True(DeathCollapse.Add(hunter, fh));   // baked once
+        Assert.Equal((27, 27, 27, 27), (hunter.AnimationGroups.Node.Count, hunter.AnimationGroups.Material.Count,
+            hunter.AnimationGroups.Texcoord.Count, hunter.AnimationGroups.Texture.Count));
+        Assert.Equal(3, hunter.AnimationGroups.Node[26].FrameCount);
+        var skeleton = new DsSkeleton(hunter);
+        var pose = new SkeletonPose(skeleton.Count);
+        var world = new Matrix4[skeleton.Count];
+        float[] pelvis = new float[3], knee = new float[3];
+        for (int f = 0; f < 3; f++)
+        {
+            DsSkeleton.Sample(hunter, 26, f, pose);
+            skeleton.Fk(pose, world);
+            (pelvis[f], knee[f]) = (world[1].Row3.Y, world[3].Row3.Y);
+        }
+        Assert.Equal([1f, 0.7f, 0.5f], pelvis.Select(y => MathF.Round(y, 3)));   // lifted so the knee stays on the floor
+        Assert.Equal([0.5f, 0.2f, 0f], knee.Select(y => MathF.Round(y, 3)));
+        Assert.False(DeathCollapse.Add(Skeleton("short", hunterNodes, [Moves(1)]), fh));
+    }
+
+    [Fact]
+    public void GoreaSkipHitsTheOpenPartsOnceTheFightHasHeldForASecond()
+    {
+        var scene = new MphRead.Scene();
+        var arm = new Enemy26Entity(scene) { Flags = EnemyFlags.VulnInstant };
+        var deadArm = new Enemy26Entity(scene) { Flags = EnemyFlags.VulnInstant, ArmFlags = MphRead.Entities.Enemies.GoreaArmFlags.Dead };
+        var frozenArm = new Enemy26Entity(scene) { Flags = EnemyFlags.VulnInstant | EnemyFlags.Frozen };
+        var sphere = new Enemy29Entity(scene) { Flags = EnemyFlags.VulnInstant };
+        foreach (EnemyInstanceEntity part in new EnemyInstanceEntity[] { new Enemy28Entity(scene) { PhasesLeft = 3 }, arm, deadArm, frozenArm, sphere })
+        {
+            part.SetHealth(5000);
+            scene.AddEntity(part);
+        }
+        var skip = new GoreaSkip();
+        for (int i = 0; i < 59; i++)
+            skip.Step(scene);
+        Assert.Equal((0, false), (arm.Damage, skip.Fighting));
+        skip.Step(scene);
+        Assert.Equal((20, 20, 0, 0, true), (arm.Damage, sphere.Damage, deadArm.Damage, frozenArm.Damage, skip.Fighting));
+        for (int i = 0; i < 99; i++)
+            skip.Step(scene);
+        Assert.Equal((2000, 1000), (arm.Damage, sphere.Damage));   // the first seal holds at its phase's share
+    }
+
+    [Fact]
+    public void TrophyRigIsFittedOnceCachedAndFittedAgainWhenItsCacheIsBad()
+    {
+        var skeleton = Skeleton("hunter", [("Skeleton_Root", Vector3.Zero), ("Pelvis", new(0, 1, 0)), ("Head_1", new(0, 1, 0))], [Moves(1)]);
+        List<Vector3> read = [new(0, 10, 0), new(0, 15, 0), new(3, 25, 0), new(0, 30, 0), new(0, 10, 0)];
+        string dae = Path.Combine(Directory.CreateTempSubdirectory().FullName, "trophy.dae");
+        TrophyRigIO.Variant rigid = TrophyRigIO.Variants.First(v => v.Key == "rigid");
+        TrophyRig rig = TrophyRigIO.LoadOrFitVariant(dae, skeleton, read, rigid, false)!;
+        Assert.Equal(4, rig.Vertices.Length);                          // the cloud's own points, once each
+        Assert.Equal([0, 0, 1], new[] { 0, 1, 2 }.Select(v => rig.Bones[v * 4]));   // the feet and shins on the root, the chest on the pelvis
+        Assert.Equal(1f, rig.Weights[2 * 4]);
+        Near(new Vector3(-0.15f, 2, 0), Vector3.TransformPosition(new Vector3(0, 30, 0), rig.TrophyToRig));   // the trophy's height is the idle's, on its floor's middle
+        TrophyRig cached = TrophyRigIO.Load(TrophyRigIO.PathFor(dae, rigid));
+        Assert.Equal(rig.Bones, cached.Bones);
+        Assert.Equal(rig.Weights, cached.Weights);
+        Assert.Equal(rig.TrophyToRig, cached.TrophyToRig);
+        Assert.Equal(2, cached.IndexOf(new System.Numerics.Vector3(3, 25, 0)));
+        TrophyRig retro = TrophyRigIO.LoadOrFitVariant(dae, skeleton, read, TrophyRigIO.Variants.First(v => v.Key == "retro"), false)!;
+        Assert.Equal(1f, retro.Weights[8] + retro.Weights[9], 4);        // two bones share each vertex
+        File.WriteAllText(TrophyRigIO.PathFor(dae, rigid), "not a rig");
+        var log = new List<string>();
+        Assert.NotNull(TrophyRigIO.LoadOrFitVariant(dae, skeleton, read, rigid, false, log.Add));
+        Assert.Contains("fitting it again", log[0]);
+        Assert.Null(TrophyRigIO.LoadOrFitVariant(dae, skeleton, [], rigid, true));
+    }
+
     [Fact]
     public void TouchPushScalesTheMoveStrength()
     {

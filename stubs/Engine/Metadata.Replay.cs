@@ -6,9 +6,6 @@ public partial class RoomMetadata
 {
     public string CollisionPath => $"levels/collision/{Name}_collision.bin";
     public string NodePath => $"levels/nodeData/{Name}_node.bin";
-    public string? EntityPath => $"levels/entities/{Name}_Ent.bin";
-    /// <summary>First Hunt rooms, and hybrids with First Hunt collision, read from Paths.FhFileSystem.</summary>
-    public bool FirstHunt => false;
     public bool Hybrid => false;
 }
 

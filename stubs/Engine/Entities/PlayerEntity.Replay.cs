@@ -37,5 +37,6 @@ public sealed class CameraInfo
     public Vector3 Target { get; set; }
     public Vector3 UpVector { get; set; } = Vector3.UnitY;
     public Vector3 Facing { get; set; }
-    public float Fov { get; set; }
+    /// <summary>Degrees.</summary>
+    public float Fov { get; set; } = 78;
 }
