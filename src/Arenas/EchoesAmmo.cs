@@ -68,7 +68,7 @@ public static class EchoesAmmo {
         int next = entities.Count == 0 ? 0 : entities.Max(e => e.Id) + 1;
         foreach (Vector3 pos in spots) {
             ItemSpawnEntityData spawner = PickupPlacement.SpawnerData(
-                next++, Item, pos, false, respawnFrames: RespawnSeconds * 30);
+                next++, Item, pos, false, interval: RespawnSeconds * 30);
             list.Add(new ItemSpawnEntity(spawner, "rmMain", scene));
         }
         // Make sure the pickup's model is loaded so the spawned items can be drawn.

@@ -4,7 +4,6 @@ using System.Linq;
 using MphRead;
 using MphRead.Entities;
 using MphRead.Formats.Collision;
-using MphRead.Utility;
 using MphRecomp.Multiplayer;
 using OpenTK.Mathematics;
 

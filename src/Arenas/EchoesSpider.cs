@@ -97,7 +97,7 @@ public static class EchoesSpider
 			{
 				deps = type switch
 				{
-					"PART" => Part.Load(bytes, false, keepAll: true).Dependencies(),
+					"PART" => Part.Load(bytes, false, echoes: true).Dependencies(),
 					"ELSC" => Elsc.Load(bytes, false).Dependencies(),
 					_ => Part.Swoosh.Load(bytes, false).Texture is uint st and not 0 and not uint.MaxValue
 						? new[] { ("TXTR", st) } : Array.Empty<(string, uint)>(),

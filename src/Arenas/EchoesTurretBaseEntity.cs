@@ -62,8 +62,8 @@ namespace MphRecomp.Arenas
             float step = _t.BaseTime > 0 ? 1.0f / 60.0f / _t.BaseTime : 1.0f;
             switch (_turret.State)
             {
-                case EchoesTurretEntity.TurretState.Rising:
-                case EchoesTurretEntity.TurretState.Risen: _f = Math.Min(1.0f, _f + step); break;
+                case EchoesTurretEntity.TurretState.Entering:
+                case EchoesTurretEntity.TurretState.Active: _f = Math.Min(1.0f, _f + step); break;
                 // A destroyed turret drops the base instantly rather than sinking it.
                 case EchoesTurretEntity.TurretState.Destroyed: _f = 0.0f; break;
                 default: _f = Math.Max(0.0f, _f - step); break;

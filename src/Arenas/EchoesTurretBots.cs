@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using MphRead;
 using MphRead.Entities;
 using MphRead.Formats;
 using OpenTK.Mathematics;
@@ -136,7 +137,7 @@ namespace MphRecomp.Arenas
                 case Job.Seat:
                     // On a job the radius grows by Level, to 45 units instead of 30, so a bot near
                     // the edge does not drop out and re-roll.
-                    if (t.State == EchoesTurretEntity.TurretState.Inactive && now <= _until[s] &&
+                    if (t.State == EchoesTurretEntity.TurretState.Free && now <= _until[s] &&
                         (!MphRead.Entities.PlayerEntity.HostTurretBotNav || Within(p, t.EnterCentre, Level)))
                         return Go(t, p, s, t.EnterCentre, _seatNode, slot: false);
                     break;
@@ -148,7 +149,7 @@ namespace MphRecomp.Arenas
                 default:
                     // This arms a shared 180-frame timer, and the first bot to ask after it runs
                     // out is put in. The timer resets whenever the turret is not inactive.
-                    if (ForceSeat && t.State == EchoesTurretEntity.TurretState.Inactive)
+                    if (ForceSeat && t.State == EchoesTurretEntity.TurretState.Free)
                     {
                         if (_forceAt == 0)
                         {
@@ -168,7 +169,7 @@ namespace MphRecomp.Arenas
                     if (now < _rest[s])
                         return null;
                     // Only one bot at a time holds each job.
-                    if (t.State == EchoesTurretEntity.TurretState.Inactive && !Taken(Job.Seat) && Within(p, t.EnterCentre))
+                    if (t.State == EchoesTurretEntity.TurretState.Free && !Taken(Job.Seat) && Within(p, t.EnterCentre))
                     {
                         if (!Try(s, now, Job.Seat, chance: 30, seconds: 20, restSeconds: 10))
                             return null;

@@ -6,7 +6,6 @@ using MphRead.Entities;
 using MphRead.Formats;
 using MphRead.Formats.Collision;
 using MphRead.Formats.Culling;
-using MphRead.Utility;
 
 namespace MphRecomp.Arenas
 {
@@ -859,6 +858,11 @@ namespace MphRecomp.Arenas
         }
 
         public static bool HostOwnExplode { get; set; }
+
+        /// <summary>
+        /// The turret's shots, as its equipment pools them.
+        /// </summary>
+        private static readonly BeamProjectileEntity[] _beams = new BeamProjectileEntity[8];
 
         public static IReadOnlyList<BeamProjectileEntity> ShotPool => _beams;
 

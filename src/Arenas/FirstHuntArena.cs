@@ -12,7 +12,6 @@ using MphRead.Editor;
 using MphRead.Entities;
 using MphRead.Formats;
 using MphRead.Formats.Collision;
-using MphRead.Utility;
 using MphRecomp.Import;
 using OpenTK.Mathematics;
 

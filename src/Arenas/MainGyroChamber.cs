@@ -346,7 +346,7 @@ internal static class MainGyroChamber
                 return;
             //The pose is the clip's frame 0.
             var cinf = Cinf.Load(pak.Get(ch.Cinf));
-            var mla = Anim.Load(pak.Get(anim), true);
+            var mla = Import.Retro.Anim.Load(pak.Get(anim), true);
             var byBone = new Dictionary<uint, Matrix4>();
             foreach (var (id, (r, t)) in EchoesTurret.Pose(cinf, mla, 0))
             {

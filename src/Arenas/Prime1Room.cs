@@ -661,7 +661,7 @@ internal sealed class Prime1Room
                     if (pak.Contains(aa))
                     {
                         var cinf = Cinf.Load(pak.Get(c.Cinf));
-                        var an = Anim.Load(pak.Get(aa));
+                        var an = Import.Retro.Anim.Load(pak.Get(aa));
                         // each bone: the inverse rest offset, then the clip's own rotation and translation
                         var w = new Dictionary<uint, Matrix4>();
                         foreach (var (bi, q) in EchoesTurret.Pose(cinf, an, 0))

@@ -1,3 +1,5 @@
+using MphRead;
+
 namespace MphRecomp.Holiday;
 
 public static class HolidayBells

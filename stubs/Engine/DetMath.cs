@@ -15,3 +15,10 @@ public static class DetMath
     public static double Log(double x) => Math.Log(x);
     public static double Pow(double x, double y) => Math.Pow(x, y);
 }
+
+public static class DetMathF
+{
+    public static float Sin(float x) => MathF.Sin(x);
+    public static float Cos(float x) => MathF.Cos(x);
+    public static float Atan2(float y, float x) => MathF.Atan2(y, x);
+}

@@ -1,14 +1,19 @@
 // Plain stand-in for the game engine this program runs on (not here, not rebuilt): only the members this program
-// calls. The engine's random numbers come from two state words; a recording starts from them and sets them back
-// to play a match again. Nothing in the stand-in draws from them.
+// calls. The engine's seeded random numbers, replayable from their seeds.
 namespace MphRead;
 
 public static class Rng
 {
-    public static uint Rng1 { get; private set; }
-    public static uint Rng2 { get; private set; }
+    public static uint Rng1;
+    public static uint Rng2;
 
-    public static void SetRng1(uint rng1) => Rng1 = rng1;
+    public static void SetRng1(uint value) => Rng1 = value;
+    public static void SetRng2(uint value) => Rng2 = value;
 
-    public static void SetRng2(uint rng2) => Rng2 = rng2;
+    /// <summary>A number from 0 up to (not including) the bound, from the second seed's linear sequence.</summary>
+    public static uint GetRandomInt2(uint bound)
+    {
+        Rng2 = Rng2 * 1664525 + 1013904223;
+        return (uint)(((ulong)(Rng2 >> 16) * bound) >> 16);
+    }
 }

@@ -22,13 +22,13 @@ public sealed class Mrea
     private const uint EditorProperties = 0x255A4580, NameId = 0x494E414D, TransformId = 0x5846524D, ActiveId = 0x41435456;
 
     private byte[][] _sections = [];
-    private int _layers, _scripts, _generated;
+    private int _layers, _scripts, _generated, _collision;
 
     public static Mrea Read(byte[] raw)
     {
         if (raw.Length < 0x80 || Be.U32(raw, 0) != 0xDEADBEEF || Be.U32(raw, 4) != Version)
             throw new InvalidDataException($"not an Echoes area (MREA {(raw.Length >= 8 ? Be.U32(raw, 4) : 0):x})");
-        var a = new Mrea { _layers = Be.I32(raw, 0x3C), _scripts = Be.I32(raw, 0x48), _generated = Be.I32(raw, 0x4C) };
+        var a = new Mrea { _layers = Be.I32(raw, 0x3C), _scripts = Be.I32(raw, 0x48), _generated = Be.I32(raw, 0x4C), _collision = Be.I32(raw, 0x50) };
         int sections = Be.I32(raw, 0x40), blocks = Be.I32(raw, 0x70);
         int o = 0x80, headers = Align32(o + 4 * sections);
         o = Align32(headers + 16 * blocks);
@@ -61,6 +61,9 @@ public sealed class Mrea
     }
 
     private static int Align32(int v) => (v + 31) & ~31;
+
+    /// <summary>The area's collision section.</summary>
+    public byte[] CollisionSection => _sections[_collision];
 
     /// <summary>Every layer's objects, and with includeGenerated the generated layer's after them (layer -1).</summary>
     public List<ScriptObject> ReadScripts(bool includeGenerated = false)

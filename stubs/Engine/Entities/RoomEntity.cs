@@ -2,9 +2,13 @@
 // calls. The room a scene has loaded.
 namespace MphRead.Entities;
 
-public class RoomEntity : EntityBase
+public partial class RoomEntity : EntityBase
 {
-    public RoomEntity(RoomMetadata meta) : base(EntityType.Room) => Meta = meta;
+    public RoomEntity(RoomMetadata meta) : base(EntityType.Room)
+    {
+        Meta = meta;
+        SetUpModel(meta.Name);
+    }
 
     public RoomMetadata Meta { get; }
 }

@@ -2,6 +2,7 @@
 // calls. Collision shapes: surfaces (a plane and the points around it) packed into the stand-in's own plain layout
 // and read back from it. The stand-in reads no room collision files, so a room's collision has no surfaces.
 using System.Runtime.InteropServices;
+using MphRead.Editor;
 using OpenTK.Mathematics;
 
 namespace MphRead.Formats.Collision;
@@ -140,4 +141,7 @@ public static class RepackCollision
         }
         return stream.ToArray();
     }
+
+    /// <summary>The surfaces packed with the room's portals; the stand-in's layout keeps no portals.</summary>
+    public static byte[] PackMphCollision(List<CollisionDataEditor> editors, List<Portal> portals) => PackMphCollision(editors);
 }

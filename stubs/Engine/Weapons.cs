@@ -1,0 +1,26 @@
+// Plain stand-in for the game engine this program runs on (not here, not rebuilt): only the members this program
+// calls. A weapon's values, and the equipment a shooter fires it with.
+using MphRead.Entities;
+
+namespace MphRead;
+
+public class WeaponInfo
+{
+    public BeamType Beam { get; init; }
+    public WeaponFlags Flags { get; init; }
+    public int Damage { get; init; }
+    public float Speed { get; init; }
+    public float Range { get; init; }
+    public float SplashRadius { get; init; }
+    public int SplashDamage { get; init; }
+}
+
+public class EquipInfo
+{
+    public EquipInfo(WeaponInfo weapon, IReadOnlyList<BeamProjectileEntity?> beams) => (Weapon, Beams) = (weapon, beams);
+
+    public WeaponInfo? Weapon { get; set; }
+    public IReadOnlyList<BeamProjectileEntity?>? Beams { get; set; }
+    public Func<int> GetAmmo { get; set; } = () => 0;
+    public Action<int> SetAmmo { get; set; } = _ => { };
+}
