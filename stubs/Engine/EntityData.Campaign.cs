@@ -1,30 +1,10 @@
 // Plain stand-in for the game engine this program runs on (not here, not rebuilt): only the members this program
-// calls. Entity records as the room's entity files lay them out: each starts with the header (type, id, position, up
-// and facing in 20.12 fixed point), then its own fields. The program patches the spawners' records byte for byte at
-// the offsets of their fields, so each keeps its fields in these places.
+// calls. The campaign's entity records (enemy spawners and doors) as the room's entity files lay them out: each starts
+// with the header (EntityData.cs), then its own fields. The program patches the spawners' records byte for byte at the
+// offsets of their fields, so each keeps its fields in these places.
 using System.Runtime.InteropServices;
-using OpenTK.Mathematics;
 
 namespace MphRead;
-
-[StructLayout(LayoutKind.Sequential)]
-public struct EntityDataHeader
-{
-    public ushort Type;
-    public short EntityId;
-    public Vector3Fx Position;
-    public Vector3Fx UpVector;
-    public Vector3Fx FacingVector;
-
-    public EntityDataHeader(ushort type, short id, Vector3 position, Vector3 up, Vector3 facing)
-    {
-        Type = type;
-        EntityId = id;
-        Position = position.ToVector3Fx();
-        UpVector = up.ToVector3Fx();
-        FacingVector = facing.ToVector3Fx();
-    }
-}
 
 /// <summary>A hunter spawner's fields: the hunter, its colour, the player slot it had, its health in percent.</summary>
 [StructLayout(LayoutKind.Explicit, Size = 20)]
@@ -88,25 +68,6 @@ public unsafe struct FhEnemySpawnEntityData
     public int LinkedEntityId;
 }
 
-[StructLayout(LayoutKind.Sequential)]
-public struct ItemSpawnEntityData
-{
-    public EntityDataHeader Header;
-    public int ParentId;
-    public ItemType ItemType;
-    public byte Enabled;
-    public byte HasBase;
-    public byte AlwaysActive;
-    public byte Padding;
-    public ushort MaxSpawnCount;
-    public ushort SpawnInterval;
-    public ushort SpawnDelay;
-    public short NotifyEntityId;
-    public uint CollectedMessage;
-    public int CollectedParam1;
-    public int CollectedParam2;
-}
-
 /// <summary>A door, and whether it starts locked.</summary>
 [StructLayout(LayoutKind.Sequential)]
 public struct DoorEntityData
@@ -114,20 +75,4 @@ public struct DoorEntityData
     public EntityDataHeader Header;
     public uint PaletteId;
     public int Locked;
-}
-
-/// <summary>An entity as read from an entity file, and its record.</summary>
-public class Entity
-{
-    public Entity(EntityType type, short id) => (Type, EntityId) = (type, id);
-
-    public EntityType Type { get; }
-    public short EntityId { get; }
-}
-
-public class Entity<T> : Entity where T : struct
-{
-    public Entity(EntityType type, short id, T data) : base(type, id) => Data = data;
-
-    public T Data { get; }
 }

@@ -29,10 +29,7 @@ public partial class RoomMetadata
     public string? Archive { get; }
     public string? ModelPath { get; }
     public string? AnimationPath { get; }
-    public string? CollisionPath { get; }
     public string? TexturePath { get; }
-    public string? EntityPath { get; }
-    public string? NodePath { get; }
     public string? RoomNodeName { get; }
     public int TimeLimit { get; }
     public short PointLimit { get; }
@@ -53,7 +50,6 @@ public partial class RoomMetadata
     public Vector3 CameraMax { get; }
     public Vector3 PlayerMin { get; }
     public Vector3 PlayerMax { get; }
-    public bool FirstHunt { get; }
     public bool Hybrid { get; }
     /// <summary>The folder a room the program adds keeps its files in.</summary>
     public string? HostFolder { get; }

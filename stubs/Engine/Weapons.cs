@@ -1,5 +1,5 @@
 // Plain stand-in for the game engine this program runs on (not here, not rebuilt): only the members this program
-// calls. A weapon's values, and the equipment a shooter fires it with.
+// calls. A weapon's values, and the equipment a shooter fires it with (a player's, zoomed or not).
 using MphRead.Entities;
 
 namespace MphRead;
@@ -17,9 +17,14 @@ public class WeaponInfo
 
 public class EquipInfo
 {
+    public EquipInfo()
+    {
+    }
+
     public EquipInfo(WeaponInfo weapon, IReadOnlyList<BeamProjectileEntity?> beams) => (Weapon, Beams) = (weapon, beams);
 
     public WeaponInfo? Weapon { get; set; }
+    public bool Zoomed { get; set; }
     public IReadOnlyList<BeamProjectileEntity?>? Beams { get; set; }
     public Func<int> GetAmmo { get; set; } = () => 0;
     public Action<int> SetAmmo { get; set; } = _ => { };

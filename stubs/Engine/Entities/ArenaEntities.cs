@@ -6,7 +6,7 @@ using OpenTK.Mathematics;
 
 namespace MphRead.Entities;
 
-public class ItemSpawnEntity : EntityBase
+public partial class ItemSpawnEntity : EntityBase
 {
     public ItemSpawnEntity(ItemSpawnEntityData data, string? nodeName, Scene scene) : base(EntityType.ItemSpawn, scene)
     {
@@ -67,7 +67,7 @@ public class JumpPadEntity : EntityBase
     public bool HostHeavyCarry { get; set; }
 }
 
-public class OctolithFlagEntity : EntityBase
+public partial class OctolithFlagEntity : EntityBase
 {
     public OctolithFlagEntity(OctolithFlagEntityData data, Scene scene) : base(EntityType.OctolithFlag, scene)
     {
@@ -85,7 +85,7 @@ public class FlagBaseEntity : EntityBase
     }
 }
 
-public class NodeDefenseEntity : EntityBase
+public partial class NodeDefenseEntity : EntityBase
 {
     public NodeDefenseEntity(NodeDefenseEntityData data, Scene scene) : base(EntityType.NodeDefense, scene)
     {
@@ -115,15 +115,9 @@ public class BombEntity : EntityBase
 
 /// <summary>A beam shot: what fired it, with what, how hard and which way. The stand-in's shots fly nowhere and hit
 /// nothing, so a shot leaves the scene on its first frame.</summary>
-public class BeamProjectileEntity : EntityBase
+public partial class BeamProjectileEntity
 {
-    public BeamProjectileEntity(Scene scene) : base(EntityType.BeamProjectile, scene)
-    {
-    }
-
-    public EntityBase? Owner { get; set; }
     public EquipInfo? Equip { get; private set; }
-    public BeamType Beam { get; set; }
     public float Damage { get; private set; }
     public BeamFlags Flags { get; private set; }
     public Vector3 Direction { get; private set; }

@@ -1,6 +1,5 @@
 // Plain stand-in for the game engine this program runs on (not here, not rebuilt): only the members this program
-// calls. The doors the campaign's gates lock, the shots and bombs its enemies tell apart, and the parts of Gorea's
-// fight.
+// calls. The doors the campaign's gates lock, the shots its enemies tell apart, and the parts of Gorea's fight.
 using MphRead.Entities.Enemies;
 
 namespace MphRead.Entities;
@@ -38,14 +37,6 @@ public partial class BeamProjectileEntity : EntityBase
     public void SpawnDamageEffect(Effectiveness effectiveness)
     {
     }
-}
-
-/// <summary>A morph ball bomb.</summary>
-public class BombEntity : EntityBase
-{
-    public BombEntity(PlayerEntity owner, Scene scene) : base(EntityType.Bomb, scene) => Owner = owner;
-
-    public PlayerEntity Owner { get; }
 }
 
 // Gorea's fight: the body (24, 31), its arms (26), Gorea itself (28) and the two seal spheres (29, 32); each counts the

@@ -1,8 +1,9 @@
 // Plain stand-in for the game engine this program runs on (not here, not rebuilt): only the members this program
-// calls. What the campaign's enemies build on: set-up and frame hooks, flags, health and the damage the engine deals
-// them, their movement for the frame and the damage they deal by touch. Each frame an enemy runs its own step, then
-// moves by its speed; one whose health has reached zero leaves the scene. Nothing collides or is drawn: no wall
-// blocks it and no player touches it.
+// calls. What the campaign's enemies (and the arena's own enemy instances) build on: set-up and frame hooks, flags,
+// hurt volume, health and the damage the engine deals them, their movement for the frame and the damage they deal by
+// touch. Each frame an enemy runs its own step, then moves by its speed; one that was given health and has lost it all
+// leaves the scene (one given none, as the arena's widgets, stays). Nothing collides or is drawn: no wall blocks it
+// and no player touches it.
 using MphRead.Formats.Culling;
 using OpenTK.Mathematics;
 
@@ -40,14 +41,15 @@ public partial class EnemyInstanceEntity
     {
     }
 
-    /// <summary>One frame: the enemy's own step, then its move; false once its health is gone.</summary>
+    /// <summary>One frame: the time since the last hit counts up to 510, the enemy's own step, then its move; false
+    /// once the health it was given is gone.</summary>
     public override bool Process()
     {
         if (_timeSinceDamage < 510)
             _timeSinceDamage++;
         EnemyProcess();
         Position += _speed;
-        return _health > 0;
+        return _health > 0 || _healthMax == 0;
     }
 
     public void SetHealth(ushort health) => _health = health;

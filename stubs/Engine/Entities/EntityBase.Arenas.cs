@@ -1,5 +1,6 @@
 // Plain stand-in for the game engine this program runs on (not here, not rebuilt): only the members this program
-// calls. An entity's node, models and their placement, and the frame a facing and up vector make.
+// calls. An entity's models, their placement and colour, whether it is hidden, and the frame a facing and up vector
+// make.
 using OpenTK.Mathematics;
 
 namespace MphRead.Entities;
@@ -8,10 +9,6 @@ public abstract partial class EntityBase
 {
     private readonly List<ModelInstance> _models = new();
 
-    protected EntityBase(EntityType type, Scene scene) : this(type) => _scene = scene;
-
-    public NodeRef NodeRef { get; set; } = NodeRef.None;
-    public int Recolor { get; set; }
     /// <summary>A hidden entity is not drawn.</summary>
     public bool Hidden { get; set; }
 
@@ -19,10 +16,6 @@ public abstract partial class EntityBase
 
     /// <summary>Adds the named model to the entity's models.</summary>
     public void SetUpModel(string name) => _models.Add(Read.GetModelInstance(name));
-
-    public virtual bool GetTargetable() => false;
-
-    public virtual void GetPosition(out Vector3 position) => position = Position;
 
     protected virtual Matrix4 GetModelTransform(ModelInstance inst, int index) => Matrix4.CreateTranslation(Position);
 

@@ -1,23 +1,17 @@
 // Plain stand-in for the game engine this program runs on (not here, not rebuilt): only the members this program
-// calls. The entities a network match shares state of: items and their spawners, octolith flags, defense nodes,
-// and the beam that judges a claimed head shot.
+// calls. The entities a network match shares state of: item spawners, octolith flags, defense nodes, and the beam
+// that judges a claimed head shot.
 using OpenTK.Mathematics;
 
 namespace MphRead.Entities;
 
-public partial class ItemInstanceEntity
-{
-    /// <summary>Frames until the item goes; 0 while it stays.</summary>
-    public int DespawnTimer { get; set; }
-}
-
-public partial class ItemSpawnEntity() : EntityBase(EntityType.ItemSpawn)
+public partial class ItemSpawnEntity
 {
     public bool Active { get; set; } = true;
     public (ushort Cooldown, ushort Count) HostSpawnState { get; set; }
 }
 
-public partial class OctolithFlagEntity() : EntityBase(EntityType.OctolithFlag)
+public partial class OctolithFlagEntity
 {
     private NetState _net;
 
@@ -45,7 +39,7 @@ public partial class OctolithFlagEntity() : EntityBase(EntityType.OctolithFlag)
     }
 }
 
-public partial class NodeDefenseEntity() : EntityBase(EntityType.NodeDefense)
+public partial class NodeDefenseEntity
 {
     private NetState _net;
 

@@ -43,15 +43,19 @@ public partial class PlayerEntity
         public Fixed NormalFov { get; init; } = new(Fixed.One * 39);
         public int WalkSpeedCap { get; init; } = Fixed.One / 2;
         public Fixed MaxPickupHeight { get; init; } = new(Fixed.One);
+        public Fixed AimYOffset { get; } = new(Fixed.One / 2);
+        public int AltFormStrafe { get; } = Fixed.One / 4;
+        public int MpAmmoCap { get; } = 100;
     }
 
     /// <summary>The body's sphere.</summary>
     public readonly record struct BodyVolume(Vector3 SpherePosition, float SphereRadius);
 
-    /// <summary>A bot's brain.</summary>
+    /// <summary>A bot's brain, and the node it heads for.</summary>
     public sealed class BotAi
     {
         public bool Loaded { get; private set; }
+        public Vector3? HostNodePos { get; set; }
 
         public void InitializeAtLoad() => Loaded = true;
     }
@@ -105,7 +109,7 @@ public partial class PlayerEntity
 
     /// <summary>The hunter spawner whose bot this player is.</summary>
     public EnemySpawnEntity? EnemySpawner { get; set; }
-    public byte BotLevel { get; set; }
+    public int BotLevel { get; set; }
     public BotAi AiData { get; } = new();
     public HalfturretInfo? Halfturret { get; set; }
 

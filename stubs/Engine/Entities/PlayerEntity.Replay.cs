@@ -1,6 +1,6 @@
 // Plain stand-in for the game engine this program runs on (not here, not rebuilt): only the members this program
-// calls. What a replay reads of a player (its snapshot, flags and camera), and the events from a network match's
-// other seats it hands on. The stand-in fires no shots and deals no damage, so hits and shot events change nothing.
+// calls. What a replay reads of a player (its snapshot and camera), and the events from a network match's other seats
+// it hands on. The stand-in fires no shots and deals no damage, so hits and shot events change nothing.
 using OpenTK.Mathematics;
 
 namespace MphRead.Entities;
@@ -10,7 +10,6 @@ public partial class PlayerEntity
     /// <summary>The 3-D map of the room the player is in; the stand-in draws no map.</summary>
     private object? _mapRoom3D;
 
-    public PlayerFlags1 Flags1 { get; set; }
     public CameraInfo CameraInfo { get; } = new();
     /// <summary>A remote seat's compass aim direction, 0 for none.</summary>
     public ushort HostTrueAim { get; set; }
@@ -39,4 +38,7 @@ public sealed class CameraInfo
     public Vector3 Facing { get; set; }
     /// <summary>Degrees.</summary>
     public float Fov { get; set; } = 78;
+    public float Shake { get; private set; }
+
+    public void SetShake(float amount) => Shake = MathF.Max(Shake, amount);
 }
