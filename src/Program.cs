@@ -1,8 +1,11 @@
 using MphRecomp.Campaign;
+using MphRecomp.Arenas;
 using MphRecomp.Config;
+using MphRecomp.Holiday;
 using MphRecomp.Frontend;
 using MphRecomp.Input;
 using MphRecomp.Multiplayer;
+using MphRecomp.PrimeMusic;
 using Stubs;
 
 namespace MphRecomp;
@@ -14,6 +17,8 @@ namespace MphRecomp;
 internal static class Program
 {
     public const string SettingsFile = "recomp_settings.json";
+    /// <summary>What the audio stand-in played during the last match.</summary>
+    public const string MusicFile = "match_music.wav";
 
     /// <summary>The view a match is set up for: the DS's two screens.</summary>
     private const int ViewWidth = 256, ViewHeight = 384;
@@ -27,6 +32,9 @@ internal static class Program
         MphRead.Paths.FileSystem = dataDir;
         HudMiniMap.Install(dataDir);
         CharacterPictures.HostRenders = true;
+        EchoesArena.ImportRoot = dataDir;
+        EchoesArena.EnsureRegistered();
+        FirstHuntArena.EnsureRegistered();
         var window = new HeadlessWindow(Console.In, Console.Out);
         if (launch.TryGetValue(MatchSetupText.ArgName, out string? setup))
             return RunMatch(setup, dataDir, window, Console.Out);
@@ -88,6 +96,10 @@ internal static class Program
         StickShape.Load(settings);
         ZoomAim.Load(settings);
         StreamerPrivacy.Apply(settings);
+        HolidaySnow.Apply(settings.HolidayMode ?? "auto");
+        HolidayBells.Apply();
+        MatchMusic.Hidden = settings.HiddenSongs;
+        MatchMusic.Choice = settings.MusicPicker ? settings.MatchMusic : "";
     }
 
     /// <summary>
@@ -99,6 +111,9 @@ internal static class Program
     {
         MatchSettings settings;
         CampaignHost host;
+        using var music = new WavMusicOutput(Path.Combine(dataDir, MusicFile));
+        MatchMusic.ImportRoot = dataDir;
+        MatchMusic.Attach(music, Console.Error.WriteLine);
         try
         {
             settings = MatchSetupText.Read(setup);

@@ -1,5 +1,6 @@
 using MphRead;
 using MphRead.Entities;
+using MphRecomp.Arenas;
 using MphRecomp.Input;
 using MphRecomp.Multiplayer;
 
@@ -30,6 +31,12 @@ public sealed partial class CampaignHost : IDisposable
     public static CampaignHost StartMatch(MatchSettings settings, bool collectDrawItems, int viewWidth, int viewHeight)
     {
         settings.Validate();
+        EchoesMovement.Enabled = EchoesMovement.For(settings);
+        EchoesAmmo.Enabled = EchoesAmmo.For(settings);
+        EchoesBreakables.Enabled = EchoesBreakables.For(settings);
+        EchoesCrates.Enabled = EchoesCrates.For(settings);
+        EchoesTurret.Enabled = EchoesTurret.For(settings);
+        EchoesTurret.LeaverFootprint = settings.TurretLeaverFootprint ?? true;
         RoomMetadata room = MatchArenas.Find(settings.Arena)
             ?? throw new InvalidOperationException($"no arena named {settings.Arena}");
         IReadOnlyList<PlayerEntity> players = PlayerEntity.Create(
