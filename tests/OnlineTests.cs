@@ -1,5 +1,6 @@
 using System.Net;
 using System.Security.Cryptography;
+using MphRecomp.Multiplayer.Net;
 using MphRecomp.Online;
 using MphRecomp.Online.Voice;
 using Stubs;
@@ -480,4 +481,144 @@ public class OnlineTests
         e = await Assert.ThrowsAsync<OnlineException>(() => ReplayMail.DownloadAsync(b, hub.Uri, sent.ReplayId));
         Assert.Equal("download_failed", e.Code);
     }
+#if NET_MATCH
+    // --- voice chat between two machines (VoiceChat waits for OnlineMatch, in Multiplayer/Net) ---
+
+    private sealed class Room(IDatagramTransport transport, string code, params PlayerCard[] members) : IVoiceRoom
+    {
+        public IDatagramTransport Transport => transport;
+        public string MyCode => code;
+        public bool Closed { get; set; }
+        public IReadOnlyList<PlayerCard> Members() => members;
+    }
+
+    /// <summary>Two machines of one game on the relay stand-in, friends: "A" (Alice) on slot 0 with the given
+    /// microphone, "B" on slot 1 with its speakers writing to <c>Played</c>; settings at their defaults (push to talk).</summary>
+    private sealed class Voices : IDisposable
+    {
+        public readonly RelayStandin Relay = RelayStandin.Start();
+        public readonly HybridTransport LinkA, LinkB;
+        public readonly Room RoomA;
+        public readonly VoiceChat A, B;
+        public readonly string Played = Path.Combine(Directory.CreateTempSubdirectory().FullName, "voice_out.wav");
+
+        public Voices(Func<IVoiceCapture?> mic)
+        {
+            VoiceSettings.Use(Directory.CreateTempSubdirectory().FullName);
+            PlayerMutes.Use(null);
+            Relay.Admit(31, "voice", 0);
+            Relay.Admit(32, "voice", 1);
+            var (a, b) = (new RelayTransport(Relay.EndPoint, 31, 0), new RelayTransport(Relay.EndPoint, 32, 1));
+            (LinkA, LinkB) = (new HybridTransport(a), new HybridTransport(b));
+            for (int i = 0; i < 100 && (a.PingMs < 0 || b.PingMs < 0); i++) Thread.Sleep(20);
+            A = new VoiceChat(RoomA = new Room(LinkA, "A", new PlayerCard { Code = "B", Name = "Bob", Friend = true }), mic, null);
+            B = new VoiceChat(new Room(LinkB, "B", new PlayerCard { Code = "A", Name = "Alice", Friend = true }), null,
+                () => new WavVoicePlayback(Played));
+        }
+
+        /// <summary>Both have had the other's hello.</summary>
+        public bool Met => A.Summary().Contains("slot 1 ") && B.Summary().Contains("slot 0 ");
+
+        public void Dispose()
+        {
+            A.Dispose();
+            B.Dispose();
+            LinkA.Dispose();
+            LinkB.Dispose();
+            Relay.Dispose();
+        }
+    }
+
+    private static short[] Tone(int ms) => Enumerable.Range(0, ms * 16).Select(i => (short)(Math.Sin(i * 0.2) * 8000)).ToArray();
+
+    /// <summary>The loudest sample the speakers have played so far.</summary>
+    private static int Peak(string wav)
+    {
+        using var f = new FileStream(wav, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        byte[] b = new byte[f.Length];
+        f.ReadExactly(b);
+        int peak = 0;
+        for (int i = 44; i + 1 < b.Length; i += 2)
+            peak = Math.Max(peak, Math.Abs((int)BitConverter.ToInt16(b, i)));
+        return peak;
+    }
+
+    [Fact]
+    public async Task SpeechIsHeardOnTheOtherMachineWhileTheTalkKeyIsHeld()
+    {
+        using var v = new Voices(() => new WavVoiceCapture(Tone(5000)));
+        await Until(() => v.Met);
+        await Task.Delay(300);
+        Assert.False(v.A.MicOpen);                          // nobody holds the key: the mic stays shut
+        Assert.Equal(0, v.B.PacketsReceived);
+        v.A.PushToTalk(true);
+        await Until(() => v.B.Speaking("A"));
+        var heard = new List<(string, string, bool)>();
+        v.B.Heard(heard);
+        Assert.Equal([("A", "Alice", false)], heard);
+        await Until(() => Peak(v.Played) > 2000);           // mixed into B's speakers
+        v.A.PushToTalk(false);
+        await Until(() => !v.B.Speaking("A"));
+        v.RoomA.Closed = true;
+        await Until(() => !v.A.MicOpen);                    // a closed room lets the mic go
+    }
+
+    [Fact]
+    public async Task APlayerTurnedOffIsNotHeardAndBrokenAudioIsCounted()
+    {
+        using var v = new Voices(() => new WavVoiceCapture(Tone(5000)));
+        VoiceSettings.Current.SetStrangers(false);
+        v.B.SetAllowed("A", false);
+        await Until(() => v.Met);
+        v.A.PushToTalk(true);
+        await Until(() => v.B.NotAllowed >= 5);
+        Assert.False(v.B.Speaking("A"));
+        Assert.Equal(0, Peak(v.Played));
+        v.B.SetAllowed("A", null);                          // back to the friends' default
+        await Until(() => v.B.Speaking("A"));
+        byte[] bad = new byte[5];
+        VoiceWire.WriteAudioHeader(bad, 0, 9, false);       // more frames than a packet carries
+        v.LinkA.Send(1, bad);
+        await Until(() => v.B.BadPackets == 1);
+    }
+
+    [Fact]
+    public void VoiceRuleLetsThePlayersOwnSwitchOverrideTheDefaultAndAMuteWin()
+    {
+        VoiceSettings s = VoiceSettings.Use(Directory.CreateTempSubdirectory().FullName);
+        PlayerMutes.Use(null);
+        s.SetStrangers(false);
+        Assert.False(VoiceChat.AllowedFor("S", friend: false));
+        Assert.True(VoiceChat.AllowedFor("F", friend: true));
+        s.SetPlayer("S", true);
+        Assert.True(VoiceChat.AllowedFor("S", friend: false));
+        PlayerMutes.Current.SetVoice("S", true);
+        Assert.False(VoiceChat.AllowedFor("S", friend: false));
+        Assert.False(VoiceChat.AllowedFor("", friend: true));
+        s.SetMode(VoiceMode.Off);
+        Assert.False(VoiceChat.AllowedFor("F", friend: true));
+    }
+
+    [Fact]
+    public async Task AMissingOrBrokenMicrophoneIsReported()
+    {
+        using (var v = new Voices(() => null))
+        {
+            await Until(() => v.Met);
+            v.A.PushToTalk(true);
+            await Until(() => v.A.CaptureError == "no microphone on this platform");
+        }
+        string notWav = Path.Combine(Directory.CreateTempSubdirectory().FullName, "mic.wav");
+        File.WriteAllText(notWav, "not a wav");
+        var mic = new WavVoiceCapture(notWav);
+        using (var v = new Voices(() => mic))
+        {
+            await Until(() => v.Met);
+            v.A.PushToTalk(true);
+            await Until(() => v.A.CaptureError != null);
+            Assert.Equal(mic.Error, v.A.CaptureError);
+            Assert.False(v.A.MicOpen);
+        }
+    }
+#endif
 }

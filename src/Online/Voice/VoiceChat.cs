@@ -698,7 +698,7 @@ public sealed partial class VoiceChat : IDisposable
             // back up.
             var kind = s.Jitter.Take(out byte[] data);
             bool heard = false;
-            if (kind != VoiceJitter.Kind.None && s.Allowed)
+            if (kind != VoiceJitter.Kind.Silent && s.Allowed)
             {
                 int made = kind switch
                 {
