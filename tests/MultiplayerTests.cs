@@ -363,4 +363,36 @@ public class MultiplayerTests
         Assert.True(s.Players[1].Remote);   // the host's copy is left as it was
     }
 
+    // --- match arenas ---
+
+    [Fact]
+    public void ArenaOffersTheModesWhosePiecesItsEntityFileHolds()
+    {
+        string root = Directory.CreateTempSubdirectory().FullName;
+        Directory.CreateDirectory(Path.Combine(root, "entities"));
+        var file = new MemoryStream();
+        var w = new BinaryWriter(file);
+        EntityType[] census = [.. Enumerable.Repeat(EntityType.PlayerSpawn, 4), EntityType.OctolithFlag, EntityType.OctolithFlag, EntityType.FlagBase, EntityType.FlagBase];
+        foreach (EntityType type in census)
+        {
+            w.Write((ushort)40);   // a record: its header (type, id, place, up and facing)
+            w.Write((ushort)type);
+            w.Write((short)0);
+            w.Write(new byte[36]);
+        }
+        File.WriteAllBytes(Path.Combine(root, "entities", "a.bin"), file.ToArray());
+        Paths.FileSystem = root;
+        try
+        {
+            var room = new RoomMetadata(200, "A", "A", true) { EntityPath = "entities/a.bin" };
+
+            Assert.Equal([true, true, true, false, false],
+                new[] { GameMode.Battle, GameMode.Capture, GameMode.BountyTeams, GameMode.Nodes }.Select(m => MatchArenas.Supports(room, m, 4))
+                    .Append(MatchArenas.Supports(room, GameMode.Battle, 5)));
+        }
+        finally
+        {
+            Paths.FileSystem = "";
+        }
+    }
 }
