@@ -363,4 +363,145 @@ public class MultiplayerTests
         Assert.True(s.Players[1].Remote);   // the host's copy is left as it was
     }
 
+    // --- the match protocol, the LAN lobby and the match loop ---
+
+    private static MatchSettings Template()
+    {
+        MatchSettings template = MatchSettings.Quick(GameMode.Battle, "ARENA95", Hunter.Samus);
+        template.Players[0].Nickname = "host";
+        return template;
+    }
+
+    [Fact]
+    public void LanHostAndGuestShareALobbyAndStartTheMatch()
+    {
+        using LanSession host = LanSession.Host(Template(), "ROM1", "host", 4, port: 0);
+        using LanSession stranger = LanSession.Browse("ROM2");
+        using LanSession guest = LanSession.Browse("ROM1");
+        var at = new IPEndPoint(IPAddress.Loopback, host.LocalPort);
+        Assert.False(stranger.Join(at, Hunter.Kanden, "other", 3000, -1, null, null, -1));
+        Assert.StartsWith("refused: ROM revision differs", stranger.Status);
+        Assert.True(guest.Join(at, Hunter.Kanden, "guest", 3000, 2, null, null, 4));
+        LanJoinerInfo joiner = Assert.Single(host.Joiners);
+        Assert.Equal(("guest", 1), (joiner.Player.Nickname, guest.Settings!.LocalSeat));
+        MatchSettings match = Template();
+        match.Players.Add(joiner.Player);
+        var seats = new Dictionary<int, int> { [joiner.Id] = 1 };
+        host.SendLobby(match, seats);
+        Until(() => guest.LobbyVersion == 1);
+        Assert.Equal((Hunter.Kanden, 4), (guest.LobbySettings!.Players[1].Hunter, guest.LobbySettings.Players[1].ColourPick));
+        host.SendStart(match, seats);
+        Until(() => guest.Started);
+        Assert.Throws<InvalidOperationException>(() => NetMatchLoop.Lan("client", host));
+        Task<NetMatchLoop> hosting = Task.Run(() => NetMatchLoop.Lan("host", host));
+        using NetMatchLoop joined = NetMatchLoop.Lan("client", guest);
+        using NetMatchLoop hosted = hosting.Result;
+        Assert.Equal([1], hosted.Net.RemoteSeats);
+        Assert.Equal(("guest", 1), (joined.Net.Settings.Players[1].Nickname, joined.Net.Settings.LocalSeat));
+    }
+
+    [Fact]
+    public void TheMatchHostRefusesAnotherRomAndDropsWhatItCantRead()
+    {
+        (RelayStandin relay, RelayTransport a, RelayTransport b) = Relayed();
+        using var _ = relay;
+        using var __ = a;
+        using var ___ = b;
+        using NetMatchSession host = NetMatchSession.Host(a, Template(), "ROM1");
+        using NetMatchSession guest = NetMatchSession.Client(b, "ROM2", 0);
+        b.Send(0, "\u0002MPHO\u0015"u8);   // a join cut short
+        Assert.False(guest.Join(Hunter.Kanden, "guest", timeoutMs: 3000));
+        Assert.StartsWith("refused: ROM revision differs", guest.Status);
+        Assert.Equal(0, host.Joined);
+    }
+
+    // a host and a guest of one started match over the relay
+    private static (RelayStandin, HybridTransport, HybridTransport, NetMatchSession, NetMatchSession) Started()
+    {
+        (RelayStandin relay, RelayTransport a, RelayTransport b) = Relayed();
+        var hostLink = new HybridTransport(a);
+        var guestLink = new HybridTransport(b);
+        NetMatchSession host = NetMatchSession.Host(hostLink, Template(), "ROM1");
+        NetMatchSession guest = NetMatchSession.Client(guestLink, "ROM1", 0);
+        Assert.True(guest.Join(Hunter.Kanden, "guest", timeoutMs: 5000));
+        host.SendStart();
+        Assert.True(guest.WaitForStart(5000));
+        return (relay, hostLink, guestLink, host, guest);
+    }
+
+    [Fact]
+    public void AGuestsInputReachesTheHostsMatchAndItsSnapshotComesBack()
+    {
+        (RelayStandin relay, HybridTransport hostLink, HybridTransport guestLink, NetMatchSession host, NetMatchSession guest) = Started();
+        using var _ = relay;
+        using var __ = hostLink;
+        using var ___ = guestLink;
+        using var ____ = host;
+        using var _____ = guest;
+        using var match = new NetMatchLoop(host);
+        PlayerEntity.Players[0].Position = new Vector3(1, 2, 3);
+        guest.SendInput(new NetInput { Seq = 1, MovePush = 8, MoveDir = 31 });
+        Until(() =>
+        {
+            match.Step(default);
+            return match.Game.RemoteSeq[1] == 1;
+        });
+        Assert.True(PlayerEntity.Players[1].HostRemote && PlayerEntity.Players[1].HostMoveAnalog);
+        Assert.Equal(0.5f, PlayerEntity.Players[1].HostMovePush);
+        Snapshot snap = null!;
+        Until(() => guest.TryTakeSnapshot(out snap) && snap.InputAck == 1);
+        Assert.Equal((2, new Vector3(1, 2, 3)), (snap.Seats.Length, snap.Seats[0].Position));
+    }
+
+    [Fact]
+    public void AGuestDrawsTheHostsSeatsFromItsSnapshots()
+    {
+        (RelayStandin relay, HybridTransport hostLink, HybridTransport guestLink, NetMatchSession host, NetMatchSession guest) = Started();
+        using var _ = relay;
+        using var __ = hostLink;
+        using var ___ = guestLink;
+        using var ____ = host;
+        using var _____ = guest;
+        using var match = new NetMatchLoop(guest);
+        var snap = new Snapshot
+        {
+            Tick = 10, MatchTime = 50, MatchState = (byte)MatchState.InProgress,
+            Seats = [new PlayerNetState { Position = new Vector3(4, 5, 6), Health = 80, Flags = 2 }, new PlayerNetState { Health = 90, Flags = 2 }],
+            Points = [3, 0], Kills = [3, 0], Deaths = [0, 3],
+        };
+        Until(() =>
+        {
+            snap.Tick++;
+            host.SendSnapshot(snap);
+            match.Step(default);
+            return PlayerEntity.Players[0].Position == new Vector3(4, 5, 6);
+        });
+        Assert.Equal((3, 80), (GameState.Points[0], PlayerEntity.Players[0].Health));
+        Until(() => host.TryTakeInput(1, out NetInput _));
+    }
+
+    [Fact]
+    public void SnapshotDeltasRebuildTheTickOverItsBaseAndWaitForAMissingOne()
+    {
+        static Snapshot At(uint tick, float x) => new()
+        {
+            Tick = tick, MatchTime = 60 - tick,
+            Seats = [new PlayerNetState { Position = new Vector3(x, 0, 5), Health = 100, Flags = 2 }, new PlayerNetState { Health = 50 }],
+            Points = [1, 2], Kills = [3, 4], Deaths = [0, 1],
+        };
+        SnapshotDelta.Encoded first = SnapshotDelta.Encode(At(1, 0)), second = SnapshotDelta.Encode(At(2, 0.5f));
+        byte[] whole = new byte[SnapshotDelta.MaxSize(first)], delta = new byte[SnapshotDelta.MaxSize(second)];
+        int wholeLength = SnapshotDelta.Write(whole, first, null, 7, 1);
+        int deltaLength = SnapshotDelta.Write(delta, second, first, 8, 0, pace: 0x21);
+        Assert.True(deltaLength < wholeLength);
+        var receiver = new SnapshotDelta.Receiver();
+        Assert.Null(receiver.Read(delta.AsSpan(0, deltaLength)));   // its base never came
+        Assert.Equal(1, receiver.MissingBase);
+        Snapshot a = receiver.Read(whole.AsSpan(0, wholeLength))!;
+        Snapshot b = receiver.Read(delta.AsSpan(0, deltaLength))!;
+        Assert.Equal((1u, 7, 1, -1), (a.Tick, a.InputAck, a.InputHeld, a.InputPace));
+        Assert.Equal((2u, 58f, 8, 0x21), (b.Tick, b.MatchTime, b.InputAck, b.InputPace));
+        Assert.Equal((new Vector3(0.5f, 0, 5), (ushort)50, (short)4), (b.Seats[0].Position, b.Seats[1].Health, b.Kills[1]));
+        Assert.Equal(second.Bytes, SnapshotDelta.Encode(b).Bytes);
+    }
 }

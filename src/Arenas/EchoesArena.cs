@@ -109,6 +109,7 @@ public static partial class EchoesArena
             list = EchoesCrates.Extra(scene, room, list);
             list = EchoesGrapple.Extra(scene, room, list);
             list = EchoesTurret.Extra(scene, room, list);
+            list = PlacedPickups.Extra(scene, room, list);
             list = MiningPlazaCrates.Extra(scene, room, list);
             list = MiningPlazaPillars.Extra(scene, room, list);
             // The gate's index follows the pillars', so it comes after them.

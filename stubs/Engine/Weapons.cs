@@ -29,3 +29,31 @@ public class EquipInfo
     public Func<int> GetAmmo { get; set; } = () => 0;
     public Action<int> SetAmmo { get; set; } = _ => { };
 }
+
+/// <summary>The game's weapon tables; the stand-in has none of their values.</summary>
+public static class Weapons
+{
+    public static readonly IReadOnlyList<WeaponInfo> Weapons1P = [];
+    public static readonly IReadOnlyList<WeaponInfo> WeaponsMP = [];
+    public static readonly IReadOnlyList<WeaponInfo> EnemyWeapons = [];
+    public static readonly IReadOnlyList<WeaponInfo> BossWeapons = [];
+    public static readonly IReadOnlyList<WeaponInfo> GoreaWeapons = [];
+    public static readonly IReadOnlyList<WeaponInfo> PlatformWeapons = [];
+    public static readonly IReadOnlyList<WeaponInfo> Ricochets = [];
+}
+
+/// <summary>The weapons of enemies that fire their own shots.</summary>
+public static class PirateBlaster
+{
+    public static readonly IReadOnlyList<WeaponInfo> All = [];
+}
+
+public static class Paralyzer
+{
+    public static readonly IReadOnlyList<WeaponInfo> All = [];
+}
+
+public static class HyperBeam
+{
+    public static readonly IReadOnlyList<WeaponInfo> All = [];
+}

@@ -41,6 +41,8 @@ public partial class PlayerEntity
         NetHitLog.Clear();
     }
 
+    public static void ResetNetShotEvents() => NetShotEventsNew.Clear();
+
     public Vector3 Facing { get; set; } = Vector3.UnitZ;
     public Vector3 Up { get; set; } = Vector3.UnitY;
     public float Yaw { get; set; }
