@@ -53,8 +53,8 @@ namespace MphRecomp.Tests
         private static ReplayFile Record(Action<int, CampaignHost>? net = null)
         {
             MatchSettings settings = MatchSetupText.Read(Duel);
-            using CampaignHost host = CampaignHost.StartMatch(settings, collectDrawItems: false, 256, 384);
             var recorder = new ReplayRecorder(settings, "test");
+            using CampaignHost host = CampaignHost.StartMatch(settings, collectDrawItems: false, 256, 384);
             if (net == null)
                 recorder.Started(host.Scene);
             else
