@@ -115,6 +115,31 @@ namespace MphRecomp.Tests
         }
 
         [Fact]
+        public void SeekRestoresTheCheckpointBeforeAndPlaysOnExact()
+        {
+            var player = new ReplayPlayer(RoundTrip(Record()));
+            using CampaignHost host = player.Start();
+            var checkpoints = new ReplayCheckpoints(every: 30);
+            checkpoints.AfterStep(0, host);
+            void PlayOn()
+            {
+                while (player.TryNext(out CampaignInput input))
+                {
+                    host.Step(in input);
+                    Assert.True(player.Check(host.Scene), player.Failure);
+                    checkpoints.AfterStep(player.Position, host);
+                }
+            }
+            PlayOn();
+            SimSnapshot snap = checkpoints.Before(70)!;
+            Assert.Equal(60, snap.Step);
+            snap.Restore();
+            player.Rewind(snap.Step);
+            PlayOn();
+            Assert.True(player.Finished);
+        }
+
+        [Fact]
         public void ReplayWhoseBytesWereAlteredIsRefused()
         {
             string dir = Directory.CreateTempSubdirectory().FullName;
