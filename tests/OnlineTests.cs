@@ -481,7 +481,6 @@ public class OnlineTests
         e = await Assert.ThrowsAsync<OnlineException>(() => ReplayMail.DownloadAsync(b, hub.Uri, sent.ReplayId));
         Assert.Equal("download_failed", e.Code);
     }
-#if NET_MATCH
     // --- voice chat between two machines (VoiceChat waits for OnlineMatch, in Multiplayer/Net) ---
 
     private sealed class Room(IDatagramTransport transport, string code, params PlayerCard[] members) : IVoiceRoom
@@ -620,5 +619,4 @@ public class OnlineTests
             Assert.False(v.A.MicOpen);
         }
     }
-#endif
 }
