@@ -2293,6 +2293,35 @@ public class RetroKindImportTests
     }
 
     [Fact]
+    public void HdKindWritesTheTrophyAndRigsItOnTheHuntersSkeletonReadFromItsDae()
+    {
+        byte[] pak = Pak(Character(false));
+        string root = Directory.CreateTempSubdirectory().FullName;
+        // Guardian's DS skeleton: a root and a pelvis one up
+        var nodes = new[] { ("Skeleton_Root", 0), ("Pelvis", 4096) }.Select((n, i) => new MphRead.RawNode { Name = n.Item1, ParentIndex = (short)(i - 1),
+            ChildIndex = (short)(1 - i), NextIndex = -1, Enabled = 1, Scale = new(4096, 4096, 4096), Position = new(0, n.Item2, 0) }).ToList();
+        var skeleton = new MphRead.Model("Guardian_lod0", false, new MphRead.Header { Scale = 4096 }, nodes, [], [], [], [], new MphRead.AnimationResults(), [], [], [], [], [], [], []);
+        Func<string, MphRead.Model?>? previous = MphRead.Read.HostBuildModel;
+        MphRead.Read.HostBuildModel = name => name == "Guardian_lod0" ? skeleton : previous?.Invoke(name);
+        try
+        {
+            var report = Import(root, "mp1", new HdImportKind(), [("Guardian.pak", pak)],
+                $$"""{"kind": "hd", "name": "GuardianHd", "game": "mp1", "ancs": "b0", "char": "Pirate", "paks": [{"name": "Guardian.pak", "sha1": "{{Sha1(pak)}}"}]}""");
+            Assert.Equal(ItemImportStatus.Complete, Assert.Single(report.Items).Status);
+            string dae = Path.Combine(root, "hd", "GuardianHd", "DolGuardianHd.dae");
+            DaeMesh mesh = Assert.Single(DaeModel.Load(dae).Meshes);
+            Assert.Equal((3, "000000e1.png"), (mesh.Positions.Count, mesh.TextureFile));
+            var rig = MphRecomp.Anim.TrophyRigIO.Load(MphRecomp.Anim.TrophyRigIO.PathFor(dae, MphRecomp.Anim.TrophyRigIO.Variants[0]));
+            Assert.Equal(mesh.Positions, rig.Vertices.Select(v => new Vector3(v.X, v.Y, v.Z)));   // the rig is fitted on the dae's own corners
+            Assert.True(File.Exists(MphRecomp.Anim.TrophyRigIO.LayoutPathFor(dae, MphRecomp.Anim.TrophyRigIO.Variants[1])));
+        }
+        finally
+        {
+            MphRead.Read.HostBuildModel = previous;
+        }
+    }
+
+    [Fact]
     public void EnemyKindWritesItsNumbersStateMachineAndBody()
     {
         var fsm = new Bin().Tag("FSM2").U32(1).U32(2).U32(1).U32(0);

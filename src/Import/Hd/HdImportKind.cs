@@ -89,7 +89,7 @@ public sealed class HdImportKind : IImportKind
         // The array is filled once so each id lookup reuses these paks instead of calling ctx.Pak
         // again.
         Pak[] paks = [.. h.Paks.Select(p => ctx.Pak(p.Name))];
-        RetroTrophy.Result conv = RetroTrophy.Convert(delegate(uint id)
+        RetroTrophy.Result conv12 = RetroTrophy.Convert(delegate(uint id)
         {
             // Pak order matters: the first pak in the recipe's order that holds the id supplies
             // it, so a duplicate id in a later pak is never read.
@@ -105,7 +105,7 @@ public sealed class HdImportKind : IImportKind
         }, h, outDir, progress, ct);
         if (!h.Static)
         {
-            HdRigBuild.Run(Path.Combine(outDir, h.Stem + ".dae"), conv, h, progress, ct);
+            HdRigBuild.Run(Path.Combine(outDir, h.Stem + ".dae"), conv12, h, progress, ct);
         }
     }
 }
