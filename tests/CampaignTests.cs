@@ -731,6 +731,56 @@ public class CampaignTests
     }
 
     [Fact]
+    public void PlacedEnemyIsSavedWithItsRoomAndSpawnsThereWhenThePlayerComesNear()
+    {
+        // ROOM28's entity file: one War Wasp spawner, as a length-prefixed record
+        string game = Directory.CreateTempSubdirectory().FullName, dir = Directory.CreateTempSubdirectory().FullName;
+        var wasp = new MphRead.EnemySpawnEntityData { Header = new MphRead.EntityDataHeader((ushort)MphRead.EntityType.EnemySpawn, 7, Vector3.Zero, Vector3.UnitY, Vector3.UnitZ),
+            EnemyType = MphRead.EnemyType.WarWasp, SpawnTotal = 1, SpawnLimit = 1, SpawnCount = 1 };
+        byte[] record = System.Runtime.InteropServices.MemoryMarshal.AsBytes(new[] { wasp }.AsSpan()).ToArray();
+        Directory.CreateDirectory(Path.Combine(game, "entities"));
+        File.WriteAllBytes(Path.Combine(game, "entities", "ROOM28.bin"), [.. BitConverter.GetBytes((ushort)record.Length), .. record]);
+        MphRead.Paths.FileSystem = game;
+        EnemyCatalogue.Reset();
+        var save = new CampaignSaveFile { Story = new MphRead.StorySave { CheckpointRoomId = 30 } };
+        try
+        {
+            EnemyCatalogue.Entry entry = EnemyCatalogue.Find("mph:WarWasp")!;
+            Assert.Equal(("War Wasp", "ROOM28"), (entry.Label, entry.SourceRoom));
+            EnemyPlacement.Install(dir);
+            var far = new Vector3(0, 0, 20);
+            using (CampaignHost host = CampaignHost.StartScene(save, false, 256, 384))
+            {
+                PlayerEntity.Main!.Position = far;
+                EntityBase spawner = EnemyPlacement.Place(entry, far, 90)!;
+                Assert.Contains("mph:WarWasp", File.ReadAllText(Path.Combine(dir, "ROOM30.json")));
+                host.Step(new CampaignInput());
+                EnemyPlacement.Tick(host.Scene);
+                Assert.NotNull(EnemyPlacement.LiveEnemyOf(spawner));
+            }
+            using (CampaignHost host = CampaignHost.StartScene(save, false, 256, 384))
+            {
+                Assert.True(host.Scene.TryGetEntity(20000, out EntityBase? rebuilt));
+                host.Step(new CampaignInput());
+                Assert.Null(EnemyPlacement.LiveEnemyOf(rebuilt!));   // the player is still at the room's start
+                PlayerEntity.Main!.Position = far;
+                host.Step(new CampaignInput());
+                Assert.NotNull(EnemyPlacement.LiveEnemyOf(rebuilt!));
+            }
+            File.WriteAllText(Path.Combine(dir, "ROOM30.json"), File.ReadAllText(Path.Combine(dir, "ROOM30.json")).Replace("mph:WarWasp", "mph:Nothing"));
+            using (CampaignHost host = CampaignHost.StartScene(save, false, 256, 384))
+                Assert.False(host.Scene.TryGetEntity(20000, out _));
+            Assert.Equal("unknown enemy mph:Nothing", EnemyPlacement.LastError);
+        }
+        finally
+        {
+            EnemyPlacement.Install(null);
+            EnemyCatalogue.Reset();
+            MphRead.Paths.FileSystem = "";
+        }
+    }
+
+    [Fact]
     public void WeaponRingPicksOwnedWeaponsByTheStickAndTheOmegaCannonAtItsCentre()
     {
         var player = PlayerEntity.Create([(MphRead.Hunter.Samus, 0, false)], 0)[0];
