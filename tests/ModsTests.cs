@@ -10,7 +10,7 @@ using Xunit;
 
 namespace MphRecomp.Tests;
 
-public class ModsTests
+public partial class ModsTests
 {
     [Fact]
     public void VersionsCompareByTheirThreeNumbers()

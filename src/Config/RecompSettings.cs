@@ -12,6 +12,9 @@ public sealed class RecompSettings
     /// <summary>The public build flavour: gameplay mods are off outside replays.</summary>
     public static readonly bool PublicBuild;
 
+    /// <summary>Whether the game runs as the desktop app (Windows, macOS, Linux), which watches the mods folder.</summary>
+    public static readonly bool DesktopHost = OperatingSystem.IsWindows() || OperatingSystem.IsMacOS() || OperatingSystem.IsLinux();
+
     // Display
     public int RenderScale { get; set; } = 100;
     public string? FrameRate { get; set; }

@@ -19,12 +19,17 @@ public partial class ItemSpawnEntity : EntityBase
     /// <summary>The pickup the spawner has out, if any.</summary>
     public ItemInstanceEntity? Item { get; set; }
 
-    /// <summary>An enabled spawner puts its pickup out as it is set up.</summary>
+    /// <summary>An enabled spawner puts its pickup out as it is set up, after its own set-up (its node).</summary>
     public override void Initialize(Scene scene)
     {
         base.Initialize(scene);
+        Initialize();
         if (Data.Enabled != 0)
             Item = SpawnItem(Data.ItemType, Position, NodeRef, 0, scene);
+    }
+
+    public virtual void Initialize()
+    {
     }
 
     /// <summary>Puts a pickup in the room; a despawn time above zero takes it away after that many frames.</summary>
