@@ -1274,6 +1274,35 @@ public class ImportServiceTests
     }
 
     [Fact]
+    public void ImportScreenListsTheGamesAndImportsAnItemFromTheDiscThePlayerPicks()
+    {
+        string root = Directory.CreateTempSubdirectory().FullName, disc = Path.Combine(root, "Game.iso");
+        using (Stream s = Disc(), f = File.Create(disc)) s.CopyTo(f);
+        var screen = new MphRecomp.Frontend.ImportGames(root) { Popup = new MphRecomp.Frontend.MenuPopup() };
+        // the program carries no recipes: the screen's service is given the test's
+        typeof(MphRecomp.Frontend.ImportGames).GetField("_service", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .SetValue(screen, Service(root, Recipe("Song", Sha1(Song))));
+        Assert.Equal(["mp1", "mp2", "mp3", "mp4"], screen.Service.Games.Select(g => g.Id));
+        var pick = MphRecomp.Frontend.ImportHost.Pick;
+        MphRecomp.Frontend.ImportHost.Pick = (request, picked) => picked(new MphRecomp.Frontend.ImportPicked(disc, "Game.iso"));
+        try
+        {
+            screen.ImportOne("mp1", screen.Game("mp1").Items.Single());
+            screen.Tick();   // the picked disc, then the question
+            Assert.Equal("import song from game.iso?", screen.Popup.Text);
+            screen.Popup.Press(MphRecomp.Frontend.MenuKeys.A);
+            screen.Popup.Press(MphRecomp.Frontend.MenuKeys.B);   // no copies of the disc's files
+            while (screen.Busy) { Thread.Sleep(1); screen.Tick(); }
+            Assert.Equal("song imported.", screen.Popup.Text);
+            Assert.Equal(Song, File.ReadAllBytes(Path.Combine(root, "copy", "Song", "song.dsp")));
+        }
+        finally
+        {
+            MphRecomp.Frontend.ImportHost.Pick = pick;
+        }
+    }
+
+    [Fact]
     public void PyJsonWritesAsPythonsJsonDumps()
     {
         var o = new PyJson.Obj { { "a", 1 }, { "b", new List<object> { 1.0, 0.1f, 1e-05, 1e16, 12345.678, "\u00e9\n" } }, { "c", new PyJson.Obj() }, { "d", true }, { "e", null } };
