@@ -1274,6 +1274,35 @@ public class ImportServiceTests
     }
 
     [Fact]
+    public void ImportScreenListsTheGamesAndImportsAnItemFromTheDiscThePlayerPicks()
+    {
+        string root = Directory.CreateTempSubdirectory().FullName, disc = Path.Combine(root, "Game.iso");
+        using (Stream s = Disc(), f = File.Create(disc)) s.CopyTo(f);
+        var screen = new MphRecomp.Frontend.ImportGames(root) { Popup = new MphRecomp.Frontend.MenuPopup() };
+        // the program carries no recipes: the screen's service is given the test's
+        typeof(MphRecomp.Frontend.ImportGames).GetField("_service", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .SetValue(screen, Service(root, Recipe("Song", Sha1(Song))));
+        Assert.Equal(["mp1", "mp2", "mp3", "mp4"], screen.Service.Games.Select(g => g.Id));
+        var pick = MphRecomp.Frontend.ImportHost.Pick;
+        MphRecomp.Frontend.ImportHost.Pick = (request, picked) => picked(new MphRecomp.Frontend.ImportPicked(disc, "Game.iso"));
+        try
+        {
+            screen.ImportOne("mp1", screen.Game("mp1").Items.Single());
+            screen.Tick();   // the picked disc, then the question
+            Assert.Equal("import song from game.iso?", screen.Popup.Text);
+            screen.Popup.Press(MphRecomp.Frontend.MenuKeys.A);
+            screen.Popup.Press(MphRecomp.Frontend.MenuKeys.B);   // no copies of the disc's files
+            while (screen.Busy) { Thread.Sleep(1); screen.Tick(); }
+            Assert.Equal("song imported.", screen.Popup.Text);
+            Assert.Equal(Song, File.ReadAllBytes(Path.Combine(root, "copy", "Song", "song.dsp")));
+        }
+        finally
+        {
+            MphRecomp.Frontend.ImportHost.Pick = pick;
+        }
+    }
+
+    [Fact]
     public void PyJsonWritesAsPythonsJsonDumps()
     {
         var o = new PyJson.Obj { { "a", 1 }, { "b", new List<object> { 1.0, 0.1f, 1e-05, 1e16, 12345.678, "\u00e9\n" } }, { "c", new PyJson.Obj() }, { "d", true }, { "e", null } };
@@ -2290,6 +2319,35 @@ public class RetroKindImportTests
         Assert.StartsWith("height 2.0000\nfeet 0.0000\n", File.ReadAllText(Path.Combine(dir, "body.cfg")));
         Assert.Equal(ItemImportStatus.Failed, report.Items[1].Status);
         Assert.Contains("no height", report.Items[1].Message);
+    }
+
+    [Fact]
+    public void HdKindWritesTheTrophyAndRigsItOnTheHuntersSkeletonReadFromItsDae()
+    {
+        byte[] pak = Pak(Character(false));
+        string root = Directory.CreateTempSubdirectory().FullName;
+        // Guardian's DS skeleton: a root and a pelvis one up
+        var nodes = new[] { ("Skeleton_Root", 0), ("Pelvis", 4096) }.Select((n, i) => new MphRead.RawNode { Name = n.Item1, ParentIndex = (short)(i - 1),
+            ChildIndex = (short)(1 - i), NextIndex = -1, Enabled = 1, Scale = new(4096, 4096, 4096), Position = new(0, n.Item2, 0) }).ToList();
+        var skeleton = new MphRead.Model("Guardian_lod0", false, new MphRead.Header { Scale = 4096 }, nodes, [], [], [], [], new MphRead.AnimationResults(), [], [], [], [], [], [], []);
+        Func<string, MphRead.Model?>? previous = MphRead.Read.HostBuildModel;
+        MphRead.Read.HostBuildModel = name => name == "Guardian_lod0" ? skeleton : previous?.Invoke(name);
+        try
+        {
+            var report = Import(root, "mp1", new HdImportKind(), [("Guardian.pak", pak)],
+                $$"""{"kind": "hd", "name": "GuardianHd", "game": "mp1", "ancs": "b0", "char": "Pirate", "paks": [{"name": "Guardian.pak", "sha1": "{{Sha1(pak)}}"}]}""");
+            Assert.Equal(ItemImportStatus.Complete, Assert.Single(report.Items).Status);
+            string dae = Path.Combine(root, "hd", "GuardianHd", "DolGuardianHd.dae");
+            DaeMesh mesh = Assert.Single(DaeModel.Load(dae).Meshes);
+            Assert.Equal((3, "000000e1.png"), (mesh.Positions.Count, mesh.TextureFile));
+            var rig = MphRecomp.Anim.TrophyRigIO.Load(MphRecomp.Anim.TrophyRigIO.PathFor(dae, MphRecomp.Anim.TrophyRigIO.Variants[0]));
+            Assert.Equal(mesh.Positions, rig.Vertices.Select(v => new Vector3(v.X, v.Y, v.Z)));   // the rig is fitted on the dae's own corners
+            Assert.True(File.Exists(MphRecomp.Anim.TrophyRigIO.LayoutPathFor(dae, MphRecomp.Anim.TrophyRigIO.Variants[1])));
+        }
+        finally
+        {
+            MphRead.Read.HostBuildModel = previous;
+        }
     }
 
     [Fact]
