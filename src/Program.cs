@@ -70,6 +70,7 @@ internal static class Program
             {
                 asked = null;
                 RunMatch(line, dataDir, window, output);
+                menus.MatchOver();
             }
             window.Show(menus.Screen);
         }

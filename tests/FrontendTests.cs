@@ -626,4 +626,66 @@ public class FrontendTests
         Assert.Equal([1, 1, 8, 1, 8, 4], shape.Pts);
         Assert.Equal((1, 1, 2), (shape.Colour, drawing.ColourIndex(0xE66308), drawing.ColourIndex(0)));
     }
+
+    // --- multiplayer menu ---
+
+    /// <summary>
+    /// The game's multiplayer pages as MultiplayerMenu finds them, cut down to what a local match goes through: the
+    /// door (25), create (26), the mode page (27), the seven modes' rule pages (28-34, their value rows at x 222.4),
+    /// SELECT HUNTER (35) and the lobby (38, pressed by touch), each with the calls Bind looks for.
+    /// </summary>
+    private static MenuFile LocalPlayMenu()
+    {
+        var strings = new List<string>();
+        MenuItemState Text(string text)
+        {
+            strings.Add(text);
+            return TextLook(strings.Count - 1);
+        }
+        MenuSpec At(float x, float y, string text = "") => new(x, y, MenuState.Idle, [Text(text)]);
+        MenuSpec Press(string text, int page, params int[] calls) => new(40, 250, MenuState.Focused, [Text(text)], null,
+            [new MenuAction { Kind = MenuAction.KeyKind, Field4 = (ushort)MenuKeys.A, Calls = calls.Select(c => (0, c)).ToList(), TargetPage = (byte)page }]);
+        MenuSpec Holds(params int[] calls) => new(0, 0, MenuState.Hidden, [], null, [new MenuAction { Calls = calls.Select(c => (0, c)).ToList() }]);
+        MenuSpec Tap(float x, string text, int call) => new(x, 300, MenuState.Idle, [Text(text)], null,
+            [new MenuAction { Kind = MenuAction.TouchKind, RectW = 40, RectH = 12, Calls = [(0, call)] }]);
+        var none = new[] { new MenuSpec(0, 0, MenuState.Hidden, []) };
+        var door = new[] { Press("LOCAL PLAY", MenuAction.NoPage, 91), Holds(90, 92) };
+        var create = new List<MenuSpec>
+        {
+            new(40, 100, MenuState.Idle, [Text("") with { WidgetIndex = 0 }]),
+            Press("CREATE", 27), Holds(94), At(194, 357), At(194, 333), At(194, 325),
+        };
+        foreach (float y in new[] { 359f, 331f, 303f, 275f })
+            create.AddRange([At(57, y), At(57, y - 10)]);
+        create.AddRange(new[] { 233f, 221f, 210f, 199f }.Select(y => At(57, y)));   // the ADVANCED lines
+        create.AddRange(new[] { 226f, 216f, 206f, 196f }.Select(y => At(194, y)));   // the players
+        var modes = new[] { Press("BATTLE", 28, 103), Holds(99, 104, 102, 106, 105, 101) };
+        MenuSpec[] Rules(int rows) => [Press("GO", 35), Holds(109, 110, 113, 114), .. Enumerable.Range(0, rows).Select(i => At(222.4f, 150 - 20 * i))];
+        MenuSpec[] battle = [.. Rules(3), At(84, 131), At(100, 60, "rad"), At(100, 50, "dam"), At(100, 40, "gun"), At(100, 30, "ff")];
+        var hunter = new[] { Press("SAMUS", MenuAction.NoPage, 132), Holds(133, 134, 135, 136, 137, 138) };
+        var lobby = new[] { Tap(10, "ADD BOT", 173), Tap(60, "READY", 182), Tap(110, "START", 146), Holds(176, 179) };
+        MenuSpec[][] pages = [.. Enumerable.Repeat(none, 25), door, [.. create], modes, battle, Rules(2), Rules(3), Rules(3), Rules(4),
+            Rules(3), Rules(3), hunter, none, none, lobby];
+        return MenuFile.Read(MenuData([.. strings], [new MenuWidget(@"menus\share_wait_text_s.bin", null, 1, 0, 0, 0, 0)], pages));
+    }
+
+    [Fact]
+    public void LocalPlayFromTheDoorRequestsTheMatchSetUpInTheLobby()
+    {
+        var menus = new RecompMenus(LocalPlayMenu(), Directory.CreateTempSubdirectory().FullName, new RecompSettings());
+        FrontendRequest? request = null;
+        menus.Request = r => request = r;
+
+        foreach (string key in new[] { "A", "A", "A", "A", "A" })   // local play, create, battle, its rules, samus
+            menus.Input(key);
+        Assert.StartsWith("page 38", menus.Screen);
+        foreach (int x in new[] { 15, 65, 115 })   // add a bot, ready it, start
+            menus.Input("touch", x, 305);
+        menus.Input("B");   // the lead-in plays on
+
+        Assert.Equal(FrontendRequestKind.StartMatch, request?.Kind);
+        MatchSettings match = MatchSetupText.Read(request!.Value.Arg!);
+        Assert.Equal((GameMode.Battle, "ARENA95", 2), (match.Mode, match.Arena, match.Players.Count));
+        Assert.Equal((Hunter.Samus, false, true), (match.Players[0].Hunter, match.Players[0].Bot, match.Players[1].Bot));
+    }
 }

@@ -1,0 +1,65 @@
+namespace MphRecomp.Frontend;
+
+/// <summary>
+/// The multiplayer screens on the frontend: <see cref="MultiplayerMenu"/> bound onto the menu data, told of pages
+/// and calls, stepped and drawn over every frame, and offered keys and touches first.
+/// </summary>
+public sealed partial class RecompMenus
+{
+    public MultiplayerMenu Multiplayer { get; private set; }
+
+    /// <summary>After a match: back to the page the match was started for (the results, or the lobby).</summary>
+    public void MatchOver() => Menu.Enter(MultiplayerMenu.PendingReturn >= 0 ? MultiplayerMenu.PendingReturn : StartPage);
+
+    partial void Bind(MenuFile file, string dataDir)
+    {
+        Multiplayer = new MultiplayerMenu
+        {
+            ProfileDir = dataDir,
+            SavesDir = Path.Combine(dataDir, "saves"),
+            ModsDir = Path.Combine(dataDir, "mods"),
+            Popup = Popup,
+            Log = text => Log?.Invoke(text),
+            Request = request => Request?.Invoke(request),
+            WorkInProgress = what => Popup.Inform($"{what} isn't in this version."),
+            MusicSettings = () => Settings,
+            UnlockEverything = () => Settings.UnlockEverything,
+            OverGame = () => false,
+        };
+        if (!Multiplayer.Bind(file, Strings))
+            Log?.Invoke("menus: the multiplayer pages aren't laid out as expected; they run as the game has them");
+    }
+
+    partial void Entered(int page) => Multiplayer.OnPageEntered(Menu, page);
+
+    partial void Called(MenuAction action, int call, int item, ref bool taken) => taken = Multiplayer.OnCall(Menu, action, call, item);
+
+    partial void Pressed(MenuKeys keys, ref bool taken)
+    {
+        (int dx, int dy) = keys switch
+        {
+            MenuKeys.Left => (-1, 0),
+            MenuKeys.Right => (1, 0),
+            MenuKeys.Up => (0, 1),
+            MenuKeys.Down => (0, -1),
+            _ => (0, 0),
+        };
+        taken = dx != 0 || dy != 0 ? Multiplayer.CaptureNavigate(Menu, dx, dy) : Multiplayer.CapturePress(Menu, keys);
+    }
+
+    partial void Touched(float x, float y, ref bool taken) => taken = Multiplayer.CaptureTouch(Menu, x, y);
+
+    partial void Ticked()
+    {
+        Multiplayer.Tick(Menu);
+        Multiplayer.RuleStepped = Multiplayer.RuleMoved = false;
+    }
+
+    partial void Drawn(List<WidgetTri> tris)
+    {
+        Multiplayer.ReplacePreview(Menu, tris, 0);
+        Multiplayer.FitAdvancedBox(Menu, tris);
+        Multiplayer.DrawValueEdit(Menu, tris);
+        Multiplayer.DrawTryPicker(Menu, tris);
+    }
+}
