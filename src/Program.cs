@@ -1,11 +1,15 @@
 using MphRecomp.Campaign;
+using MphRecomp.Campaign.Retro;
 using MphRecomp.Arenas;
 using MphRecomp.Config;
 using MphRecomp.Holiday;
 using MphRecomp.Frontend;
 using MphRecomp.Input;
+using MphRecomp.Mods;
 using MphRecomp.Multiplayer;
+using MphRecomp.Multiplayer.Net;
 using MphRecomp.PrimeMusic;
+using MphRecomp.Replay;
 using Stubs;
 
 namespace MphRecomp;
@@ -35,6 +39,8 @@ internal static class Program
         EchoesArena.ImportRoot = dataDir;
         EchoesArena.EnsureRegistered();
         FirstHuntArena.EnsureRegistered();
+        RetroEnemies.Root = Path.Combine(dataDir, "enemies");
+        EnemyPlacement.Install(Path.Combine(dataDir, "enemy_placements"));
         var window = new HeadlessWindow(Console.In, Console.Out);
         if (launch.TryGetValue(MatchSetupText.ArgName, out string? setup))
             return RunMatch(setup, dataDir, window, Console.Out);
@@ -104,13 +110,17 @@ internal static class Program
     }
 
     /// <summary>
-    /// Plays the match a setup line describes, a frame at a time with the window's keys, to its end; then takes
-    /// its results, counts them into the profile's hunter licence and prints them. A line that can't be played
-    /// is refused.
+    /// Plays the match a setup line describes, a frame at a time with the window's keys, to its end, with the data
+    /// folder's mods joined and the match recorded; then saves the replay, takes the results, counts them into the
+    /// profile's hunter licence and prints them. A lobby's line (a net role) plays the lobby's match instead. A line
+    /// that can't be played is refused.
     /// </summary>
     internal static int RunMatch(string setup, string dataDir, HeadlessWindow window, TextWriter output)
     {
+        if (MatchSetupText.NetRole(setup) is { } role)
+            return RunNetMatch(role, dataDir, window, output);
         MatchSettings settings;
+        ReplayRecorder recorder;
         CampaignHost host;
         using var music = new WavMusicOutput(Path.Combine(dataDir, MusicFile));
         MatchMusic.ImportRoot = dataDir;
@@ -118,22 +128,36 @@ internal static class Program
         try
         {
             settings = MatchSetupText.Read(setup);
+            LiveMods.Attach(dataDir, null, Console.Error.WriteLine, match: true);
+            recorder = new ReplayRecorder(settings, ReplayPrep.BuildId);
+            recorder.File.Mods.AddRange(LiveMods.StartMatch(null, out ulong modSeed, settings));
+            recorder.File.ModSeed = modSeed;
             host = CampaignHost.StartMatch(settings, collectDrawItems: false, ViewWidth, ViewHeight);
         }
         catch (Exception e) when (e is FormatException or ArgumentException or InvalidOperationException)
         {
+            LiveMods.Detach();
             output.WriteLine(e.Message);
             return 1;
         }
         using (host)
         {
+            LiveMods.MatchSetup();
+            recorder.Started(host.Scene);
             while (!host.Ended)
             {
                 CampaignInput input = window.Poll(out WindowInput key) ? InputOf(key) : default;
                 host.Step(in input);
+                recorder.Step(in input, host.Scene);
+                LiveMods.Poll();
+                foreach (string toast in LiveMods.TakeToasts())
+                    output.WriteLine(toast);
             }
+            recorder.End(host.Ended);
             MatchResults.Last = MatchResults.Capture(settings.LocalSeat, settings.Arena, settings);
         }
+        LiveMods.Detach();
+        ReplayLibrary.Save(dataDir, recorder.File, DateTime.Now);
         if (File.Exists(Path.Combine(dataDir, HunterLicense.FileName)) && MatchResults.Last.Local is { } me)
         {
             MatchResults r = MatchResults.Last;
@@ -144,6 +168,51 @@ internal static class Program
                 me.Character, settings.Players[settings.LocalSeat].Skin), null);
             license.Save(dataDir);
         }
+        output.WriteLine(Describe(MatchResults.Last));
+        return 0;
+    }
+
+    /// <summary>
+    /// A lobby's match, this device in the role its setup line names: the online match the menus are in, else their
+    /// LAN lobby's, played a frame at a time with the window's keys to its end. The host, which steps the match for
+    /// everyone, records it with its guests' inputs and events; then the results are printed.
+    /// </summary>
+    internal static int RunNetMatch(string role, string dataDir, HeadlessWindow window, TextWriter output)
+    {
+        (uint Rng1, uint Rng2) seed = ReplayRecorder.RngAtStart();
+        NetMatchLoop match;
+        try
+        {
+            match = OnlineMatch.Current is { } online
+                ? new NetMatchLoop(online.Net)
+                : NetMatchLoop.Lan(role, LanSession.Current ?? throw new InvalidOperationException("no LAN lobby to play the match of"));
+        }
+        catch (InvalidOperationException e)
+        {
+            output.WriteLine(e.Message);
+            return 1;
+        }
+        MatchSettings settings = match.Net.Settings;
+        ReplayRecorder? recorder = null;
+        using (match)
+        {
+            if (match.Net.IsHost)
+            {
+                recorder = new ReplayRecorder(settings, ReplayPrep.BuildId);
+                (recorder.File.Rng1, recorder.File.Rng2) = seed;
+                recorder.Started(match.Game, OnlineMatch.Current != null ? "online" : "lan");
+            }
+            while (!match.Ended)
+            {
+                CampaignInput input = window.Poll(out WindowInput key) ? InputOf(key) : default;
+                match.Step(in input);
+                recorder?.Step(in input, match.Game.Scene);
+            }
+            recorder?.End(match.Game.Ended);
+            MatchResults.Last = MatchResults.Capture(settings.LocalSeat, settings.Arena, settings);
+        }
+        if (recorder != null)
+            ReplayLibrary.Save(dataDir, recorder.File, DateTime.Now);
         output.WriteLine(Describe(MatchResults.Last));
         return 0;
     }

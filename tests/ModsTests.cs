@@ -3,6 +3,7 @@ using System.Text.Json;
 using MphRead;
 using MphRecomp.Campaign;
 using MphRecomp.Config;
+using MphRecomp.Frontend;
 using MphRecomp.Mods;
 using MphRecomp.Multiplayer;
 using MphRecomp.Replay;
@@ -220,25 +221,16 @@ public class ModsTests
     }
 
     [Fact]
-    public void ModHookChangesTheScoreInAMatch()
+    public void ModHookChangesTheScoreInAMatchTheStartPlays()
     {
-        var host = new ModHost { Game = LiveGame.Instance };
-        host.LoadFromSource(new ModManifest { Id = "tally", Kind = "gameplay" },
+        string data = Directory.CreateTempSubdirectory().FullName;
+        WriteMod(Path.Combine(data, "mods"), "tally", """{ "Id": "tally", "Kind": "gameplay" }""",
             "mode.setup(function() match.set_point_goal(30) end) mode.tick(function() score.add(1, 2) mode.vanilla() end)");
-        GameState.HostModeTick = scene => LiveGame.ModeTick(scene, host);
-        try
-        {
-            MatchSettings settings = MatchSettings.Quick(GameMode.Battle, "ARENA93", Hunter.Samus);
-            settings.Players.Add(new MatchPlayer { Hunter = Hunter.Noxus, Bot = true });
-            using CampaignHost match = CampaignHost.StartMatch(settings, false, 256, 192);
-            host.Fire(ModHost.ModeSetupEvent);
-            while (!match.Ended) match.Step(new CampaignInput());
-            Assert.Equal((15, 0, 30), (match.Frame, GameState.Points[0], GameState.Points[1]));
-        }
-        finally
-        {
-            GameState.HostModeTick = null;
-        }
+        var printed = new StringWriter();
+        Assert.Equal(0, Program.RunMatch("mode=Battle;arena=ARENA93;local=0;p=Samus,0,0,0,0,0,;p=Noxus,0,0,1,0,0,", data,
+            new Stubs.HeadlessWindow(new StringReader(""), printed), printed));
+        MatchResults r = MatchResults.Last!;
+        Assert.Equal((0, 30, 0), (r.Rows.Single(p => p.Seat == 0).Points, r.Rows.Single(p => p.Seat == 1).Points, r.Seconds));
     }
 
     [Fact]

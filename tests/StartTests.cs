@@ -1,5 +1,6 @@
 using MphRecomp.Config;
 using MphRecomp.Frontend;
+using MphRecomp.Replay;
 using MphRecomp.Input;
 using Xunit;
 
@@ -92,5 +93,15 @@ public class StartTests
         int code = Program.RunFrontend(Directory.CreateTempSubdirectory().FullName, new RecompSettings(), new Stubs.HeadlessWindow(new StringReader(""), printed), printed);
         Assert.Equal(1, code);
         Assert.StartsWith("no menus:", printed.ToString());
+    }
+
+    [Fact]
+    public void EveryMatchTheStartPlaysIsSavedAsAReplayThatPlaysBackExact()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        Assert.Equal(0, Run("mode=Battle;arena=ARENA95;local=0;tl=1;p=Samus,0,0,0,0,0,;p=Kanden,0,0,1,0,3,", dir).Code);
+        string saved = Assert.Single(Directory.GetFiles(Path.Combine(dir, "replays"), "*.mphreplay"));
+        ReplayVerify.Result verdict = ReplayVerify.Run(ReplayFile.Load(saved));
+        Assert.True(verdict.Exact, verdict.Verdict);
     }
 }
