@@ -18,7 +18,7 @@ namespace MphRecomp;
 /// The start: reads the launch arguments, takes the data folder from the working directory, loads and applies the
 /// settings, and runs the window: a match when the arguments carry one, else until the window's input ends.
 /// </summary>
-internal static class Program
+internal static partial class Program
 {
     public const string SettingsFile = "recomp_settings.json";
     /// <summary>What the audio stand-in played during the last match.</summary>
