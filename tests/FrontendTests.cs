@@ -4,6 +4,7 @@ using MphRecomp.Config;
 using MphRecomp.Frontend;
 using MphRecomp.Frontend.Redraw;
 using MphRecomp.Multiplayer;
+using MphRecomp.Replay;
 using OpenTK.Mathematics;
 using Xunit;
 
@@ -631,8 +632,8 @@ public class FrontendTests
 
     /// <summary>
     /// The game's multiplayer pages as MultiplayerMenu finds them, cut down to what a local match goes through: the
-    /// door (25), create (26), the mode page (27), the seven modes' rule pages (28-34, their value rows at x 222.4),
-    /// SELECT HUNTER (35) and the lobby (38, pressed by touch), each with the calls Bind looks for.
+    /// door (25, its REPLAYS pressed by touch), create (26), the mode page (27), the seven modes' rule pages (28-34, their
+    /// value rows at x 222.4), SELECT HUNTER (35) and the lobby (38, pressed by touch), each with the calls Bind looks for.
     /// </summary>
     private static MenuFile LocalPlayMenu()
     {
@@ -649,7 +650,7 @@ public class FrontendTests
         MenuSpec Tap(float x, string text, int call) => new(x, 300, MenuState.Idle, [Text(text)], null,
             [new MenuAction { Kind = MenuAction.TouchKind, RectW = 40, RectH = 12, Calls = [(0, call)] }]);
         var none = new[] { new MenuSpec(0, 0, MenuState.Hidden, []) };
-        var door = new[] { Press("LOCAL PLAY", MenuAction.NoPage, 91), Holds(90, 92) };
+        var door = new[] { Press("LOCAL PLAY", MenuAction.NoPage, 91), Holds(90, 92), Tap(160, "REPLAYS", 93) };
         var create = new List<MenuSpec>
         {
             new(40, 100, MenuState.Idle, [Text("") with { WidgetIndex = 0 }]),
@@ -687,5 +688,59 @@ public class FrontendTests
         MatchSettings match = MatchSetupText.Read(request!.Value.Arg!);
         Assert.Equal((GameMode.Battle, "ARENA95", 2), (match.Mode, match.Arena, match.Players.Count));
         Assert.Equal((Hunter.Samus, false, true), (match.Players[0].Hunter, match.Players[0].Bot, match.Players[1].Bot));
+    }
+
+    // --- replays ---
+
+    /// <summary>The data folder with these recordings of one match saved in its replays, and the menus on its door.</summary>
+    private static (string Dir, string[] Saved, RecompMenus Menus) ReplaysSaved(params DateTime[] when)
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        ReplayFile file = ReplayTests.Record();
+        string[] saved = when.Select(w => ReplayLibrary.Save(dir, file, w)).ToArray();
+        return (dir, saved, new RecompMenus(LocalPlayMenu(), dir, new RecompSettings()));
+    }
+
+    [Fact]
+    public void ReplaysFromTheDoorStepThroughPlayBackExactAndDelete()
+    {
+        var (dir, saved, menus) = ReplaysSaved(new DateTime(2024, 5, 1, 12, 0, 0), new DateTime(2024, 5, 1, 12, 5, 0));
+
+        menus.Input("touch", 165, 305);   // REPLAYS
+        Assert.Contains("popup: replay 1 of 2: Battle Arena 95 Arena 95, ", menus.Screen);
+        Assert.Contains("2024-05-01 12:05 [YES NO]", menus.Screen);
+        menus.Input("Right");
+        Assert.Contains("replay 2 of 2: Battle Arena 95 Arena 95, ", menus.Screen);
+        Assert.Contains("2024-05-01 12:00 [YES NO]", menus.Screen);
+
+        menus.Input("A");
+        Assert.EndsWith("popup: Battle Arena 95: play it back? [YES NO]", menus.Screen);
+        menus.Input("A");
+        Assert.Matches(@"popup: exact, \d+ steps .* \[OK\]$", menus.Screen);
+
+        menus.Input("A");   // back to the list, on the same replay
+        menus.Input("A");
+        foreach (string key in new[] { "Left", "Left", "Left" })   // wrapping round to delete
+            menus.Input(key);
+        Assert.EndsWith("popup: Battle Arena 95: delete it? [YES NO]", menus.Screen);
+        menus.Input("A");
+
+        Assert.Contains("popup: replay 1 of 1: Battle Arena 95", menus.Screen);
+        Assert.Equal(saved[1], Assert.Single(ReplayLibrary.List(dir)).Path);
+    }
+
+    [Fact]
+    public void ReplayWhoseBytesWereAlteredShowsTheRefusalWhenPlayed()
+    {
+        var (_, saved, menus) = ReplaysSaved(new DateTime(2024, 5, 1, 12, 0, 0));
+        byte[] bytes = File.ReadAllBytes(saved[0]);
+        bytes[10] ^= 1;   // the body's checksum
+        File.WriteAllBytes(saved[0], bytes);
+
+        menus.Input("touch", 165, 305);
+        menus.Input("A");
+        menus.Input("A");
+
+        Assert.EndsWith("popup: REFUSED: damaged replay file (checksum) [OK]", menus.Screen);
     }
 }

@@ -50,7 +50,7 @@ namespace MphRecomp.Tests
 
         // a two-player match recorded the way the start records one, with inputs that vary from step to step;
         // network events, when given, come in at the steps named
-        private static ReplayFile Record(Action<int, CampaignHost>? net = null)
+        internal static ReplayFile Record(Action<int, CampaignHost>? net = null)
         {
             MatchSettings settings = MatchSetupText.Read(Duel);
             var recorder = new ReplayRecorder(settings, "test");

@@ -1,7 +1,7 @@
 namespace MphRecomp.Frontend;
 
-// What the platform picker is asked for: a game's disc or game file, a folder of its files, the user's keys, or a
-// DS save file.
+// What the platform picker is asked for: a game's disc or game file, a folder of its files, the user's keys, a
+// DS save file, or a replay.
 public enum ImportPickKind
 {
     Disc,
@@ -9,4 +9,5 @@ public enum ImportPickKind
     WiiKey,
     SwitchKeys,
     DsSave,
+    Replay,
 }

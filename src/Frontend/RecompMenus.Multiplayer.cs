@@ -25,6 +25,7 @@ public sealed partial class RecompMenus
             MusicSettings = () => Settings,
             UnlockEverything = () => Settings.UnlockEverything,
             OverGame = () => false,
+            OpenReplays = menu => new ReplayScreen(Popup, dataDir).Open(),
         };
         if (!Multiplayer.Bind(file, Strings))
             Log?.Invoke("menus: the multiplayer pages aren't laid out as expected; they run as the game has them");

@@ -1,0 +1,129 @@
+using MphRecomp.Replay;
+
+namespace MphRecomp.Frontend;
+
+/// <summary>
+/// The replay library in the menus' pop-up: one replay at a time, newest first (left and right step through them),
+/// YES takes it to what can be done with it (left and right step through those, YES does it, NO goes back), NO closes.
+/// </summary>
+public sealed class ReplayScreen(MenuPopup popup, string dataDir)
+{
+    private const int Play = 0, PinOrUnpin = 1, Rename = 2, Delete = 3, Share = 4, Import = 5, Choices = 6;
+
+    private IReadOnlyList<ReplayInfo> _list = [];
+    private int _at, _choice;
+
+    public void Open()
+    {
+        _list = ReplayLibrary.List(dataDir);
+        _at = Math.Min(_at, Math.Max(0, _list.Count - 1));
+        if (_list.Count == 0)
+            popup.Ask("no replays yet.\n\nimport one?", yes => { if (yes) Do(Import); });
+        else
+            popup.Ask(Entry(), new MenuPopup.Body { Step = d => { _at = (_at + d + _list.Count) % _list.Count; popup.SetText(Entry()); } },
+                yes => { if (yes) Choose(); });
+    }
+
+    private string Entry()
+    {
+        ReplayInfo r = _list[_at];
+        return $"replay {_at + 1} of {_list.Count}: {r.Title}\n{r.Arena}, {r.Seconds} s, {r.Recorded:yyyy-MM-dd HH:mm}" +
+            (r.Pinned ? ", pinned" : "") + (r.Refused != null ? $"\nrefused: {r.Refused}" : "");
+    }
+
+    private void Choose()
+    {
+        _choice = Play;
+        popup.Ask(Choice(), new MenuPopup.Body { Step = d => { _choice = (_choice + d + Choices) % Choices; popup.SetText(Choice()); } },
+            yes => { if (yes) Do(_choice); else Open(); });
+    }
+
+    private string Choice() => _list[_at].Title + ":\n" + _choice switch
+    {
+        Play => "play it back?",
+        PinOrUnpin => _list[_at].Pinned ? "unpin it?" : "pin it?",
+        Rename => $"rename it to \"{ReadableTitle(_list[_at])}\"?",
+        Delete => "delete it?",
+        Share => "share a copy?",
+        _ => "import a replay?",
+    };
+
+    /// <summary>The title the library gives a replay it saves: the mode and the arena's in-game name.</summary>
+    private static string ReadableTitle(ReplayInfo r) => $"{r.Mode} {r.Arena}";
+
+    private void Do(int choice) => Refusing(() =>
+    {
+        ReplayInfo? r = _list.Count > 0 ? _list[_at] : null;
+        switch (choice)
+        {
+            case Play:
+                popup.Inform(PlayBack(r!), Open);
+                return;
+            case PinOrUnpin:
+                if (r!.Pinned)
+                    ReplayLibrary.Unpin(dataDir, r.Path);
+                else
+                    ReplayLibrary.Pin(dataDir, r.Path);
+                break;
+            case Rename:
+                ReplayLibrary.RenameAndKeep(dataDir, r!.Path, ReadableTitle(r));
+                break;
+            case Delete:
+                ReplayLibrary.Delete(r!.Path);
+                break;
+            case Share:
+                popup.Inform($"a copy is in {ReplayShare.ShareCopy(r!.Path, Path.Combine(dataDir, "share"))}", Open);
+                return;
+            default:
+                PickImport();
+                return;
+        }
+        Open();
+    });
+
+    /// <summary>Does it; a file that can't be read, written or taken shows why, then the list again.</summary>
+    private void Refusing(Action act)
+    {
+        try
+        {
+            act();
+        }
+        catch (Exception e) when (e is IOException or InvalidDataException or UnauthorizedAccessException)
+        {
+            popup.Inform($"REFUSED: {e.Message}", Open);
+        }
+    }
+
+    /// <summary>
+    /// The replay played back through the game, and ReplayVerify's verdict; one the library already refuses is not
+    /// played, and one that drifts is remembered as refused.
+    /// </summary>
+    private static string PlayBack(ReplayInfo r)
+    {
+        if (r.Refused != null)
+            return $"REFUSED: {r.Refused}";
+        ReplayFile file = ReplayFile.Load(r.Path);
+        ReplayVerify.Result result = ReplayVerify.Run(file);
+        if (result.FailedAt >= 0)
+            ReplayVerdict.MarkFailed(r.Path, file, result.FailedAt);
+        return result.Verdict;
+    }
+
+    private void PickImport()
+    {
+        if (ImportHost.Pick == null)
+        {
+            popup.Inform("this version can't open files.", Open);
+            return;
+        }
+        ImportHost.Pick(new ImportPickRequest(ImportPickKind.Replay, "mph", "REPLAY", [ReplayLibrary.Extension]), picked => Refusing(() =>
+        {
+            if (picked != null)
+            {
+                using Stream stream = ImportHost.Open(picked.Token) ?? throw new FileNotFoundException($"can't open {picked.Name}");
+                ReplayShare.Import(dataDir, stream);
+            }
+            Open();
+        }));
+    }
+}
