@@ -990,6 +990,92 @@ public class CampaignTests
         Assert.Null(TrophyRigIO.LoadOrFitVariant(dae, skeleton, [], rigid, true));
     }
 
+    // --- the campaign from the start ---
+
+    private static (int Code, string Printed) Campaign(string dir, string lines, RecompSettings settings)
+    {
+        var printed = new StringWriter();
+        int code = Program.RunCampaign(dir, settings, new Stubs.HeadlessWindow(new StringReader(lines), printed), printed);
+        return (code, printed.ToString());
+    }
+
+    [Fact]
+    public void CampaignFromTheStartPicksAFileMovesThePlayerSplitsAndSavesBack()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName, saves = Path.Combine(dir, "saves");
+        new CampaignSaves(saves).Save(2, new CampaignSaveFile
+        {
+            Hunter = MphRead.Hunter.Sylux, Planet = Planet.Arcterra, PlaySeconds = 100, Started = true,
+            Story = new MphRead.StorySave { Health = 77, BossFlags = (MphRead.BossFlags)(1 << 16) },
+        });
+        DateTime before = DateTime.UtcNow;
+
+        (int code, string printed) = Campaign(dir, "2\nRight\nUp\n", new RecompSettings { SpeedrunTimer = true, SpeedrunSplits = true });
+
+        Assert.Equal(0, code);
+        Assert.StartsWith("campaign: pick a file (1, 2, 3)\nfile 1: no save\nfile 2: 0% 0:01, saved ", printed);
+        Assert.Contains("file 3: no save", printed);
+        Assert.Contains("campaign: file 2, room 77", printed);   // where arcterra lands
+        var me = PlayerEntity.Main!;
+        Assert.Equal((0f, 1f, true), (me.HostMoveRight, me.HostMoveForward, me.HostMoveAnalog));   // the last key: up
+        SpeedrunFile timer = SpeedrunFile.Load(SpeedrunFile.PathFor(saves, 2));
+        Assert.Equal(["LAND ARCTERRA", SpeedrunSplits.GoreaSplit], timer.Current!.Splits.Select(s => s.Name));
+        Assert.Equal(2 / 60.0, timer.Current.Igt, 5);
+        CampaignSaveFile back = new CampaignSaves(saves).Load(2)!;
+        Assert.Equal((MphRead.Hunter.Sylux, 77, 100L, true), (back.Hunter, back.Story!.Health, back.PlaySeconds, back.SavedAtUtc >= before));
+    }
+
+    [Fact]
+    public void CampaignFileThatCantBeReadIsRefusedAndAnotherPicked()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName, saves = Path.Combine(dir, "saves");
+        Directory.CreateDirectory(saves);
+        File.WriteAllText(Path.Combine(saves, "campaign1.json"), "{ broken");
+
+        (int code, string printed) = Campaign(dir, "1\n3\nUp\n", new RecompSettings());
+
+        Assert.Equal(0, code);
+        Assert.Contains("file 1 can't be read", printed);
+        Assert.Contains("campaign: file 3, room 27", printed);   // a new file lands on alinos
+        Assert.Equal("{ broken", File.ReadAllText(Path.Combine(saves, "campaign1.json")));
+        Assert.True(new CampaignSaves(saves).Load(3)!.Started);
+        Assert.False(File.Exists(SpeedrunFile.PathFor(saves, 3)));   // no timer asked for
+    }
+
+    [Fact]
+    public void DsSavePathTypedOnTheWindowImportsTheLicenceFromTheCard()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName, sav = Path.Combine(dir, "my saves", "mph.sav");
+        Directory.CreateDirectory(Path.GetDirectoryName(sav)!);
+        var d = Cart();
+        Section(d, 5, 0, 0, License("SAMUS", 100));
+        File.WriteAllBytes(sav, d);
+        var menus = new Frontend.RecompMenus(Frontend.MenuFile.Read(FrontendTests.DoorMenuData()), dir, new RecompSettings());
+        var printed = new StringWriter();
+        var window = new Stubs.HeadlessWindow(new StringReader(Path.Combine(dir, "none.sav") + "\n" + sav + "\n"), printed);
+        var pick = Frontend.ImportHost.Pick;
+        Frontend.ImportHost.Pick = Program.Picker(window);
+        // the licence card's import button (call 952)
+        void PickOnTheCard() => typeof(Frontend.MultiplayerMenu).GetMethod("PickLicenseSave", System.Reflection.BindingFlags.NonPublic
+            | System.Reflection.BindingFlags.Instance)!.Invoke(menus.Multiplayer, [menus.Menu]);
+        try
+        {
+            PickOnTheCard();
+            menus.Frame();
+            Assert.Contains("popup: that file can't be opened.", menus.Screen);
+            menus.Input("A");
+            PickOnTheCard();
+            menus.Frame();
+            menus.Input("A");   // only one licence can be imported: yes
+            Assert.Equal("SAMUS", Frontend.HunterLicense.Load(dir).Name);
+            Assert.StartsWith("pick ds save (.sav, .dsv, .bin): type its path", printed.ToString());
+        }
+        finally
+        {
+            Frontend.ImportHost.Pick = pick;
+        }
+    }
+
     [Fact]
     public void TouchPushScalesTheMoveStrength()
     {
