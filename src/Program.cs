@@ -42,8 +42,11 @@ internal static partial class Program
         RetroEnemies.Root = Path.Combine(dataDir, "enemies");
         EnemyPlacement.Install(Path.Combine(dataDir, "enemy_placements"));
         var window = new HeadlessWindow(Console.In, Console.Out);
+        ImportHost.Pick = Picker(window);
         if (launch.TryGetValue(MatchSetupText.ArgName, out string? setup))
             return RunMatch(setup, dataDir, window, Console.Out);
+        if (launch.ContainsKey("campaign"))
+            return RunCampaign(dataDir, settings, window, Console.Out);
         return RunFrontend(dataDir, settings, window, Console.Out);
     }
 
