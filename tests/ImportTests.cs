@@ -1302,6 +1302,43 @@ public class ImportServiceTests
         }
     }
 
+    // The import screen from the start, its service given the test's recipe, on the typed input; what it printed.
+    static (int Code, string[] Printed) RunImportScreen(string root, string input)
+    {
+        var screen = new MphRecomp.Frontend.ImportGames(root) { Popup = new MphRecomp.Frontend.MenuPopup() };
+        typeof(MphRecomp.Frontend.ImportGames).GetField("_service", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .SetValue(screen, Service(root, Recipe("Song", Sha1(Song))));
+        var printed = new StringWriter();
+        int code = Program.RunImport(screen, new Stubs.HeadlessWindow(new StringReader(input), printed), printed);
+        return (code, printed.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => l.TrimEnd('\r')).ToArray());
+    }
+
+    [Fact]
+    public void ImportScreenFromTheStartImportsTheGameFromAPathTypedOnTheInput()
+    {
+        string root = Directory.CreateTempSubdirectory().FullName, disc = Path.Combine(root, "My Game.iso");
+        using (Stream s = Disc(), f = File.Create(disc)) s.CopyTo(f);
+        (int code, string[] printed) = RunImportScreen(root, $"A\n{disc}\nB\n");   // the game's row, the disc, no copies
+        Assert.Equal(0, code);
+        Assert.Equal(["import | focus: METROID PRIME", "pick the METROID PRIME disc (.iso .wbfs .rvz .wia): type its path"], printed[..2]);
+        Assert.StartsWith("import | focus: METROID PRIME | popup: you can also make a copy", printed[2]);
+        Assert.Equal("import | focus: METROID PRIME | popup: game successfully imported. [OK]", printed[^1]);
+        Assert.Equal(Song, File.ReadAllBytes(Path.Combine(root, "copy", "Song", "song.dsp")));
+        Assert.True(ImportedContent.Usable(root, "copy", "Song"));
+    }
+
+    [Fact]
+    public void ImportScreenFromTheStartRefusesATypedPathThatIsNoDisc()
+    {
+        string root = Directory.CreateTempSubdirectory().FullName, junk = Path.Combine(root, "notes.iso");
+        File.WriteAllBytes(junk, new byte[0x1000]);
+        (int code, string[] printed) = RunImportScreen(root, $"A\n{junk}\nB\n");
+        Assert.Equal(0, code);
+        Assert.Equal("import | focus: METROID PRIME | popup: it isn't a gamecube or wii disc image. [OK]", printed[^1]);
+        Assert.False(ImportedContent.Usable(root, "copy", "Song"));
+        Assert.DoesNotContain("notes.iso", File.ReadAllText(Path.Combine(root, "import", "sources.json")));
+    }
+
     [Fact]
     public void PyJsonWritesAsPythonsJsonDumps()
     {

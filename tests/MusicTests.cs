@@ -328,10 +328,13 @@ public class MusicTests
     {
         string root = Directory.CreateTempSubdirectory().FullName;
         string dir = Path.Combine(root, "firsthunt");
-        Directory.CreateDirectory(Path.Combine(dir, "movies"));
+        Directory.CreateDirectory(dir);
         File.WriteAllBytes(Path.Combine(dir, "arm9.bin"), Arm9());
         foreach ((string name, byte[] data) in files)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(dir, name))!);
             File.WriteAllBytes(Path.Combine(dir, name), data);
+        }
         Assert.True(FirstHuntGame.Register(root));
         return dir;
     }
@@ -363,6 +366,28 @@ public class MusicTests
         FhCart(("movies/op_up.vds", Fvds((FilledPicture(0x1234), SoundRecord))));
         Assert.Null(FhMoviePlayer.Open(FhMovie.Opening));
         Assert.EndsWith("op_dn.vds", FhMoviePlayer.OpenError);
+    }
+
+    [Fact]
+    public void FirstHuntFromTheStartShowsItsTitleMovesWithThePadAndPlaysTheIdleMovie()
+    {
+        string dir = FhCart(("menusTD/menu_state.bin", new byte[48]), ("movies/op_up.vds", Fvds((FilledPicture(0x1234), SoundRecord))),
+            ("movies/op_dn.vds", Fvds((FilledPicture(0x7C00), []))));
+        var printed = new StringWriter();
+        // a line that is no pad button lets a menu step pass idle: forty of them outlast the title's 2400 idle ticks
+        string input = "Down\n" + string.Concat(Enumerable.Repeat("wait\n", FhFrontend.AttractTicks / Frontend.RecompMenus.FramesPerInput));
+        Assert.Equal(0, Program.RunFirstHunt(Path.GetDirectoryName(dir)!, new Stubs.HeadlessWindow(new StringReader(input), printed), printed));
+        Assert.Equal(["first hunt: page title | focus: none", "first hunt: page title | focus: title_start", "first hunt: movie Opening, 1 frames",
+            "movie Opening over: 1 frames, 256 sound frames", "first hunt: page title | focus: title_start"],
+            printed.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => l.TrimEnd('\r')));
+    }
+
+    [Fact]
+    public void FirstHuntFromTheStartNeedsItsImportedCart()
+    {
+        var printed = new StringWriter();
+        Assert.Equal(1, Program.RunFirstHunt(Directory.CreateTempSubdirectory().FullName, new Stubs.HeadlessWindow(new StringReader("Down\n"), printed), printed));
+        Assert.StartsWith("no first hunt:", printed.ToString());
     }
 
     [Fact]

@@ -6,8 +6,8 @@ using System.Globalization;
 
 namespace Stubs;
 
-/// <summary>One line of input: a key by name, or a touch at a screen point.</summary>
-public readonly record struct WindowInput(string Key, int X = 0, int Y = 0)
+/// <summary>One line of input: a key by name, or a touch at a screen point; Line is the whole line (a typed path).</summary>
+public readonly record struct WindowInput(string Key, int X = 0, int Y = 0, string Line = "")
 {
     public bool IsTouch => Key == "touch";
 
@@ -18,7 +18,7 @@ public readonly record struct WindowInput(string Key, int X = 0, int Y = 0)
             && int.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int x)
             && int.TryParse(parts[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out int y))
             return new WindowInput("touch", x, y);
-        return new WindowInput(parts.Length > 0 ? parts[0] : "");
+        return new WindowInput(parts.Length > 0 ? parts[0] : "", Line: line.Trim());
     }
 }
 
