@@ -47,6 +47,10 @@ internal static partial class Program
             return RunMatch(setup, dataDir, window, Console.Out);
         if (launch.ContainsKey("campaign"))
             return RunCampaign(dataDir, settings, window, Console.Out);
+        if (launch.ContainsKey("firsthunt"))
+            return RunFirstHunt(dataDir, window, Console.Out);
+        if (launch.ContainsKey("import"))
+            return RunImport(dataDir, window, Console.Out);
         return RunFrontend(dataDir, settings, window, Console.Out);
     }
 
