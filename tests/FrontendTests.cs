@@ -631,10 +631,10 @@ public class FrontendTests
 
     /// <summary>
     /// The game's multiplayer pages as MultiplayerMenu finds them, cut down to what a local match goes through: the
-    /// door (25), create (26), the mode page (27), the seven modes' rule pages (28-34, their value rows at x 222.4),
+    /// door (25, LOCAL PLAY over ONLINE), create (26), the mode page (27), the seven modes' rule pages (28-34, their value rows at x 222.4),
     /// SELECT HUNTER (35) and the lobby (38, pressed by touch), each with the calls Bind looks for.
     /// </summary>
-    private static MenuFile LocalPlayMenu()
+    internal static MenuFile LocalPlayMenu()
     {
         var strings = new List<string>();
         MenuItemState Text(string text)
@@ -649,7 +649,11 @@ public class FrontendTests
         MenuSpec Tap(float x, string text, int call) => new(x, 300, MenuState.Idle, [Text(text)], null,
             [new MenuAction { Kind = MenuAction.TouchKind, RectW = 40, RectH = 12, Calls = [(0, call)] }]);
         var none = new[] { new MenuSpec(0, 0, MenuState.Hidden, []) };
-        var door = new[] { Press("LOCAL PLAY", MenuAction.NoPage, 91), Holds(90, 92) };
+        var door = new[]
+        {
+            Press("LOCAL PLAY", MenuAction.NoPage, 91) with { Links = [Way(MenuCondition.Down, 2)] }, Holds(90),
+            new MenuSpec(40, 230, MenuState.Idle, [Text("ONLINE")], [Way(MenuCondition.Up, 0)], [RecompMenus.Call(MenuKeys.A, 92)]),
+        };
         var create = new List<MenuSpec>
         {
             new(40, 100, MenuState.Idle, [Text("") with { WidgetIndex = 0 }]),

@@ -1,5 +1,8 @@
-using System.Net;
 using System.Security.Cryptography;
+using MphRead;
+using MphRecomp.Config;
+using MphRecomp.Frontend;
+using MphRecomp.Multiplayer;
 using MphRecomp.Multiplayer.Net;
 using MphRecomp.Online;
 using MphRecomp.Online.Voice;
@@ -320,7 +323,7 @@ public class OnlineTests
 
     // --- online identity, hub client, cloud seal, replay mail ---
 
-    private static readonly IPEndPoint Relay = new(IPAddress.Loopback, 40000);
+    private static readonly RelayStandin Relay = RelayStandin.Start();
 
     private static string Code(int n) => BackupCodes.Encode([(byte)n, .. Seed[1..]]);
 
@@ -397,7 +400,7 @@ public class OnlineTests
         await using var hub = HubStandin.Start(0, Relay);
         await using OnlineClient host = await Connect(hub, 1), guest = await Connect(hub, 2);
         GameMsg hosted = await host.RequestAsync<GameMsg>(new HostGameReq { Info = new GameInfo { MaxPlayers = 2, Version = "v" } });
-        Assert.Equal((0, 40000), (hosted.Relay.Slot, hosted.Relay.Port));
+        Assert.Equal((0, Relay.EndPoint.Port), (hosted.Relay.Slot, hosted.Relay.Port));
         // two requests in flight at once: each waiter gets its own answer
         Task<GamesMsg> list = guest.RequestAsync<GamesMsg>(new ListGamesReq());
         Task<TurnCredsMsg> turn = guest.RequestAsync<TurnCredsMsg>(new TurnCredsReq());
@@ -618,5 +621,89 @@ public class OnlineTests
             Assert.Equal(mic.Error, v.A.CaptureError);
             Assert.False(v.A.MicOpen);
         }
+    }
+
+    // --- the online screen the multiplayer door opens ---
+
+    private static string RomKey => LanSession.RomKeyFor(Paths.MphKey);
+
+    /// <summary>
+    /// The frontend on a data folder whose profile is "Sam" with this restore code (none: no identity) and whose
+    /// settings file names the hub, its ONLINE pressed; what it asks for lands in <paramref name="asked"/>.
+    /// </summary>
+    private static RecompMenus OpenOnline(HubStandin hub, string? code, List<FrontendRequest> asked)
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        if (code != null)
+            File.WriteAllText(Path.Combine(dir, OnlineIdentity.FileName), code);
+        new HunterLicense { Name = "Sam" }.Save(dir);
+        File.WriteAllText(Path.Combine(dir, Program.SettingsFile), $$"""{ "Hub": "{{hub.Uri}}" }""");
+        var menus = new RecompMenus(FrontendTests.LocalPlayMenu(), dir, RecompSettings.Load(Path.Combine(dir, Program.SettingsFile)))
+            { Request = asked.Add };
+        Program.StartVoice(dir);
+        menus.Input("Down");
+        menus.Input("A");
+        return menus;
+    }
+
+    /// <summary>Frames run until the screen shows the text.</summary>
+    private static Task Shown(RecompMenus menus, string text) => Until(() =>
+    {
+        menus.Input("");
+        return menus.Screen.Contains(text);
+    });
+
+    [Fact]
+    public async Task GameHostedFromTheOnlineScreenIsJoinedAndBothReachTheStart()
+    {
+        await using var hub = HubStandin.Start(0, Relay);
+        var asked = new List<FrontendRequest>();
+        RecompMenus menus = OpenOnline(hub, Code(1), asked);
+        await Shown(menus, "popup: signed in as Sam#1.");
+        foreach (string key in new[] { "A", "A", "A", "A" })   // host, battle, its rules, samus
+            menus.Input(key);
+        await Shown(menus, "hosting Battle in ARENA95");
+        // a second machine joins (disposing its match closes its client)
+        using OnlineMatch joined = await OnlineMatch.JoinAsync(await Connect(hub, 2), hub.Uri, RomKey, "");
+        Assert.True(await Task.Run(() => joined.Net.Join(Hunter.Kanden, "Kan")), joined.Net.Status);
+        // voice chat follows the game, on the speakers the start set up in the data folder
+        await Until(() => File.Exists(Path.Combine(menus.Multiplayer.ProfileDir, Program.VoiceOutFile)));
+        await Shown(menus, "popup: Kan joined.");
+        menus.Input("A");                                      // start
+        await Until(() => { menus.Input(""); return asked.Count > 0; });
+        Assert.Equal("host", MatchSetupText.NetRole(asked[0].Arg!));
+        Assert.True(await Task.Run(() => joined.Net.WaitForStart(5000)));
+        Assert.Equal(["Sam", "Kan"], OnlineMatch.Current!.Net.Settings.Players.Select(p => p.Nickname));
+        OnlineMatch.Current.Dispose();
+    }
+
+    [Fact]
+    public async Task OnlineScreenJoinsAHostedGameAndPlaysItsStart()
+    {
+        await using var hub = HubStandin.Start(0, Relay);
+        using OnlineMatch hosted = await OnlineMatch.HostAsync(await Connect(hub, 2), hub.Uri,
+            MatchSetupText.Read("mode=Battle;arena=ARENA95;local=0;tl=60;p=Kanden,0,0,0,0,0,Kan"), RomKey, 4);
+        var asked = new List<FrontendRequest>();
+        RecompMenus menus = OpenOnline(hub, Code(1), asked);
+        await Shown(menus, "popup: signed in as Sam#");
+        menus.Input("B");                                      // join
+        menus.Input("A");                                      // samus
+        await Shown(menus, "popup: in P2's game");
+        hosted.Start();
+        await Until(() => { menus.Input(""); return asked.Count > 0; });
+        Assert.Equal("client", MatchSetupText.NetRole(asked[0].Arg!));
+        Assert.Equal([Hunter.Kanden, Hunter.Samus], OnlineMatch.Current!.Net.Settings.Players.Select(p => p.Hunter));
+        OnlineMatch.Current.Dispose();
+    }
+
+    [Fact]
+    public async Task OnlineScreenShowsTheHubsRefusalAndAProfileWithoutIdentity()
+    {
+        await using var hub = HubStandin.Start(0, Relay);
+        hub.Refuse = "banned";
+        var asked = new List<FrontendRequest>();
+        await Shown(OpenOnline(hub, Code(1), asked), "popup: banned [OK]");
+        Assert.Contains("popup: this profile has no online identity.", OpenOnline(hub, null, asked).Screen);
+        Assert.Null(OnlineMatch.Current);
     }
 }

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using MphRecomp.Input;
 
 namespace MphRecomp.Config;
@@ -14,6 +15,13 @@ public sealed class RecompSettings
 
     /// <summary>Whether the game runs as the desktop app (Windows, macOS, Linux), which watches the mods folder.</summary>
     public static readonly bool DesktopHost = OperatingSystem.IsWindows() || OperatingSystem.IsMacOS() || OperatingSystem.IsLinux();
+
+    /// <summary>
+    /// The online hub's address (ws://host:port/), read from the file; a field, not a settings key, so it stays on
+    /// this machine and out of the profile.
+    /// </summary>
+    [JsonInclude]
+    public string? Hub;
 
     // Display
     public int RenderScale { get; set; } = 100;

@@ -7,6 +7,7 @@ namespace MphRecomp.Frontend;
 public sealed partial class RecompMenus
 {
     public MultiplayerMenu Multiplayer { get; private set; }
+    private OnlineScreen? _online;
 
     /// <summary>After a match: back to the page the match was started for (the results, or the lobby).</summary>
     public void MatchOver() => Menu.Enter(MultiplayerMenu.PendingReturn >= 0 ? MultiplayerMenu.PendingReturn : StartPage);
@@ -25,6 +26,7 @@ public sealed partial class RecompMenus
             MusicSettings = () => Settings,
             UnlockEverything = () => Settings.UnlockEverything,
             OverGame = () => false,
+            OpenOnline = menu => (_online ??= new OnlineScreen(Multiplayer, Popup, dataDir, Settings)).Open(menu),
         };
         if (!Multiplayer.Bind(file, Strings))
             Log?.Invoke("menus: the multiplayer pages aren't laid out as expected; they run as the game has them");
@@ -52,6 +54,7 @@ public sealed partial class RecompMenus
     partial void Ticked()
     {
         Multiplayer.Tick(Menu);
+        _online?.Tick(Menu);
         Multiplayer.RuleStepped = Multiplayer.RuleMoved = false;
     }
 

@@ -1,8 +1,9 @@
 // Plain stand-in for the game's online hub server; it holds only what this program sends and expects. It runs
 // in-process over HttpListener on 127.0.0.1 at the port the caller picks (0 = any free one): the WebSocket sign-in
 // (challenge, the hello's signature checked against the key it carries, welcome or refusal), requests answered by
-// their id (game cards, relay tickets pointing at the relay it is given, chat, replay mail), the events those cause,
-// and the replay-mail HTTP paths PUT/GET /v1/replays/{id}?t={ticket}.
+// their id (game cards, relay tickets on the relay stand-in it is given, which it admits there, chat, replay mail), the
+// events those cause, and the replay-mail HTTP paths PUT/GET /v1/replays/{id}?t={ticket}. It serves no games itself:
+// a hosted game's own device runs its match.
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
@@ -23,7 +24,7 @@ public sealed class HubStandin : IAsyncDisposable
     public Uri Uri { get; }
 
     readonly HttpListener _http = new();
-    readonly IPEndPoint _relay;
+    readonly RelayStandin _relay;
     readonly Task _accept;
     readonly object _lock = new();
     readonly List<Conn> _conns = new();
@@ -53,10 +54,10 @@ public sealed class HubStandin : IAsyncDisposable
         public byte[]? Data;
     }
 
-    /// <summary>Starts the hub on 127.0.0.1:port (0 = any free port); relay tickets point at <paramref name="relay"/>.</summary>
-    public static HubStandin Start(int port, IPEndPoint relay) => new(port, relay);
+    /// <summary>Starts the hub on 127.0.0.1:port (0 = any free port); relay tickets are admitted to <paramref name="relay"/>.</summary>
+    public static HubStandin Start(int port, RelayStandin relay) => new(port, relay);
 
-    HubStandin(int port, IPEndPoint relay)
+    HubStandin(int port, RelayStandin relay)
     {
         if (port == 0)
         {
@@ -174,6 +175,7 @@ public sealed class HubStandin : IAsyncDisposable
                     return new OkMsg();
                 case HostGameReq host:
                     Leave(c);
+                    host.Info.Served = false;
                     var created = new GameCard { Id = NewId(), Info = host.Info };
                     _games[created.Id] = created;
                     return Seat(c, created);
@@ -257,7 +259,7 @@ public sealed class HubStandin : IAsyncDisposable
 
     static GameCard Copy(GameCard g) => new() { Id = g.Id, Info = g.Info, Host = g.Host, Members = g.Members.ToList(), Players = g.Players };
 
-    /// <summary>Seats the player in the first free slot, tells those already there, and hands out a relay ticket for the slot.</summary>
+    /// <summary>Seats the player in the first free slot, tells those already there, and hands out a relay ticket for the slot, admitted to the relay.</summary>
     GameMsg Seat(Conn c, GameCard game)
     {
         int slot = Enumerable.Range(0, RelayWire.MaxSlots).First(s => game.Members.All(m => m.Slot != s));
@@ -269,11 +271,9 @@ public sealed class HubStandin : IAsyncDisposable
         game.Members.Add(c.Seat);
         game.Players = game.Members.Count;
         c.Game = game;
-        c.Relay = new RelayInfo
-        {
-            Host = _relay.Address.ToString(), Port = _relay.Port, Slot = slot,
-            Token = RelayWire.TokenText(BitConverter.ToUInt64(RandomNumberGenerator.GetBytes(8))),
-        };
+        ulong token = BitConverter.ToUInt64(RandomNumberGenerator.GetBytes(8));
+        _relay.Admit(token, game.Id, slot);
+        c.Relay = new RelayInfo { Host = _relay.EndPoint.Address.ToString(), Port = _relay.EndPoint.Port, Slot = slot, Token = RelayWire.TokenText(token) };
         return new GameMsg { Game = Copy(game), Relay = c.Relay };
     }
 
