@@ -51,6 +51,7 @@ internal static partial class Program
             return RunFirstHunt(dataDir, window, Console.Out);
         if (launch.ContainsKey("import"))
             return RunImport(dataDir, window, Console.Out);
+        StartVoice(dataDir);
         return RunFrontend(dataDir, settings, window, Console.Out);
     }
 
