@@ -75,19 +75,23 @@ internal static partial class Program
         }
         FrontendRequest? asked = null;
         menus.Request = request => asked = request;
+        LiveMods.Attach(dataDir, null, Console.Error.WriteLine);
         window.Show(menus.Screen);
         while (window.Next(out WindowInput input))
         {
             menus.Input(input.Key, input.X, input.Y);
+            LiveMods.Poll();
             StandinPictures.RenderQueued();
             if (asked is { Kind: FrontendRequestKind.StartMatch, Arg: { } line })
             {
                 asked = null;
                 RunMatch(line, dataDir, window, output);
                 menus.MatchOver();
+                LiveMods.Attach(dataDir, null, Console.Error.WriteLine);
             }
             window.Show(menus.Screen);
         }
+        LiveMods.Detach();
         return 0;
     }
 

@@ -483,4 +483,22 @@ public class MusicTests
             Read.HostBuildModel = previous;
         }
     }
+
+    [Fact]
+    public void ShuffleNeverRepeatsTheLastTrackWhileAnotherCanPlay()
+    {
+        string root = Directory.CreateTempSubdirectory().FullName;
+        var rng = new Random(7);
+        string? last = null;
+        for (int i = 0; i < 100; i++)
+        {
+            Track t = MusicLibrary.Resolve(MusicLibrary.Shuffle, root, null, last, rng);
+            Assert.NotEqual(last, t.Id);
+            last = t.Id;
+        }
+        List<string> hidden = MusicLibrary.Shown(root, null).Skip(1).Select(t => t.Id).ToList();
+        string only = MusicLibrary.Shown(root, hidden).Single().Id;
+        Assert.Equal(only, MusicLibrary.Resolve(MusicLibrary.Shuffle, root, hidden, only, rng).Id);
+        Assert.Null(MusicLibrary.Resolve(MusicLibrary.Shuffle, null, null, null, rng));
+    }
 }
