@@ -3,6 +3,7 @@ using System.Text.Json;
 using MphRead.Entities;
 using MphRecomp.Campaign;
 using MphRecomp.Config;
+using MphRecomp.Frontend;
 using MphRecomp.Input;
 using Stubs;
 
@@ -24,6 +25,9 @@ internal static partial class Program
     /// starts a new file); its story starts where it was saved, else where its planet lands, and runs a frame for each
     /// input of the window, with the placed enemies, the imported body of its hunter, the Gorea skip in developer
     /// mode and the speedrun timer and splits the settings turn on; when the window closes the save is written back.
+    /// `Select` opens the pause map (the star map, when the settings choose it) and `Start` the ship's logbook, each
+    /// taking the lines until closed. At the story's end the save is written and the menus show the credits and the
+    /// ending with its results.
     /// </summary>
     internal static int RunCampaign(string dataDir, RecompSettings settings, HeadlessWindow window, TextWriter output)
     {
@@ -75,10 +79,40 @@ internal static partial class Program
         var ring = new WeaponRingInput();
         var stylus = new StylusAim();
         WindowInput? lastTouch = null;
+        AreaMapIndex areas = AreaMapIndex.Build(dataDir);
+        uint[] connectors = new uint[8];
+        areas.Seed(connectors, MphRead.GameState.StorySave.CheckVisitedRoom);
+        PrimeMap? map = settings.MapPrime ? StarMap(dataDir, settings, output) : null;
+        LogCategory? logbook = null;
+        string Screen() => $"campaign: file {slot}, " + (logbook is { } page ? Logbook(page, settings.LogbookAllScans)
+            : map is { IsOpen: true } ? $"map: {map.Title}" : $"room {host.Scene.RoomId}");
+        EndingResults? ending = null;
         using (host)
         {
-            while (window.Next(out WindowInput key))
+            while (!host.Ended && window.Next(out WindowInput key))
             {
+                if (logbook != null || map is { IsOpen: true } || key.Key == "Start" || key.Key == "Select" && map != null)
+                {
+                    if (logbook is { } page)
+                        logbook = key.Key switch
+                        {
+                            "Start" or "B" => null,
+                            "Left" => (LogCategory)(((int)page + 2) % 3),
+                            "Right" => (LogCategory)(((int)page + 1) % 3),
+                            _ => page,
+                        };
+                    else if (map is { IsOpen: true })
+                        MapFrames(map, key);
+                    else if (key.Key == "Start")
+                        logbook = LogCategory.Lore;
+                    else
+                    {
+                        map!.Open(MapInfo(host.Scene.RoomId, connectors));
+                        MapFrames(map, new WindowInput(""));
+                    }
+                    window.Show(Screen());
+                    continue;
+                }
                 CampaignInput input = CampaignInputOf(key, lastTouch, raw, ring, stylus, settings);
                 lastTouch = key.IsTouch ? key : null;
                 host.Step(in input);
@@ -104,17 +138,109 @@ internal static partial class Program
                         splits.Clear();
                     }
                 }
-                window.Show($"campaign: file {slot}, room {host.Scene.RoomId}");
+                if (MphRead.Metadata.GetRoomById(host.Scene.RoomId) is { } here && PlayerEntity.Main is { } at
+                    && areas.ConnectorAt(here.Name, at.Position) is { } passed)
+                    AreaMapIndex.Set(connectors, passed.Pair, passed.Number);
+                window.Show(Screen());
             }
             save.Story = MphRead.GameState.StorySave;
             save.PlaySeconds += (long)(host.Frame * host.Scene.FrameTime);
+            if (host.Ended)
+                GameEnding.Pending = ending = GameEnding.From(save.Story, host.Scene.RoomId, save.PlaySeconds);
         }
         save.SavedAtUtc = DateTime.UtcNow;
         save.Started = true;
         saves.Save(slot, save);
         timer?.Save(timerPath);
         output.WriteLine($"file {slot} saved");
-        return 0;
+        return ending != null ? RunFrontend(dataDir, settings, window, output) : 0;
+    }
+
+    /// <summary>The star map for the pause, with the look the settings keep (Y in the map switches it); null, told to
+    /// the output, when the game's files lack the map's pictures.</summary>
+    private static PrimeMap? StarMap(string dataDir, RecompSettings settings, TextWriter output)
+    {
+        try
+        {
+            var map = new PrimeMap(dataDir, new UiTextureCache()) { Log = Console.Error.WriteLine, DetailedChanged = on => settings.MapDetailed = on };
+            map.SetDetailed(settings.MapDetailed);
+            return map;
+        }
+        catch (IOException e)
+        {
+            output.WriteLine($"no pause map: {e.Message}");
+            return null;
+        }
+    }
+
+    /// <summary>What the map shows of the player and the story: the player's room and place, the story save's beams,
+    /// planets, bosses, artifacts, octoliths, visited rooms and room states, and the connectors passed through.</summary>
+    private static PauseMap.Info MapInfo(int roomId, uint[] connectors)
+    {
+        MphRead.StorySave story = MphRead.GameState.StorySave;
+        PlayerEntity? me = PlayerEntity.Main;
+        return new PauseMap.Info
+        {
+            Room = MphRead.Metadata.GetRoomById(roomId)?.Name ?? "",
+            Position = me?.Position ?? default,
+            Facing = me?.FacingVector ?? -OpenTK.Mathematics.Vector3.UnitZ,
+            Weapons = story.Weapons,
+            Areas = story.Areas,
+            BossFlags = (int)story.BossFlags,
+            Connectors = connectors,
+            Artifacts = story.Artifacts,
+            FoundOctoliths = story.FoundOctoliths,
+            LostOctoliths = story.LostOctoliths,
+            Visited = story.CheckVisitedRoom,
+            RoomState = story.GetRoomState,
+        };
+    }
+
+    /// <summary>
+    /// A line in the open map, then <see cref="RecompMenus.FramesPerInput"/> of its frames: a movement key pushes the
+    /// stick (held through the frames), `L`/`R` zoom out/in (held), `Select` or `B` closes, `A` goes to the system
+    /// view and back, `X` steps the legend, `Y` switches the look; a touch taps.
+    /// </summary>
+    private static void MapFrames(PrimeMap map, WindowInput key)
+    {
+        PrimeMap.Input press = key.Key switch
+        {
+            "Up" => new() { MoveY = 1 },
+            "Down" => new() { MoveY = -1 },
+            "Left" => new() { MoveX = -1 },
+            "Right" => new() { MoveX = 1 },
+            "L" => new() { ZoomOut = true },
+            "R" => new() { ZoomIn = true },
+            "Select" or "B" => new() { Close = true },
+            "A" => new() { World = true },
+            "X" => new() { Legend = true },
+            "Y" => new() { ToggleLook = true },
+            _ => default,
+        };
+        if (key.IsTouch)
+        {
+            map.Touch(key.X, key.Y, 0);
+            map.Touch(key.X, key.Y, 2);
+        }
+        for (int i = 0; i < RecompMenus.FramesPerInput && map.IsOpen; i++)
+            map.Tick(i == 0 ? press : new PrimeMap.Input { MoveX = press.MoveX, MoveY = press.MoveY, ZoomIn = press.ZoomIn, ZoomOut = press.ZoomOut });
+        map.Build(ViewWidth, ViewHeight);
+    }
+
+    /// <summary>A page of the ship's logbook: its category's share scanned, and its scans by name (??? for one not
+    /// scanned yet), from the story save.</summary>
+    private static string Logbook(LogCategory page, bool allScans)
+    {
+        MphRead.StorySave story = MphRead.GameState.StorySave;
+        try
+        {
+            return $"logbook {page} {ShipLogbook.Percent(story, page)}%: "
+                + string.Join(", ", ShipLogbook.Entries(story, page, allScans).Select(e => e.Scanned ? e.Name : "???"));
+        }
+        catch (IOException e)
+        {
+            return $"logbook: {e.Message}";
+        }
     }
 
     /// <summary>

@@ -550,15 +550,18 @@ public class FrontendTests
 
     // --- the logbook ---
 
+    // The scan log's table: three lore scans, a bioform and a door (one of the other scans).
+    private static readonly byte[] ScanLog = """
+        [{"Id": 0, "Category": "L", "Value1": "Vesper", "Value2": "a"}, {"Id": 1, "Category": "B", "Value1": "Zoomer", "Value2": "b"},
+         {"Id": 2, "Category": "L", "Value1": "alimbic", "Value2": "c"}, {"Id": 3, "Category": "X", "Value1": "Door", "Value2": "d"},
+         {"Id": 9, "Category": "L", "Value1": "Oubliette", "Value2": "e"}]
+        """u8.ToArray();
+
     [Fact]
     public void LogbookListsACategorysScansByNameWithTheSavesFlags()
     {
         using var files = new MapFiles();
-        files.Write("strings/ScanLog.json", """
-            [{"Id": 0, "Category": "L", "Value1": "Vesper", "Value2": "a"}, {"Id": 1, "Category": "B", "Value1": "Zoomer", "Value2": "b"},
-             {"Id": 2, "Category": "L", "Value1": "alimbic", "Value2": "c"}, {"Id": 3, "Category": "X", "Value1": "Door", "Value2": "d"},
-             {"Id": 9, "Category": "L", "Value1": "Oubliette", "Value2": "e"}]
-            """u8.ToArray());
+        files.Write("strings/ScanLog.json", ScanLog);
         var save = new StorySave();
         save.Logbook[1] = 1 << 1;   // scan 9
 
@@ -747,5 +750,129 @@ public class FrontendTests
         menus.Input("A");
 
         Assert.EndsWith("popup: REFUSED: damaged replay file (checksum) [OK]", menus.Screen);
+    }
+
+    // --- the campaign's pause screens ---
+
+    /// <summary>The campaign from the start on a data folder, its save 1 holding the story; the screens it printed.</summary>
+    private static string[] CampaignScreens(string dir, StorySave story, string lines, RecompSettings settings)
+    {
+        new Campaign.CampaignSaves(Path.Combine(dir, "saves")).Save(1, new Campaign.CampaignSaveFile { PlaySeconds = 3725, Started = true, Story = story });
+        var printed = new StringWriter();
+        Assert.Equal(0, Program.RunCampaign(dir, settings, new Stubs.HeadlessWindow(new StringReader(lines), printed), printed));
+        return printed.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries)[4..];   // after the file select
+    }
+
+    [Fact]
+    public void CampaignOpensThePauseMapWithSelectOnThePlayersRoomAndMovesToAVisitedOne()
+    {
+        using var files = new MapFiles();
+        var story = new StorySave { VisitedRooms = [0b11, 0, 0, 0, 0, 0, 0, 0, 0] };   // the landing site and room 28
+
+        string[] shown = CampaignScreens(files.Root, story, "1\nSelect\nRight\nSelect\n", new RecompSettings { MapPrime = true });
+
+        Assert.Equal(["campaign: file 1, map: UNIT1_LAND", "campaign: file 1, map: ROOM28", "campaign: file 1, room 27", "file 1 saved"], shown);
+    }
+
+    [Fact]
+    public void CampaignWithoutTheMapsPicturesSaysSoAndSelectStaysInTheRoom()
+    {
+        string[] shown = CampaignScreens(Directory.CreateTempSubdirectory().FullName, new StorySave(), "1\nSelect\n", new RecompSettings { MapPrime = true });
+
+        Assert.StartsWith("no pause map:", shown[0]);
+        Assert.Equal(["campaign: file 1, room 27", "file 1 saved"], shown[1..]);
+    }
+
+    [Fact]
+    public void CampaignOpensTheLogbookWithStartOnTheSavesScansPageByPage()
+    {
+        using var files = new MapFiles();
+        files.Write("strings/ScanLog.json", ScanLog);
+        var story = new StorySave();
+        story.Logbook[1] = 1 << 1;   // scan 9
+
+        string[] shown = CampaignScreens(files.Root, story, "1\nStart\nRight\nStart\n", new RecompSettings());
+
+        Assert.Equal(["campaign: file 1, logbook Lore 33%: ???, Oubliette, ???", "campaign: file 1, logbook Bioform 0%: ???",
+            "campaign: file 1, room 27", "file 1 saved"], shown);
+    }
+
+    // --- the game's own pages ---
+
+    [Fact]
+    public void GalleryShowsTheMoviesSeenAndFocusesTheFirst()
+    {
+        var none = new[] { new MenuSpec(0, 0, MenuState.Hidden, []) };
+        MenuSpec Movie(int index, int call) => new(40, 100 + 30 * index, index == 0 ? MenuState.Focused : MenuState.Idle, [TextLook(index)],
+            [Way(MenuCondition.Down, index + 1)], [RecompMenus.Call(MenuKeys.A, call)]);
+        MenuSpec[] gallery = [Movie(0, 18), Movie(1, 19), Movie(2, 20)];   // movies 0, 1 and 15
+        MenuSpec[] door = [new(40, 250, MenuState.Focused, [TextLook(3)], null,
+            [new MenuAction { Kind = MenuAction.KeyKind, Field4 = (ushort)MenuKeys.A, TargetPage = MovieGallery.FirstPage }])];
+        MenuFile file = MenuFile.Read(MenuData(["MOVIE 01", "MOVIE 02", "MOVIE 16", "EXTRAS"], [],
+            [.. Enumerable.Repeat(none, 19), gallery, .. Enumerable.Repeat(none, 5), door]));
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(dir, MovieGallery.FileName), """{ "Seen": [1, 15] }""");
+        var menus = new RecompMenus(file, dir, new RecompSettings());
+
+        menus.Input("A");
+
+        Assert.Equal("page 19 | focus: MOVIE 02", menus.Screen);
+        Assert.Equal([MenuState.Hidden, MenuState.Focused, MenuState.Idle], Enumerable.Range(0, 3).Select(menus.Menu.ItemState));
+        menus.Input("A");
+        Assert.Equal("page 19 | focus: MOVIE 02 | popup: movie 02 isn't in this version. [OK]", menus.Screen);
+    }
+
+    [Fact]
+    public void StoryEndShowsTheCreditsThenTheEndingPageWithItsResults()
+    {
+        var none = new[] { new MenuSpec(0, 0, MenuState.Hidden, []) };
+        MenuSpec[] ending = [new(38, 136, MenuState.Idle, [TextLook(1)]), new(38, 82, MenuState.Idle, [TextLook(2)]),
+            new(128, 25, MenuState.Idle, [TextLook(3)]), new(218, 136, MenuState.Idle, [TextLook(4)]), new(218, 82, MenuState.Idle, [TextLook(5)]),
+            new(110, 170, MenuState.Idle, [TextLook(6)], null,
+                [new MenuAction { Kind = MenuAction.TouchKind, RectW = 40, RectH = 16, Calls = [(0, GameEnding.OkCall)] }])];
+        MenuSpec[] credits = [new(40, 100, MenuState.Focused, [TextLook(0)], null, [RecompMenus.Call(MenuKeys.A, GameEnding.CreditsSkippedCall)])];
+        MenuSpec[][] pages = [.. Enumerable.Repeat(none, 51)];
+        (pages[GameEnding.AfterPage], pages[GameEnding.CreditsPage], pages[GameEnding.GoodPage], pages[GameEnding.BadPage])
+            = ([new(40, 100, MenuState.Focused, [TextLook(7)])], credits, ending, ending);
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        Directory.CreateDirectory(Path.Combine(dir, "menus"));
+        File.WriteAllBytes(Path.Combine(dir, MenuFile.DataFile), MenuData(["SKIP", "t", "g", "p", "d", "k", "OK", "MAIN"], [], pages));
+        var story = new StorySave { CheckpointRoomId = 92, EquipmentCount = 7, Stats = new() { Deaths = 3, HunterKills = 7, Gorea1Time = 100, Gorea2Time = 25 } };
+        GameState.HostModeTick = _ => GameState.ForceEndGame = true;   // the story ends in its first frame
+        try
+        {
+            string[] shown = CampaignScreens(dir, story, "1\nUp\nA\nA\n", new RecompSettings());
+
+            Assert.Equal(["campaign: file 1, room 92", "file 1 saved", "page 6 | focus: SKIP", "page 49 | focus: none | 1h 02m 2m 05s 20% 3 7 OK",
+                "page 2 | focus: MAIN"], shown);
+            Assert.Null(GameEnding.Pending);
+            }
+        finally
+        {
+            GameState.HostModeTick = null;
+            GameEnding.Pending = null;
+        }
+    }
+
+    [Fact]
+    public void ArenaBackdropBehindTheMenusIsSeenFromItsHandPickedShot()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        foreach (RoomMetadata arena in MatchArenas.All)
+            MenuBackdropShots.SavePicked(dir, arena.Name, new(1, 2, 3), new(4, 5, 6), 50, focus: 20, blur: 2);
+        var log = new List<string>();
+        try
+        {
+            var menus = new RecompMenus(DoorMenu(), dir, new RecompSettings { MenuArenaBackdrop = true }) { Log = log.Add };
+
+            menus.Frame();
+
+            Assert.Matches(@"^page 25 \| focus: LOCAL PLAY \| backdrop ARENA\d+$", menus.Screen);
+            Assert.Contains(log, l => l.EndsWith($" from (1, 2, 3) to (4, 5, 6), fov 50, focus 20 blur 2 range 0 ({MatchArenas.All.Count()} picked shots)"));
+        }
+        finally
+        {
+            MenuBackdropShots.LoadPicked(null);
+        }
     }
 }

@@ -2,7 +2,8 @@ namespace MphRecomp.Frontend;
 
 /// <summary>
 /// The multiplayer screens on the frontend: <see cref="MultiplayerMenu"/> bound onto the menu data, told of pages
-/// and calls, stepped and drawn over every frame, and offered keys and touches first.
+/// and calls, stepped and drawn over every frame, and offered keys and touches first; the game's own pages
+/// (<c>RecompMenus.Story.cs</c>) are told the same.
 /// </summary>
 public sealed partial class RecompMenus
 {
@@ -28,14 +29,21 @@ public sealed partial class RecompMenus
             OverGame = () => false,
             OpenReplays = menu => new ReplayScreen(Popup, dataDir).Open(),
             OpenOnline = menu => (_online ??= new OnlineScreen(Multiplayer, Popup, dataDir, Settings)).Open(menu),
+            EndingPercent = () => GameEnding.Pending?.CompletePercent,
         };
         if (!Multiplayer.Bind(file, Strings))
             Log?.Invoke("menus: the multiplayer pages aren't laid out as expected; they run as the game has them");
+        BindStory(file, dataDir);
     }
 
-    partial void Entered(int page) => Multiplayer.OnPageEntered(Menu, page);
+    partial void Entered(int page)
+    {
+        Multiplayer.OnPageEntered(Menu, page);
+        StoryEntered(page);
+    }
 
-    partial void Called(MenuAction action, int call, int item, ref bool taken) => taken = Multiplayer.OnCall(Menu, action, call, item);
+    partial void Called(MenuAction action, int call, int item, ref bool taken) =>
+        taken = Multiplayer.OnCall(Menu, action, call, item) || StoryCalled(call);
 
     partial void Pressed(MenuKeys keys, ref bool taken)
     {
@@ -47,7 +55,7 @@ public sealed partial class RecompMenus
             MenuKeys.Down => (0, -1),
             _ => (0, 0),
         };
-        taken = dx != 0 || dy != 0 ? Multiplayer.CaptureNavigate(Menu, dx, dy) : Multiplayer.CapturePress(Menu, keys);
+        taken = StoryPressed(keys) || (dx != 0 || dy != 0 ? Multiplayer.CaptureNavigate(Menu, dx, dy) : Multiplayer.CapturePress(Menu, keys));
     }
 
     partial void Touched(float x, float y, ref bool taken) => taken = Multiplayer.CaptureTouch(Menu, x, y);
@@ -56,6 +64,7 @@ public sealed partial class RecompMenus
     {
         Multiplayer.Tick(Menu);
         _online?.Tick(Menu);
+        StoryTicked();
         Multiplayer.RuleStepped = Multiplayer.RuleMoved = false;
     }
 

@@ -4,7 +4,8 @@ namespace MphRecomp.Frontend;
 
 /// <summary>
 /// The frontend: the game's menu data run by a <see cref="MenuEngine"/> with the pop-up over it, starting at the
-/// multiplayer door. The screens' own code (<c>RecompMenus.Multiplayer.cs</c>) joins through the partial methods.
+/// multiplayer door (on the credits when a story has just ended). The screens' own code (<c>RecompMenus.Multiplayer.cs</c>,
+/// <c>RecompMenus.Story.cs</c>) joins through the partial methods.
 /// Each input (a key by name, or a touch) is followed by <see cref="FramesPerInput"/> frames.
 /// </summary>
 public sealed partial class RecompMenus : IMenuHost
@@ -26,7 +27,7 @@ public sealed partial class RecompMenus : IMenuHost
         Menu = new MenuEngine(file, Strings, Textures) { Host = this };
         Popup = new MenuPopup { Sound = (id, why) => OnSound(Menu, id, why) };
         Bind(file, dataDir);
-        Menu.Enter(StartPage);
+        Menu.Enter(GameEnding.Pending != null ? GameEnding.CreditsPage : StartPage);
     }
 
     public RecompSettings Settings { get; }
@@ -87,7 +88,7 @@ public sealed partial class RecompMenus : IMenuHost
             int focused = Menu.FocusedItem();
             string focus = focused < 0 ? "none" : Describe(page.Items[focused], focused);
             string popup = Popup.IsOpen ? $" | popup: {Popup.Text!.Replace('\n', ' ')} [{Popup.Buttons}]" : "";
-            return $"page {page.Index} | focus: {focus}{popup}";
+            return $"page {page.Index} | focus: {focus}{StoryScreen()}{popup}";
         }
     }
 
