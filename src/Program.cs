@@ -39,6 +39,9 @@ internal static partial class Program
         EchoesArena.ImportRoot = dataDir;
         EchoesArena.EnsureRegistered();
         FirstHuntArena.EnsureRegistered();
+        foreach (EchoesArena.Def d in EchoesArena.All)
+            if (EchoesArena.HdDir(d.Room) is string hd && ArenaThumbnail.Stale(hd))
+                ArenaThumbnail.RefreshStale(hd, () => [], Console.Error.WriteLine);
         RetroEnemies.Root = Path.Combine(dataDir, "enemies");
         EnemyPlacement.Install(Path.Combine(dataDir, "enemy_placements"));
         var window = new HeadlessWindow(Console.In, Console.Out);
