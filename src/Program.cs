@@ -16,7 +16,8 @@ namespace MphRecomp;
 
 /// <summary>
 /// The start: reads the launch arguments, takes the data folder from the working directory, loads and applies the
-/// settings, and runs the window: a match when the arguments carry one, else until the window's input ends.
+/// settings, sets up the parts that live for the whole run, and runs the window: a match when the arguments carry
+/// one, the campaign, First Hunt or the import screen when they ask for it, else the frontend until the input ends.
 /// </summary>
 internal static partial class Program
 {
