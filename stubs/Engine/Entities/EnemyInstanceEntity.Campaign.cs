@@ -30,7 +30,6 @@ public partial class EnemyInstanceEntity
     {
         base.Initialize(scene);
         EnemyInitialize();
-        Initialized = true;
     }
 
     protected virtual void EnemyInitialize()

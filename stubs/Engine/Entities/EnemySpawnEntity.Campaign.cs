@@ -29,7 +29,6 @@ public partial class EnemySpawnEntity
     {
         base.Initialize(scene);
         Initialize();
-        Initialized = true;
     }
 
     public virtual void Initialize()
@@ -82,7 +81,6 @@ public partial class FhEnemySpawnEntity
     {
         base.Initialize(scene);
         Initialize();
-        Initialized = true;
     }
 
     public virtual void Initialize()
