@@ -6,6 +6,7 @@ using MphRecomp.Multiplayer;
 using MphRecomp.Multiplayer.Net;
 using MphRecomp.Online;
 using MphRecomp.Online.Voice;
+using MphRecomp.Replay;
 using Stubs;
 using Xunit;
 
@@ -694,6 +695,25 @@ public class OnlineTests
         Assert.Equal("client", MatchSetupText.NetRole(asked[0].Arg!));
         Assert.Equal([Hunter.Kanden, Hunter.Samus], OnlineMatch.Current!.Net.Settings.Players.Select(p => p.Hunter));
         OnlineMatch.Current.Dispose();
+    }
+
+    [Fact]
+    public async Task ReplaysSharedThroughTheHubReachTheLibraryOnSignIn()
+    {
+        await using var hub = HubStandin.Start(0, Relay);
+        string replay = ReplayLibrary.Save(Directory.CreateTempSubdirectory().FullName, ReplayTests.Record(), DateTime.Now);
+        await using OnlineClient friend = await Connect(hub, 2), otherDevice = await Connect(hub, 1);
+        await SharedReplays.SendAsync(friend, hub.Uri, replay, [otherDevice.Me.Code]);
+        await SharedReplays.SendAsync(otherDevice, hub.Uri, replay, [otherDevice.Me.Code]);
+        var asked = new List<FrontendRequest>();
+        RecompMenus menus = OpenOnline(hub, Code(1), asked);
+        await Shown(menus, "1 replays were shared with you");
+        string dir = menus.Multiplayer.ProfileDir;
+        Assert.Single(ReplayLibrary.Recent(dir));               // this account's own, taken at once
+        menus.Input("A");
+        await Shown(menus, "the shared replays are in your replays.");
+        Assert.Equal("exact", ReplayVerify.Run(ReplayFile.Load(Assert.Single(ReplayLibrary.Shared(dir)))).Verdict[..5]);
+        Assert.Empty((await ReplayMail.WaitingAsync(otherDevice)).Offers);
     }
 
     [Fact]

@@ -12,8 +12,9 @@ namespace MphRecomp.Frontend;
 /// <summary>
 /// The online screen the multiplayer door opens, in the menus' pop-up: signs in to the hub the settings name with the
 /// profile's online identity, then hosts a game (set up on the lobby pages) or joins one (the hunter picked on the
-/// hunter page) through <see cref="OnlineMatch"/>, and asks for the match once it starts. The network work runs off
-/// the frame; what it ends in is shown on the next tick.
+/// hunter page) through <see cref="OnlineMatch"/>, and asks for the match once it starts. Signing in takes the replays
+/// shared through the hub (<see cref="SharedReplays"/>): this account's own at once, others' when the player says so.
+/// The network work runs off the frame; what it ends in is shown on the next tick.
 /// </summary>
 public sealed class OnlineScreen(MultiplayerMenu multiplayer, MenuPopup popup, string dataDir, RecompSettings settings)
 {
@@ -42,16 +43,47 @@ public sealed class OnlineScreen(MultiplayerMenu multiplayer, MenuPopup popup, s
         }
         var stop = new CancellationTokenSource();
         popup.BusyCancel("signing in...", () => { stop.Cancel(); popup.Close(); });
-        Run(() => OnlineClient.ConnectAsync(hub, identity, multiplayer.License.Name, ReplayPrep.BuildId, stop.Token), client =>
+        Run(async () =>
+        {
+            OnlineClient client = await OnlineClient.ConnectAsync(hub, identity, multiplayer.License.Name, ReplayPrep.BuildId, stop.Token);
+            client.EventReceived += e => { if (e is ReplayOfferEvent offer) SharedReplays.OnOffer(offer, client, hub, dataDir); };
+            await SharedReplays.SyncAsync(client, dataDir, hub);
+            return client;
+        }, client =>
         {
             (_client, _hub) = (client, hub);
             StreamerPrivacy.SetOnline(client.Me.Name, client.Me.Tag, client.Me.Code);
-            popup.Ask($"signed in as {StreamerPrivacy.Display(client.Me.Name, client.Me.Tag)}.\n\nhost a game? (no: join one)", host =>
-            {
-                (_hosting, _settingUp) = (host, true);
-                multiplayer.BeginOnlineSetup(menu, RecompMenus.StartPage, RecompMenus.StartPage, fresh: host);
-            });
+            string signedIn = $"signed in as {StreamerPrivacy.Display(client.Me.Name, client.Me.Tag)}.";
+            int shared = SharedReplays.Waiting.Count;
+            if (shared == 0)
+                AskHost(menu, signedIn);
+            else
+                popup.Ask($"{signedIn}\n\n{shared} replays were shared with you. take them into your replays?", take =>
+                {
+                    if (take)
+                        TakeShared(menu, signedIn);
+                    else
+                        AskHost(menu, signedIn);
+                });
         });
+    }
+
+    private void AskHost(MenuEngine menu, string said) => popup.Ask($"{said}\n\nhost a game? (no: join one)", host =>
+    {
+        (_hosting, _settingUp) = (host, true);
+        multiplayer.BeginOnlineSetup(menu, RecompMenus.StartPage, RecompMenus.StartPage, fresh: host);
+    });
+
+    /// <summary>The replays others shared, each saved to the library's shared replays and dropped on the hub.</summary>
+    private void TakeShared(MenuEngine menu, string signedIn)
+    {
+        popup.BusyCancel("taking the shared replays...", Stop);
+        Run(async () =>
+        {
+            foreach (ReplayOffer offer in SharedReplays.Waiting)
+                await SharedReplays.DownloadAsync(_client!, _hub!, dataDir, offer);
+            return signedIn;
+        }, said => AskHost(menu, $"{said} the shared replays are in your replays."));
     }
 
     /// <summary>Each frame: what the network work ended in, the end of the setup pages, and the game's next step.</summary>

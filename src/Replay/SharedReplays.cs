@@ -198,8 +198,7 @@ public static class SharedReplays
         foreach (var offer in offers)
         {
             byte[] data = await ReplayMail.DownloadAsync(client, server, offer.Id);
-            var info = ReplayLibrary.Describe(ReplayLibrary.SaveFork(dataDir, data), pinned: false);
-            client.AddMark(info.Arena, info.Save.ToArray());
+            ReplayLibrary.SaveFork(dataDir, data);
             await ReplayMail.DropAsync(client, offer.Id);
         }
         }

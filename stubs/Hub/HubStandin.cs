@@ -227,11 +227,7 @@ public sealed class HubStandin : IAsyncDisposable
                     return new ReplaysMsg
                     {
                         Block = _blocked.Contains(c.Me.Code),
-                        Offers = _mail.Values.Where(m => m.Data != null && m.To.Contains(c.Me.Code)).Select(m => new ReplayOffer
-                        {
-                            Id = m.Id, From = m.From, Title = m.Req.Title, Mode = m.Req.Mode, Arena = m.Req.Arena, Seconds = m.Req.Seconds,
-                            Bytes = m.Data!.Length, Recorded = m.Req.Recorded, Sent = m.Sent, Own = m.From.Code == c.Me.Code,
-                        }).ToList(),
+                        Offers = _mail.Values.Where(m => m.Data != null && m.To.Contains(c.Me.Code)).Select(m => Offer(m, c)).ToList(),
                     };
                 case ReplayFetchReq fetch:
                     if (_mail.GetValueOrDefault(fetch.ReplayId) is not { } fetched || !fetched.To.Contains(c.Me.Code))
@@ -252,6 +248,12 @@ public sealed class HubStandin : IAsyncDisposable
             }
         }
     }
+
+    static ReplayOffer Offer(Mail m, Conn to) => new()
+    {
+        Id = m.Id, From = m.From, Title = m.Req.Title, Mode = m.Req.Mode, Arena = m.Req.Arena, Seconds = m.Req.Seconds,
+        Bytes = m.Data!.Length, Recorded = m.Req.Recorded, Sent = m.Sent, Own = m.From.Code == to.Me.Code,
+    };
 
     static ErrorMsg Error(string code, string text) => new() { Code = code, Text = text };
 
@@ -318,7 +320,11 @@ public sealed class HubStandin : IAsyncDisposable
                 var body = new MemoryStream();
                 await req.InputStream.CopyToAsync(body);
                 lock (_lock)
+                {
                     m.Data = body.ToArray();
+                    foreach (Conn o in _conns.Where(o => m.To.Contains(o.Me.Code)))
+                        _ = Send(o, new ReplayOfferEvent { Offer = Offer(m, o) });
+                }
             }
         }
         else if (m != null && req.HttpMethod == "GET" && ticket == m.Down && m.Data is { } data)
