@@ -3,6 +3,7 @@ using MphRead;
 using MphRecomp.FirstHunt;
 using MphRecomp.FirstHunt.Movies;
 using MphRecomp.Frontend;
+using MphRecomp.Import;
 using MphRecomp.Multiplayer;
 using MphRecomp.Multiplayer.Net;
 using MphRecomp.Profile;
@@ -17,10 +18,25 @@ internal static partial class Program
     /// window, with its save in the saves folder, run until the window closes or Back on the title leaves them. A key
     /// is a pad button by its name (Confirm, Back, Up, Down, Left, Right), a touch a tap; each is followed by
     /// <see cref="RecompMenus.FramesPerInput"/> frames and what the screen shows. A movie the menus ask for plays to
-    /// its end; a training level, or the LAN lobby's match, is played and the menus open on its result.
+    /// its end; a training level, or the LAN lobby's match, is played and the menus open on its result. With a cart
+    /// (the path of a .nds file), the demo is imported from it into the data folder first; a cart refused ends it.
     /// </summary>
-    internal static int RunFirstHunt(string dataDir, HeadlessWindow window, TextWriter output)
+    internal static int RunFirstHunt(string dataDir, HeadlessWindow window, TextWriter output, string cart = "")
     {
+        if (cart != "")
+        {
+            try
+            {
+                using FileStream file = File.OpenRead(cart);
+                if (!FirstHuntGame.Import(dataDir, NdsRom.Read(file), output.WriteLine))
+                    return 1;
+            }
+            catch (Exception e) when (e is IOException or InvalidDataException or UnauthorizedAccessException)
+            {
+                output.WriteLine($"no first hunt import: {e.Message}");
+                return 1;
+            }
+        }
         if (!FirstHuntGame.Register(dataDir))
         {
             output.WriteLine($"no first hunt: it isn't imported into {Path.Combine(dataDir, FirstHuntGame.Folder)}");

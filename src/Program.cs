@@ -52,7 +52,7 @@ internal static partial class Program
         if (launch.ContainsKey("campaign"))
             return RunCampaign(dataDir, settings, window, Console.Out);
         if (launch.ContainsKey("firsthunt"))
-            return RunFirstHunt(dataDir, window, Console.Out);
+            return RunFirstHunt(dataDir, window, Console.Out, launch["firsthunt"]);
         if (launch.ContainsKey("import"))
             return RunImport(dataDir, window, Console.Out);
         StartVoice(dataDir);

@@ -25,6 +25,15 @@ public static class ImportedContent
     internal static Dictionary<string, ImportedGame> Load(string root) =>
         File.Exists(PathOf(root)) ? JsonSerializer.Deserialize<Dictionary<string, ImportedGame>>(File.ReadAllText(PathOf(root)), Options) ?? new() : new();
 
+    /// <summary>Records one item's import under its game, the rest of the record kept.</summary>
+    internal static void Record(string root, string game, string item, ItemImportStatus status, string message)
+    {
+        var games = Load(root);
+        games.TryAdd(game, new ImportedGame());
+        games[game].Items[item] = new ImportedItem { Status = status, Message = message };
+        Save(root, games);
+    }
+
     internal static void Save(string root, Dictionary<string, ImportedGame> games)
     {
         // Written aside and moved over, so a reader never finds half a file.
