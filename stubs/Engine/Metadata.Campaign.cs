@@ -30,6 +30,7 @@ public static partial class Metadata
             string name = Landings.FirstOrDefault(l => l.Id == id).Name ?? $"ROOM{id}";
             _rooms[name] = new RoomMetadata(id, name, name, multiplayer: false) { EntityPath = $"entities/{name}.bin" };
         }
+        AddFirstHuntRooms();
     }
 
     public static readonly IReadOnlyList<PlayerEntity.HunterValues> PlayerValues =
