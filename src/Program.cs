@@ -160,9 +160,12 @@ internal static partial class Program
         {
             LiveMods.MatchSetup();
             recorder.Started(host.Scene);
+            // the arena editor: a developer's tool, kept from the public build
+            PickupPlacement? editor = RecompSettings.Load(Path.Combine(dataDir, SettingsFile)).DeveloperMode && !RecompSettings.PublicBuild
+                ? new PickupPlacement(host.Scene, host.Scene.RoomId, Path.Combine(dataDir, PlacementsFolder)) : null;
             while (!host.Ended)
             {
-                CampaignInput input = window.Poll(out WindowInput key) ? InputOf(key) : default;
+                CampaignInput input = window.Poll(out WindowInput key) && (editor == null || !Edit(editor, key.Key, output)) ? InputOf(key) : default;
                 host.Step(in input);
                 recorder.Step(in input, host.Scene);
                 LiveMods.Poll();
@@ -178,7 +181,7 @@ internal static partial class Program
         {
             MatchResults r = MatchResults.Last;
             HunterLicense license = HunterLicense.Load(dataDir);
-            license.AfterMatch(new HunterLicense.MatchRecord(false, r.Mode, MatchArenas.Find(settings.Arena)!.Id, r.Seconds,
+            license.AfterMatch(new HunterLicense.MatchRecord(false, r.Mode, host.Scene.RoomId, r.Seconds,
                 me.Hunter, me.Place, r.Teams, me.Team, r.Rows.Where(p => p.Seat != r.LocalSeat)
                     .Select(p => new HunterLicense.Opponent(p.Hunter, p.Place, p.Bot, p.Team, -1)).ToList(),
                 me.Character, settings.Players[settings.LocalSeat].Skin), null);

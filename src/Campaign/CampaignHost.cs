@@ -1,6 +1,7 @@
 using MphRead;
 using MphRead.Entities;
 using MphRecomp.Arenas;
+using MphRecomp.Holiday;
 using MphRecomp.Input;
 using MphRecomp.Multiplayer;
 
@@ -35,9 +36,12 @@ public sealed partial class CampaignHost : IDisposable
         EchoesAmmo.Enabled = EchoesAmmo.For(settings);
         EchoesBreakables.Enabled = EchoesBreakables.For(settings);
         EchoesCrates.Enabled = EchoesCrates.For(settings);
+        PlacedPickups.Setup(settings);
         EchoesTurret.Enabled = EchoesTurret.For(settings);
         EchoesTurret.LeaverFootprint = settings.TurretLeaverFootprint ?? true;
+        // First Hunt's own games name the cart's levels by their source rooms: those play the level imported from it
         RoomMetadata room = MatchArenas.Find(settings.Arena)
+            ?? MatchArenas.Find(FirstHuntArena.All.FirstOrDefault(d => d.Source == settings.Arena)?.Room ?? "")
             ?? throw new InvalidOperationException($"no arena named {settings.Arena}");
         IReadOnlyList<PlayerEntity> players = PlayerEntity.Create(
             settings.Players.Select(p => (p.Hunter, p.Team, p.Bot)).ToList(), settings.LocalSeat);
@@ -45,7 +49,10 @@ public sealed partial class CampaignHost : IDisposable
             settings.PointGoal ?? 0, settings.TimeLimitSeconds ?? room.BattleTimeLimit / 60f, settings.TimeGoalSeconds ?? 0,
             settings.Players.Select(p => p.Nickname).ToList());
         var scene = new Scene();
+        HolidaySnow.PrepareEarly(room);
         scene.LoadRoom(room, players);
+        PlacedPickups.ResolveNodes(scene);
+        HolidaySnow.Prepare(scene);
         return new CampaignHost(scene, settings);
     }
 

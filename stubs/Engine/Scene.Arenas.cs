@@ -1,5 +1,6 @@
 // Plain stand-in for the game engine this program runs on (not here, not rebuilt): only the members this program
-// calls. The room's nodes by name and by place, and the entity lists the arena add-ons look through.
+// calls. The room's nodes by name and by place, an arena's own item spawners, and the entity lists the arena add-ons look
+// through.
 using MphRead.Entities;
 using OpenTK.Mathematics;
 
@@ -25,6 +26,13 @@ public partial class Scene
     public NodeRef GetNodeRefByPosition(Vector3 position) => NodeRef.None;
 
     public NodeRef GetNodeRefContaining(Vector3 position) => NodeRef.None;
+
+    /// <summary>The item spawners of one of the engine's own arenas, from its entity file among the game files when
+    /// they hold one.</summary>
+    private IEnumerable<EntityBase> ArenaItems(RoomMetadata room)
+        => room.Multiplayer && room.HostFolder == null && File.Exists(Paths.Combine(Paths.FileSystem, room.EntityPath!))
+            ? Read.GetEntities(room.EntityPath!, -1).OfType<Entity<ItemSpawnEntityData>>().Select(e => new ItemSpawnEntity(e.Data, null, this))
+            : [];
 
     public IReadOnlyList<BombEntity> GetBombEntities() => _entities.OfType<BombEntity>().ToList();
     public IReadOnlyList<ItemSpawnEntity> GetItemSpawnEntities() => _entities.OfType<ItemSpawnEntity>().ToList();

@@ -19,12 +19,13 @@ public partial class Scene
     public float ElapsedTime { get; private set; }
     public IReadOnlyList<EntityBase> Entities => _entities;
 
-    /// <summary>Loads a room: its entities are the players, then what the extra-entities hook adds.</summary>
+    /// <summary>Loads a room: its entities are the players and an arena's own item spawners, then what the
+    /// extra-entities hook adds.</summary>
     public void LoadRoom(RoomMetadata room, IEnumerable<EntityBase> entities)
     {
         RoomId = room.Id;
         Room = new RoomEntity(room);
-        IReadOnlyList<EntityBase> all = entities.ToList();
+        IReadOnlyList<EntityBase> all = [.. entities, .. ArenaItems(room)];
         if (SceneSetup.HostExtraEntities != null)
             all = SceneSetup.HostExtraEntities(this, room.Id, all);
         foreach (EntityBase entity in all)
