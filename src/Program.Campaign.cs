@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.Text.Json;
 using MphRead.Entities;
 using MphRecomp.Campaign;
@@ -43,11 +44,15 @@ internal static partial class Program
         {
             if (!window.Next(out WindowInput pick))
                 return 0;
+            if (pick.Key.Split(' ') is ["export", string from] && int.TryParse(from, out slot) && slot is >= 1 and <= 3)
+                ExportToDs(saves, slot, window, output);
             if (!int.TryParse(pick.Key, out slot) || slot is < 1 or > 3)
                 continue;
             try
             {
-                save = saves.Load(slot) ?? new CampaignSaveFile();
+                if ((saves.Load(slot) ?? (settings.ImportSavesOnNewFile ? FromDsSave(slot, output) : new CampaignSaveFile())) is not { } picked)
+                    continue;
+                save = picked;
                 break;
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException or JsonException)
@@ -78,14 +83,18 @@ internal static partial class Program
         var raw = new RawInput();
         var ring = new WeaponRingInput();
         var stylus = new StylusAim();
+        var gyro = (Paced: new PacedSum(), Clock: new SensorClock(), Options: GyroOptions(settings));
+        var slowMove = new HoldToggle();
         WindowInput? lastTouch = null;
+        EntityBase? enemy = null;
         AreaMapIndex areas = AreaMapIndex.Build(dataDir);
-        uint[] connectors = new uint[8];
+        uint[] connectors = save.MapConnectors ?? new uint[8];
         areas.Seed(connectors, MphRead.GameState.StorySave.CheckVisitedRoom);
         PrimeMap? map = settings.MapPrime ? StarMap(dataDir, settings, output) : null;
         LogCategory? logbook = null;
         string Screen() => $"campaign: file {slot}, " + (logbook is { } page ? Logbook(page, settings.LogbookAllScans)
-            : map is { IsOpen: true } ? $"map: {map.Title}" : $"room {host.Scene.RoomId}");
+            : map is { IsOpen: true } ? $"map: {map.Title}" : $"room {host.Scene.RoomId}"
+                + (PlayerEntity.Main is { } aim && (aim.Yaw, aim.Pitch) != (0, 0) ? FormattableString.Invariant($", aim {aim.Yaw:0.##} {aim.Pitch:0.##}") : ""));
         EndingResults? ending = null;
         using (host)
         {
@@ -107,13 +116,18 @@ internal static partial class Program
                         logbook = LogCategory.Lore;
                     else
                     {
-                        map!.Open(MapInfo(host.Scene.RoomId, connectors));
+                        map!.Open(MapInfo(host.Scene.RoomId, connectors, save.KnownAreas));
                         MapFrames(map, new WindowInput(""));
                     }
                     window.Show(Screen());
                     continue;
                 }
-                CampaignInput input = CampaignInputOf(key, lastTouch, raw, ring, stylus, settings);
+                if (settings.DeveloperMode && key.Key.StartsWith("enemy ", StringComparison.Ordinal))
+                {
+                    window.Show($"campaign: file {slot}, enemy " + EnemyEdit(key.Key[6..], ref enemy));
+                    continue;
+                }
+                CampaignInput input = CampaignInputOf(key, lastTouch, raw, ring, stylus, settings, gyro, ref slowMove, host.Frame);
                 lastTouch = key.IsTouch ? key : null;
                 host.Step(in input);
                 EnemyPlacement.Tick(host.Scene);
@@ -133,8 +147,7 @@ internal static partial class Program
                             splits.Add(SpeedrunSplits.LandingSplit(planet.Id));
                         SpeedrunSplits.BossSplits(run, (int)MphRead.GameState.StorySave.BossFlags, splits);
                         foreach (SpeedrunMark mark in splits.Select(timer!.Split))
-                            output.WriteLine($"split {mark.Name} {SpeedrunSplits.Clock(mark.Igt)}"
-                                + (mark.Delta is { } delta ? " " + SpeedrunSplits.Delta(delta) : "") + (mark.BestSegment ? " best segment" : ""));
+                            output.WriteLine(Split(mark));
                         splits.Clear();
                     }
                 }
@@ -145,8 +158,18 @@ internal static partial class Program
             }
             save.Story = MphRead.GameState.StorySave;
             save.PlaySeconds += (long)(host.Frame * host.Scene.FrameTime);
+            save.MapConnectors = connectors;
+            save.KnownAreas = (save.KnownAreas ?? 0) | save.Story.Areas;
             if (host.Ended)
+            {
                 GameEnding.Pending = ending = GameEnding.From(save.Story, host.Scene.RoomId, save.PlaySeconds);
+                if (run != null)
+                {
+                    SpeedrunMark credits = timer!.Finish();
+                    if (settings.SpeedrunSplits)
+                        output.WriteLine(Split(credits));
+                }
+            }
         }
         save.SavedAtUtc = DateTime.UtcNow;
         save.Started = true;
@@ -154,6 +177,94 @@ internal static partial class Program
         timer?.Save(timerPath);
         output.WriteLine($"file {slot} saved");
         return ending != null ? RunFrontend(dataDir, settings, window, output) : 0;
+    }
+
+    /// <summary>A split as it is told: its name and time, the delta against the best run, and a best segment.</summary>
+    private static string Split(SpeedrunMark mark) => $"split {mark.Name} {SpeedrunSplits.Clock(mark.Igt)}"
+        + (mark.Delta is { } delta ? " " + SpeedrunSplits.Delta(delta) : "") + (mark.BestSegment ? " best segment" : "");
+
+    /// <summary>A new file started from a DS save the player picks: the cart's file of the same number, in the
+    /// campaign's own format; null when nothing is picked, or, told to the output, when the file isn't a DS save or
+    /// that file of the cart is empty.</summary>
+    private static CampaignSaveFile? FromDsSave(int slot, TextWriter output)
+    {
+        CampaignSaveFile? file = null;
+        ImportHost.Pick?.Invoke(new ImportPickRequest(ImportPickKind.DsSave, "mph", "DS SAVE", [".sav", ".dsv", ".bin"]), picked =>
+        {
+            if (picked == null)
+                return;
+            string? error = "that file can't be opened.";
+            try
+            {
+                using Stream? stream = ImportHost.Open(picked.Token);
+                var bytes = new MemoryStream();
+                stream?.CopyTo(bytes);
+                if (stream != null && CartSave.TryParse(bytes.ToArray(), out error) is { } cart)
+                    file = cart.ToCampaign(slot - 1);
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidOperationException)
+            {
+                error = e.Message;
+            }
+            output.WriteLine(file != null ? $"file {slot} starts from {picked.Name}" : $"{picked.Name}: {error!.Replace('\n', ' ')}");
+        });
+        return file;
+    }
+
+    /// <summary>Writes a file of the campaign into the cart's file of the same number of a DS save whose path is the
+    /// window's next line, on top of that save when there is one, and says what it did.</summary>
+    private static void ExportToDs(CampaignSaves saves, int slot, HeadlessWindow window, TextWriter output)
+    {
+        window.Show($"export file {slot}: type the DS save's path");
+        if (!window.Next(out WindowInput line))
+            return;
+        try
+        {
+            CampaignSaveFile file = saves.Load(slot) is { Story: not null } f ? f : throw new InvalidDataException("no save to export");
+            File.WriteAllBytes(line.Key, CartSave.Export(file, File.Exists(line.Key) ? File.ReadAllBytes(line.Key) : null, slot - 1));
+            output.WriteLine($"file {slot} exported to {line.Key}");
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException or JsonException or ArgumentException)
+        {
+            output.WriteLine($"file {slot} not exported: {e.Message.Replace('\n', ' ')}");
+        }
+    }
+
+    /// <summary>
+    /// A line of the enemy placement editor (developer mode): `place <catalogue id>` places that enemy at the player's
+    /// spot and facing, `pick` picks the nearest enemy spawner of the room, `adjust <FIELD> +` or `-` steps a field of
+    /// the picked one, `delete` deletes it, `save` writes the room's file in enemy_placements/. It says what the
+    /// picked one is now, or why nothing is.
+    /// </summary>
+    private static string EnemyEdit(string line, ref EntityBase? picked)
+    {
+        PlayerEntity me = PlayerEntity.Main!;
+        string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        switch (words)
+        {
+            case ["place", string id]:
+                if (EnemyCatalogue.Find(id) is not { } entry)
+                    return $"{id} isn't in the catalogue";
+                picked = EnemyPlacement.Place(entry, me.Position, MathF.Atan2(me.FacingVector.X, me.FacingVector.Z) * 180 / MathF.PI);
+                break;
+            case ["pick"]:
+                picked = EnemyPlacement.Nearest(me.Position, float.MaxValue)?.Spawner;
+                break;
+            case ["adjust", string field, "+" or "-"] when picked != null:
+                picked = EnemyPlacement.Adjust(picked, Array.IndexOf(EnemyPlacement.FieldsOf(picked), field.ToUpperInvariant()), words[2] == "+" ? 1 : -1);
+                break;
+            case ["delete"] when picked != null:
+                string deleted = EnemyPlacement.EntryOf(picked)?.Label ?? "";
+                if (!EnemyPlacement.Delete(picked))
+                    return $"{deleted} can't be deleted";
+                picked = null;
+                return $"{deleted} deleted";
+            case ["save"]:
+                return EnemyPlacement.Save() ? $"saved {EnemyPlacement.Current!.Room}" : EnemyPlacement.LastError ?? "no room to save";
+        }
+        return picked is { } on
+            ? EnemyPlacement.EntryOf(on)?.Label + ": " + string.Join(", ", EnemyPlacement.FieldsOf(on).Select((f, i) => $"{f} {EnemyPlacement.FieldValue(on, i)}"))
+            : EnemyPlacement.LastError ?? "none picked";
     }
 
     /// <summary>The star map for the pause, with the look the settings keep (Y in the map switches it); null, told to
@@ -174,8 +285,9 @@ internal static partial class Program
     }
 
     /// <summary>What the map shows of the player and the story: the player's room and place, the story save's beams,
-    /// planets, bosses, artifacts, octoliths, visited rooms and room states, and the connectors passed through.</summary>
-    private static PauseMap.Info MapInfo(int roomId, uint[] connectors)
+    /// planets (with the areas the save's map knows), bosses, artifacts, octoliths, visited rooms and room states, and
+    /// the connectors passed through.</summary>
+    private static PauseMap.Info MapInfo(int roomId, uint[] connectors, int? knownAreas)
     {
         MphRead.StorySave story = MphRead.GameState.StorySave;
         PlayerEntity? me = PlayerEntity.Main;
@@ -185,7 +297,7 @@ internal static partial class Program
             Position = me?.Position ?? default,
             Facing = me?.FacingVector ?? -OpenTK.Mathematics.Vector3.UnitZ,
             Weapons = story.Weapons,
-            Areas = story.Areas,
+            Areas = (knownAreas ?? 0) | story.Areas,
             BossFlags = (int)story.BossFlags,
             Connectors = connectors,
             Artifacts = story.Artifacts,
@@ -245,11 +357,16 @@ internal static partial class Program
 
     /// <summary>
     /// A frame's input from the window's line through the input parts: the line sets the pad (a button by its name,
-    /// a movement key as the left stick), the sticks take their dead zones and curves, the held ring picks a weapon,
-    /// a touch dragged on from the last frame's aims like the stylus, scaled as zoomed when the zoom is held.
+    /// a movement key as the left stick), the sticks take their dead zones and curves, the slow move key (the left
+    /// stick's click, held or toggled as the settings say) slows the movement, the held ring picks a weapon, a touch
+    /// dragged on from the last frame's aims like the stylus, scaled as zoomed when the zoom is held. A line
+    /// `mouse DX DY` (counts right and up) turns the aim by the mouse sensitivity; a line `gyro YAW PITCH ROLL [MS]`
+    /// (degrees the device turned right, tilted up and rolled right, stamped by its own clock in milliseconds) is
+    /// paced on this frame's clock and turns the aim by the gyro settings when gyro aim is on.
     /// </summary>
     private static CampaignInput CampaignInputOf(WindowInput key, WindowInput? lastTouch, RawInput raw, WeaponRingInput ring,
-        StylusAim stylus, RecompSettings settings)
+        StylusAim stylus, RecompSettings settings, (PacedSum Paced, SensorClock Clock, GyroAimOptions Options) gyro,
+        ref HoldToggle slowMove, long frame)
     {
         raw.Clear();
         (float x, float y) = key.Key switch
@@ -265,6 +382,8 @@ internal static partial class Program
         if ((x, y) == (0f, 0f) && Enum.TryParse(key.Key, ignoreCase: true, out RawButton button))
             raw.Set(button, true);
         var input = new CampaignInput { Move = new(StickShape.Left(raw.Axis(RawAxis.LeftX)), StickShape.Left(raw.Axis(RawAxis.LeftY))) };
+        if (slowMove.Next(raw.Down(RawButton.LeftStick), settings.SlowMoveToggle) && settings.SlowMovePercent > 0)
+            input.Move *= settings.SlowMovePercent / 100f;
         foreach ((RawButton pad, CampaignButtons held) in PadLayout)
             if (raw.Down(pad))
                 input.Buttons |= held;
@@ -285,9 +404,35 @@ internal static partial class Program
             settings.TouchInvertY);
         if (!open)
             input.AimDelta += new System.Numerics.Vector2(aimX, aimY) * ZoomAim.PadScale(ZoomAim.LevelScale(settings.GameSensitivity), zoomed);
+        string[] words = key.Key.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        float[] motion = words.Skip(1).Select(w => float.TryParse(w, NumberStyles.Float, CultureInfo.InvariantCulture, out float v) ? v : 0f).ToArray();
+        if (words is ["mouse", _, _])
+            input.AimDelta += new System.Numerics.Vector2(motion[0], motion[1])
+                * ZoomAim.MouseScaleNow(MouseScale.UnitsPerCount(settings.MouseSens), zoomed);
+        long now = (frame + 1) * 1_000_000_000L / 60;
+        if (words is ["gyro", _, _, _, ..])
+        {
+            float turn = gyro.Options.TurnAxis switch { GyroTurnAxis.Roll => motion[2], GyroTurnAxis.YawRoll => motion[0] + motion[2], _ => motion[0] };
+            gyro.Paced.Add(new(turn, motion[1]), motion.Length > 3 ? gyro.Clock.ToLocal((long)(motion[3] * 1_000_000), now) : now);
+        }
+        System.Numerics.Vector2 turned = gyro.Paced.TakePaced(now, 0);
+        if (settings.Gyro == "on" || settings.Gyro == "zoom" && zoomed)
+            input.AimDelta += new System.Numerics.Vector2(turned.X * gyro.Options.Sensitivity * (gyro.Options.InvertYaw ? -1 : 1),
+                turned.Y * (gyro.Options.PitchSensitivity ?? gyro.Options.Sensitivity) * (gyro.Options.InvertPitch ? -1 : 1))
+                * ZoomAim.GyroScale(zoomed) * (PlayerEntity.Main is { } aiming ? GyroMph.ZoomScale(aiming) : 1f);
         StickCurve.Apply(ref input);
         return input;
     }
+
+    /// <summary>The gyro settings as the gyro aim takes them: speeds in percent, the inverts and the turn axis.</summary>
+    private static GyroAimOptions GyroOptions(RecompSettings settings) => new()
+    {
+        Sensitivity = settings.GyroSensitivity / 100f,
+        PitchSensitivity = settings.GyroPitchSensitivity / 100f,
+        InvertPitch = settings.GyroInvertPitch,
+        InvertYaw = settings.GyroInvertYaw,
+        TurnAxis = settings.GyroAxis switch { "player" => GyroTurnAxis.Player, "roll" => GyroTurnAxis.Roll, "yaw+roll" => GyroTurnAxis.YawRoll, _ => GyroTurnAxis.Yaw },
+    };
 
     /// <summary>The imported body the campaign's hunter wears (the campaign look the settings name for Samus and
     /// Sylux, from the data folder's imported bodies), animated by its clips; null when it has none.</summary>

@@ -1,3 +1,4 @@
+using MphRecomp.Anim;
 using MphRecomp.Campaign;
 using MphRecomp.Campaign.Retro;
 using MphRecomp.Arenas;
@@ -33,7 +34,7 @@ internal static partial class Program
         Dictionary<string, string> launch = LaunchArgs(args);
         string dataDir = Environment.CurrentDirectory;
         RecompSettings settings = RecompSettings.Load(Path.Combine(dataDir, SettingsFile));
-        Apply(settings);
+        Apply(settings, dataDir);
         MphRead.Paths.FileSystem = dataDir;
         HudMiniMap.Install(dataDir);
         CharacterPictures.HostRenders = true;
@@ -55,6 +56,8 @@ internal static partial class Program
             return RunFirstHunt(dataDir, window, Console.Out, launch["firsthunt"]);
         if (launch.ContainsKey("import"))
             return RunImport(dataDir, window, Console.Out);
+        if (launch.TryGetValue("profile", out string? pack))
+            return RunProfile(dataDir, pack, window, Console.Out);
         StartVoice(dataDir);
         return RunFrontend(dataDir, settings, window, Console.Out);
     }
@@ -113,8 +116,9 @@ internal static partial class Program
         return launch;
     }
 
-    /// <summary>Hands the settings to the parts that read them.</summary>
-    internal static void Apply(RecompSettings settings)
+    /// <summary>Hands the settings to the parts that read them; the death look is read from the data folder's
+    /// settings file, and the First Hunt collapse baked onto the hunters when it is the one chosen.</summary>
+    internal static void Apply(RecompSettings settings, string dataDir)
     {
         StickShape.Load(settings);
         ZoomAim.Load(settings);
@@ -123,6 +127,9 @@ internal static partial class Program
         HolidayBells.Apply();
         MatchMusic.Hidden = settings.HiddenSongs;
         MatchMusic.Choice = settings.MusicPicker ? settings.MatchMusic : "";
+        DeathCollapse.SetFrom(dataDir);
+        if (DeathCollapse.Root is { } firstHunt)
+            DeathCollapse.Prepare(firstHunt);
     }
 
     /// <summary>

@@ -730,17 +730,22 @@ public class CampaignTests
         Assert.Throws<InvalidOperationException>(() => CampaignHost.StartScene(saved, false, 256, 384));
     }
 
-    [Fact]
-    public void PlacedEnemyIsSavedWithItsRoomAndSpawnsThereWhenThePlayerComesNear()
+    // ROOM28's entity file in the game files: one War Wasp spawner, as a length-prefixed record; the catalogue reads it
+    private static void WaspRoom(string game)
     {
-        // ROOM28's entity file: one War Wasp spawner, as a length-prefixed record
-        string game = Directory.CreateTempSubdirectory().FullName, dir = Directory.CreateTempSubdirectory().FullName;
         var wasp = new MphRead.EnemySpawnEntityData { Header = new MphRead.EntityDataHeader((ushort)MphRead.EntityType.EnemySpawn, 7, Vector3.Zero, Vector3.UnitY, Vector3.UnitZ),
             EnemyType = MphRead.EnemyType.WarWasp, SpawnTotal = 1, SpawnLimit = 1, SpawnCount = 1 };
         byte[] record = System.Runtime.InteropServices.MemoryMarshal.AsBytes(new[] { wasp }.AsSpan()).ToArray();
         Directory.CreateDirectory(Path.Combine(game, "entities"));
         File.WriteAllBytes(Path.Combine(game, "entities", "ROOM28.bin"), [.. BitConverter.GetBytes((ushort)record.Length), .. record]);
         MphRead.Paths.FileSystem = game;
+    }
+
+    [Fact]
+    public void PlacedEnemyIsSavedWithItsRoomAndSpawnsThereWhenThePlayerComesNear()
+    {
+        string game = Directory.CreateTempSubdirectory().FullName, dir = Directory.CreateTempSubdirectory().FullName;
+        WaspRoom(game);
         EnemyCatalogue.Reset();
         var save = new CampaignSaveFile { Story = new MphRead.StorySave { CheckpointRoomId = 30 } };
         try
@@ -1073,6 +1078,157 @@ public class CampaignTests
         finally
         {
             Frontend.ImportHost.Pick = pick;
+        }
+    }
+
+    [Fact]
+    public void EmptyFileWithDsImportOnStartsFromThePickedDsSaveAndAJunkFileLeavesItEmpty()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName, sav = Path.Combine(dir, "mph.sav"), junk = Path.Combine(dir, "junk.sav");
+        var d = Cart();
+        Story(d, 1, 0, 0, StartedStory());
+        File.WriteAllBytes(sav, d);
+        File.WriteAllBytes(junk, new byte[100]);
+        var printed = new StringWriter();
+        var window = new Stubs.HeadlessWindow(new StringReader($"2\n{junk}\n2\n{sav}\nUp\n"), printed);
+        var pick = Frontend.ImportHost.Pick;
+        Frontend.ImportHost.Pick = Program.Picker(window);
+        try
+        {
+            Assert.Equal(0, Program.RunCampaign(dir, new RecompSettings { ImportSavesOnNewFile = true }, window, printed));
+        }
+        finally
+        {
+            Frontend.ImportHost.Pick = pick;
+        }
+        Assert.Contains("junk.sav: this isn't a metroid prime hunters ds save.\nfile 2 starts from mph.sav", printed.ToString());
+        Assert.Contains("campaign: file 2, room 77", printed.ToString());   // where arcterra lands
+        CampaignSaveFile back = new CampaignSaves(Path.Combine(dir, "saves")).Load(2)!;
+        Assert.Equal((true, true, 99, 0xABCDu), (back.Started, back.Cleared, back.Story!.Health, back.MapConnectors![7]));
+    }
+
+    [Fact]
+    public void FileExportedFromTheFileSelectIsWrittenOnTopOfTheDsSave()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName, sav = Path.Combine(dir, "mph.sav");
+        var d = Cart();
+        Section(d, 5, 0, 0, License("SAMUS", 100));
+        File.WriteAllBytes(sav, d);
+        new CampaignSaves(Path.Combine(dir, "saves")).Save(1, new CampaignSaveFile
+        {
+            Planet = Planet.Arcterra, PlaySeconds = 4000, Started = true, MapConnectors = [0, 0, 0, 0, 0, 0, 0, 9], Story = new MphRead.StorySave { Health = 55 },
+        });
+
+        (int code, string printed) = Campaign(dir, $"export 1\n{sav}\n", new RecompSettings());
+
+        Assert.Equal(0, code);
+        Assert.Contains($"export file 1: type the DS save's path\nfile 1 exported to {sav}", printed);
+        CartSave cart = CartSave.TryParse(File.ReadAllBytes(sav), out string? error)!;
+        Assert.Null(error);
+        CampaignSaveFile back = cart.ToCampaign(0);
+        Assert.Equal((Planet.Arcterra, 4000L, 55, 9u), (back.Planet, back.PlaySeconds, back.Story!.Health, back.MapConnectors![7]));
+        Assert.Equal("SAMUS", cart.Unlocks.License!.Name);   // the save it was written on keeps its licence
+    }
+
+    [Fact]
+    public void StorysEndFinishesTheSpeedrunSoTheNextRunsCreditsHaveADelta()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName, saves = Path.Combine(dir, "saves");
+        var settings = new RecompSettings { SpeedrunTimer = true, SpeedrunSplits = true };
+        MphRead.GameState.HostModeTick = _ => MphRead.GameState.ForceEndGame = true;   // the story ends in its first frame
+        try
+        {
+            Assert.Contains("split CREDITS 0:00.0 best segment", Campaign(dir, "1\nUp\n", settings).Printed);
+            Assert.Contains("split CREDITS 0:00.0 +0:00.0", Campaign(dir, "1\nUp\n", settings).Printed);
+        }
+        finally
+        {
+            MphRead.GameState.HostModeTick = null;
+            Frontend.GameEnding.Pending = null;
+        }
+        SpeedrunFile timer = SpeedrunFile.Load(SpeedrunFile.PathFor(saves, 1));
+        Assert.Equal(["LAND ALINOS", SpeedrunSplits.CreditsSplit], timer.Best!.Splits.Select(s => s.Name));
+        Assert.True(timer.Current!.Finished);
+    }
+
+    [Fact]
+    public void DeathLookIsSetFromTheDataFoldersSettingsAtTheStart()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(dir, Program.SettingsFile), """{ "DeathAnimation": "ragdoll" }""");
+        Program.Apply(RecompSettings.Load(Path.Combine(dir, Program.SettingsFile)), dir);
+        Assert.True(DeathCollapse.Ragdoll);
+        Program.Apply(new RecompSettings(), Directory.CreateTempSubdirectory().FullName);
+        Assert.False(DeathCollapse.Ragdoll);
+    }
+
+    [Fact]
+    public void ProfilePackWrittenFromTheStartIsBroughtIntoAnotherDataFolderAskingWhereBothChanged()
+    {
+        string here = Directory.CreateTempSubdirectory().FullName, there = Directory.CreateTempSubdirectory().FullName;
+        new CampaignSaves(Path.Combine(here, "saves")).Save(1, new CampaignSaveFile { PlaySeconds = 5430, Story = new MphRead.StorySave { Health = 77 } });
+        new CampaignSaves(Path.Combine(there, "saves")).Save(1, new CampaignSaveFile { PlaySeconds = 60, Story = new MphRead.StorySave() });
+        new Frontend.HunterLicense { Name = "SAMUS" }.Save(here);
+        File.WriteAllText(Path.Combine(here, Program.SettingsFile), """{ "AimCurve": "smooth", "RenderScale": 50 }""");
+        var printed = new StringWriter();
+
+        Assert.Equal(0, Program.RunProfile(here, "", new Stubs.HeadlessWindow(new StringReader(""), printed), printed));
+        string pack = Assert.Single(Directory.GetFiles(here, "*" + ProfilePack.Extension));
+        Assert.Equal(0, Program.RunProfile(there, pack, new Stubs.HeadlessWindow(new StringReader("A\n"), printed), printed));
+
+        Assert.Contains($"profile written to {pack}: SAMUS, 1 campaign files", printed.ToString());
+        Assert.Contains("campaign1.json changed here (0%, 0:01 played, saved) and in the pack (0%, 1:30 played, saved): take the pack's? (A yes, B no)", printed.ToString());
+        Assert.Contains("profile: campaign1.json taken from the pack", printed.ToString());
+        Assert.Equal(77, new CampaignSaves(Path.Combine(there, "saves")).Load(1)!.Story!.Health);
+        Assert.Equal("SAMUS", Frontend.HunterLicense.Load(there).Name);
+        RecompSettings taken = RecompSettings.Load(Path.Combine(there, Program.SettingsFile));
+        Assert.Equal((StickShape.Smooth, 100), (taken.AimCurve, taken.RenderScale));
+        var refused = new StringWriter();
+        Assert.Equal(1, Program.RunProfile(there, Path.Combine(there, Program.SettingsFile), new Stubs.HeadlessWindow(new StringReader(""), refused), refused));
+    }
+
+    [Fact]
+    public void MouseAndGyroLinesTurnTheAimAndTheButtonsReachThePlayer()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        var settings = new RecompSettings { MouseSens = 1, Gyro = "on", GyroSensitivity = 200, GyroInvertYaw = true, SlowMoveToggle = true, SlowMovePercent = 25 };
+
+        string printed = Campaign(dir, "1\nmouse 100 -50\ngyro 10 2 0 5\ngyro 0 0 0 21\nLeftStick\nUp\nR\n", settings).Printed;
+
+        Assert.Contains("campaign: file 1, room 27, aim 2.2 -1.1\ncampaign: file 1, room 27, aim -17.8 2.9\n", printed);
+        PlayerEntity me = PlayerEntity.Main!;
+        Assert.Equal(100 * MouseScale.DegreesPerCount - 10 * 2, me.Yaw, 4);
+        Assert.Equal(-50 * MouseScale.DegreesPerCount + 2 * 2, me.Pitch, 4);
+        Assert.Equal(CampaignButtons.Shoot, me.HostButtons);
+        Campaign(dir, "1\nLeftStick\nUp\n", settings);
+        Assert.Equal(0.25f, me.HostMovePush);   // the slow move key toggled on: a quarter push
+    }
+
+    [Fact]
+    public void EnemyPlacedAdjustedAndSavedInDeveloperModeIsThereInTheNextSession()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        WaspRoom(dir);
+        EnemyCatalogue.Reset();
+        EnemyPlacement.Install(Path.Combine(dir, "enemy_placements"));
+        var settings = new RecompSettings { DeveloperMode = true };
+        try
+        {
+            string first = Campaign(dir, "1\nenemy place mph:WarWasp\nenemy adjust HEALTH +\nenemy save\n", settings).Printed;
+            string next = Campaign(dir, "1\nenemy pick\nenemy delete\n", settings).Printed;
+
+            Assert.Contains("campaign: file 1, enemy War Wasp: HEALTH x1.00, DAMAGE x1.00, COUNT 1", first);
+            Assert.Contains("campaign: file 1, enemy War Wasp: HEALTH x1.25", first);
+            Assert.Contains("campaign: file 1, enemy saved UNIT1_LAND", first);
+            Assert.Contains("campaign: file 1, enemy War Wasp: HEALTH x1.25", next);
+            Assert.Contains("campaign: file 1, enemy War Wasp deleted", next);
+            Assert.DoesNotContain("mph:WarWasp", File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(dir, "enemy_placements")))));
+        }
+        finally
+        {
+            EnemyPlacement.Install(null);
+            EnemyCatalogue.Reset();
+            MphRead.Paths.FileSystem = "";
         }
     }
 

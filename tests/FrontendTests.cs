@@ -775,6 +775,26 @@ public class FrontendTests
     }
 
     [Fact]
+    public void CampaignSaveKeepsTheMapsConnectorsAndKnownAreasAcrossARestart()
+    {
+        using var files = new MapFiles();
+        var saves = new Campaign.CampaignSaves(Path.Combine(files.Root, "saves"));
+        saves.Save(1, new Campaign.CampaignSaveFile { Started = true, KnownAreas = 4,
+            Story = new StorySave { Areas = 1, VisitedRooms = [0b11, 0, 0, 0, 0, 0, 0, 0, 0] } });   // both rooms beside Con01
+        void Play() => Program.RunCampaign(files.Root, new RecompSettings(), new Stubs.HeadlessWindow(new StringReader("1\nUp\n"), TextWriter.Null), TextWriter.Null);
+
+        Play();
+        Campaign.CampaignSaveFile first = saves.Load(1)!;
+        first.Story!.VisitedRooms = new byte[9];   // the rooms forgotten: only the save's connectors tell
+        saves.Save(1, first);
+        Play();
+
+        Campaign.CampaignSaveFile again = saves.Load(1)!;
+        Assert.True(AreaMapIndex.Has(again.MapConnectors!, 0, 1));
+        Assert.Equal(5, again.KnownAreas);
+    }
+
+    [Fact]
     public void CampaignWithoutTheMapsPicturesSaysSoAndSelectStaysInTheRoom()
     {
         string[] shown = CampaignScreens(Directory.CreateTempSubdirectory().FullName, new StorySave(), "1\nSelect\n", new RecompSettings { MapPrime = true });

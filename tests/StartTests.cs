@@ -15,11 +15,11 @@ public class StartTests
         string path = Path.Combine(dir, Program.SettingsFile);
         File.WriteAllText(path, """{ "leftStickDeadZone": 25, "ShowName": false, "ZoomSensitivity": 15 }""");
         RecompSettings settings = RecompSettings.Load(path);
-        Program.Apply(settings);
+        Program.Apply(settings, dir);
         Assert.Equal(0.25f, StickShape.LeftDeadZone);
         Assert.True(StreamerPrivacy.HideName);
         Assert.Equal(15, ZoomAim.PadLevel);
-        Program.Apply(new RecompSettings());
+        Program.Apply(new RecompSettings(), dir);
     }
 
     [Fact]

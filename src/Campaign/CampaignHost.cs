@@ -49,13 +49,18 @@ public sealed partial class CampaignHost : IDisposable
         return new CampaignHost(scene, settings);
     }
 
-    /// <summary>One frame: the local player's movement, then the engine.</summary>
+    /// <summary>One frame: the local player's movement, buttons, aim and weapon choice, then the engine.</summary>
     public void Step(in CampaignInput input)
     {
         if (Ended)
             return;
         if (PlayerEntity.Main is { } main)
+        {
             StickCurve.ToPlayer(main, input.MovePush, input.MoveDir);
+            (main.HostButtons, main.HostWeaponWheel, main.HostSelectWeapon) = (input.Buttons, input.WeaponWheel, input.SelectWeapon);
+            main.Yaw += input.AimDelta.X;
+            main.Pitch += input.AimDelta.Y;
+        }
         Scene.ProcessFrame();
         Frame++;
     }

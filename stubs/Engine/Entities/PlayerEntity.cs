@@ -27,6 +27,11 @@ public partial class PlayerEntity : EntityBase
     public bool HostMoveAnalog;
     public float HostMoveRight;
     public float HostMoveForward;
+    /// <summary>The buttons held this frame, the weapon wheel's push and the weapon picked (-1 none), as the input
+    /// hands them on; the stand-in fires no shots and switches no weapons.</summary>
+    public MphRecomp.Campaign.CampaignButtons HostButtons;
+    public System.Numerics.Vector2 HostWeaponWheel;
+    public BeamType HostSelectWeapon = (BeamType)(-1);
 
     /// <summary>Seats the match's players: slots from 0 up, the main player the one this device controls.</summary>
     public static IReadOnlyList<PlayerEntity> Create(IReadOnlyList<(Hunter Hunter, int Team, bool Bot)> seats, int main)
@@ -36,6 +41,7 @@ public partial class PlayerEntity : EntityBase
             player.Id = -1;
             player.LoadFlags = 0;
             player.HostCharacterName = null;
+            player.Yaw = player.Pitch = 0;
         }
         for (int i = 0; i < seats.Count; i++)
         {
