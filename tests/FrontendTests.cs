@@ -161,7 +161,11 @@ public class FrontendTests
     // --- menus ---
 
     /// <summary>An item to write: its place, first state, looks, links and actions.</summary>
-    private sealed record MenuSpec(float X, float Y, MenuState State, MenuItemState[] Looks, MenuLink[]? Links = null, MenuAction[]? Actions = null);
+    private sealed record MenuSpec(float X, float Y, MenuState State, MenuItemState[] Looks, MenuLink[]? Links = null, MenuAction[]? Actions = null)
+    {
+        public byte Kind { get; init; }
+        public ushort Jump { get; init; }
+    }
 
     private static MenuItemState TextLook(int stringId) => new() { Code = MenuStateCode.Idle, Text = new() { StringId = stringId, StartColor = 0x1F1F1F1F, EndColor = 0x1F1F1F1F } };
 
@@ -250,7 +254,7 @@ public class FrontendTests
                 w.Write((ushort)i); w.Write((ushort)0); w.Write(blocks[i].looks); w.Write(blocks[i].linkList); w.Write(blocks[i].Item3);
                 w.Write((ushort)(10 + i)); w.Write((ushort)0); w.Write(0f); w.Write(0u); w.Write(0u); w.Write(it.X); w.Write(it.Y);
                 w.Write((short)0); w.Write((short)0); w.Write(0u); w.Write(100u); w.Write((byte)it.State); w.Write((byte)1);
-                w.Write((ushort)0); w.Write((byte)0); w.Write((byte)0); w.Write((ushort)0);
+                w.Write((ushort)0); w.Write((byte)0); w.Write(it.Kind); w.Write(it.Jump);
             });
             pageAt.Add(At());
             w.Write(0u); w.Write(items); w.Write(0u); w.Write(0u); w.Write(0u);
@@ -635,10 +639,13 @@ public class FrontendTests
 
     /// <summary>
     /// The game's multiplayer pages as MultiplayerMenu finds them, cut down to what a local match goes through: the
-    /// door (25, LOCAL PLAY over ONLINE, REPLAYS pressed by touch), create (26), the mode page (27), the seven modes' rule pages (28-34, their value rows at x 222.4),
-    /// SELECT HUNTER (35) and the lobby (38, pressed by touch), each with the calls Bind looks for.
+    /// door (25, LOCAL PLAY over ONLINE, REPLAYS and LICENSE pressed by touch), create (26, JOIN by touch), the mode page (27), the seven modes' rule pages (28-34, their value rows at x 222.4,
+    /// battle's ARENA row with its arrows tapped), SELECT HUNTER (35), the lobby (38, pressed by touch), the address keypad (61) and the
+    /// name keyboard (62, its keys touched), each with the calls Bind looks for.
     /// </summary>
-    internal static MenuFile LocalPlayMenu()
+    internal static MenuFile LocalPlayMenu() => MenuFile.Read(LocalPlayMenuData());
+
+    internal static byte[] LocalPlayMenuData()
     {
         var strings = new List<string>();
         MenuItemState Text(string text)
@@ -650,12 +657,13 @@ public class FrontendTests
         MenuSpec Press(string text, int page, params int[] calls) => new(40, 250, MenuState.Focused, [Text(text)], null,
             [new MenuAction { Kind = MenuAction.KeyKind, Field4 = (ushort)MenuKeys.A, Calls = calls.Select(c => (0, c)).ToList(), TargetPage = (byte)page }]);
         MenuSpec Holds(params int[] calls) => new(0, 0, MenuState.Hidden, [], null, [new MenuAction { Calls = calls.Select(c => (0, c)).ToList() }]);
-        MenuSpec Tap(float x, string text, int call) => new(x, 300, MenuState.Idle, [Text(text)], null,
-            [new MenuAction { Kind = MenuAction.TouchKind, RectW = 40, RectH = 12, Calls = [(0, call)] }]);
+        MenuAction Touch(int call, short w = 40, byte page = MenuAction.NoPage) => new() { Kind = MenuAction.TouchKind, RectW = w, RectH = 12, Calls = [(0, call)], TargetPage = page };
+        MenuSpec Tap(float x, string text, int call, float y = 300) => new(x, y, MenuState.Idle, [Text(text)], null, [Touch(call)]);
+        MenuSpec Widget(float x, float y, int widget, int call = 0) => new(x, y, MenuState.Idle, [WidgetLook(MenuStateCode.Idle, widget)], null, call > 0 ? [Touch(call, 24)] : []);
         var none = new[] { new MenuSpec(0, 0, MenuState.Hidden, []) };
         var door = new[]
         {
-            Press("LOCAL PLAY", MenuAction.NoPage, 91) with { Links = [Way(MenuCondition.Down, 2)] }, Holds(90),
+            Press("LOCAL PLAY", MenuAction.NoPage, 91) with { Links = [Way(MenuCondition.Down, 2)] }, Tap(210, "LICENSE", 90),
             new MenuSpec(40, 230, MenuState.Idle, [Text("ONLINE")], [Way(MenuCondition.Up, 0)], [RecompMenus.Call(MenuKeys.A, 92)]),
             Tap(160, "REPLAYS", 93),
         };
@@ -668,14 +676,32 @@ public class FrontendTests
             create.AddRange([At(57, y), At(57, y - 10)]);
         create.AddRange(new[] { 233f, 221f, 210f, 199f }.Select(y => At(57, y)));   // the ADVANCED lines
         create.AddRange(new[] { 226f, 216f, 206f, 196f }.Select(y => At(194, y)));   // the players
+        create.AddRange([new MenuSpec(0, 0, MenuState.Hidden, []) { Jump = 30 }, Tap(100, "JOIN", 98) with { Actions = [Touch(98, page: 36)] }]);
         var modes = new[] { Press("BATTLE", 28, 103), Holds(99, 104, 102, 106, 105, 101) };
-        MenuSpec[] Rules(int rows) => [Press("GO", 35), Holds(109, 110, 113, 114), .. Enumerable.Range(0, rows).Select(i => At(222.4f, 150 - 20 * i))];
-        MenuSpec[] battle = [.. Rules(3), At(84, 131), At(100, 60, "rad"), At(100, 50, "dam"), At(100, 40, "gun"), At(100, 30, "ff")];
+        MenuSpec[] Rules(int rows, params MenuSpec[] arena) => [Press("GO", 35), .. arena, Holds(109, 110, 113, 114), .. Enumerable.Range(0, rows).Select(i => At(222.4f, 150 - 20 * i))];
+        MenuSpec[] arenaRow = [Holds(1), Tap(120, "<", 114, 136), Tap(240, ">", 113, 136), new MenuSpec(167, 136, MenuState.Idle, [], null, [Touch(113)]) { Kind = MenuItem.BoxKind },
+            At(84, 141, "ARENA"), At(167, 136)];
+        MenuSpec[] battle = [.. Rules(3, arenaRow), At(84, 131), At(100, 60, "rad"), At(100, 50, "dam"), At(100, 40, "gun"), At(100, 30, "ff")];
         var hunter = new[] { Press("SAMUS", MenuAction.NoPage, 132), Holds(133, 134, 135, 136, 137, 138) };
         var lobby = new[] { Tap(10, "ADD BOT", 173), Tap(60, "READY", 182), Tap(110, "START", 146), Holds(176, 179) };
+        // the keypad: digits 1-9 in rows of three and 0 under 8, each key with its digit on it, delete, OK and the code lines
+        var keypad = new List<MenuSpec>();
+        for (int k = 0; k < 10; k++)
+        {
+            (float x, float y) = k < 9 ? (100 + 30 * (k % 3), 200 + 30 * (k / 3)) : (130f, 290f);
+            keypad.AddRange([Widget(x, y, 1, 960 + k), At(x, y, ((k + 1) % 10).ToString())]);
+        }
+        keypad.AddRange([Widget(200, 290, 2, 970), Widget(200, 320, 3, 971), Widget(200, 320, 4), At(20, 20, "enter the code of someone you know."),
+            At(20, 40, "ENTER NEW CODE"), At(20, 60, "YOUR CODE"), At(20, 80, "NEW CODE"), At(20, 100, "yourname"), At(20, 120, "xxxxxxxxxx"),
+            At(20, 140, "1234"), At(20, 150, "2345"), At(20, 160, "3456"), At(120, 140, "XXXX"), At(120, 150, "XXXX"), At(120, 160, "XXXX")]);
+        // the name keyboard: its name and prompt, the three layouts, and a key for each of its calls
+        var keyboard = new List<MenuSpec> { At(40, 100, "newname here"), At(40, 80, "enter the new name for you METROID"), Widget(0, 200, 5), Widget(0, 200, 6), Widget(0, 200, 7) };
+        keyboard.AddRange(Enumerable.Range(297, 50).Append(6).Append(5).Select(call => Widget(0, 300, 0, call)));
         MenuSpec[][] pages = [.. Enumerable.Repeat(none, 25), door, [.. create], modes, battle, Rules(2), Rules(3), Rules(3), Rules(4),
-            Rules(3), Rules(3), hunter, none, none, lobby];
-        return MenuFile.Read(MenuData([.. strings], [new MenuWidget(@"menus\share_wait_text_s.bin", null, 1, 0, 0, 0, 0)], pages));
+            Rules(3), Rules(3), hunter, none, none, lobby, .. Enumerable.Repeat(none, 22), [.. keypad], [.. keyboard]];
+        string[] widgets = ["share_wait_text_s.bin", "numkey_Model.bin", "numback_Model.bin", "small_highlight_Model.bin", "ok_Model.bin",
+            "US_lower_Model.bin", "US_caps_Model.bin", "US_upper_Model.bin"];
+        return MenuData([.. strings], widgets.Select(w => new MenuWidget(@"menus\" + w, null, 1, 0, 0, 0, 0)).ToArray(), pages);
     }
 
     [Fact]
@@ -696,6 +722,64 @@ public class FrontendTests
         MatchSettings match = MatchSetupText.Read(request!.Value.Arg!);
         Assert.Equal((GameMode.Battle, "ARENA95", 2), (match.Mode, match.Arena, match.Players.Count));
         Assert.Equal((Hunter.Samus, false, true), (match.Players[0].Hunter, match.Players[0].Bot, match.Players[1].Bot));
+    }
+
+    [Fact]
+    public void KeyboardLinesTypeTheNameOnItsKeyboardAndTheAddressOnItsKeypad()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        var menus = new RecompMenus(LocalPlayMenu(), dir, new RecompSettings());
+        menus.Input("touch", 215, 305);   // LICENSE: the name keyboard
+        Assert.StartsWith("page 62", menus.Screen);
+        foreach (string key in new[] { "S", "a", "x", "Backspace", "m", "Enter" })
+            menus.Input(key);
+        Assert.Equal(("Sam", "page 25"), (HunterLicense.Load(dir).Name, menus.Screen[..7]));
+
+        menus.Input("A");
+        menus.Input("touch", 105, 305);   // JOIN: the address keypad
+        Assert.StartsWith("page 61", menus.Screen);
+        try
+        {
+            foreach (string key in Enumerable.Repeat("Backspace", 15).Concat("127.0.0.12".Select(c => c.ToString())).Append("Backspace").Append("Enter"))
+                menus.Input(key);   // the keypad opens on this machine's network: cleared first
+            Assert.Equal("127.0.0.1", HunterLicense.Load(dir).LastAddress);
+        }
+        finally
+        {
+            Multiplayer.Net.LanSession.EndCurrent();
+        }
+    }
+
+    [Fact]
+    public void SongPickedOnTheMusicRowIsSavedAndPlaysInTheNextMatch()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        var menus = new RecompMenus(LocalPlayMenu(), dir, new RecompSettings { MusicPicker = true });
+        foreach (string key in new[] { "A", "A", "A" })   // local play, create, battle's rules
+            menus.Input(key);
+        List<PrimeMusic.Track> songs = PrimeMusic.MusicLibrary.Shown(dir, null);
+
+        menus.Input("touch", 210, 18);   // the MUSIC row's right arrow: shuffle
+        Assert.Equal("shuffle", RecompSettings.Load(Path.Combine(dir, Program.SettingsFile)).MatchMusic);
+        menus.Input("touch", 150, 18);   // its box: the song picker
+        Assert.EndsWith($"popup: music 2 of {songs.Count + 2}: shuffle [YES NO]", menus.Screen);
+        menus.Input("Right");
+        menus.Input("A");
+
+        Assert.Equal(songs[0].Id, RecompSettings.Load(Path.Combine(dir, Program.SettingsFile)).MatchMusic);
+        var log = new StringWriter();
+        TextWriter error = Console.Error;
+        Console.SetError(log);
+        try
+        {
+            Program.RunMatch("mode=Battle;arena=ARENA95;local=0;tl=1;p=Samus,0,0,0,0,0,", dir, new Stubs.HeadlessWindow(new StringReader(""), TextWriter.Null), TextWriter.Null);
+        }
+        finally
+        {
+            Console.SetError(error);
+            Program.Apply(new RecompSettings());
+        }
+        Assert.Contains($"match music: {songs[0].Title} (HUNTERS, {songs[0].Id})", log.ToString());
     }
 
     // --- replays ---
@@ -750,6 +834,22 @@ public class FrontendTests
         menus.Input("A");
 
         Assert.EndsWith("popup: REFUSED: damaged replay file (checksum) [OK]", menus.Screen);
+    }
+
+    [Fact]
+    public void ReplayRenamedFromTheStartToATypedNameListsUnderIt()
+    {
+        var (dir, _, _) = ReplaysSaved(new DateTime(2024, 5, 1, 12, 0, 0));
+        Directory.CreateDirectory(Path.Combine(dir, "menus"));
+        File.WriteAllBytes(Path.Combine(dir, MenuFile.DataFile), LocalPlayMenuData());
+        var printed = new StringWriter();
+        var window = new Stubs.HeadlessWindow(new StringReader("touch 165 305\nA\nRight\nRight\nA\nFinal duel\n"), printed);
+
+        Program.RunFrontend(dir, new RecompSettings(), window, printed);
+
+        Assert.Contains("popup: Battle Arena 95: rename it? [YES NO]\nrename Battle Arena 95: type its new name\npage 25", printed.ToString());
+        Assert.Contains("popup: replay 1 of 1: Final duel Arena 95, ", printed.ToString());
+        Assert.Equal("Final duel", Assert.Single(ReplayLibrary.List(dir)).Title);
     }
 
     // --- the campaign's pause screens ---

@@ -302,4 +302,22 @@ public class ModsTests
         }
         Assert.Equal("it needs the mod rules, and no mods are installed", LiveMods.CheckRecorded([new ReplayMod { Id = "rules" }]));
     }
+
+    [Fact]
+    public void ReplayOfAModdedMatchPlaysBackExactFromTheReplays()
+    {
+        string data = Directory.CreateTempSubdirectory().FullName;
+        WriteMod(Path.Combine(data, "mods"), "tally", """{ "Id": "tally", "Kind": "gameplay", "Version": "1.0" }""",
+            "mode.tick(function(dt) score.add(0, math.random(0, 1)) end)");
+        Directory.CreateDirectory(Path.Combine(data, "menus"));
+        File.WriteAllBytes(Path.Combine(data, MenuFile.DataFile), FrontendTests.LocalPlayMenuData());
+        Assert.Equal(0, Program.RunMatch("mode=Battle;arena=ARENA95;local=0;tl=2;p=Samus,0,0,0,0,0,;p=Kanden,0,0,1,0,3,", data,
+            new Stubs.HeadlessWindow(new StringReader(""), TextWriter.Null), TextWriter.Null));
+        Assert.NotEqual(0, MatchResults.Last!.Rows.Single(r => r.Seat == 0).Points);   // the mod's points
+
+        var printed = new StringWriter();
+        Program.RunFrontend(data, new RecompSettings(), new Stubs.HeadlessWindow(new StringReader("touch 165 305\nA\nA\n"), printed), printed);
+
+        Assert.Matches(@"popup: exact, \d+ steps .* \[OK\]", printed.ToString());
+    }
 }

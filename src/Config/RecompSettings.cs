@@ -213,6 +213,9 @@ public sealed class RecompSettings
         }
     }
 
+    /// <summary>Writes the settings to recomp_settings.json at path, the file itself.</summary>
+    public void Save(string path) => File.WriteAllText(path, JsonSerializer.Serialize(this, Options));
+
     /// <summary>The log beside a changed file that says what was changed in that folder and why.</summary>
     private const string ChangeLogFile = "changes.log";
 

@@ -429,12 +429,11 @@ public sealed partial class MultiplayerMenu
         void Clone(int item, float dx, float dy, int text, float stretch, bool tap) {
             MenuItem source = page.Items[item];
             // Right steps forward, the box opens the picker, and anything else steps back. Only
-            // tapped clones get an action.
+            // tapped clones get an action: A on them, and the source's own taps making that call.
             int call = item == right ? MusicNextCall : item == box ? MusicOpenCall : MusicPrevCall;
-            MenuAction[] actions = tap ? new[] { RecompMenus.Call(MenuKeys.A, call) } : Array.Empty<MenuAction>();
             added.Add(page.Items.Count);
-            page.AddItem(n => SoundsLike(RecompMenus.Clone(source, n, dx, dy, text, null,
-                Array.Empty<MenuLink>(), actions, stretch, 0f, 0, null, false), source.Index));
+            page.AddItem(n => SoundsLike(RecompMenus.Clone(source, n, dx, dy, text, null, Array.Empty<MenuLink>(),
+                tap ? [RecompMenus.Call(MenuKeys.A, call), .. cxw(source, n, call)] : Array.Empty<MenuAction>(), stretch, 0f, 0, null, false), source.Index));
         }
     }
 
@@ -461,7 +460,7 @@ public sealed partial class MultiplayerMenu
     /// <summary>
     /// Every pick in order: arena music, shuffle, then the shown songs.
     /// </summary>
-    private List<string> MusicChoices(RecompSettings settings)
+    internal List<string> MusicChoices(RecompSettings settings)
         => new List<string> { "", ShuffleChoice }.Concat(MusicLibrary.Shown(ProfileDir, settings.HiddenSongs).Select(t => t.Id)).ToList();
 
     private bool OnMatchMusicCall(MenuEngine menu, int b) {

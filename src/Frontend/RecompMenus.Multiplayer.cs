@@ -1,3 +1,5 @@
+using MphRecomp.PrimeMusic;
+
 namespace MphRecomp.Frontend;
 
 /// <summary>
@@ -25,6 +27,8 @@ public sealed partial class RecompMenus
             Request = request => Request?.Invoke(request),
             WorkInProgress = what => Popup.Inform($"{what} isn't in this version."),
             MusicSettings = () => Settings,
+            SaveMusicSettings = () => SaveMusic(dataDir),
+            OpenSongs = menu => PickSong(dataDir),
             UnlockEverything = () => Settings.UnlockEverything,
             OverGame = () => false,
             OpenReplays = menu => new ReplayScreen(Popup, dataDir).Open(),
@@ -34,6 +38,31 @@ public sealed partial class RecompMenus
         if (!Multiplayer.Bind(file, Strings))
             Log?.Invoke("menus: the multiplayer pages aren't laid out as expected; they run as the game has them");
         BindStory(file, dataDir);
+    }
+
+    /// <summary>The music row's choice kept: written to the settings file and handed to the next match.</summary>
+    private void SaveMusic(string dataDir)
+    {
+        Settings.Save(Path.Combine(dataDir, Program.SettingsFile));
+        Program.Apply(Settings);
+    }
+
+    /// <summary>
+    /// The song picker on the pop-up: the music row's picks one at a time, from the one chosen (left and right step
+    /// through them); YES plays the one shown in the next match, NO keeps the choice.
+    /// </summary>
+    private void PickSong(string dataDir)
+    {
+        List<string> picks = Multiplayer.MusicChoices(Settings);
+        int at = Math.Max(0, picks.IndexOf(Settings.MatchMusic));
+        string Line() => $"music {at + 1} of {picks.Count}: " + (picks[at] switch
+        {
+            "" => "arena music",
+            MultiplayerMenu.ShuffleChoice => MultiplayerMenu.ShuffleChoice,
+            string id => MusicLibrary.Find(id) is { } track ? MusicLibrary.PickerTitle(track) : id,
+        });
+        Popup.Ask(Line(), new MenuPopup.Body { Step = d => { at = (at + d + picks.Count) % picks.Count; Popup.SetText(Line()); } },
+            yes => { if (yes) { Settings.MatchMusic = picks[at]; SaveMusic(dataDir); } });
     }
 
     partial void Entered(int page)
@@ -57,6 +86,10 @@ public sealed partial class RecompMenus
         };
         taken = StoryPressed(keys) || (dx != 0 || dy != 0 ? Multiplayer.CaptureNavigate(Menu, dx, dy) : Multiplayer.CapturePress(Menu, keys));
     }
+
+    /// <summary>On a typing page: one character is typed, and Backspace and Enter are the typing keys.</summary>
+    partial void Typed(string key, ref bool taken) => taken = key.Length == 1 ? Multiplayer.TypeChar(Menu, key[0])
+        : key.ToLowerInvariant() is "backspace" or "enter" && Multiplayer.TypeKey(Menu, key.Equals("backspace", StringComparison.OrdinalIgnoreCase));
 
     partial void Touched(float x, float y, ref bool taken) => taken = Multiplayer.CaptureTouch(Menu, x, y);
 

@@ -41,10 +41,15 @@ public sealed partial class RecompMenus : IMenuHost
     public Action<FrontendRequest>? Request { get; set; }
     public Action<string>? Log { get; set; }
 
-    /// <summary>One input: a key by its name (<see cref="MenuKeys"/>), or "touch" at (x, y); then the frames it takes.</summary>
+    /// <summary>
+    /// One input: a key by its name (<see cref="MenuKeys"/>), or "touch" at (x, y), or on a typing page a character
+    /// or a typing key (Backspace, Enter); then the frames it takes.
+    /// </summary>
     public void Input(string key, int x = 0, int y = 0)
     {
         bool taken = false;
+        if (key != "touch" && !Popup.IsOpen)
+            Typed(key, ref taken);
         if (key == "touch")
         {
             taken = Popup.Touch(x, y);
@@ -53,7 +58,7 @@ public sealed partial class RecompMenus : IMenuHost
             if (!taken)
                 Menu.Touch(x, y);
         }
-        else if (Enum.TryParse(key, true, out MenuKeys keys))
+        else if (!taken && Enum.TryParse(key, true, out MenuKeys keys))
         {
             taken = Popup.Press(keys);
             if (!taken)
@@ -121,6 +126,7 @@ public sealed partial class RecompMenus : IMenuHost
     partial void Entered(int page);
     partial void Called(MenuAction action, int call, int item, ref bool taken);
     partial void Pressed(MenuKeys keys, ref bool taken);
+    partial void Typed(string key, ref bool taken);
     partial void Touched(float x, float y, ref bool taken);
     partial void Ticked();
     partial void Drawn(List<WidgetTri> tris);

@@ -1,3 +1,4 @@
+using MphRecomp.Mods;
 using MphRecomp.Replay;
 
 namespace MphRecomp.Frontend;
@@ -9,6 +10,9 @@ namespace MphRecomp.Frontend;
 public sealed class ReplayScreen(MenuPopup popup, string dataDir)
 {
     private const int Play = 0, PinOrUnpin = 1, Rename = 2, Delete = 3, Share = 4, Import = 5, Choices = 6;
+
+    /// <summary>Asks the player to type a line: shows the question and hands on the line typed (null: none).</summary>
+    public static Action<string, Action<string?>>? AskLine { get; set; }
 
     private IReadOnlyList<ReplayInfo> _list = [];
     private int _at, _choice;
@@ -42,14 +46,11 @@ public sealed class ReplayScreen(MenuPopup popup, string dataDir)
     {
         Play => "play it back?",
         PinOrUnpin => _list[_at].Pinned ? "unpin it?" : "pin it?",
-        Rename => $"rename it to \"{ReadableTitle(_list[_at])}\"?",
+        Rename => "rename it?",
         Delete => "delete it?",
         Share => "share a copy?",
         _ => "import a replay?",
     };
-
-    /// <summary>The title the library gives a replay it saves: the mode and the arena's in-game name.</summary>
-    private static string ReadableTitle(ReplayInfo r) => $"{r.Mode} {r.Arena}";
 
     private void Do(int choice) => Refusing(() =>
     {
@@ -66,8 +67,8 @@ public sealed class ReplayScreen(MenuPopup popup, string dataDir)
                     ReplayLibrary.Pin(dataDir, r.Path);
                 break;
             case Rename:
-                ReplayLibrary.RenameAndKeep(dataDir, r!.Path, ReadableTitle(r));
-                break;
+                TypeName(r!);
+                return;
             case Delete:
                 ReplayLibrary.Delete(r!.Path);
                 break;
@@ -95,18 +96,49 @@ public sealed class ReplayScreen(MenuPopup popup, string dataDir)
     }
 
     /// <summary>
-    /// The replay played back through the game, and ReplayVerify's verdict; one the library already refuses is not
-    /// played, and one that drifts is remembered as refused.
+    /// The replay played back through the game with the mods it was recorded with (the frontend's own are put back
+    /// after), and ReplayVerify's verdict; one the library already refuses is not played, and one that drifts is
+    /// remembered as refused.
     /// </summary>
-    private static string PlayBack(ReplayInfo r)
+    private string PlayBack(ReplayInfo r)
     {
         if (r.Refused != null)
             return $"REFUSED: {r.Refused}";
         ReplayFile file = ReplayFile.Load(r.Path);
-        ReplayVerify.Result result = ReplayVerify.Run(file);
+        ReplayVerify.Result result;
+        LiveMods.Attach(dataDir, "replay", Console.Error.WriteLine);
+        try
+        {
+            LiveMods.StartMatch(file, out _);
+            result = ReplayVerify.Run(file, started: LiveMods.MatchSetup);
+        }
+        finally
+        {
+            LiveMods.Attach(dataDir, null, Console.Error.WriteLine);
+        }
         if (result.FailedAt >= 0)
             ReplayVerdict.MarkFailed(r.Path, file, result.FailedAt);
         return result.Verdict;
+    }
+
+    /// <summary>Renames the replay to the name the player types; an empty name is refused.</summary>
+    private void TypeName(ReplayInfo r)
+    {
+        if (AskLine == null)
+        {
+            popup.Inform("this version can't type names.", Open);
+            return;
+        }
+        AskLine($"rename {r.Title}: type its new name", name => Refusing(() =>
+        {
+            if (string.IsNullOrWhiteSpace(name))
+            {
+                popup.Inform("REFUSED: a replay needs a name", Open);
+                return;
+            }
+            ReplayLibrary.RenameAndKeep(dataDir, r.Path, name);
+            Open();
+        }));
     }
 
     private void PickImport()

@@ -37,10 +37,12 @@ namespace MphRecomp.Replay
 
         /// <summary>
         /// Replays a recording headless. A refusal before or after the
-        /// start ends the run at once. afterStep (when set) sees the
-        /// position of each applied input and the resulting scene.
+        /// start ends the run at once. started (when set) runs once the
+        /// match has started and passed its checks, before the first step;
+        /// afterStep (when set) sees the position of each applied input and
+        /// the resulting scene.
         /// </summary>
-        public static Result Run(ReplayFile file, Action<int, Scene> afterStep = null)
+        public static Result Run(ReplayFile file, Action<int, Scene> afterStep = null, Action started = null)
         {
             string refusal = ReplayPlayer.CheckBeforeStart(file);
             if (refusal != null)
@@ -55,6 +57,7 @@ namespace MphRecomp.Replay
                 refusal = player.CheckAfterStart();
                 if (refusal != null)
                     return new Result(false, 0, file.Steps.Count, -1, refusal, 0);
+                started?.Invoke();
 
                 Stopwatch clock = Stopwatch.StartNew();
                 // Ended is tested first, so no input is taken once the game has ended. A longer
