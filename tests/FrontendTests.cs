@@ -777,7 +777,7 @@ public class FrontendTests
         finally
         {
             Console.SetError(error);
-            Program.Apply(new RecompSettings());
+            Program.Apply(new RecompSettings(), dir);
         }
         Assert.Contains($"match music: {songs[0].Title} (HUNTERS, {songs[0].Id})", log.ToString());
     }

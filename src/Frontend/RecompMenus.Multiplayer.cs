@@ -44,7 +44,7 @@ public sealed partial class RecompMenus
     private void SaveMusic(string dataDir)
     {
         Settings.Save(Path.Combine(dataDir, Program.SettingsFile));
-        Program.Apply(Settings);
+        Program.Apply(Settings, dataDir);
     }
 
     /// <summary>
