@@ -1,4 +1,3 @@
-using System.Text.Json;
 using MphRecomp.Config;
 using MphRecomp.Frontend;
 using MphRecomp.Profile;
@@ -48,7 +47,7 @@ internal static partial class Program
         foreach (string took in ProfilePack.Apply(import, license, settings, savesDir, dataDir))
             output.WriteLine(took);
         license.Save(dataDir);
-        File.WriteAllText(settingsPath, JsonSerializer.Serialize(settings, new JsonSerializerOptions { WriteIndented = true }));
+        settings.Save(settingsPath);
         return 0;
     }
 }
