@@ -6,6 +6,7 @@ using System.Text;
 using MphRead;
 using MphRead.Entities;
 using MphRecomp.Campaign;
+using MphRecomp.Frontend;
 using MphRecomp.Multiplayer;
 using MphRecomp.Multiplayer.Net;
 using OpenTK.Mathematics;
@@ -434,6 +435,18 @@ public class MultiplayerTests
     }
 
     [Fact]
+    public void TwoProgramsOnOneMachineShareTheLanPort()
+    {
+        // a browse already listening on the LAN port lets a host take it, and the other way round; the host is heard
+        using (LanSession.Browse("ROM1"))
+        using (LanSession host = LanSession.Host(Template(), "ROM1", "host", 4))
+            Assert.Equal(LanSession.Port, host.LocalPort);
+        using LanSession hosting = LanSession.Host(Template(), "ROM1", "host", 4);
+        using LanSession browsing = LanSession.Browse("ROM1");
+        Until(() => browsing.Hosts.Any(h => h.Address.Port == LanSession.Port && h.Name == "host"));
+    }
+
+    [Fact]
     public void TheMatchHostRefusesAnotherRomAndDropsWhatItCantRead()
     {
         (RelayStandin relay, RelayTransport a, RelayTransport b) = Relayed();
@@ -511,6 +524,31 @@ public class MultiplayerTests
         });
         Assert.Equal((3, 80), (GameState.Points[0], PlayerEntity.Players[0].Health));
         Until(() => host.TryTakeInput(1, out NetInput _));
+    }
+
+    [Fact]
+    public void AGuestsMatchLastsAsLongAsTheHostsSnapshotsSay()
+    {
+        (RelayStandin relay, HybridTransport hostLink, HybridTransport guestLink, NetMatchSession host, NetMatchSession guest) = Started();
+        using var _ = relay;
+        using var __ = hostLink;
+        using var ___ = guestLink;
+        using var ____ = host;
+        using var _____ = guest;
+        using var match = new NetMatchLoop(guest);
+        var over = new Snapshot
+        {
+            Tick = 599, MatchState = (byte)MatchState.GameOver, Seats = [new PlayerNetState(), new PlayerNetState()],
+            Points = [0, 0], Kills = [0, 0], Deaths = [0, 0],
+        };
+        Until(() =>
+        {
+            over.Tick++;
+            host.SendSnapshot(over);
+            match.Step(default);
+            return match.Ended;
+        });
+        Assert.Equal(10, MatchResults.Capture(guest.Settings.LocalSeat, guest.Settings.Arena, guest.Settings).Seconds);
     }
 
     [Fact]

@@ -61,6 +61,8 @@ public sealed partial class LanSession : IDatagramTransport
         _socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp) { EnableBroadcast = true };
         try
         {
+            // the port is shared with the browsing on this machine, as the beacons' socket shares it
+            _socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             _socket.Bind(new IPEndPoint(IPAddress.Any, port));
             if (beacons)
             {

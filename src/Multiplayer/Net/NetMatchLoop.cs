@@ -230,6 +230,8 @@ public sealed class NetMatchLoop : IDisposable
     {
         _view = snap.Tick;
         GameState.MatchTime = snap.MatchTime;
+        // the time played is the host's too: a frame of the match for each of its steps
+        GameState.MatchSeconds = snap.Tick * Game.Scene.FrameTime;
         GameState.MatchState = (MatchState)snap.MatchState;
         for (int seat = 0; seat < snap.Seats.Length && seat < PlayerEntity.MaxPlayers; seat++)
         {
