@@ -13,4 +13,11 @@ internal static partial class Program
         window.Show($"pick {request.Title.ToLowerInvariant()} ({string.Join(", ", request.Extensions)}): type its path");
         picked(window.Next(out WindowInput line) ? new ImportPicked(line.Key, Path.GetFileName(line.Key)) : null);
     };
+
+    /// <summary>Shows what to type and takes the window's next line as the typed text; none once the window has closed.</summary>
+    internal static Action<string, Action<string?>> Typed(HeadlessWindow window) => (prompt, typed) =>
+    {
+        window.Show(prompt);
+        typed(window.Next(out WindowInput line) ? line.Key : null);
+    };
 }

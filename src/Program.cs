@@ -31,6 +31,8 @@ internal static partial class Program
     private static int Main(string[] args)
     {
         Dictionary<string, string> launch = LaunchArgs(args);
+        if (launch.TryGetValue("hub", out string? port))
+            return RunHub(port, Console.In, Console.Out);
         string dataDir = Environment.CurrentDirectory;
         RecompSettings settings = RecompSettings.Load(Path.Combine(dataDir, SettingsFile));
         Apply(settings);
@@ -47,6 +49,7 @@ internal static partial class Program
         EnemyPlacement.Install(Path.Combine(dataDir, "enemy_placements"));
         var window = new HeadlessWindow(Console.In, Console.Out);
         ImportHost.Pick = Picker(window);
+        ReplayScreen.Typed = Typed(window);
         if (launch.TryGetValue(MatchSetupText.ArgName, out string? setup))
             return RunMatch(setup, dataDir, window, Console.Out);
         if (launch.ContainsKey("campaign"))
@@ -83,6 +86,8 @@ internal static partial class Program
         window.Show(menus.Screen);
         while (window.Next(out WindowInput input))
         {
+            if (Talk(input))
+                continue;
             menus.Input(input.Key, input.X, input.Y);
             LiveMods.Poll();
             StandinPictures.RenderQueued();
@@ -220,7 +225,7 @@ internal static partial class Program
             }
             while (!match.Ended)
             {
-                CampaignInput input = window.Poll(out WindowInput key) ? InputOf(key) : default;
+                CampaignInput input = window.Poll(out WindowInput key) && !Talk(key) ? InputOf(key) : default;
                 match.Step(in input);
                 recorder?.Step(in input, match.Game.Scene);
             }

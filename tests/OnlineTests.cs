@@ -6,6 +6,7 @@ using MphRecomp.Multiplayer;
 using MphRecomp.Multiplayer.Net;
 using MphRecomp.Online;
 using MphRecomp.Online.Voice;
+using MphRecomp.Profile;
 using MphRecomp.Replay;
 using Stubs;
 using Xunit;
@@ -630,15 +631,15 @@ public class OnlineTests
 
     /// <summary>
     /// The frontend on a data folder whose profile is "Sam" with this restore code (none: no identity) and whose
-    /// settings file names the hub, its ONLINE pressed; what it asks for lands in <paramref name="asked"/>.
+    /// settings file names the hub (and holds the other settings given), its ONLINE pressed; what it asks for lands in <paramref name="asked"/>.
     /// </summary>
-    private static RecompMenus OpenOnline(HubStandin hub, string? code, List<FrontendRequest> asked)
+    private static RecompMenus OpenOnline(HubStandin hub, string? code, List<FrontendRequest> asked, string settings = "")
     {
         string dir = Directory.CreateTempSubdirectory().FullName;
         if (code != null)
             File.WriteAllText(Path.Combine(dir, OnlineIdentity.FileName), code);
         new HunterLicense { Name = "Sam" }.Save(dir);
-        File.WriteAllText(Path.Combine(dir, Program.SettingsFile), $$"""{ "Hub": "{{hub.Uri}}" }""");
+        File.WriteAllText(Path.Combine(dir, Program.SettingsFile), $$"""{ "Hub": "{{hub.Uri}}"{{settings}} }""");
         var menus = new RecompMenus(FrontendTests.LocalPlayMenu(), dir, RecompSettings.Load(Path.Combine(dir, Program.SettingsFile)))
             { Request = asked.Add };
         Program.StartVoice(dir);
@@ -655,7 +656,7 @@ public class OnlineTests
     });
 
     [Fact]
-    public async Task GameHostedFromTheOnlineScreenIsJoinedAndBothReachTheStart()
+    public async Task GameHostedFromTheOnlineScreenIsJoinedPlayedToItsEndAndCounted()
     {
         await using var hub = HubStandin.Start(0, Relay);
         var asked = new List<FrontendRequest>();
@@ -675,6 +676,12 @@ public class OnlineTests
         Assert.Equal("host", MatchSetupText.NetRole(asked[0].Arg!));
         Assert.True(await Task.Run(() => joined.Net.WaitForStart(5000)));
         Assert.Equal(["Sam", "Kan"], OnlineMatch.Current!.Net.Settings.Players.Select(p => p.Nickname));
+        // played to its end, the match is counted though these menus have no results page: no quit penalty is left
+        string dir = menus.Multiplayer.ProfileDir;
+        Assert.Equal(0, Program.RunMatch(asked[0].Arg!, dir, new HeadlessWindow(new StringReader(""), TextWriter.Null), TextWriter.Null));
+        menus.MatchOver();
+        Assert.StartsWith("page 25", menus.Screen);
+        Assert.Equal((1, 0), (menus.Multiplayer.License.OnlineMatches, menus.Multiplayer.License.PendingLosses.Length));
         OnlineMatch.Current.Dispose();
     }
 
@@ -714,6 +721,93 @@ public class OnlineTests
         await Shown(menus, "the shared replays are in your replays.");
         Assert.Equal("exact", ReplayVerify.Run(ReplayFile.Load(Assert.Single(ReplayLibrary.Shared(dir)))).Verdict[..5]);
         Assert.Empty((await ReplayMail.WaitingAsync(otherDevice)).Offers);
+    }
+
+    [Fact]
+    public async Task HubStartServesSignInAndTheRelayAtItsPortUntilTheInputEnds()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var input = new System.IO.Pipes.AnonymousPipeServerStream(System.IO.Pipes.PipeDirection.Out);
+        var reader = new StreamReader(new System.IO.Pipes.AnonymousPipeClientStream(System.IO.Pipes.PipeDirection.In, input.ClientSafePipeHandle));
+        var printed = new StringWriter();
+        Task<int> run = Task.Run(() => Program.RunHub($"{port}", reader, TextWriter.Synchronized(printed)));
+        await Until(() => printed.ToString().Contains($"hub: ws://127.0.0.1:{port}/"));
+        var hub = new Uri($"ws://127.0.0.1:{port}/");
+        await using (OnlineClient client = await OnlineClient.ConnectAsync(hub, Restore(Code(1)), "P", "test", device: "d"))
+        {
+            GameMsg hosted = await client.RequestAsync<GameMsg>(new HostGameReq { Info = new GameInfo { MaxPlayers = 2, Version = "v" } });
+            Assert.Equal(port, hosted.Relay.Port);
+        }
+        input.Dispose();
+        Assert.Equal(0, await run);
+        await Assert.ThrowsAnyAsync<Exception>(() => OnlineClient.ConnectAsync(hub, Restore(Code(1)), "P", "test", device: "d"));
+    }
+
+    [Fact]
+    public async Task CloudSaveIsPutAndAFreshDataFolderWithTheSameCodeGetsItBackAtSignIn()
+    {
+        await using var hub = HubStandin.Start(0, Relay);
+        RecompMenus played = OpenOnline(hub, Code(3), [], """, "CloudSave": true""");
+        await Shown(played, "popup: signed in as Sam#");
+        played.Multiplayer.License.OnlineMatches = 1;
+        played.Multiplayer.License.Save(played.Multiplayer.ProfileDir);
+        CloudSync.Current!.Push("match");                   // what counting a match does
+        await using OnlineClient other = await Connect(hub, 3);
+        for (int i = 0; i < 100 && (await other.RequestAsync<CloudSaveMsg>(new CloudGetReq())).Rev == 0; i++)
+            await Task.Delay(50);
+        RecompMenus fresh = OpenOnline(hub, Code(3), [], """, "CloudSave": true""");
+        await Shown(fresh, "your cloud save is in.");
+        Assert.Equal(1, fresh.Multiplayer.License.OnlineMatches);
+        Assert.Equal(1, HunterLicense.Load(fresh.Multiplayer.ProfileDir).OnlineMatches);
+    }
+
+    [Fact]
+    public async Task TalkKeyLinesHoldAndLetGoOfThePushToTalkLine()
+    {
+        await using var hub = HubStandin.Start(0, Relay);
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        Directory.CreateDirectory(Path.Combine(dir, "menus"));
+        File.WriteAllBytes(Path.Combine(dir, MenuFile.DataFile), FrontendTests.DoorMenuData());
+        Program.StartVoice(dir);
+        OnlineMatch.Current = await OnlineMatch.HostAsync(await Connect(hub, 2), hub.Uri,
+            MatchSetupText.Read("mode=Battle;arena=ARENA95;local=0;tl=60;p=Kanden,0,0,0,0,0,Kan"), RomKey, 4);
+        await Until(() => VoiceChat.Current != null);
+        bool Held(string line)
+        {
+            Program.RunFrontend(dir, new RecompSettings(), new HeadlessWindow(new StringReader(line), TextWriter.Null), TextWriter.Null);
+            return VoiceChat.Current!.PushToTalkHeld;
+        }
+        Assert.True(Held("Talk down"));
+        Assert.False(Held("Talk up"));
+        OnlineMatch.Current.Dispose();
+    }
+
+    [Fact]
+    public async Task SharingAReplayWhileSignedInSendsItToTheTypedFriendCode()
+    {
+        await using var hub = HubStandin.Start(0, Relay);
+        RecompMenus menus = OpenOnline(hub, Code(1), []);
+        await Shown(menus, "popup: signed in as Sam#");
+        ReplayLibrary.Save(menus.Multiplayer.ProfileDir, ReplayTests.Record(), DateTime.Now);
+        await using OnlineClient friend = await Connect(hub, 2);
+        ReplayScreen.Typed = (_, typed) => typed(FriendCodes.Format(friend.Me.Code));
+        try
+        {
+            menus.Multiplayer.OpenReplays!(menus.Menu);         // the door's REPLAYS
+            foreach (string key in new[] { "A", "Left", "Left" })
+                menus.Input(key);
+            Assert.EndsWith("send it to a friend? [YES NO]", menus.Screen);
+            menus.Input("A");
+            Assert.EndsWith($"popup: sent to {FriendCodes.Format(friend.Me.Code)}. [OK]", menus.Screen);
+        }
+        finally
+        {
+            ReplayScreen.Typed = null;
+        }
+        Assert.Equal("Sam", Assert.Single((await ReplayMail.WaitingAsync(friend)).Offers).From.Name);
     }
 
     [Fact]

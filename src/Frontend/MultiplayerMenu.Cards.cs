@@ -516,7 +516,7 @@ public sealed partial class MultiplayerMenu
 	}
 
 	// counts the latest match's results into the license, once per result
-	private void CountMatch()
+	internal void CountMatch()
 	{
 		MatchResults? r = MatchResults.Last;
 		// Results are matched by reference, so the same results object is counted once, while a

@@ -5,6 +5,7 @@ using MphRecomp.Config;
 using MphRecomp.Multiplayer;
 using MphRecomp.Multiplayer.Net;
 using MphRecomp.Online;
+using MphRecomp.Profile;
 using MphRecomp.Replay;
 
 namespace MphRecomp.Frontend;
@@ -13,7 +14,8 @@ namespace MphRecomp.Frontend;
 /// The online screen the multiplayer door opens, in the menus' pop-up: signs in to the hub the settings name with the
 /// profile's online identity, then hosts a game (set up on the lobby pages) or joins one (the hunter picked on the
 /// hunter page) through <see cref="OnlineMatch"/>, and asks for the match once it starts. Signing in takes the replays
-/// shared through the hub (<see cref="SharedReplays"/>): this account's own at once, others' when the player says so.
+/// shared through the hub (<see cref="SharedReplays"/>): this account's own at once, others' when the player says so;
+/// with cloud save on, it brings the hub's newest profile pack in and keeps <see cref="CloudSync.Current"/> on the hub.
 /// The network work runs off the frame; what it ends in is shown on the next tick.
 /// </summary>
 public sealed class OnlineScreen(MultiplayerMenu multiplayer, MenuPopup popup, string dataDir, RecompSettings settings)
@@ -26,6 +28,9 @@ public sealed class OnlineScreen(MultiplayerMenu multiplayer, MenuPopup popup, s
     private int _session;
 
     private static string RomKey => LanSession.RomKeyFor(Paths.MphKey);
+
+    /// <summary>The hub this player is signed in to, and the connection, while there is one.</summary>
+    public (OnlineClient Client, Uri Hub)? SignedIn => _client is { Connected: true } client ? (client, _hub!) : null;
 
     public void Open(MenuEngine menu)
     {
@@ -48,12 +53,17 @@ public sealed class OnlineScreen(MultiplayerMenu multiplayer, MenuPopup popup, s
             OnlineClient client = await OnlineClient.ConnectAsync(hub, identity, multiplayer.License.Name, ReplayPrep.BuildId, stop.Token);
             client.EventReceived += e => { if (e is ReplayOfferEvent offer) SharedReplays.OnOffer(offer, client, hub, dataDir); };
             await SharedReplays.SyncAsync(client, dataDir, hub);
-            return client;
-        }, client =>
+            CloudSync? cloud = settings.CloudSave && CloudSaveRules.Supported(client) ? new CloudSync(client, identity, dataDir, ReplayPrep.BuildId) : null;
+            return (client, cloud, pack: cloud == null ? null : await cloud.GetAsync());
+        }, signed =>
         {
-            (_client, _hub) = (client, hub);
+            OnlineClient client = signed.client;
+            (_client, _hub, CloudSync.Current) = (client, hub, signed.cloud);
             StreamerPrivacy.SetOnline(client.Me.Name, client.Me.Tag, client.Me.Code);
-            string signedIn = $"signed in as {StreamerPrivacy.Display(client.Me.Name, client.Me.Tag)}.";
+            if (signed.pack != null)
+                signed.cloud!.Take(signed.pack, multiplayer.License, settings);
+            string signedIn = $"signed in as {StreamerPrivacy.Display(client.Me.Name, client.Me.Tag)}."
+                + (signed.pack != null ? " your cloud save is in." : "");
             int shared = SharedReplays.Waiting.Count;
             if (shared == 0)
                 AskHost(menu, signedIn);
@@ -176,6 +186,14 @@ public sealed class OnlineScreen(MultiplayerMenu multiplayer, MenuPopup popup, s
     private void Play(MenuEngine menu, OnlineMatch match, string role)
     {
         multiplayer.ArmOnlineMatch(match.Net.Settings, RecompMenus.StartPage);
+        // off the results page: another game, or back at the door still signed in
+        multiplayer.OnlineResultsDone = (menu, again) =>
+        {
+            if (again)
+                Open(menu);
+            else
+                menu.GoTo(RecompMenus.StartPage);
+        };
         multiplayer.BeginIntoGame(menu, () =>
         {
             if (match.Net.IsHost)
@@ -218,6 +236,7 @@ public sealed class OnlineScreen(MultiplayerMenu multiplayer, MenuPopup popup, s
     {
         _session++;
         _settingUp = _waiting = false;
+        CloudSync.Current = null;
         if (OnlineMatch.Current is { } match)
             match.Dispose();
         else if (_client != null)

@@ -10,8 +10,16 @@ public sealed partial class RecompMenus
     public MultiplayerMenu Multiplayer { get; private set; }
     private OnlineScreen? _online;
 
-    /// <summary>After a match: back to the page the match was started for (the results, or the lobby).</summary>
-    public void MatchOver() => Menu.Enter(MultiplayerMenu.PendingReturn >= 0 ? MultiplayerMenu.PendingReturn : StartPage);
+    /// <summary>
+    /// After a match: back to the page the match was started for (the results, or the lobby); an online match is
+    /// counted now, so it counts even where the menus have no results page.
+    /// </summary>
+    public void MatchOver()
+    {
+        if (MultiplayerMenu.OnlineResults)
+            Multiplayer.CountMatch();
+        Menu.Enter(MultiplayerMenu.PendingReturn >= 0 ? MultiplayerMenu.PendingReturn : StartPage);
+    }
 
     partial void Bind(MenuFile file, string dataDir)
     {
@@ -27,7 +35,7 @@ public sealed partial class RecompMenus
             MusicSettings = () => Settings,
             UnlockEverything = () => Settings.UnlockEverything,
             OverGame = () => false,
-            OpenReplays = menu => new ReplayScreen(Popup, dataDir).Open(),
+            OpenReplays = menu => new ReplayScreen(Popup, dataDir, _online).Open(),
             OpenOnline = menu => (_online ??= new OnlineScreen(Multiplayer, Popup, dataDir, Settings)).Open(menu),
             EndingPercent = () => GameEnding.Pending?.CompletePercent,
         };

@@ -1,3 +1,4 @@
+using MphRecomp.Online;
 using MphRecomp.Replay;
 
 namespace MphRecomp.Frontend;
@@ -5,9 +6,13 @@ namespace MphRecomp.Frontend;
 /// <summary>
 /// The replay library in the menus' pop-up: one replay at a time, newest first (left and right step through them),
 /// YES takes it to what can be done with it (left and right step through those, YES does it, NO goes back), NO closes.
+/// Sharing sends it through the hub to a typed friend code while the player is signed in, else copies it to share/.
 /// </summary>
-public sealed class ReplayScreen(MenuPopup popup, string dataDir)
+public sealed class ReplayScreen(MenuPopup popup, string dataDir, OnlineScreen? online = null)
 {
+    /// <summary>Shows what to type and hands on the line the player types (null when nothing can be typed any more).</summary>
+    public static Action<string, Action<string?>>? Typed { get; set; }
+
     private const int Play = 0, PinOrUnpin = 1, Rename = 2, Delete = 3, Share = 4, Import = 5, Choices = 6;
 
     private IReadOnlyList<ReplayInfo> _list = [];
@@ -44,7 +49,7 @@ public sealed class ReplayScreen(MenuPopup popup, string dataDir)
         PinOrUnpin => _list[_at].Pinned ? "unpin it?" : "pin it?",
         Rename => $"rename it to \"{ReadableTitle(_list[_at])}\"?",
         Delete => "delete it?",
-        Share => "share a copy?",
+        Share => online?.SignedIn != null ? "send it to a friend?" : "share a copy?",
         _ => "import a replay?",
     };
 
@@ -71,6 +76,9 @@ public sealed class ReplayScreen(MenuPopup popup, string dataDir)
             case Delete:
                 ReplayLibrary.Delete(r!.Path);
                 break;
+            case Share when online?.SignedIn is { } hub:
+                Send(r!, hub.Client, hub.Hub);
+                return;
             case Share:
                 popup.Inform($"a copy is in {ReplayShare.ShareCopy(r!.Path, Path.Combine(dataDir, "share"))}", Open);
                 return;
@@ -80,6 +88,34 @@ public sealed class ReplayScreen(MenuPopup popup, string dataDir)
         }
         Open();
     });
+
+    /// <summary>Sends the replay through the hub to the friend code the player types.</summary>
+    private void Send(ReplayInfo r, OnlineClient client, Uri hub)
+    {
+        if (Typed == null)
+        {
+            popup.Inform("this version can't take a typed friend code.", Open);
+            return;
+        }
+        Typed("send to: type the friend code", typed => Refusing(() =>
+        {
+            if (FriendCodes.Parse(typed) is not { } code)
+            {
+                popup.Inform($"\"{typed}\" isn't a friend code.", Open);
+                return;
+            }
+            try
+            {
+                ReplaySendMsg sent = SharedReplays.SendAsync(client, hub, r.Path, [code]).GetAwaiter().GetResult();
+                popup.Inform(sent.Refused.Count > 0 ? SharedReplays.Why(sent.Refused[0], FriendCodes.Format(code))
+                    : $"sent to {FriendCodes.Format(code)}.", Open);
+            }
+            catch (OnlineException e)
+            {
+                popup.Inform($"not sent: {e.Message}", Open);
+            }
+        }));
+    }
 
     /// <summary>Does it; a file that can't be read, written or taken shows why, then the list again.</summary>
     private void Refusing(Action act)

@@ -1,9 +1,9 @@
 // Plain stand-in for the game's online hub server; it holds only what this program sends and expects. It runs
 // in-process over HttpListener on 127.0.0.1 at the port the caller picks (0 = any free one): the WebSocket sign-in
 // (challenge, the hello's signature checked against the key it carries, welcome or refusal), requests answered by
-// their id (game cards, relay tickets on the relay stand-in it is given, which it admits there, chat, replay mail), the
-// events those cause, and the replay-mail HTTP paths PUT/GET /v1/replays/{id}?t={ticket}. It serves no games itself:
-// a hosted game's own device runs its match.
+// their id (game cards, relay tickets on the relay stand-in it is given, which it admits there, chat, replay mail, each
+// account's cloud saves by revision), the events those cause, and the replay-mail HTTP paths
+// PUT/GET /v1/replays/{id}?t={ticket}. It serves no games itself: a hosted game's own device runs its match.
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
@@ -32,6 +32,8 @@ public sealed class HubStandin : IAsyncDisposable
     readonly HashSet<string> _started = new();
     readonly Dictionary<string, Mail> _mail = new();
     readonly HashSet<string> _blocked = new();
+    /// <summary>Each account's cloud saves, oldest revision first.</summary>
+    readonly Dictionary<string, List<CloudSaveMsg>> _cloud = new();
     int _tags;
 
     sealed class Conn(WebSocket ws)
@@ -242,6 +244,19 @@ public sealed class HubStandin : IAsyncDisposable
                         _blocked.Add(c.Me.Code);
                     else
                         _blocked.Remove(c.Me.Code);
+                    return new OkMsg();
+                case CloudGetReq:
+                    CloudSaveMsg? newest = _cloud.GetValueOrDefault(c.Me.Code)?.LastOrDefault();
+                    return newest == null ? new CloudSaveMsg() : new CloudSaveMsg { Rev = newest.Rev, At = newest.At, Blob = newest.Blob };
+                case CloudPutReq put:
+                    List<CloudSaveMsg> saves = _cloud.TryGetValue(c.Me.Code, out var kept) ? kept : _cloud[c.Me.Code] = new();
+                    long rev = saves.Count > 0 ? saves[^1].Rev : 0;
+                    if (put.BaseRev != rev)
+                        return new CloudPutMsg { Done = false, Rev = rev };
+                    saves.Add(new CloudSaveMsg { Rev = rev + 1, At = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), Blob = put.Blob });
+                    return new CloudPutMsg { Done = true, Rev = rev + 1 };
+                case CloudDeleteReq:
+                    _cloud.Remove(c.Me.Code);
                     return new OkMsg();
                 default:
                     return Error("unknown", "unknown request " + msg.GetType().Name);
