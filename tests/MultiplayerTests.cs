@@ -437,13 +437,15 @@ public class MultiplayerTests
     [Fact]
     public void TwoProgramsOnOneMachineShareTheLanPort()
     {
-        // a browse already listening on the LAN port lets a host take it, and the other way round; the host is heard
+        // a browse already listening on the LAN port lets a host take it, and the other way round; the host is heard and
+        // joined
         using (LanSession.Browse("ROM1"))
         using (LanSession host = LanSession.Host(Template(), "ROM1", "host", 4))
             Assert.Equal(LanSession.Port, host.LocalPort);
         using LanSession hosting = LanSession.Host(Template(), "ROM1", "host", 4);
         using LanSession browsing = LanSession.Browse("ROM1");
         Until(() => browsing.Hosts.Any(h => h.Address.Port == LanSession.Port && h.Name == "host"));
+        Assert.True(browsing.Join(new IPEndPoint(IPAddress.Loopback, LanSession.Port), Hunter.Kanden, "guest", 3000, 0, null, null, -1));
     }
 
     [Fact]

@@ -189,6 +189,9 @@ public sealed partial class LanSession : IDatagramTransport
             _refused = null;
         }
 
+        // a guest has found its host: the beacons' socket goes, so that on a machine that also hosts, the datagrams to
+        // the LAN port (which the two sockets share) all reach the host
+        _beacons?.Dispose();
         Status = $"joining {address}...";
         long until = Environment.TickCount64 + timeoutMs;
         while (Environment.TickCount64 < until && Settings == null && _refused == null && _running)
@@ -476,7 +479,7 @@ public sealed partial class LanSession : IDatagramTransport
             }
             catch (Exception e) when (e is SocketException or ObjectDisposedException)
             {
-                if (!_running)
+                if (!_running || e is ObjectDisposedException)
                 {
                     break;
                 }
