@@ -762,6 +762,9 @@ public class OnlineTests
         await Shown(fresh, "your cloud save is in.");
         Assert.Equal(1, fresh.Multiplayer.License.OnlineMatches);
         Assert.Equal(1, HunterLicense.Load(fresh.Multiplayer.ProfileDir).OnlineMatches);
+        played.Multiplayer.OpenOnline!(played.Menu);           // the device that put it takes its own pack: counted once
+        await Shown(played, "your cloud save is in.");
+        Assert.Equal(1, played.Multiplayer.License.OnlineMatches);
     }
 
     [Fact]

@@ -60,8 +60,7 @@ public sealed class OnlineScreen(MultiplayerMenu multiplayer, MenuPopup popup, s
             OnlineClient client = signed.client;
             (_client, _hub, CloudSync.Current) = (client, hub, signed.cloud);
             StreamerPrivacy.SetOnline(client.Me.Name, client.Me.Tag, client.Me.Code);
-            if (signed.pack != null)
-                signed.cloud!.Take(signed.pack, multiplayer.License, settings);
+            signed.cloud?.Take(signed.pack, multiplayer.License, settings);
             string signedIn = $"signed in as {StreamerPrivacy.Display(client.Me.Name, client.Me.Tag)}."
                 + (signed.pack != null ? " your cloud save is in." : "");
             int shared = SharedReplays.Waiting.Count;

@@ -37,11 +37,19 @@ public sealed class CloudSync(OnlineClient client, OnlineIdentity identity, stri
         return ProfilePack.Read(new MemoryStream(plain));
     }
 
-    /// <summary>Brings a got pack in: the saves this device left unchanged, the licence merged, the settings taken.</summary>
-    public List<string> Take(ProfileImport pack, HunterLicense license, RecompSettings settings)
+    /// <summary>
+    /// Brings a got pack in (the saves this device left unchanged, the licence merged, the settings taken), and keeps the
+    /// licence's device tag, which the packs put from here carry, so that a merge counts this device's share once.
+    /// </summary>
+    public List<string> Take(ProfileImport? pack, HunterLicense license, RecompSettings settings)
     {
-        ProfilePack.Plan(pack, _savesDir, dataDir);
-        List<string> log = ProfilePack.Apply(pack, license, settings, _savesDir, dataDir);
+        license.EnsureProfileDevice();
+        List<string> log = [];
+        if (pack != null)
+        {
+            ProfilePack.Plan(pack, _savesDir, dataDir);
+            log = ProfilePack.Apply(pack, license, settings, _savesDir, dataDir);
+        }
         license.Save(dataDir);
         log.ForEach(line => Console.Error.WriteLine("cloud save: " + line));
         return log;
