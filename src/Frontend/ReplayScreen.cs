@@ -90,12 +90,7 @@ public sealed class ReplayScreen(MenuPopup popup, string dataDir, OnlineScreen? 
     /// <summary>Sends the replay through the hub to the friend code the player types.</summary>
     private void Send(ReplayInfo r, OnlineClient client, Uri hub)
     {
-        if (AskLine == null)
-        {
-            popup.Inform("this version can't take a typed friend code.", Open);
-            return;
-        }
-        AskLine("send to: type the friend code", typed => Refusing(() =>
+        Ask("send to: type the friend code", "this version can't take a typed friend code.", typed =>
         {
             if (FriendCodes.Parse(typed) is not { } code)
             {
@@ -112,7 +107,7 @@ public sealed class ReplayScreen(MenuPopup popup, string dataDir, OnlineScreen? 
             {
                 popup.Inform($"not sent: {e.Message}", Open);
             }
-        }));
+        });
     }
 
     /// <summary>Does it; a file that can't be read, written or taken shows why, then the list again.</summary>
@@ -157,12 +152,7 @@ public sealed class ReplayScreen(MenuPopup popup, string dataDir, OnlineScreen? 
     /// <summary>Renames the replay to the name the player types; an empty name is refused.</summary>
     private void TypeName(ReplayInfo r)
     {
-        if (AskLine == null)
-        {
-            popup.Inform("this version can't type names.", Open);
-            return;
-        }
-        AskLine($"rename {r.Title}: type its new name", name => Refusing(() =>
+        Ask($"rename {r.Title}: type its new name", "this version can't type names.", name =>
         {
             if (string.IsNullOrWhiteSpace(name))
             {
@@ -171,7 +161,16 @@ public sealed class ReplayScreen(MenuPopup popup, string dataDir, OnlineScreen? 
             }
             ReplayLibrary.RenameAndKeep(dataDir, r.Path, name);
             Open();
-        }));
+        });
+    }
+
+    /// <summary>Asks the player to type a line and does what it says with it; without a way to type, says so.</summary>
+    private void Ask(string question, string cannot, Action<string?> then)
+    {
+        if (AskLine == null)
+            popup.Inform(cannot, Open);
+        else
+            AskLine(question, typed => Refusing(() => then(typed)));
     }
 
     private void PickImport()

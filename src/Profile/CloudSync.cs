@@ -50,7 +50,7 @@ public sealed class CloudSync(OnlineClient client, OnlineIdentity identity, stri
         {
             ProfilePack.Plan(pack, _savesDir, dataDir);
             log = ProfilePack.Apply(pack, license, settings, _savesDir, dataDir);
-            settings.Save(Path.Combine(dataDir, "recomp_settings.json"));
+            settings.Save(Path.Combine(dataDir, Program.SettingsFile));
         }
         license.Save(dataDir);
         log.ForEach(line => Console.Error.WriteLine("cloud save: " + line));
@@ -61,7 +61,7 @@ public sealed class CloudSync(OnlineClient client, OnlineIdentity identity, stri
     public void Push(string reason)
     {
         HunterLicense license = HunterLicense.Load(dataDir);
-        RecompSettings settings = RecompSettings.Load(Path.Combine(dataDir, "recomp_settings.json"));
+        RecompSettings settings = RecompSettings.Load(Path.Combine(dataDir, Program.SettingsFile));
         var pack = new MemoryStream();
         ProfilePack.WriteTo(pack, license, settings, _savesDir, appVersion);
         byte[] blob = CloudSeal.Seal(identity, pack.ToArray());
