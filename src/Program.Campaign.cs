@@ -369,18 +369,26 @@ internal static partial class Program
         ref HoldToggle slowMove, long frame)
     {
         raw.Clear();
-        (float x, float y) = key.Key switch
+        // the inputs held together, joined by '+': a direction of the left stick, an axis by name and value, a button
+        foreach (string held in key.Key.Split('+', StringSplitOptions.TrimEntries))
         {
-            "Up" => (0f, 1f),
-            "Down" => (0f, -1f),
-            "Left" => (-1f, 0f),
-            "Right" => (1f, 0f),
-            _ => (0f, 0f),
-        };
-        raw.Set(RawAxis.LeftX, x);
-        raw.Set(RawAxis.LeftY, y);
-        if ((x, y) == (0f, 0f) && Enum.TryParse(key.Key, ignoreCase: true, out RawButton button))
-            raw.Set(button, true);
+            (RawAxis axis, float value)? stick = held switch
+            {
+                "Up" => (RawAxis.LeftY, 1f),
+                "Down" => (RawAxis.LeftY, -1f),
+                "Left" => (RawAxis.LeftX, -1f),
+                "Right" => (RawAxis.LeftX, 1f),
+                _ => null,
+            };
+            string[] named = held.Split(' ');
+            if (named is [_, _] && Enum.TryParse(named[0], ignoreCase: true, out RawAxis axis) && Enum.IsDefined(axis)
+                && float.TryParse(named[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float value))
+                stick = (axis, value);
+            if (stick is { } set)
+                raw.Set(set.axis, set.value);
+            else if (Enum.TryParse(held, ignoreCase: true, out RawButton button))
+                raw.Set(button, true);
+        }
         var input = new CampaignInput { Move = new(StickShape.Left(raw.Axis(RawAxis.LeftX)), StickShape.Left(raw.Axis(RawAxis.LeftY))) };
         if (slowMove.Next(raw.Down(RawButton.LeftStick), settings.SlowMoveToggle) && settings.SlowMovePercent > 0)
             input.Move *= settings.SlowMovePercent / 100f;

@@ -3,8 +3,7 @@ using Stubs;
 
 namespace MphRecomp;
 
-// the file picker the menus ask for (a disc to import from, a DS save for the licence card), and any other answer they
-// ask the player to type (a replay's new name): a line typed on the window
+// the file picker the menus ask for (a disc to import from, a DS save for the licence card): a line typed on the window
 internal static partial class Program
 {
     /// <summary>Shows what is asked for and takes the window's next line as the picked file's path; nothing is picked

@@ -11,9 +11,9 @@ internal static partial class Program
 {
     /// <summary>
     /// With no file, writes the data folder's profile (the hunter licence, the synced settings, the saves) into a pack
-    /// in the data folder under its default name. With a file, brings that pack in: planned against what this device
-    /// changed since the last sync, the player asked (A takes the pack's, B keeps this device's) for each save changed
-    /// on both sides, then applied, saying what it took. A file that isn't a pack is refused with its reason.
+    /// in the data folder under its default name, the licence kept with the pack's device tag. With a file, brings that
+    /// pack in: planned against what this device changed since the last sync, the player asked (A takes the pack's, B
+    /// keeps this device's) for each save changed on both sides, then applied, saying what it took. A file that isn't a pack is refused with its reason.
     /// </summary>
     internal static int RunProfile(string dataDir, string pack, HeadlessWindow window, TextWriter output)
     {
@@ -24,6 +24,7 @@ internal static partial class Program
         {
             string path = Path.Combine(dataDir, ProfilePack.FileNameFor(license.Name, DateTime.Now));
             ProfileManifest written = ProfilePack.Write(path, license, settings, savesDir, dataDir, ReplayPrep.BuildId);
+            license.Save(dataDir);   // the device tag the pack carries is kept, so every pack from here carries it
             output.WriteLine($"profile written to {path}: {written.Name}, {written.Slots.Count} campaign files"
                 + (written.FirstHunt ? ", first hunt" : ""));
             return 0;

@@ -84,7 +84,6 @@ internal static partial class Program
         }
         FrontendRequest? asked = null;
         menus.Request = request => asked = request;
-        ReplayScreen.AskLine = Typer(window);
         LiveMods.Attach(dataDir, null, Console.Error.WriteLine);
         window.Show(menus.Screen);
         while (window.Next(out WindowInput input))

@@ -1188,6 +1188,44 @@ public class CampaignTests
     }
 
     [Fact]
+    public void PacksWrittenTwiceFromOneDataFolderCountItsMatchesOnceInAnother()
+    {
+        string here = Directory.CreateTempSubdirectory().FullName, there = Directory.CreateTempSubdirectory().FullName;
+        new Frontend.HunterLicense { Name = "SAMUS", LocalMatches = 5 }.Save(here);
+        string Write()
+        {
+            Assert.Equal(0, Program.RunProfile(here, "", new Stubs.HeadlessWindow(new StringReader(""), TextWriter.Null), TextWriter.Null));
+            string pack = Assert.Single(Directory.GetFiles(here, "*" + ProfilePack.Extension)), kept = pack + Guid.NewGuid();
+            File.Move(pack, kept);
+            return kept;
+        }
+
+        foreach (string pack in new[] { Write(), Write() })
+            Assert.Equal(0, Program.RunProfile(there, pack, new Stubs.HeadlessWindow(new StringReader(""), TextWriter.Null), TextWriter.Null));
+
+        Assert.Equal(5, Frontend.HunterLicense.Load(there).Matches);
+    }
+
+    [Fact]
+    public void MouseTurnsAtTheDefaultSpeedWhenTheSettingsNameNone()
+    {
+        string printed = Campaign(Directory.CreateTempSubdirectory().FullName, "1\nmouse 100 -50\n", new RecompSettings()).Printed;
+
+        Assert.Contains(FormattableString.Invariant($"aim {100 * MouseScale.DegreesPerCount * MouseScale.Default:0.##} "), printed);
+    }
+
+    [Fact]
+    public void PadLinesTurnTheAimByTheRightStickAndHoldSeveralInputsTogether()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        var settings = new RecompSettings { SlowMovePercent = 25 };
+
+        Assert.Contains("room 27, aim ", Campaign(dir, "1\nRightX 0.8\n", settings).Printed);
+        Campaign(dir, "1\nLeftStick+Up\n", settings);
+        Assert.Equal(0.25f, PlayerEntity.Main!.HostMovePush);
+    }
+
+    [Fact]
     public void MouseAndGyroLinesTurnTheAimAndTheButtonsReachThePlayer()
     {
         string dir = Directory.CreateTempSubdirectory().FullName;

@@ -696,7 +696,7 @@ public class FrontendTests
             At(20, 140, "1234"), At(20, 150, "2345"), At(20, 160, "3456"), At(120, 140, "XXXX"), At(120, 150, "XXXX"), At(120, 160, "XXXX")]);
         // the name keyboard: its name and prompt, the three layouts, and a key for each of its calls
         var keyboard = new List<MenuSpec> { At(40, 100, "newname here"), At(40, 80, "enter the new name for you METROID"), Widget(0, 200, 5), Widget(0, 200, 6), Widget(0, 200, 7) };
-        keyboard.AddRange(Enumerable.Range(297, 50).Append(6).Append(5).Select(call => Widget(0, 300, 0, call)));
+        keyboard.AddRange(Enumerable.Range(297, 50).Append(6).Append(5).Select(call => Widget(call == 5 ? 100 : 0, 300, 0, call)));   // cancel apart
         MenuSpec[][] pages = [.. Enumerable.Repeat(none, 25), door, [.. create], modes, battle, Rules(2), Rules(3), Rules(3), Rules(4),
             Rules(3), Rules(3), hunter, none, none, lobby, .. Enumerable.Repeat(none, 22), [.. keypad], [.. keyboard]];
         string[] widgets = ["share_wait_text_s.bin", "numkey_Model.bin", "numback_Model.bin", "small_highlight_Model.bin", "ok_Model.bin",
@@ -837,19 +837,27 @@ public class FrontendTests
     }
 
     [Fact]
-    public void ReplayRenamedFromTheStartToATypedNameListsUnderIt()
+    public void ReplayRenamedFromTheStartOnTheKeyboardListsUnderTheTypedNameAndAnEmptyOneOrACancelKeepsIt()
     {
         var (dir, _, _) = ReplaysSaved(new DateTime(2024, 5, 1, 12, 0, 0));
         Directory.CreateDirectory(Path.Combine(dir, "menus"));
         File.WriteAllBytes(Path.Combine(dir, MenuFile.DataFile), LocalPlayMenuData());
-        var printed = new StringWriter();
-        var window = new Stubs.HeadlessWindow(new StringReader("touch 165 305\nA\nRight\nRight\nA\nFinal duel\n"), printed);
+        string Run(string typed)
+        {
+            var printed = new StringWriter();
+            string erase = string.Concat(Enumerable.Repeat("Backspace\n", "Battle Arena 95".Length));
+            var window = new Stubs.HeadlessWindow(new StringReader("touch 165 305\nA\nRight\nRight\nA\n" + erase + typed), printed);
+            Program.RunFrontend(dir, new RecompSettings(), window, printed);
+            return printed.ToString();
+        }
 
-        Program.RunFrontend(dir, new RecompSettings(), window, printed);
+        string refused = Run("Enter\ntouch 105 305\n");   // an empty name, then the keyboard's cancel
+        Assert.Contains("popup: Battle Arena 95: rename it? [YES NO]\npage 62", refused);
+        Assert.Matches(@"\npage 25 \| focus: LOCAL PLAY \| popup: replay 1 of 1: Battle Arena 95 Arena 95, .* \[YES NO\]\n$", refused);
+        Assert.Equal("Battle Arena 95", Assert.Single(ReplayLibrary.List(dir)).Title);
 
-        Assert.Contains("popup: Battle Arena 95: rename it? [YES NO]\nrename Battle Arena 95: type its new name\npage 25", printed.ToString());
-        Assert.Contains("popup: replay 1 of 1: Final duel Arena 95, ", printed.ToString());
-        Assert.Equal("Final duel", Assert.Single(ReplayLibrary.List(dir)).Title);
+        Assert.Contains("popup: replay 1 of 1: Duel Arena 95, ", Run("D\nu\ne\nl\nEnter\n"));
+        Assert.Equal("Duel", Assert.Single(ReplayLibrary.List(dir)).Title);
     }
 
     // --- the campaign's pause screens ---

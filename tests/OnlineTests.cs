@@ -796,20 +796,14 @@ public class OnlineTests
         await Shown(menus, "popup: signed in as Sam#");
         ReplayLibrary.Save(menus.Multiplayer.ProfileDir, ReplayTests.Record(), DateTime.Now);
         await using OnlineClient friend = await Connect(hub, 2);
-        ReplayScreen.AskLine = (_, typed) => typed(FriendCodes.Format(friend.Me.Code));
-        try
-        {
-            menus.Multiplayer.OpenReplays!(menus.Menu);         // the door's REPLAYS
-            foreach (string key in new[] { "A", "Left", "Left" })
-                menus.Input(key);
-            Assert.EndsWith("send it to a friend? [YES NO]", menus.Screen);
-            menus.Input("A");
-            Assert.EndsWith($"popup: sent to {FriendCodes.Format(friend.Me.Code)}. [OK]", menus.Screen);
-        }
-        finally
-        {
-            ReplayScreen.AskLine = null;
-        }
+        menus.Multiplayer.OpenReplays!(menus.Menu);         // the door's REPLAYS
+        foreach (string key in new[] { "A", "Left", "Left" })
+            menus.Input(key);
+        Assert.EndsWith("send it to a friend? [YES NO]", menus.Screen);
+        menus.Input("A");
+        foreach (string key in FriendCodes.Format(friend.Me.Code).Select(c => c.ToString()).Append("Enter"))
+            menus.Input(key);   // on the name keyboard
+        Assert.EndsWith($"popup: sent to {FriendCodes.Format(friend.Me.Code)}. [OK]", menus.Screen);
         Assert.Equal("Sam", Assert.Single((await ReplayMail.WaitingAsync(friend)).Offers).From.Name);
     }
 

@@ -146,7 +146,7 @@ public sealed class RecompSettings
     public bool TouchInvertX { get; set; }
     public int AimPitchPercent { get; set; } = 100;
     public int MousePitchPercent { get; set; } = 100;
-    public float MouseSens { get; set; }
+    public float MouseSens { get; set; } = 2.5f;
     public bool ZoomSensPaired { get; set; } = true;
     public int ZoomSensitivity { get; set; } = 8;
     public float ZoomMouseSens { get; set; } = 2.5f;

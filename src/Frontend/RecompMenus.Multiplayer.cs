@@ -39,7 +39,7 @@ public sealed partial class RecompMenus
             OpenSongs = menu => PickSong(dataDir),
             UnlockEverything = () => Settings.UnlockEverything,
             OverGame = () => false,
-            OpenReplays = menu => new ReplayScreen(Popup, dataDir, _online).Open(),
+            OpenReplays = menu => new ReplayScreen(Popup, dataDir, Multiplayer, menu, _online).Open(),
             OpenOnline = menu => (_online ??= new OnlineScreen(Multiplayer, Popup, dataDir, Settings)).Open(menu),
             EndingPercent = () => GameEnding.Pending?.CompletePercent,
         };

@@ -7,14 +7,13 @@ namespace MphRecomp.Frontend;
 /// <summary>
 /// The replay library in the menus' pop-up: one replay at a time, newest first (left and right step through them),
 /// YES takes it to what can be done with it (left and right step through those, YES does it, NO goes back), NO closes.
-/// Sharing sends it through the hub to a typed friend code while the player is signed in, else copies it to share/.
+/// Sharing sends it through the hub to a friend code typed on the menus' keyboard while the player is signed in, else
+/// copies it to share/; a new name is typed there too.
 /// </summary>
-public sealed class ReplayScreen(MenuPopup popup, string dataDir, OnlineScreen? online = null)
+public sealed class ReplayScreen(MenuPopup popup, string dataDir, MultiplayerMenu keyboard, MenuEngine menu, OnlineScreen? online = null)
 {
     private const int Play = 0, PinOrUnpin = 1, Rename = 2, Delete = 3, Share = 4, Import = 5, Choices = 6;
-
-    /// <summary>Asks the player to type a line: shows the question and hands on the line typed (null: none).</summary>
-    public static Action<string, Action<string?>>? AskLine { get; set; }
+    private const int NameMax = 32;
 
     private IReadOnlyList<ReplayInfo> _list = [];
     private int _at, _choice;
@@ -90,7 +89,7 @@ public sealed class ReplayScreen(MenuPopup popup, string dataDir, OnlineScreen? 
     /// <summary>Sends the replay through the hub to the friend code the player types.</summary>
     private void Send(ReplayInfo r, OnlineClient client, Uri hub)
     {
-        Ask("send to: type the friend code", "this version can't take a typed friend code.", typed =>
+        Type("", FriendCodes.Length + 2, "this version can't take a typed friend code.", typed =>
         {
             if (FriendCodes.Parse(typed) is not { } code)
             {
@@ -149,28 +148,23 @@ public sealed class ReplayScreen(MenuPopup popup, string dataDir, OnlineScreen? 
         return result.Verdict;
     }
 
-    /// <summary>Renames the replay to the name the player types; an empty name is refused.</summary>
-    private void TypeName(ReplayInfo r)
+    /// <summary>Renames the replay to the name the player types over its title (the keyboard refuses an empty one).</summary>
+    private void TypeName(ReplayInfo r) => Type(r.Title, NameMax, "this version can't type names.", name =>
     {
-        Ask($"rename {r.Title}: type its new name", "this version can't type names.", name =>
-        {
-            if (string.IsNullOrWhiteSpace(name))
-            {
-                popup.Inform("REFUSED: a replay needs a name", Open);
-                return;
-            }
-            ReplayLibrary.RenameAndKeep(dataDir, r.Path, name);
-            Open();
-        });
-    }
+        ReplayLibrary.RenameAndKeep(dataDir, r.Path, name);
+        Open();
+    });
 
-    /// <summary>Asks the player to type a line and does what it says with it; without a way to type, says so.</summary>
-    private void Ask(string question, string cannot, Action<string?> then)
+    /// <summary>
+    /// Types a line on the menus' keyboard from this start text, then back on the replay screen does what it says
+    /// with it, or on a cancel shows the list again; without the keyboard, says so.
+    /// </summary>
+    private void Type(string start, int max, string cannot, Action<string> then)
     {
-        if (AskLine == null)
+        if (!keyboard.TypingPage(MultiplayerMenu.NamePage))
             popup.Inform(cannot, Open);
         else
-            AskLine(question, typed => Refusing(() => then(typed)));
+            keyboard.EditText(menu, start, max, menu.Page!.Index, typed => { if (typed == null) Open(); else Refusing(() => then(typed)); });
     }
 
     private void PickImport()
