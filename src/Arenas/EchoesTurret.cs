@@ -5,6 +5,7 @@ using MphRecomp.Import.Retro;
 using MphRecomp.Multiplayer;
 using OpenTK.Mathematics;
 using static MphRecomp.Import.Retro.Mrea;
+using static MphRecomp.Import.Hd.VeinBall;
 
 namespace MphRecomp.Arenas;
 
@@ -108,21 +109,6 @@ public static class EchoesTurret
         }
         foreach (uint id in skel.SortedIds())
             yield return (id, Of(id));
-    }
-
-    // quaternions as (x, y, z, w)
-    private static double[] Mul(double[] a, double[] b) =>
-    [
-        a[3] * b[0] + a[0] * b[3] + a[1] * b[2] - a[2] * b[1],
-        a[3] * b[1] - a[0] * b[2] + a[1] * b[3] + a[2] * b[0],
-        a[3] * b[2] + a[0] * b[1] - a[1] * b[0] + a[2] * b[3],
-        a[3] * b[3] - a[0] * b[0] - a[1] * b[1] - a[2] * b[2],
-    ];
-
-    private static double[] Turn(double[] q, double[] v)
-    {
-        double[] r = Mul(Mul(q, [v[0], v[1], v[2], 0]), [-q[0], -q[1], -q[2], q[3]]);
-        return [r[0], r[1], r[2]];
     }
 
     /// <summary>

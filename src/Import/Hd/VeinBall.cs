@@ -102,7 +102,7 @@ public static class VeinBall
     }
 
     /// <summary>Quaternion product a b, (x, y, z, w).</summary>
-    private static double[] Mul(double[] a, double[] b) =>
+    internal static double[] Mul(double[] a, double[] b) =>
     [
         a[3] * b[0] + a[0] * b[3] + a[1] * b[2] - a[2] * b[1],
         a[3] * b[1] - a[0] * b[2] + a[1] * b[3] + a[2] * b[0],
@@ -111,7 +111,7 @@ public static class VeinBall
     ];
 
     /// <summary>v turned by the quaternion q.</summary>
-    private static double[] Turn(double[] q, double[] v)
+    internal static double[] Turn(double[] q, double[] v)
     {
         double[] r = Mul(Mul(q, [v[0], v[1], v[2], 0]), [-q[0], -q[1], -q[2], q[3]]);
         return [r[0], r[1], r[2]];
