@@ -101,9 +101,9 @@ public static partial class ArenaThumbnail
                 for (int px = xMin; px <= xMax; px++)
                 {
                     float cx = px + 0.5f;
-                    float wq = ((q.X - cx) * (r.Y - cy) - (r.X - cx) * (q.Y - cy)) / denom;
-                    float wr = ((r.X - cx) * (p.Y - cy) - (p.X - cx) * (r.Y - cy)) / denom;
-                    float wp = 1 - wq - wr;
+                    float wp = ((q.X - cx) * (r.Y - cy) - (r.X - cx) * (q.Y - cy)) / denom;
+                    float wq = ((r.X - cx) * (p.Y - cy) - (p.X - cx) * (r.Y - cy)) / denom;
+                    float wr = 1 - wp - wq;
                     if (wq < 0 || wr < 0 || wp < 0)
                         continue;
                     // 1/z is linear in screen space, so it is interpolated directly.
