@@ -772,7 +772,7 @@ namespace MphRecomp.Arenas
                 }
                 Vector3 d = q.Position - _base;
                 float h = d.X * d.X + d.Z * d.Z;
-                if (h <= r * r)
+                if (h <= kill * kill)
                 {
                     // The flag is cleared in finally so a throwing TakeDamage cannot leave it set.
                     PlayerEntity.HostTurretKillApplying = true;
@@ -786,7 +786,7 @@ namespace MphRecomp.Arenas
                         PlayerEntity.HostTurretKillApplying = false;
                     }
                 }
-                else if (h <= kill * kill && MathF.Abs(d.Y) <= drop)
+                else if (h <= r * r && MathF.Abs(d.Y) <= drop)
                 {
                     PlayerEntity.HostTurretKillApplying = true;
                     try
