@@ -270,8 +270,8 @@ public sealed partial class PickupPlacement
 		FileData? file = null;
 		if (_path != null && System.IO.File.Exists(_path))
 		{
-			// A file that can't be parsed leaves file null, so the room is handled as never saved,
-			// including the affinity crate and the Save that follows it.
+			// A file that can't be parsed leaves file null and sets LastError, so the room gets
+			// neither the affinity crate nor the Save that would follow it.
 			try { file = JsonSerializer.Deserialize<FileData>(System.IO.File.ReadAllText(_path)); }
 			catch (Exception ex) { LastError = $"couldn't read {_path}: {ex.Message}"; }
 		}
@@ -333,7 +333,7 @@ public sealed partial class PickupPlacement
 				_data.RemovedCrates.Add(gone);
 			}
 		}
-		else if (IsEchoes && PickedAffinityCrates.TryGetValue(roomId, out Vector3 perch))
+		else if (LastError == null && IsEchoes && PickedAffinityCrates.TryGetValue(roomId, out Vector3 perch))
 		{
 			// put the crate on the floor under its point, if there is one there
 			Vector3 floor = FloorBelow(perch.AddY(1), 3) ?? perch;
