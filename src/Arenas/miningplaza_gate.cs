@@ -384,7 +384,7 @@ namespace MphRecomp.Arenas
         {
             _steps++;
             if (_open < 0 && !EchoesBreakables.Mirror
-                && GameState.MatchState == MatchState.WaitingToStart && ShouldOpen())
+                && GameState.MatchState != MatchState.WaitingToStart && ShouldOpen())
                 Open();
             if (_open >= 0)
             {
