@@ -77,7 +77,7 @@ float angle = MathF.Acos(Math.Clamp(Vector3.Dot(x, Vector3.UnitY), -1, 1));
 if (axis.LengthSquared > 1e-10f)
 turn = Matrix4.CreateFromAxisAngle(axis.Normalized(), angle);
 // If that turn does not bring it upright, turn the other way.
-if (Vector3.Dot(Vector3.TransformVector(x, turn), Vector3.UnitY) < 0.999f)
+if (axis.LengthSquared > 1e-10f && Vector3.Dot(Vector3.TransformVector(x, turn), Vector3.UnitY) < 0.999f)
 turn = Matrix4.CreateFromAxisAngle(axis.Normalized(), -angle);
 }
 _rests.Add(body, new StrongBox<Matrix4>(turn));
