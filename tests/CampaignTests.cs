@@ -776,6 +776,10 @@ public class CampaignTests
             using (CampaignHost host = CampaignHost.StartScene(save, false, 256, 384))
                 Assert.False(host.Scene.TryGetEntity(20000, out _));
             Assert.Equal("unknown enemy mph:Nothing", EnemyPlacement.LastError);
+            File.WriteAllText(Path.Combine(dir, "ROOM30.json"), "{ not json");
+            using (CampaignHost host = CampaignHost.StartScene(save, false, 256, 384))
+                EnemyPlacement.Place(entry, far, 90);
+            Assert.Equal("{ not json", File.ReadAllText(Path.Combine(dir, "ROOM30.json")));   // an unreadable room file is not written over
         }
         finally
         {

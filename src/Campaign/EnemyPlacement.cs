@@ -204,7 +204,14 @@ public static partial class EnemyPlacement
         _bySpawner.Clear();
         _gates.Clear();
         _seen.Clear();
+        LastError = null;
         Current = Load(Dir!, roomId, out _path);
+        // An unreadable room file is never written over; LastError keeps the read error.
+        if (LastError != null)
+        {
+            _path = null;
+        }
+
         var data = Current;
         var added = new List<EntityBase>(entities.Count + data.Enemies.Count);
         foreach (var entity in entities)
@@ -1386,7 +1393,7 @@ public static partial class EnemyPlacement
                 var gate = p?.Group ?? edit!.Group;
                 if (gate < 0)
                 {
-                    gate = edit!.Group = 0;
+                    gate = p != null ? (p.Group = 0) : (edit!.Group = 0);
                 }
 
                 // Toggles the gate: an existing gate for the group is removed, otherwise one is
