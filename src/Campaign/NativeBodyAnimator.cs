@@ -63,6 +63,7 @@ public sealed partial class NativeBodyAnimator
     readonly float[] mixT = new float[10], mixW = new float[10];
     string? flourish;                       // the set's flourish still playing
     string? lastFlourish;                   // the last flourish started - the arms hold from here
+    bool idleFlourished;                    // the idle flourish has played out during this rest
     int playNow = BodyFlourish.PlayNow;
     const float FlourishEase = 0.25f;       // the ramp in and out against the clip (native_body_note.md #2)
     const float FlourishFade = 0.3f;        // the flourish's fade out
@@ -163,6 +164,8 @@ public sealed partial class NativeBodyAnimator
         if (map.FlourishSet == null)
             return c;
         var state = (EA)(sbyte)p.HostBipedModel1.AnimInfo.Index[0];
+        if (state != EA.Idle)
+            idleFlourished = false;
         var jump = state == EA.Jump || c.Clip == map.ClipFor(EA.Jump);
         // A change in PlayNow marks a new jump, even if the state never left Jump.
         if (jump && playNow != BodyFlourish.PlayNow)            // fresh jump: restart the flourish
@@ -172,8 +175,13 @@ public sealed partial class NativeBodyAnimator
         }
         else if (state == EA.Idle)
         {
-            if (flourish == null)
+            if (flourish == null && !idleFlourished)
                 flourish = BodyFlourish.Start(body, map.FlourishSet); // idle flourish at rest
+            else if (flourish != null && (cur?.Name != flourish || t >= cur.Duration))
+            {
+                flourish = null;                                // played out: the idle clip returns
+                idleFlourished = true;
+            }
         }
         else if (!jump || flourish == null || cur?.Name != flourish || t >= cur.Duration)
             flourish = null;                                    // the arms hold off, eased out
