@@ -398,7 +398,7 @@ public sealed class EchoesGrenchler : EnemyInstanceEntity
     protected override bool FirstHuntTakeDamage(uint damage, EntityBase source)
     {
         if (Dying) return true;
-        if (source is BeamProjectileEntity beam && beam.Owner?.Type == EntityType.Player) return true;
+        if (source is BeamProjectileEntity beam && beam.Owner?.Type != EntityType.Player) return true;
 
         string weapon = EchoesSplinter.Family(source);
         // Percent to multiplier: 100 gives 1.0 (Normal), 50 gives 0.5 (Reduced). At 0 or below the
