@@ -301,7 +301,7 @@ public sealed class EchoesSplinter : EnemyInstanceEntity
         "Stuck" => _stuckTime > 1.0f,
         "IsMelee" => true,
         "InAttackRange" => (PlayerPos - Position).LengthSquared is > 0 and var d2
-                           && d2 < _maxAttack * _maxAttack,
+                           && d2 >= _minAttack * _minAttack && d2 < _maxAttack * _maxAttack,
         "FacingPlayer" => MathF.Abs(AngleTo(PlayerPos)) < 0.15708f,
         "TooMuchTurning" => _turnTime > 4.0f && (_tauntCount = 0) == 0,
         "ShouldTaunt" => _tauntCount > 0,
