@@ -161,7 +161,7 @@ public sealed partial class RetroElectric
             pts[0] = p0;
             for (int i = 1; i < n; i++)
             {
-                pts[i] = p0 + dt * (i - 1 + Range(r, -0.45f, 0.45f));
+                pts[i] = p0 + dt * (i + Range(r, -0.45f, 0.45f));
             }
         }
         // The endpoints are set exactly and are never displaced; the loops below touch only
