@@ -270,6 +270,7 @@ public sealed class RetroSwoosh
             else if (!defined)
             {
                 defined = true;
+                colorCur = p.Color;
             }
             else
             {
@@ -475,8 +476,8 @@ public sealed class RetroSwoosh
                     d = Vector3.TransformPosition(d, toWorld);
                     var va = new Vertex(a, new Vector2(tcur, 0), color);
                     var vb = new Vertex(b, new Vector2(tcur, 1), color);
-                    var vc = new Vertex(c, new Vector2(ucur, 0), color);
-                    var vd = new Vertex(d, new Vector2(ucur, 1), color);
+                    var vc = new Vertex(c, new Vector2(ucur, 1), color);
+                    var vd = new Vertex(d, new Vector2(ucur, 0), color);
                     into.Add(va); into.Add(vb); into.Add(vc);
                     into.Add(va); into.Add(vc); into.Add(vd);
                 }
