@@ -330,7 +330,8 @@ public static class CorridorMap
                 Visit(m.Nodes[sub], ref poly);
             }
         }
-        _polyPiece[part] = result;
+        if (!Off)
+            _polyPiece[part] = result;
         return result;
     }
 
