@@ -99,7 +99,8 @@ public static class HudPortraits
             float accR = 0,
                 accG = 0,
                 accB = 0,
-                weight = 0;
+                weight = 0,
+                alpha = 0;
             int x0 = (int)u;
             int y0 = (int)v;
             // At least one texel is read per axis, so weight is never zero even when winStep is
@@ -119,11 +120,13 @@ public static class HudPortraits
                 accG += head[pi + 1] * a;
                 accB += head[pi + 2] * a;
                 weight += 1;
+                alpha += a;
             }
+            float norm = alpha > 0 ? alpha : weight;
             pixels[y * outW + x] = new ColorRgba(
-                (byte)(accR / weight),
-                (byte)(accG / weight),
-                (byte)(accB / weight),
+                (byte)(accR / norm),
+                (byte)(accG / norm),
+                (byte)(accB / norm),
                 255);
         }
 
