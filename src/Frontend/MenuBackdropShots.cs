@@ -26,6 +26,7 @@ public static class MenuBackdropShots
         // in the file.
         Dictionary<string, (Vector3, Vector3, float)> picked = new(StringComparer.OrdinalIgnoreCase);
         Dictionary<string, (float focus, float blur, float range)> dof = new(StringComparer.OrdinalIgnoreCase);
+        _loadError = null;
         try
         {
             string file = Path.Combine(dir ?? "", FileName);
@@ -56,9 +57,10 @@ public static class MenuBackdropShots
                 }
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
             // a bad file leaves no picks.
+            _loadError = ex;
         }
         // Both tables are replaced in one step, never edited in place.
         _picked = picked;
@@ -101,6 +103,9 @@ public static class MenuBackdropShots
     /// a pick has been loaded. They win over the built-in shots of the same arena.
     private static Dictionary<string, (Vector3 eye, Vector3 target, float fov)> _picked = new(StringComparer.OrdinalIgnoreCase);
     private static Dictionary<string, (float focus, float blur, float range)> _pickedDof = new(StringComparer.OrdinalIgnoreCase);
+
+    /// The error from the last LoadPicked that could not read its file, or null.
+    private static Exception? _loadError;
 
     /// Built-in camera shots per arena: where the eye sits, what it looks at, and the vertical FOV.
     private static readonly Dictionary<string, (Vector3 eye, Vector3 target, float fov)> Shots =
@@ -172,6 +177,10 @@ public static class MenuBackdropShots
         // Reloads from disk first, so picks saved by other runs are merged in. In-memory picks not
         // on disk are dropped.
         LoadPicked(dir);
+        if (_loadError is Exception loadError)
+        {
+            throw new IOException($"Could not read {FileName}", loadError);
+        }
         _picked[arena] = (eye, target, fov);
         // A zero or negative blur clears any depth-of-field stored for this arena.
         if (blur > 0f)
