@@ -677,6 +677,7 @@ public class FrontendTests
         create.AddRange(new[] { 233f, 221f, 210f, 199f }.Select(y => At(57, y)));   // the ADVANCED lines
         create.AddRange(new[] { 226f, 216f, 206f, 196f }.Select(y => At(194, y)));   // the players
         create.AddRange([new MenuSpec(0, 0, MenuState.Hidden, []) { Jump = 30 }, Tap(100, "JOIN", 98) with { Actions = [Touch(98, page: 36)] }]);
+        create.AddRange(Enumerable.Range(1, 3).SelectMany(r => new[] { new MenuSpec(0, 0, MenuState.Hidden, []) { Jump = 30 }, new(40, 100 - 20 * r, MenuState.Idle, [Text("") with { WidgetIndex = 0 }]) }));   // the three other join rows
         var modes = new[] { Press("BATTLE", 28, 103), Holds(99, 104, 102, 106, 105, 101) };
         MenuSpec[] Rules(int rows, params MenuSpec[] arena) => [Press("GO", 35), .. arena, Holds(109, 110, 113, 114), .. Enumerable.Range(0, rows).Select(i => At(222.4f, 150 - 20 * i))];
         MenuSpec[] arenaRow = [Holds(1), Tap(120, "<", 114, 136), Tap(240, ">", 113, 136), new MenuSpec(167, 136, MenuState.Idle, [], null, [Touch(113)]) { Kind = MenuItem.BoxKind },

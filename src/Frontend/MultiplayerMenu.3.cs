@@ -434,9 +434,9 @@ public sealed partial class MultiplayerMenu
         _endWireless = Text(strings, s => s.StartsWith("this will end wireless communications", StringComparison.OrdinalIgnoreCase));
         for (int r = 0; r < 4; r++)
         {
-            _rowBar[r] = FindItem(ongame, it => it.JumpSoundId == 30);
-            _rowText[r] = FindItem(ongame, it => it.IsText && it.JumpSoundId != 30 &&
-                file.Widgets[it.States[0].WidgetIndex].ModelPath.EndsWith("share_wait_text_s.bin", StringComparison.OrdinalIgnoreCase));
+            _rowBar[r] = Enumerable.Range(0, ongame.Items.Count).Where(i => ongame.Items[i].JumpSoundId == 30).Skip(r).DefaultIfEmpty(-1).First();
+            _rowText[r] = Enumerable.Range(0, ongame.Items.Count).Where(i => ongame.Items[i].IsText && ongame.Items[i].JumpSoundId != 30 && ongame.Items[i].States[0].WidgetIndex >= 0 &&
+                file.Widgets[ongame.Items[i].States[0].WidgetIndex].ModelPath.EndsWith("share_wait_text_s.bin", StringComparison.OrdinalIgnoreCase)).Skip(r).DefaultIfEmpty(-1).First();
         }
         BindValuePad(file, strings);
         BindAddress(file, strings, ongame);
