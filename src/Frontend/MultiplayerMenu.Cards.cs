@@ -104,7 +104,7 @@ public sealed partial class MultiplayerMenu
 				texels[at] = (byte)Math.Clamp(r * a, 0, 255);
 				texels[at + 1] = (byte)Math.Clamp(g * a, 0, 255);
 				texels[at + 2] = (byte)Math.Clamp(b * a, 0, 255);
-				texels[at + 3] = CardNameCall;
+				texels[at + 3] = 255;
 			}
 		return texels;
 	}
