@@ -1147,7 +1147,7 @@ namespace MphRecomp.Frontend
                     float r = (PlanetSize / 2.0f) / -v.Z * cam.F;
                     if ((at - new Vector2(ux, uy)).Length <= r)
                     {
-                        _focus = PlanetPos(p) - (PlanetPos(p) - _focus) * 0.999f;
+                        _focus = PlanetPos(p);
                         SelectPlanet(p);
                         if (_planet == p)
                         {
