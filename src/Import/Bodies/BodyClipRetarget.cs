@@ -116,7 +116,7 @@ public static class BodyClipRetarget
         // root bones of the source and driven skeletons
         List<uint> roots = src.Bones.Values.Where(b => b.Parent == b.Id || !src.Bones.ContainsKey(b.Parent))
             .Select(b => b.Id).ToList();
-        List<uint> driven = dst.Bones.Values.Where(b => b.Parent == b.Id || !dst.Bones.ContainsKey(b.Parent))
+        List<uint> driven = dst.Bones.Values.Where(b => b.Id != dpId && (b.Parent == b.Id || !dst.Bones.ContainsKey(b.Parent)))
             .Select(b => b.Id).ToList();
         Retro.Anim o = new()
         {
