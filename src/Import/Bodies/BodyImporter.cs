@@ -218,7 +218,7 @@ public static class BodyImporter
         {
             a.Sample(t, out _, out var trans);
             double x = 0, z = 0;
-            foreach (var b in pelvis == null ? tops : tops.Concat(new[] { pelvis.Value }))
+            foreach (var b in pelvis == null || tops.Contains(pelvis.Value) ? tops : tops.Concat(new[] { pelvis.Value }))
                 if (trans.TryGetValue(b, out var p))
                 {
                     x += p[0];
@@ -264,7 +264,7 @@ public static class BodyImporter
                 double x = trans.TryGetValue(pv, out var p) ? p[0] : pelvisBind[0];
                 double z = p != null ? p[1] : pelvisBind[1];
                 foreach (var t in tops)
-                    if (trans.TryGetValue(t, out var tp))
+                    if (t != pv && trans.TryGetValue(t, out var tp))
                     {
                         x += tp[0];
                         z += tp[1];
