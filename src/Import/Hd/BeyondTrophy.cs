@@ -434,9 +434,10 @@ public static class BeyondTrophy
         // ------------------------------------------------------------- scale + feet to the ground
         float feet = float.PositiveInfinity, top = float.NegativeInfinity;
         for (int i = 1; i < cp.Length; i += 3) { feet = Math.Min(feet, cp[i]); top = Math.Max(top, cp[i]); }
-        // s maps the kept vertices' vertical extent onto targetH unless h.Scale is given. Example:
+        // s maps the kept vertices' vertical extent onto targetH unless h.Scale is given; a targetH
+        // of 0 keeps the game scale (s = 1). Example:
         // y from -0.1 to 1.9 with targetH 1.8 gives s = 0.9 and feet = -0.1.
-        double s = h.Scale ?? targetH / (top - feet);
+        double s = h.Scale ?? (targetH == 0 ? 1d : targetH / (top - feet));
         var posT = new double[cp.Length];
         for (int i = 0; i < cp.Length; i += 3)
         {
