@@ -2379,7 +2379,7 @@ public class RetroKindImportTests
             Assert.Equal((3, "000000e1.png"), (mesh.Positions.Count, mesh.TextureFile));
             var rig = MphRecomp.Anim.TrophyRigIO.Load(MphRecomp.Anim.TrophyRigIO.PathFor(dae, MphRecomp.Anim.TrophyRigIO.Variants[0]));
             Assert.Equal(mesh.Positions, rig.Vertices.Select(v => new Vector3(v.X, v.Y, v.Z)));   // the rig is fitted on the dae's own corners
-            Assert.True(File.Exists(MphRecomp.Anim.TrophyRigIO.LayoutPathFor(dae, MphRecomp.Anim.TrophyRigIO.Variants[1])));
+            Assert.True(File.Exists(MphRecomp.Anim.TrophyRigIO.LayoutPathFor(dae, MphRecomp.Anim.TrophyRigIO.Variants[0])));
         }
         finally
         {

@@ -100,10 +100,10 @@ public static class HdRigBuild
             progress(at, cut);
         }
 
-        // The layout built from the rigid fit is stored at the retro variant's path, with CRLF
+        // The layout built from the rigid fit is stored at the rigid variant's path, with CRLF
         // line ends. Cancelling after this leaves the layout on disk without the retro fit that
         // follows.
-        File.WriteAllText(TrophyRigIO.LayoutPathFor(daePath, retro), layout.Replace("\n", Crlf));
+        File.WriteAllText(TrophyRigIO.LayoutPathFor(daePath, rigid), layout.Replace("\n", Crlf));
         ct.ThrowIfCancellationRequested();
 
         progress(at = 0.9f, "fitting the retro rig");
