@@ -21,7 +21,7 @@ public static class ModContent
     private static Dictionary<string, (string Path, string Mod)> _cosmetic = new();
     private static Dictionary<string, (string Path, string Mod)> _play = new();
     /// <summary>
-    /// Null exactly when no mod carries files. HostRead treats null as "read from disc".
+    /// Null when no mod carries files or the file-system root is not set. HostRead treats null as "read from disc".
     /// </summary>
     private static string? _root;
 
@@ -98,8 +98,8 @@ public static class ModContent
 
     private static void Install()
     {
-        // The host read is only installed while some mod carries files.
-        _root = _cosmetic.Count + _play.Count > 0 ? BaseRoot() : null;
+        // The host read is only installed while some mod carries files and the root is set.
+        _root = _cosmetic.Count + _play.Count > 0 && !string.IsNullOrEmpty(MphRead.Paths.FileSystem) ? BaseRoot() : null;
         // Clearing the hook lets the game read from disc as before.
         MphRead.Read.HostReadFile = _root != null ? HostRead : null;
     }
