@@ -247,6 +247,8 @@ public class ModsTests
         next.LoadFromSource(new ModManifest { Id = "keep" }, "best = mod.load('best') missing = mod.load('none', 7)", SaveManager.Load(path));
         MoonSharp.Interpreter.Table best = next.Get("keep")!.Script.Globals.Get("best").Table;
         Assert.Equal((3.0, "x", 7.0), (best.Get(1).Number, best.Get(2).String, next.Get("keep")!.Script.Globals.Get("missing").Number));
+        ModInstance loop = first.LoadFromSource(new ModManifest { Id = "loop" }, "t = {} t.me = t mod.save('loop', t)");
+        Assert.Contains("a table that contains itself can't be saved", loop.Error);   // refused, not followed for ever
     }
 
     [Fact]

@@ -796,7 +796,10 @@ public sealed class ModHost
 
     /// <summary>A Lua value as plain data for JSON: a table becomes a list (array-shaped) or a dictionary, and
     /// number, string, boolean and nil stay themselves — anything else is stored as its printed form.</summary>
-    private static object? LuaToClr(DynValue v)
+    private static object? LuaToClr(DynValue v) => LuaToClr(v, new HashSet<Table>(ReferenceEqualityComparer.Instance));
+
+    /// <summary>The tables being written along the current path; meeting one again means it contains itself.</summary>
+    private static object? LuaToClr(DynValue v, HashSet<Table> path)
     {
         switch (v.Type)
         {
@@ -807,6 +810,7 @@ public sealed class ModHost
             case DataType.Table:
             {
                 Table t = v.Table;
+                if (!path.Add(t)) throw new ScriptRuntimeException("a table that contains itself can't be saved");
                 // An empty table is not array-shaped, so it saves as a JSON object and loads back
                 // as an empty table.
                 bool array = t.Length > 0;
@@ -815,13 +819,15 @@ public sealed class ModHost
                 {
                     var list = new List<object?>();
                     // An array-shaped table writes only keys 1 to t.Length.
-                    for (int i = 1; i <= t.Length; i++) list.Add(LuaToClr(t.Get(i)));
+                    for (int i = 1; i <= t.Length; i++) list.Add(LuaToClr(t.Get(i), path));
+                    path.Remove(t);
                     return list;
                 }
                 var dict = new Dictionary<string, object?>();
                 // Non-string keys are written as their printed text; two keys that print alike
                 // keep the last.
-                foreach (TablePair p in t.Pairs) dict[p.Key.ToPrintString()] = LuaToClr(p.Value);
+                foreach (TablePair p in t.Pairs) dict[p.Key.ToPrintString()] = LuaToClr(p.Value, path);
+                path.Remove(t);
                 return dict;
             }
             default: return v.ToPrintString();
