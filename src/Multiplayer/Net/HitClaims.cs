@@ -374,7 +374,7 @@ public static class HitClaims
             {
                 if (shooter.TryClaimShot(number, ref info) && info.BeamsInFlight > 0)
                 {
-                    return;
+                    break;
                 }
             }
         }
