@@ -45,7 +45,7 @@ public sealed class LagCompensation
                 Frame = frame,
                 Position = p.Position,
                 Epoch = p.NetAimEpoch,
-                Up = p.Health > 0 && (p.LoadFlags & LoadFlags.Morph) != 0,
+                Up = p.Health > 0,
             };
         }
         _frame = frame;
