@@ -110,6 +110,9 @@ namespace MphRecomp.Tests
             Assert.Equal([(30, ReplayNetKind.Drop), (40, ReplayNetKind.Position), (60, ReplayNetKind.Rejoin), (70, ReplayNetKind.AimCam)],
                 file.NetEvents.Select(e => (e.Step, e.Kind)));
             Assert.StartsWith($"exact, {file.Steps.Count} steps", ReplayVerify.Run(RoundTrip(file)).Verdict);
+            file.Settings.PickupOneTaker = false;   // stamped with an older format than the aim event's payload
+            Assert.Equal((false, file.NetEvents.Count), (RoundTrip(file).Settings.PickupOneTaker, RoundTrip(file).NetEvents.Count));
+            file.Settings.PickupOneTaker = null;
             file.NetEvents.RemoveAt(1);   // without the position the guest sent, the seat stands elsewhere
             Assert.StartsWith("NOT EXACT from step 40", ReplayVerify.Run(RoundTrip(file)).Verdict);
         }

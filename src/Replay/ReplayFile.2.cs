@@ -154,6 +154,7 @@ namespace MphRecomp.Replay
                 w.Write(OwnSeat);
                 w.Write(NetEvents.Count);
                 int netAt = 0;   // delta-coded step
+                int netFormat = SavedFormat(Settings);
                 foreach (ReplayNetEvent e in NetEvents)
                 {
                     // For example, events at steps 10, 10 and 25 are written as 10, 0 and 15.
@@ -161,7 +162,9 @@ namespace MphRecomp.Replay
                     w.Write(e.Seat);
                     w.Write((byte)e.Kind);
                     if (e.Kind is ReplayNetKind.Input or ReplayNetKind.Hit or ReplayNetKind.Position
-                        or ReplayNetKind.Pickup or ReplayNetKind.Shot or ReplayNetKind.AimCam)
+                        || (e.Kind == ReplayNetKind.Pickup && netFormat >= 93)
+                        || (e.Kind == ReplayNetKind.Shot && netFormat >= 95)
+                        || (e.Kind == ReplayNetKind.AimCam && netFormat >= 96))
                     {
                         byte[] bytes = e.Input ?? [];
                         // The payload length is stored in one byte, so a payload must stay under
