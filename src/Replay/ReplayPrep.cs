@@ -119,6 +119,7 @@ public static class ReplayPrep
             using (new FileStream(Path.ChangeExtension(path, ".lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
                 return false;
         }
+        catch (DirectoryNotFoundException) { return false; }
         catch (IOException) { return true; }
         catch (UnauthorizedAccessException) { return true; }
     }
