@@ -257,16 +257,16 @@ public sealed partial class MultiplayerMenu
         // The new half-width covers the farther content side plus 6. With mid 128 and content from
         // 60 to 190 it is max(68, 62) + 6 = 74, so the frame spans 54 to 202. It never shrinks
         // below the frame as drawn.
-        float w = MathF.Max(mid - cx0, cx1 - mid) + 6f;
+        float w = MathF.Max(mid - cx0, cx1 - mid) + BoxPadX;
         float tx0f = MathF.Min(ox0, mid - w);
         float tx1f = MathF.Max(ox1, mid + w);
-        // The frame reaches 5 above the topmost content and 10 below the lowest, and never draws
+        // The frame reaches 5 below the lowest content and 10 above the topmost, and never draws
         // inside its own outline.
-        float ty0f = MathF.Min(oy0, cy0 - 5f);
-        float ty1f = MathF.Max(oy1, cy1 + 10f);
+        float ty0f = MathF.Min(oy0, cy0 - BoxPadBottom);
+        float ty1f = MathF.Max(oy1, cy1 + BoxPadTop);
         bool rom = ty1f > BoxTabsY;
         if (rom) {
-            ty1f = -1f;
+            ty1f = BoxScreenTop;
         }
         float yMid = (oy0 + oy1) / 2f;
         int j = 0;
