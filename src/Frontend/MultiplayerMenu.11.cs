@@ -280,10 +280,10 @@ public sealed partial class MultiplayerMenu
     }
     private static (byte R, byte G, byte B) BinColour(int k, List<(float Hue, float Sat, float Val, int Bin)> pts, float[] share)
     {
-        var p = new akn();
+        var p = new HueBin();
         p.k = k;
         p.centre = p.k * IntoGameFade + 5;
-        p.mine = pts.Where(p.iwu).ToList();
+        p.mine = pts.Where(p.InHueBin).ToList();
         // With no points, all three channels get the same value.
         if (p.mine.Count == 0)
             return (LicensePage, LicensePage, LicensePage);
@@ -298,42 +298,42 @@ public sealed partial class MultiplayerMenu
         // becomes 270. If the vectors cancel out, Atan2(0, 0) is 0 and the hue is 0.
         float hue = ((MathF.Atan2(cy, cx) * 180f / MathF.PI) + 360f) % 360f;
         // The default saturation is lower for k of 36 and up than below it.
-        float sat = p.iwv(q => q.share, p.k >= 36 ? 0.5f : 0.65f);
-        float bri = p.iwv(q => q.radius, 0.85f);
+        float sat = p.MeanOverBin(q => q.share, p.k >= 36 ? 0.5f : 0.65f);
+        float bri = p.MeanOverBin(q => q.radius, 0.85f);
         // HSB (hue 0..360) to 8-bit RGB
         return Rgb(hue, sat, bri);
     }
     /// <summary>
     /// 0 gives A, 1 gives B, and any other value gives C.
     /// </summary>
-    private static UiVertex cxa(int k, ref alo a) => k switch { 1 => a.tri.B, 0 => a.tri.A, _ => a.tri.C };
-    private static WidgetTri cxc(UiVertex a, UiVertex b, UiVertex c, ref alo d) =>
+    private static UiVertex SplitVertex(int k, ref SplitTriState a) => k switch { 1 => a.tri.B, 0 => a.tri.A, _ => a.tri.C };
+    private static WidgetTri SplitPiece(UiVertex a, UiVertex b, UiVertex c, ref SplitTriState d) =>
         d.tri with { A = a, B = b, C = c };
     /// <summary>
     /// Actions aimed at CardNameCall are kept as they are. All others are sent to CreateJoinPage.
     /// </summary>
-    internal static MenuAction cxm(MenuAction a) =>
+    internal static MenuAction RetargetToCreateJoin(MenuAction a) =>
         a.TargetPage == CardNameCall ? a : CopyAction(a, null, target: CreateJoinPage);
     /// <summary>
     /// Only actions aimed at WifiPage are redirected, to page 25.
     /// </summary>
-    internal static MenuAction cxo(MenuAction a) =>
+    internal static MenuAction RetargetWifiToType(MenuAction a) =>
         a.TargetPage == WifiPage ? CopyAction(a, null, target: 25) : a;
     /// <summary>
     /// Remaps 113 to next and 114 to MusicPrevCall, keeps all other ids, and stamps every copy with
     /// item n.
     /// </summary>
-    internal static MenuAction cxv(MenuAction a, int n, int next) =>
+    internal static MenuAction MusicAction(MenuAction a, int n, int next) =>
         CopyAction(a, a.Calls.Select(c => c with { Call = c.Call switch
         { // 113 is the shared "next" / "open dropdown" id, 114 is "prev"
             113 => next, 114 => MusicPrevCall, _ => c.Call } }).ToList(), item: n);
-    internal static IReadOnlyList<MenuAction> cxw(MenuItem it, int n, int next = MusicNextCall) =>
-        it.Actions.Select(a => cxv(a, n, next)).ToList();
+    internal static IReadOnlyList<MenuAction> MusicActions(MenuItem it, int n, int next = MusicNextCall) =>
+        it.Actions.Select(a => MusicAction(a, n, next)).ToList();
     // a wide enough part that opens the music dropdown is split in two:
     // its last 24 pixels step to the next track, the rest opens the dropdown.
-    internal static IReadOnlyList<MenuAction> cxx(MenuItem it, int n)
+    internal static IReadOnlyList<MenuAction> SplitMusicActions(MenuItem it, int n)
     {
-        // RectW is treated as the right edge, not a width, as cxy's outputs show. Only parts that
+        // RectW is treated as the right edge, not a width, as CopyWithSpan's outputs show. Only parts that
         // call 113, have bit 0 of Field4 clear and reach more than 24 + VanillaFirstX past RectX
         // get split, so the left half never ends up with zero or negative width. For example,
         // RectX 40 and RectW 200 give a next-track part from 176 to 200. Every other action stays
@@ -341,17 +341,17 @@ public sealed partial class MultiplayerMenu
         return it.Actions.SelectMany(a => a.Calls.Any(c => c.Call == 113) && (a.Field4 & 1) == 0 && a.RectW > a.RectX + 24f + VanillaFirstX
             ? new[]
             {
-                cxy(a, n, a.RectX + VanillaFirstX, a.RectW - 24f, MusicOpenCall),
-                cxy(a, n, a.RectW - 24f, a.RectW, MusicNextCall),
+                CopyWithSpan(a, n, a.RectX + VanillaFirstX, a.RectW - 24f, MusicOpenCall),
+                CopyWithSpan(a, n, a.RectW - 24f, a.RectW, MusicNextCall),
             }
-            : (IReadOnlyList<MenuAction>)new[] { cxv(a, n, MusicNextCall) }).ToList();
+            : (IReadOnlyList<MenuAction>)new[] { MusicAction(a, n, MusicNextCall) }).ToList();
     }
     /// <summary>
     /// Copies the action with a new horizontal span, where x1 goes into RectW as the right edge.
     /// Both edges are rounded to the nearest whole number and cast to short. Only call 113 is
     /// replaced, and every other call id is kept.
     /// </summary>
-    internal static MenuAction cxy(MenuAction a, int n, float x0, float x1, int call) =>
+    internal static MenuAction CopyWithSpan(MenuAction a, int n, float x0, float x1, int call) =>
         new()
         {
             Kind = a.Kind,

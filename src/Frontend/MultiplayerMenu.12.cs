@@ -17,7 +17,7 @@ public sealed partial class MultiplayerMenu
     /// Lookup state for the results page: column and row positions, the menu file used for widget
     /// tests, and the medal widget names.
     /// </summary>
-    private sealed class aly
+    private sealed class ResultsLookup
     {
         public MenuPage p;
 
@@ -31,7 +31,7 @@ public sealed partial class MultiplayerMenu
 
         public string[] medals;
 
-        internal int izl(float y, float x)
+        internal int TopScreenTextAt(float y, float x)
         {
             // The fixed column at x 163 is tried first. The caller's x is used only when that
             // lookup returns a negative index.
@@ -43,93 +43,93 @@ public sealed partial class MultiplayerMenu
             return found;
         }
 
-        internal bool izm(MenuItem it)
+        internal bool IsCrossbar(MenuItem it)
         {
             return MultiplayerMenu.HasWidget(file, it, "crossbar");
         }
 
-        internal bool izn(MenuItem it)
+        internal bool IsTopBar(MenuItem it)
         {
             return MultiplayerMenu.HasWidget(file, it, "topbar");
         }
 
-        internal bool izo(MenuItem it)
+        internal bool IsLightning(MenuItem it)
         {
             return MultiplayerMenu.HasWidget(file, it, "lightning");
         }
 
-        internal bool izp(MenuItem it)
+        internal bool IsTeamDivide(MenuItem it)
         {
             return MultiplayerMenu.HasWidget(file, it, "teamdivide");
         }
 
-        internal bool izq(MenuItem it)
+        internal bool IsBlackArrowRight(MenuItem it)
         {
             return MultiplayerMenu.HasWidget(file, it, "blackarrowright");
         }
 
-        internal bool izr(MenuItem it)
+        internal bool IsHighlightArrowLeft(MenuItem it)
         {
             return MultiplayerMenu.HasWidget(file, it, "highlight_arrowleft");
         }
 
-        internal bool izs(MenuItem it)
+        internal bool IsBlackArrowLeft(MenuItem it)
         {
             return MultiplayerMenu.HasWidget(file, it, "blackarrowleft");
         }
 
-        internal bool izt(MenuItem it)
+        internal bool IsHighlightArrowRight(MenuItem it)
         {
             return MultiplayerMenu.HasWidget(file, it, "highlight_arrowright");
         }
     }
 
-    private sealed class alz
+    private sealed class ResultsRowLookup
     {
         public int row;
 
-        public aly izu;
+        public ResultsLookup pageLookup;
 
-        internal int izv(uint c)
+        internal int FindRowName(uint c)
         {
-            var closure = new MultiplayerMenu.ama();
-            closure.izx = this;
+            var closure = new MultiplayerMenu.RowNameMatch();
+            closure.rowLookup = this;
             closure.c = c;
-            return MultiplayerMenu.FindItem(this.izu.p, new System.Func<MenuItem, bool>(closure.izz));
+            return MultiplayerMenu.FindItem(this.pageLookup.p, new System.Func<MenuItem, bool>(closure.IsRowNameWithColor));
         }
 
-        internal int izw(float x)
+        internal int FindRowValue(float x)
         {
-            return MultiplayerMenu.FindItem(this.izu.p, (MenuItem it) => {
+            return MultiplayerMenu.FindItem(this.pageLookup.p, (MenuItem it) => {
                 if (it.IsText && System.MathF.Abs(it.X - x) < 2f)
                 {
                     // A text item matches when it is within 2 units of x horizontally and within
                     // 1.5 units of valueY[row] vertically. row must be a valid index into valueY.
-                    return System.MathF.Abs(it.Y - this.izu.valueY[this.row]) < 1.5f;
+                    return System.MathF.Abs(it.Y - this.pageLookup.valueY[this.row]) < 1.5f;
                 }
                 return false;
             });
         }
     }
 
-    private sealed class ama
+    private sealed class RowNameMatch
     {
         public uint c;
 
-        public alz izx;
+        public ResultsRowLookup rowLookup;
 
-        public System.Func<MenuItemState, bool> izy;
+        public System.Func<MenuItemState, bool> focusColorTest;
 
-        internal bool izz(MenuItem it)
+        internal bool IsRowNameWithColor(MenuItem it)
         {
             // Only text items between x 20 and columnX[0] minus TpX0, and within 1.5 units of the
             // row's Y, are considered. Among those, a match also needs a Focused state whose start
             // color equals c exactly.
-            if (it.IsText && it.X > 20f && it.X < this.izx.izu.columnX[0] - MultiplayerMenu.TpX0 && System.MathF.Abs(it.Y - this.izx.izu.rowY[this.izx.row]) < 1.5f)
+            if (it.IsText && it.X > 20f && it.X < this.rowLookup.pageLookup.columnX[0] - MultiplayerMenu.TpX0 && System.MathF.Abs(it.Y - this.rowLookup.pageLookup.rowY[this.rowLookup.row]) < 1.5f)
             {
-                // The state predicate is built once and cached in izy. It reads c at call time, so
+                // The state predicate is built once and cached in focusColorTest. It reads c at call time, so
                 // a later change to c is seen.
-                return it.States.Any<MenuItemState>(this.izy ?? (this.izy = (MenuItemState st) => {
+                return it.States.Any<MenuItemState>(this.focusColorTest ?? (this.focusColorTest = (MenuItemState st) => {
                     if (st.Code == MenuStateCode.Focused)
                     {
                         MenuTextStyle text = st.Text;
@@ -141,7 +141,7 @@ public sealed partial class MultiplayerMenu
             return false;
         }
 
-        internal bool jaa(MenuItemState st)
+        internal bool IsFocusedWithColor(MenuItemState st)
         {
             if (st.Code == MenuStateCode.Focused)
             {
@@ -152,20 +152,20 @@ public sealed partial class MultiplayerMenu
         }
     }
 
-    private sealed class amf
+    private sealed class MedalLookup
     {
         public int m;
 
-        public aly jaf;
+        public ResultsLookup resultsLookup;
 
-        internal bool jag(MenuItem it)
+        internal bool IsMedal(MenuItem it)
         {
             // m must be a valid index into medals.
-            return MultiplayerMenu.HasWidget(this.jaf.file, it, this.jaf.medals[this.m]);
+            return MultiplayerMenu.HasWidget(this.resultsLookup.file, it, this.resultsLookup.medals[this.m]);
         }
     }
 
-    private sealed class aml
+    private sealed class ResultsVisibility
     {
         public bool entering;
 
@@ -175,7 +175,7 @@ public sealed partial class MultiplayerMenu
 
         public MatchResults.Player local;
 
-        internal void jam(int item, bool visible)
+        internal void SetResultsItemVisible(int item, bool visible)
         {
             // While entering, visibility goes through ShowAtEntry with false; afterwards Show
             // applies it.
@@ -187,12 +187,12 @@ public sealed partial class MultiplayerMenu
             MultiplayerMenu.Show(this.menu, item, visible);
         }
 
-        internal bool jan(MultiplayerMenu.ModeInfo m)
+        internal bool IsResultsMode(MultiplayerMenu.ModeInfo m)
         {
             return m.Id == MultiplayerMenu.ModeId(this.r.Mode);
         }
 
-        internal bool jao(MatchResults.Player q)
+        internal bool IsTiedWithLocal(MatchResults.Player q)
         {
             // A tie is another seat with the same place. In team games, a teammate at the same
             // place does not count.
@@ -208,13 +208,13 @@ public sealed partial class MultiplayerMenu
         }
     }
 
-    private sealed class amr
+    private sealed class LobbyVisibility
     {
         public bool entering;
 
         public MenuEngine menu;
 
-        internal void jaw(int item, bool visible)
+        internal void SetLobbyItemVisible(int item, bool visible)
         {
             if (this.entering)
             {
@@ -228,7 +228,7 @@ public sealed partial class MultiplayerMenu
     /// <summary>
     /// Lookup state for the digit keypad, which is built from the rom page and its strings.
     /// </summary>
-    private sealed class amt
+    private sealed class AddressKeypadLookup
     {
         public MenuStrings strings;
 
@@ -244,34 +244,34 @@ public sealed partial class MultiplayerMenu
 
         public int[] keyCol;
 
-        internal string jay(MenuItem it)
+        internal string KeypadLabel(MenuItem it)
         {
             // Labels are read through the string id of the first state, so every item passed here
             // must have at least one state that carries text.
             return this.strings[it.States[0].Text.StringId];
         }
 
-        internal int[] jaz(System.Func<string, bool> match)
+        internal int[] FindKeypadTexts(System.Func<string, bool> match)
         {
-            var closure = new MultiplayerMenu.amu();
-            closure.jbo = this;
+            var closure = new MultiplayerMenu.KeypadTextMatch();
+            closure.keypadLookup = this;
             closure.match = match;
             // Matching text items come back highest Y first. Items with equal Y keep their index
             // order, because OrderByDescending is a stable sort.
             return (from i in Enumerable.Range(0, this.rom.Items.Count)
-                    where closure.jbp(i)
-                    orderby this.jba(i) descending
+                    where closure.IsMatchingKeypadText(i)
+                    orderby this.KeypadTextY(i) descending
                     select i).ToArray<int>();
         }
 
-        internal float jba(int i)
+        internal float KeypadTextY(int i)
         {
             return this.rom.Items[i].Y;
         }
 
-        internal int jbb(System.Func<string, bool> match)
+        internal int FindSingleKeypadText(System.Func<string, bool> match)
         {
-            int[] array = this.jaz(match);
+            int[] array = this.FindKeypadTexts(match);
             // Any result other than exactly one match yields -1, whether there are no matches or
             // duplicates.
             if (array == null || array.Length != 1)
@@ -281,7 +281,7 @@ public sealed partial class MultiplayerMenu
             return array[0];
         }
 
-        internal bool jbc(int i)
+        internal bool IsNumKey(int i)
         {
             if (MultiplayerMenu.HasWidget(this.file, this.rom.Items[i], "numkey"))
             {
@@ -291,7 +291,7 @@ public sealed partial class MultiplayerMenu
             return false;
         }
 
-        internal bool jbd(MenuItem it)
+        internal bool IsNumBack(MenuItem it)
         {
             if (MultiplayerMenu.HasWidget(this.file, it, "numback"))
             {
@@ -300,7 +300,7 @@ public sealed partial class MultiplayerMenu
             return false;
         }
 
-        internal bool jbe(MenuItem it)
+        internal bool IsOkHighlight(MenuItem it)
         {
             if (MultiplayerMenu.HasWidget(this.file, it, "small_highlight"))
             {
@@ -309,32 +309,32 @@ public sealed partial class MultiplayerMenu
             return false;
         }
 
-        internal bool jbf(MenuItem it)
+        internal bool IsOkLabel(MenuItem it)
         {
             return MultiplayerMenu.HasWidget(this.file, it, "ok");
         }
 
-        internal float jbg(int i)
+        internal float KeyBoxY(int i)
         {
             return this.rom.Items[i].Y;
         }
 
-        internal float jbh(int i)
+        internal float KeyBoxX(int i)
         {
             return this.rom.Items[i].X;
         }
 
-        internal float jbi(int i)
+        internal float DigitGlyphY(int i)
         {
             return this.rom.Items[i].Y;
         }
 
-        internal float jbj(int i)
+        internal float DigitGlyphX(int i)
         {
             return this.rom.Items[i].X;
         }
 
-        internal bool jbk(int i)
+        internal bool IsKeypadSignalIcon(int i)
         {
             // This checks the widget names wifi1 to wifi4 and wireless1 to wireless4.
             return System.Linq.Enumerable.Any<int>(Enumerable.Range(1, 4), (int n) => {
@@ -346,10 +346,10 @@ public sealed partial class MultiplayerMenu
             });
         }
 
-        internal MenuPage jbl(int index)
+        internal MenuPage NewEmptyAddressPage(int index)
         {
             // The new page copies the header fields of rom and starts with no items. Its actions
-            // are passed through cxm into a new array.
+            // are passed through RetargetToCreateJoin into a new array.
             return new MenuPage
             {
                 Index = index,
@@ -361,52 +361,52 @@ public sealed partial class MultiplayerMenu
                 Field1E = this.rom.Field1E,
                 Flags = this.rom.Flags,
                 Items = System.Array.Empty<MenuItem>(),
-                Actions = Enumerable.ToArray<MenuAction>(Enumerable.Select<MenuAction, MenuAction>((System.Collections.Generic.IEnumerable<MenuAction>)this.rom.Actions, new System.Func<MenuAction, MenuAction>(MultiplayerMenu.cxm))),
+                Actions = Enumerable.ToArray<MenuAction>(Enumerable.Select<MenuAction, MenuAction>((System.Collections.Generic.IEnumerable<MenuAction>)this.rom.Actions, new System.Func<MenuAction, MenuAction>(MultiplayerMenu.RetargetToCreateJoin))),
                 Timers = this.rom.Timers
             };
         }
 
-        internal bool jbm(int i)
+        internal bool IsTwoGlyph(int i)
         {
-            return this.jay(this.rom.Items[i]) == "2";
+            return this.KeypadLabel(this.rom.Items[i]) == "2";
         }
 
-        internal bool jbn(int i)
+        internal bool IsZeroGlyph(int i)
         {
-            return this.jay(this.rom.Items[i]) == "0";
+            return this.KeypadLabel(this.rom.Items[i]) == "0";
         }
     }
 
-    private sealed class amu
+    private sealed class KeypadTextMatch
     {
         public System.Func<string, bool> match;
 
-        public amt jbo;
+        public AddressKeypadLookup keypadLookup;
 
-        internal bool jbp(int i)
+        internal bool IsMatchingKeypadText(int i)
         {
-            return this.jbo.rom.Items[i].IsText && this.match(this.jbo.jay(this.jbo.rom.Items[i]));
+            return this.keypadLookup.rom.Items[i].IsText && this.match(this.keypadLookup.KeypadLabel(this.keypadLookup.rom.Items[i]));
         }
     }
 
-    private sealed class amv
+    private sealed class KeyDigitPair
     {
         public int k;
 
-        public amt jbq;
+        public AddressKeypadLookup keypadRanks;
 
-        internal bool jbr(int j)
+        internal bool SharesCellWithKey(int j)
         {
             // Key k and digit j match only when both their row and their column are equal.
-            if (this.jbq.digitRow[j] == this.jbq.keyRow[this.k])
+            if (this.keypadRanks.digitRow[j] == this.keypadRanks.keyRow[this.k])
             {
-                return this.jbq.digitCol[j] == this.jbq.keyCol[this.k];
+                return this.keypadRanks.digitCol[j] == this.keypadRanks.keyCol[this.k];
             }
             return false;
         }
     }
 
-    private sealed class amx
+    private sealed class DotKeyBuilder
     {
         public Dictionary<int, int> ours;
 
@@ -420,47 +420,47 @@ public sealed partial class MultiplayerMenu
 
         public MenuItem zeroText;
 
-        public amt jbu;
+        public AddressKeypadLookup keypadSource;
 
-        internal MenuItem jbv(int i)
+        internal MenuItem CloneDotKey(int i)
         {
             // The new key is the "2" key moved down by dy. It has no links and one press action
             // that calls DotCall for item i. SoundsLike receives the source item's index.
             return SoundsLike(RecompMenus.Clone(this.two, i, 0f, this.dy, -1, null, System.Array.Empty<MenuLink>(), new MenuAction[1] { CopyAction(this.press, new (int, int)[1] { (0, MultiplayerMenu.DotCall) }, i, -1) }, 0f, 0f, 0), this.two.Index);
         }
 
-        internal MenuItem jbw(int i)
+        internal MenuItem CloneDotLabel(int i)
         {
             // The "." label is shifted by the vertical gap between the "2" and "0" labels.
             // Example: twoText.Y 100 and zeroText.Y 148 give a shift of 48, which puts "." on the
             // "0" row.
-            return RecompMenus.Clone(this.twoText, i, 0f, this.zeroText.Y - this.twoText.Y, this.jbu.strings.Add("."), null, null, null, 0f, 0f, 0);
+            return RecompMenus.Clone(this.twoText, i, 0f, this.zeroText.Y - this.twoText.Y, this.keypadSource.strings.Add("."), null, null, null, 0f, 0f, 0);
         }
     }
 
-    private sealed class amy
+    private sealed class AddressItemCopy
     {
         public MenuItem it;
 
-        public amx jbx;
+        public DotKeyBuilder dotBuilder;
 
-        internal MenuItem jby(int i)
+        internal MenuItem CopyAddressItem(int i)
         {
             MenuItem item = it;
             int newIndex = i;
             float dx = 0f;
             float dy = 0f;
             // Items with an entry in ours get that select value; the rest get -1.
-            int select = (jbx.ours.TryGetValue(i, out var value) ? value : (-1));
+            int select = (dotBuilder.ours.TryGetValue(i, out var value) ? value : (-1));
             System.Collections.Generic.IReadOnlyList<MenuLink> links = Enumerable.ToList(it.Links);
-            // Links are copied into a new list and actions are passed through cxm, so the clone
+            // Links are copied into a new list and actions are passed through RetargetToCreateJoin, so the clone
             // does not hold the source's collections.
-            System.Collections.Generic.IReadOnlyList<MenuAction> actions = Enumerable.ToList(Enumerable.Select<MenuAction, MenuAction>((System.Collections.Generic.IEnumerable<MenuAction>)it.Actions, new System.Func<MenuAction, MenuAction>(MultiplayerMenu.cxm)));
+            System.Collections.Generic.IReadOnlyList<MenuAction> actions = Enumerable.ToList(Enumerable.Select<MenuAction, MenuAction>((System.Collections.Generic.IEnumerable<MenuAction>)it.Actions, new System.Func<MenuAction, MenuAction>(MultiplayerMenu.RetargetToCreateJoin)));
             return RecompMenus.Clone(item, newIndex, dx, dy, select, null, links, actions, 0f, 0f, 0);
         }
     }
 
-    private sealed class ang
+    private sealed class HunterPickerLookup
     {
         public MenuFile file;
 
@@ -480,11 +480,11 @@ public sealed partial class MultiplayerMenu
 
         public MenuItem srcHi;
 
-        public System.Func<MenuLink, bool> jcf;
+        public System.Func<MenuLink, bool> focusTextLinkTest;
 
-        public System.Func<int, float> jcg;
+        public System.Func<int, float> textYKey;
 
-        internal bool jch(MenuLink l)
+        internal bool IsFocusTextLink(MenuLink l)
         {
             // Only Any-to-Focused links are read. Their target must be a valid index into
             // page.Items, and that check runs before indexing.
@@ -495,31 +495,31 @@ public sealed partial class MultiplayerMenu
             return false;
         }
 
-        internal float jci(int i)
+        internal float PickerItemY(int i)
         {
             return this.page.Items[i].Y;
         }
     }
 
-    private sealed class anh
+    private sealed class HunterSlotLookup
     {
         public string name;
 
         public int slot;
 
-        public ang jcj;
+        public HunterPickerLookup hunterPicker;
 
-        internal bool jck(MenuItem it)
+        internal bool IsPickerIcon(MenuItem it)
         {
-            return MultiplayerMenu.HasWidget(this.jcj.file, it, this.name);
+            return MultiplayerMenu.HasWidget(this.hunterPicker.file, it, this.name);
         }
 
-        internal bool jcl(MenuItem it)
+        internal bool IsPickerOff(MenuItem it)
         {
-            return MultiplayerMenu.HasWidget(this.jcj.file, it, this.name + "off");
+            return MultiplayerMenu.HasWidget(this.hunterPicker.file, it, this.name + "off");
         }
 
-        internal bool jcm(MenuItem it)
+        internal bool IsPickerHighlight(MenuItem it)
         {
             // Both calls 132+slot and 139+slot must be present. Example: slot 2 needs calls 134
             // and 141.
@@ -530,51 +530,51 @@ public sealed partial class MultiplayerMenu
             return false;
         }
 
-        internal bool jcn(MenuItem it)
+        internal bool IsPickerPortrait(MenuItem it)
         {
-            return MultiplayerMenu.HasWidget(this.jcj.file, it, "big_" + this.name);
+            return MultiplayerMenu.HasWidget(this.hunterPicker.file, it, "big_" + this.name);
         }
     }
 
-    private sealed class ani
+    private sealed class SlotShift
     {
         public float dx;
     }
 
-    private sealed class anj
+    private sealed class SlotItemShift
     {
         public MenuItem it;
 
-        public ani jco;
+        public SlotShift slotOffset;
 
-        internal MenuItem jcp(int n)
+        internal MenuItem CloneShifted(int n)
         {
             MenuItem item = this.it;
             int newIndex = n;
-            return RecompMenus.Clone(item, newIndex, this.jco.dx, 0f, -1, null, this.it.Links, this.it.Actions, 0f, 0f, 0);
+            return RecompMenus.Clone(item, newIndex, this.slotOffset.dx, 0f, -1, null, this.it.Links, this.it.Actions, 0f, 0f, 0);
         }
     }
 
-    private sealed class ank
+    private sealed class SlotTextCopy
     {
         public string nameText;
 
         public string altText;
 
-        public ang jcq;
+        public HunterPickerLookup pickerSources;
 
-        internal MenuItem jcr(int n)
+        internal MenuItem CloneNameText(int n)
         {
-            return RecompMenus.Clone(this.jcq.srcName, n, 0f, 0f, this.jcq.strings.Add(this.nameText), null, null, null, 0f, 0f, 0);
+            return RecompMenus.Clone(this.pickerSources.srcName, n, 0f, 0f, this.pickerSources.strings.Add(this.nameText), null, null, null, 0f, 0f, 0);
         }
 
-        internal MenuItem jcs(int n)
+        internal MenuItem CloneAltText(int n)
         {
-            return RecompMenus.Clone(this.jcq.srcAlt, n, 0f, 0f, this.jcq.strings.Add(this.altText), null, null, null, 0f, 0f, 0);
+            return RecompMenus.Clone(this.pickerSources.srcAlt, n, 0f, 0f, this.pickerSources.strings.Add(this.altText), null, null, null, 0f, 0f, 0);
         }
     }
 
-    private sealed class anl
+    private sealed class SlotPieceCopy
     {
         public int s;
 
@@ -584,11 +584,11 @@ public sealed partial class MultiplayerMenu
 
         public System.Collections.Generic.List<MenuLink> links;
 
-        public ank jct;
+        public SlotTextCopy slotTexts;
 
-        internal MenuItem jcu(int n)
+        internal MenuItem ClonePortrait(int n)
         {
-            MenuItem srcBig = this.jct.jcq.srcBig;
+            MenuItem srcBig = this.slotTexts.pickerSources.srcBig;
             int newIndex = n;
             float dx = 0f;
             float dy = 0f;
@@ -596,21 +596,21 @@ public sealed partial class MultiplayerMenu
             System.Collections.Generic.IReadOnlyList<MenuLink> links = System.Array.Empty<MenuLink>();
             // Every action's calls are remapped through Recall for slot s and bound to item n.
             // Links are dropped, so the copy has none.
-            System.Collections.Generic.IReadOnlyList<MenuAction> actions = Enumerable.ToList(Enumerable.Select<MenuAction, MenuAction>((System.Collections.Generic.IEnumerable<MenuAction>)this.jct.jcq.srcBig.Actions, (MenuAction a) => MultiplayerMenu.CopyAction(a, MultiplayerMenu.Recall(a.Calls, this.s), n, -1)));
-            return SoundsLike(RecompMenus.Clone(srcBig, newIndex, dx, dy, select, null, links, actions, 0f, 0f, 0), this.jct.jcq.srcBig.Index);
+            System.Collections.Generic.IReadOnlyList<MenuAction> actions = Enumerable.ToList(Enumerable.Select<MenuAction, MenuAction>((System.Collections.Generic.IEnumerable<MenuAction>)this.slotTexts.pickerSources.srcBig.Actions, (MenuAction a) => MultiplayerMenu.CopyAction(a, MultiplayerMenu.Recall(a.Calls, this.s), n, -1)));
+            return SoundsLike(RecompMenus.Clone(srcBig, newIndex, dx, dy, select, null, links, actions, 0f, 0f, 0), this.slotTexts.pickerSources.srcBig.Index);
         }
 
-        internal MenuItem jcv(int n)
+        internal MenuItem CloneIcon(int n)
         {
-            return SoundsLike(RecompMenus.Clone(this.jct.jcq.srcIcon, n, this.dx, 0f, -1, null, null, null, 0f, 0f, 0), this.jct.jcq.srcIcon.Index);
+            return SoundsLike(RecompMenus.Clone(this.slotTexts.pickerSources.srcIcon, n, this.dx, 0f, -1, null, null, null, 0f, 0f, 0), this.slotTexts.pickerSources.srcIcon.Index);
         }
 
-        internal MenuItem jcw(int n)
+        internal MenuItem CloneOff(int n)
         {
-            return SoundsLike(RecompMenus.Clone(this.jct.jcq.srcOff, n, this.dx, 0f, -1, null, null, null, 0f, 0f, 0), this.jct.jcq.srcOff.Index);
+            return SoundsLike(RecompMenus.Clone(this.slotTexts.pickerSources.srcOff, n, this.dx, 0f, -1, null, null, null, 0f, 0f, 0), this.slotTexts.pickerSources.srcOff.Index);
         }
 
-        internal MenuLink jcx(MenuLink l)
+        internal MenuLink RemapLink(MenuLink l)
         {
             // A target that is not in map is returned as it is.
             if (!this.map.TryGetValue(l.Target, out var value))
@@ -622,9 +622,9 @@ public sealed partial class MultiplayerMenu
             return result;
         }
 
-        internal MenuItem jcy(int n)
+        internal MenuItem CloneHighlight(int n)
         {
-            MenuItem srcHi = this.jct.jcq.srcHi;
+            MenuItem srcHi = this.slotTexts.pickerSources.srcHi;
             int newIndex = n;
             float dx = this.dx;
             float dy = 0f;
@@ -632,15 +632,15 @@ public sealed partial class MultiplayerMenu
             System.Collections.Generic.IReadOnlyList<MenuLink> links = this.links;
             // The highlight copy takes the remapped links list, and its actions are rebound to
             // slot s and item n in the same way as the big button.
-            System.Collections.Generic.IReadOnlyList<MenuAction> actions = Enumerable.ToList(Enumerable.Select<MenuAction, MenuAction>((System.Collections.Generic.IEnumerable<MenuAction>)this.jct.jcq.srcHi.Actions, (MenuAction a) => MultiplayerMenu.CopyAction(a, MultiplayerMenu.Recall(a.Calls, this.s), n, -1)));
-            return SoundsLike(RecompMenus.Clone(srcHi, newIndex, dx, dy, select, null, links, actions, 0f, 0f, 0), this.jct.jcq.srcHi.Index);
+            System.Collections.Generic.IReadOnlyList<MenuAction> actions = Enumerable.ToList(Enumerable.Select<MenuAction, MenuAction>((System.Collections.Generic.IEnumerable<MenuAction>)this.slotTexts.pickerSources.srcHi.Actions, (MenuAction a) => MultiplayerMenu.CopyAction(a, MultiplayerMenu.Recall(a.Calls, this.s), n, -1)));
+            return SoundsLike(RecompMenus.Clone(srcHi, newIndex, dx, dy, select, null, links, actions, 0f, 0f, 0), this.slotTexts.pickerSources.srcHi.Index);
         }
     }
 
     /// <summary>
     /// Lookups for the chat and name-entry page.
     /// </summary>
-    private sealed class anq
+    private sealed class NameKeyboardLookup
     {
         public MenuStrings strings;
 
@@ -648,40 +648,40 @@ public sealed partial class MultiplayerMenu
 
         public MenuFile file;
 
-        internal string jdf(MenuItem it)
+        internal string NameLabel(MenuItem it)
         {
             return this.strings[it.States[0].Text.StringId];
         }
 
-        internal int jdg(string name)
+        internal int FindNameWidget(string name)
         {
             return MultiplayerMenu.FindItem(this.page, (MenuItem it) => MultiplayerMenu.HasWidget(this.file, it, name));
         }
 
-        internal bool jdh(MenuItem it)
+        internal bool IsNameText(MenuItem it)
         {
             if (it.IsText)
             {
-                return this.jdf(it) == "newname here";
+                return this.NameLabel(it) == "newname here";
             }
             return false;
         }
 
-        internal bool jdi(MenuItem it)
+        internal bool IsNamePrompt(MenuItem it)
         {
             if (it.IsText)
             {
-                return this.jdf(it).StartsWith("enter the new name", StringComparison.Ordinal);
+                return this.NameLabel(it).StartsWith("enter the new name", StringComparison.Ordinal);
             }
             return false;
         }
 
-        internal bool jdj(int i)
+        internal bool IsHiddenForRename(int i)
         {
             MenuItem it = this.page.Items[i];
             if (it.IsText)
             {
-                string text = this.jdf(it);
+                string text = this.NameLabel(it);
                 return text == "chat here" || text == "tempname here" || text.StartsWith("enter a message", StringComparison.Ordinal) || text.StartsWith("enter a temporary name", StringComparison.Ordinal);
             }
             // Besides the prompt labels, this also counts keytoggle widgets, items that call 295
@@ -703,7 +703,7 @@ public sealed partial class MultiplayerMenu
     /// <summary>
     /// State for rebuilding the roster page and adding the import row beside the edit row.
     /// </summary>
-    private sealed class ant
+    private sealed class CardPageBind
     {
         public MenuStrings strings;
 
@@ -711,7 +711,7 @@ public sealed partial class MultiplayerMenu
 
         public MenuFile file;
 
-        public MultiplayerMenu jdo;
+        public MultiplayerMenu cardOwner;
 
         public int keyboardMask;
 
@@ -743,81 +743,81 @@ public sealed partial class MultiplayerMenu
 
         public MenuAction press;
 
-        public System.Func<MenuAction, bool> jdp;
+        public System.Func<MenuAction, bool> bareKeyboardPress;
 
-        internal string jdq(MenuItem it)
+        internal string CardItemText(MenuItem it)
         {
             return this.strings[it.States[0].Text.StringId];
         }
 
-        internal int jdr(string name)
+        internal int FindCardWidget(string name)
         {
             return MultiplayerMenu.FindItem(this.rom, (MenuItem it) => MultiplayerMenu.HasWidget(this.file, it, name));
         }
 
-        internal int[] jds(System.Func<MenuItem, bool> match)
+        internal int[] FindCardItems(System.Func<MenuItem, bool> match)
         {
             return (from i in Enumerable.Range(0, this.rom.Items.Count)
                     where match(this.rom.Items[i])
                     select i).ToArray<int>();
         }
 
-        internal int jdt(string text)
+        internal int FindCardText(string text)
         {
-            var closure = new MultiplayerMenu.anx();
-            closure.jeq = this;
+            var closure = new MultiplayerMenu.CardTextMatch();
+            closure.textBind = this;
             closure.text = text;
-            return MultiplayerMenu.FindItem(this.rom, new System.Func<MenuItem, bool>(closure.jer));
+            return MultiplayerMenu.FindItem(this.rom, new System.Func<MenuItem, bool>(closure.IsCardTextMatch));
         }
 
-        internal int[] jdu(System.Func<string, bool> match)
+        internal int[] FindCardTexts(System.Func<string, bool> match)
         {
-            var closure = new MultiplayerMenu.anz();
-            closure.jes = this;
+            var closure = new MultiplayerMenu.CardTextFilter();
+            closure.filterBind = this;
             closure.match = match;
-            return this.jds(new System.Func<MenuItem, bool>(closure.jet));
+            return this.FindCardItems(new System.Func<MenuItem, bool>(closure.CardTextMatches));
         }
 
-        internal int jdv(int n)
+        internal int FindCardTab(int n)
         {
-            return this.jdr("tab" + n.ToString());
+            return this.FindCardWidget("tab" + n.ToString());
         }
 
-        internal int jdw(int n)
+        internal int FindCardGcTitle(int n)
         {
-            return this.jdt("gc title " + n.ToString());
+            return this.FindCardText("gc title " + n.ToString());
         }
 
-        internal int jdx(int i)
+        internal int CardStartRgb(int i)
         {
             // Only the low 24 bits of the start color are kept (mask 0xFFFFFF), so the top byte
             // never affects the comparisons. Example: 0x7F000000 masks to 0.
             return (int)this.rom.Items[i].States[0].Text.StartColor & 16777215;
         }
 
-        internal bool jdy(int i)
+        internal bool IsBlackName(int i)
         {
             // True when the masked start color is zero.
-            return this.jdx(i) == 0;
+            return this.CardStartRgb(i) == 0;
         }
 
-        internal bool jdz(int i)
+        internal bool IsGoldName(int i)
         {
             // This compares the masked start color with the fixed value 2038793.
-            return this.jdx(i) == 2038793;
+            return this.CardStartRgb(i) == 2038793;
         }
 
-        internal bool jea(int i)
+        internal bool IsOtherName(int i)
         {
             // Only items that are neither _nameBlack nor _nameGold pass.
-            if (i != this.jdo._nameBlack)
+            if (i != this.cardOwner._nameBlack)
             {
-                return i != this.jdo._nameGold;
+                return i != this.cardOwner._nameGold;
             }
             return false;
         }
 
-        internal bool jeb(MenuItem it)
+        internal bool IsGoldFrame(MenuItem it)
         {
             // An item must have frame200gold and must not also have frame200.
             if (MultiplayerMenu.HasWidget(this.file, it, "frame200gold"))
@@ -827,18 +827,18 @@ public sealed partial class MultiplayerMenu
             return false;
         }
 
-        internal bool jec(MenuItem it)
+        internal bool IsEditHighlight(MenuItem it)
         {
             if (MultiplayerMenu.HasWidget(this.file, it, "small_highlight"))
             {
                 // The predicate for a keyboardMask action with no calls is built once and kept in
-                // jdp.
-                return it.Actions.Any<MenuAction>(this.jdp ?? (this.jdp = (MenuAction a) => a.Item == this.keyboardMask && a.Calls.Count == 0));
+                // bareKeyboardPress.
+                return it.Actions.Any<MenuAction>(this.bareKeyboardPress ?? (this.bareKeyboardPress = (MenuAction a) => a.Item == this.keyboardMask && a.Calls.Count == 0));
             }
             return false;
         }
 
-        internal bool jed(MenuAction a)
+        internal bool IsBareKeyboardPress(MenuAction a)
         {
             if (a.Item == this.keyboardMask)
             {
@@ -847,7 +847,7 @@ public sealed partial class MultiplayerMenu
             return false;
         }
 
-        internal bool jee(MenuItem it)
+        internal bool IsHiddenOnCard(MenuItem it)
         {
             // Items listed in conditional are always rejected, whatever widget or text they carry.
             bool keep = !this.conditional.Contains(it.Index);
@@ -865,7 +865,7 @@ public sealed partial class MultiplayerMenu
                     bool isLabel = it.IsText;
                     if (isLabel)
                     {
-                        string text = this.jdq(it);
+                        string text = this.CardItemText(it);
                         // These are exact, case-sensitive matches. A label with any other wording
                         // or spacing falls through to the prefix test below.
                         if (text == "XXXX" || text == "F/88" || text == "C/88" || text == "your last encounter result:" || text == "DEFEAT" || text == "RIVALS" || text == "VICTORY" || text == "FRIENDS" || text == "TIE" || text == "total rounds against:" || text == "victories against:" || text == "delete player" || text == "add friend")
@@ -883,7 +883,7 @@ public sealed partial class MultiplayerMenu
                 {
                     if (it.IsText)
                     {
-                        string text = this.jdq(it);
+                        string text = this.CardItemText(it);
                         // The prefix tests are ordinal, so case must match the stored strings
                         // exactly.
                         if (!text.StartsWith("BORING", StringComparison.Ordinal) && !text.StartsWith("LAME", StringComparison.Ordinal))
@@ -899,10 +899,10 @@ public sealed partial class MultiplayerMenu
             return false;
         }
 
-        internal MenuPage jef(int index)
+        internal MenuPage EmptyCardPage(int index)
         {
-            // This builds the same empty copy of rom as jbl, except that actions go through cxo
-            // instead of cxm.
+            // This builds the same empty copy of rom as NewEmptyAddressPage, except that actions go through RetargetWifiToType
+            // instead of RetargetToCreateJoin.
             return new MenuPage
             {
                 Index = index,
@@ -914,18 +914,18 @@ public sealed partial class MultiplayerMenu
                 Field1E = this.rom.Field1E,
                 Flags = this.rom.Flags,
                 Items = System.Array.Empty<MenuItem>(),
-                Actions = Enumerable.ToArray<MenuAction>(Enumerable.Select<MenuAction, MenuAction>((System.Collections.Generic.IEnumerable<MenuAction>)this.rom.Actions, new System.Func<MenuAction, MenuAction>(MultiplayerMenu.cxo))),
+                Actions = Enumerable.ToArray<MenuAction>(Enumerable.Select<MenuAction, MenuAction>((System.Collections.Generic.IEnumerable<MenuAction>)this.rom.Actions, new System.Func<MenuAction, MenuAction>(MultiplayerMenu.RetargetWifiToType))),
                 Timers = this.rom.Timers
             };
         }
 
-        internal MenuItem jeg(int i)
+        internal MenuItem CloneImportIcon(int i)
         {
             // The icon copy is shifted by ImportDx and gets empty links and actions.
             return RecompMenus.Clone(this.editIcon, i, ImportDx, 0f, -1, null, System.Array.Empty<MenuLink>(), System.Array.Empty<MenuAction>(), 0f, 0f, 0);
         }
 
-        internal MenuItem jeh(int i)
+        internal MenuItem CloneImportLabel(int i)
         {
             MenuItem item = this.editLabel;
             int newIndex = i;
@@ -937,17 +937,17 @@ public sealed partial class MultiplayerMenu
             return RecompMenus.Clone(item, newIndex, dx, dy, stringId, null, System.Array.Empty<MenuLink>(), System.Array.Empty<MenuAction>(), 0f, 0f, 32);
         }
 
-        internal MenuLink jei(MenuLink l)
+        internal MenuLink RetargetImportLink(MenuLink l)
         {
             MenuLink result = l;
             // Links that targeted the two edit items are sent to their import copies instead:
             // _edit[0] goes to importIcon and _edit[1] goes to importLabel. Any other target is
             // kept.
-            result.Target = ((l.Target == this.jdo._edit[0]) ? this.importIcon : ((l.Target == this.jdo._edit[1]) ? this.importLabel : l.Target));
+            result.Target = ((l.Target == this.cardOwner._edit[0]) ? this.importIcon : ((l.Target == this.cardOwner._edit[1]) ? this.importLabel : l.Target));
             return result;
         }
 
-        internal bool jej(MenuAction a)
+        internal bool IsEditPress(MenuAction a)
         {
             if (a.Item == this.keyboardMask)
             {
@@ -956,7 +956,7 @@ public sealed partial class MultiplayerMenu
             return false;
         }
 
-        internal MenuItem jek(int i)
+        internal MenuItem CloneImportHighlight(int i)
         {
             MenuItem item = this.editLight;
             int newIndex = i;
@@ -987,57 +987,57 @@ public sealed partial class MultiplayerMenu
         }
     }
 
-    private sealed class anx
+    private sealed class CardTextMatch
     {
         public string text;
 
-        public ant jeq;
+        public CardPageBind textBind;
 
-        internal bool jer(MenuItem it)
+        internal bool IsCardTextMatch(MenuItem it)
         {
             if (it.IsText)
             {
-                return this.jeq.jdq(it) == this.text;
+                return this.textBind.CardItemText(it) == this.text;
             }
             return false;
         }
     }
 
-    private sealed class anz
+    private sealed class CardTextFilter
     {
         public System.Func<string, bool> match;
 
-        public ant jes;
+        public CardPageBind filterBind;
 
-        internal bool jet(MenuItem it)
+        internal bool CardTextMatches(MenuItem it)
         {
             if (it.IsText)
             {
-                return this.match(this.jes.jdq(it));
+                return this.match(this.filterBind.CardItemText(it));
             }
             return false;
         }
     }
 
-    private sealed class aob
+    private sealed class CardStockItem
     {
         public MenuItem it;
 
-        public ant jex;
+        public CardPageBind stockBind;
 
-        internal MenuAction jey(MenuAction a)
+        internal MenuAction RewriteStockAction(MenuAction a)
         {
             // Only the edit highlight's keyboardMask action with no calls becomes EditNow. Every
-            // other action goes through cxo, including keyboard actions that already have calls.
-            if (this.it.Index == this.jex.editHighlight && a.Item == this.jex.keyboardMask && a.Calls.Count == 0)
+            // other action goes through RetargetWifiToType, including keyboard actions that already have calls.
+            if (this.it.Index == this.stockBind.editHighlight && a.Item == this.stockBind.keyboardMask && a.Calls.Count == 0)
             {
                 return MultiplayerMenu.EditNow(a);
             }
-            return MultiplayerMenu.cxo(a);
+            return MultiplayerMenu.RetargetWifiToType(a);
         }
     }
 
-    private sealed class aoc
+    private sealed class CardStockClone
     {
         public float dx;
 
@@ -1045,57 +1045,57 @@ public sealed partial class MultiplayerMenu
 
         public System.Collections.Generic.List<MenuAction> actions;
 
-        public aob jez;
+        public CardStockItem stockItem;
 
-        internal MenuItem jfa(int i)
+        internal MenuItem CloneStockItem(int i)
         {
-            MenuItem item = this.jez.it;
+            MenuItem item = this.stockItem.it;
             int newIndex = i;
             float dx = this.dx;
             float dy = this.dy;
             // Items with an entry in ours keep the mapped select value; all others get -1.
-            int select = (this.jez.jex.ours.TryGetValue(i, out var value) ? value : (-1));
-            System.Collections.Generic.IReadOnlyList<MenuLink> links = Enumerable.ToList<MenuLink>(this.jez.it.Links);
+            int select = (this.stockItem.stockBind.ours.TryGetValue(i, out var value) ? value : (-1));
+            System.Collections.Generic.IReadOnlyList<MenuLink> links = Enumerable.ToList<MenuLink>(this.stockItem.it.Links);
             System.Collections.Generic.IReadOnlyList<MenuAction> actions = this.actions;
             // Only the rank box passes -96 and -11 as the two extra offsets; every other item
             // passes 0 for both.
-            return RecompMenus.Clone(item, newIndex, dx, dy, select, null, links, actions, (this.jez.it.Index == this.jez.jex.rankBox) ? (-96f) : 0f, (this.jez.it.Index == this.jez.jex.rankBox) ? (-11f) : 0f, 0);
+            return RecompMenus.Clone(item, newIndex, dx, dy, select, null, links, actions, (this.stockItem.it.Index == this.stockItem.stockBind.rankBox) ? (-96f) : 0f, (this.stockItem.it.Index == this.stockItem.stockBind.rankBox) ? (-11f) : 0f, 0);
         }
     }
 
-    private sealed class aoh
+    private sealed class HunterLockFile
     {
         public MenuFile file;
     }
 
-    private sealed class aoi
+    private sealed class HunterLockSlot
     {
         public int k;
 
-        public aoh jfk;
+        public HunterLockFile hunterFile;
 
-        internal bool jfl(MenuItem it)
+        internal bool IsHunterHighlight(MenuItem it)
         {
             // Example: k 3 matches items whose calls include 142.
             return Enumerable.Contains<int>(MultiplayerMenu.Calls(it), 139 + this.k);
         }
     }
 
-    private sealed class aoj
+    private sealed class HunterLockPiece
     {
         public string name;
 
-        public aoi jfm;
+        public HunterLockSlot hunterSlot;
 
-        internal bool jfn(MenuItem it)
+        internal bool IsHunterIcon(MenuItem it)
         {
-            return MultiplayerMenu.HasWidget(this.jfm.jfk.file, it, this.name);
+            return MultiplayerMenu.HasWidget(this.hunterSlot.hunterFile.file, it, this.name);
         }
 
-        internal bool jfo(MenuItem it)
+        internal bool IsHunterOff(MenuItem it)
         {
             // name plus "off" names the widget's off variant.
-            return MultiplayerMenu.HasWidget(this.jfm.jfk.file, it, this.name + "off");
+            return MultiplayerMenu.HasWidget(this.hunterSlot.hunterFile.file, it, this.name + "off");
         }
     }
 
@@ -1103,11 +1103,11 @@ public sealed partial class MultiplayerMenu
     /// State for the license import questions: the popup, the name read from the save, and the
     /// owning menu for logging.
     /// </summary>
-    private sealed class aom
+    private sealed class LicenseImportPrompt
     {
         public MenuPopup popup;
 
-        public MultiplayerMenu jft;
+        public MultiplayerMenu importOwner;
 
         public MenuEngine menu;
 
@@ -1117,66 +1117,66 @@ public sealed partial class MultiplayerMenu
 
         public string name;
 
-        internal void jfu(bool withName)
+        internal void AskImportMode(bool withName)
         {
-            var closure = new MultiplayerMenu.aon();
-            closure.jfx = this;
+            var closure = new MultiplayerMenu.LicenseImportChoice();
+            closure.licenseImport = this;
             closure.withName = withName;
             // The popup body's handlers read this closure, so withName and merge are set before
             // Ask runs. merge starts true every time the question opens.
             closure.merge = true;
-            // The popup body is 96 wide and 59 high, and jgb receives the answer.
+            // The popup body is 96 wide and 59 high, and AnswerImportChoice receives the answer.
             this.popup.Ask("how should it\nbe imported?", new MenuPopup.Body
             {
                 Width = 96,
                 Height = 59,
-                Draw = closure.jfz,
-                Touch = closure.jga,
-                Step = closure.jfy
-            }, closure.jgb);
+                Draw = closure.DrawImportChoice,
+                Touch = closure.TapImportChoice,
+                Step = closure.ToggleMerge
+            }, closure.AnswerImportChoice);
         }
 
-        internal void jfv()
+        internal void AskImportName()
         {
             // A nickname still equal to DefaultNickname has nothing worth importing, so the name
             // question is skipped and the popup opens with withName false.
             if (this.name == MultiplayerMenu.DefaultNickname)
             {
-                this.jfu(false);
+                this.AskImportMode(false);
             }
             else if (StreamerPrivacy.HideName)
             {
-                this.popup.Ask("import the name\nfrom the save too?", jfu);
+                this.popup.Ask("import the name\nfrom the save too?", AskImportMode);
             }
             else
             {
                 // The name is lowercased with the invariant culture, so the prompt does not depend
                 // on the current locale. Example: a save name "Ace" shows as "ace" on the middle
                 // line.
-                this.popup.Ask("import the name\n" + this.name.ToLowerInvariant() + "\nfrom the save too?", jfu);
+                this.popup.Ask("import the name\n" + this.name.ToLowerInvariant() + "\nfrom the save too?", AskImportMode);
             }
         }
 
-        internal void jfw(bool yes)
+        internal void OnLicenseNotice(bool yes)
         {
             if (yes)
             {
-                this.jfv();
+                this.AskImportName();
             }
             else
             {
                 // Answering no only writes a log line; nothing here changes the license.
-                this.jft.Log?.Invoke("multiplayer: license import: left as it was (one-license notice NO)");
+                this.importOwner.Log?.Invoke("multiplayer: license import: left as it was (one-license notice NO)");
             }
         }
     }
 
-    private sealed partial class aon
+    private sealed partial class LicenseImportChoice
     {
         public bool merge;
 
         public bool withName;
 
-        public aom jfx;
+        public LicenseImportPrompt licenseImport;
     }
 }

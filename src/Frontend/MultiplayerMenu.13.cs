@@ -9,40 +9,40 @@ namespace MphRecomp.Frontend
 {
     public sealed partial class MultiplayerMenu
     {
-        private sealed partial class aon
+        private sealed partial class LicenseImportChoice
         {
             /// <summary>
             /// Each call flips merge, so two taps bring it back.
             /// </summary>
-            internal void jfy(int d) => merge = !merge;
-            internal void jfz(List<WidgetTri> tris, MenuFont font, int bx, int by, (int, int, int, int) a)
+            internal void ToggleMerge(int d) => merge = !merge;
+            internal void DrawImportChoice(List<WidgetTri> tris, MenuFont font, int bx, int by, (int, int, int, int) a)
             {
                 // The big line names the choice and the half-scale line below spells out its
                 // effect. Both follow merge, so they redraw correctly after a toggle.
-                FileSelect.DrawChoiceAt(tris, font, jfx.popup.TextColour, bx, by + 24, merge ? "ADD TO MINE" : "AS IN SAVE", true, 1f);
-                FileSelect.DrawChoiceAt(tris, font, jfx.popup.TextColour, bx, by + HunterPage, merge ? "stats added" : "replaces mine", false, 0.5f);
+                FileSelect.DrawChoiceAt(tris, font, licenseImport.popup.TextColour, bx, by + 24, merge ? "ADD TO MINE" : "AS IN SAVE", true, 1f);
+                FileSelect.DrawChoiceAt(tris, font, licenseImport.popup.TextColour, bx, by + HunterPage, merge ? "stats added" : "replaces mine", false, 0.5f);
             }
-            internal void jga(float x, float a)
+            internal void TapImportChoice(float x, float a)
             {
                 // Taps with x from 32 up to but not including 64 are ignored. Any other x flips
                 // the choice and plays sound 4.
                 if (x >= 32f && x < 64f) return;
-                jfy(1);
-                jfx.popup.Sound?.Invoke(4, "license import choice tap");
+                ToggleMerge(1);
+                licenseImport.popup.Sound?.Invoke(4, "license import choice tap");
             }
-            internal void jgb(bool yes)
+            internal void AnswerImportChoice(bool yes)
             {
                 // Only a YES imports, and merge decides whether the saved stats are added to the
                 // current ones or replace them. NO only logs, and the licence is left as it was.
                 if (yes)
                 {
-                    jfx.jft.ImportLicense(jfx.menu, jfx.unlocks, withName, merge, jfx.picked.Name);
+                    licenseImport.importOwner.ImportLicense(licenseImport.menu, licenseImport.unlocks, withName, merge, licenseImport.picked.Name);
                     return;
                 }
-                jfx.jft.Log?.Invoke("multiplayer: license import: left as it was (NO)");
+                licenseImport.importOwner.Log?.Invoke("multiplayer: license import: left as it was (NO)");
             }
         }
-        private sealed class aos
+        private sealed class AdvancedRowCopier
         {
             public MenuPage page;
             public MenuStrings strings;
@@ -52,11 +52,11 @@ namespace MphRecomp.Frontend
             public List<int> added;
             public MenuItem box;
             public List<MenuLink> links;
-            internal int jgh(string text) => FindItem(page, it => it.IsText && strings[it.States[0].Text.StringId] == text);
-            internal int jgi(int call) => FindItem(page, it => it.Actions.Any(a => a.Kind == 9 && a.Calls.Any(c => c.Item2 == call)));
-            internal bool jgj(MenuItem it) => HasWidget(file, it, "popup");
-            internal bool jgk(MenuItem it) => it.IsText && strings[it.States[0].Text.StringId].StartsWith("show hunters");
-            internal void jgl(int label, int value, int call, float boxY)
+            internal int FindTextItem(string text) => FindItem(page, it => it.IsText && strings[it.States[0].Text.StringId] == text);
+            internal int FindCallItem(int call) => FindItem(page, it => it.Actions.Any(a => a.Kind == 9 && a.Calls.Any(c => c.Item2 == call)));
+            internal bool IsAdvancedBox(MenuItem it) => HasWidget(file, it, "popup");
+            internal bool IsShowHuntersText(MenuItem it) => it.IsText && strings[it.States[0].Text.StringId].StartsWith("show hunters");
+            internal void AddRowCopy(int label, int value, int call, float boxY)
             {
                 // All three clones shift by the box's distance from the source row, so their
                 // spacing is kept. For example, sourceY 40 and boxY 72 give dy 32.
@@ -79,83 +79,83 @@ namespace MphRecomp.Frontend
                     return SoundsLike(RecompMenus.Clone(bx, n, 0f, dy, -1, null, bx.Links, actions, 0f, 0f, 0, null, false), bx.Index);
                 });
             }
-            internal MenuItem jgm(int n) => SoundsLike(RecompMenus.Clone(box, n, 0f, 0f, -1, null, links, box.Actions, 0f, 0f, 0, null, false), box.Index);
+            internal MenuItem CloneAdvancedBox(int n) => SoundsLike(RecompMenus.Clone(box, n, 0f, 0f, -1, null, links, box.Actions, 0f, 0f, 0, null, false), box.Index);
         }
-        private sealed class aoy
+        private sealed class AdvancedBoxStretch
         {
-            public MultiplayerMenu jhb;
+            public MultiplayerMenu stretchMenu;
             public float mid, tx0, fx0, tx1, fx1, midY, ty0, fy0, ty1, fy1;
-            internal bool jhc(MenuItem it) => HasWidget(jhb._file, it, "popup");
+            internal bool IsStretchBox(MenuItem it) => HasWidget(stretchMenu._file, it, "popup");
             /// <summary>
             /// Vertices left of mid take the left offset and the rest take the right one, so the
             /// two halves can move apart and stretch the shape. For example, with mid 100, tx0 10,
             /// fx0 0, tx1 150 and fx1 120, left vertices move by 10 and right ones by 30, so the
             /// shape widens by 20.
             /// </summary>
-            internal UiVertex jhd(UiVertex v) { v.X += (v.X < mid ? tx0 - fx0 : tx1 - fx1); v.Y += (v.Y < midY ? ty0 - fy0 : ty1 - fy1); return v; }
+            internal UiVertex StretchVertex(UiVertex v) { v.X += (v.X < mid ? tx0 - fx0 : tx1 - fx1); v.Y += (v.Y < midY ? ty0 - fy0 : ty1 - fy1); return v; }
         }
-        private sealed class apa
+        private sealed class MusicRowCloner
         {
             public MenuFile file;
             public MenuPage page;
             public List<int> added;
             public int right;
             public int box;
-            internal bool jhg(MenuItem it) => HasWidget(file, it, "arrows_type");
+            internal bool IsMusicArrows(MenuItem it) => HasWidget(file, it, "arrows_type");
             /// <summary>
             /// The box and the right arrow share call 113 while the left arrow uses 114, so the
             /// widget name and the call are both needed to tell them apart.
             /// </summary>
-            internal bool jhh(MenuItem it) => HasWidget(file, it, "box_type") && Calls(it).Contains(113);
-            internal bool jhi(MenuItem it) => HasWidget(file, it, "highlight_arrowleft") && Calls(it).Contains(114);
-            internal bool jhj(MenuItem it) => HasWidget(file, it, "highlight_arrowright") && Calls(it).Contains(113);
-            internal void jhk(int src, float dx, float dy, int stringId = -1, float stretch = 0f, bool act = false)
+            internal bool IsMusicTypeBox(MenuItem it) => HasWidget(file, it, "box_type") && Calls(it).Contains(113);
+            internal bool IsMusicLeftArrow(MenuItem it) => HasWidget(file, it, "highlight_arrowleft") && Calls(it).Contains(114);
+            internal bool IsMusicRightArrow(MenuItem it) => HasWidget(file, it, "highlight_arrowright") && Calls(it).Contains(113);
+            internal void AddMusicClone(int src, float dx, float dy, int stringId = -1, float stretch = 0f, bool act = false)
             {
                 MenuItem it = page.Items[src];
                 added.Add(page.Items.Count);
                 page.AddItem(n =>
                 {
-                    // Clones get actions only when act is set. The right arrow gets the cxx
+                    // Clones get actions only when act is set. The right arrow gets the SplitMusicActions
                     // actions, the box opens and the left arrow steps, and all other clones are
                     // inert.
                     IReadOnlyList<MenuAction> actions = !act
                         ? Array.Empty<MenuAction>()
-                        : src != right ? cxw(it, n, src == box ? MusicOpenCall : MusicNextCall) : cxx(it, n);
+                        : src != right ? MusicActions(it, n, src == box ? MusicOpenCall : MusicNextCall) : SplitMusicActions(it, n);
                     return SoundsLike(RecompMenus.Clone(it, n, dx, dy, stringId, null, it.Links, actions, stretch, 0f, 0, null, false), it.Index);
                 });
             }
         }
-        private sealed class apk
+        private sealed class ModRowCloner
         {
             public MenuFile file;
             public MenuItem desc0;
-            public MultiplayerMenu jhy;
+            public MultiplayerMenu modMenu;
             public List<int> added;
             public MenuPage modes;
             public int sound;
-            internal bool jhz(MenuItem it) => HasWidget(file, it, "arrows_type");
-            internal bool jia(MenuItem it) => HasWidget(file, it, "box_type") && Calls(it).Contains(113);
-            internal bool jib(MenuItem it) => HasWidget(file, it, "highlight_arrowleft") && Calls(it).Contains(114);
-            internal bool jic(MenuItem it) => HasWidget(file, it, "highlight_arrowright") && Calls(it).Contains(113);
+            internal bool IsModArrows(MenuItem it) => HasWidget(file, it, "arrows_type");
+            internal bool IsModTypeBox(MenuItem it) => HasWidget(file, it, "box_type") && Calls(it).Contains(113);
+            internal bool IsModLeftArrow(MenuItem it) => HasWidget(file, it, "highlight_arrowleft") && Calls(it).Contains(114);
+            internal bool IsModRightArrow(MenuItem it) => HasWidget(file, it, "highlight_arrowright") && Calls(it).Contains(113);
             /// <summary>
             /// This clone shows the bound description with state 1 and has no links or actions, so
             /// it cannot be selected or activated.
             /// </summary>
-            internal MenuItem jid(int n) => SoundsLike(RecompMenus.Clone(desc0, n, 0f, 0f, jhy._modBound.Desc, (MenuState)1, Array.Empty<MenuLink>(), Array.Empty<MenuAction>(), 0f, 0f, 0, null, false), desc0.Index);
-            internal void jie(MenuItem src, float dx, float dy, int stringId = -1, float stretch = 0f, IReadOnlyList<MenuLink> links = null, IReadOnlyList<MenuAction> actions = null)
+            internal MenuItem CloneModDescription(int n) => SoundsLike(RecompMenus.Clone(desc0, n, 0f, 0f, modMenu._modBound.Desc, (MenuState)1, Array.Empty<MenuLink>(), Array.Empty<MenuAction>(), 0f, 0f, 0, null, false), desc0.Index);
+            internal void AddModClone(MenuItem src, float dx, float dy, int stringId = -1, float stretch = 0f, IReadOnlyList<MenuLink> links = null, IReadOnlyList<MenuAction> actions = null)
             {
                 added.Add(modes.Items.Count);
                 // Every clone uses the shared sound index rather than its source's own.
                 modes.AddItem(n => SoundsLike(RecompMenus.Clone(src, n, dx, dy, stringId, null, links ?? Array.Empty<MenuLink>(), actions ?? Array.Empty<MenuAction>(), stretch, 0f, 0, null, false), sound));
             }
         }
-        private sealed class apr
+        private sealed class ResultsCopier
         {
             public MenuPage p;
             public MenuStrings strings;
-            public MultiplayerMenu jim;
-            public Func<int, int> jin;
-            internal int jio(int item, int stringId)
+            public MultiplayerMenu resultsMenu;
+            public Func<int, int> resultsRemap;
+            internal int CloneWithString(int item, int stringId)
             {
                 MenuItem it = p.Items[item];
                 // The index is read before the clone is added and returned so the caller can refer
@@ -167,24 +167,24 @@ namespace MphRecomp.Frontend
             /// <summary>
             /// This adds a fresh empty string and returns its new id.
             /// </summary>
-            internal int jip(int a) => strings.Add("");
+            internal int AddBlankString(int a) => strings.Add("");
         }
-        private sealed class aps
+        private sealed class ResultsRowCopier
         {
             public int r;
-            public apr jiq;
-            internal int jir(int item, int c) => jiq.jio(item, jiq.jim._results8.ValueString[r][c]);
+            public ResultsCopier resultsCopier;
+            internal int CopyValueItem(int item, int c) => resultsCopier.CloneWithString(item, resultsCopier.resultsMenu._results8.ValueString[r][c]);
         }
-        private sealed class apt
+        private sealed class ResultsNameCopier
         {
             public int name;
-            public aps jis;
-            internal int jit(int item) => jis.jiq.jio(item, name);
+            public ResultsRowCopier rowCopier;
+            internal int CopyNameItem(int item) => rowCopier.resultsCopier.CloneWithString(item, name);
         }
-        private sealed class apz
+        private sealed class Seat8Copier
         {
             public int s;
-            internal int jjc(int item, [Optional, DefaultParameterValue(-1)] int stringId, ref apy a)
+            internal int CopySeatItem(int item, [Optional, DefaultParameterValue(-1)] int stringId, ref Seat8Page a)
             {
                 // A negative source index adds nothing and passes -1 on, so a missing item carries
                 // through to the caller.
@@ -203,71 +203,71 @@ namespace MphRecomp.Frontend
                 return index;
             }
         }
-        private sealed class aqf
+        private sealed class SideRowCloner
         {
             public MenuFile file;
             public MenuItem desc0;
-            public MultiplayerMenu jjl;
+            public MultiplayerMenu sideMenu;
             public List<int> added;
             public MenuPage modes;
             public int sound;
-            internal bool jjm(MenuItem it) => HasWidget(file, it, "box_type") && Calls(it).Contains(113);
-            internal bool jjn(MenuItem it) => HasWidget(file, it, "highlight_arrowright") && Calls(it).Contains(113);
-            internal MenuItem jjo(int n) => SoundsLike(RecompMenus.Clone(desc0, n, 0f, 0f, jjl._sideBound.Desc, (MenuState)1, Array.Empty<MenuLink>(), Array.Empty<MenuAction>(), 0f, 0f, 0, null, false), desc0.Index);
-            internal void jjp(MenuItem from, float x, float y, int stringId = -1, float stretch = 0f, IReadOnlyList<MenuLink> links = null, IReadOnlyList<MenuAction> actions = null, int wrap = 0)
+            internal bool IsSideTypeBox(MenuItem it) => HasWidget(file, it, "box_type") && Calls(it).Contains(113);
+            internal bool IsSideRightArrow(MenuItem it) => HasWidget(file, it, "highlight_arrowright") && Calls(it).Contains(113);
+            internal MenuItem CloneSideDescription(int n) => SoundsLike(RecompMenus.Clone(desc0, n, 0f, 0f, sideMenu._sideBound.Desc, (MenuState)1, Array.Empty<MenuLink>(), Array.Empty<MenuAction>(), 0f, 0f, 0, null, false), desc0.Index);
+            internal void AddSideClone(MenuItem from, float x, float y, int stringId = -1, float stretch = 0f, IReadOnlyList<MenuLink> links = null, IReadOnlyList<MenuAction> actions = null, int wrap = 0)
             {
                 added.Add(modes.Items.Count);
                 modes.AddItem(n => SoundsLike(RecompMenus.Clone(from, n, x, y, stringId, null, links ?? Array.Empty<MenuLink>(), actions ?? Array.Empty<MenuAction>(), stretch, 0f, wrap, null, false), sound));
             }
         }
-        private sealed class aqm
+        private sealed class PadBinder
         {
             public MenuStrings strings;
             public MenuFile file;
             public MenuPage rom;
             public int[] digitRow, keyRow, digitCol, keyCol;
-            internal string jjy(MenuItem it) => strings[it.States[0].Text.StringId];
+            internal string LabelText(MenuItem it) => strings[it.States[0].Text.StringId];
             /// <summary>
             /// A number key must carry at least one call and must not be the dot key.
             /// </summary>
-            internal bool jjz(int i) => HasWidget(file, rom.Items[i], "numkey") && Calls(rom.Items[i]).Any() && !Calls(rom.Items[i]).Contains(DotCall);
-            internal bool jka(int i)
+            internal bool IsNumberKey(int i) => HasWidget(file, rom.Items[i], "numkey") && Calls(rom.Items[i]).Any() && !Calls(rom.Items[i]).Contains(DotCall);
+            internal bool IsDigitLabel(int i)
             {
                 if (rom.Items[i].IsText)
                 {
-                    string t = jjy(rom.Items[i]);
+                    string t = LabelText(rom.Items[i]);
                     // Only a single character from 0 to 9 counts as a digit label. Null or longer
                     // text gives false.
                     if (t?.Length == 1) return t[0] is >= '0' and <= '9';
                 }
                 return false;
             }
-            internal bool jkb(MenuItem it) => HasWidget(file, it, "numback") && Calls(it).Any();
-            internal float jkc(int i) => rom.Items[i].Y;
-            internal float jkd(int i) => rom.Items[i].X;
-            internal float jke(int i) => rom.Items[i].Y;
-            internal float jkf(int i) => rom.Items[i].X;
+            internal bool IsPadBackKey(MenuItem it) => HasWidget(file, it, "numback") && Calls(it).Any();
+            internal float KeyRowY(int i) => rom.Items[i].Y;
+            internal float KeyColX(int i) => rom.Items[i].X;
+            internal float LabelRowY(int i) => rom.Items[i].Y;
+            internal float LabelColX(int i) => rom.Items[i].X;
         }
-        private sealed class aqn
+        private sealed class PadKeyMatcher
         {
             public int k;
-            public aqm jkg;
+            public PadBinder padBinder;
             /// <summary>
             /// A digit label belongs to key k only when both its row and its column match the
             /// key's.
             /// </summary>
-            internal bool jkh(int j) => jkg.digitRow[j] == jkg.keyRow[k] && jkg.digitCol[j] == jkg.keyCol[k];
+            internal bool IsLabelOnKey(int j) => padBinder.digitRow[j] == padBinder.keyRow[k] && padBinder.digitCol[j] == padBinder.keyCol[k];
         }
-        private struct akm
+        private struct BinnedColours
         {
             public float[] share;
             public List<(float, float, float, int)> pts;
         }
-        private struct alo
+        private struct SplitTriState
         {
             public WidgetTri tri;
         }
-        private struct apy
+        private struct Seat8Page
         {
             public MenuPage page;
         }

@@ -180,7 +180,7 @@ public sealed partial class MultiplayerMenu
         }
         // Where the page's texts stand: the rows (names and values share a row), the value columns, the headers
         // over them, and the mode, player and place texts on the top screen.
-        var q = new aly
+        var q = new ResultsLookup
         {
             p = file.Pages[ResultsPage], file = file, columnX = [148f, 187f, 226f],
             rowY = [117f, 89f, 61f, 33f], valueY = [117f, 89f, 61f, 33f],
@@ -189,28 +189,28 @@ public sealed partial class MultiplayerMenu
         const float HeaderY = 141f, ModeY = 357f, PlayerY = 333f, PlaceY = 309f;
         for (int row = 0; row < ResultsRowsShown; row++)
         {
-            var r = new alz { row = row, izu = q };
-            _resultName[row] = ResultBars.Select(r.izv).ToArray();
-            _resultValue[row] = q.columnX.Select(r.izw).ToArray();
+            var r = new ResultsRowLookup { row = row, pageLookup = q };
+            _resultName[row] = ResultBars.Select(r.FindRowName).ToArray();
+            _resultValue[row] = q.columnX.Select(r.FindRowValue).ToArray();
             _resultNameString[row] = StringOf(q.p, _resultName[row][0]);
         }
         for (int k = 0; k < 3; k++)
         {
             _resultHeader[k] = StringOf(q.p, TextAt(q.p, q.columnX[k], HeaderY));
         }
-        int mode = q.izl(ModeY, ResultsModeX);
-        _resultsPlayer = StringOf(q.p, q.izl(PlayerY, ResultsPlaceX));
-        _resultsPlace = StringOf(q.p, q.izl(PlaceY, ResultsPlaceX));
+        int mode = q.TopScreenTextAt(ModeY, ResultsModeX);
+        _resultsPlayer = StringOf(q.p, q.TopScreenTextAt(PlayerY, ResultsPlaceX));
+        _resultsPlace = StringOf(q.p, q.TopScreenTextAt(PlaceY, ResultsPlaceX));
         for (int m = 0; m < 3; m++)
         {
-            _medal[m] = FindItem(q.p, new amf { m = m, jaf = q }.jag);
+            _medal[m] = FindItem(q.p, new MedalLookup { m = m, resultsLookup = q }.IsMedal);
         }
-        _crossbar = FindItem(q.p, q.izm);
-        _topbar = FindItem(q.p, q.izn);
-        _lightning = FindItem(q.p, q.izo);
-        _teamDivide = FindItem(q.p, q.izp);
-        _arrowsMore = [FindItem(q.p, q.izq), FindItem(q.p, q.izt)];
-        _arrowsBack = [FindItem(q.p, q.izr), FindItem(q.p, q.izs)];
+        _crossbar = FindItem(q.p, q.IsCrossbar);
+        _topbar = FindItem(q.p, q.IsTopBar);
+        _lightning = FindItem(q.p, q.IsLightning);
+        _teamDivide = FindItem(q.p, q.IsTeamDivide);
+        _arrowsMore = [FindItem(q.p, q.IsBlackArrowRight), FindItem(q.p, q.IsHighlightArrowRight)];
+        _arrowsBack = [FindItem(q.p, q.IsHighlightArrowLeft), FindItem(q.p, q.IsBlackArrowLeft)];
         if (_resultName.Concat(_resultValue).Any(items => items.Any(i => i < 0)) || _resultHeader.Any(i => i < 0)
             || mode < 0 || _resultsPlayer < 0 || _resultsPlace < 0)
         {
@@ -227,19 +227,19 @@ public sealed partial class MultiplayerMenu
             return true;
         }
         int more = ResultsRowsMax - ResultsRowsShown;
-        var c = new apr { p = q.p, strings = strings, jim = this };
+        var c = new ResultsCopier { p = q.p, strings = strings, resultsMenu = this };
         _results8 = new ResultsCopies
         {
-            NameString = Enumerable.Range(0, more).Select(c.jip).ToArray(),
-            ValueString = Enumerable.Range(0, more).Select(_ => Enumerable.Range(0, 3).Select(c.jip).ToArray()).ToArray(),
+            NameString = Enumerable.Range(0, more).Select(c.AddBlankString).ToArray(),
+            ValueString = Enumerable.Range(0, more).Select(_ => Enumerable.Range(0, 3).Select(c.AddBlankString).ToArray()).ToArray(),
             Name = new int[more][],
             Value = new int[more][],
         };
         for (int r = 0; r < more; r++)
         {
-            var row = new aps { r = r, jiq = c };
-            _results8.Name[r] = _resultName[r].Select(new apt { name = _results8.NameString[r], jis = row }.jit).ToArray();
-            _results8.Value[r] = _resultValue[r].Select(row.jir).ToArray();
+            var row = new ResultsRowCopier { r = r, resultsCopier = c };
+            _results8.Name[r] = _resultName[r].Select(new ResultsNameCopier { name = _results8.NameString[r], rowCopier = row }.CopyNameItem).ToArray();
+            _results8.Value[r] = _resultValue[r].Select(row.CopyValueItem).ToArray();
         }
         s_results8.AddOrUpdate(file, _results8);
         return true;

@@ -386,11 +386,11 @@ public sealed partial class MultiplayerMenu {
         _keyboard = false;
         if (file.Pages.Count <= NamePage) return;
         MenuPage page = file.Pages[NamePage];
-        var k = new anq { strings = strings, page = page, file = file };
-        _nameText = FindItem(page, k.jdh);
-        _namePrompt = FindItem(page, k.jdi);
-        _lowerItem = k.jdg("US_lower"); _capsItem = k.jdg("US_caps"); _upperItem = k.jdg("US_upper");
-        _keyMask = k.jdg("keyboardmask"); _keyDrop = k.jdg("blackdrop");
+        var k = new NameKeyboardLookup { strings = strings, page = page, file = file };
+        _nameText = FindItem(page, k.IsNameText);
+        _namePrompt = FindItem(page, k.IsNamePrompt);
+        _lowerItem = k.FindNameWidget("US_lower"); _capsItem = k.FindNameWidget("US_caps"); _upperItem = k.FindNameWidget("US_upper");
+        _keyMask = k.FindNameWidget("keyboardmask"); _keyDrop = k.FindNameWidget("blackdrop");
         // the 50 key calls plus enter (6) and cancel (5), as OnNameCall handles them.
         int[] allCalls = Enumerable.Range(FirstKeyCall, 50).Append(6).Append(5).ToArray();
         if (_nameText < 0 || _namePrompt < 0 || _lowerItem < 0 || _capsItem < 0 || _upperItem < 0 || !PageCalls(page, allCalls)) {
@@ -398,7 +398,7 @@ public sealed partial class MultiplayerMenu {
             return;
         }
         _sName = page.Items[_nameText].States[0].Text.StringId;
-        _nameHide = Enumerable.Range(0, page.Items.Count).Where(k.jdj).ToArray();
+        _nameHide = Enumerable.Range(0, page.Items.Count).Where(k.IsHiddenForRename).ToArray();
         _sNoticeHead = Text(strings, t => t == "your nickname is\n");
         _sNoticeTail = Text(strings, t => t.StartsWith("\nyou can change it", StringComparison.Ordinal));
         _sInvalidName = Text(strings, t => t.StartsWith("invalid name.", StringComparison.Ordinal));

@@ -74,39 +74,39 @@ public sealed partial class MultiplayerMenu
         {
             _text[s] = Text(strings, t => t == s);
         }
-        var k = new ant { strings = strings, rom = file.Pages[LicensePage], file = file, jdo = this };
+        var k = new CardPageBind { strings = strings, rom = file.Pages[LicensePage], file = file, cardOwner = this };
         MenuPage rom = k.rom;
-        int[] tabItems = Enumerable.Range(1, 5).Select(k.jdv).ToArray();
-        int[] rankItems = Enumerable.Range(1, 3).Select(k.jdw).ToArray();
-        int[] pointItems = { k.jdt("gc num 1"), k.jdt("gc num 2"), k.jdt("gcnum3") };
-        int[] nameAll = k.jdu(it => it == "HNTR NAME");
+        int[] tabItems = Enumerable.Range(1, 5).Select(k.FindCardTab).ToArray();
+        int[] rankItems = Enumerable.Range(1, 3).Select(k.FindCardGcTitle).ToArray();
+        int[] pointItems = { k.FindCardText("gc num 1"), k.FindCardText("gc num 2"), k.FindCardText("gcnum3") };
+        int[] nameAll = k.FindCardTexts(it => it == "HNTR NAME");
         // The name items differ only by text colour, so colour is what tells them apart.
-        _nameBlack = nameAll.FirstOrDefault(k.jdy, -1);
-        _nameGold = nameAll.FirstOrDefault(k.jdz, -1);
-        int nameRank5 = nameAll.FirstOrDefault(k.jea, -1);
-        _rankTitle = RankTitles.Select(k.jdt).ToArray();
-        _rankStar = RankStars.Select(k.jdr).ToArray();
-        _medals = [k.jdr("bronzemedal"), k.jdr("silvermedal"), k.jdr("goldmedal")];
-        _portraits = Portraits.Select(k.jdr).ToArray();
-        _headerGold = k.jdr("cardheadergold");
-        _frame = k.jdr("frame200");
-        _frameGold = FindItem(rom, k.jeb);
-        _swirl = k.jdr("alimbicswirl");
-        _octolith = k.jdr("octolith");
-        int nameValue = k.jdt("99");
-        int nextValue = k.jdt("89");
-        int pointsLabel = k.jdt("ranking points:");
-        int nextLabel = k.jdt("next rank:");
-        int[] background = [k.jdr("cardbgUS"), k.jdr("cardbgJAP"), k.jdr("cardbgEURO")];
-        int nameKeyboard = k.jdt("YourNamE");
-        int youAre = k.jdt("you are:");
-        int youPanel = k.jdr("yourpanel");
-        int dim = k.jdr("blackdrop");
-        int[] cardNames = k.jds(it => Calls(it).Contains(CardNameCall));
-        int rank = k.jdr("textarea");
+        _nameBlack = nameAll.FirstOrDefault(k.IsBlackName, -1);
+        _nameGold = nameAll.FirstOrDefault(k.IsGoldName, -1);
+        int nameRank5 = nameAll.FirstOrDefault(k.IsOtherName, -1);
+        _rankTitle = RankTitles.Select(k.FindCardText).ToArray();
+        _rankStar = RankStars.Select(k.FindCardWidget).ToArray();
+        _medals = [k.FindCardWidget("bronzemedal"), k.FindCardWidget("silvermedal"), k.FindCardWidget("goldmedal")];
+        _portraits = Portraits.Select(k.FindCardWidget).ToArray();
+        _headerGold = k.FindCardWidget("cardheadergold");
+        _frame = k.FindCardWidget("frame200");
+        _frameGold = FindItem(rom, k.IsGoldFrame);
+        _swirl = k.FindCardWidget("alimbicswirl");
+        _octolith = k.FindCardWidget("octolith");
+        int nameValue = k.FindCardText("99");
+        int nextValue = k.FindCardText("89");
+        int pointsLabel = k.FindCardText("ranking points:");
+        int nextLabel = k.FindCardText("next rank:");
+        int[] background = [k.FindCardWidget("cardbgUS"), k.FindCardWidget("cardbgJAP"), k.FindCardWidget("cardbgEURO")];
+        int nameKeyboard = k.FindCardText("YourNamE");
+        int youAre = k.FindCardText("you are:");
+        int youPanel = k.FindCardWidget("yourpanel");
+        int dim = k.FindCardWidget("blackdrop");
+        int[] cardNames = k.FindCardItems(it => Calls(it).Contains(CardNameCall));
+        int rank = k.FindCardWidget("textarea");
         k.keyboardMask = FindItem(rom, it => it.Actions.Any(a => a.Calls.Any(c => c.Item2 == CardEditCall)));
-        k.editHighlight = FindItem(rom, k.jec);
-        _edit = [k.jdr("edit"), k.jdt("edit name"), k.editHighlight];
+        k.editHighlight = FindItem(rom, k.IsEditHighlight);
+        _edit = [k.FindCardWidget("edit"), k.FindCardText("edit name"), k.editHighlight];
         // A missing lookup returns a negative index; if any piece is absent, the page keeps its
         // stock behaviour.
         if (
@@ -124,7 +124,7 @@ public sealed partial class MultiplayerMenu
         k.conditional = new(_rankTitle.Concat(_rankStar).Concat(_medals).Concat(_portraits).Concat(_edit)
             .Concat(new[] { _headerGold, _frame, _frameGold, _swirl, _octolith, _nameBlack, _nameGold }));
         k.rosterWidgets = ["bigpanel", "rivalbar_long", "friendbar_long", "uparrow", "downarrow", "unlocked", "locked", "pending", "delete", "adbot", "cardmessage"];
-        _cardHide = k.jds(k.jee)
+        _cardHide = k.FindCardItems(k.IsHiddenOnCard)
             .Append(background[1]).Append(background[2]).Append(nameRank5)
             .Concat(new[] { nameKeyboard, youAre, youPanel, dim })
             .Concat(cardNames)
@@ -146,36 +146,36 @@ public sealed partial class MultiplayerMenu
         k.rankBox = rank;
         // The page is rebuilt empty, and then every stock item is cloned back in with rewritten
         // actions.
-        MenuPage page = file.ReplacePage(LicensePage, k.jef);
+        MenuPage page = file.ReplacePage(LicensePage, k.EmptyCardPage);
         HashSet<int> shifted = [pointsLabel, nextLabel, nameValue, nextValue];
         foreach (MenuItem it in rom.Items)
         {
-            var stock = new aob { it = it, jex = k };
+            var stock = new CardStockItem { it = it, stockBind = k };
             // The edit highlight's press goes to the name editor; the other actions keep their calls.
-            List<MenuAction> actions = it.Actions.Select(stock.jey).ToList();
+            List<MenuAction> actions = it.Actions.Select(stock.RewriteStockAction).ToList();
             int tab = Array.IndexOf(tabItems, it.Index);
             if (tab >= 0)
             {
                 actions.Add(TabTap(it, tab));
             }
-            page.AddItem(new aoc { dx = shifted.Contains(it.Index) ? -48f : 0f, dy = it.Index == rank ? -11f : 0f, actions = actions, jez = stock }.jfa);
+            page.AddItem(new CardStockClone { dx = shifted.Contains(it.Index) ? -48f : 0f, dy = it.Index == rank ? -11f : 0f, actions = actions, stockItem = stock }.CloneStockItem);
         }
         k.editIcon = rom.Items[_edit[0]];
         k.editLabel = rom.Items[_edit[1]];
         k.editLight = rom.Items[_edit[2]];
         k.importIcon = page.Items.Count;
         // AddItem appends, so the current Count is the index the new item receives.
-        page.AddItem(k.jeg);
+        page.AddItem(k.CloneImportIcon);
         k.importLabel = page.Items.Count;
         k.importString = strings.Add(ImportLabel);
         // With left alignment, the label is shifted by 3 per character of length difference from
         // "edit name"; a 6-character label moves 9 right.
         k.labelDx = k.editLabel.States.FirstOrDefault(st => st.Text != null)?.Text?.Align is 0 ? -(ImportLabel.Length - "edit name".Length) * 3f : 0f;
-        page.AddItem(k.jeh);
-        k.importLinks = k.editLight.Links.Select(k.jei).ToArray();
-        k.press = k.editLight.Actions.First(k.jej);
+        page.AddItem(k.CloneImportLabel);
+        k.importLinks = k.editLight.Links.Select(k.RetargetImportLink).ToArray();
+        k.press = k.editLight.Actions.First(k.IsEditPress);
         int importHighlight = page.Items.Count;
-        page.AddItem(k.jek);
+        page.AddItem(k.CloneImportHighlight);
         _import = [k.importIcon, k.importLabel, importHighlight];
         _sCardName = name;
         _sPoints = k.ours[nameValue];

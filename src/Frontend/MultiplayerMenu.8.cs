@@ -433,7 +433,7 @@ public sealed partial class MultiplayerMenu
             int call = item == right ? MusicNextCall : item == box ? MusicOpenCall : MusicPrevCall;
             added.Add(page.Items.Count);
             page.AddItem(n => SoundsLike(RecompMenus.Clone(source, n, dx, dy, text, null, Array.Empty<MenuLink>(),
-                tap ? [RecompMenus.Call(MenuKeys.A, call), .. cxw(source, n, call)] : Array.Empty<MenuAction>(), stretch, 0f, 0, null, false), source.Index));
+                tap ? [RecompMenus.Call(MenuKeys.A, call), .. MusicActions(source, n, call)] : Array.Empty<MenuAction>(), stretch, 0f, 0, null, false), source.Index));
         }
     }
 

@@ -386,32 +386,32 @@ public sealed partial class MultiplayerMenu
         s_seats8.AddOrUpdate(file, _seats8);
         for (int index = CreateJoinPage; index < file.Pages.Count && index <= JoinLobbyPage; index++)
         {
-            var a = new apy { page = file.Pages[index] };
+            var a = new Seat8Page { page = file.Pages[index] };
             if (index is LobbyPage or JoinLobbyPage)
             {
                 var seats = new SeatItems[4];
                 for (int s = 4; s < 8; s++)
                 {
-                    var copy = new apz { s = s };
+                    var copy = new Seat8Copier { s = s };
                     SeatItems from = FindSeat(a.page, Seat8Source(s));
                     SeatItems to = seats[s - 4] = new SeatItems();
                     foreach ((Hunter hunter, int item) in from.Portrait)
                     {
-                        to.Portrait[hunter] = copy.jjc(item, -1, ref a);
+                        to.Portrait[hunter] = copy.CopySeatItem(item, -1, ref a);
                     }
-                    to.Name = copy.jjc(from.Name, _seats8.Strings[s - 4], ref a);
-                    to.Left = copy.jjc(from.Left, -1, ref a);
-                    to.Right = copy.jjc(from.Right, -1, ref a);
-                    to.ArrowFrame = copy.jjc(from.ArrowFrame, -1, ref a);
-                    to.TeamA = copy.jjc(from.TeamA, -1, ref a);
-                    to.TeamB = copy.jjc(from.TeamB, -1, ref a);
-                    to.Check = copy.jjc(from.Check, -1, ref a);
-                    to.Remove = copy.jjc(from.Remove, -1, ref a);
-                    to.Spot = copy.jjc(from.Spot, -1, ref a);
-                    to.Grid = copy.jjc(from.Grid, -1, ref a);
+                    to.Name = copy.CopySeatItem(from.Name, _seats8.Strings[s - 4], ref a);
+                    to.Left = copy.CopySeatItem(from.Left, -1, ref a);
+                    to.Right = copy.CopySeatItem(from.Right, -1, ref a);
+                    to.ArrowFrame = copy.CopySeatItem(from.ArrowFrame, -1, ref a);
+                    to.TeamA = copy.CopySeatItem(from.TeamA, -1, ref a);
+                    to.TeamB = copy.CopySeatItem(from.TeamB, -1, ref a);
+                    to.Check = copy.CopySeatItem(from.Check, -1, ref a);
+                    to.Remove = copy.CopySeatItem(from.Remove, -1, ref a);
+                    to.Spot = copy.CopySeatItem(from.Spot, -1, ref a);
+                    to.Grid = copy.CopySeatItem(from.Grid, -1, ref a);
                     for (int i = 0; i < 3; i++)
                     {
-                        to.Stars[i] = copy.jjc(from.Stars[i], -1, ref a);
+                        to.Stars[i] = copy.CopySeatItem(from.Stars[i], -1, ref a);
                     }
                 }
                 _seats8.Seats[index] = seats;
@@ -423,7 +423,7 @@ public sealed partial class MultiplayerMenu
                 int[] more = new int[4];
                 for (int r = 0; r < 4; r++)
                 {
-                    more[r] = new apz { s = 4 + r }.jjc(names[r], _seats8.Strings[r], ref a);
+                    more[r] = new Seat8Copier { s = 4 + r }.CopySeatItem(names[r], _seats8.Strings[r], ref a);
                 }
                 _seats8.Panel[index] = (names, more);
             }
@@ -580,9 +580,9 @@ public sealed partial class MultiplayerMenu
             return;
         }
         MenuPage arena = file.Pages[28];
-        var q = new aqf { file = file, jjl = this, added = new List<int>(), modes = file.Pages[ModePage] };
-        int box = FindItem(arena, q.jjm);
-        int right = FindItem(arena, q.jjn);
+        var q = new SideRowCloner { file = file, sideMenu = this, added = new List<int>(), modes = file.Pages[ModePage] };
+        int box = FindItem(arena, q.IsSideTypeBox);
+        int right = FindItem(arena, q.IsSideRightArrow);
         int value = TextAt(arena, ArenaNameX, ArenaNameY);
         int battle = TextAt(q.modes, BattleLabelX, BattleLabelY);
         int sound = FindItem(q.modes, it => Calls(it).Contains(Modes[0].Call));
@@ -596,21 +596,21 @@ public sealed partial class MultiplayerMenu
         _sideBound.Name = strings.Add("");
         _sideBound.Desc = strings.Add("");
         q.desc0 = q.modes.Items[_modeDescriptions[0]];
-        _sideBound.DescItem = AddTo(q.modes, q.jjo);
+        _sideBound.DescItem = AddTo(q.modes, q.CloneSideDescription);
         _modeDescriptions = _modeDescriptions.Append(_sideBound.DescItem).ToArray();
         float dx = ModDx + SideRowDx, dy = ModDy + SideRowDy;
         MenuItem boxItem = arena.Items[box];
         MenuAction touch = boxItem.Actions.First(a => (a.Kind & MenuAction.TouchKind) != 0);
         // The box's touch band, narrowed as the box is, picks it.
         float x0 = boxItem.X + dx + touch.RectX, x1 = boxItem.X + dx + touch.RectW + SideStretch;
-        q.jjp(q.modes.Items[battle], SideRowDx, ModLabelDy + SideRowDy, _sideBound.Label, wrap: SideLabelWrap);
+        q.AddSideClone(q.modes.Items[battle], SideRowDx, ModLabelDy + SideRowDy, _sideBound.Label, wrap: SideLabelWrap);
         _sideBound.Box = q.modes.Items.Count;
-        q.jjp(boxItem, dx, dy, -1, SideStretch, [
+        q.AddSideClone(boxItem, dx, dy, -1, SideStretch, [
             new MenuLink(MenuStateCode.Transition(MenuState.Any, MenuState.Focused), MenuState.Idle, _sideBound.DescItem),
             new MenuLink(MenuStateCode.Transition(MenuState.Focused, MenuState.Any), MenuState.Hidden, _sideBound.DescItem),
             ], [RecompMenus.Call(MenuKeys.A, SideViewPickCall), .. TapZones(boxItem, dx, [(x0, x1, SideViewPickCall)])]);
-        q.jjp(arena.Items[right], dx + SideStretch, dy);
-        q.jjp(arena.Items[value], dx, dy, _sideBound.Name);
+        q.AddSideClone(arena.Items[right], dx + SideStretch, dy);
+        q.AddSideClone(arena.Items[value], dx, dy, _sideBound.Name);
         _sideBound.Items = q.added.ToArray();
     }
 

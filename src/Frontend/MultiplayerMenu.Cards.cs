@@ -238,7 +238,7 @@ public sealed partial class MultiplayerMenu
 	private void BindHunterLocks(MenuFile file)
 	{
 		_hunterLocks.Clear();
-		var h = new aoh { file = file };
+		var h = new HunterLockFile { file = file };
 		foreach (int index in new[] { HunterPage, JoinHunterPage })
 		{
 			if (file.Pages.Count <= index)
@@ -247,9 +247,9 @@ public sealed partial class MultiplayerMenu
 			var locks = new (MphRead.Hunter, int, int, int)[HunterOrder.Length];
 			for (int k = 0; k < HunterOrder.Length; k++)
 			{
-				var slot = new aoi { k = k, jfk = h };
-				var piece = new aoj { name = HunterOrder[k].ToString().ToLowerInvariant(), jfm = slot };
-				locks[k] = (HunterOrder[k], FindItem(page, piece.jfn), FindItem(page, slot.jfl), FindItem(page, piece.jfo));
+				var slot = new HunterLockSlot { k = k, hunterFile = h };
+				var piece = new HunterLockPiece { name = HunterOrder[k].ToString().ToLowerInvariant(), hunterSlot = slot };
+				locks[k] = (HunterOrder[k], FindItem(page, piece.IsHunterIcon), FindItem(page, slot.IsHunterHighlight), FindItem(page, piece.IsHunterOff));
 			}
 			_hunterLocks[index] = locks;
 		}

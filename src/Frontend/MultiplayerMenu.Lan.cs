@@ -166,7 +166,7 @@ public sealed partial class MultiplayerMenu
     {
         if (menu.PendingPage != -1) return;
         if (entering || _seats == null) BindLobby(menu.Page);
-        Action<int, bool> Call = new amr { entering = entering, menu = menu }.jaw;
+        Action<int, bool> Call = new LobbyVisibility { entering = entering, menu = menu }.SetLobbyItemVisible;
         bool joined = _joinState == 2;
         for (int k = 0; k < _seats.Length; k++)
         {
@@ -348,21 +348,21 @@ public sealed partial class MultiplayerMenu
         _keypad = false;
         _addressRow = -1;
         if (!JoinByAddress || file.Pages.Count <= AddressPage || _rowBar[3] < 0 || _rowText[3] < 0) return;
-        var q = new amt { strings = strings, rom = file.Pages[AddressPage], file = file };
+        var q = new AddressKeypadLookup { strings = strings, rom = file.Pages[AddressPage], file = file };
         MenuPage rom = q.rom;
-        int[] keyBoxes = Enumerable.Range(0, rom.Items.Count).Where(q.jbc).ToArray();
-        int[] digitGlyphs = q.jaz(t => t.Length == 1 && t[0] is >= '0' and <= '9');
-        int delete = FindItem(rom, q.jbd);
-        int ok = FindItem(rom, q.jbe);
-        int okText = FindItem(rom, q.jbf);
-        int intro = q.jbb(t => t.StartsWith("enter the code of someone", StringComparison.Ordinal));
-        int enterCode = q.jbb(t => t == "ENTER NEW CODE");
-        int yourCode = q.jbb(t => t == "YOUR CODE");
-        int newCode = q.jbb(t => t == "NEW CODE");
-        int yourName = q.jbb(t => t == "yourname");
-        int echoText = q.jbb(t => t == "xxxxxxxxxx");
-        int[] yours = q.jaz(t => t is "1234" or "2345" or "3456");
-        int[] typed = q.jaz(t => t == "XXXX");
+        int[] keyBoxes = Enumerable.Range(0, rom.Items.Count).Where(q.IsNumKey).ToArray();
+        int[] digitGlyphs = q.FindKeypadTexts(t => t.Length == 1 && t[0] is >= '0' and <= '9');
+        int delete = FindItem(rom, q.IsNumBack);
+        int ok = FindItem(rom, q.IsOkHighlight);
+        int okText = FindItem(rom, q.IsOkLabel);
+        int intro = q.FindSingleKeypadText(t => t.StartsWith("enter the code of someone", StringComparison.Ordinal));
+        int enterCode = q.FindSingleKeypadText(t => t == "ENTER NEW CODE");
+        int yourCode = q.FindSingleKeypadText(t => t == "YOUR CODE");
+        int newCode = q.FindSingleKeypadText(t => t == "NEW CODE");
+        int yourName = q.FindSingleKeypadText(t => t == "yourname");
+        int echoText = q.FindSingleKeypadText(t => t == "xxxxxxxxxx");
+        int[] yours = q.FindKeypadTexts(t => t is "1234" or "2345" or "3456");
+        int[] typed = q.FindKeypadTexts(t => t == "XXXX");
         if (keyBoxes.Length != 10 || digitGlyphs.Length != 10 || yours.Length != 3 || typed.Length != 3
             || new[] { delete, ok, okText, intro, enterCode, yourCode, newCode, yourName, echoText }.Any(i => i < 0))
         {
@@ -371,18 +371,18 @@ public sealed partial class MultiplayerMenu
         }
         // Keys and digit glyphs are paired by their row and column rank, not by exact position.
         // Rows count from the top, so Y is ranked descending.
-        q.keyRow = Ranks(keyBoxes.Select(q.jbg), descending: true);
-        q.keyCol = Ranks(keyBoxes.Select(q.jbh), descending: false);
-        q.digitRow = Ranks(digitGlyphs.Select(q.jbi), descending: true);
-        q.digitCol = Ranks(digitGlyphs.Select(q.jbj), descending: false);
+        q.keyRow = Ranks(keyBoxes.Select(q.KeyBoxY), descending: true);
+        q.keyCol = Ranks(keyBoxes.Select(q.KeyBoxX), descending: false);
+        q.digitRow = Ranks(digitGlyphs.Select(q.DigitGlyphY), descending: true);
+        q.digitCol = Ranks(digitGlyphs.Select(q.DigitGlyphX), descending: false);
         Dictionary<char, int> boxes = [];
         _keyDigits.Clear();
         for (int k = 0; k < keyBoxes.Length; k++)
         {
-            int p = Enumerable.Range(0, digitGlyphs.Length).FirstOrDefault(new amv { k = k, jbq = q }.jbr, -1);
+            int p = Enumerable.Range(0, digitGlyphs.Length).FirstOrDefault(new KeyDigitPair { k = k, keypadRanks = q }.SharesCellWithKey, -1);
             // An unmatched key stops the pairing. The count check below then turns the keypad off.
             if (p < 0) break;
-            char digit = q.jay(rom.Items[digitGlyphs[p]])[0];
+            char digit = q.KeypadLabel(rom.Items[digitGlyphs[p]])[0];
             boxes[digit] = keyBoxes[k];
             _keyDigits[Calls(rom.Items[keyBoxes[k]]).First()] = digit;
         }
@@ -396,7 +396,7 @@ public sealed partial class MultiplayerMenu
         _okCall = Calls(rom.Items[ok]).First();
         _okItem = okText;
         _okHighlight = ok;
-        _signals = Enumerable.Range(0, rom.Items.Count).Where(q.jbk).ToArray();
+        _signals = Enumerable.Range(0, rom.Items.Count).Where(q.IsKeypadSignalIcon).ToArray();
 
         // The page is rewritten only if no item carries DotCall yet, so binding again doesn't
         // rewrite it twice.
@@ -413,18 +413,18 @@ public sealed partial class MultiplayerMenu
             };
             // The code labels are blanked so the typed address can be drawn in their place.
             foreach (int i in yours.Concat(typed)) ours[i] = strings.Add("");
-            MenuPage next = file.ReplacePage(AddressPage, q.jbl);
-            var dot = new amx { ours = ours, jbu = q };
+            MenuPage next = file.ReplacePage(AddressPage, q.NewEmptyAddressPage);
+            var dot = new DotKeyBuilder { ours = ours, keypadSource = q };
             foreach (MenuItem it in rom.Items)
-                next.AddItem(new amy { it = it, jbx = dot }.jby);
+                next.AddItem(new AddressItemCopy { it = it, dotBuilder = dot }.CopyAddressItem);
             // The '.' key is the '2' key moved down to the '0' row, and its label the '2' label moved likewise.
             dot.two = rom.Items[boxes['2']];
-            dot.twoText = rom.Items[digitGlyphs.First(q.jbm)];
-            dot.zeroText = rom.Items[digitGlyphs.First(q.jbn)];
+            dot.twoText = rom.Items[digitGlyphs.First(q.IsTwoGlyph)];
+            dot.zeroText = rom.Items[digitGlyphs.First(q.IsZeroGlyph)];
             dot.dy = rom.Items[boxes['0']].Y - dot.two.Y;
             dot.press = dot.two.Actions.First(a => a.Calls.Count > 0);
-            next.AddItem(dot.jbv);
-            next.AddItem(dot.jbw);
+            next.AddItem(dot.CloneDotKey);
+            next.AddItem(dot.CloneDotLabel);
             rom = next;
         }
         // The strings are read from the page as it now stands, which may be the rewritten one.

@@ -154,16 +154,16 @@ public sealed partial class MultiplayerMenu
     }
 
     /// <summary>BinColour's points: those of bin k (its hue bins' centre at k * 10 + 5 degrees).</summary>
-    private sealed class akn
+    private sealed class HueBin
     {
         public int k;
         public int centre;
         public List<(float angleDeg, float share, float radius, int bin)> mine;
 
-        internal bool iwu((float, float, float, int Bin) pt) => pt.Bin == k;
+        internal bool InHueBin((float, float, float, int Bin) pt) => pt.Bin == k;
 
         /// <summary>The mean of a value over the bin's points; fallback when it has none.</summary>
-        internal float iwv(Func<(float angleDeg, float share, float radius, int bin), float> of, float fallback) =>
+        internal float MeanOverBin(Func<(float angleDeg, float share, float radius, int bin), float> of, float fallback) =>
             mine.Count == 0 ? fallback : mine.Average(of);
     }
 }

@@ -26,34 +26,34 @@ public sealed partial class MultiplayerMenu
         // Without the address page the pad stays empty.
         if (file.Pages.Count <= AddressPage)
             return;
-        var q = new aqm { strings = strings, file = file, rom = file.Pages[AddressPage] };
+        var q = new PadBinder { strings = strings, file = file, rom = file.Pages[AddressPage] };
         var address = q.rom;
-        int[] pad = Enumerable.Range(0, address.Items.Count).Where(q.jjz).ToArray();
-        int[] label = Enumerable.Range(0, address.Items.Count).Where(q.jka).ToArray();
-        int bar = FindItem(address, q.jkb);
+        int[] pad = Enumerable.Range(0, address.Items.Count).Where(q.IsNumberKey).ToArray();
+        int[] label = Enumerable.Range(0, address.Items.Count).Where(q.IsDigitLabel).ToArray();
+        int bar = FindItem(address, q.IsPadBackKey);
         // Unless the exact key count, label count and back button are all found, the pad stays
         // empty and no keypad opens.
         if (pad.Length != IntoGameFade || label.Length != IntoGameFade || bar < 0)
             return;
         // Rank the keys and their labels into rows and columns, so each key finds
         // the label drawn on it.
-        q.keyRow = Ranks(pad.Select(q.jkc), descending: true);
-        q.keyCol = Ranks(pad.Select(q.jkd), descending: false);
-        q.digitRow = Ranks(label.Select(q.jke), descending: true);
-        q.digitCol = Ranks(label.Select(q.jkf), descending: false);
+        q.keyRow = Ranks(pad.Select(q.KeyRowY), descending: true);
+        q.keyCol = Ranks(pad.Select(q.KeyColX), descending: false);
+        q.digitRow = Ranks(label.Select(q.LabelRowY), descending: true);
+        q.digitCol = Ranks(label.Select(q.LabelColX), descending: false);
         var byDigit = new Dictionary<char, PadKey>();
         for (int k = 0; k < pad.Length; k++)
         {
             // Keys are matched to labels by equal row and column rank, not by exact position. A
             // key with no label aborts the bind. Since _padKeys is only filled at the end, it
             // stays empty.
-            var row = Enumerable.Range(0, label.Length).FirstOrDefault(new aqn { k = k, jkg = q }.jkh, -1);
+            var row = Enumerable.Range(0, label.Length).FirstOrDefault(new PadKeyMatcher { k = k, padBinder = q }.IsLabelOnKey, -1);
             if (row < 0)
                 return;
             var text = address.Items[label[row]];
             // A repeated digit overwrites the earlier one, and the count check below rejects the
             // result.
-            byDigit[q.jjy(text)[0]] = new PadKey { Label = q.jjy(text)[0], Key = address.Items[pad[k]], Text = text };
+            byDigit[q.LabelText(text)[0]] = new PadKey { Label = q.LabelText(text)[0], Key = address.Items[pad[k]], Text = text };
         }
         if (byDigit.Count != IntoGameFade)
             return;

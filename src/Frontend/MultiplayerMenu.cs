@@ -450,25 +450,25 @@ public sealed partial class MultiplayerMenu {
     /// calls, name and their body's alt form. Null when a hunter's pieces aren't on the page.
     /// </summary>
     private PickerItems BindPickerPage(MenuFile file, MenuStrings strings, MenuPage page) {
-        var g = new ang { file = file, page = page, strings = strings };
+        var g = new HunterPickerLookup { file = file, page = page, strings = strings };
         var items = new PickerItems();
         int[][] texts = new int[HunterOrder.Length][];
         for (int slot = 0; slot < HunterOrder.Length; slot++) {
-            var h = new anh { name = HunterOrder[slot].ToString().ToLowerInvariant(), slot = slot, jcj = g };
-            items.Icon[slot] = FindItem(page, h.jck);
-            items.Off[slot] = FindItem(page, h.jcl);
-            items.Highlight[slot] = FindItem(page, h.jcm);
-            items.Portrait[slot] = FindItem(page, h.jcn);
+            var h = new HunterSlotLookup { name = HunterOrder[slot].ToString().ToLowerInvariant(), slot = slot, hunterPicker = g };
+            items.Icon[slot] = FindItem(page, h.IsPickerIcon);
+            items.Off[slot] = FindItem(page, h.IsPickerOff);
+            items.Highlight[slot] = FindItem(page, h.IsPickerHighlight);
+            items.Portrait[slot] = FindItem(page, h.IsPickerPortrait);
             if (items.Icon[slot] < 0 || items.Off[slot] < 0 || items.Highlight[slot] < 0 || items.Portrait[slot] < 0) {
                 return null;
             }
-            texts[slot] = page.Items[items.Highlight[slot]].Links.Where(g.jch).Select(l => l.Target).OrderByDescending(g.jci).ToArray();
+            texts[slot] = page.Items[items.Highlight[slot]].Links.Where(g.IsFocusTextLink).Select(l => l.Target).OrderByDescending(g.PickerItemY).ToArray();
             if (texts[slot].Length < 2) {
                 return null;
             }
-            var move = new ani { dx = SlotX(slot) - (VanillaFirstX + slot * VanillaStep) };
+            var move = new SlotShift { dx = SlotX(slot) - (VanillaFirstX + slot * VanillaStep) };
             foreach (int item in new[] { items.Icon[slot], items.Off[slot], items.Highlight[slot] }) {
-                page.ReplaceItem(item, new anj { it = page.Items[item], jco = move }.jcp);
+                page.ReplaceItem(item, new SlotItemShift { it = page.Items[item], slotOffset = move }.CloneShifted);
             }
         }
         int last = HunterOrder.Length - 1;
@@ -481,16 +481,16 @@ public sealed partial class MultiplayerMenu {
         foreach (int slot in new[] { TrooperSlot, DarkSamusSlot }) {
             Character character = SlotCharacter(slot);
             int body = Array.IndexOf(HunterOrder, character.Base);
-            var words = new ank { nameText = character.Name, altText = strings[StringOf(page, texts[body][1])], jcq = g };
-            var copy = new anl { s = slot, dx = SlotX(slot) - g.srcIcon.X, map = new Dictionary<int, int>(), jct = words };
+            var words = new SlotTextCopy { nameText = character.Name, altText = strings[StringOf(page, texts[body][1])], pickerSources = g };
+            var copy = new SlotPieceCopy { s = slot, dx = SlotX(slot) - g.srcIcon.X, map = new Dictionary<int, int>(), slotTexts = words };
             // The copied highlight's focus links show the copies, not the last hunter's own pieces.
-            copy.map[texts[last][0]] = AddTo(page, words.jcr);
-            copy.map[texts[last][1]] = AddTo(page, words.jcs);
-            copy.map[items.Portrait[last]] = items.Portrait[slot] = AddTo(page, copy.jcu);
-            items.Icon[slot] = AddTo(page, copy.jcv);
-            items.Off[slot] = AddTo(page, copy.jcw);
-            copy.links = g.srcHi.Links.Select(copy.jcx).ToList();
-            items.Highlight[slot] = AddTo(page, copy.jcy);
+            copy.map[texts[last][0]] = AddTo(page, words.CloneNameText);
+            copy.map[texts[last][1]] = AddTo(page, words.CloneAltText);
+            copy.map[items.Portrait[last]] = items.Portrait[slot] = AddTo(page, copy.ClonePortrait);
+            items.Icon[slot] = AddTo(page, copy.CloneIcon);
+            items.Off[slot] = AddTo(page, copy.CloneOff);
+            copy.links = g.srcHi.Links.Select(copy.RemapLink).ToList();
+            items.Highlight[slot] = AddTo(page, copy.CloneHighlight);
         }
         items.Layer = AddTo(page, n => new MenuItem { Index = n });
         return items;

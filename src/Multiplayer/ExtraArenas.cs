@@ -217,15 +217,15 @@ public static class ExtraArenas
 
     // in whole hundredths: two copies of the same file print the same, and the
     // last bits of a float would make every copy of one look different
-    internal static String chx(Single v)
+    internal static String Hundredths(Single v)
     {
         // 1.234 prints "123"; 0.125 gives 12.5, which MathF.Round takes to the even 12.
         return MathF.Round(v * 100).ToString(CultureInfo.InvariantCulture);
     }
-    internal static String chy(Single[]? v)
+    internal static String HundredthsList(Single[]? v)
     {
         // "-" keeps a missing array apart from an empty one, which joins to "".
-        return v is null ? "-" : String.Join(",", v.Select(chx));
+        return v is null ? "-" : String.Join(",", v.Select(Hundredths));
     }
 
     static Int64 Stamp(String? path)
@@ -258,26 +258,26 @@ public static class ExtraArenas
         // The print is this exact text, with its fields joined by '|' in this order. Reordering or
         // rewording any part changes every arena's print, and copies built on either side of such
         // a change disagree.
-        sb.Append(chx(info.Scale)).Append('|').Append(chx(info.KillHeight))
-            .Append('|').Append(chy(info.Min)).Append('|').Append(chy(info.Max));
+        sb.Append(Hundredths(info.Scale)).Append('|').Append(Hundredths(info.KillHeight))
+            .Append('|').Append(HundredthsList(info.Min)).Append('|').Append(HundredthsList(info.Max));
         sb.Append("|spawns ").Append(info.Spawns).Append(" items ").Append(info.Items);
         foreach (var crate in info.Crates)
         {
-            sb.Append("|crate ").Append(chy(crate.Pos)).Append('/').Append(chy(crate.Floor));
+            sb.Append("|crate ").Append(HundredthsList(crate.Pos)).Append('/').Append(HundredthsList(crate.Floor));
         }
         sb.Append("|weapons ").Append(String.Join(",", info.CrateWeapons));
         // A missing list and an empty one print the same.
         foreach (var b in info.Breakables ?? [])
         {
             sb.Append("|break ").Append(b.Kind).Append(' ').Append(b.Name).Append(' ')
-                .Append(chy(b.Min)).Append('/').Append(chy(b.Max)).Append(' ')
-                .Append(chy(b.Size)).Append(' ').Append(b.Yaw is { } y ? chx(y) : "-")
+                .Append(HundredthsList(b.Min)).Append('/').Append(HundredthsList(b.Max)).Append(' ')
+                .Append(HundredthsList(b.Size)).Append(' ').Append(b.Yaw is { } y ? Hundredths(y) : "-")
                 .Append(' ').Append(b.Health).Append(' ').Append(b.RespawnFrames);
         }
         foreach (var f in info.Fluids ?? [])
         {
-            sb.Append("|fluid ").Append(f.Kind).Append(' ').Append(chy(f.Min))
-                .Append('/').Append(chy(f.Max)).Append(' ').Append(chx(f.Surface));
+            sb.Append("|fluid ").Append(f.Kind).Append(' ').Append(HundredthsList(f.Min))
+                .Append('/').Append(HundredthsList(f.Max)).Append(' ').Append(Hundredths(f.Surface));
         }
         // a file with a turret spawns one, and nothing else in this answer
         // would show it
