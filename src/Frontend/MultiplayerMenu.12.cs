@@ -95,7 +95,7 @@ public sealed partial class MultiplayerMenu
             var closure = new MultiplayerMenu.RowNameMatch();
             closure.rowLookup = this;
             closure.c = c;
-            return MultiplayerMenu.FindItem(this.pageLookup.p, new System.Func<MenuItem, bool>(closure.IsRowNameWithColor));
+            return MultiplayerMenu.FindItem(this.pageLookup.p, closure.IsRowNameWithColor);
         }
 
         internal int FindRowValue(float x)
@@ -361,7 +361,7 @@ public sealed partial class MultiplayerMenu
                 Field1E = this.rom.Field1E,
                 Flags = this.rom.Flags,
                 Items = System.Array.Empty<MenuItem>(),
-                Actions = Enumerable.ToArray<MenuAction>(Enumerable.Select<MenuAction, MenuAction>((System.Collections.Generic.IEnumerable<MenuAction>)this.rom.Actions, new System.Func<MenuAction, MenuAction>(MultiplayerMenu.RetargetToCreateJoin))),
+                Actions = Enumerable.ToArray<MenuAction>(Enumerable.Select<MenuAction, MenuAction>(this.rom.Actions, MultiplayerMenu.RetargetToCreateJoin)),
                 Timers = this.rom.Timers
             };
         }
@@ -455,7 +455,7 @@ public sealed partial class MultiplayerMenu
             System.Collections.Generic.IReadOnlyList<MenuLink> links = Enumerable.ToList(it.Links);
             // Links are copied into a new list and actions are passed through RetargetToCreateJoin, so the clone
             // does not hold the source's collections.
-            System.Collections.Generic.IReadOnlyList<MenuAction> actions = Enumerable.ToList(Enumerable.Select<MenuAction, MenuAction>((System.Collections.Generic.IEnumerable<MenuAction>)it.Actions, new System.Func<MenuAction, MenuAction>(MultiplayerMenu.RetargetToCreateJoin)));
+            System.Collections.Generic.IReadOnlyList<MenuAction> actions = Enumerable.ToList(Enumerable.Select<MenuAction, MenuAction>(it.Actions, MultiplayerMenu.RetargetToCreateJoin));
             return RecompMenus.Clone(item, newIndex, dx, dy, select, null, links, actions, 0f, 0f, 0);
         }
     }
@@ -596,7 +596,7 @@ public sealed partial class MultiplayerMenu
             System.Collections.Generic.IReadOnlyList<MenuLink> links = System.Array.Empty<MenuLink>();
             // Every action's calls are remapped through Recall for slot s and bound to item n.
             // Links are dropped, so the copy has none.
-            System.Collections.Generic.IReadOnlyList<MenuAction> actions = Enumerable.ToList(Enumerable.Select<MenuAction, MenuAction>((System.Collections.Generic.IEnumerable<MenuAction>)this.slotTexts.pickerSources.srcBig.Actions, (MenuAction a) => MultiplayerMenu.CopyAction(a, MultiplayerMenu.Recall(a.Calls, this.s), n, -1)));
+            System.Collections.Generic.IReadOnlyList<MenuAction> actions = Enumerable.ToList(Enumerable.Select<MenuAction, MenuAction>(this.slotTexts.pickerSources.srcBig.Actions, (MenuAction a) => MultiplayerMenu.CopyAction(a, MultiplayerMenu.Recall(a.Calls, this.s), n, -1)));
             return SoundsLike(RecompMenus.Clone(srcBig, newIndex, dx, dy, select, null, links, actions, 0f, 0f, 0), this.slotTexts.pickerSources.srcBig.Index);
         }
 
@@ -632,7 +632,7 @@ public sealed partial class MultiplayerMenu
             System.Collections.Generic.IReadOnlyList<MenuLink> links = this.links;
             // The highlight copy takes the remapped links list, and its actions are rebound to
             // slot s and item n in the same way as the big button.
-            System.Collections.Generic.IReadOnlyList<MenuAction> actions = Enumerable.ToList(Enumerable.Select<MenuAction, MenuAction>((System.Collections.Generic.IEnumerable<MenuAction>)this.slotTexts.pickerSources.srcHi.Actions, (MenuAction a) => MultiplayerMenu.CopyAction(a, MultiplayerMenu.Recall(a.Calls, this.s), n, -1)));
+            System.Collections.Generic.IReadOnlyList<MenuAction> actions = Enumerable.ToList(Enumerable.Select<MenuAction, MenuAction>(this.slotTexts.pickerSources.srcHi.Actions, (MenuAction a) => MultiplayerMenu.CopyAction(a, MultiplayerMenu.Recall(a.Calls, this.s), n, -1)));
             return SoundsLike(RecompMenus.Clone(srcHi, newIndex, dx, dy, select, null, links, actions, 0f, 0f, 0), this.slotTexts.pickerSources.srcHi.Index);
         }
     }
@@ -767,7 +767,7 @@ public sealed partial class MultiplayerMenu
             var closure = new MultiplayerMenu.CardTextMatch();
             closure.textBind = this;
             closure.text = text;
-            return MultiplayerMenu.FindItem(this.rom, new System.Func<MenuItem, bool>(closure.IsCardTextMatch));
+            return MultiplayerMenu.FindItem(this.rom, closure.IsCardTextMatch);
         }
 
         internal int[] FindCardTexts(System.Func<string, bool> match)
@@ -775,7 +775,7 @@ public sealed partial class MultiplayerMenu
             var closure = new MultiplayerMenu.CardTextFilter();
             closure.filterBind = this;
             closure.match = match;
-            return this.FindCardItems(new System.Func<MenuItem, bool>(closure.CardTextMatches));
+            return this.FindCardItems(closure.CardTextMatches);
         }
 
         internal int FindCardTab(int n)
@@ -914,7 +914,7 @@ public sealed partial class MultiplayerMenu
                 Field1E = this.rom.Field1E,
                 Flags = this.rom.Flags,
                 Items = System.Array.Empty<MenuItem>(),
-                Actions = Enumerable.ToArray<MenuAction>(Enumerable.Select<MenuAction, MenuAction>((System.Collections.Generic.IEnumerable<MenuAction>)this.rom.Actions, new System.Func<MenuAction, MenuAction>(MultiplayerMenu.RetargetWifiToType))),
+                Actions = Enumerable.ToArray<MenuAction>(Enumerable.Select<MenuAction, MenuAction>(this.rom.Actions, MultiplayerMenu.RetargetWifiToType)),
                 Timers = this.rom.Timers
             };
         }
