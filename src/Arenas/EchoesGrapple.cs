@@ -61,7 +61,7 @@ public static class EchoesGrapple
             // script units. OrderBy is stable, so at equal distance the ring listed first in the
             // scripts wins.
             ScriptObject ring = rings
-                .Select(r => (r, d: Djd(r.Transform, grap.Transform)))
+                .Select(r => (r, d: Distance(r.Transform, grap.Transform)))
                 .Where(x => x.d < 3f)
                 .OrderBy(x => x.d)
                 .Select(x => x.r)
@@ -417,7 +417,7 @@ public static class EchoesGrapple
     }
 
     // The distance between two positions: what Read pairs a spot with its ring by.
-    internal static float Djd(float[] a, float[] b) =>
+    internal static float Distance(float[] a, float[] b) =>
         MathF.Sqrt((a[0] - b[0]) * (a[0] - b[0]) + (a[1] - b[1]) * (a[1] - b[1]) +
                    (a[2] - b[2]) * (a[2] - b[2]));
 

@@ -280,12 +280,12 @@ namespace MphRecomp.Arenas
             }
             else if (hunterNav)
             {
-                NodeData3? uptop = _prev[s];
+                NodeData3? prevNode = _prev[s];
                 // This is a tall step: the hop is over JumpFrom above the previous node, the bot
                 // is still within JumpFrom of that node, and the rise is under 4.5. Jump 2 is then
                 // held for JumpFrames.
-                if (uptop != null && hop.Position.Y - uptop.Position.Y > JumpFrom && dHop.Y > JumpFrom && dHop.Y < 4.5f
-                    && Flat(uptop.Position - p.Position) < JumpFrom && Ledge(t, p, dHop))
+                if (prevNode != null && hop.Position.Y - prevNode.Position.Y > JumpFrom && dHop.Y > JumpFrom && dHop.Y < 4.5f
+                    && Flat(prevNode.Position - p.Position) < JumpFrom && Ledge(t, p, dHop))
                 {
                     _jumpUntil[s] = frame + JumpFrames;
                     jump = 2; Counts[5]++;

@@ -155,7 +155,7 @@ public static class FirstHuntArena
     public static FirstHuntArena.Info Import(NdsRom rom, Def def, string dir, Action<string>? log = null)
     {
         // A file that is missing from the cartridge throws and stops the import, naming the path.
-        byte[] nza(string path)
+        byte[] ReadCartFile(string path)
             => rom.Get(path) ?? throw new InvalidDataException($"{path} is not on this cartridge");
         var info = new FirstHuntArena.Info { Key = def.Key, GameCode = rom.GameCode };
         string stem = Archive(def);
@@ -163,7 +163,7 @@ public static class FirstHuntArena
 
         // ---- collision, which also gives the geometry the nav reads ----
         var (polygons, portals, tris) = ReadCollision(
-            nza($"data/levels/collision/{def.Model}_Collision.bin"), info);
+            ReadCartFile($"data/levels/collision/{def.Model}_Collision.bin"), info);
         info.CollisionPolygons = polygons.Count;
         info.Portals = portals.Count;
         var ray = new ArenaRaycaster(tris);
@@ -177,7 +177,7 @@ public static class FirstHuntArena
         string fhPath = Path.Combine(dir, "source_Ent.bin");
         // The entity readers take a path, so the bytes go through a temporary file. It is deleted
         // in the finally block even when parsing throws.
-        File.WriteAllBytes(fhPath, nza($"data/levels/entities/{def.Entities}_Ent.bin"));
+        File.WriteAllBytes(fhPath, ReadCartFile($"data/levels/entities/{def.Entities}_Ent.bin"));
         List<EntityEditorBase> src;
         Dictionary<short, FhItemType> kinds = new();
         try
@@ -340,8 +340,8 @@ public static class FirstHuntArena
 
         // arena.json is written last. HasArena requires it, so an import that throws before this
         // point adds no new arena.json.
-        File.WriteAllBytes(Path.Combine(dir, stem + "_Model.bin"), nza($"data/levels/models/{def.Model}_Model.bin"));
-        File.WriteAllBytes(Path.Combine(dir, stem + "_Anim.bin"), nza($"data/levels/models/{def.Model}_Anim.bin"));
+        File.WriteAllBytes(Path.Combine(dir, stem + "_Model.bin"), ReadCartFile($"data/levels/models/{def.Model}_Model.bin"));
+        File.WriteAllBytes(Path.Combine(dir, stem + "_Anim.bin"), ReadCartFile($"data/levels/models/{def.Model}_Anim.bin"));
         File.WriteAllBytes(Path.Combine(dir, stem + "_Collision.bin"), RepackCollision.PackMphCollision(polygons, portals));
         File.WriteAllBytes(Path.Combine(dir, stem + "_Ent.bin"), Repack.PackEntities(kept));
         File.WriteAllBytes(Path.Combine(dir, stem + "_Node.bin"), ArenaNav.Write(graph, 1.2f));

@@ -511,8 +511,8 @@ internal static class MainGyroChamber
             var top = map(el.At.X, el.At.Y, el.Top);
             // The platform half-length is measured in mapped units. Subtracting map(0, 0, 0)
             // removes any offset.
-            var man = map(ElevatorHalf, 0, 0) - map(0, 0, 0);
-            float rr = man.Length;
+            var half = map(ElevatorHalf, 0, 0) - map(0, 0, 0);
+            float rr = half.Length;
             Vector3? stand = null;
             // Rings widen by 1 from 1.5 beyond the platform's half-length, out to 16 beyond. The
             // nearest ring holding any usable floor ends the search.

@@ -155,13 +155,13 @@ public static class CharacterPictures
         }
         string? ds = null;
         string suitVersion = "";
-        var brief = seat.Hunter;
+        var hunter = seat.Hunter;
         var float_ = false;
         var look = LookAlikes.Look.None;
         if (dae is not null)
         {
             suitVersion = System.IO.File.GetLastWriteTimeUtc(dae).Ticks.ToString("x");
-            brief = MphRecomp.Anim.TrophyRigs.TryHunterFor(bodySkin, out var h) ? h : MphRead.Hunter.Samus;
+            hunter = MphRecomp.Anim.TrophyRigs.TryHunterFor(bodySkin, out var h) ? h : MphRead.Hunter.Samus;
         }
         else
         {
@@ -171,7 +171,7 @@ public static class CharacterPictures
                 && MphRead.Metadata.HunterModels.TryGetValue(seat.Hunter, out var models) && models.Count > 0)
             { ds = models[0]; suitVersion = "standin1"; }
             else if (!orig && StandinPictures.Of(skin!) is var ownStandin && ownStandin.HasValue
-                && !MphRecomp.Multiplayer.Characters.Imported(hdRoot!, skin!)) { ds = ownStandin.Value.Item1; brief = ownStandin.Value.Item2; float_ = ownStandin.Value.Item4; look = ownStandin.Value.Item3 == LookAlikes.Look.None ? LookAlikes.Look.Palette : ownStandin.Value.Item3; suitVersion = "standin1"; }
+                && !MphRecomp.Multiplayer.Characters.Imported(hdRoot!, skin!)) { ds = ownStandin.Value.Item1; hunter = ownStandin.Value.Item2; float_ = ownStandin.Value.Item4; look = ownStandin.Value.Item3 == LookAlikes.Look.None ? LookAlikes.Look.Palette : ownStandin.Value.Item3; suitVersion = "standin1"; }
             else { s_known[key] = ("", ""); return null; }
         }
         // ColourLook in the name keeps colour copies' files apart from For's files, even for the
@@ -185,7 +185,7 @@ public static class CharacterPictures
             // the job keeps its own copy of the seat's identity
             var seat2 = new MatchPlayer { Hunter = seat.Hunter, Character = seat.Character, Skin = seat.Skin };
             // Original seats pass no skin, and their mesh comes from DsModel.
-            s_jobs.Enqueue(new CharacterPictureJob(orig ? "" : bodySkin, hdRoot, brief, pair.Full, pair.Head)
+            s_jobs.Enqueue(new CharacterPictureJob(orig ? "" : bodySkin, hdRoot, hunter, pair.Full, pair.Head)
             { Key = key, Copy = copy, Seat = seat2, DsModel = ds, Float = float_, DsLook = look });
         }
         return null;

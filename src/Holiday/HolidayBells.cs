@@ -150,21 +150,21 @@ public static class HolidayBells
         if (!map.AnyOpen) return true;
 
         const float eyeHeight = 1.5f;
-        var sped = 0;
+        var spawnCount = 0;
         var eye = new OpenTK.Mathematics.Vector3(0, eyeHeight, 0);
         foreach (var spawn in scene.GetPlayerSpawnEntities())
         {
-            ++sped;
+            ++spawnCount;
             if (map.SeesSky(spawn.Position + eye)) return false;
         }
         foreach (var spawn in scene.GetItemSpawnEntities())
         {
-            ++sped;
+            ++spawnCount;
             if (map.SeesSky(spawn.Position + eye)) return false;
         }
         // A room with no spawns at all is not indoor only, so it falls back to the per-camera
         // test.
-        return sped > 0;
+        return spawnCount > 0;
     }
 
     /// <summary>

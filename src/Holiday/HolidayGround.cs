@@ -547,13 +547,13 @@ public static class HolidayGround
                 if (Directory.Exists(CacheDir))
                 {
                     //The prebuilt table names the one file this room would have in the cache.
-                    string books = Path.Combine(CacheDir, "prebuilt.txt");
+                    string tablePath = Path.Combine(CacheDir, "prebuilt.txt");
                     // The trailing tab ends the key, so a mask or stamp that is a prefix of
                     // another can't match its line. This key must stay the one PrebuildAll writes
                     // before its tab.
                     string key = $"{Version}|{meta.Name}|{mask}|{Stamp(meta)}\t";
-                    string? name = File.Exists(books)
-                        ? File.ReadLines(books).LastOrDefault(l => l.StartsWith(key, StringComparison.Ordinal)) : null;
+                    string? name = File.Exists(tablePath)
+                        ? File.ReadLines(tablePath).LastOrDefault(l => l.StartsWith(key, StringComparison.Ordinal)) : null;
                     //An empty name records a room with no triangles to write.
                     if (name != null && name.Length == key.Length)
                     {
@@ -983,11 +983,11 @@ public static class HolidayGround
             int failed = 0;
             try
             {
-                string books = Path.Combine(CacheDir, "prebuilt.txt");
+                string tablePath = Path.Combine(CacheDir, "prebuilt.txt");
                 Dictionary<string, string> table = [];
-                if (File.Exists(books))
+                if (File.Exists(tablePath))
                 {
-                    foreach (string line in File.ReadAllLines(books))
+                    foreach (string line in File.ReadAllLines(tablePath))
                     {
                         int tab = line.IndexOf('\t');
                         if (tab > 0)
@@ -1034,7 +1034,7 @@ public static class HolidayGround
                         Directory.CreateDirectory(CacheDir);
                         // The whole table is rewritten after every room, so progress survives a
                         // stop.
-                        File.WriteAllLines(books, table.Select(p => p.Key + "\t" + p.Value));
+                        File.WriteAllLines(tablePath, table.Select(p => p.Key + "\t" + p.Value));
                     }
                     catch (Exception e)
                     {

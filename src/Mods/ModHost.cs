@@ -868,20 +868,20 @@ public sealed class ModHost
         Script s = inst.Script;
         // Without a math table there is nothing to replace.
         if (s.Globals.Get("math").Table is not Table math) return;
-        void Flv(string name, Func<double, double> f) => math[name] =
+        void SetUnary(string name, Func<double, double> f) => math[name] =
             (Func<ScriptExecutionContext, CallbackArguments, DynValue>)((_, a) => DynValue.NewNumber(f(Num(a, 0, name))));
-        Flv("sin", DetMath.Sin);
-        Flv("cos", DetMath.Cos);
-        Flv("tan", DetMath.Tan);
-        Flv("asin", DetMath.Asin);
-        Flv("acos", DetMath.Acos);
-        Flv("exp", DetMath.Exp);
-        Flv("sinh", x => (DetMath.Exp(x) - DetMath.Exp(-x)) / 2);
-        Flv("cosh", x => (DetMath.Exp(x) + DetMath.Exp(-x)) / 2);
+        SetUnary("sin", DetMath.Sin);
+        SetUnary("cos", DetMath.Cos);
+        SetUnary("tan", DetMath.Tan);
+        SetUnary("asin", DetMath.Asin);
+        SetUnary("acos", DetMath.Acos);
+        SetUnary("exp", DetMath.Exp);
+        SetUnary("sinh", x => (DetMath.Exp(x) - DetMath.Exp(-x)) / 2);
+        SetUnary("cosh", x => (DetMath.Exp(x) + DetMath.Exp(-x)) / 2);
         // tanh(x) = (e^2x − 1) / (e^2x + 1); exp(2x)=+∞ (x beyond 354) is the saturated 1 directly — ∞/∞ would be NaN.
-        Flv("tanh", x => { double e2 = DetMath.Exp(2 * x); return double.IsInfinity(e2) ? 1 : (e2 - 1) / (e2 + 1); });
+        SetUnary("tanh", x => { double e2 = DetMath.Exp(2 * x); return double.IsInfinity(e2) ? 1 : (e2 - 1) / (e2 + 1); });
         // log10 is computed as a ratio of logs, so it rests only on DetMath.Log.
-        Flv("log10", x => DetMath.Log(x) / DetMath.Log(10));
+        SetUnary("log10", x => DetMath.Log(x) / DetMath.Log(10));
         math["atan"] = (Func<ScriptExecutionContext, CallbackArguments, DynValue>)((_, a) =>
             DynValue.NewNumber(a.Count > 1 && !a[1].IsNil() ? DetMath.Atan2(Num(a, 0, "atan"), Num(a, 1, "atan")) : DetMath.Atan(Num(a, 0, "atan"))));
         math["atan2"] = (Func<ScriptExecutionContext, CallbackArguments, DynValue>)((_, a) =>

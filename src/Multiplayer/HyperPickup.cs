@@ -364,12 +364,12 @@ public static class HyperPickup
             }
             (float ax, float ay) = polygon[remaining[(ear + remaining.Count - 1) % remaining.Count]];
             (float bx, float by) = polygon[remaining[ear]];
-            (float cxx, float cyy) = polygon[remaining[(ear + 1) % remaining.Count]];
+            (float cx, float cy) = polygon[remaining[(ear + 1) % remaining.Count]];
             // A fallback ear may be reflex or flat, so it is drawn only if anticlockwise. Its
             // vertex is removed either way so the loop still ends.
-            if (Cross((ax, ay), (bx, by), (cxx, cyy)) > 0f)
+            if (Cross((ax, ay), (bx, by), (cx, cy)) > 0f)
             {
-                foreach ((float x, float y) in new[] { (ax, ay), (bx, by), (cxx, cyy) })
+                foreach ((float x, float y) in new[] { (ax, ay), (bx, by), (cx, cy) })
                 {
                     output.Add(new(InstructionCode.TEXCOORD,
                             [TexCoord(x, y, texWidth, texHeight)]));

@@ -45,12 +45,12 @@ namespace MphRecomp.FirstHunt.Movies
                 return null;
             }
 
-            string top = Dgn(addrUp);
-            string bottom = Dgn(addrDown);
+            string top = MoviePathAt(addrUp);
+            string bottom = MoviePathAt(addrDown);
             return top is null || bottom is null ? null : (top, bottom, Math.Clamp(i0 & 0xFFFF, 0, 127));
         }
 
-        internal static string Dgn(int address)
+        internal static string MoviePathAt(int address)
         {
             string raw = FhMenuData.Str(address, 64);
             if (!string.IsNullOrEmpty(raw))

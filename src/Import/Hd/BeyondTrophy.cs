@@ -357,7 +357,7 @@ public static class BeyondTrophy
             int matOf2 = MatOf(mesh);
             int nv = mesh.P.Length / 3;
             float[] uv1r = mesh.Uv1 ?? mesh.Uv0;
-            var skept = new bool[nv];
+            var vertexKept = new bool[nv];
             for (int v = 0; v < nv; v++)
             {
                 Array.Clear(wsum);
@@ -371,7 +371,7 @@ public static class BeyondTrophy
                     wsum[ds is null ? Ds.Length : Array.IndexOf(Ds, ds)] += mesh.Weights[4 * v + k];
                 }
                 // Kept unless the dropped joints carry more weight than the DS bones.
-                skept[v] = h.Static || PairwiseSum17(wsum) > wsum[Ds.Length];
+                vertexKept[v] = h.Static || PairwiseSum17(wsum) > wsum[Ds.Length];
                 // argsort descending: the top four bones are kept
                 for (int i = 0; i < Ds.Length; i++) negw[i] = -wsum[i];
                 // The order of equal weights decides which bone index lands in each of the four
@@ -404,7 +404,7 @@ public static class BeyondTrophy
             {
                 int a = mesh.Indices[t], b = mesh.Indices[t + 1], c = mesh.Indices[t + 2];
                 // One dropped corner drops the whole triangle.
-                if (!skept[a] || !skept[b] || !skept[c]) { dropped++; continue; }
+                if (!vertexKept[a] || !vertexKept[b] || !vertexKept[c]) { dropped++; continue; }
                 // kept counts every vertex appended from earlier meshes, kept or not, so adding it
                 // turns mesh-local indices into indices into the merged lists.
                 triKeep.Add(a + kept); triKeep.Add(b + kept); triKeep.Add(c + kept);
@@ -484,7 +484,7 @@ public static class BeyondTrophy
             Material mm = src.Mats[mid];
             var layers = new List<PyJson.Obj>();
             var stages = new List<(int[] C, int[] A, int Tex, int Coord, int Ras, int Dest, int Kc)>();
-            int Cmi(string fname, bool env = false)
+            int AddLayer(string fname, bool env = false)
             {
                 layers.Add(new PyJson.Obj
                 {
@@ -601,11 +601,11 @@ public static class BeyondTrophy
                 // The diffuse is registered first, so it is layer 0, which the .dae takes as the
                 // geometry's image.
                 WriteRgb(diffuse, bw, bh, baseTag.Id + "_diffuse");
-                int diff = Cmi(baseTag.Id + "_diffuse");
+                int diff = AddLayer(baseTag.Id + "_diffuse");
                 if (nrmOut != null)
                 {
                     WriteRgb(nrmOut, bw, bh, nmapTag.Id + "_nrm");
-                    layers[Cmi(nmapTag.Id + "_nrm")].Add("nmap", true);
+                    layers[AddLayer(nmapTag.Id + "_nrm")].Add("nmap", true);
                 }
                 stages.Add((new[] { 15, 8, 10, 15 }, new[] { 7, 7, 7, 6 }, diff, diff, 0, 0, 12));
                 if (metallic)
@@ -619,15 +619,15 @@ public static class BeyondTrophy
                         PngOut.Write(Path.Combine(outDir, "env_studio_hot.png"), Rgba(hotRgb), 256, 256);
                     }
                     studioWritten = true;
-                    int env = Cmi("env_studio_room", true);
+                    int env = AddLayer("env_studio_room", true);
                     stages.Add((new[] { 15, 15, 15, 8 }, new[] { 7, 7, 7, 0 }, env, env, 7, 2, 12));
                     WriteRgb(specOut!, bw, bh, baseTag.Id + "_spec");
-                    int sp = Cmi(baseTag.Id + "_spec");
+                    int sp = AddLayer(baseTag.Id + "_spec");
                     stages.Add((new[] { 15, 8, 4, 0 }, new[] { 7, 7, 7, 0 }, sp, sp, 7, 0, 12));
-                    int hot = Cmi("env_studio_hot", true);
+                    int hot = AddLayer("env_studio_hot", true);
                     stages.Add((new[] { 15, 15, 15, 8 }, new[] { 7, 7, 7, 0 }, hot, hot, 7, 3, 12));
                     WriteRgb(glintOut!, bw, bh, baseTag.Id + "_glint");
-                    int gl = Cmi(baseTag.Id + "_glint");
+                    int gl = AddLayer(baseTag.Id + "_glint");
                     stages.Add((new[] { 15, 8, 6, 0 }, new[] { 7, 7, 7, 0 }, gl, gl, 7, 0, 12));
                     Info(0.3f, $"  mat{mid}: metal "
                         + (metalSum / count * 100d).ToString("F0", CultureInfo.InvariantCulture)
@@ -716,7 +716,7 @@ public static class BeyondTrophy
                     PngOut.Write(Path.Combine(outDir, gName + ".png"), FlipRows(gOut, gW, gH, 4), gW, gH);
                     written++;
                 }
-                int gm = Cmi(gName);
+                int gm = AddLayer(gName);
                 // GlowHue returns ints for white and doubles otherwise. Converting each value to
                 // double lets both compare equal to 1.
                 bool white = GlowHue(mm).All(x => System.Convert.ToDouble(x, CultureInfo.InvariantCulture) == 1d);

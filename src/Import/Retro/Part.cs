@@ -299,14 +299,14 @@ public sealed class Part
 			part.Props["PMRT"] = new() { Cat = Part.Cat.Vector, Kind = "CNST", Kids = new[] { R(0), this[n + "ROT"] ?? R(0), R(0) } };
 			part.Props["PMOP"] = this[n + "OFF"];
 			// A missing lifetime becomes the constant 1.
-			part.Props["LTME"] = this[n + "LFT"] ?? Fw(1);
-			part.Props["MAXP"] = Fw(1);
+			part.Props["LTME"] = this[n + "LFT"] ?? ConstInt(1);
+			part.Props["MAXP"] = ConstInt(1);
 			part.Props["GRTE"] = R(1);
-			part.Props["PSLT"] = Fw(1);
+			part.Props["PSLT"] = ConstInt(1);
 			return part;
 		}
 		/// <summary>A constant integer element.</summary>
-		internal static Part.Elem Fw(int i) => new() { Cat = Part.Cat.Int, Kind = "CNST", I = i };
+		internal static Part.Elem ConstInt(int i) => new() { Cat = Part.Cat.Int, Kind = "CNST", I = i };
 	}
 
 	/// <summary>Big-endian readers for the chunk stream; an element the dispatch does not
