@@ -255,7 +255,7 @@ namespace MphRecomp.Arenas
             _hop[s] = hop;
             // The link kind is 0 when there is no previous node or the pair has no entry.
             int link = _prev[s] is { } prev &&
-                (MphRead.Entities.PlayerEntity.HostNavLinks?.TryGetValue(((int)prev.Id, (int)hop.Id), out int kind) ?? false) ? kind : 0;
+                (MphRead.Entities.PlayerEntity.HostNavLinks?.TryGetValue((prev.Id, hop.Id), out int kind) ?? false) ? kind : 0;
 
             Vector3 dHop = hop.Position - p.Position;
             int jump = 0;
@@ -310,10 +310,10 @@ namespace MphRecomp.Arenas
                 {
                     float across = Flat(slide.Position - p.Position);
                     bool inReach = across > 0.4f && across < 2f;
-                    bool again = inReach && _cut[s] == ((int)slide.Id, (int)hop.Id);
+                    bool again = inReach && _cut[s] == (slide.Id, hop.Id);
                     if (again || !Clear(t, p.Position, hop.Position))
                     {
-                        h = slide.Position; _cut[s] = inReach ? ((int)slide.Id, (int)hop.Id) : (-1, -1);
+                        h = slide.Position; _cut[s] = inReach ? (slide.Id, hop.Id) : (-1, -1);
                     }
                     else _cut[s] = (-1, -1);
                 }

@@ -819,7 +819,7 @@ public static class FirstHuntArena
             macro.ClearFog,
             macro.FogColor,
             macro.FogSlope,
-            (ushort)macro.FogOffset,
+            macro.FogOffset,
             macro.Light1Color, macro.Light1Vector,
             macro.Light2Color, macro.Light2Vector,
             Fx(far),

@@ -141,7 +141,7 @@ public static class MiningPlazaCrates
         // A HealthMax of 0 counts as full health.
         float healthPct = p.HealthMax > 0 ? 100f * health / p.HealthMax : 100f;
         // Kept at least 1 so the UA percentage below can't divide by zero.
-        int cap = Math.Max(1, (int)p.Values.MpAmmoCap);
+        int cap = Math.Max(1, p.Values.MpAmmoCap);
         int missiles = p.HostAmmo(1);
         int ua = p.HostAmmo(0);
         bool lowMissiles = missiles < cap;

@@ -157,7 +157,7 @@ public static class DroneBody
 				return;
 			}
 
-			var fire = (int)p.DroneFireState;
+			var fire = p.DroneFireState;
 			if (fire != 0)
 			{
 				if (fire != _state)

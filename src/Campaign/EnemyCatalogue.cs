@@ -115,7 +115,7 @@ public static class EnemyCatalogue
                     // Taken before the hunter id check, so even a spawn that is skipped below can
                     // serve as the fallback.
                     _fh0 ??= (hunterArena.Data, room.Name);
-                    var h = (Hunter)(byte)hunterArena.Data.Fields.S09.HunterId;
+                    var h = (Hunter)hunterArena.Data.Fields.S09.HunterId;
                     // Only ids 0 to 7 map to a placeable hunter.
                     if ((byte)h > 7) {
                         continue;

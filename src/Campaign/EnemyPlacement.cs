@@ -427,15 +427,15 @@ public static partial class EnemyPlacement
         // -1: no linked entity.
         W16(b, Off<EnemySpawnEntityData>("LinkedEntityId"), -1);
         // Total may be 0 (endless). Limit and count below are kept at 1 or more.
-        b[Off<EnemySpawnEntityData>("SpawnTotal")] = (byte)Clamp8(p.Total, 0, 255);
-        b[Off<EnemySpawnEntityData>("SpawnLimit")] = (byte)Clamp8(p.Limit, 1, 255);
-        b[Off<EnemySpawnEntityData>("SpawnCount")] = (byte)Clamp8(p.Count, 1, 255);
+        b[Off<EnemySpawnEntityData>("SpawnTotal")] = Clamp8(p.Total, 0, 255);
+        b[Off<EnemySpawnEntityData>("SpawnLimit")] = Clamp8(p.Limit, 1, 255);
+        b[Off<EnemySpawnEntityData>("SpawnCount")] = Clamp8(p.Count, 1, 255);
         b[Off<EnemySpawnEntityData>("Active")] = wave ? (byte)0 : (byte)1;
         b[Off<EnemySpawnEntityData>("AlwaysActive")] = 1;
         // A negative chance keeps the template's own value.
         if (p.ItemChance >= 0)
         {
-            b[Off<EnemySpawnEntityData>("ItemChance")] = (byte)Clamp8(p.ItemChance, 0, 100);
+            b[Off<EnemySpawnEntityData>("ItemChance")] = Clamp8(p.ItemChance, 0, 100);
         }
 
         W16(b, Off<EnemySpawnEntityData>("SpawnerHealth"), 0);
@@ -512,9 +512,9 @@ public static partial class EnemyPlacement
     {
         var b = Bytes(template);
         WriteHeader<FhEnemySpawnEntityData>(b, id, pos, facing);
-        b[Off<FhEnemySpawnEntityData>("SpawnTotal")] = (byte)Clamp8(total, 0, 255);
-        b[Off<FhEnemySpawnEntityData>("SpawnLimit")] = (byte)Clamp8(limit, 1, 255);
-        b[Off<FhEnemySpawnEntityData>("SpawnCount")] = (byte)Clamp8(count, 1, 255);
+        b[Off<FhEnemySpawnEntityData>("SpawnTotal")] = Clamp8(total, 0, 255);
+        b[Off<FhEnemySpawnEntityData>("SpawnLimit")] = Clamp8(limit, 1, 255);
+        b[Off<FhEnemySpawnEntityData>("SpawnCount")] = Clamp8(count, 1, 255);
         // The template's start frame is reset to 0.
         W16(b, Off<FhEnemySpawnEntityData>("StartFrame"), 0);
         Array.Clear(b, Off<FhEnemySpawnEntityData>("NodeName"), 16);
@@ -1055,7 +1055,7 @@ public static partial class EnemyPlacement
             PlayerEntity.PlayerCount += 1;
         }
 
-        var hunterType = (Hunter)(byte)spawner.Data.Fields.S09.HunterId;
+        var hunterType = (Hunter)spawner.Data.Fields.S09.HunterId;
         int recolor = spawner.Data.Fields.S09.HunterColor;
         // A hunter with the main player's hunter and color gets the other of colors 0 and 1, so
         // the two can be told apart.

@@ -346,7 +346,7 @@ namespace MphRecomp.FirstHunt
             Material material = Model.Materials[materialId];
             // Uses the material's base ids, not the animated current ones.
             Texture texture = Model.Recolors[0].Textures[material.TextureId];
-            return (TextureFor(textures, material.TextureId, material.PaletteId), (int)texture.Width, (int)texture.Height);
+            return (TextureFor(textures, material.TextureId, material.PaletteId), texture.Width, texture.Height);
         }
 
         private bool AncestorsEnabled(int index, ISet<string>? hidden)
@@ -633,7 +633,7 @@ namespace MphRecomp.FirstHunt
                     bytes[i * 4 + 2] = px.Blue;
                     bytes[i * 4 + 3] = px.Alpha;
                 }
-                return ((int)texture.Width, (int)texture.Height, bytes);
+                return (texture.Width, texture.Height, bytes);
             });
             return id;
         }

@@ -650,7 +650,7 @@ public static class HudMiniMap
                 foreach (Entity entity in Read.GetEntities(meta.EntityPath, layer, false, false))
                     if (entity.Type == EntityType.Door && entity is Entity<DoorEntityData> door)
                         doors.Add(new DoorInfo(PauseMap.DoorPoint(entity, door.Data, room), PauseMap.Basis(entity.FacingVector, entity.UpVector),
-                            (int)entity.EntityId, door.Data.PaletteId, door.Data.Locked != 0));
+                            entity.EntityId, door.Data.PaletteId, door.Data.Locked != 0));
         }
         catch (Exception) { doors.Clear(); }
         _roomDoors[(room, layer)] = doors;

@@ -2340,7 +2340,7 @@ public static class HolidayGround
         writer.Write((uint)m.TexgenMode);
         writer.Write((ushort)0);
         writer.Write((ushort)0);
-        writer.Write((uint)m.MatrixId);
+        writer.Write(m.MatrixId);
         writer.Write((int)MathF.Round(m.ScaleS * 4096));
         writer.Write((int)MathF.Round(m.ScaleT * 4096));
         // Radians become 65536 per turn, so π/2 becomes 16384.

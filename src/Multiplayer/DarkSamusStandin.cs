@@ -523,7 +523,7 @@ public static class DarkSamusStandin
         w.Write( ownUv ? 0u : (uint)m.TexgenMode ); // 0x5C
         w.Write( (ushort)0 );            // 0x60
         w.Write( (ushort)0 );            // 0x62
-        w.Write( (uint)m.MatrixId );     // 0x64
+        w.Write( m.MatrixId );     // 0x64
         // This is fixed point, with 4096 as 1.0.
         w.Write( (int)MathF.Round( m.ScaleS * 4096f ) ); // 0x68
         w.Write( (int)MathF.Round( m.ScaleT * 4096f ) ); // 0x6C

@@ -955,7 +955,7 @@ public static class FittedIce
         writer.Write((uint)m.TexgenMode);
         writer.Write((ushort)0);
         writer.Write((ushort)0);
-        writer.Write((uint)m.MatrixId);
+        writer.Write(m.MatrixId);
         writer.Write((int)MathF.Round(m.ScaleS * 4096f));
         writer.Write((int)MathF.Round(m.ScaleT * 4096f));
         // Radians become a fraction of 65536 per turn, so π/2 gives 16384.

@@ -172,20 +172,20 @@ public static class ReplayState
     {
         PlayerNetState n = p.NetCapture();
         Hash h = Hash.Start();
-        h.Add((int)n.Flags);
+        h.Add(n.Flags);
         h.Add(n.Position.X); h.Add(n.Position.Y); h.Add(n.Position.Z);
         h.Add(n.Speed.X); h.Add(n.Speed.Y); h.Add(n.Speed.Z);
         h.Add(n.Facing.X); h.Add(n.Facing.Y); h.Add(n.Facing.Z);
         h.Add(n.Up.X); h.Add(n.Up.Y); h.Add(n.Up.Z);
         h.Add(n.Yaw); h.Add(n.Pitch);
-        h.Add((int)n.Health);
+        h.Add(n.Health);
         // Weapon and the ammo counts are narrowed before widening, so sign extension doesn't reach
         // the hash: ammo of -1 hashes as 0xFFFF.
         h.Add((uint)(byte)n.Weapon);
-        h.Add((int)n.Weapons);
+        h.Add(n.Weapons);
         h.Add((uint)(ushort)n.Ammo0);
         h.Add((uint)(ushort)n.Ammo1);
-        h.Add((int)n.Controls);
+        h.Add(n.Controls);
         h.Add((uint)p.Flags1);
         // FallApart and EchoesSplitter are masked out, so they can never change the checksum.
         h.Add((uint)p.Flags2 & ~(uint)DrawFlags2); // draw-only bits, see above

@@ -343,7 +343,7 @@ public sealed partial class SimSnapshot {
         (int)typeof(SimSnapshot).GetMethod("SizeOf", BindingFlags.Static | BindingFlags.NonPublic)!
             .MakeGenericMethod(t).Invoke(null, null)!;
     private static bool SameBits(object x, object y, int size) =>
-        ((ReadOnlySpan<byte>)MemoryMarshal.CreateReadOnlySpan(ref Unsafe.As<RawBox>(x).Data, size)).SequenceEqual(
+        MemoryMarshal.CreateReadOnlySpan(ref Unsafe.As<RawBox>(x).Data, size).SequenceEqual(
             MemoryMarshal.CreateReadOnlySpan(ref Unsafe.As<RawBox>(y).Data, size));
     // Equal when every field holds the same reference or a boxed value with the same bits.
     private static bool SameValues(object?[] now, object?[] old, TypeInfo info) {

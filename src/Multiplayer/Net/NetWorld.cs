@@ -42,7 +42,7 @@ namespace MphRecomp.Multiplayer.Net
                 }
             }
             // Id order lets Apply pair states with elements by index on every machine.
-            elements.Sort((a, b) => ((EntityBase)a).Id.CompareTo(((EntityBase)b).Id));
+            elements.Sort((a, b) => a.Id.CompareTo(b.Id));
             return elements;
         }
 

@@ -107,7 +107,7 @@ public static class ShotCheck
 
         foreach (PlayerEntity.NetHitSeen h in PlayerEntity.NetHitLog)
         {
-            Keep(_claims, new Claim(_nextClaim++, (byte)h.Victim, view, h.VictimPosition));
+            Keep(_claims, new Claim(_nextClaim++, h.Victim, view, h.VictimPosition));
             _newStep = step;
         }
 
