@@ -141,7 +141,7 @@ public static class FirstHuntArena
     /// First Hunt's own value kept within a range for everything else.</summary>
     private static ushort Respawn(ItemType t, ushort fh) => t switch
     {
-        _ when IsWeapon(t) => (ushort)300,
+        _ when IsWeapon(t) => 300,
         ItemType.HealthSmall or ItemType.HealthBig => (ushort)Math.Clamp((int)fh, 300, 900),
         ItemType.DoubleDamage => (ushort)Math.Clamp((int)fh, 1200, 6000),
         ItemType.MissileBig => (ushort)Math.Clamp((int)fh, 150, 900),

@@ -25,18 +25,18 @@ new[]
 
 ("arm_L0_upper_jnt", "L_shoulder", "arm_L0_forearm_jnt", "L_elbow"),
 ("arm_L0_forearm_jnt", "L_elbow", "arm_L0_wrist_jnt", "L_wrist"),
-("arm_L0_wrist_jnt", "L_wrist", (string)null, (string)null),
+("arm_L0_wrist_jnt", "L_wrist", null, null),
 
 ("arm_R0_upper_jnt", "R_shoulder", "arm_R0_forearm_jnt", "R_elbow"),
 ("arm_R0_forearm_jnt", "R_elbow", "arm_R0_wrist_jnt", "*fwd"),
 
 ("leg_and_foot_L0_hip_jnt", "L_hip", "leg_and_foot_L0_knee_jnt", "L_knee"),
 ("leg_and_foot_L0_knee_jnt", "L_knee", "leg_and_foot_L0_ankle_jnt", "L_ankle"),
-("leg_and_foot_L0_ankle_jnt", "L_ankle", (string)null, (string)null),
+("leg_and_foot_L0_ankle_jnt", "L_ankle", null, null),
 
 ("leg_and_foot_R0_hip_jnt", "R_hip", "leg_and_foot_R0_knee_jnt", "R_knee"),
 ("leg_and_foot_R0_knee_jnt", "R_knee", "leg_and_foot_R0_ankle_jnt", "R_ankle"),
-("leg_and_foot_R0_ankle_jnt", "R_ankle", (string)null, (string)null),
+("leg_and_foot_R0_ankle_jnt", "R_ankle", null, null),
 },
 new[] { ("hip_C0_0_jnt", "Pelvis"), (SpineRoot, "Spine_1") },
 ("leg_and_foot_L0_hip_jnt", "leg_and_foot_L0_knee_jnt", "leg_and_foot_L0_ankle_jnt"),

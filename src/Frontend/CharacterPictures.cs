@@ -240,7 +240,7 @@ public static class CharacterPictures
             if (!joints.TryGetValue(HeadJoint, out var joint)) return null;
             // Without a .center row the joint itself is the centre.
             return (joints.TryGetValue(HeadJoint + ".center", out var center) ? center : joint,
-                joint, joints.TryGetValue(HeadJoint + ".fwd", out var fwd) ? fwd : (Vector3?)null);
+                joint, joints.TryGetValue(HeadJoint + ".fwd", out var fwd) ? fwd : null);
         }
         catch (Exception e) when (e is System.IO.IOException or System.UnauthorizedAccessException or System.FormatException)
         {

@@ -557,7 +557,7 @@ public static class HolidayGround
                     //An empty name records a room with no triangles to write.
                     if (name != null && name.Length == key.Length)
                     {
-                        return (Ahead?)null;
+                        return null;
                     }
                     // Without a table entry, a single file for this room and version is taken.
                     // None, or more than one, reads nothing ahead.
@@ -2188,7 +2188,7 @@ public static class HolidayGround
         Model snow = src.Snow;
         // The room's header with these fields overwritten. The counts come from the snow model,
         // whose textures, palettes and texture matrices the cover uses.
-        Header header = Patch(room.Header, (28, (ushort)0), (72, (ushort)1), (74, (ushort)1), (96, (ushort)1),
+        Header header = Patch(room.Header, (28, 0), (72, 1), (74, 1), (96, 1),
             (40, (ushort)snow.Recolors[0].Textures.Count), (48, (ushort)snow.Recolors[0].Palettes.Count),
             (98, (ushort)snow.TextureMatrices.Count));
         List<IReadOnlyList<RenderInstruction>> instructions = [list];

@@ -77,7 +77,7 @@ public sealed class ModModeInfo
     /// gives null.
     /// </summary>
     [JsonIgnore] public GameMode? BaseMode => Array.Find(Bases, x => string.Equals(x, Base?.Replace(" ", ""), StringComparison.OrdinalIgnoreCase)) is { } b
-                                                  && Enum.TryParse<GameMode>(b, out GameMode m) ? m : (GameMode?)null;
+                                                  && Enum.TryParse<GameMode>(b, out GameMode m) ? m : null;
 
     /// <summary>
     /// Each name must also parse as a GameMode, or BaseMode stays null.

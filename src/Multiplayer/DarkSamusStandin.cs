@@ -331,7 +331,7 @@ public static class DarkSamusStandin
         // Header fields are overwritten by byte offset into its marshalled layout, so these
         // offsets hold only while that layout stays the same. Counts are written as ushort.
         Header header = Patch( src.Header, (72, (ushort)materials.Count), (96, (ushort)meshes.Count),
-            (40, (ushort)textures.Count), (48, (ushort)0) );
+            (40, (ushort)textures.Count), (48, 0) );
         var nodes = src.RawNodes.ToList();
         bool set = false;
         for ( int i = 0; i < nodes.Count; i++ )
@@ -340,7 +340,7 @@ public static class DarkSamusStandin
                 // All new meshes are counted on the first source node that had meshes. Every later
                 // node with meshes gets a count of 0, and offset 78 is zeroed on each of them. If
                 // no source node has meshes, no node is patched.
-                nodes[i] = Patch( nodes[i], (76, (ushort)( set ? 0 : meshes.Count )), (78, (ushort)0) );
+                nodes[i] = Patch( nodes[i], (76, (ushort)( set ? 0 : meshes.Count )), (78, 0) );
                 set = true;
             }
 

@@ -857,8 +857,8 @@ public static class FittedIce
         // single ice mesh and material.
         Header header = Patch(src.Header,
             (28, (ushort)ids.Count),
-            (72, (ushort)1),
-            (96, (ushort)1),
+            (72, 1),
+            (96, 1),
             (40, (ushort)ice.Recolors[0].Textures.Count),
             (48, (ushort)ice.Recolors[0].Palettes.Count),
             (98, (ushort)ice.TextureMatrices.Count));
@@ -870,7 +870,7 @@ public static class FittedIce
             {
                 // Among nodes that had meshes, only the first gets 1 at offset 76, and all of them
                 // get 0 at offset 78.
-                nodes[i] = Patch(nodes[i], (76, (ushort)(placed ? 0 : 1)), (78, (ushort)0));
+                nodes[i] = Patch(nodes[i], (76, (ushort)(placed ? 0 : 1)), (78, 0));
                 placed = true;
             }
         }

@@ -83,7 +83,7 @@ public static class RetroTrophy
         {
             var (ancs, ch, cinfTag) = Ancs.FindCharacter(res(h.Ancs), h.Char);
             // A static recipe loads no character skin and, further down, no skeleton.
-            mm = Cmdl.Load(res, ancs, h.Static ? null : (uint?)ch, h.MatSet);
+            mm = Cmdl.Load(res, ancs, h.Static ? null : ch, h.MatSet);
             if (h.Model is { } mtag)
             {
                 // A separate model on the character's own skin: each of its positions takes
