@@ -665,7 +665,7 @@ internal static class MiningPlaza
             Import.Retro.Anim anim = Import.Retro.Anim.Load(pak.Get(take), true);
             // Example: a 1.25 s clip at 30 fps rounds 37.5 to 38 frames. A clip under 1/60 s still
             // gets one frame.
-            int frames = Math.Max(1, (int)Math.Round(anim.Duration * (double)CrateFps));
+            int frames = Math.Max(1, (int)Math.Round(anim.Duration * CrateFps));
             var passes = new int[frames];
             for (int f = 0; f < frames; f++)
             {

@@ -158,7 +158,7 @@ internal static class DiscordLogo
                 float lo = Math.Clamp(xs[i].X, 0, w), hi = Math.Clamp(xs[i + 1].X, 0, w);
                 // End cells get their fractional share: a span from 3.25 to 5.5 adds 0.75/4 to
                 // cell 3, 1/4 to cell 4 and 0.5/4 to cell 5.
-                for (var x = (int)lo; x < w && x < hi; x++) { float seg = MathF.Min(x + 1f, hi) - MathF.Max((float)x, lo); if (seg > 0) cov[row * w + x] += seg / Ss; }
+                for (var x = (int)lo; x < w && x < hi; x++) { float seg = MathF.Min(x + 1f, hi) - MathF.Max(x, lo); if (seg > 0) cov[row * w + x] += seg / Ss; }
             }
         }
         return cov;

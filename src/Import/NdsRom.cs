@@ -117,7 +117,7 @@ public sealed class NdsRom
 		uint addr = (uint)I32(e + 4);
 		int id = I32(e + 24);
 		int fat = I32(0x48), fatSize = I32(0x4C);
-		if (id < 0 || id >= fatSize / 8 || fat < 0 || (long)fat + (long)id * 8 + 8 > _rom.Length)
+		if (id < 0 || id >= fatSize / 8 || fat < 0 || fat + (long)id * 8 + 8 > _rom.Length)
 			throw new InvalidDataException("DS overlay file id outside the file table");
 		int start = I32(fat + id * 8), end = I32(fat + id * 8 + 4);
 		if (start < 0 || end < start || end > _rom.Length)

@@ -447,12 +447,12 @@ public static class DarkSamusStandin
 
     private static uint Channel( float v ) => (uint)Math.Clamp( (int)MathF.Round( v * 31f ), 0, 31 );
     private static uint Ten( float v ) => (uint)( Math.Clamp( (int)MathF.Round( v * 512f ), -512, 511 ) & 0x3FF ); // data/512, signed 10-bit
-    private static uint Texel( float texels ) => (uint)(ushort)(short)Math.Clamp( (int)MathF.Round( texels * 16f ), short.MinValue, short.MaxValue ); // 1/16 texel, signed
+    private static uint Texel( float texels ) => (ushort)(short)Math.Clamp( (int)MathF.Round( texels * 16f ), short.MinValue, short.MaxValue ); // 1/16 texel, signed
     /// <summary>
     /// Positions use 4096 per unit, so they span about -8 to +8: 1.5 becomes 6144 (0x1800), and
     /// anything past the range clamps.
     /// </summary>
-    private static uint Fx( float v ) => (uint)(ushort)(short)Math.Clamp( (int)MathF.Round( v * 4096f ), short.MinValue, short.MaxValue );
+    private static uint Fx( float v ) => (ushort)(short)Math.Clamp( (int)MathF.Round( v * 4096f ), short.MinValue, short.MaxValue );
 
     // A PNG as 15-bit direct color with the opaque bit. Glow maps keep their alpha, capped
     // at 250; other images are opaque from alpha 128 and brightened by `lift` up to the

@@ -159,7 +159,7 @@ public static class SuitColours {
             second,
             (lights.Item1, lights.Item2, lights.Item3, groups.Ref.Item4),
             (groups.Main, groups.Second, groups.Third, groups.Lights),
-            (groups.Ref.Item1, groups.Ref.Item2, groups.Ref.Item3, (float)groups.Greys),
+            (groups.Ref.Item1, groups.Ref.Item2, groups.Ref.Item3, groups.Greys),
             (colours.Item4.Item1, colours.Item4.Item2, colours.Item4.Item3, groups.Chest));
     }
 

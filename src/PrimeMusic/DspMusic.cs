@@ -97,7 +97,7 @@ public sealed class DspMusic : IMusicStream
 
     /// <summary>A nibble address to a sample index: each sixteen nibbles hold two header nibbles
     /// and fourteen samples.</summary>
-    private static int NibbleToSample(uint nibble) => (int)((long)(nibble / 16 * 14) + Math.Max(0, (int)(nibble % 16) - 2));
+    private static int NibbleToSample(uint nibble) => (int)(nibble / 16 * 14 + Math.Max(0, (int)(nibble % 16) - 2));
 
     /// <summary>An FSB3 bank: the magic <c>FSB3</c> and room for its first sample header.</summary>
     public static bool IsFsb3(ReadOnlySpan<byte> file) =>

@@ -241,7 +241,7 @@ namespace MphRecomp.FirstHunt.Movies
             _palette[2] = (ushort)Third(a, b);
             _palette[3] = (ushort)Third(b, a);
             // Two more halfwords, the first in the low half, give sixteen 2-bit palette indices.
-            return (uint)Half() | ((uint)Half() << 16);
+            return Half() | ((uint)Half() << 16);
         }
 
         private void Vq4(int x, int y)

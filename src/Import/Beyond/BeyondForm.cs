@@ -91,7 +91,7 @@ public sealed class BeyondCursor(byte[] data, int start, int end, string what)
     public int Count(int size, string name)
     {
         uint n = U32();
-        if (n > int.MaxValue || size > 0 && (long)n * size > Left)
+        if (n > int.MaxValue || size > 0 && n * size > Left)
             throw new InvalidDataException($"{what}: {n} {name}s do not fit in the {Left} bytes left");
         return (int)n;
     }

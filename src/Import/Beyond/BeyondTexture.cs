@@ -335,7 +335,7 @@ public sealed partial class BeyondTexture
         // transparent black, with all four channels zero.
         palette[11] = 255;
         palette[15] = fourColour ? 255 : 0;
-        uint indices = (uint)b[4] | (uint)b[5] << 8 | (uint)b[6] << 16 | (uint)b[7] << 24;
+        uint indices = b[4] | (uint)b[5] << 8 | (uint)b[6] << 16 | (uint)b[7] << 24;
         for (int i = 0; i < 16; i++)
         {
             // Each texel has two index bits, texel 0 in the lowest bits, read row by row across

@@ -200,7 +200,7 @@ public static class BrawlBodyWriter
 				float total = infl.Sum(s => s.Weight);
 				for (int i = 0; i < 4; i++)
 				{
-					w.Write(i < infl.Length ? (float)slot[infl[i].Bone] : 0f);
+					w.Write(i < infl.Length ? slot[infl[i].Bone] : 0f);
 				}
 				for (int i = 0; i < 4; i++)
 				{

@@ -91,8 +91,8 @@ public static class RetroLayout
         double rzMin = double.PositiveInfinity, rzMax = double.NegativeInfinity;
         for (int i = 2; i < m.Positions.Length; i += 3)
         {
-            rzMin = Math.Min(rzMin, (double)m.Positions[i]);
-            rzMax = Math.Max(rzMax, (double)m.Positions[i]);
+            rzMin = Math.Min(rzMin, m.Positions[i]);
+            rzMax = Math.Max(rzMax, m.Positions[i]);
         }
         Cinf.Bone head = skel.Bones.Values.LastOrDefault(b => b.Name == "Head_1");
         var bandSet = new HashSet<string>(StringComparer.Ordinal) { "Head_1", "Neck_1", "Collar" };

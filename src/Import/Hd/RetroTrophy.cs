@@ -380,7 +380,7 @@ public static class RetroTrophy
                 Arr(geo, nU.SelectMany(i => new[] { pt.N[3 * i], pt.N[3 * i + 1], pt.N[3 * i + 2] }));
                 geo.Append($"</float_array><technique_common><accessor source=\"#g{gx}_nrm_a\" count=\"{nU.Length}\" stride=\"3\"><param name=\"X\" type=\"float\"/><param name=\"Y\" type=\"float\"/><param name=\"Z\" type=\"float\"/></accessor></technique_common></source>\n");
                 geo.Append($"<source id=\"g{gx}_uv\"><float_array id=\"g{gx}_uv_a\" count=\"{tU.Length * 2}\">");
-                Arr(geo, tU.SelectMany(i => new[] { (double)m.Uv0[2 * Wrap(i, nuv)], (double)m.Uv0[2 * Wrap(i, nuv) + 1] }));
+                Arr(geo, tU.SelectMany(i => new[] { (double)m.Uv0[2 * Wrap(i, nuv)], m.Uv0[2 * Wrap(i, nuv) + 1] }));
                 geo.Append($"</float_array><technique_common><accessor source=\"#g{gx}_uv_a\" count=\"{tU.Length}\" stride=\"2\"><param name=\"S\" type=\"float\"/><param name=\"T\" type=\"float\"/></accessor></technique_common></source>\n");
                 geo.Append($"<vertices id=\"g{gx}_v\"><input semantic=\"POSITION\" source=\"#g{gx}_pos\"/></vertices>\n");
                 geo.Append($"<triangles material=\"{gid}\" count=\"{ti.Count}\"><input semantic=\"VERTEX\" source=\"#g{gx}_v\" offset=\"0\"/><input semantic=\"NORMAL\" source=\"#g{gx}_nrm\" offset=\"1\"/><input semantic=\"TEXCOORD\" source=\"#g{gx}_uv\" offset=\"2\" set=\"0\"/><p>");

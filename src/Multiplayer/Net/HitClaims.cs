@@ -472,7 +472,7 @@ public static class HitClaims
                     ? Verdict.Apply : Verdict.Agreed;
         }
         // beyond the lag record's reach plus slack, or with no pose recorded, the claim is Old.
-        if (frame - (long)c.View > LagCompensation.MaxRewind + 6 || host.Lag == null
+        if (frame - c.View > LagCompensation.MaxRewind + 6 || host.Lag == null
             || !host.Lag.TryPoseAt(c.Victim, c.View, out var was, out int epoch))
             return Verdict.Old;
         // a changed epoch means the victim has respawned since the frame the guest saw.
@@ -503,7 +503,7 @@ public static class HitClaims
         // the drawn victim must sit within HeadReach of the recorded pose, tighter than
         // VictimReach for a plain claim.
         if (!shot.Claimable || victim.Health == 0
-            || frame - (long)c.View > LagCompensation.MaxRewind + 6 || host.Lag == null
+            || frame - c.View > LagCompensation.MaxRewind + 6 || host.Lag == null
             || !host.Lag.TryPoseAt(c.Victim, c.View, out var was, out int epoch) || epoch != victim.NetAimEpoch
             || (was - c.VictimPosition).Length > HeadReach)
             return false;
@@ -538,7 +538,7 @@ public static class HitClaims
         Pending p, Claim c, long frame, out CampaignHost.ClaimedHit hit)
     {
         hit = default;
-        if (frame - (long)c.View > LagCompensation.MaxRewind + 6 || host.Lag == null
+        if (frame - c.View > LagCompensation.MaxRewind + 6 || host.Lag == null
             || !host.Lag.TryPoseAt(c.Victim, c.View, out var was, out int epoch))
             return Verdict.Old;
         if (epoch != victim.NetAimEpoch || victim.Health == 0) return Verdict.Gone;

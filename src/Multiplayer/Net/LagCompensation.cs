@@ -114,6 +114,6 @@ public sealed class LagCompensation
         if (viewTick == 0) return 0;
         // Frame 1000 with tick 980 gives 20; a tick ahead of the frame gives 0; tick 900 caps at
         // MaxRewind.
-        return (int)Math.Clamp(frame - (long)viewTick, 0, MaxRewind);
+        return (int)Math.Clamp(frame - viewTick, 0, MaxRewind);
     }
 }

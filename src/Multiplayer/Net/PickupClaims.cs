@@ -244,7 +244,7 @@ public static class PickupClaims
         // are rejected here.
         if (p.Seat >= PlayerEntity.MaxPlayers || !float.IsFinite(claim.Position.X) || !float.IsFinite(claim.Position.Y) || !float.IsFinite(claim.Position.Z)) return Verdict.Bad;
         // Not one from the future, nor one too far in the past.
-        if (claim.View == 0 || claim.View > frame || frame - (long)claim.View > MaxContactAge) return Verdict.Old;
+        if (claim.View == 0 || claim.View > frame || frame - claim.View > MaxContactAge) return Verdict.Old;
 
         var player = PlayerEntity.Players[p.Seat];
         if (player.Health == 0 || !player.LoadFlags.TestFlag(LoadFlags.Active)) return Verdict.Life;
