@@ -503,7 +503,7 @@ public static class LiveMods
         {
             ModSeed = seed,
             Config = ConfigManager.Default(),
-            OnError = (id, msg) => Problem(id, msg),
+            OnError = Problem,
             Game = LiveGame.Instance,
             Entities = LiveEntities.Instance,
             // callbacks arrive after the scene's last processing: raise the flag so the

@@ -15,7 +15,7 @@ public static class BrawlBodyWriter
 
 	public static Matrix4 Local(Vec3 s, Vec3 rDeg, Vec3 t)
 	{
-		Func<float, float> r = a => MathHelper.DegreesToRadians(a);
+		Func<float, float> r = MathHelper.DegreesToRadians;
 		return Matrix4.CreateScale(s) * Matrix4.CreateRotationX(r(rDeg.X))
 			* Matrix4.CreateRotationY(r(rDeg.Y)) * Matrix4.CreateRotationZ(r(rDeg.Z))
 			* Matrix4.CreateTranslation(t);

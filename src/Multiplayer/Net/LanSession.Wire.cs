@@ -25,10 +25,10 @@ public sealed partial class LanSession
         w.Write(s.ServedHost);
         w.Write(s.ModMode ?? "");
         w.Write(s.SideView);
-        WriteOptional(w, s.PointGoal, v => w.Write(v));
-        WriteOptional(w, s.TimeLimitSeconds, v => w.Write(v));
-        WriteOptional(w, s.TimeGoalSeconds, v => w.Write(v));
-        WriteOptional(w, s.DamageLevel, v => w.Write(v));
+        WriteOptional(w, s.PointGoal, w.Write);
+        WriteOptional(w, s.TimeLimitSeconds, w.Write);
+        WriteOptional(w, s.TimeGoalSeconds, w.Write);
+        WriteOptional(w, s.DamageLevel, w.Write);
         foreach (PropertyInfo p in Switches)
             w.Write((byte)((bool?)p.GetValue(s) switch { null => 0, false => 1, true => 2 }));
         w.Write((byte)s.Players.Count);
