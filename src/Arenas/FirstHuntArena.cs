@@ -110,8 +110,7 @@ public static class FirstHuntArena
     /// </summary>
     public static bool IsFirstHunt(NdsRom rom)
     {
-        string code = rom.GameCode;
-        return code is "AMFE" or "AMFP";
+        return rom.GameCode is "AMFE" or "AMFP";
     }
 
     /// <summary>The file name stem one level's converted files share.</summary>
@@ -730,8 +729,7 @@ public static class FirstHuntArena
     {
         try
         {
-            var t = File.GetLastWriteTimeUtc(path);
-            return t.Ticks;
+            return File.GetLastWriteTimeUtc(path).Ticks;
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {

@@ -122,7 +122,7 @@ namespace MphRecomp.FirstHunt
             _stamp++;
             foreach ((PlayingState, int)? slot in _bound)
             {
-                if (slot is not (PlayingState p, int ni))
+                if (slot is not (PlayingState p, _))
                     continue;
                 // A PlayingState shared by several nodes sits in several slots. The stamp makes it
                 // advance once per Tick, not once per bound node.

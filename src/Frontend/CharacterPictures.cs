@@ -154,7 +154,7 @@ public static class CharacterPictures
             { dae = paletteDae; bodySkin = palette; }
         }
         string? ds = null;
-        string suitVersion = "";
+        string suitVersion;
         var hunter = seat.Hunter;
         var float_ = false;
         var look = LookAlikes.Look.None;

@@ -429,7 +429,7 @@ namespace MphRecomp.Multiplayer
         }
         private static ushort Lights(ushort c, string mode, float target)
         {
-            (float h, float s, float v) = Hsv(c);
+            (float _, float s, float v) = Hsv(c);
             if (s <= 0.45f || v <= 0.4f)
             {
                 return c;

@@ -141,7 +141,7 @@ public static class MapPads {
 
         // Up to six passes: the XZ runout is estimated under the current vector, then rescaled.
         float scale = 0;
-        Vector3 v = Vector3.Zero;
+        Vector3 v;
         for (int pass = 0; pass < 6 && range > 0.001f; pass++) {
             Fly(pad, new Vector3(dir.X * scale, vy, dir.Y * scale), target.Y, out float t);
             // The first pass flies with no XZ speed to get the airtime, and later passes refine

@@ -208,7 +208,7 @@ public static class ClientPosition
                 var speed = input.ReportSpeed;
                 bool hasSpeed = input.ReportPushes && float.IsFinite(speed.X)
                     && float.IsFinite(speed.Y) && float.IsFinite(speed.Z);
-                if (Pin == false)
+                if (!Pin)
                     host.TakeClientPosition(seat, at, hasSpeed, hasSpeed ? speed : null, plant: false);
                 else
                 {

@@ -587,9 +587,7 @@ public static class HitClaims
         // check is skipped.
         foreach (var s in seat.Shots)
         {
-            int sn = s.Number;
-            uint sv = s.View;
-            if (sn == number) fired = sv;
+            if (s.Number == number) fired = s.View;
         }
         if (fired != 0 && c.View != 0)
         {
