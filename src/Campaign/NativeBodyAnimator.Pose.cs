@@ -8,7 +8,7 @@ namespace MphRecomp.Campaign;
 public sealed partial class NativeBodyAnimator
 {
     // Bind to the current pose - the body's per-bone blends: the lean mix, the fading pair, or
-    // the clip alone (decomp/anim.md §10.2)
+    // the clip alone
     public bool Pose(P? who = null)
     {
         if (cur == null)
@@ -23,10 +23,10 @@ public sealed partial class NativeBodyAnimator
             body.Pose(cur, t, null, 0, 0);          // the lone clip
         if (torsoRoot >= 0 && tcur != null && tw > 0)
             body.PoseLayer(torsoRoot, tcur, tt, tprev, tprevT, tfade, tw);
-        // The head aim while an entity stands as the player (native_body_note.md #4)
+        // The head aim while an entity stands as the player
         if (who != null && aimBone >= 0)
             AimTwist(who);
-        // The flourish's arm weight (native_body_note.md #2)
+        // The flourish's arm weight
         map.FlourishWeight = FlourishWeight();
         map.AfterPose?.Invoke(body, who);   // after the weights - their reads wear the final pose
 
@@ -105,7 +105,7 @@ public sealed partial class NativeBodyAnimator
     }
 
     // The aim toward the entity's facing, in the frame of the wall when clung or else of the body's
-    // facing (native_body_note.md #4, #6)
+    // facing
     void AimTwist(P p)
     {
         var dir = p.FacingVector;
@@ -123,8 +123,7 @@ public sealed partial class NativeBodyAnimator
         AimAndPin(body, map, spin, WallFacing != null, wallTwist, aimBone, (pinShoulder, pinElbow, pinEnd));
     }
 
-    // The aim turn, and on the wall the arm's end held where the pose put it before the turn
-    // (native_body_note.md #6).
+    // The aim turn, and on the wall the arm's end held where the pose put it before the turn.
     public static void AimAndPin(NativeBody body, BodyClips map, Vector3 d, bool onWall, float wall,
         int aimBone, (int Shoulder, int Elbow, int End) pin)
     {

@@ -4,7 +4,7 @@ using P = MphRead.Entities.PlayerEntity;
 
 namespace MphRecomp.Campaign;
 
-// The native biped's animation over one clip per state (decomp/anim.md §10.2). Samus does not
+// The native biped's animation over one clip per state. Samus does not
 // own her clips, so the choice is made by the game's own transition test (HdPlayerAnimInfos) -
 // this only picks a lane and steps the clip. No per-clip code, so any set scores.
 public sealed partial class NativeBodyAnimator
@@ -32,7 +32,7 @@ public sealed partial class NativeBodyAnimator
     float outLeft;
     Vector3 wallInto;           // into the wall - the pose turns the frame toward this
     Vector3? lastPos;           // last step's - the travel clip's ground speed is measured
-    // The two spine lanes - the body root is the game's model transform (decomp/anim.md §10.2):
+    // The two spine lanes - the body root is the game's model transform:
     // the hips, upper body and flourishes animate it; the lower body turns the model, not the hips.
     readonly int torsoRoot;
     readonly int aimBone;
@@ -65,7 +65,7 @@ public sealed partial class NativeBodyAnimator
     string? lastFlourish;                   // the last flourish started - the arms hold from here
     bool idleFlourished;                    // the idle flourish has played out during this rest
     int playNow = BodyFlourish.PlayNow;
-    const float FlourishEase = 0.25f;       // the ramp in and out against the clip (native_body_note.md #2)
+    const float FlourishEase = 0.25f;       // the ramp in and out against the clip
     const float FlourishFade = 0.3f;        // the flourish's fade out
     const float LeanTime = 0.1f;            // the lean easing time
 
@@ -85,7 +85,7 @@ public sealed partial class NativeBodyAnimator
     }
 
     // Steps toward what the entity says, the run as a whole:
-    // AdvanceBodyAnimationFrame's clip selection and the lean clip (decomp/anim.md §10.2).
+    // AdvanceBodyAnimationFrame's clip selection and the lean clip.
     public void Step(P p, Vector3 position, float dt)
     {
         // The gait clips turn with ground speed: measured over the step.
@@ -157,7 +157,7 @@ public sealed partial class NativeBodyAnimator
         }
     }
 
-    // The vertex flourish, played once through over the state clip (native_body_note.md #2):
+    // The vertex flourish, played once through over the state clip:
     // restarted on each fresh jump, started at rest, dropped once the jump clip is left or played out.
     BodyClips.Choice Flourish(P p, BodyClips.Choice c)
     {
@@ -356,7 +356,7 @@ public sealed partial class NativeBodyAnimator
             t %= cur.Duration;
         else if (t > cur.Duration)
         {
-            // The elapsed step then the skip-to-duration on overrun then chains to the next clip (decomp/anim.md §10.2)
+            // The elapsed step then the skip-to-duration on overrun then chains to the next clip
             if (c.Then != null && body.Clip(c.Then) is { } next)
             {
                 prev = cur;

@@ -1,6 +1,6 @@
 namespace MphRecomp.Mods;
 
-/// <summary>Mod assets (docs/MODDING.md): a mod's files/ folder beside its Lua. While any mod
+/// <summary>Mod assets: a mod's files/ folder beside its Lua. While any mod
 /// carries files, a host read installed on MphRead's Read hands the game the mod's version of
 /// a file under the game's file-system root, so the game data never changes on disk. Relative
 /// paths only (files/&lt;path&gt; shows as &lt;path&gt;). Cosmetic mods may only replace text and

@@ -7,7 +7,7 @@ using OpenTK.Mathematics;
 namespace MphRecomp.Import.Hd;
 
 /// <summary>
-/// The trophy rig fit (RETRO.md  6): fits the hunter's rig onto the HUNTER READ FROM THE DAE
+/// The trophy rig fit: fits the hunter's rig onto the HUNTER READ FROM THE DAE
 /// itself, not the EXE's textual hunter positions. The converter recentres an import on the
 /// exact vertex mean of the whole model, and its output matches the per-hunter DAE exports
 /// vertex for vertex, so the DAE's own read vertex list (in import space) is exactly the cloud
