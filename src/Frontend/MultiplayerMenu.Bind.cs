@@ -42,7 +42,7 @@ public sealed partial class MultiplayerMenu
     }
 
     /// <summary>Whether a page index is one this class binds.</summary>
-    public static bool Owns(int page) => page >= 25 && page <= SideLabelWrap ||
+    public static bool Owns(int page) => page >= TypePage && page <= SideLabelWrap ||
         page == AddressPage && _keypad || page == NamePage && _keyboard || page == LicensePage && _card;
 
     public static bool IsSetupPage(MenuPage page) =>
@@ -87,7 +87,7 @@ public sealed partial class MultiplayerMenu
     /// Falls back to page 38, the page Bind checks as the command page, when no online setup is
     /// active.
     /// </summary>
-    private static int AfterHunter => s_onlineNext < 0 ? 38 : s_onlineNext;
+    private static int AfterHunter => s_onlineNext < 0 ? LobbyPage : s_onlineNext;
 
     /// <summary>
     /// With fresh set, mode, rules and seats 1 and up are reset, and only seat 0 is kept and marked
@@ -294,7 +294,7 @@ public sealed partial class MultiplayerMenu
             {
                 return _pendingReturn;
             }
-            return s_onlineResultsReturn < 0 ? 38 : s_onlineResultsReturn;
+            return s_onlineResultsReturn < 0 ? LobbyPage : s_onlineResultsReturn;
         }
         set => _pendingReturn = value;
     }
@@ -357,15 +357,15 @@ public sealed partial class MultiplayerMenu
         _file = file;
         _strings = strings;
         // Page 38 is the highest fixed page index read directly below.
-        if (file.Pages.Count <= 38)
+        if (file.Pages.Count <= LobbyPage)
         {
             return false;
         }
-        MenuPage battle = file.Pages[25];
+        MenuPage battle = file.Pages[TypePage];
         MenuPage ongame = file.Pages[CreateJoinPage];
         MenuPage arena = file.Pages[ModePage];
         MenuPage hunter = file.Pages[HunterPage];
-        MenuPage commands = file.Pages[38];
+        MenuPage commands = file.Pages[LobbyPage];
         if (!PageCalls(battle, 90, 91, 92)
             || !PageCalls(ongame, 94)
             || !PageCalls(arena, Modes.Select(m => m.Call).ToArray())

@@ -11,7 +11,7 @@ namespace MphRecomp.Frontend
         public void ReplacePreview(MenuEngine menu, List<WidgetTri> tris, int start)
         {
             if (Bound) DrawPicker(menu, tris, start);
-            if (Bound && menu.Page?.Index == 25) UseLicenseDoorPicture(menu, tris, start);
+            if (Bound && menu.Page?.Index == TypePage) UseLicenseDoorPicture(menu, tris, start);
             if (_card && menu.Page?.Index == LicensePage && _import.Length > 0)
             {
                 int texture = menu.Widgets.Textures.GetOrAdd("save data button", SaveDataPicture.Draw).Id;
@@ -165,17 +165,17 @@ namespace MphRecomp.Frontend
             int page = menu.Page.Index;
             switch (page)
             {
-                case 25:
+                case TypePage:
                     return OnTypeCall(menu, b);
-                case 47:
+                case ResultsPage:
                     return OnResultsCall(menu, b);
-                case 61:
+                case AddressPage:
                     return OnAddressCall(menu, b);
-                case 62:
+                case NamePage:
                     return OnNameCall(menu, b);
-                case 60:
+                case LicensePage:
                     return OnCardCall(menu, action, b);
-                case 26:
+                case CreateJoinPage:
                     // Leaving the session resets the setup. Mode and rules are unchosen, every
                     // seat but the first is emptied, and seat 0 is left ready. Clearing a mod mode
                     // also clears _defaultsSet so the defaults are set again.
@@ -218,7 +218,7 @@ namespace MphRecomp.Frontend
                     }
                     if (b == 17)
                     {
-                        menu.GoTo(25);
+                        menu.GoTo(TypePage);
                         return true;
                     }
                     // Other calls on page 26 fall through to the shared handling below.
@@ -240,7 +240,7 @@ namespace MphRecomp.Frontend
                 }
                 return false;
             }
-            if ((page == 36 || page == 37 || page == JoinLobbyPage) && b >= 0 && b <= 2)
+            if ((page == JoinHunterPage || page == 37 || page == JoinLobbyPage) && b >= 0 && b <= 2)
             {
                 return true;
             }
@@ -251,7 +251,7 @@ namespace MphRecomp.Frontend
             // The three tabs only navigate when the action targets CardNameCall. Any other press
             // is taken and ignored. Tab 0 goes to the mode page, 1 to the current mode's page and
             // 2 to the hunter page.
-            if (page >= ModePage && page <= 38 && b >= 0 && b <= 2)
+            if (page >= ModePage && page <= LobbyPage && b >= 0 && b <= 2)
             {
                 if (action.TargetPage != CardNameCall)
                 {
@@ -279,7 +279,7 @@ namespace MphRecomp.Frontend
                 return OnRulesCall(menu, b);
             }
             // The picker gets first refusal on both hunter pages.
-            if ((page == HunterPage || page == 36) && OnPickerCall(menu, b))
+            if ((page == HunterPage || page == JoinHunterPage) && OnPickerCall(menu, b))
             {
                 return true;
             }
@@ -287,11 +287,11 @@ namespace MphRecomp.Frontend
             {
                 return OnHunterCall(menu, b);
             }
-            if (page == 38)
+            if (page == LobbyPage)
             {
                 return OnLobbyCall(menu, b);
             }
-            if (page == 36)
+            if (page == JoinHunterPage)
             {
                 return OnJoinHunterCall(menu, b);
             }
@@ -313,9 +313,9 @@ namespace MphRecomp.Frontend
                     menu.GoTo(CreateJoinPage);
                     return true;
                 case 90:
-                    // _nameReturn = 25 sets where the name page returns to. The card path wins
+                    // _nameReturn = TypePage sets where the name page returns to. The card path wins
                     // over the hidden-name notice, which wins over the keyboard.
-                    _nameReturn = 25;
+                    _nameReturn = TypePage;
                     _textDone = null;
                     if (_card)
                     {
@@ -518,7 +518,7 @@ namespace MphRecomp.Frontend
             }
             else if (Popup == null)
             {
-                menu.GoTo(25);
+                menu.GoTo(TypePage);
             }
             else
             {
@@ -527,7 +527,7 @@ namespace MphRecomp.Frontend
                 {
                     if (yes)
                     {
-                        menu.GoTo(25);
+                        menu.GoTo(TypePage);
                     }
                 });
             }

@@ -139,7 +139,7 @@ public sealed partial class MultiplayerMenu
 			case 17:
 				// A tap only moves to page 25 when no page change is already pending.
 				if (action.TargetPage == CardNameCall && menu.PendingPage == -1)
-					menu.GoTo(25);
+					menu.GoTo(TypePage);
 				return true;
 			case 3:
 			case 4:
@@ -211,7 +211,7 @@ public sealed partial class MultiplayerMenu
 	// on the hunter and lobby pages, the star bars' idle links from one bar to another are dropped
 	private static void BindStarBars(MenuFile file)
 	{
-		foreach (int start in new[] { 38, JoinLobbyPage })
+		foreach (int start in new[] { LobbyPage, JoinLobbyPage })
 		{
 			// A menu file with too few pages is skipped.
 			if (file.Pages.Count <= start)

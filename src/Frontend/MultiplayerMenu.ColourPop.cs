@@ -36,7 +36,7 @@ public sealed partial class MultiplayerMenu
         _setup.MyCharacter = character;
         Log?.Invoke($"multiplayer: picked {hunter}{(mySkin != null ? " in " + mySkin : "")}{(character != null ? " (" + character + ")" : "")}");
         // On page 36 the pick goes through JoinAs instead of writing seat 0.
-        if (menu.Page?.Index == 36)
+        if (menu.Page?.Index == JoinHunterPage)
         {
             JoinAs(menu, hunter, character, mySkin);
             return;
@@ -334,7 +334,7 @@ public sealed partial class MultiplayerMenu
             _setup.MyColour = pop.Colour;
         }
         Log?.Invoke($"multiplayer: seat {pop.Seat} picked {ColourName(pop.Colour)}");
-        if (menu.Page?.Index == 38)
+        if (menu.Page?.Index == LobbyPage)
         {
             Lobby(menu, false);
             return;
@@ -352,7 +352,7 @@ public sealed partial class MultiplayerMenu
     private bool ColourBadgeTouch(MenuEngine menu, float x, float my)
     {
         bool joining = menu.Page?.Index == JoinLobbyPage;
-        if (menu.Page?.Index != 38 && (!joining || _joinState != 2)
+        if (menu.Page?.Index != LobbyPage && (!joining || _joinState != 2)
             || menu.PendingPage != -1 || TeamLobby || Popup == null)
         {
             return false;

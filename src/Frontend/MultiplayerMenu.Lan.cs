@@ -139,7 +139,7 @@ public sealed partial class MultiplayerMenu
         _rejoin = true;
         LoadBeacon(_lastHost);
         Log?.Invoke($"multiplayer: lan: back to {_lastHost.Name} at {_lastHost.Address}");
-        menu.GoTo(36);
+        menu.GoTo(JoinHunterPage);
     }
 
     private static bool RejoinHost(LanSession lan, LanHostInfo target, Hunter hunter, string nickname,
@@ -190,13 +190,13 @@ public sealed partial class MultiplayerMenu
         if (_hostRetry > 0) _hostRetry--;
         switch (menu.Page.Index)
         {
-            case 26:
+            case CreateJoinPage:
                 if (++_lanTick % 15 == 0) Rows(menu);
                 break;
-            case 38:
+            case LobbyPage:
                 HostTick(menu);
                 break;
-            case 39:
+            case JoinLobbyPage:
                 JoinTick(menu);
                 break;
         }
@@ -441,9 +441,9 @@ public sealed partial class MultiplayerMenu
             MenuItem it = create.Items[i];
             // Only create-page actions that open page 36 with call 98 are sent to the address
             // page.
-            if (!it.Actions.Any(a => a.TargetPage == 36 && a.Calls.Any(c => c.Item2 == 98))) continue;
+            if (!it.Actions.Any(a => a.TargetPage == JoinHunterPage && a.Calls.Any(c => c.Item2 == 98))) continue;
             create.ReplaceItem(i, n => RecompMenus.Clone(it, n, links: it.Links.ToList(), actions: it.Actions
-                .Select(a => a.TargetPage == 36 ? CopyAction(a, target: AddressPage) : a).ToList()));
+                .Select(a => a.TargetPage == JoinHunterPage ? CopyAction(a, target: AddressPage) : a).ToList()));
         }
         _addressRow = 3;
         _keypad = true;

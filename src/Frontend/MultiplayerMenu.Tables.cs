@@ -318,7 +318,7 @@ public sealed partial class MultiplayerMenu
     /// Only actions aimed at WifiPage are redirected, to page 25.
     /// </summary>
     internal static MenuAction RetargetWifiToType(MenuAction a) =>
-        a.TargetPage == WifiPage ? CopyAction(a, null, target: 25) : a;
+        a.TargetPage == WifiPage ? CopyAction(a, null, target: TypePage) : a;
     /// <summary>
     /// Remaps 113 to next and 114 to MusicPrevCall, keeps all other ids, and stamps every copy with
     /// item n.

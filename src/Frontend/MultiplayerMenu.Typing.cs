@@ -114,7 +114,7 @@ public sealed partial class MultiplayerMenu {
             HostExtraRules(true, true);
         }
         Log?.Invoke($"multiplayer: lan: join by address {ip}" + (heard != null ? " (heard: " + heard.Name + ")" : ""));
-        menu.GoTo(36);
+        menu.GoTo(JoinHunterPage);
     }
 
     // the first local address up to and including its last dot
@@ -148,7 +148,7 @@ public sealed partial class MultiplayerMenu {
 
     // page 38's hint, with the address to join at added while hosting
     private void HostHint(MenuPage p) {
-        if (_hint < 0 || p.Index != 38) return;
+        if (_hint < 0 || p.Index != LobbyPage) return;
         int id = StringOf(p, _hint);
         // the rom text is kept once so the address is never appended twice.
         _hintRom ??= _strings[id];
@@ -191,7 +191,7 @@ public sealed partial class MultiplayerMenu {
                 _intoSettings = settings;
                 if (LeadInSetup != null) {
                     menu.Preload(LoadingPage);
-                    menu.Preload(17);
+                    menu.Preload(IntoGamePage);
                     LeadInSetup.Invoke(MatchSetupText.Write(settings, null));
                 }
             } catch (Exception e) {
@@ -345,7 +345,7 @@ public sealed partial class MultiplayerMenu {
                 role = "host";
             } else if (lan != null) EndLan();
             MatchResults.Last = null;
-            PendingReturn = _resultsBound ? ResultsPage : 38;
+            PendingReturn = _resultsBound ? ResultsPage : LobbyPage;
             _lastWasJoiner = false;
             ArmMatch(settings, role != null && IsInternet(lan?.Peer?.Address), false);
             // after the start, remote seats are emptied and seat 0 is left as is.
@@ -359,7 +359,7 @@ public sealed partial class MultiplayerMenu {
             LeadInSetup?.Invoke(null);
             IntoGameDim = -1f;
             // a joiner goes back to the join lobby, anyone else to page 38.
-            menu.GoTo(Lan is { IsHost: false } ? JoinLobbyPage : 38);
+            menu.GoTo(Lan is { IsHost: false } ? JoinLobbyPage : LobbyPage);
             Popup?.Inform(e.Message, null);
         }
     }

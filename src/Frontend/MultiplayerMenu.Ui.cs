@@ -335,7 +335,7 @@ public sealed partial class MultiplayerMenu
             return;
         // Any page other than 17 cancels a running fade, setting both the tick counter and the dim
         // to -1.
-        if (page != 17)
+        if (page != IntoGamePage)
             IntoGameDim = _intoTicks = -1;
         if (page == LoadingPage && _pendingInto == -2)
         {
@@ -348,7 +348,7 @@ public sealed partial class MultiplayerMenu
         }
         // The fade begins only when page 17 was reached through the countdown. Its fade-model
         // items are hidden because the dim is driven from IntoGameDim instead.
-        if (page == 17 && _pendingInto == -3)
+        if (page == IntoGamePage && _pendingInto == -3)
         {
             _pendingInto = -1;
             _intoTicks = 0;
@@ -368,8 +368,8 @@ public sealed partial class MultiplayerMenu
         if (leaving)
         {
             bool stays = Hosting
-                ? page >= ModePage && (page <= HunterPage || page == 38)
-                : page is CreateJoinPage or 36 or JoinLobbyPage or AddressPage;
+                ? page >= ModePage && (page <= HunterPage || page == LobbyPage)
+                : page is CreateJoinPage or JoinHunterPage or JoinLobbyPage or AddressPage;
             leaving = !stays;
         }
         if (leaving)
@@ -382,7 +382,7 @@ public sealed partial class MultiplayerMenu
         MenuPage current = menu.Page;
         Panel8(menu, null);
         UpdateLocks();
-        if (page is 25 or CreateJoinPage)
+        if (page is TypePage or CreateJoinPage)
             EndOnlineSetup();
         if (s_onlineEdit && page >= ModePage && page < HunterPage)
             s_onlineRulesEdited = true;
@@ -391,7 +391,7 @@ public sealed partial class MultiplayerMenu
             menu.GoTo(HunterPage);
             return;
         }
-        if (page == 25)
+        if (page == TypePage)
             RefreshUnlocks();
         if (page == CreateJoinPage)
         {
@@ -400,7 +400,7 @@ public sealed partial class MultiplayerMenu
                 StepArena(1);
             EnterCreateJoin(menu, current);
         }
-        if (page is HunterPage or 36)
+        if (page is HunterPage or JoinHunterPage)
             ShowHunterLocks(menu, page);
         EnterPicker(menu, page);
         _valEdit = null;
@@ -419,7 +419,7 @@ public sealed partial class MultiplayerMenu
             Tabs(menu, current, page);
             Preview(menu, current);
         }
-        if (page == 38)
+        if (page == LobbyPage)
             Lobby(menu, true);
         if (page == JoinLobbyPage)
         {
@@ -451,9 +451,9 @@ public sealed partial class MultiplayerMenu
         if (_pendingInto > 0 && --_pendingInto == 0)
         {
             _pendingInto = -3;
-            menu.GoTo(17);
+            menu.GoTo(IntoGamePage);
         }
-        if (_intoTicks >= 0 && menu.Page?.Index == 17)
+        if (_intoTicks >= 0 && menu.Page?.Index == IntoGamePage)
         {
             _intoTicks++;
             // The dim stays at 0 for IntoGameHold ticks, then ramps to 1 over 10 ticks.
@@ -480,7 +480,7 @@ public sealed partial class MultiplayerMenu
         int tab = page == ModePage ? 0
             : page >= 28 && page <= 34 ? 1
             : page == HunterPage ? 2
-            : page == 38 ? 3
+            : page == LobbyPage ? 3
             : -1;
         if (tab < 0)
             return;

@@ -307,7 +307,7 @@ public sealed partial class MultiplayerMenu
 
     string _textStart = "";
     int _enterNext = -1;
-    int _nameReturn = 25;
+    int _nameReturn = TypePage;
     int[] _cardHide = Array.Empty<int>();
     int[] _cardTabs = Array.Empty<int>();
     int[] _cardShow = Array.Empty<int>();

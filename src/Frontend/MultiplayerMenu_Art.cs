@@ -22,7 +22,7 @@ public sealed partial class MultiplayerMenu
             : (ReferenceEquals(Characters.Of(s.Hunter, s.Skin), c) ? s.Skin ?? "original" : null);
         // A skin that isn't in the list gives -1, which is clamped to the first entry.
         int focus = current == null ? 0 : Math.Max(0, skins.FindIndex(x => x.Equals(current, StringComparison.OrdinalIgnoreCase)));
-        bool player = menu.Page.Index is 38 or JoinLobbyPage;
+        bool player = menu.Page.Index is LobbyPage or JoinLobbyPage;
         string title = player
             ? (s.Bot ? BotWord(s) : seat == 0 ? StreamerPrivacy.Name(_setup.Nickname, true).ToLowerInvariant() : (s.Name ?? "").ToLowerInvariant())
             : c.Name.ToLowerInvariant();
@@ -110,7 +110,7 @@ public sealed partial class MultiplayerMenu
         s.Character = Characters.IdFor(s.Hunter, s.Skin);
         Sound(menu, 16410, "skin picked");
         Log?.Invoke($"multiplayer: seat {ch.Seat} in {skin}");
-        if (menu.Page?.Index == 38)
+        if (menu.Page?.Index == LobbyPage)
         {
             Lobby(menu, false); // the skin is part of the offer, so the seat has to restate itself in full
         }
@@ -241,7 +241,7 @@ public sealed partial class MultiplayerMenu
         {
             return true;
         }
-        if (menu.Page?.Index == 38 && menu.PendingPage == -1)
+        if (menu.Page?.Index == LobbyPage && menu.PendingPage == -1)
         {
             for (int i = 0; i < _setup.Seats.Length; i++)
             {
@@ -283,7 +283,7 @@ public sealed partial class MultiplayerMenu
             DrawHunterPage(menu, tris, start, pi);
             return;
         }
-        if (page is 38 or JoinLobbyPage && _lobbyLayers.TryGetValue(page, out var layers))
+        if (page is LobbyPage or JoinLobbyPage && _lobbyLayers.TryGetValue(page, out var layers))
         {
             DrawLobby(menu, tris, start, layers);
             return;
@@ -615,7 +615,7 @@ public sealed partial class MultiplayerMenu
             Array.Clear(_looks.Last);
             Array.Clear(_looks.Ghost);
         }
-        if (page is not (38 or JoinLobbyPage) || _seats == null || menu.PendingPage != -1)
+        if (page is not (LobbyPage or JoinLobbyPage) || _seats == null || menu.PendingPage != -1)
         {
             return;
         }
