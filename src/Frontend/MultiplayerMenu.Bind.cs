@@ -377,7 +377,7 @@ public sealed partial class MultiplayerMenu
         foreach (ModeInfo mode in Modes)
         {
             MenuPage page = file.Pages[mode.Page];
-            if (!PageCalls(page, 109, 110, 113, 114))
+            if (!PageCalls(page, 109, 110, NextArenaCall, PrevArenaCall))
             {
                 return false;
             }

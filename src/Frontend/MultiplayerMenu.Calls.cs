@@ -386,9 +386,9 @@ namespace MphRecomp.Frontend
             {
                 StepRule(rule.Item1, rule.Item2);
             }
-            else if (b == 113 || b == 114)
+            else if (b == NextArenaCall || b == PrevArenaCall)
             {
-                StepArena(b == 113 ? 1 : -1);
+                StepArena(b == NextArenaCall ? 1 : -1);
                 Preview(menu, menu.Page);
             }
             else if (b == 115)
@@ -403,7 +403,7 @@ namespace MphRecomp.Frontend
             {
                 // the popup's accept: only the strings are refilled
             }
-            else if (b == 118) _setup.Radar = !_setup.Radar;
+            else if (b == SetRadarCall) _setup.Radar = !_setup.Radar;
             else if (b == 119) _setup.Damage = (_setup.Damage + 1) % 3;
             else if (b == 120) _setup.Affinity = !_setup.Affinity;
             else if (b == 121)

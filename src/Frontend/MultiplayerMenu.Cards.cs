@@ -136,26 +136,26 @@ public sealed partial class MultiplayerMenu
 	{
 		switch (b)
 		{
-			case 17:
+			case CardBackCall:
 				// A tap only moves to page 25 when no page change is already pending.
 				if (action.TargetPage == CardNameCall && menu.PendingPage == -1)
 					menu.GoTo(TypePage);
 				return true;
-			case 3:
-			case 4:
+			case CardTabCall:
+			case CardTabNextCall:
 				// Adding 4 modulo 5 steps back one tab, so key 3 moves from tab 0 to tab 4 and key
 				// 4 moves from tab 4 to tab 0.
-				_cardTab = (_cardTab + (b == 4 ? 1 : 4)) % 5;
+				_cardTab = (_cardTab + (b == CardTabNextCall ? 1 : 4)) % 5;
 				CardTab(menu, false);
-				Sound(menu, 2, "card tab key");
+				Sound(menu, CardTabSound, "card tab key");
 				return true;
-			case 951:
+			case CardTabPickCall:
 			{
 				int tab = Array.IndexOf(_cardTabs, (int)action.Item);
 				if (tab >= 0)
 					_cardTab = tab;
 				CardTab(menu, false);
-				Sound(menu, 2, "card tab tap");
+				Sound(menu, CardTabSound, "card tab tap");
 				return true;
 			}
 			case 255:

@@ -106,9 +106,9 @@ namespace MphRecomp.Frontend
             /// The box and the right arrow share call 113 while the left arrow uses 114, so the
             /// widget name and the call are both needed to tell them apart.
             /// </summary>
-            internal bool IsMusicTypeBox(MenuItem it) => HasWidget(file, it, "box_type") && Calls(it).Contains(113);
-            internal bool IsMusicLeftArrow(MenuItem it) => HasWidget(file, it, "highlight_arrowleft") && Calls(it).Contains(114);
-            internal bool IsMusicRightArrow(MenuItem it) => HasWidget(file, it, "highlight_arrowright") && Calls(it).Contains(113);
+            internal bool IsMusicTypeBox(MenuItem it) => HasWidget(file, it, "box_type") && Calls(it).Contains(NextArenaCall);
+            internal bool IsMusicLeftArrow(MenuItem it) => HasWidget(file, it, "highlight_arrowleft") && Calls(it).Contains(PrevArenaCall);
+            internal bool IsMusicRightArrow(MenuItem it) => HasWidget(file, it, "highlight_arrowright") && Calls(it).Contains(NextArenaCall);
             internal void AddMusicClone(int src, float dx, float dy, int stringId = -1, float stretch = 0f, bool act = false)
             {
                 MenuItem it = page.Items[src];
@@ -134,9 +134,9 @@ namespace MphRecomp.Frontend
             public MenuPage modes;
             public int sound;
             internal bool IsModArrows(MenuItem it) => HasWidget(file, it, "arrows_type");
-            internal bool IsModTypeBox(MenuItem it) => HasWidget(file, it, "box_type") && Calls(it).Contains(113);
-            internal bool IsModLeftArrow(MenuItem it) => HasWidget(file, it, "highlight_arrowleft") && Calls(it).Contains(114);
-            internal bool IsModRightArrow(MenuItem it) => HasWidget(file, it, "highlight_arrowright") && Calls(it).Contains(113);
+            internal bool IsModTypeBox(MenuItem it) => HasWidget(file, it, "box_type") && Calls(it).Contains(NextArenaCall);
+            internal bool IsModLeftArrow(MenuItem it) => HasWidget(file, it, "highlight_arrowleft") && Calls(it).Contains(PrevArenaCall);
+            internal bool IsModRightArrow(MenuItem it) => HasWidget(file, it, "highlight_arrowright") && Calls(it).Contains(NextArenaCall);
             /// <summary>
             /// This clone shows the bound description with state 1 and has no links or actions, so
             /// it cannot be selected or activated.
@@ -211,8 +211,8 @@ namespace MphRecomp.Frontend
             public List<int> added;
             public MenuPage modes;
             public int sound;
-            internal bool IsSideTypeBox(MenuItem it) => HasWidget(file, it, "box_type") && Calls(it).Contains(113);
-            internal bool IsSideRightArrow(MenuItem it) => HasWidget(file, it, "highlight_arrowright") && Calls(it).Contains(113);
+            internal bool IsSideTypeBox(MenuItem it) => HasWidget(file, it, "box_type") && Calls(it).Contains(NextArenaCall);
+            internal bool IsSideRightArrow(MenuItem it) => HasWidget(file, it, "highlight_arrowright") && Calls(it).Contains(NextArenaCall);
             internal MenuItem CloneSideDescription(int n) => SoundsLike(RecompMenus.Clone(desc0, n, 0f, 0f, sideMenu._sideBound.Desc, (MenuState)1, Array.Empty<MenuLink>(), Array.Empty<MenuAction>(), 0f, 0f, 0, null, false), desc0.Index);
             internal void AddSideClone(MenuItem from, float x, float y, int stringId = -1, float stretch = 0f, IReadOnlyList<MenuLink> links = null, IReadOnlyList<MenuAction> actions = null, int wrap = 0)
             {

@@ -84,7 +84,7 @@ public sealed partial class MultiplayerMenu
         var guns = (skin: Named("available weapons"), value: Named("gun"), drag: Calling(120));
         var radar = (skin: FindItem(page, it => it.IsText && it.Links.Any(l => l.Condition == MenuCondition.Left
             && l.State == MenuState.Hidden) && Calls(it).Contains(SetRadarCall)),
-            value: Named("rad"), drag: Calling(118));
+            value: Named("rad"), drag: Calling(SetRadarCall));
         int title = TextAt(page, 128f, RomBoxTitleY);
         if (box < 0 || backTab < 0 || damage.skin < 0 || damage.value < 0 || damage.drag < 0) {
             Log?.Invoke($"multiplayer: page {page.Index}'s ADVANCED box not found, no extra rules rows");

@@ -326,7 +326,7 @@ public sealed partial class MultiplayerMenu
     internal static MenuAction MusicAction(MenuAction a, int n, int next) =>
         CopyAction(a, a.Calls.Select(c => c with { Call = c.Call switch
         { // 113 is the shared "next" / "open dropdown" id, 114 is "prev"
-            113 => next, 114 => MusicPrevCall, _ => c.Call } }).ToList(), item: n);
+            NextArenaCall => next, PrevArenaCall => MusicPrevCall, _ => c.Call } }).ToList(), item: n);
     internal static IReadOnlyList<MenuAction> MusicActions(MenuItem it, int n, int next = MusicNextCall) =>
         it.Actions.Select(a => MusicAction(a, n, next)).ToList();
     // a wide enough part that opens the music dropdown is split in two:
@@ -338,7 +338,7 @@ public sealed partial class MultiplayerMenu
         // get split, so the left half never ends up with zero or negative width. For example,
         // RectX 40 and RectW 200 give a next-track part from 176 to 200. Every other action stays
         // whole, with 113 mapped to MusicNextCall.
-        return it.Actions.SelectMany(a => a.Calls.Any(c => c.Call == 113) && (a.Field4 & 1) == 0 && a.RectW > a.RectX + 24f + VanillaFirstX
+        return it.Actions.SelectMany(a => a.Calls.Any(c => c.Call == NextArenaCall) && (a.Field4 & 1) == 0 && a.RectW > a.RectX + 24f + VanillaFirstX
             ? new[]
             {
                 CopyWithSpan(a, n, a.RectX + VanillaFirstX, a.RectW - 24f, MusicOpenCall),
@@ -362,7 +362,7 @@ public sealed partial class MultiplayerMenu
             RectY = a.RectY,
             RectW = (short)MathF.Round(x1),
             RectH = a.RectH,
-            Calls = a.Calls.Select(c => c with { Call = c.Call == 113 ? call : c.Call }).ToArray(),
+            Calls = a.Calls.Select(c => c with { Call = c.Call == NextArenaCall ? call : c.Call }).ToArray(),
             Item = (ushort)n,
             TargetPage = a.TargetPage,
             Field17 = a.Field17,

@@ -392,7 +392,7 @@ public sealed partial class MultiplayerMenu {
         _lowerItem = k.FindNameWidget("US_lower"); _capsItem = k.FindNameWidget("US_caps"); _upperItem = k.FindNameWidget("US_upper");
         _keyMask = k.FindNameWidget("keyboardmask"); _keyDrop = k.FindNameWidget("blackdrop");
         // the 50 key calls plus enter (6) and cancel (5), as OnNameCall handles them.
-        int[] allCalls = Enumerable.Range(FirstKeyCall, 50).Append(6).Append(5).ToArray();
+        int[] allCalls = Enumerable.Range(FirstKeyCall, 50).Append(NameOkCall).Append(NameCancelCall).ToArray();
         if (_nameText < 0 || _namePrompt < 0 || _lowerItem < 0 || _capsItem < 0 || _upperItem < 0 || !PageCalls(page, allCalls)) {
             Log?.Invoke("multiplayer: no name keyboard (page 62 isn't the expected layout)");
             return;
@@ -504,9 +504,9 @@ public sealed partial class MultiplayerMenu {
         else if (b == BackspaceCall) { if (_name.Length > 0) _name = _name[..^1]; }
         else if (b == CapsCall) { _caps = !_caps; _shift = false; Layout(menu); }
         else if (b == ShiftCall) { _shift = !_shift; Layout(menu); }
-        else if (b == 6 || b == EnterCall) { if (_name.Trim().Length == 0) { if (_sInvalidName >= 0) Popup?.Inform(_strings[_sInvalidName]); } else if (_textDone != null) { Action<string> done = _textDone; _textDone = null; LeaveName(menu); done(_name.Trim()); } else { _license.Name = HunterLicense.Clean(_name); _license.Save(_profileDir); _setup.Nickname = _license.Name; Log?.Invoke("multiplayer: nickname " + _license.Name); LeaveName(menu); } return true; }
+        else if (b == NameOkCall || b == EnterCall) { if (_name.Trim().Length == 0) { if (_sInvalidName >= 0) Popup?.Inform(_strings[_sInvalidName]); } else if (_textDone != null) { Action<string> done = _textDone; _textDone = null; LeaveName(menu); done(_name.Trim()); } else { _license.Name = HunterLicense.Clean(_name); _license.Save(_profileDir); _setup.Nickname = _license.Name; Log?.Invoke("multiplayer: nickname " + _license.Name); LeaveName(menu); } return true; }
         // cancel: leave, and an edit gets null
-        else if (b == 5) { Action<string> done = _textDone; _textDone = null; LeaveName(menu); done?.Invoke(null); return true; }
+        else if (b == NameCancelCall) { Action<string> done = _textDone; _textDone = null; LeaveName(menu); done?.Invoke(null); return true; }
         else return b is 295 or 296;
         RefreshName();
         return true;
