@@ -92,7 +92,7 @@ public sealed partial class MultiplayerMenu
             // Each pair of rows shares one rowY, pulled 7 apart. Row 0: my = 117-189 = -72, groupY
             // = -65, so the offset is +7. Row 4: my = -72, groupY = 61-189+7 = -121, so the offset
             // is -49.
-            float groupY = rowY[i / 2] - 189f + (i % 2 == 0 ? 7f : -7f);
+            float groupY = rowY[i / 2] - 189f + (i % 2 == 0 ? CompactHalf : -CompactHalf);
             foreach (int k in ResultNameItems(i).Concat(Enumerable.Range(0, 3).Select(c => ResultValueItem(i, c))))
             {
                 // Negative ids are skipped and get no transform.
@@ -102,7 +102,7 @@ public sealed partial class MultiplayerMenu
                 }
                 if (compact)
                 {
-                    menu.SetItemTransform(k, 0.8f, menu.Page.Items[k].X, my, 0f, groupY - my);
+                    menu.SetItemTransform(k, CompactScale, menu.Page.Items[k].X, my, 0f, groupY - my);
                 }
                 else
                 {
@@ -443,7 +443,7 @@ public sealed partial class MultiplayerMenu
             SeatItems si = _seats[seat];
             int source = seat < 4 ? seat : Seat8Source(seat);
             float fromX = Seat8ColumnX[source];
-            float fromY = -102f;
+            float fromY = -SeatBlockY;
             float toX = Seat8ColumnX[seat % 4];
             float toY = -(seat < 4 ? Seats8Row1Y : Seats8Row2Y);
             foreach (int k in SeatPieces(si))
@@ -486,12 +486,12 @@ public sealed partial class MultiplayerMenu
         bool eight = Eight;
         for (int i = 0; i < 4; i++)
         {
-            foreach ((int item, float x) in new[] { (panel.Item1[i], 167f), (panel.Item2[i], Panel8RightX) })
+            foreach ((int item, float x) in new[] { (panel.Item1[i], Panel8LeftX), (panel.Item2[i], Panel8RightX) })
             {
                 MenuItem it = menu.Page.Items[item];
                 if (eight)
                 {
-                    menu.SetItemTransform(item, 0.8f, 194f, it.Y - 192f, x - 194f, 0f);
+                    menu.SetItemTransform(item, Panel8Scale, 194f, it.Y - 192f, x - 194f, 0f);
                 }
                 else
                 {

@@ -85,7 +85,7 @@ public sealed partial class MultiplayerMenu
         var radar = (skin: FindItem(page, it => it.IsText && it.Links.Any(l => l.Condition == MenuCondition.Left
             && l.State == MenuState.Hidden) && Calls(it).Contains(SetRadarCall)),
             value: Named("rad"), drag: Calling(SetRadarCall));
-        int title = TextAt(page, 128f, RomBoxTitleY);
+        int title = TextAt(page, RomBoxTitleX, RomBoxTitleY);
         if (box < 0 || backTab < 0 || damage.skin < 0 || damage.value < 0 || damage.drag < 0) {
             Log?.Invoke($"multiplayer: page {page.Index}'s ADVANCED box not found, no extra rules rows");
             return;
@@ -128,10 +128,10 @@ public sealed partial class MultiplayerMenu
                 Move(page, index, 0f, slip);
             }
         }
-        Move(page, guns.skin, 0f, -26f + ffSlip - slideUp);
+        Move(page, guns.skin, 0f, WeaponsLabelDy + ffSlip - slideUp);
         Move(page, guns.value, 0f, WeaponsValueDy + ffSlip - slideUp);
         Move(page, guns.drag, 0f, WeaponsValueDy + ffSlip - slideUp);
-        Move(page, backTab, BoxOkDx, -3f);
+        Move(page, backTab, BoxOkDx, BoxOkDy);
         MenuItem boxItem = page.Items[box];
         var links = boxItem.Links.ToList();
         // Every added item gets a link from the box to Idle and one to Hidden, so FitAdvancedBox
@@ -409,16 +409,16 @@ public sealed partial class MultiplayerMenu
         int left = FindItem(page, it => Calls(it).Contains(PrevArenaCall));
         int right = FindItem(page, it => Calls(it).Contains(NextArenaCall));
         int arenasName = TextAt(page, ArenaLabelX, ArenaLabelY);
-        int arenasValue = TextAt(page, 167f, 136f);
+        int arenasValue = TextAt(page, ArenaNameX, ArenaNameY);
         if (new[] { backTab, box, left, right, arenasName, arenasValue }.Any(i => i < 0)) {
             Log?.Invoke($"multiplayer: page {page.Index}'s ARENA row not found, no music row");
             return;
         }
         var added = new List<int>();
         const float gap = 13f;
-        Clone(arenasName, MusicDx + gap, -127f, label, 0f, false);
-        Clone(backTab, MusicDx, MusicDy, -1, -26f, false);
-        Clone(box, MusicDx, MusicDy, -1, -26f, true);
+        Clone(arenasName, MusicDx + gap, MusicDy + MusicLabelDy, label, 0f, false);
+        Clone(backTab, MusicDx, MusicDy, -1, MusicStretch, false);
+        Clone(box, MusicDx, MusicDy, -1, MusicStretch, true);
         // The arrows are pulled inward by gap from each side to fit the narrower value.
         Clone(left, MusicDx + gap, MusicDy, -1, 0f, true);
         Clone(right, MusicDx - gap, MusicDy, -1, 0f, true);
@@ -531,13 +531,13 @@ public sealed partial class MultiplayerMenu
             // Texts within 1 horizontally and 2 vertically of the Rom description spot are moved
             // to x 128 and y VanillaFirstX.
             if (it.IsText && MathF.Abs(it.X - RomDescX) < 1f && MathF.Abs(it.Y - RomDescY) < 2f) {
-                page.ReplaceItem(i, n => SoundsLike(RecompMenus.Clone(it, n, 128f - it.X, VanillaFirstX - it.Y,
+                page.ReplaceItem(i, n => SoundsLike(RecompMenus.Clone(it, n, DescX - it.X, VanillaFirstX - it.Y,
                     it.States[0].Text.StringId, null, it.Links, it.Actions, 0f, 0f, DescWrapGrow, null, false), it.Index));
             }
         }
         // The list is rebuilt from position, so it holds only the descriptions at the new spot.
         _modeDescriptions = Enumerable.Range(0, page.Items.Count)
-            .Where(i => page.Items[i].IsText && MathF.Abs(page.Items[i].X - 128f) < 1f
+            .Where(i => page.Items[i].IsText && MathF.Abs(page.Items[i].X - DescX) < 1f
                 && MathF.Abs(page.Items[i].Y - VanillaFirstX) < 1f)
             .ToArray();
         if (_modeDescriptions.Length < Modes.Length) {
@@ -575,8 +575,8 @@ public sealed partial class MultiplayerMenu
         int name = FindItem(arena, it => it.IsText && it.X == RomArenaLabelX && it.Y == 123f);
         int left = FindItem(arena, it => Calls(it).Contains(PrevArenaCall));
         int right = FindItem(arena, it => Calls(it).Contains(NextArenaCall));
-        int value = TextAt(arena, 167f, 136f);
-        int battle = TextAt(modes, 44f, BattleLabelY);
+        int value = TextAt(arena, ArenaNameX, ArenaNameY);
+        int battle = TextAt(modes, BattleLabelX, BattleLabelY);
         int sound = FindItem(modes, it => Calls(it).Contains(Modes[0].Call));
         if (new[] { backTab, name, left, right, value, battle, sound }.Any(i => i < 0)) {
             Log?.Invoke("multiplayer: the ARENA row or BATTLE not found, no mod mode row");
@@ -607,9 +607,9 @@ public sealed partial class MultiplayerMenu
                 RecompMenus.Call(MenuKeys.X, ModNextCall), RecompMenus.Call(MenuKeys.Left, ModPrevCall),
                 RecompMenus.Call(MenuKeys.Right, ModNextCall)]);
         Clone(arena.Items[left], ModDx + dx, ModDy, -1, 0f, null,
-            TapZones(arena.Items[left], ModDx + dx, [(0f, 24f, ModPrevCall)]));
+            TapZones(arena.Items[left], ModDx + dx, [(ModTapLeft, ModTapPick, ModPrevCall)]));
         Clone(arena.Items[right], ModDx - dx, ModDy, -1, 0f, null,
-            TapZones(arena.Items[right], ModDx - dx, [(24f, ModTapRight, ModPickCall), (ModTapRight, ModTapEnd, ModNextCall)]));
+            TapZones(arena.Items[right], ModDx - dx, [(ModTapPick, ModTapRight, ModPickCall), (ModTapRight, ModTapEnd, ModNextCall)]));
         Clone(arena.Items[value], ModDx, ModDy, _modBound.Name, 0f, null, null);
         _modBound.Items = added.ToArray();
 

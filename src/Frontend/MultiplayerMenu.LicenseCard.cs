@@ -158,7 +158,7 @@ public sealed partial class MultiplayerMenu
             {
                 actions.Add(TabTap(it, tab));
             }
-            page.AddItem(new CardStockClone { dx = shifted.Contains(it.Index) ? -48f : 0f, dy = it.Index == rank ? -11f : 0f, actions = actions, stockItem = stock }.CloneStockItem);
+            page.AddItem(new CardStockClone { dx = shifted.Contains(it.Index) ? -48f : 0f, dy = it.Index == rank ? -RankBoxLower : 0f, actions = actions, stockItem = stock }.CloneStockItem);
         }
         k.editIcon = rom.Items[_edit[0]];
         k.editLabel = rom.Items[_edit[1]];

@@ -1059,7 +1059,7 @@ public sealed partial class MultiplayerMenu
             System.Collections.Generic.IReadOnlyList<MenuAction> actions = this.actions;
             // Only the rank box passes -96 and -11 as the two extra offsets; every other item
             // passes 0 for both.
-            return RecompMenus.Clone(item, newIndex, dx, dy, select, null, links, actions, (this.stockItem.it.Index == this.stockItem.stockBind.rankBox) ? (-96f) : 0f, (this.stockItem.it.Index == this.stockItem.stockBind.rankBox) ? (-11f) : 0f, 0);
+            return RecompMenus.Clone(item, newIndex, dx, dy, select, null, links, actions, (this.stockItem.it.Index == this.stockItem.stockBind.rankBox) ? (-MultiplayerMenu.RankBoxNarrower) : 0f, (this.stockItem.it.Index == this.stockItem.stockBind.rankBox) ? (-MultiplayerMenu.RankBoxLower) : 0f, 0);
         }
     }
 

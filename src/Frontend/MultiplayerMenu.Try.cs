@@ -39,13 +39,13 @@ public sealed partial class MultiplayerMenu
             return;
         // Rows is a rounded-up division by five per row. For example, 7 slots give (7 + 4) / 5 = 2
         // rows.
-        picker.Rows = (picker.Slots.Count + 5 - 1) / 5;
+        picker.Rows = (picker.Slots.Count + TpPerRow - 1) / TpPerRow;
         picker.Centres = new (float X, float Y)[picker.Slots.Count];
         for (int n = 0; n < picker.Slots.Count; n++)
         {
-            int row = n / 5;
-            int rowCols = System.Math.Min(5, picker.Slots.Count - row * 5);
-            int col = n % 5;
+            int row = n / TpPerRow;
+            int rowCols = System.Math.Min(TpPerRow, picker.Slots.Count - row * TpPerRow);
+            int col = n % TpPerRow;
             // Each row is centred on x = 128, even a short last row. For a last row of 2 the
             // columns sit at 128 ∓ 0.5 * TpGap. Y is the middle of the row, negated for the
             // drawing space.
@@ -286,12 +286,12 @@ public sealed partial class MultiplayerMenu
         int layer = t.Layer;
         // The sheet's frame and dark body.
         float x0 = TpX0, x1 = TpX1;
-        float yTop = -14f, yBot = -TpY1;
+        float yTop = -TpY0, yBot = -TpY1;
         Fill(tris, layer, x0, yTop, x1, yBot, 160, 110, 30);
         // The body is inset by 0.7, leaving a 0.7 frame.
         Fill(tris, layer, x0 + 0.7f, yTop - 0.7f, x1 - 0.7f, yBot + 0.7f, 6, 4, 2);
         // The header band and its title.
-        Fill(tris, layer, x0 + 0.7f, yTop - 0.7f, x1 - 0.7f, yTop - 10f,
+        Fill(tris, layer, x0 + 0.7f, yTop - 0.7f, x1 - 0.7f, yTop - TpTitle,
             125, 98, 40);
         Text(menu, tris, layer, "try controls", (x0 + x1) / 2f, yTop - 5f, 0.84f, PopArrow,
             8, 0);
@@ -315,7 +315,7 @@ public sealed partial class MultiplayerMenu
             40);
         float by = -TpBotsY;
         bool onBots = t.Focus == BotsRow;
-        Text(menu, tris, layer, "practice bots", (x0 + 8f + 136f - 4f) / 2f, by,
+        Text(menu, tris, layer, "practice bots", (x0 + 8f + TpValueX0 - 4f) / 2f, by,
             0.84f, 230, 99, 8);
         // The value cell pulses while it has the focus.
         float pulse = onBots ? 0.65f + 0.35f * System.MathF.Sin(t.Tick * 0.2f) : 0f;
@@ -324,7 +324,7 @@ public sealed partial class MultiplayerMenu
         int fr = onBots ? (int)(160f + 95f * pulse) : 160;
         int fg = onBots ? (int)(110f + 110f * pulse) : 110;
         int fb = onBots ? (int)(TpGap + 60f * pulse) : 30;
-        Fill(tris, layer, 136f, by + 6f, TpValueX1, by - 6f,
+        Fill(tris, layer, TpValueX0, by + 6f, TpValueX1, by - 6f,
             fr, fg, fb);
         Fill(tris, layer, 136.7f, by + 6f - 0.7f, 205.3f, by - 6f + 0.7f,
             6, 4, 2);
