@@ -694,11 +694,11 @@ public sealed partial class MultiplayerMenu
     }
 
     // Slot 9 of the try picker is the zero suit
-    private static Character TryCharacter(int slot) => slot != 9 ? SlotCharacter(slot) : Characters.ZeroSuit;
+    private static Character TryCharacter(int slot) => slot != TryZeroSlot ? SlotCharacter(slot) : Characters.ZeroSuit;
 
-    private static Hunter TryHunter(int slot) => slot != 9 ? SlotHunter(slot) : Characters.ZeroSuit.Base;
+    private static Hunter TryHunter(int slot) => slot != TryZeroSlot ? SlotHunter(slot) : Characters.ZeroSuit.Base;
 
-    private string? TrySkin(int slot) => slot != 9 ? DisplaySkin(slot) : SkinsOf(Characters.ZeroSuit).FirstOrDefault();
+    private string? TrySkin(int slot) => slot != TryZeroSlot ? DisplaySkin(slot) : SkinsOf(Characters.ZeroSuit).FirstOrDefault();
 
     /// <summary>
     /// The bots row index comes right after the last try slot.

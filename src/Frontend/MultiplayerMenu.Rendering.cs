@@ -595,7 +595,7 @@ public sealed partial class MultiplayerMenu
             // Low chroma or saturation counts as grey; its brightness picks the light bin (36) or
             // the dark one.
             int bin = chroma < 0.12f || chroma / max < 0.18f
-                ? max >= 0.55f ? 36 : DarkBin
+                ? max >= 0.55f ? LightBin : DarkBin
                 : Math.Min(35, (int)(hue / 10f));
             points.Add((hue, chroma / max, max, bin));
             share[bin]++;
@@ -613,13 +613,13 @@ public sealed partial class MultiplayerMenu
     private static float[] Smoothed(float[] share)
     {
         float[] smooth = new float[38];
-        for (int i = 0; i < 36; i++)
+        for (int i = 0; i < Hues; i++)
         {
             // Hue bins wrap, so bin 0 borrows from 35 and 35 from 0. For example, shares 0.2, 0.4,
             // 0.1 give the middle one 0.4 + 0.5 × 0.3 = 0.55.
-            smooth[i] = share[i] + 0.5f * (share[(i + 36 - 1) % 36] + share[(i + 1) % 36]);
+            smooth[i] = share[i] + 0.5f * (share[(i + Hues - 1) % Hues] + share[(i + 1) % Hues]);
         }
-        smooth[36] = share[36];
+        smooth[LightBin] = share[LightBin];
         smooth[DarkBin] = share[DarkBin];
         return smooth;
     }

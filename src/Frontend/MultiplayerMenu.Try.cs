@@ -29,7 +29,7 @@ public sealed partial class MultiplayerMenu
         {
             bool show = slot < HunterOrder.Length
                 ? HunterOpen(HunterOrder[slot])
-                : (slot != 9 || !RecompSettings.PublicBuild)   // the dev hunter is kept from the public build
+                : (slot != TryZeroSlot || !RecompSettings.PublicBuild)   // the dev hunter is kept from the public build
                     && SkinsOf(TryCharacter(slot)).Count > 0;
             if (show)
                 picker.Slots.Add(slot);

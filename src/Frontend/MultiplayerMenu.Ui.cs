@@ -37,7 +37,7 @@ public sealed partial class MultiplayerMenu
         ModeInfo info = CurrentMode;
         _setup.Goal = GoalTable(GoalRule(info))[info.GoalDefault];
         _setup.TimeLimit = TimeLimitMinutes[info.TimeLimitDefault];
-        _setup.TimeGoal = TimeGoalSeconds[1];
+        _setup.TimeGoal = TimeGoalSeconds[TimeGoalDefault];
         _setup.TeamPlay = info.Solo == MphRead.GameMode.Capture;
         _setup.AutoReset = info.Rules.Contains(Rule.AutoReset);
         _setup.Radar = false;
@@ -456,8 +456,8 @@ public sealed partial class MultiplayerMenu
         if (_intoTicks >= 0 && menu.Page?.Index == IntoGamePage)
         {
             _intoTicks++;
-            // The dim stays at 0 for IntoGameHold ticks, then ramps to 1 over 10 ticks.
-            IntoGameDim = Math.Clamp((_intoTicks - IntoGameHold) / 10f, 0f, 1f);
+            // The dim stays at 0 for IntoGameHold ticks, then ramps to 1 over IntoGameFade ticks.
+            IntoGameDim = Math.Clamp((_intoTicks - IntoGameHold) / (float)IntoGameFade, 0f, 1f);
             // The match starts at tick 23 whether or not the ramp has finished. Setting the
             // counter to -1 first stops StartMatch from firing twice.
             if (_intoTicks == 23)
