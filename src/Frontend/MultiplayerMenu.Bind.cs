@@ -542,9 +542,9 @@ public sealed partial class MultiplayerMenu
         int radarLabel = FindItem(type, it => it.IsText && strings[it.States[0].Text.StringId] == "rival radar");
         int radarHint = FindItem(type, it => it.IsText && strings[it.States[0].Text.StringId].StartsWith("find new rivals", StringComparison.OrdinalIgnoreCase));
         int movies = FindItem(extras, it => HasWidget(file, it, "movies"));
-        // The template must have an action that neither targets CardNameCall nor makes calls. The
+        // The template must have an action that targets a page and makes no calls. The
         // REPLAYS action below is built from it.
-        int highlight = FindItem(extras, it => HasWidget(file, it, "small_highlight") && it.Actions.Any(a => a.TargetPage != CardNameCall && a.Calls.Count == 0));
+        int highlight = FindItem(extras, it => HasWidget(file, it, "small_highlight") && it.Actions.Any(a => a.TargetPage != MenuAction.NoPage && a.Calls.Count == 0));
         int moviesLabel = FindItem(extras, it => it.IsText && strings[it.States[0].Text.StringId] == "movies");
         // The radar label and hint are optional. The button itself is not.
         if (radar < 0 || movies < 0 || highlight < 0 || moviesLabel < 0)
@@ -555,7 +555,7 @@ public sealed partial class MultiplayerMenu
         MenuItem radarItem = type.Items[radar];
         MenuItem highlightItem = extras.Items[highlight];
         MenuAction radarAction = radarItem.Actions.First(a => a.Calls.Any(c => c.Call == SideViewRoom));
-        MenuAction highlightAction = highlightItem.Actions.First(a => a.TargetPage != CardNameCall);
+        MenuAction highlightAction = highlightItem.Actions.First(a => a.TargetPage != MenuAction.NoPage);
         // The hit rectangle and flags come from the highlight template, while the calls come from
         // the radar action. Item points at the radar slot, which ReplaceItem refills in place.
         MenuAction action = new MenuAction
@@ -570,7 +570,7 @@ public sealed partial class MultiplayerMenu
             RectH = highlightAction.RectH,
             Calls = radarAction.Calls,
             Item = (ushort)radar,
-            TargetPage = CardNameCall,
+            TargetPage = MenuAction.NoPage,
             Field17 = highlightAction.Field17,
         };
         type.ReplaceItem(radar, i => RecompMenus.Clone(highlightItem, i, 0f, 0f, -1, null, radarItem.Links, new[] { action }));

@@ -248,12 +248,12 @@ namespace MphRecomp.Frontend
             {
                 return true;
             }
-            // The three tabs only navigate when the action targets CardNameCall. Any other press
+            // The three tabs only navigate when the action targets no page. Any other press
             // is taken and ignored. Tab 0 goes to the mode page, 1 to the current mode's page and
             // 2 to the hunter page.
             if (page >= ModePage && page <= LobbyPage && b >= 0 && b <= 2)
             {
-                if (action.TargetPage != CardNameCall)
+                if (action.TargetPage != MenuAction.NoPage)
                 {
                     return true;
                 }

@@ -138,7 +138,7 @@ public sealed partial class MultiplayerMenu
 		{
 			case CardBackCall:
 				// A tap only moves to page 25 when no page change is already pending.
-				if (action.TargetPage == CardNameCall && menu.PendingPage == -1)
+				if (action.TargetPage == MenuAction.NoPage && menu.PendingPage == -1)
 					menu.GoTo(TypePage);
 				return true;
 			case CardTabCall:

@@ -192,7 +192,7 @@ public sealed partial class MultiplayerMenu
     {
         Kind = a.Kind, Field2 = a.Field2, Flags = a.Flags, Field4 = a.Field4,
         RectX = a.RectX, RectY = a.RectY, RectW = a.RectW, RectH = a.RectH,
-        Calls = [(0, CardEditCall)], Item = a.Item, TargetPage = CardNameCall, Field17 = 0,
+        Calls = [(0, CardEditCall)], Item = a.Item, TargetPage = MenuAction.NoPage, Field17 = 0,
     };
 
     private static MenuAction TabTap(MenuItem tab, int index)
@@ -206,7 +206,7 @@ public sealed partial class MultiplayerMenu
             Kind = 1,
             RectX = (short)left, RectW = (short)MathF.Round(38 + 25 * (index + 1) - 1 - tab.X),
             RectY = (short)top, RectH = (short)MathF.Round(264 - tab.Y),
-            Calls = [(0, CardTabPickCall)], Item = (ushort)tab.Index, TargetPage = CardNameCall, Field17 = 0,
+            Calls = [(0, CardTabPickCall)], Item = (ushort)tab.Index, TargetPage = MenuAction.NoPage, Field17 = 0,
         };
     }
 

@@ -980,7 +980,7 @@ public sealed partial class MultiplayerMenu
                 RectH = this.press.RectH,
                 Calls = new (int, int)[1] { (0, CardImportCall) },
                 Item = (ushort)i,
-                TargetPage = CardNameCall,
+                TargetPage = MenuAction.NoPage,
                 Field17 = this.press.Field17
             };
             return RecompMenus.Clone(item, newIndex, dx, dy, select, null, links, actions, 0f, 0f, 0);

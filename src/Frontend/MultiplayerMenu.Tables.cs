@@ -310,10 +310,10 @@ public sealed partial class MultiplayerMenu
     private static WidgetTri SplitPiece(UiVertex a, UiVertex b, UiVertex c, ref SplitTriState d) =>
         d.tri with { A = a, B = b, C = c };
     /// <summary>
-    /// Actions aimed at CardNameCall are kept as they are. All others are sent to CreateJoinPage.
+    /// Actions aimed at no page are kept as they are. All others are sent to CreateJoinPage.
     /// </summary>
     internal static MenuAction RetargetToCreateJoin(MenuAction a) =>
-        a.TargetPage == CardNameCall ? a : CopyAction(a, null, target: CreateJoinPage);
+        a.TargetPage == MenuAction.NoPage ? a : CopyAction(a, null, target: CreateJoinPage);
     /// <summary>
     /// Only actions aimed at WifiPage are redirected, to page 25.
     /// </summary>
