@@ -42,11 +42,11 @@ public sealed partial class MultiplayerMenu
     }
 
     /// <summary>Whether a page index is one this class binds.</summary>
-    public static bool Owns(int page) => page >= TypePage && page <= SideLabelWrap ||
+    public static bool Owns(int page) => page >= TypePage && page <= 48 ||
         page == AddressPage && _keypad || page == NamePage && _keyboard || page == LicensePage && _card;
 
     public static bool IsSetupPage(MenuPage page) =>
-        page.Index >= CreateJoinPage && page.Index <= JoinLobbyPage && page.Field1D == 7 || page.Index == ResultsPage && page.Field1D == IntoGameFade;
+        page.Index >= CreateJoinPage && page.Index <= JoinLobbyPage && page.Field1D == 7 || page.Index == ResultsPage && page.Field1D == 10;
 
     public static bool IsCardPage(MenuPage page) => page.Index == LicensePage && _card;
 
@@ -407,7 +407,7 @@ public sealed partial class MultiplayerMenu
         {
             _advanced[r] = StringOf(ongame, AdvancedLine(ongame, r));
         }
-        float[] playerRowYs = new float[] { 226f, TpX1, TpValueX1, 196f };
+        float[] playerRowYs = new float[] { 226f, 216f, 206f, 196f };
         for (int r = 0; r < 4; r++)
         {
             _players[r] = StringOf(ongame, TextAt(ongame, 194f, playerRowYs[r]));

@@ -20,7 +20,7 @@ namespace MphRecomp.Frontend
                 // The big line names the choice and the half-scale line below spells out its
                 // effect. Both follow merge, so they redraw correctly after a toggle.
                 FileSelect.DrawChoiceAt(tris, font, licenseImport.popup.TextColour, bx, by + 24, merge ? "ADD TO MINE" : "AS IN SAVE", true, 1f);
-                FileSelect.DrawChoiceAt(tris, font, licenseImport.popup.TextColour, bx, by + HunterPage, merge ? "stats added" : "replaces mine", false, 0.5f);
+                FileSelect.DrawChoiceAt(tris, font, licenseImport.popup.TextColour, bx, by + 35, merge ? "stats added" : "replaces mine", false, 0.5f);
             }
             internal void TapImportChoice(float x, float a)
             {

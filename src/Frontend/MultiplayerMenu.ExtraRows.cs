@@ -140,7 +140,7 @@ public sealed partial class MultiplayerMenu
             links.Add(new MenuLink(2, MenuState.Idle, index));
         }
         foreach (int index in added) {
-            links.Add(new MenuLink(IntoGameFade, MenuState.Hidden, index));
+            links.Add(new MenuLink(10, MenuState.Hidden, index));
         }
         page.ReplaceItem(box, n => SoundsLike(RecompMenus.Clone(boxItem, n, 0f, 0f, -1, null, links,
             boxItem.Actions, 0f, 0f, 0, null, false), boxItem.Index));
@@ -529,16 +529,16 @@ public sealed partial class MultiplayerMenu
         for (int i = 0; i < page.Items.Count; i++) {
             MenuItem it = page.Items[i];
             // Texts within 1 horizontally and 2 vertically of the Rom description spot are moved
-            // to x 128 and y VanillaFirstX.
+            // to x 128 and y 26.
             if (it.IsText && MathF.Abs(it.X - RomDescX) < 1f && MathF.Abs(it.Y - RomDescY) < 2f) {
-                page.ReplaceItem(i, n => SoundsLike(RecompMenus.Clone(it, n, DescX - it.X, VanillaFirstX - it.Y,
+                page.ReplaceItem(i, n => SoundsLike(RecompMenus.Clone(it, n, DescX - it.X, 26f - it.Y,
                     it.States[0].Text.StringId, null, it.Links, it.Actions, 0f, 0f, DescWrapGrow, null, false), it.Index));
             }
         }
         // The list is rebuilt from position, so it holds only the descriptions at the new spot.
         _modeDescriptions = Enumerable.Range(0, page.Items.Count)
             .Where(i => page.Items[i].IsText && MathF.Abs(page.Items[i].X - DescX) < 1f
-                && MathF.Abs(page.Items[i].Y - VanillaFirstX) < 1f)
+                && MathF.Abs(page.Items[i].Y - 26f) < 1f)
             .ToArray();
         if (_modeDescriptions.Length < Modes.Length) {
             Log?.Invoke($"multiplayer: {_modeDescriptions.Length} mode descriptions moved (expected {Modes.Length})");

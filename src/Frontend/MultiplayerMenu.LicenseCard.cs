@@ -447,8 +447,8 @@ public sealed partial class MultiplayerMenu
             float left = scratch.Min(t => MathF.Min(t.A.X, MathF.Min(t.B.X, t.C.X)));
             float right = scratch.Max(t => MathF.Max(t.A.X, MathF.Max(t.B.X, t.C.X)));
             // Drops any item at least 250 wide and 185 tall whose triangles are all untextured or
-            // use textures no larger than PopArrow on both sides.
-            if (scratch.All(t => t.TextureId < 0 || (menu.Widgets.Textures[t.TextureId] is { } tex && tex.Width <= PopArrow && tex.Height <= PopArrow))
+            // use textures no larger than 16 on both sides.
+            if (scratch.All(t => t.TextureId < 0 || (menu.Widgets.Textures[t.TextureId] is { } tex && tex.Width <= 16 && tex.Height <= 16))
                 && right - left >= 250 && bottom - top >= 185)
             {
                 continue;

@@ -122,10 +122,10 @@ public sealed partial class MultiplayerMenu
 
         internal bool IsRowNameWithColor(MenuItem it)
         {
-            // Only text items between x 20 and columnX[0] minus TpX0, and within 1.5 units of the
+            // Only text items between x 20 and columnX[0] minus 40, and within 1.5 units of the
             // row's Y, are considered. Among those, a match also needs a Focused state whose start
             // color equals c exactly.
-            if (it.IsText && it.X > 20f && it.X < this.rowLookup.pageLookup.columnX[0] - MultiplayerMenu.TpX0 && System.MathF.Abs(it.Y - this.rowLookup.pageLookup.rowY[this.rowLookup.row]) < 1.5f)
+            if (it.IsText && it.X > 20f && it.X < this.rowLookup.pageLookup.columnX[0] - 40f && System.MathF.Abs(it.Y - this.rowLookup.pageLookup.rowY[this.rowLookup.row]) < 1.5f)
             {
                 // The state predicate is built once and cached in focusColorTest. It reads c at call time, so
                 // a later change to c is seen.

@@ -33,7 +33,7 @@ public sealed partial class MultiplayerMenu
         int bar = FindItem(address, q.IsPadBackKey);
         // Unless the exact key count, label count and back button are all found, the pad stays
         // empty and no keypad opens.
-        if (pad.Length != IntoGameFade || label.Length != IntoGameFade || bar < 0)
+        if (pad.Length != 10 || label.Length != 10 || bar < 0)
             return;
         // Rank the keys and their labels into rows and columns, so each key finds
         // the label drawn on it.
@@ -55,7 +55,7 @@ public sealed partial class MultiplayerMenu
             // result.
             byDigit[q.LabelText(text)[0]] = new PadKey { Label = q.LabelText(text)[0], Key = address.Items[pad[k]], Text = text };
         }
-        if (byDigit.Count != IntoGameFade)
+        if (byDigit.Count != 10)
             return;
         var zero = byDigit['0'];
         // The '.' key borrows the '2' key's sprite and label cell, moved down to
@@ -149,7 +149,7 @@ public sealed partial class MultiplayerMenu
     /// False when any key draws nothing, so no keypad opens.</summary>
     private bool PadLayout(MenuEngine menu)
     {
-        if (_padKeys.Count != IntoGameHold)
+        if (_padKeys.Count != 12)
             return false;
         // Measured once and kept. BindValuePad resets the bounds, so a rebind measures again.
         if (_padBounds.MaxX > _padBounds.MinX)
@@ -199,7 +199,7 @@ public sealed partial class MultiplayerMenu
         // The typed value in its framed field.
         float fx = (strip.MinX + strip.MaxX) / 2f, fy = -(strip.MaxY + 7f + 1f);
         float minX = strip.MinX + 6, maxX = strip.MaxX - 6;
-        Fill(output, -1, minX, fy + 7f, maxX, fy - 7f, CardNameCall, 220, 90);
+        Fill(output, -1, minX, fy + 7f, maxX, fy - 7f, 255, 220, 90);
         Fill(output, -1, minX + 0.7f, fy + 7f - 0.7f, maxX - 0.7f, fy - 7f + 0.7f, 6, 4, 2);
         DrawField(menu, output, -1, en, fx, fy, 4.5f, 0.9f, maxX - minX - 4f);
     }

@@ -255,7 +255,7 @@ public sealed partial class MultiplayerMenu
     /// Each byte cast keeps only the low eight bits of its shift. For 0xdf6500, green is 0x65 and
     /// blue is 0x00.
     /// </summary>
-    internal static (byte R, byte G, byte B) ToRgb(uint c) => ((byte)(c >> PopArrow), (byte)(c >> 8), (byte)c);
+    internal static (byte R, byte G, byte B) ToRgb(uint c) => ((byte)(c >> 16), (byte)(c >> 8), (byte)c);
     /// <summary>
     /// Returns the index with the largest value in by, skipping not and any index whose share is
     /// zero or less. On a tie the lower index wins. Returns -1 when no index qualifies. share
@@ -282,7 +282,7 @@ public sealed partial class MultiplayerMenu
     {
         var p = new HueBin();
         p.k = k;
-        p.centre = p.k * IntoGameFade + 5;
+        p.centre = p.k * 10 + 5;
         p.mine = pts.Where(p.InHueBin).ToList();
         // With no points, all three channels get the same value.
         if (p.mine.Count == 0)
@@ -334,14 +334,14 @@ public sealed partial class MultiplayerMenu
     internal static IReadOnlyList<MenuAction> SplitMusicActions(MenuItem it, int n)
     {
         // RectW is treated as the right edge, not a width, as CopyWithSpan's outputs show. Only parts that
-        // call 113, have bit 0 of Field4 clear and reach more than 24 + VanillaFirstX past RectX
+        // call 113, have bit 0 of Field4 clear and reach more than 24 + 26 past RectX
         // get split, so the left half never ends up with zero or negative width. For example,
         // RectX 40 and RectW 200 give a next-track part from 176 to 200. Every other action stays
         // whole, with 113 mapped to MusicNextCall.
-        return it.Actions.SelectMany(a => a.Calls.Any(c => c.Call == NextArenaCall) && (a.Field4 & 1) == 0 && a.RectW > a.RectX + 24f + VanillaFirstX
+        return it.Actions.SelectMany(a => a.Calls.Any(c => c.Call == NextArenaCall) && (a.Field4 & 1) == 0 && a.RectW > a.RectX + 24f + 26f
             ? new[]
             {
-                CopyWithSpan(a, n, a.RectX + VanillaFirstX, a.RectW - 24f, MusicOpenCall),
+                CopyWithSpan(a, n, a.RectX + 26f, a.RectW - 24f, MusicOpenCall),
                 CopyWithSpan(a, n, a.RectW - 24f, a.RectW, MusicNextCall),
             }
             : (IReadOnlyList<MenuAction>)new[] { MusicAction(a, n, MusicNextCall) }).ToList();

@@ -141,7 +141,7 @@ public sealed partial class MultiplayerMenu
             Focus = System.Math.Max(0, skins.FindIndex(x => x.Equals(current, System.StringComparison.OrdinalIgnoreCase))),
             X0 = 48f,
             X1 = 208f,
-            Y0 = VanillaStep,
+            Y0 = 34f,
             OnPick = skin =>
             {
                 // If the sheet closed while the grid was up, the pick is dropped.
@@ -156,8 +156,8 @@ public sealed partial class MultiplayerMenu
         chooser.PerRow = System.Math.Max(1, (int)((chooser.X1 - chooser.X0 - 8f) / chooser.Gap));
         // Rows is rounded up. For example, 9 skins at 8 per row take 2 rows.
         int rows = (skins.Count + chooser.PerRow - 1) / chooser.PerRow;
-        // The grid's height is its 14-unit header plus one gap per row plus the top bar lift.
-        chooser.Y1 = chooser.Y0 + 10f + 4f + rows * chooser.Gap + TopBarLift;
+        // The grid's height is its 14-unit header plus one gap per row plus 22 below.
+        chooser.Y1 = chooser.Y0 + 10f + 4f + rows * chooser.Gap + 22f;
         chooser.Centres = new (float X, float Y)[skins.Count];
         for (int n = 0; n < skins.Count; n++)
         {
@@ -239,7 +239,7 @@ public sealed partial class MultiplayerMenu
         var t = _try!;
         for (int i = 0; i < t.Centres.Length; i++)
         {
-            float d = TpY0;
+            float d = 14f;
             if (System.MathF.Abs(x - t.Centres[i].X) <= d && System.MathF.Abs(my - t.Centres[i].Y) <= d)
             {
                 // Icons are tested before the bots row, so a tap over both picks the icon.
@@ -293,14 +293,14 @@ public sealed partial class MultiplayerMenu
         // The header band and its title.
         Fill(tris, layer, x0 + 0.7f, yTop - 0.7f, x1 - 0.7f, yTop - TpTitle,
             125, 98, 40);
-        Text(menu, tris, layer, "try controls", (x0 + x1) / 2f, yTop - 5f, 0.84f, PopArrow,
+        Text(menu, tris, layer, "try controls", (x0 + x1) / 2f, yTop - 5f, 0.84f, 16,
             8, 0);
         // The hunter icons, a halo on the focused one, and its name.
         var callCell = HighlightWidget(menu);
         for (int i = 0; i < t.Slots.Count; i++)
         {
             var (cx, cy) = t.Centres[i];
-            float rad = TpRowH;
+            float rad = TpDiameter / 2f;
             // The halo is drawn only when HighlightWidget found a cell.
             if (i == t.Focus && callCell >= 0)
                 Halo(menu, tris, layer, callCell, cx, cy, 37.199997f, t.Tick);
@@ -309,7 +309,7 @@ public sealed partial class MultiplayerMenu
         // While the bots row has the focus, the name shown is the last icon touched.
         int call = t.Focus == BotsRow ? t.LastIcon : t.Focus;
         Text(menu, tris, layer, SlotName(t.Slots[call]), 128f, -TpNameY, 0.84f,
-            CardNameCall, 247, 156);
+            255, 247, 156);
         // The divider, the practice bots card, its hint beneath, the close hint.
         Fill(tris, layer, x0 + 8f, -TpDividerY + 0.35f, x1 - 8f, -TpDividerY - 0.35f, 125, 98,
             40);
@@ -323,14 +323,14 @@ public sealed partial class MultiplayerMenu
         // 220.
         int fr = onBots ? (int)(160f + 95f * pulse) : 160;
         int fg = onBots ? (int)(110f + 110f * pulse) : 110;
-        int fb = onBots ? (int)(TpGap + 60f * pulse) : 30;
+        int fb = onBots ? (int)(30f + 60f * pulse) : 30;
         Fill(tris, layer, TpValueX0, by + 6f, TpValueX1, by - 6f,
             fr, fg, fb);
         Fill(tris, layer, 136.7f, by + 6f - 0.7f, 205.3f, by - 6f + 0.7f,
             6, 4, 2);
         bool active = t.Active();
         Text(menu, tris, layer, active ? "ACTIVE" : "IDLE", 171f, by, 0.84f,
-            CardNameCall, CardNameCall, CardNameCall);
+            255, 255, 255);
         TryArrow(tris, layer, 140f, by, left: true);
         TryArrow(tris, layer, 202f, by, left: false);
         // The hint, word-wrapped to two lines under the value.
@@ -339,11 +339,11 @@ public sealed partial class MultiplayerMenu
         foreach (var line in WrapLines(menu, ControlHints.For(active ? "practicebots.active" : "practicebots.idle", false),
                      0.64f, TpHintWidth).Take(2))
         {
-            Text(menu, tris, layer, line, 128f, hy, 0.64f, CardNameCall, 247, 156);
+            Text(menu, tris, layer, line, 128f, hy, 0.64f, 255, 247, 156);
             hy -= 7f;
         }
         Text(menu, tris, layer, "tap outside to close", 128f, yBot + 6.2f, 0.58f,
-            DescWrapGrow, DescWrapGrow, DescWrapGrow);
+            150, 150, 150);
         // A skin grid shows above the sheet, as it does from the menus.
         if (_chooser is { Layer: var cl } && cl == layer && ChooserLive(menu))
             DrawChooser(menu, tris, layer, _chooser);

@@ -84,7 +84,7 @@ public sealed partial class MultiplayerMenu {
         LanHostInfo heard = valid ? Lan?.Hosts.FirstOrDefault(h => h.Address.Address.Equals(ip)) : null;
         string host = heard?.Name.ToLowerInvariant() ?? "";
         // the host name is cut to the same length as the nickname limit set in BindKeyboard.
-        strings.Set(_sHostName, host.Length > IntoGameFade ? host[..IntoGameFade] : host);
+        strings.Set(_sHostName, host.Length > 10 ? host[..10] : host);
         foreach (int item in new[] { _okItem, _okHighlight }) {
             if (entering) ShowAtEntry(menu, item, valid, false); else Show(menu, item, valid);
         }
@@ -403,7 +403,7 @@ public sealed partial class MultiplayerMenu {
         _sNoticeTail = Text(strings, t => t.StartsWith("\nyou can change it", StringComparison.Ordinal));
         _sInvalidName = Text(strings, t => t.StartsWith("invalid name.", StringComparison.Ordinal));
         // the nickname limit follows the width used for host names.
-        HunterLicense.MaxName = IntoGameFade;
+        HunterLicense.MaxName = 10;
         _keyboard = true;
     }
 

@@ -198,7 +198,7 @@ public sealed partial class MultiplayerMenu
             // The band reaches one unit past the text on each side.
             Fill(tris, layer, cx - width / 2 - 1, cy + half, cx + width / 2 + 1, cy - half, 255, 220, 90);
             // an untouched value shows selected: dark text on a gold band
-            Text(menu, tris, layer, t, cx, cy, scale, PopArrow, 8, 0);
+            Text(menu, tris, layer, t, cx, cy, scale, 16, 8, 0);
             return;
         }
         // the typed text, and a blinking caret after it

@@ -39,10 +39,10 @@ public sealed partial class MultiplayerMenu
             // (232 - 118 - 8) / 17.3 = 6.1 gives 6 per row, so 10 skins make 2 rows.
             chooser.PerRow = Math.Max(1, (int)((chooser.X1 - chooser.X0 - 8f) / chooser.Gap));
             rows = (skins.Count + chooser.PerRow - 1) / chooser.PerRow;
-            // The hint row needs TopBarLift below the grid, and the plain footer needs 13. The
+            // The hint row needs 22 below the grid, and the plain footer needs 13. The
             // loop stops once either fits, or once the gap reaches 10, even if the grid still runs
             // past the bottom.
-            chooser.Hint = chooser.Y0 + 10f + 4f + (rows * chooser.Gap) + TopBarLift <= bottom;
+            chooser.Hint = chooser.Y0 + 10f + 4f + (rows * chooser.Gap) + 22f <= bottom;
             if (chooser.Hint || chooser.Y0 + 10f + 4f + (rows * chooser.Gap) + 13f <= bottom || chooser.Gap <= 10f)
             {
                 break;
@@ -52,7 +52,7 @@ public sealed partial class MultiplayerMenu
             // proportion as the dense layout. At a gap of 17.3 the diameter is 14.6.
             chooser.Diameter = chooser.Gap * 0.8439307f;
         }
-        chooser.Y1 = chooser.Y0 + 10f + 4f + (rows * chooser.Gap) + (chooser.Hint ? TopBarLift : 13f);
+        chooser.Y1 = chooser.Y0 + 10f + 4f + (rows * chooser.Gap) + (chooser.Hint ? 22f : 13f);
         chooser.Centres = new (float, float)[skins.Count];
         for (int i = 0; i < skins.Count; i++)
         {
