@@ -49,16 +49,16 @@ public sealed partial class MultiplayerMenu
 			pic = Characters.Skins(c, PickerHdRoot).FirstOrDefault(k => !Characters.IsOriginal(k) && CharacterPictures.For(PickerHdRoot, PickerPicturesDir, k) != null);
 		if (pic == null || (shots = CharacterPictures.For(PickerHdRoot, PickerPicturesDir, pic)) == null)
 			return;
-		(_, string toon) = shots.Value;
+		(_, string headPath) = shots.Value;
 
 		int key;
 		try
 		{
 			// The texture is keyed by the picture file's path, so the file is read and cut only
 			// when no texture with that key exists yet.
-			key = menu.Widgets.Textures.GetOrAdd("license choice " + toon, () =>
+			key = menu.Widgets.Textures.GetOrAdd("license choice " + headPath, () =>
 			{
-				byte[] px = PngOut.Read(toon, out int iw, out int ih);
+				byte[] px = PngOut.Read(headPath, out int iw, out int ih);
 				return (128, 128, ChoicePicture(px, iw, ih));
 			}).Id;
 		}

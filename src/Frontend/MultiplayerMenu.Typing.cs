@@ -448,15 +448,15 @@ public sealed partial class MultiplayerMenu {
         if (_namePrompt >= 0) {
             int prompt = menu.Page.Items[_namePrompt].States[0].Text.StringId;
             _promptRom ??= _strings[prompt];
-            int camea = _promptRom.IndexOf(" for", StringComparison.Ordinal);
-            int said = _promptRom.IndexOf(" you ", StringComparison.Ordinal);
-            int kid = _promptRom.IndexOf("METROID", StringComparison.Ordinal);
+            int forAt = _promptRom.IndexOf(" for", StringComparison.Ordinal);
+            int youAt = _promptRom.IndexOf(" you ", StringComparison.Ordinal);
+            int metroidAt = _promptRom.IndexOf("METROID", StringComparison.Ordinal);
             string wanted = _promptRom;
             // rebuilt only for text edits, when the rom prompt has " you ", then " for" after it,
-            // then METROID more than four characters on; camea + 4 skips " for".
-            if (_textDone != null && said > 0 && camea > said && kid > camea + 4)
-                wanted = _textPrompt != null ? _textPrompt.Replace("\n", _promptRom[(camea + 4)..kid])
-                                             : _promptRom[..said] + _promptRom[(camea + 4)..kid] + _promptRom[(said + 1)..camea] + ".";
+            // then METROID more than four characters on; forAt + 4 skips " for".
+            if (_textDone != null && youAt > 0 && forAt > youAt && metroidAt > forAt + 4)
+                wanted = _textPrompt != null ? _textPrompt.Replace("\n", _promptRom[(forAt + 4)..metroidAt])
+                                             : _promptRom[..youAt] + _promptRom[(forAt + 4)..metroidAt] + _promptRom[(youAt + 1)..forAt] + ".";
             _strings.Fill(prompt, wanted);
         }
         foreach (int i in _nameHide) ShowAtEntry(menu, i, false);
