@@ -399,7 +399,7 @@ public sealed partial class MultiplayerMenu
             return hand;
         }
         ((byte, byte, byte) Body, (byte, byte, byte) Strap) pair =
-            (((byte)110, (byte)110, (byte)110), ((byte)60, (byte)60, (byte)60));
+            ((110, 110, 110), (60, 60, 60));
         string name = p.Skin ?? p.Hunter.ToString();
         if (CharacterPictures.ForColour(PickerHdRoot, PickerPicturesDir, p, colour) is { } picture
             && BodyTextureAt(menu, picture.Item1, name).HasValue)

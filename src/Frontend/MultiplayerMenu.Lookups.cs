@@ -446,17 +446,13 @@ public sealed partial class MultiplayerMenu
 
         internal MenuItem CopyAddressItem(int i)
         {
-            MenuItem item = it;
-            int newIndex = i;
-            float dx = 0f;
-            float dy = 0f;
             // Items with an entry in ours get that select value; the rest get -1.
             int select = (dotBuilder.ours.TryGetValue(i, out var value) ? value : (-1));
             System.Collections.Generic.IReadOnlyList<MenuLink> links = Enumerable.ToList(it.Links);
             // Links are copied into a new list and actions are passed through RetargetToCreateJoin, so the clone
             // does not hold the source's collections.
             System.Collections.Generic.IReadOnlyList<MenuAction> actions = Enumerable.ToList(Enumerable.Select<MenuAction, MenuAction>(it.Actions, MultiplayerMenu.RetargetToCreateJoin));
-            return RecompMenus.Clone(item, newIndex, dx, dy, select, null, links, actions, 0f, 0f, 0);
+            return RecompMenus.Clone(it, i, 0f, 0f, select, null, links, actions, 0f, 0f, 0);
         }
     }
 
@@ -549,9 +545,7 @@ public sealed partial class MultiplayerMenu
 
         internal MenuItem CloneShifted(int n)
         {
-            MenuItem item = this.it;
-            int newIndex = n;
-            return RecompMenus.Clone(item, newIndex, this.slotOffset.dx, 0f, -1, null, this.it.Links, this.it.Actions, 0f, 0f, 0);
+            return RecompMenus.Clone(this.it, n, this.slotOffset.dx, 0f, -1, null, this.it.Links, this.it.Actions, 0f, 0f, 0);
         }
     }
 
@@ -588,16 +582,10 @@ public sealed partial class MultiplayerMenu
 
         internal MenuItem ClonePortrait(int n)
         {
-            MenuItem srcBig = this.slotTexts.pickerSources.srcBig;
-            int newIndex = n;
-            float dx = 0f;
-            float dy = 0f;
-            int select = -1;
-            System.Collections.Generic.IReadOnlyList<MenuLink> links = System.Array.Empty<MenuLink>();
             // Every action's calls are remapped through Recall for slot s and bound to item n.
             // Links are dropped, so the copy has none.
             System.Collections.Generic.IReadOnlyList<MenuAction> actions = Enumerable.ToList(Enumerable.Select<MenuAction, MenuAction>(this.slotTexts.pickerSources.srcBig.Actions, (MenuAction a) => MultiplayerMenu.CopyAction(a, MultiplayerMenu.Recall(a.Calls, this.s), n, -1)));
-            return SoundsLike(RecompMenus.Clone(srcBig, newIndex, dx, dy, select, null, links, actions, 0f, 0f, 0), this.slotTexts.pickerSources.srcBig.Index);
+            return SoundsLike(RecompMenus.Clone(this.slotTexts.pickerSources.srcBig, n, 0f, 0f, -1, null, System.Array.Empty<MenuLink>(), actions, 0f, 0f, 0), this.slotTexts.pickerSources.srcBig.Index);
         }
 
         internal MenuItem CloneIcon(int n)
@@ -624,16 +612,10 @@ public sealed partial class MultiplayerMenu
 
         internal MenuItem CloneHighlight(int n)
         {
-            MenuItem srcHi = this.slotTexts.pickerSources.srcHi;
-            int newIndex = n;
-            float dx = this.dx;
-            float dy = 0f;
-            int select = -1;
-            System.Collections.Generic.IReadOnlyList<MenuLink> links = this.links;
             // The highlight copy takes the remapped links list, and its actions are rebound to
             // slot s and item n in the same way as the big button.
             System.Collections.Generic.IReadOnlyList<MenuAction> actions = Enumerable.ToList(Enumerable.Select<MenuAction, MenuAction>(this.slotTexts.pickerSources.srcHi.Actions, (MenuAction a) => MultiplayerMenu.CopyAction(a, MultiplayerMenu.Recall(a.Calls, this.s), n, -1)));
-            return SoundsLike(RecompMenus.Clone(srcHi, newIndex, dx, dy, select, null, links, actions, 0f, 0f, 0), this.slotTexts.pickerSources.srcHi.Index);
+            return SoundsLike(RecompMenus.Clone(this.slotTexts.pickerSources.srcHi, n, this.dx, 0f, -1, null, this.links, actions, 0f, 0f, 0), this.slotTexts.pickerSources.srcHi.Index);
         }
     }
 
@@ -927,14 +909,10 @@ public sealed partial class MultiplayerMenu
 
         internal MenuItem CloneImportLabel(int i)
         {
-            MenuItem item = this.editLabel;
-            int newIndex = i;
             // The label moves with the icon by ImportDx, plus its own labelDx. Example: ImportDx
             // 40 and labelDx 12 give 52.
             float dx = ImportDx + this.labelDx;
-            float dy = 0f;
-            int stringId = this.importString;
-            return RecompMenus.Clone(item, newIndex, dx, dy, stringId, null, System.Array.Empty<MenuLink>(), System.Array.Empty<MenuAction>(), 0f, 0f, 32);
+            return RecompMenus.Clone(this.editLabel, i, dx, 0f, this.importString, null, System.Array.Empty<MenuLink>(), System.Array.Empty<MenuAction>(), 0f, 0f, 32);
         }
 
         internal MenuLink RetargetImportLink(MenuLink l)
@@ -958,12 +936,6 @@ public sealed partial class MultiplayerMenu
 
         internal MenuItem CloneImportHighlight(int i)
         {
-            MenuItem item = this.editLight;
-            int newIndex = i;
-            float dx = ImportDx;
-            float dy = 0f;
-            int select = -1;
-            System.Collections.Generic.IReadOnlyList<MenuLink> links = this.importLinks;
             MenuAction[] actions = new MenuAction[1];
             // The single press action is rebuilt field by field from press. Its calls become one
             // CardImportCall entry and Item points at the new item i. The cast to ushort needs i
@@ -983,7 +955,7 @@ public sealed partial class MultiplayerMenu
                 TargetPage = MenuAction.NoPage,
                 Field17 = this.press.Field17
             };
-            return RecompMenus.Clone(item, newIndex, dx, dy, select, null, links, actions, 0f, 0f, 0);
+            return RecompMenus.Clone(this.editLight, i, ImportDx, 0f, -1, null, this.importLinks, actions, 0f, 0f, 0);
         }
     }
 
@@ -1049,17 +1021,12 @@ public sealed partial class MultiplayerMenu
 
         internal MenuItem CloneStockItem(int i)
         {
-            MenuItem item = this.stockItem.it;
-            int newIndex = i;
-            float dx = this.dx;
-            float dy = this.dy;
             // Items with an entry in ours keep the mapped select value; all others get -1.
             int select = (this.stockItem.stockBind.ours.TryGetValue(i, out var value) ? value : (-1));
             System.Collections.Generic.IReadOnlyList<MenuLink> links = Enumerable.ToList<MenuLink>(this.stockItem.it.Links);
-            System.Collections.Generic.IReadOnlyList<MenuAction> actions = this.actions;
             // Only the rank box passes -96 and -11 as the two extra offsets; every other item
             // passes 0 for both.
-            return RecompMenus.Clone(item, newIndex, dx, dy, select, null, links, actions, (this.stockItem.it.Index == this.stockItem.stockBind.rankBox) ? (-MultiplayerMenu.RankBoxNarrower) : 0f, (this.stockItem.it.Index == this.stockItem.stockBind.rankBox) ? (-MultiplayerMenu.RankBoxLower) : 0f, 0);
+            return RecompMenus.Clone(this.stockItem.it, i, this.dx, this.dy, select, null, links, this.actions, (this.stockItem.it.Index == this.stockItem.stockBind.rankBox) ? (-MultiplayerMenu.RankBoxNarrower) : 0f, (this.stockItem.it.Index == this.stockItem.stockBind.rankBox) ? (-MultiplayerMenu.RankBoxLower) : 0f, 0);
         }
     }
 
