@@ -54,7 +54,7 @@ public static class VoiceWire
 	/// voice. <c>endAfter</c> receives the last sequence of a stream ended by an empty terminal.</summary>
 	public static bool ReadAudio(ReadOnlySpan<byte> packet, FrameSink sink, Action<ushort>? endAfter = null)
 	{
-		if (packet.Length < 5 || packet[1] != Audio) return false;
+		if (packet.Length < AudioHeader || packet[1] != Audio) return false;
 		ushort lead = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(packet[2..]);
 		int count = packet[4] & 0x7F;
 		bool end = (packet[4] & EndFlag) != 0;
@@ -66,7 +66,7 @@ public static class VoiceWire
 			if (end) endAfter?.Invoke((ushort)(lead - 1));
 			return end;
 		}
-		int at = 5;
+		int at = AudioHeader;
 		for (int i = 0; i < count; i++)
 		{
 			if (at >= packet.Length) return false;
