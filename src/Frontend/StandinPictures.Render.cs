@@ -244,7 +244,7 @@ public static partial class StandinPictures
     }
 
     // Rasterises the soup from one camera into a supersampled buffer, opaque texels first and translucent ones over them, then box-filters it down to straight-alpha RGBA.
-    private static byte[] Draw(MphRead.Model model, Multiplayer.LookAlikes.Look look, int recolor, List<ValueTuple<Vector3, Vector3, Vector2, Vector3, bool, int, int>> verts, Vector3 eye, Vector3 target, int outW, int outH, int super = 3)
+    private static byte[] Draw(MphRead.Model model, Multiplayer.LookAlikes.Look look, int recolor, List<ValueTuple<Vector3, Vector3, Vector2, Vector3, bool, int, int>> verts, Vector3 eye, Vector3 target, int outW, int outH, int super = Super)
     {
         var w = outW * super;
         var h = outH * super;
