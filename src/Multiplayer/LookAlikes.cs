@@ -102,7 +102,7 @@ public static class LookAlikes
 
     private static readonly float[] DarkLightBoost = [1f, 1f, 1.3f, 1.3f, 1f, 1f, 1f, 1f, 1.3f];
 
-    private const TextureFormat DirectColorFormat = (TextureFormat)5;
+    private const TextureFormat DirectColorFormat = TextureFormat.DirectRgb;
 
     public const int Colours = 8;
 

@@ -150,7 +150,7 @@ public enum RepeatMode : byte
     Repeat = 1, Mirror = 2,
 }
 
-// LookAlikes names (TextureFormat)5 the direct colour format.
+// LookAlikes names DirectRgb (5) the direct colour format.
 public enum TextureFormat
 {
     DirectRgb = 5,
