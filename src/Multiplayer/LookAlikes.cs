@@ -353,7 +353,7 @@ public static class LookAlikes
                 for (int i = 0; i < data.Count; i++)
                 {
                     // Texel values are cut to 16 bits for Map, and alpha is carried over as it is.
-                    mapped[i] = new TextureData((uint)Map((ushort)data[i].Data, s), data[i].Alpha);
+                    mapped[i] = new TextureData(Map((ushort)data[i].Data, s), data[i].Alpha);
                 }
                 textures.Add(mapped);
             }
