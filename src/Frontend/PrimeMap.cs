@@ -353,7 +353,7 @@ namespace MphRecomp.Frontend
             Menu menu = new Menu { Title = "CALL IT", Back = back };
             if (TextRequested != null)
             {
-                menu.Rows.Add(("TYPE A NAME...", delegate { StartTyping(); }));
+                menu.Rows.Add(("TYPE A NAME...", StartTyping));
             }
             Vector3 at = _reportOn.Centre;
             List<(float D, string Name)> near = new List<(float, string)>();
