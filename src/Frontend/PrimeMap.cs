@@ -1770,11 +1770,11 @@ namespace MphRecomp.Frontend
             }
             if (!uni)
             {
-                DrawSlots(_w - Side - 12.0f, YPaneX, a);
+                DrawSlots(_w - Side - 12.0f, 44.0f, a);
             }
             // Slides 120 units off to the left as the pane hides, and stops drawing once past
             // -110.
-            float paneX = Side - MiniCamDist * EaseInOut(_leftPane);
+            float paneX = Side - 120.0f * EaseInOut(_leftPane);
             _exitRect = (paneX, 15.0f, paneX + 40.0f, 25.0f);
             if (paneX > -110.0f)
             {
