@@ -128,7 +128,7 @@ public sealed class FhFrontend
     public bool Joined => _joined;
 
     // The text nodes a page prints on; the dialog's when a dialog is up.
-    public IReadOnlyDictionary<string, FhText> Texts => _screen == PopupErased ? _popupTexts : _texts;
+    public IReadOnlyDictionary<string, FhText> Texts => _screen == FhMenuData.Popup ? _popupTexts : _texts;
 
     // What the page underneath says, for views that draw a dialog over it.
     public IReadOnlyDictionary<string, FhText> PageTexts => _texts;
@@ -137,7 +137,7 @@ public sealed class FhFrontend
     public string ScreenName => _screens[_screen].Name;
 
     // The page a dialog is drawn over, or the screen itself.
-    public string PageName => _screens[_screen == PopupErased && _popupFrom >= 0 ? _popupFrom : _screen].Name;
+    public string PageName => _screens[_screen == FhMenuData.Popup && _popupFrom >= 0 ? _popupFrom : _screen].Name;
 
     public FhFrontend(string savePath)
     {
@@ -282,7 +282,7 @@ public sealed class FhFrontend
         if (screen == 0 && !Save.MovieAvailable)
             _hidden.Add("hiddenHex");
         if (screen == 5) { _editName = Save.Name; _editUpper = true; _editChara = false; }
-        if (screen == PopupErase) { _recordsTable = FirstHuntSave.Table.Regulator; _recordsMultiplayer = false; }
+        if (screen == FhMenuData.Records) { _recordsTable = FirstHuntSave.Table.Regulator; _recordsMultiplayer = false; }
         if (screen == 7 && _match is { } am)
         {
             // The local slot's variant, and every cell of an absent player
@@ -381,8 +381,8 @@ public sealed class FhFrontend
         int entry = PopupTable + type * 0x14;
         // A dialog opened over a dialog keeps the original page underneath, so a chain returns to
         // that page.
-        int from = _screen == PopupErased ? _popupFrom : _screen;
-        _screen = PopupErased;
+        int from = _screen == FhMenuData.Popup ? _popupFrom : _screen;
+        _screen = FhMenuData.Popup;
         _popupFrom = from;
         // The bits are 1 for yes and no, 2 for OK, 4 for cancel and 8 for the connection icon. A
         // failed read gives OK only.
@@ -394,7 +394,7 @@ public sealed class FhFrontend
         _popupHidden.Clear();
         _popupTexts.Clear();
 
-        IReadOnlyList<FhMenuItem> items = _screens[PopupErased].Items;
+        IReadOnlyList<FhMenuItem> items = _screens[FhMenuData.Popup].Items;
         int line = 0;
         foreach (FhMenuItem item in items)
         {
@@ -424,7 +424,7 @@ public sealed class FhFrontend
         }
 
         _running = State("popup_open");
-        Page(PopupErased).Play(_running, true);
+        Page(FhMenuData.Popup).Play(_running, true);
         _phase = Phase.Opening;
     }
 
@@ -432,7 +432,7 @@ public sealed class FhFrontend
     private void BackToPage()
     {
         // With no page recorded, the title is shown.
-        if (_screen == PopupErased) { _screen = _popupFrom >= 0 ? _popupFrom : 0; _popupFrom = -1; }
+        if (_screen == FhMenuData.Popup) { _screen = _popupFrom >= 0 ? _popupFrom : 0; _popupFrom = -1; }
         _highlight = -1;
         _pressed = -1;
         _boltBlue = false;
@@ -480,9 +480,9 @@ public sealed class FhFrontend
     private bool Usable(FhMenuItem item) => (item.IsButton ||
         GameRow(item) is var row && row >= 0 && _gamesScroll + row < _games.Count && _join == null) &&
         (item.Flags & 2) == 0 &&
-        !(_screen == PopupErased ? _popupHidden : _hidden).Contains(item.Node) &&
+        !(_screen == FhMenuData.Popup ? _popupHidden : _hidden).Contains(item.Node) &&
         !(_screen == 0 && item.StateBase == "title_movie" && !Save.MovieAvailable) &&
-        (_screen != PopupErased || PopupButton(item));
+        (_screen != FhMenuData.Popup || PopupButton(item));
 
     // Usable buttons in reading order, top to bottom then left to right.
     private List<int> Buttons()
@@ -516,7 +516,7 @@ public sealed class FhFrontend
         }
         string Name(int player) => Config.StreamerPrivacy.Name(_match!.Names[player], player == _match.LocalSlot);
         // Under a dialog the page texts stay as they were, since the dialog keeps its own.
-        if (_screen == PopupErased)
+        if (_screen == FhMenuData.Popup)
             return;
         _texts.Clear();
         // Labels are the defaults. SetText below only replaces nodes created here.
@@ -549,7 +549,7 @@ public sealed class FhFrontend
                     : $"{_result.Score}pts {Time(table, (uint)_result.DsFrames)}");
                 Rows(table);
                 break;
-            case PopupErase:
+            case FhMenuData.Records:
                 if (_recordsMultiplayer)
                 {
                     SetText("wins", Save.GamesWon.ToString());
@@ -1043,7 +1043,7 @@ public sealed class FhFrontend
                 _configImage = ControlTypeOf(items[index].Label);
             // On the records page, highlighting a tab switches the table shown. Back leaves it as
             // it is.
-            if (_screen == PopupErase && stateBase != "records_back")
+            if (_screen == FhMenuData.Records && stateBase != "records_back")
             {
                 _recordsMultiplayer = stateBase == "records_multiplayer";
                 FirstHuntSave.Table table = stateBase switch
@@ -1099,7 +1099,7 @@ public sealed class FhFrontend
     {
         // Dialogs, the title and the name editor's OK and cancel always
         // leave; elsewhere a button leaves when it has a _D clip.
-        bool gated = _screen == PopupErased || _screen == 0
+        bool gated = _screen == FhMenuData.Popup || _screen == 0
             || (_screen == 5 && (item.StateBase.EndsWith("_ok") || item.StateBase.EndsWith("_cancel")));
         return gated || State(item.StateBase + "_sel_D") != null
             || State(item.StateBase + "_sel" + Variant + "_D") != null;
@@ -1187,7 +1187,7 @@ public sealed class FhFrontend
     private void StepLobby()
     {
         // Under a dialog, the lobby follows the page beneath.
-        int screen = _screen == PopupErased ? _popupFrom : _screen;
+        int screen = _screen == FhMenuData.Popup ? _popupFrom : _screen;
         LanSession? session = FhLobby.Lan;
         if (screen == 8 && session is { IsHost: true })
         {
@@ -1448,7 +1448,7 @@ public sealed class FhFrontend
     {
         List<WidgetTri> tris = new List<WidgetTri>();
         HashSet<int> rastered = new HashSet<int>();
-        bool popup = _screen == PopupErased && _popupFrom >= 0;
+        bool popup = _screen == FhMenuData.Popup && _popupFrom >= 0;
         int page = popup ? _popupFrom : _screen;
         if (Backdrop(_screens[page].Backdrop) is { } scene && back)
         {
@@ -1462,7 +1462,7 @@ public sealed class FhFrontend
         if (front)
             Page(page).Evaluate(Textures, tris, 1, _hidden, default, _texts, _font, true, true);
         if (popup && front)
-            Page(PopupErased).Evaluate(Textures, tris, 1, _popupHidden, default, _popupTexts, _font, true, true);
+            Page(FhMenuData.Popup).Evaluate(Textures, tris, 1, _popupHidden, default, _popupTexts, _font, true, true);
         bool score = page is 6 or 7;
         if (frame)
         {
