@@ -154,7 +154,7 @@ public sealed class FhFrontend
         _result = result; _match = match; _matchRecorded = false; _music = -1;
         // A match result opens screen 7, a training result screen 6, and neither the title. A
         // match wins when both are given.
-        Open(match != null ? 7 : result != null ? 6 : 0);
+        Open(match != null ? FhMenuData.MultiHiScore : result != null ? FhMenuData.TrainingHiScore : FhMenuData.Title);
     }
 
     public void Show(int screen, FhTrainingResult? result = null, FhMatchResult? match = null)
@@ -240,10 +240,10 @@ public sealed class FhFrontend
         // Opening clips loop unless the branches below switch to a one-shot rank clip.
         bool looped = true;
         // Any page but hosting and joining ends the lobby.
-        if (screen is not 8 and not 10)
+        if (screen is not FhMenuData.HostStart and not FhMenuData.ClientStart)
             FhLobby.End();
 
-        if (screen == 6 && _result != null)
+        if (screen == FhMenuData.TrainingHiScore && _result != null)
         {
             // The scoring mode that produced the result, and its rank.
             int call = ResultMode;
@@ -272,18 +272,18 @@ public sealed class FhFrontend
             }
         }
 
-        if (screen == 9)
+        if (screen == FhMenuData.Configuration)
         {
             _pickedControl = Save.ControlType;
             _configImage = Save.ControlType;
             // ControlType is 0-based and the clip suffix 1-based, so type 2 opens the _3 variant.
             animation = $"{animation}_{Save.ControlType + 1}";
         }
-        if (screen == 0 && !Save.MovieAvailable)
+        if (screen == FhMenuData.Title && !Save.MovieAvailable)
             _hidden.Add("hiddenHex");
-        if (screen == 5) { _editName = Save.Name; _editUpper = true; _editChara = false; }
+        if (screen == FhMenuData.EditName) { _editName = Save.Name; _editUpper = true; _editChara = false; }
         if (screen == FhMenuData.Records) { _recordsTable = FirstHuntSave.Table.Regulator; _recordsMultiplayer = false; }
-        if (screen == 7 && _match is { } am)
+        if (screen == FhMenuData.MultiHiScore && _match is { } am)
         {
             // The local slot's variant, and every cell of an absent player
             // hidden.
@@ -315,7 +315,7 @@ public sealed class FhFrontend
         }
         // Hosting is open from the moment its screen is shown; joining
         // starts browsing the same way.
-        if (screen == 8)
+        if (screen == FhMenuData.HostStart)
         {
             LanSession? hosting = FhLobby.Lan;
             // An existing host session, and its arena, survive reopening the page. Otherwise
@@ -326,7 +326,7 @@ public sealed class FhFrontend
             _seatsShown = 1;
             _lobbyTicks = 0;
         }
-        if (screen == 10)
+        if (screen == FhMenuData.ClientStart)
         {
             LanSession? browsing = FhLobby.Lan;
             // A browsing client that has not joined keeps its session. A host or a joined client
@@ -345,7 +345,7 @@ public sealed class FhFrontend
         }
         _running = State(animation);
         model.Play(_running, looped);
-        if (screen == 8)
+        if (screen == FhMenuData.HostStart)
         {
             _shownArena = 0;
             // Arena 0 is the default picture. Any other picked arena is replayed so its hexagon
@@ -363,7 +363,7 @@ public sealed class FhFrontend
             Sound?.Invoke(sheet.OpenSound);
         // Music is 2 on both score screens and 0 elsewhere. It is only sent on a change, and Start
         // resets _music to force it.
-        int song = screen is 6 or 7 ? 2 : 0;
+        int song = screen is FhMenuData.TrainingHiScore or FhMenuData.MultiHiScore ? 2 : 0;
         if (song != _music)
         {
             _music = song;
@@ -470,7 +470,7 @@ public sealed class FhFrontend
     }
 
     // The three game rows of the client page, scrolled through the list.
-    private int GameRow(FhMenuItem item) => _screen == 10 && item.Node.Length == 5 && item.Node.StartsWith("host") &&
+    private int GameRow(FhMenuItem item) => _screen == FhMenuData.ClientStart && item.Node.Length == 5 && item.Node.StartsWith("host") &&
         item.Node[4] >= '1' && item.Node[4] <= '3' ? item.Node[4] - '1' : -1;
 
     /// <summary>
@@ -481,7 +481,7 @@ public sealed class FhFrontend
         GameRow(item) is var row && row >= 0 && _gamesScroll + row < _games.Count && _join == null) &&
         (item.Flags & 2) == 0 &&
         !(_screen == FhMenuData.Popup ? _popupHidden : _hidden).Contains(item.Node) &&
-        !(_screen == 0 && item.StateBase == "title_movie" && !Save.MovieAvailable) &&
+        !(_screen == FhMenuData.Title && item.StateBase == "title_movie" && !Save.MovieAvailable) &&
         (_screen != FhMenuData.Popup || PopupButton(item));
 
     // Usable buttons in reading order, top to bottom then left to right.
@@ -526,18 +526,18 @@ public sealed class FhFrontend
 
         switch (_screen)
         {
-            case 4:
+            case FhMenuData.Options:
                 string shown = Config.StreamerPrivacy.Name(Save.Name, true);
                 SetName(shown);
                 SetText("op_name", shown);
                 break;
-            case 5:
+            case FhMenuData.EditName:
                 SetName(_editName);
                 // Each key shows the glyph it would type under the current case or character mode.
                 for (char c = 'A'; c <= 'Z'; c++)
                     SetText("hex_" + c, _editKey(c).ToString());
                 break;
-            case 6 when _result != null:
+            case FhMenuData.TrainingHiScore when _result != null:
                 FirstHuntSave.Table table = _result.Mode switch
                 {
                     FhMode.Morphball => FirstHuntSave.Table.Morphball,
@@ -561,7 +561,7 @@ public sealed class FhFrontend
                 for (int row = 1; row <= 5; row++)
                     SetText($"player{row}", "");
                 break;
-            case 8:
+            case FhMenuData.HostStart:
                 List<string> seated = FhLobby.Lan is { IsHost: true } games
                     ? FhLobby.HostSeats(games, PlayerName) : new() { PlayerName };
                 SetText("hostPlayerName", PlayerName);
@@ -571,7 +571,7 @@ public sealed class FhFrontend
                     SetText($"client{seat}StatusText", seat < seated.Count ? "" : "NO ENTRY");
                 }
                 break;
-            case 10:
+            case FhMenuData.ClientStart:
             {
                 string[] lit = { "serverOne", "serverTwo", "serverThree", "serverFour" };
                 for (int slot = 0; slot < lit.Length; slot++)
@@ -623,7 +623,7 @@ public sealed class FhFrontend
                 }
                 break;
             }
-            case 7 when _match != null:
+            case FhMenuData.MultiHiScore when _match != null:
                 // Finishers in rank order, ties by slot.
                 List<int> order = Enumerable.Range(0, _match.Players).OrderBy(i => _match.Ranks[i]).ThenBy(i => i).ToList();
                 string[] finish = { "FirstFont", "SecondFont", "ThirdFont", "FourthFont" };
@@ -640,7 +640,7 @@ public sealed class FhFrontend
                             SetText($"p{player + 1}_{loser + 1}", playing && loser < _match.Players ? _match.KillTable[player, loser].ToString() : "");
                 }
                 break;
-            case 9:
+            case FhMenuData.Configuration:
                 break;
         }
     }
@@ -657,7 +657,7 @@ public sealed class FhFrontend
     {
         // The lobby is polled every tick, even while a dialog is up.
         StepLobby();
-        if (_screen == 0 && _phase == Phase.Idle && PlayMovie != null)
+        if (_screen == FhMenuData.Title && _phase == Phase.Idle && PlayMovie != null)
         {
             // After AttractTicks, 2400 ticks idle on the title, the opening movie plays.
             if (++_idleTicks >= AttractTicks)
@@ -826,7 +826,7 @@ public sealed class FhFrontend
         string state = item.StateBase;
         switch (_screen)
         {
-            case 12: // a dialog's buttons
+            case FhMenuData.Popup: // a dialog's buttons
                 // Only yes runs the yes action. No, OK and cancel all run the done action.
                 Action? done = state == "popup_yes" ? _popupYes : _popupDone;
                 // The page is restored before the callback runs, so any page or dialog it opens
@@ -836,7 +836,7 @@ public sealed class FhFrontend
                 if (done != null) done();
                 else Open(_screen);
                 return;
-            case 2: // GAME MODE
+            case FhMenuData.Training: // GAME MODE
                 if (label.StartsWith("Game ") && label.Length == 6)
                 {
                     // Game A is Regulator, Game B Survivor, the rest Morphball.
@@ -853,23 +853,23 @@ public sealed class FhFrontend
                     return;
                 }
                 break;
-            case 0: // TITLE
+            case FhMenuData.Title: // TITLE
                 if (state == "title_movie")
                 {
                     OpenPopup(PopupMovie, () =>
                     {
-                        Open(0);
+                        Open(FhMenuData.Title);
                         PlayMovie?.Invoke(FhMovie.Teaser);
-                    }, () => Open(0));
+                    }, () => Open(FhMenuData.Title));
                     return;
                 }
                 if (state == "title_touch")
                 {
-                    Open(1);
+                    Open(FhMenuData.MainMenu);
                     return;
                 }
                 break;
-            case 4: // OPTIONS — erasing the save asks first
+            case FhMenuData.Options: // OPTIONS — erasing the save asks first
                 if (state == "options_erase_data")
                 {
                     OpenPopup(PopupErase, () =>
@@ -877,12 +877,12 @@ public sealed class FhFrontend
                         Save.Reset();
                         Save.Save();
                         // Erasing chains a second dialog that returns to the options page.
-                        OpenPopup(PopupErased, null, () => Open(4));
-                    }, () => Open(4));
+                        OpenPopup(PopupErased, null, () => Open(FhMenuData.Options));
+                    }, () => Open(FhMenuData.Options));
                     return;
                 }
                 break;
-            case 5: // EDIT NAME
+            case FhMenuData.EditName: // EDIT NAME
                 if (state == "edit_name_2_ok")
                 {
                     Save.Name = _editName;
@@ -908,7 +908,7 @@ public sealed class FhFrontend
                 }
                 RefreshTexts();
                 break;
-            case 9: // CONFIGURATION
+            case FhMenuData.Configuration: // CONFIGURATION
                 if (label.StartsWith("type"))
                 {
                     // Picking a type only previews it. OK saves it, and only when it changed.
@@ -922,7 +922,7 @@ public sealed class FhFrontend
                     Save.Save();
                 }
                 break;
-            case 8: // HOST — a stage hexagon, start
+            case FhMenuData.HostStart: // HOST — a stage hexagon, start
                 if (HexOf(item) is var hex and >= 0)
                 {
                     _arena = hex;
@@ -937,7 +937,7 @@ public sealed class FhFrontend
                     return;
                 }
                 break;
-            case 10: // CLIENT START — a game row and the scroll arrows
+            case FhMenuData.ClientStart: // CLIENT START — a game row and the scroll arrows
                 if (GameRow(item) is var row && row >= 0)
                 {
                     JoinGame(_gamesScroll + row);
@@ -953,25 +953,25 @@ public sealed class FhFrontend
                     return;
                 }
                 break;
-            case 7: // multiplayer hi-score — PLAY AGAIN goes back to hosting or joining
+            case FhMenuData.MultiHiScore: // multiplayer hi-score — PLAY AGAIN goes back to hosting or joining
                 if (state == "multi_hi_score_play")
                 {
                     // Play again returns to hosting or joining according to the match.
                     bool hosting = _match?.Host == true;
                     _match = null;
-                    Open(hosting ? 8 : 10);
+                    Open(hosting ? FhMenuData.HostStart : FhMenuData.ClientStart);
                     return;
                 }
                 break;
-            case 6: // training hi-score
+            case FhMenuData.TrainingHiScore: // training hi-score
                 if (state == "training_hi_score_movie")
                 {
                     OpenPopup(PopupMovie, () =>
                     {
                         _result = null;
-                        Open(0);
+                        Open(FhMenuData.Title);
                         PlayMovie?.Invoke(FhMovie.Teaser);
-                    }, () => Open(6));
+                    }, () => Open(FhMenuData.TrainingHiScore));
                     return;
                 }
                 if (state == "training_hi_score_play")
@@ -983,7 +983,7 @@ public sealed class FhFrontend
         int next = _screens.FindIndex(s => s.Label == label);
         // While streamer privacy hides the name, the editor is replaced by dialog 9 with the
         // privacy lines.
-        if (next == 5 && Config.StreamerPrivacy.HideName)
+        if (next == FhMenuData.EditName && Config.StreamerPrivacy.HideName)
             // Nothing overwrites the name mid-stream.
             OpenPopup(9, null, BackToPage, Config.StreamerPrivacy.NameLockedLines);
         else if (next >= 0)
@@ -1007,7 +1007,7 @@ public sealed class FhFrontend
             model.Play(State(GameRow(old) >= 0 ? $"client_start_G{GameRow(old) + 1}_dehi" : old.StateBase + "_dehi"), false);
         }
         _highlight = index;
-        if (_screen == 8)
+        if (_screen == FhMenuData.HostStart)
         {
             // Off a hexagon the picked arena shows again.
             int hexAt = index >= 0 && HexOf(items[index]) >= 0 ? HexOf(items[index]) : _arena;
@@ -1039,7 +1039,7 @@ public sealed class FhFrontend
                 model.Play(State(stateBase + "_hi"), false);
             // Sound 1 on the back buttons, 0 on everything else.
             Sound?.Invoke(IsBack(stateBase) ? 1 : 0);
-            if (_screen == 9 && items[index].Label.StartsWith("type"))
+            if (_screen == FhMenuData.Configuration && items[index].Label.StartsWith("type"))
                 _configImage = ControlTypeOf(items[index].Label);
             // On the records page, highlighting a tab switches the table shown. Back leaves it as
             // it is.
@@ -1068,12 +1068,12 @@ public sealed class FhFrontend
         FhMenuItem item = _screens[_screen].Items[index];
         // Back on the host page asks first instead of selecting. The frame stays blue until the
         // dialog returns.
-        if (_screen == 8 && item.StateBase == "host_start_back")
+        if (_screen == FhMenuData.HostStart && item.StateBase == "host_start_back")
         {
             // Leaving the lobby asks first; yes ends the session.
             HighlightItem(-1);
             Sound?.Invoke(7);
-            OpenPopup(7, () => { FhLobby.End(); Open(3); }, BackToPage);
+            OpenPopup(7, () => { FhLobby.End(); Open(FhMenuData.Multiplayer); }, BackToPage);
             _boltBlue = true;
             return;
         }
@@ -1099,8 +1099,8 @@ public sealed class FhFrontend
     {
         // Dialogs, the title and the name editor's OK and cancel always
         // leave; elsewhere a button leaves when it has a _D clip.
-        bool gated = _screen == FhMenuData.Popup || _screen == 0
-            || (_screen == 5 && (item.StateBase.EndsWith("_ok") || item.StateBase.EndsWith("_cancel")));
+        bool gated = _screen == FhMenuData.Popup || _screen == FhMenuData.Title
+            || (_screen == FhMenuData.EditName && (item.StateBase.EndsWith("_ok") || item.StateBase.EndsWith("_cancel")));
         return gated || State(item.StateBase + "_sel_D") != null
             || State(item.StateBase + "_sel" + Variant + "_D") != null;
     }
@@ -1108,12 +1108,12 @@ public sealed class FhFrontend
     // Which of the screen's sel_N clips a chosen button plays.
     private string Variant => _screen switch
     {
-        6 => $"_{ResultMode}",
-        8 => $"_{_shownArena + 1}",
+        FhMenuData.TrainingHiScore => $"_{ResultMode}",
+        FhMenuData.HostStart => $"_{_shownArena + 1}",
         _ => "",
     };
 
-    private int HexOf(FhMenuItem item) => _screen == 8 && item.StateBase.Length == 12 &&
+    private int HexOf(FhMenuItem item) => _screen == FhMenuData.HostStart && item.StateBase.Length == 12 &&
         item.StateBase.StartsWith("host_start_") && item.StateBase[11] >= '1' && item.StateBase[11] <= '3'
         ? item.StateBase[11] - '1' : -1;
 
@@ -1127,13 +1127,13 @@ public sealed class FhFrontend
         LanSession? session = FhLobby.Lan;
         if (session == null || !session.IsHost)
         {
-            OpenPopup(10, null, () => Open(3));
+            OpenPopup(10, null, () => Open(FhMenuData.Multiplayer));
             return;
         }
         // The host counts among the seats, so at least one client must be seated.
         if (FhLobby.HostSeats(session, PlayerName).Count < 2)
         {
-            OpenPopup(18, null, () => Open(8));
+            OpenPopup(18, null, () => Open(FhMenuData.HostStart));
             return;
         }
         // The template is refreshed before the start goes out, so the launch uses the current
@@ -1189,7 +1189,7 @@ public sealed class FhFrontend
         // Under a dialog, the lobby follows the page beneath.
         int screen = _screen == FhMenuData.Popup ? _popupFrom : _screen;
         LanSession? session = FhLobby.Lan;
-        if (screen == 8 && session is { IsHost: true })
+        if (screen == FhMenuData.HostStart && session is { IsHost: true })
         {
             // Every 15 ticks the seats are counted and the rows swing in or out.
             if (++_lobbyTicks % 15 != 0)
@@ -1211,7 +1211,7 @@ public sealed class FhFrontend
             }
             return;
         }
-        if (screen != 10 || session == null || session.IsHost)
+        if (screen != FhMenuData.ClientStart || session == null || session.IsHost)
             return;
         if (_join != null)
         {
@@ -1255,7 +1255,7 @@ public sealed class FhFrontend
                 OpenPopup(9, null, BackToPage);
             }
         }
-        else if (_screen == 10 && ++_lobbyTicks % 15 == 0)
+        else if (_screen == FhMenuData.ClientStart && ++_lobbyTicks % 15 == 0)
         {
             List<LanHostInfo> found = FhLobby.Games(session);
             // Rows are compared one by one only once the counts match, so the index never runs
@@ -1297,7 +1297,7 @@ public sealed class FhFrontend
 
     // The title's movie hexagon is hit within a 32-unit circle; everything
     // else by its own shape.
-    private bool Hit(FhMenuItem item, float x, float y) => _screen == 0 && item.StateBase == "title_movie"
+    private bool Hit(FhMenuItem item, float x, float y) => _screen == FhMenuData.Title && item.StateBase == "title_movie"
         ? (x - item.X0) * (x - item.X0) + (y + item.Y0) * (y + item.Y0) <= 32 * 32
         : item.Contains(x, y);
 
@@ -1317,7 +1317,7 @@ public sealed class FhFrontend
         if (_phase != Phase.Idle)
         {
             // While the title is still opening, a touch skips it.
-            if (_phase == Phase.Opening && _screen == 0 && down && !_touchDown)
+            if (_phase == Phase.Opening && _screen == FhMenuData.Title && down && !_touchDown)
             {
                 // Only a fresh press skips the opening. The movie hexagon is pressed directly, and
                 // anything else goes to page 1.
@@ -1333,7 +1333,7 @@ public sealed class FhFrontend
                         Press(at);
                         return;
                     }
-                Open(1);
+                Open(FhMenuData.MainMenu);
                 return;
             }
             // While busy, only contact is tracked, so a held press is not new once the page goes
@@ -1385,7 +1385,7 @@ public sealed class FhFrontend
                     Press(i);
                     return;
                 }
-            if (_screen == 0)
+            if (_screen == FhMenuData.Title)
                 Exit?.Invoke();
             return;
         }
@@ -1423,7 +1423,7 @@ public sealed class FhFrontend
         int lit = -1;
         // The host shows icon 3 once a client is seated, else icon 0. A client shows 3 once
         // joined, else nothing.
-        if (pageScreen is 8 or 10 && FhLobby.Lan is { } link)
+        if (pageScreen is FhMenuData.HostStart or FhMenuData.ClientStart && FhLobby.Lan is { } link)
             lit = link.IsHost ? FhLobby.HostSeats(link, PlayerName).Count > 1 ? 3 : 0 : _joined ? 3 : -1;
         foreach (Node node in _frame.Model.Nodes)
         {
@@ -1454,7 +1454,7 @@ public sealed class FhFrontend
         {
             // On the configuration page the backdrop's image pair follows the previewed control
             // type, two apart per type.
-            scene.ImagePair = page == 9 ? _configImage * 2 : 0;
+            scene.ImagePair = page == FhMenuData.Configuration ? _configImage * 2 : 0;
             scene.Evaluate(Textures, output, 1, null, default, null, null, true, true);
         }
         if (back)
@@ -1463,19 +1463,19 @@ public sealed class FhFrontend
             Page(page).Evaluate(Textures, tris, 1, _hidden, default, _texts, _font, true, true);
         if (popup && front)
             Page(FhMenuData.Popup).Evaluate(Textures, tris, 1, _popupHidden, default, _popupTexts, _font, true, true);
-        bool score = page is 6 or 7;
+        bool score = page is FhMenuData.TrainingHiScore or FhMenuData.MultiHiScore;
         if (frame)
         {
             SignalIcon(page);
             // Score pages draw the frame's header only when ScoreFrameTop is set.
             _frame.Evaluate(Textures, tris, 1,
-                page == 0 ? _frameHiddenTitle : _frameHidden, default, null, null,
+                page == FhMenuData.Title ? _frameHiddenTitle : _frameHidden, default, null, null,
                 !score || ScoreFrameTop, true);
         }
 
         // The trail: a cursor per live cell, cut into hexagon cells, and the
         // scene under its boxes lifted over it.
-        if (frame && page != 5)
+        if (frame && page != FhMenuData.EditName)
         {
             int frameStart = tris.Count;
             List<(float X0, float Y0, float X1, float Y1)> drawn = new();
