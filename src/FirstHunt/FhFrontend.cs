@@ -1622,10 +1622,9 @@ public sealed class FhFrontend
                 (float X0, float Y0, float X1, float Y1) r = Bounds(t);
                 if (!Overlaps(r, (X0, Y0, X1, Y1)))
                     continue;
-                float before = t.Z;
                 // The copy is raised by 500001 over its own depth, so it sits above the trail at
                 // TrailZ 500000. A scene depth of 3 becomes 500004.
-                t.Z = 500001 + before;
+                t.Z += 500001;
                 // The holes from earlier opaque copies are made disjoint once and reused until
                 // another hole arms them afresh.
                 if (cut.Count > 0 && cut.Any(s => Overlaps(s, r)))
