@@ -44,7 +44,7 @@ public sealed partial class MultiplayerMenu
 
 		// her own look: the chosen skin, else the skin she is playing as, else any modded skin with a picture
 		string? pic = skin ?? (MyLook.Item3 == id && !Characters.IsOriginal(MyLook.Item2) ? MyLook.Item2 : null);
-		(string Head, string Toon)? shots;
+		(string Full, string Head)? shots;
 		if (pic == null && c != null)
 			pic = Characters.Skins(c, PickerHdRoot).FirstOrDefault(k => !Characters.IsOriginal(k) && CharacterPictures.For(PickerHdRoot, PickerPicturesDir, k) != null);
 		if (pic == null || (shots = CharacterPictures.For(PickerHdRoot, PickerPicturesDir, pic)) == null)

@@ -113,7 +113,7 @@ public sealed partial class MultiplayerMenu
             tabItems.Concat(rankItems).Concat(pointItems).Concat(_rankTitle).Concat(_rankStar).Concat(_medals).Concat(_portraits).Concat(background).Concat(_edit)
                 .Concat(new[] { _nameBlack, _nameGold, nameRank5, _headerGold, _frame, _frameGold, _swirl, _octolith,
                 nameValue, nextValue, pointsLabel, nextLabel, nameKeyboard, youAre, k.keyboardMask, youPanel, dim, rank }).Any(i => i < 0)
-            || !rom.Actions.Any(a => a.Calls.Any(c => c.Item2 == 3))
+            || !rom.Actions.Any(a => a.Calls.Any(c => c.Item2 == CardTabCall))
             || !PageCalls(rom, new[] { CardNameCall }))
         {
             Log?.Invoke("multiplayer: no hunter license card (page 60 isn't the expected layout): the door opens the name keyboard");

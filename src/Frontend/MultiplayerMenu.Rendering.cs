@@ -596,7 +596,7 @@ public sealed partial class MultiplayerMenu
             // the dark one.
             int bin = chroma < 0.12f || chroma / max < 0.18f
                 ? max >= 0.55f ? LightBin : DarkBin
-                : Math.Min(35, (int)(hue / 10f));
+                : Math.Min(Hues - 1, (int)(hue / 10f));
             points.Add((hue, chroma / max, max, bin));
             share[bin]++;
         }
@@ -644,7 +644,7 @@ public sealed partial class MultiplayerMenu
             {
                 // Only the excess over the base counts, and the grey bins count at 0.6 so hues win
                 // ties.
-                wanted[i] = Math.Max(0f, smooth[i] - under[i]) * (i >= 36 ? 0.6f : 1f);
+                wanted[i] = Math.Max(0f, smooth[i] - under[i]) * (i >= Hues ? 0.6f : 1f);
             }
         }
         int first = Peak(wanted, -1, pts, share);

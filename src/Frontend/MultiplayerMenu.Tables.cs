@@ -271,7 +271,7 @@ public sealed partial class MultiplayerMenu
             // For indices under 36, the candidates sit on a ring of 36, so distance wraps around.
             // With not at 1, index 34 is 3 steps away and is skipped, while index 5 is 4 steps
             // away and is allowed. Indices 36 and up are never excluded for nearness.
-            if (not >= 0 && i < 36 && not < 36 && Math.Min(Math.Abs(i - not), 36 - Math.Abs(i - not)) < 4)
+            if (not >= 0 && i < Hues && not < Hues && Math.Min(Math.Abs(i - not), Hues - Math.Abs(i - not)) < 4)
                 continue;
             if (best < 0 || by[i] > by[best])
                 best = i;
@@ -286,7 +286,7 @@ public sealed partial class MultiplayerMenu
         p.mine = pts.Where(p.InHueBin).ToList();
         // With no points, all three channels get the same value.
         if (p.mine.Count == 0)
-            return (LicensePage, LicensePage, LicensePage);
+            return (60, 60, 60);
         // circular mean of the hues, weighted by share
         float cx = 0f, cy = 0f;
         foreach (var pt in p.mine)
@@ -298,7 +298,7 @@ public sealed partial class MultiplayerMenu
         // becomes 270. If the vectors cancel out, Atan2(0, 0) is 0 and the hue is 0.
         float hue = ((MathF.Atan2(cy, cx) * 180f / MathF.PI) + 360f) % 360f;
         // The default saturation is lower for k of 36 and up than below it.
-        float sat = p.MeanOverBin(q => q.share, p.k >= 36 ? 0.5f : 0.65f);
+        float sat = p.MeanOverBin(q => q.share, p.k >= Hues ? 0.5f : 0.65f);
         float bri = p.MeanOverBin(q => q.radius, 0.85f);
         // HSB (hue 0..360) to 8-bit RGB
         return Rgb(hue, sat, bri);

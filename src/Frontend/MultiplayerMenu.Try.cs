@@ -25,7 +25,7 @@ public sealed partial class MultiplayerMenu
         var picker = new TryPicker { Page = menu.Page.Index, Layer = layer, Active = active, SetActive = setActive, Pick = pick };
         // Slots up to HunterOrder.Length are the hunters and show once HunterOpen allows them.
         // Slots past those show only when their character has at least one skin.
-        for (int slot = 0; slot <= 9; slot++)
+        for (int slot = 0; slot <= TryZeroSlot; slot++)
         {
             bool show = slot < HunterOrder.Length
                 ? HunterOpen(HunterOrder[slot])
