@@ -1149,10 +1149,6 @@ namespace MphRecomp.Frontend
                     {
                         _focus = PlanetPos(p);
                         SelectPlanet(p);
-                        if (_planet == p)
-                        {
-                            _focus = _focus + (PlanetPos(p) - _focus) * 0.001f;
-                        }
                         return;
                     }
                 }
