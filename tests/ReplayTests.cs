@@ -111,7 +111,8 @@ namespace MphRecomp.Tests
                 file.NetEvents.Select(e => (e.Step, e.Kind)));
             Assert.StartsWith($"exact, {file.Steps.Count} steps", ReplayVerify.Run(RoundTrip(file)).Verdict);
             file.Settings.PickupOneTaker = false;   // stamped with an older format than the aim event's payload
-            Assert.Equal((false, file.NetEvents.Count), (RoundTrip(file).Settings.PickupOneTaker, RoundTrip(file).NetEvents.Count));
+            ReplayFile older = RoundTrip(file);
+            Assert.Equal((false, file.NetEvents.Count), (older.Settings.PickupOneTaker, older.NetEvents.Count));
             file.Settings.PickupOneTaker = null;
             file.NetEvents.RemoveAt(1);   // without the position the guest sent, the seat stands elsewhere
             Assert.StartsWith("NOT EXACT from step 40", ReplayVerify.Run(RoundTrip(file)).Verdict);
