@@ -742,6 +742,13 @@ public class CampaignTests
     }
 
     [Fact]
+    public void RetroEnemyWithNoConfigIsHurtByEveryBeamBombAndTouch()
+    {
+        EnemyCatalogue.Vulnerability v = EnemyCatalogue.VulnerabilityOf(new EnemyCatalogue.Entry { Retro = "MP2Nothing" });
+        Assert.True(v.Beams.All(b => b) && v.Bomb && v.Contact);
+    }
+
+    [Fact]
     public void PlacedEnemyIsSavedWithItsRoomAndSpawnsThereWhenThePlayerComesNear()
     {
         string game = Directory.CreateTempSubdirectory().FullName, dir = Directory.CreateTempSubdirectory().FullName;

@@ -189,8 +189,9 @@ public static class EnemyCatalogue
             bool norm = cfg == null || MphRecomp.Campaign.Retro.EchoesSplinter.VulnerabilityOf(cfg, "ac8bb2a7") > 0;
             Array.Fill(damages, norm);
             damages[(int)MphRead.BeamType.Missile] = cfg == null || MphRecomp.Campaign.Retro.EchoesSplinter.VulnerabilityOf(cfg, "00efe8cb") > 0;
-            bool touch = cfg == null || MphRecomp.Campaign.Retro.EchoesSplinter.VulnerabilityOf(cfg, "68ae13a0") > 0;
-            return new Vulnerability(damages, touch, false);
+            bool bomb = cfg == null || MphRecomp.Campaign.Retro.EchoesSplinter.VulnerabilityOf(cfg, "68ae13a0") > 0;
+            // A touch is neither a beam nor a bomb, so it hurts as Power does (EchoesSplinter.Family).
+            return new Vulnerability(damages, bomb, norm);
         }
         // First hunt enemies and hunters are treated as hurt by every beam, bomb and contact.
         if (entry.FirstHunt || (entry.Hunter is not null || entry.Type == EnemyType.Hunter)) {
